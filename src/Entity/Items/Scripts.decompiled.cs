@@ -1,0 +1,80 @@
+using Elnevel.Entity.Weapons;
+using Elnevel.Players;
+using UnityEngine;
+
+namespace Elnevel.Entity.Items
+{
+    public class ItemLoadoutTrigger : MonoBehaviour
+    {
+        [SerializeField]
+        private EntityBehaviour targetEntity;
+
+        [SerializeField]
+        private ItemLoadout loadout;
+
+        public void Play()
+        {
+            // Unity's bool conversion on a UnityEngine.Object is false for a destroyed object as
+            // well as null, so a target destroyed since setup hands out nothing.
+            if ((bool)targetEntity)
+            {
+                // The player is checked first and uses its own Inventory; any other entity needs
+                // an EntityInventory component or the trigger does nothing.
+                if (targetEntity is PlayerEntity playerEntity)
+                {
+                    playerEntity.Inventory.TryAddLoadout(loadout);
+                }
+                else if (((Component)targetEntity).TryGetComponent<EntityInventory>(out var component))
+                {
+                    component.TryAddLoadout(loadout);
+                }
+            }
+        }
+    }
+    public class ItemModel : EntityModel
+    {
+        [SerializeField]
+        private EntityHealthBar healthBar;
+
+        [SerializeField]
+        private WeaponCartridge weaponCartridge;
+
+        public override void SetOwner(EntityBehaviour owner)
+        {
+            base.SetOwner(owner);
+            // The health bar follows the item's owner, not the item, so it is set only when the
+            // model belongs to an owned InventoryItem.
+            if ((bool)healthBar && owner is InventoryItem inventoryItem && (bool)inventoryItem && (bool)inventoryItem.Owner)
+            {
+                healthBar.SetEntity(inventoryItem.Owner);
+            }
+        }
+
+        public override void SetRendered(bool isRendered)
+        {
+            // Re-applies the cartridge look after visibility changes, so a shown model matches the
+            // current chamber state.
+            base.SetRendered(isRendered);
+            if ((bool)weaponCartridge)
+            {
+                weaponCartridge.RefreshCartridgeState();
+            }
+        }
+
+        public void SetLoadedType(WeaponAmmoTypeConfig ammoType)
+        {
+            if ((bool)weaponCartridge)
+            {
+                weaponCartridge.SetAmmoType(ammoType);
+            }
+        }
+
+        public void SetLoadedState(WeaponChamberStates chamberState)
+        {
+            if ((bool)weaponCartridge)
+            {
+                weaponCartridge.SetCartridgeState(chamberState);
+            }
+        }
+    }
+}

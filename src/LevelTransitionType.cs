@@ -1,0 +1,13 @@
+using UnityEngine;
+
+namespace Elnevel
+{
+	/// <summary>
+	/// Fade is 0, so an unset transition type is Fade.
+	/// </summary>
+	public enum LevelTransitionType
+	{
+		Fade,
+		Mirror
+	}
+}

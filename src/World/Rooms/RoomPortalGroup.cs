@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace Elnevel.World.Rooms {
+  public class RoomPortalGroup : MonoBehaviour {
+    [SerializeField] private RoomPortal[] portals;
+  }
+}
