@@ -1,0 +1,1 @@
+// Stand-in for AlpacaIT.DynamicLighting: see README.md.

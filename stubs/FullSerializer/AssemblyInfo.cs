@@ -1,0 +1,1 @@
+// Stand-in for FullSerializer: see README.md.

@@ -1,0 +1,1 @@
+// Stand-in for JaldeVel: see README.md.

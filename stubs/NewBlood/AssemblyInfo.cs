@@ -1,0 +1,1 @@
+// Stand-in for NewBlood: see README.md.

@@ -1,0 +1,1 @@
+// Stand-in for Unity: see README.md.
