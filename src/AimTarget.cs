@@ -2,11 +2,9 @@ using System;
 using UnityEngine;
 using Elnevel.AI;
 using Elnevel.Entity;
-using Elnevel.EventSystem;
 using Elnevel.Players;
 using Elnevel.Rendering;
 using Elnevel.Saving;
-using MEC;
 
 namespace Elnevel
 {

@@ -63,7 +63,7 @@ namespace Elnevel
             // The half-size passed is extents / 2, a quarter of the bounds size, and the
             // world-aligned bounds are reused as an oriented box by applying the transform
             // rotation.
-            return Physics.OverlapBox(collider.bounds.center, collider.bounds.extents / 2f, collider.transform.rotation, layerMask);
+            return UnityEngine.Physics.OverlapBox(collider.bounds.center, collider.bounds.extents / 2f, collider.transform.rotation, layerMask);
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace Elnevel
         {
             // The count is capped at results.Length, so a buffer that is too small drops overlaps
             // without any error.
-            return Physics.OverlapBoxNonAlloc(collider.bounds.center, collider.bounds.extents / 2f, results, collider.transform.rotation, layerMask);
+            return UnityEngine.Physics.OverlapBoxNonAlloc(collider.bounds.center, collider.bounds.extents / 2f, results, collider.transform.rotation, layerMask);
         }
 
         /********************************************************************************/
@@ -82,7 +82,7 @@ namespace Elnevel
         {
             // Both colliders are tested at their current transform poses, so any pending movement
             // that has not yet reached the transform is ignored.
-            return Physics.ComputePenetration(thisCollider, thisCollider.transform.position, thisCollider.transform.rotation, otherCollider, otherCollider.transform.position, otherCollider.transform.rotation, out direction, out distance);
+            return UnityEngine.Physics.ComputePenetration(thisCollider, thisCollider.transform.position, thisCollider.transform.rotation, otherCollider, otherCollider.transform.position, otherCollider.transform.rotation, out direction, out distance);
         }
 
         /********************************************************************************/

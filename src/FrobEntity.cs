@@ -230,7 +230,7 @@ namespace Elnevel
         public HandGripFlags GripFlags { get { return config.GripFlags; } }
         private bool HasPhysicsReporters { get; set; }
         private int MoveConditionEventCount { get; set; }
-        private FrobEntityConfig config { get { return og as FrobEntityConfig; } }
+        private FrobEntityConfig config { get { return base.config as FrobEntityConfig; } }
         public string LoadID { get { return loadID; } }
         /// <summary>
         /// Only state that differs from the scene defaults or a toggle still in progress is saved.
@@ -637,9 +637,9 @@ namespace Elnevel
             }
 
             //Find animated model
-            if (oh)
+            if (base.model)
             {
-                if(oh is EntityAnimatedModel model)
+                if(base.model is EntityAnimatedModel model)
                 {
                     animatedModel = model;
                     animatedModel.SetAnimationFloat(turnSpeedAnimid, config.Speed);
@@ -655,7 +655,7 @@ namespace Elnevel
                 outSound.TryGetChannelSource(EntitySoundChannels.MotionBody,out motionLoopSource);
             }
 
-            if (events.createInputEvent && oh && oh.Interaction)
+            if (events.createInputEvent && base.model && base.model.Interaction)
             {
                 CreateInputEvents();
             }
@@ -1202,9 +1202,9 @@ namespace Elnevel
                     if (activateLimit != -1 && activateCount >= activateLimit)
                     {
                         //Disable the interaction
-                        if (oh.Interaction)
+                        if (base.model.Interaction)
                         {
-                            oh.Interaction.SetSelectable(false);
+                            base.model.Interaction.SetSelectable(false);
                         }
                     }
                 }

@@ -93,7 +93,7 @@ namespace Elnevel
             console = GetConsole();
 
             // Ensure physics is disabled
-            Physics.autoSimulation = false;
+            UnityEngine.Physics.autoSimulation = false;
 
             levelManager = gameManager.levelManager;
             saveLoadManager = gameManager.saveLoadManager;
@@ -247,7 +247,7 @@ namespace Elnevel
 
             // Physics stays off on the two early returns because loading another level starts a
             // new scene that sets it again.
-            Physics.autoSimulation = true;
+            UnityEngine.Physics.autoSimulation = true;
         }
 
         private void StartTitleMenu()
@@ -271,7 +271,7 @@ namespace Elnevel
             gameStateManager.TryApplyNextState(GameStates.Title);
             menuCursor.SetShow(true);
 
-            Physics.autoSimulation = true;
+            UnityEngine.Physics.autoSimulation = true;
         }
 
         private IEnumerator StartNewGame()
@@ -326,7 +326,7 @@ namespace Elnevel
             OnLoadComplete();
 
             gameStateManager.TryApplyNextState(GameStates.Playing);
-            Physics.autoSimulation = true;
+            UnityEngine.Physics.autoSimulation = true;
 
             // A player flagged noHUD hides the HUD after the state change, so Playing cannot show
             // it again.
@@ -421,7 +421,7 @@ namespace Elnevel
             isLoadingState = false;
             hasLoadedState = true;
 
-            Physics.autoSimulation = true;
+            UnityEngine.Physics.autoSimulation = true;
         }
 
         private IEnumerator StartFromSave()
@@ -478,7 +478,7 @@ namespace Elnevel
             isLoadingState = false;
             hasLoadedState = true;
 
-            Physics.autoSimulation = true;
+            UnityEngine.Physics.autoSimulation = true;
         }
 
         private IEnumerator StartDeveloperSetup()
@@ -534,7 +534,7 @@ namespace Elnevel
             gameStateManager.SetDeveloperMode(true);
             UIManager.inGameHUD.SetDeveloperFlags(HUDFlags.Visibility);
 
-            Physics.autoSimulation = true;
+            UnityEngine.Physics.autoSimulation = true;
         }
 
         private void StartPostDemo()
@@ -559,7 +559,7 @@ namespace Elnevel
             gameStateManager.TryApplyNextState(GameStates.Wait);
             hasLoadedState = true;
 
-            Physics.autoSimulation = true;
+            UnityEngine.Physics.autoSimulation = true;
         }
 
         private PlayerEntity FindPlayer()

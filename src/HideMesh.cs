@@ -1,4 +1,3 @@
-using MEC;
 using UnityEngine;
 
 namespace Elnevel

@@ -57,7 +57,7 @@ namespace Elnevel
             /// <summary>
             /// A null config makes the sound check after a quick save throw.
             /// </summary>
-            PhonographConfig config => og as PhonographConfig;
+            PhonographConfig config => base.config as PhonographConfig;
 
             /// <summary>
             /// Shared by every phonograph to avoid allocating one each time.

@@ -1,4 +1,3 @@
-using Elnevel.IO;
 using Elnevel.World;
 using Elnevel.Entity;
 using Elnevel.Physics;

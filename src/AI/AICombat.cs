@@ -9,7 +9,6 @@ using Elnevel.Entity;
 using Elnevel.Entity.AI;
 using Elnevel.Entity.Items;
 using Elnevel.Entity.Sound;
-using Elnevel.Entity.Health;
 using Elnevel.Entity.Weapons;
 using Elnevel.Saving;
 using Elnevel.Sound;
@@ -1807,7 +1806,7 @@ namespace Elnevel.AI
 				// When both ends resolve to the same transform, no cast is made and LOS passes.
 				if (startBone != endBone)
 				{
-					if (Physics.Linecast(startBone.position, endBone.position, LOS.blockLayer))
+					if (UnityEngine.Physics.Linecast(startBone.position, endBone.position, LOS.blockLayer))
 					{
 						return false;
 					}
@@ -1834,7 +1833,7 @@ namespace Elnevel.AI
 
 			if (self.Model && self.Model.TryGetBone(boneConfig, out Transform bone))
 			{
-				if (Physics.Linecast(bone.position, targetPosition, blockLayer))
+				if (UnityEngine.Physics.Linecast(bone.position, targetPosition, blockLayer))
 				{
 					return false;
 				}

@@ -44,7 +44,7 @@ namespace Elnevel.AI
 
         private AimTarget aimTarget;
 
-        private AIModel model => oh as AIModel;
+        private AIModel model => base.model as AIModel;
 
         public override void SetOwner(EntityBehaviour entityBehaviour)
         {

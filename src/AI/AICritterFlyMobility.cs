@@ -344,7 +344,7 @@ namespace Elnevel.AI
         /// <returns></returns>
         private bool HasGroundSurface()
         {
-            bool didHit = Physics.Raycast(transform.position + Vector3.up * groundingRaycastOffset, Vector3.down, groundingRaycastDist, config.GroundLayer);
+            bool didHit = UnityEngine.Physics.Raycast(transform.position + Vector3.up * groundingRaycastOffset, Vector3.down, groundingRaycastDist, config.GroundLayer);
             if (didHit)
             {
                 return true;

@@ -318,7 +318,7 @@ namespace Elnevel.AI
             var posDirection = targetCenter - senseAnchor.position;
             var posMagnitude = Vector3.Magnitude(posDirection);
 
-            if (Physics.Raycast(posA, posDirection, posMagnitude, config.LOSLayers))
+            if (UnityEngine.Physics.Raycast(posA, posDirection, posMagnitude, config.LOSLayers))
             {
                 return false;
             }

@@ -27,7 +27,7 @@ namespace Elnevel.AI
             // Tilts transform.up toward transform.forward by castAngleOffset; at the default 30
             // degrees the cast leans up and slightly forward.
             var dir = Quaternion.AngleAxis(castAngleOffset, transform.right) * transform.up;
-            if (Physics.SphereCast(transform.position + transform.rotation * castOffset, castRadius, dir, out var hit,
+            if (UnityEngine.Physics.SphereCast(transform.position + transform.rotation * castOffset, castRadius, dir, out var hit,
                 castDistance, obstacleMask, QueryTriggerInteraction.Ignore))
             {
                 // Every hit restarts the timer, so the crouch lasts until minimumCrouchTime after

@@ -1,12 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Elnevel.AI.Navigator;
-using Elnevel.Audio;
 using Elnevel.Entity;
-using Elnevel.Entity.Actor;
-using Elnevel.Entity.Player;
 using Elnevel.Entity.Sound;
-using Elnevel.Entity.State;
 using Elnevel.Sound;
 using Elnevel.VFX;
 using UnityEngine;

@@ -141,7 +141,7 @@ namespace Elnevel.AI
             bool floorFound = false;
 
             // Trigger colliders are ignored, so only solid floor on floorLayer counts.
-            if (Physics.Raycast(sourcePoint, Vector3.down, out RaycastHit sourceHit, floorHeightMax, floorLayer, QueryTriggerInteraction.Ignore))
+            if (UnityEngine.Physics.Raycast(sourcePoint, Vector3.down, out RaycastHit sourceHit, floorHeightMax, floorLayer, QueryTriggerInteraction.Ignore))
             {
                 floorPoint = sourceHit.point;
                 floorFound = true;

@@ -1,6 +1,5 @@
 using Elnevel.Entity;
 using Elnevel.Entity.AI;
-using Elnevel.Entity.Extensions;
 using Elnevel.Entity.Sound;
 using Elnevel.Players;
 using Elnevel.Saving;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using dl2_dynamic_gi;
 using Elnevel.AI.Tasks;
 using Elnevel.Entity;
 using Elnevel.Entity.AI;
@@ -9,7 +8,6 @@ using Elnevel.Entity.Weapons;
 using Elnevel.Players;
 using Elnevel.Saving;
 using Elnevel.Sound;
-using LightingSystem;
 using UnityEngine;
 
 namespace Elnevel.AI {
@@ -2244,7 +2242,7 @@ namespace Elnevel.AI {
             float distance = direction.magnitude;
             direction /= distance;
 
-            int hitCount = Physics.RaycastNonAlloc(targetPoint, direction, ReusableArrayHolder.RaycastHits, distance, config.SightBlockLayer, QueryTriggerInteraction.Ignore);
+            int hitCount = UnityEngine.Physics.RaycastNonAlloc(targetPoint, direction, ReusableArrayHolder.RaycastHits, distance, config.SightBlockLayer, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hitCount; i++) {
                 GameObject hitObj = ReusableArrayHolder.RaycastHits[i].collider.gameObject;
 
@@ -2267,7 +2265,7 @@ namespace Elnevel.AI {
             float distance = direction.magnitude;
             direction /= distance;
 
-            int hitCount = Physics.RaycastNonAlloc(targetPoint, direction, ReusableArrayHolder.RaycastHits, distance, config.SightBlockLayer, QueryTriggerInteraction.Ignore);
+            int hitCount = UnityEngine.Physics.RaycastNonAlloc(targetPoint, direction, ReusableArrayHolder.RaycastHits, distance, config.SightBlockLayer, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hitCount; i++) {
                 GameObject hitObj = ReusableArrayHolder.RaycastHits[i].collider.gameObject;
 
@@ -2289,7 +2287,7 @@ namespace Elnevel.AI {
             float distance = direction.magnitude;
             direction /= distance;
 
-            int hitCount = Physics.RaycastNonAlloc(targetPoint, direction, ReusableArrayHolder.RaycastHits, distance, config.SightBlockLayer, QueryTriggerInteraction.Ignore);
+            int hitCount = UnityEngine.Physics.RaycastNonAlloc(targetPoint, direction, ReusableArrayHolder.RaycastHits, distance, config.SightBlockLayer, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hitCount; i++) {
                 GameObject hitObj = ReusableArrayHolder.RaycastHits[i].collider.gameObject;
 
@@ -2322,7 +2320,7 @@ namespace Elnevel.AI {
                 targetObj = aimTarget.gameObject;
             }
 
-            int hitCount = Physics.RaycastNonAlloc(aimTarget.TargetPoint, direction, ReusableArrayHolder.RaycastHits, distance, config.SightBlockLayer, QueryTriggerInteraction.Ignore);
+            int hitCount = UnityEngine.Physics.RaycastNonAlloc(aimTarget.TargetPoint, direction, ReusableArrayHolder.RaycastHits, distance, config.SightBlockLayer, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hitCount; i++) {
                 RaycastHit hit = ReusableArrayHolder.RaycastHits[i];
 
@@ -2357,7 +2355,7 @@ namespace Elnevel.AI {
         public bool CastSightline(Vector3 targetPoint, out GameObject blockingObject) {
             Vector3 direction = (targetPoint - selfViewPosition).normalized;
 
-            if (Physics.Raycast(selfViewPosition, direction, out sightCastHit, LOSDistanceMax, config.SightBlockLayer)) {
+            if (UnityEngine.Physics.Raycast(selfViewPosition, direction, out sightCastHit, LOSDistanceMax, config.SightBlockLayer)) {
                 blockingObject = sightCastHit.collider.gameObject;
                 return false;
             }
@@ -2369,7 +2367,7 @@ namespace Elnevel.AI {
         public bool CastSightline(Vector3 targetPoint, out GameObject blockingObject, LayerMask blockLayers) {
             Vector3 direction = (targetPoint - selfViewPosition).normalized;
 
-            if (Physics.Raycast(selfViewPosition, direction, out sightCastHit, LOSDistanceMax, blockLayers)) {
+            if (UnityEngine.Physics.Raycast(selfViewPosition, direction, out sightCastHit, LOSDistanceMax, blockLayers)) {
                 blockingObject = sightCastHit.collider.gameObject;
                 return false;
             }
@@ -2382,7 +2380,7 @@ namespace Elnevel.AI {
             T blocker = default;
             Vector3 direction = (targetPoint - selfViewPosition).normalized;
 
-            if (Physics.Raycast(selfViewPosition, direction, out sightCastHit, LOSDistanceMax, blockLayers)) {
+            if (UnityEngine.Physics.Raycast(selfViewPosition, direction, out sightCastHit, LOSDistanceMax, blockLayers)) {
                 blocker = sightCastHit.collider.GetComponent<T>();
             }
 

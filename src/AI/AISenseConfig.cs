@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using Elnevel.Entity;
-using Elnevel.Entity.Actor;
-using Elnevel.Entity.Player;
-using Elnevel.Math;
 using UnityEngine;
 
 namespace Elnevel.AI

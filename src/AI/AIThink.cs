@@ -1,4 +1,3 @@
-using Elnevel.Player;
 using Elnevel.Saving;
 using System.Collections.Generic;
 using UnityEngine;

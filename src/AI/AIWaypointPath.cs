@@ -1,4 +1,3 @@
-using Elnevel.Trigger;
 using UnityEngine;
 
 namespace Elnevel.AI

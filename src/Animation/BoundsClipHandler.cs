@@ -74,7 +74,7 @@ namespace Elnevel.Animation
 
             // Casts down from the top of the bounds across its full height. A hit re-centres the
             // probe 0.1 above the ground point.
-            if (Physics.Raycast(bounds.center + Vector3.up * bounds.extents.y, Vector3.down, out yHit, yOffset, mask, QueryTriggerInteraction.Ignore))
+            if (UnityEngine.Physics.Raycast(bounds.center + Vector3.up * bounds.extents.y, Vector3.down, out yHit, yOffset, mask, QueryTriggerInteraction.Ignore))
             {
                 undershootPushPosition.x = yHit.point.x;
                 undershootPushPosition.y = yHit.point.y + 0.1f;
@@ -85,7 +85,7 @@ namespace Elnevel.Animation
 
             // A push happens only after a ground hit, since the undershoot position stays at zero
             // otherwise. The push moves the body from the wall hit towards the probe centre.
-            if (Physics.Linecast(start, end, out xzHit, mask, QueryTriggerInteraction.Ignore) && undershootPushPosition != Vector3.zero)
+            if (UnityEngine.Physics.Linecast(start, end, out xzHit, mask, QueryTriggerInteraction.Ignore) && undershootPushPosition != Vector3.zero)
             {
                 directPushPosition = undershootPushPosition - xzHit.point;
 

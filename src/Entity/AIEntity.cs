@@ -142,9 +142,9 @@ namespace Elnevel.Entity {
             get { return roomListener; }
         }
 
-        public AIEntityConfig config { get { return og as AIEntityConfig; } }
+        public AIEntityConfig config { get { return base.config as AIEntityConfig; } }
 
-        private AIModel model { get { return oh as AIModel; } }
+        private AIModel model { get { return base.model as AIModel; } }
         private bool HasSetMode { get; set; }
 
         private static PropertyName entityTypeId = "entity_ai";

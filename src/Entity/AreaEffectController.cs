@@ -158,7 +158,7 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
 
     private bool HasCachedHitTargets { get; set; }
 
-    private AreaEffectConfig AreaEffectConfig => og as AreaEffectConfig;
+    private AreaEffectConfig AreaEffectConfig => base.config as AreaEffectConfig;
 
     public string LoadID => loadId;
 
@@ -699,7 +699,7 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
     private Vector3 GetOriginPoint(AreaEffectTargetProperty targetProperty) {
         Vector3 position = tr.position;
         Vector3 originFallbackOffset = targetProperty.OriginFallbackOffset;
-        if (originFallbackOffset.sqrMagnitude > 0f && !Physics.Linecast(position, position + originFallbackOffset,
+        if (originFallbackOffset.sqrMagnitude > 0f && !UnityEngine.Physics.Linecast(position, position + originFallbackOffset,
                 targetProperty.SightlineBlockLayers, QueryTriggerInteraction.Ignore)) position += originFallbackOffset;
 
         return position;
@@ -754,10 +754,10 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
         float maxDistance = Vector3.Distance(originPoint, targetPoint);
         LayerMask sightlineBlockLayers = targetProperty.SightlineBlockLayers;
         RaycastHit[] raycastHits = ReusableArrayHolder.RaycastHits;
-        Physics.RaycastNonAlloc(originPoint, normalized, raycastHits, maxDistance, sightlineBlockLayers,
+        UnityEngine.Physics.RaycastNonAlloc(originPoint, normalized, raycastHits, maxDistance, sightlineBlockLayers,
             QueryTriggerInteraction.Ignore);
         // Blocked only when the first hit belongs to something other than the target itself.
-        if (Physics.Raycast(originPoint, normalized, out raycastHit, maxDistance, sightlineBlockLayers,
+        if (UnityEngine.Physics.Raycast(originPoint, normalized, out raycastHit, maxDistance, sightlineBlockLayers,
                 QueryTriggerInteraction.Ignore)) {
             if (raycastHit.collider.TryFindEntity(out var entity) && entity == target) return false;
 
@@ -771,7 +771,7 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
         surfaceContact = this.surfaceContact;
         // Starts half a unit up so a point resting on the ground still hits that surface.
         point.y += 0.5f;
-        if (Physics.Raycast(point, Vector3.down, out raycastHit, AreaEffectConfig.FX.DecalRange,
+        if (UnityEngine.Physics.Raycast(point, Vector3.down, out raycastHit, AreaEffectConfig.FX.DecalRange,
                 AreaEffectConfig.FX.DecalLayer, QueryTriggerInteraction.Ignore)) {
             surfaceContact.point = raycastHit.point;
             surfaceContact.normal = raycastHit.normal;

@@ -1,5 +1,4 @@
 using Elnevel.FX;
-using Elnevel.Lighting;
 using Elnevel.Physics;
 using Elnevel.Players;
 using Elnevel.Rendering;

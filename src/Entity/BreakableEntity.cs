@@ -59,7 +59,7 @@ namespace Elnevel.Entity
             get { return (integrityAmount * 1f) / (integrityMax * 1f); }
         }
 
-        private BreakableConfig config => og as BreakableConfig;
+        private BreakableConfig config => base.config as BreakableConfig;
 
         public SoundBlocker SoundBlocker => soundPortal;
 
@@ -346,7 +346,7 @@ namespace Elnevel.Entity
             }
 
             // Play break sound
-            if (playSound && config.BreakSound && oh && oh.TryGetSoundSource(0, out SoundSource soundSource))
+            if (playSound && config.BreakSound && base.model && base.model.TryGetSoundSource(0, out SoundSource soundSource))
             {
                 soundSource.Play(config.BreakSound, instigator);
             }
@@ -489,7 +489,7 @@ namespace Elnevel.Entity
             {
                 // Hides the current model object before showing the stage model; earlier stage
                 // models are left active.
-                if (oh) oh.gameObject.SetActive(false);
+                if (base.model) base.model.gameObject.SetActive(false);
 
                 damageState.model.SetActive(true);
             }

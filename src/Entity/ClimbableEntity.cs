@@ -31,7 +31,7 @@ namespace Elnevel.Entity
 
         public ClimbableTrigger ClimbableTrigger => climbableTrigger;
 
-        private ClimbableConfig ClimbableConfig => og as ClimbableConfig;
+        private ClimbableConfig ClimbableConfig => base.config as ClimbableConfig;
 
         public bool IsAJumpDismount => isAJumpDismount;
 
@@ -85,7 +85,7 @@ namespace Elnevel.Entity
 
         public SurfaceTypes GetClimbableSurfaceType()
         {
-            if (oh) return oh.GetSurfaceType();
+            if (base.model) return base.model.GetSurfaceType();
 
             // Without an object holder, the surface type defaults to wood.
             return SurfaceTypes.Wood;

@@ -4,7 +4,6 @@ using Elnevel.Entity.AI;
 using Elnevel.Entity.Sound;
 using Elnevel.Entity.Weapons;
 using Elnevel.Physics;
-using Elnevel.Entity.Modifiers;
 using Elnevel.Players;
 using Elnevel.Sound;
 using Elnevel.UI;

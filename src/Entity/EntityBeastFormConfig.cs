@@ -1,7 +1,5 @@
-using InteractionNodes;
 using UnityEngine;
 using Elnevel.UI;
-using Elnevel.Entity.Modifiers;
 
 namespace Elnevel.Entity
 {

@@ -1,4 +1,3 @@
-using Elnevel.Modifiers;
 using UnityEngine;
 
 namespace Elnevel.Entity

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using Elnevel.Entity.Effects;
-using Elnevel.Entity.Properties;
 using Elnevel.Rendering;
 using Elnevel.Sound;
 using Elnevel.UI;
-using UnityCommon;
 using UnityEngine;
 
 namespace Elnevel.Entity

@@ -109,7 +109,7 @@ namespace Elnevel.Entity
 
         protected EntityCorpseConfig config
         {
-            get { return og as EntityCorpseConfig; }
+            get { return base.config as EntityCorpseConfig; }
         }
 
         public string LoadID
@@ -246,9 +246,9 @@ namespace Elnevel.Entity
 
             if (physicsBehaviour && physicsBehaviour.CanCarry)
             {
-                if (oh && oh.Interaction)
+                if (base.model && base.model.Interaction)
                 {
-                    oh.SetHighlight(true);
+                    base.model.SetHighlight(true);
                 }
             }
             else if (AttachmentCount > 0)
@@ -268,9 +268,9 @@ namespace Elnevel.Entity
         {
             if (physicsBehaviour && physicsBehaviour.CanCarry)
             {
-                if (oh && oh.Interaction)
+                if (base.model && base.model.Interaction)
                 {
-                    oh.SetHighlight(false);
+                    base.model.SetHighlight(false);
                 }
             }
             else if (AttachmentCount > 0)
@@ -295,7 +295,7 @@ namespace Elnevel.Entity
         {
             if (HasModel)
             {
-                if (oh is EntityAnimatedModel animatedModel)
+                if (base.model is EntityAnimatedModel animatedModel)
                 {
                     // Keeps the animator's pose when the model is disabled while carried, so the
                     // body doesn't snap back to its default pose. OnCarryDrop turns this off
@@ -321,7 +321,7 @@ namespace Elnevel.Entity
         {
             if (HasModel)
             {
-                if (oh is EntityAnimatedModel animatedModel)
+                if (base.model is EntityAnimatedModel animatedModel)
                 {
                     animatedModel.SetAnimatorKeepStateOnDisable(false);
                 }
@@ -814,12 +814,12 @@ namespace Elnevel.Entity
 
             if (HasModel)
             {
-                if (oh.Interaction)
+                if (base.model.Interaction)
                 {
-                    oh.Interaction.SetSelectable(false);
+                    base.model.Interaction.SetSelectable(false);
                     // Selection is turned off for the configured delay and turned back on by
                     // FixedUpdate once the animation finishes.
-                    oh.Interaction.SelectDelayTimer = config.SelectDelay;
+                    base.model.Interaction.SelectDelayTimer = config.SelectDelay;
                 }
 
                 if (clipHandler)
@@ -974,7 +974,7 @@ namespace Elnevel.Entity
 
             if (property.ModelFX.Length > 0)
             {
-                oh.PlayFXArray(property.ModelFX);
+                base.model.PlayFXArray(property.ModelFX);
             }
         }
 
@@ -1068,9 +1068,9 @@ namespace Elnevel.Entity
             {
                 distance = skeletalModel.SkinnedMeshRenderer.bounds.extents.z;
             }
-            else if (oh)
+            else if (base.model)
             {
-                distance = oh.GetBounds().extents.z;
+                distance = base.model.GetBounds().extents.z;
             }
 
             return distance;

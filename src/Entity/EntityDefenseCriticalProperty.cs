@@ -1,4 +1,3 @@
-using Actors;
 using System;
 using UnityEngine;
 using UnityEngine.Pool;

@@ -1,5 +1,4 @@
 using FullSerializer;
-using Elnevel.Commands;
 using Elnevel.Saving;
 using Elnevel.Sound;
 using System;

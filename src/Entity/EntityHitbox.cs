@@ -1,8 +1,4 @@
-using Elnevel.Damage;
-using Elnevel.FPEffects;
-using Elnevel.Interaction;
 using Elnevel.Physics;
-using Elnevel.Time;
 using Elnevel.World;
 using UnityEngine;
 

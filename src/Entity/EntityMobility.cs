@@ -1,10 +1,6 @@
 using System;
 using Elnevel.AI;
-using Elnevel.Entity.Clips;
-using Elnevel.Entity.Fight;
 using Elnevel.Entity.Sound;
-using Elnevel.Entity.VFX;
-using Elnevel.Entity.Xray;
 using Elnevel.Environment;
 using Elnevel.Physics;
 using Elnevel.Players;

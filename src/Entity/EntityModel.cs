@@ -8,7 +8,6 @@ using Elnevel.World;
 using Elnevel.VFX;
 using UnityEngine;
 using Elnevel.Saving;
-using Elnevel.Weapon;
 
 namespace Elnevel.Entity
 {

@@ -86,7 +86,7 @@ namespace Elnevel.Entity
             float radius = MathHelper.RandomFloat(action.RadiusMin, action.RadiusMax);
             // The sphere is centred on this actor, not on source or target. Hits past the shared
             // array's length are dropped.
-            int hitCount = Physics.OverlapSphereNonAlloc(tr.position, radius, ReusableArrayHolder.ColliderHits, action.TargetLayers);
+            int hitCount = UnityEngine.Physics.OverlapSphereNonAlloc(tr.position, radius, ReusableArrayHolder.ColliderHits, action.TargetLayers);
             if (hitCount > 0)
             {
                 for (int i = 0; i < hitCount; i++)

@@ -7,10 +7,7 @@ using Elnevel.Players;
 using Elnevel.UI;
 using Elnevel.Input;
 using Elnevel.World;
-using Elnevel.Statistics;
 using Elnevel.FX;
-using Elnevel.Lighting;
-using Elnevel.Entity.Offline;
 using Elnevel.VFX;
 using Elnevel.Physics;
 

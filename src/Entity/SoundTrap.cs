@@ -12,7 +12,7 @@ namespace Elnevel.Entity
     public class SoundTrap : EntityBehaviour
     {
         private static PropertyName entityTypeId = "entity_soundtrap";
-        private SoundTrapConfig Config => og as SoundTrapConfig;
+        private SoundTrapConfig Config => base.config as SoundTrapConfig;
 
         [SerializeField]
         private SoundSource soundSource;

@@ -1,7 +1,6 @@
 using UnityEngine;
 using Elnevel.Saving;
 using Elnevel.Inventory.Items;
-using NodeCanvas.Framework;
 
 namespace Elnevel.Logic
 {

@@ -3,7 +3,6 @@ using UnityEngine.Events;
 using Elnevel.Entity;
 using Elnevel.Saving;
 using Elnevel.Inventory.Items;
-using NodeCanvas.Framework;
 
 namespace Elnevel.Logic
 {

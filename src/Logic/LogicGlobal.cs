@@ -1,10 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.Events;
-using Elnevel.Config;
 using Elnevel.Saving;
-using Elnevel.Menu.Inventory;
-using NodeCanvas.Framework;
 
 namespace Elnevel.Logic
 {

@@ -1,4 +1,3 @@
-using Elnevel.Debug;
 using Elnevel.Entity;
 using UnityEngine;
 

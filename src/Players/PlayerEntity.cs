@@ -1,8 +1,6 @@
 using UnityEngine;
 using Elnevel.Entity;
 using Elnevel.Entity.Items;
-using Elnevel.Stealth;
-using Elnevel.Dispositions;
 using UnityEngine.Assertions;
 
 namespace Elnevel.Players
@@ -35,7 +33,7 @@ namespace Elnevel.Players
 			get { return invisible; }
 			set { invisible = value; }
 		}
-		public Vector3 TargetPoint => oh.GetAimPoint();
+		public Vector3 TargetPoint => base.model.GetAimPoint();
 		public Camera mainCamera => Camera.cameras.mainCamera;
 
 		public Transform mainCameraTr { get; private set; }
@@ -49,7 +47,7 @@ namespace Elnevel.Players
 		/// PlayerEquipment.
 		/// </summary>
 		public PlayerEquipment Equipment { get => equipment as PlayerEquipment; private set => equipment = value; }
-		public PlayerModel Model => oh as PlayerModel;
+		public PlayerModel Model => base.model as PlayerModel;
 		public PlayerMobility Mobility => movement;
 		public PlayerHealth Health => health as PlayerHealth;
 		public PlayerInventory Inventory => Equipment.Inventory;
@@ -109,8 +107,8 @@ namespace Elnevel.Players
 			Sounds = GetComponent<PlayerSounds>();
 			// Owners are set before base.CacheComponents so any later caching already sees this
 			// player as owner.
-			if (oh)
-				oh.SetOwner(this);
+			if (base.model)
+				base.model.SetOwner(this);
 			if (cameraController)
 				cameraController.SetOwner(this);
 

@@ -1539,14 +1539,14 @@ namespace Elnevel.Players
             LayerMask playerLayer = inventoryConfig.placeLayer;
             LayerMask blockLayers = inventoryConfig.blockLayer;
 
-            if (Physics.SphereCast(targetPoint, radius, Vector3.down, out placeHit, height + 1f, playerLayer))
+            if (UnityEngine.Physics.SphereCast(targetPoint, radius, Vector3.down, out placeHit, height + 1f, playerLayer))
             {
                 hit = placeHit;
                 // The clearance checks start half a unit off the surface along its normal, so the
                 // floor itself does not count as an obstacle.
                 targetPoint = hit.point + hit.normal * 0.5f;
 
-                if (Physics.Linecast(targetPoint, originPoint, blockLayers))
+                if (UnityEngine.Physics.Linecast(targetPoint, originPoint, blockLayers))
                 {
                     return false;
                 }
@@ -1566,7 +1566,7 @@ namespace Elnevel.Players
 
         private bool IsPointClear(Vector3 point, Vector3 direction, float distance, LayerMask blockLayer)
         {
-            if (Physics.Raycast(point, direction, distance, blockLayer))
+            if (UnityEngine.Physics.Raycast(point, direction, distance, blockLayer))
             {
                 return false;
             }

@@ -1,8 +1,6 @@
 using Elnevel.AI;
-using Elnevel.AI.Perception;
 using Elnevel.Entity;
 using Elnevel.Entity.Actors;
-using Elnevel.Entity.Components;
 using Elnevel.Entity.Items;
 using Elnevel.Entity.Players;
 using Elnevel.Entity.Sound;
@@ -675,7 +673,7 @@ namespace Elnevel.Players
                 interactive = null;
 
                 float range = config.range * InteractRangeMod;
-                int hitCount = Physics.RaycastNonAlloc(origin, direction, rentedHits, range, config.interactLayer);
+                int hitCount = UnityEngine.Physics.RaycastNonAlloc(origin, direction, rentedHits, range, config.interactLayer);
                 int highestPriority = int.MaxValue;
 
                 // Sort hits by distance
@@ -691,15 +689,15 @@ namespace Elnevel.Players
                         // blocking hit is not one of their own colliders.
                         if (newInteractive.IgnoreColliders.Length > 0)
                         {
-                            blocked = Physics.Linecast(origin, rentedHits[i].point, out RaycastHit ignoreHit, config.blockLayer, QueryTriggerInteraction.Collide)
+                            blocked = UnityEngine.Physics.Linecast(origin, rentedHits[i].point, out RaycastHit ignoreHit, config.blockLayer, QueryTriggerInteraction.Collide)
                                 && System.Array.IndexOf(newInteractive.IgnoreColliders, ignoreHit.collider) < 0;
                         }
                         else
                         {
                             // Otherwise a thin line check or a thicker sphere check can block. A
                             // sphere hit on the target's own entity does not count.
-                            blocked = Physics.Linecast(origin, rentedHits[i].point, out RaycastHit blockHit, config.blockLayer, QueryTriggerInteraction.Collide)
-                                || (Physics.SphereCast(origin, config.blockSphereCastRadius, toHitPoint, out blockHit, toHitPoint.magnitude, config.blockLayerExclTrigger, QueryTriggerInteraction.Ignore)
+                            blocked = UnityEngine.Physics.Linecast(origin, rentedHits[i].point, out RaycastHit blockHit, config.blockLayer, QueryTriggerInteraction.Collide)
+                                || (UnityEngine.Physics.SphereCast(origin, config.blockSphereCastRadius, toHitPoint, out blockHit, toHitPoint.magnitude, config.blockLayerExclTrigger, QueryTriggerInteraction.Ignore)
                                     && (!blockHit.collider.gameObject.TryFindEntity(out var blockEntity) || blockEntity != newInteractive.TargetEntity));
                         }
 
@@ -730,7 +728,7 @@ namespace Elnevel.Players
         public Vector3 GetWorldPoint(float range)
         {
             Vector3 worldPoint = cameraTr.position;
-            if (Physics.Raycast(cameraTr.position, cameraTr.forward, out var hitInfo, range, config.blockLayer))
+            if (UnityEngine.Physics.Raycast(cameraTr.position, cameraTr.forward, out var hitInfo, range, config.blockLayer))
             {
                 worldPoint = hitInfo.point;
             }
@@ -745,7 +743,7 @@ namespace Elnevel.Players
         public Vector3 GetWorldPoint(float radius, float range)
         {
             Vector3 worldPoint = cameraTr.position;
-            if (Physics.SphereCast(cameraTr.position, radius, cameraTr.forward, out var hitInfo, range, config.blockLayer))
+            if (UnityEngine.Physics.SphereCast(cameraTr.position, radius, cameraTr.forward, out var hitInfo, range, config.blockLayer))
             {
                 // Backs off from the surface by the radius so a sphere of that size placed at the
                 // point does not overlap the surface.
@@ -1013,12 +1011,12 @@ namespace Elnevel.Players
             LayerMask placeLayers = config.placing.placeLayers;
 
             RaycastHit info;
-            if (Physics.Raycast(ray, out info, range, placeLayers))
+            if (UnityEngine.Physics.Raycast(ray, out info, range, placeLayers))
             {
                 placePoint = info.point + Vector3.up * config.placing.height;
                 return true;
             }
-            else if (Physics.Raycast(ray.origin + ray.direction * range, Vector3.down, out info, range, placeLayers))
+            else if (UnityEngine.Physics.Raycast(ray.origin + ray.direction * range, Vector3.down, out info, range, placeLayers))
             {
                 placePoint = info.point + Vector3.up * config.placing.height;
                 return true;
@@ -1296,7 +1294,7 @@ namespace Elnevel.Players
                 Vector3 direction = (target - origin).normalized;
                 var collider = physicsBehaviour.Collider;
                 var distance = Vector3.Distance(origin, target);
-                if (collider.Raycast(new Ray(origin, direction), out var scopeHit, distance) && Physics.Linecast(origin, scopeHit.point, config.blockLayer))
+                if (collider.Raycast(new Ray(origin, direction), out var scopeHit, distance) && UnityEngine.Physics.Linecast(origin, scopeHit.point, config.blockLayer))
                 {
                     return false;
                 }
@@ -1653,8 +1651,8 @@ namespace Elnevel.Players
                 LayerMask blockLayer = config.carrying.blockLayer;
                 // The second cast from the previous target stops a fast turn from sweeping the
                 // object through a wall between steps.
-                if (Physics.Linecast(carryCenter, carryPoint, out RaycastHit hitInfo, blockLayer) ||
-                    Physics.Linecast(lastCarryPoint, carryPoint, out hitInfo, blockLayer))
+                if (UnityEngine.Physics.Linecast(carryCenter, carryPoint, out RaycastHit hitInfo, blockLayer) ||
+                    UnityEngine.Physics.Linecast(lastCarryPoint, carryPoint, out hitInfo, blockLayer))
                 {
                     carryPoint = hitInfo.point + carryPositionOffset;
                 }
@@ -1701,7 +1699,7 @@ namespace Elnevel.Players
                 float distance = Vector3.Distance(cameraTr.position, sphereCenter);
                 // Checks the path from the camera so the dropped object is not placed inside a
                 // wall. It is pulled back by its radius from any hit.
-                if (Physics.Linecast(cameraTr.position, sphereCenter, out var collideHit, config.blockLayer) || Physics.SphereCast(cameraTr.position, sphereRadius, dir.normalized, out collideHit, distance, config.blockLayer))
+                if (UnityEngine.Physics.Linecast(cameraTr.position, sphereCenter, out var collideHit, config.blockLayer) || UnityEngine.Physics.SphereCast(cameraTr.position, sphereRadius, dir.normalized, out collideHit, distance, config.blockLayer))
                 {
                     carryPoint = collideHit.point + (-dir.normalized * sphereRadius);
                 }
@@ -1762,7 +1760,7 @@ namespace Elnevel.Players
             bool backwards = vel.sqrMagnitude > 0.0f && localMoveDir.z < 0.0f;
             bool crouch = self.movement.IsCrouching;
             bool throwObject = throwing || carryConfig.AlwaysThrow;
-            if (Physics.Raycast(carryPhysics.Transform.position, firstPersonForward, out var hitInfo, config.carrying.throwBlockDistance, config.carrying.blockLayer))
+            if (UnityEngine.Physics.Raycast(carryPhysics.Transform.position, firstPersonForward, out var hitInfo, config.carrying.throwBlockDistance, config.carrying.blockLayer))
             {
                 throwObject = false;
             }

@@ -30,7 +30,7 @@ namespace Elnevel.Players
         
         private UIManager UIManager => GameManager.UIManager;
         
-        private PlayerTeleportTriggerConfig config => og as PlayerTeleportTriggerConfig;
+        private PlayerTeleportTriggerConfig config => base.config as PlayerTeleportTriggerConfig;
         
         protected override void OnUpdate(float deltaTime)
         {

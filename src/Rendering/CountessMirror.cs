@@ -1,7 +1,6 @@
 using System;
 using Elnevel.AI;
 using Elnevel.Animation;
-using Elnevel.Interactables;
 using Elnevel.Logic;
 using Elnevel.Players;
 using Elnevel.Saving;
@@ -454,7 +453,7 @@ namespace Elnevel.Rendering
                             {
                                 // The sequence triggers only if the player is in range and no
                                 // blocker layer lies between mirror and player.
-                                if (!Physics.Raycast(MirrorTransform.position, deltaPos / distance, distance, activationBlockerMask, QueryTriggerInteraction.Ignore))
+                                if (!UnityEngine.Physics.Raycast(MirrorTransform.position, deltaPos / distance, distance, activationBlockerMask, QueryTriggerInteraction.Ignore))
                                 {
                                     StartSequence();
                                 }

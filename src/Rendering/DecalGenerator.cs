@@ -46,7 +46,7 @@ namespace Elnevel.Rendering
             point.z += MathHelper.RandomFloat(offsetXZ);
             // The ray starts 2cm above the surface along the normal and searches up to 12m back
             // into it.
-            if (Physics.Raycast(point + normal * 0.02f, -normal, out hit, 12f, hitLayers))
+            if (UnityEngine.Physics.Raycast(point + normal * 0.02f, -normal, out hit, 12f, hitLayers))
             {
                 // The decal sits 2cm off the surface to avoid z-fighting.
                 Vector3 spawnPos = hit.point + hit.normal * 0.02f;
@@ -103,7 +103,7 @@ namespace Elnevel.Rendering
 
         private bool HasSurfaceContact(Vector3 point, Vector3 direction)
         {
-            return Physics.Raycast(point, direction, 0.125f, hitLayers);
+            return UnityEngine.Physics.Raycast(point, direction, 0.125f, hitLayers);
         }
 
         public void Clear()

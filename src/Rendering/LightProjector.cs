@@ -33,7 +33,7 @@ namespace Elnevel.Rendering
             {
                 // The hit is written into a shared buffer, so it must be read before any other
                 // raycast uses it.
-                if (Physics.Raycast(position, tr.forward, out ReusableArrayHolder.RaycastHits[0], projector.farClipPlane, (int)hitLayer))
+                if (UnityEngine.Physics.Raycast(position, tr.forward, out ReusableArrayHolder.RaycastHits[0], projector.farClipPlane, (int)hitLayer))
                 {
                     light.range = ReusableArrayHolder.RaycastHits[0].distance;
                 }

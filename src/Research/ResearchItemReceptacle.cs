@@ -5,7 +5,6 @@ using Elnevel.Animation;
 using Elnevel.Entity;
 using Elnevel.Entity.Items;
 using Elnevel.Input;
-using Elnevel.ObjectHighlighting;
 using Elnevel.Players;
 using Elnevel.Saving;
 using Elnevel.Sound;
@@ -220,9 +219,9 @@ namespace Elnevel.Research
 					}
 					forceEnableSyringe = true;
 					
-					if (oh && oh.Interaction)
+					if (base.model && base.model.Interaction)
 					{
-						oh.Interaction.SetSelectable(true);
+						base.model.Interaction.SetSelectable(true);
 					}
 					break;
 			}
@@ -274,9 +273,9 @@ namespace Elnevel.Research
 					{
 						researchPickup.Health.SetInvulnerable(true);
 					}
-					if (oh && oh.Interaction)
+					if (base.model && base.model.Interaction)
 					{
-						oh.Interaction.SetSelectable(true);
+						base.model.Interaction.SetSelectable(true);
 					}
 					if (researchLens)
 					{
@@ -326,8 +325,8 @@ namespace Elnevel.Research
 			if (researchItemRestTarget == null)
 				researchItemRestTarget = transform;
 			
-			if (oh && oh.Interaction)
-				oh.Interaction.OnTryGameObjectTouch += TryGameObjectTouch;
+			if (base.model && base.model.Interaction)
+				base.model.Interaction.OnTryGameObjectTouch += TryGameObjectTouch;
 
 			if (researchItemRestTarget)
 				researchItemTargetStart = researchItemRestTarget.localPosition;
@@ -570,9 +569,9 @@ namespace Elnevel.Research
 			Wake();
 			
 			// Disable interaction after successfully inserting item
-			if (oh && oh.Interaction)
+			if (base.model && base.model.Interaction)
 			{
-				oh.Interaction.SetSelectable(false);
+				base.model.Interaction.SetSelectable(false);
 			}
 			
 			return true;
@@ -620,9 +619,9 @@ namespace Elnevel.Research
 			
 			receptacleState = State.Researching;
 
-			if (oh && oh.Interaction)
+			if (base.model && base.model.Interaction)
 			{
-				oh.Interaction.SetSelectable(false);
+				base.model.Interaction.SetSelectable(false);
 			}
 			if (researchLens)
 			{
@@ -640,9 +639,9 @@ namespace Elnevel.Research
 			{
 				owner.OnTableChanged();
 			}
-			if (oh && oh.Interaction)
+			if (base.model && base.model.Interaction)
 			{
-				oh.Interaction.SetSelectable(false);
+				base.model.Interaction.SetSelectable(false);
 			}
 			if (researchLens)
 			{
@@ -704,9 +703,9 @@ namespace Elnevel.Research
 			// distillation it stays unselectable until EndDistillation.
 			if (receptacleState == State.SerumReady || receptacleState == State.Empty)
 			{
-				if (oh && oh.Interaction)
+				if (base.model && base.model.Interaction)
 				{
-					oh.Interaction.SetSelectable(true);
+					base.model.Interaction.SetSelectable(true);
 				}
 			}
 			
@@ -745,9 +744,9 @@ namespace Elnevel.Research
 		{
 			receptacleState = State.SerumDistilling;
 			
-			if (oh && oh.Interaction)
+			if (base.model && base.model.Interaction)
 			{
-				oh.Interaction.SetSelectable(false);
+				base.model.Interaction.SetSelectable(false);
 			}
 			if (researchLens)
 			{
@@ -797,9 +796,9 @@ namespace Elnevel.Research
 		{
 			receptacleState = State.SerumReady;
 
-			if (oh && oh.Interaction)
+			if (base.model && base.model.Interaction)
 			{
-				oh.Interaction.SetSelectable(true);
+				base.model.Interaction.SetSelectable(true);
 			}
 		}
 
@@ -988,9 +987,9 @@ namespace Elnevel.Research
 			{
 				receptacleState = State.Idle;
 				
-				if (oh && oh.Interaction)
+				if (base.model && base.model.Interaction)
 				{
-					oh.Interaction.SetSelectable(true);
+					base.model.Interaction.SetSelectable(true);
 				}
 				
 				if (researchLens)
@@ -1113,8 +1112,8 @@ namespace Elnevel.Research
 
 		protected override void OnPreDestroy()
 		{
-			if (oh && oh.Interaction)
-				oh.Interaction.OnTryGameObjectTouch -= TryGameObjectTouch;
+			if (base.model && base.model.Interaction)
+				base.model.Interaction.OnTryGameObjectTouch -= TryGameObjectTouch;
 
 			// Matches the AddSaveComponent call in Start, so the save system drops this object
 			// when it is destroyed.

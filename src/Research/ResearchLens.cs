@@ -58,7 +58,7 @@ namespace Elnevel.Research
             SetResearchAvailable(false);
 
             // Add the player input listener for interaction.
-            if (oh && oh.Interaction)
+            if (base.model && base.model.Interaction)
             {
                 InteractionEvent    interactionEvent = new InteractionEvent();
                 interactionEvent.AddListener(StartResearch);
@@ -70,10 +70,10 @@ namespace Elnevel.Research
                     inputType = Input.InputActivateTypes.Press
                 };
 
-                oh.Interaction.AddInputEvent(inputParams, interactionEvent);
+                base.model.Interaction.AddInputEvent(inputParams, interactionEvent);
 
                 inputParams.action = Input.InputActions.PrimaryFire;
-                oh.Interaction.AddInputEvent(inputParams, interactionEvent);
+                base.model.Interaction.AddInputEvent(inputParams, interactionEvent);
             }
         }
 
@@ -264,9 +264,9 @@ namespace Elnevel.Research
         public void                 ResetTarget()
         {
             // Remove the player input listener for interaction.
-            if (oh && oh.Interaction)
+            if (base.model && base.model.Interaction)
             {
-                oh.Interaction.ClearDynamicActionList();
+                base.model.Interaction.ClearDynamicActionList();
             }
 
             targetResearchReceptacle = null;
@@ -276,9 +276,9 @@ namespace Elnevel.Research
         {
             canResearch = enabled;
 
-            if (oh && oh.Interaction)
+            if (base.model && base.model.Interaction)
             {
-                oh.Interaction.SetSelectable(enabled);
+                base.model.Interaction.SetSelectable(enabled);
             }
         }
 
@@ -293,9 +293,9 @@ namespace Elnevel.Research
 
             if (!usable)
             {   
-                if (oh && oh.Interaction)
+                if (base.model && base.model.Interaction)
                 {
-                    oh.Interaction.SetSelectable(usable);
+                    base.model.Interaction.SetSelectable(usable);
                 }
             }
         }

@@ -151,9 +151,9 @@ namespace Elnevel.Research
             // loop sound.
             if (canPickUp)
             {
-                if (oh && oh.Interaction)
+                if (base.model && base.model.Interaction)
                 {
-                    oh.Interaction.SetSelectable(true);
+                    base.model.Interaction.SetSelectable(true);
                 }
 
                 PlaySubstanceLoop(true);
@@ -177,9 +177,9 @@ namespace Elnevel.Research
                 targetTransform = transform;
             }
 
-            if (oh && oh.Interaction)
+            if (base.model && base.model.Interaction)
             {
-                oh.Interaction.OnTryGameObjectTouch += TryGameObjectTouch;
+                base.model.Interaction.OnTryGameObjectTouch += TryGameObjectTouch;
             }
         }
 
@@ -345,9 +345,9 @@ namespace Elnevel.Research
 
             // The receptacle is not selectable while the pickup moves; it becomes selectable again
             // in OnPickupReachTarget.
-            if (oh && oh.Interaction)
+            if (base.model && base.model.Interaction)
             {
-                oh.Interaction.SetSelectable(false);
+                base.model.Interaction.SetSelectable(false);
             }
 
             return true;
@@ -480,9 +480,9 @@ namespace Elnevel.Research
             canPickUp = true;
 
             // Make pickup touchable
-            if (oh && oh.Interaction)
+            if (base.model && base.model.Interaction)
             {
-                oh.Interaction.SetSelectable(true);
+                base.model.Interaction.SetSelectable(true);
             }
 
             // Notify table
@@ -562,18 +562,18 @@ namespace Elnevel.Research
                     item.ModifyQuantity(-1);
                 }
                 
-                if (oh && oh.Interaction)
+                if (base.model && base.model.Interaction)
                 {
-                    oh.Interaction.SetSelectable(false);
+                    base.model.Interaction.SetSelectable(false);
                 }
             }
         }
 
         private void OnDistillEnd(GameObject instigator)
         {
-            if (oh && oh.Interaction)
+            if (base.model && base.model.Interaction)
             {
-                oh.Interaction.SetSelectable(true);
+                base.model.Interaction.SetSelectable(true);
             }
         }
 
@@ -667,9 +667,9 @@ namespace Elnevel.Research
         /// </summary>
         protected override void OnPreDestroy()
         {
-            if (oh && oh.Interaction)
+            if (base.model && base.model.Interaction)
             {
-                oh.Interaction.OnTryGameObjectTouch -= TryGameObjectTouch;
+                base.model.Interaction.OnTryGameObjectTouch -= TryGameObjectTouch;
             }
 
             // Remove save reference

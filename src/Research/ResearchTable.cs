@@ -53,7 +53,7 @@ namespace Elnevel.Research
         /// Null if the entity's config is some other type; every TableConfig access below assumes a
         /// ResearchTableConfig is assigned.
         /// </summary>
-        private ResearchTableConfig TableConfig => og as ResearchTableConfig;
+        private ResearchTableConfig TableConfig => base.config as ResearchTableConfig;
 
         private List<InventoryItemConfig> inputSubstances;
         private GameObject instigator;

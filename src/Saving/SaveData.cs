@@ -1,8 +1,5 @@
 using Elnevel.Entity;
-using Elnevel.LogicObjects;
-using Elnevel.LogicObjects.Triggers;
 using Elnevel.Players;
-using Elnevel.Utility.ReferenceManagers;
 using UnityEngine;
 using FullSerializer;
 

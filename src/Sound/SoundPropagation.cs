@@ -936,7 +936,7 @@ namespace Elnevel.Sound
         {
             if (source.HasIgnoreColliders)
             {
-                if (Physics.Linecast(sourcePosition, listenerPosition, out occluderHit, Instance.config.OccludeLayer, QueryTriggerInteraction.Ignore))
+                if (UnityEngine.Physics.Linecast(sourcePosition, listenerPosition, out occluderHit, Instance.config.OccludeLayer, QueryTriggerInteraction.Ignore))
                 {
                     if (source.ShouldIgnoreCollider(occluderHit.collider))
                     {
@@ -947,7 +947,7 @@ namespace Elnevel.Sound
             }
             else
             {
-                return Physics.Linecast(sourcePosition, listenerPosition, Instance.config.OccludeLayer, QueryTriggerInteraction.Ignore);
+                return UnityEngine.Physics.Linecast(sourcePosition, listenerPosition, Instance.config.OccludeLayer, QueryTriggerInteraction.Ignore);
             }
             return false;
         }

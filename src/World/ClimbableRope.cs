@@ -1196,7 +1196,7 @@ namespace Elnevel.World
             RaycastHit hit = ReusableArrayHolder.RaycastHits[0];
             // Trigger colliders are ignored, so volumes such as the climb trigger do not count as
             // the ground.
-            if(Physics.Raycast(GetOriginAnchorPoint(), Vector3.down, out hit, maxLength, groundCheckMask, QueryTriggerInteraction.Ignore))
+            if(UnityEngine.Physics.Raycast(GetOriginAnchorPoint(), Vector3.down, out hit, maxLength, groundCheckMask, QueryTriggerInteraction.Ignore))
             {
                 distance = hit.distance;
             }
@@ -1206,7 +1206,7 @@ namespace Elnevel.World
 
         private float GetSleepThreshold()
         {
-            return Physics.sleepThreshold;
+            return UnityEngine.Physics.sleepThreshold;
         }
 
         public void OnStartMotion(GameObject instigator)

@@ -485,7 +485,7 @@ namespace Elnevel.World
         public int CombinationLockCount { get { return interaction.CombinationLocks.Length; } }
         public int BarricadeCount { get { return interaction.Barricades.Length; } }
         public float OpenAmount { get { return openAmount; } }
-        public Vector3 TargetPoint { get { return oh ? oh.GetAimPoint() : transform.position; } }
+        public Vector3 TargetPoint { get { return base.model ? base.model.GetAimPoint() : transform.position; } }
         public GameObject LastLockInstigator { get { return lastLockInstigator; } }
         public Door[] ConnectedDoors { get { return interaction.ConnectedDoors; } }
         public AIEntity AIInteractor { get { return aiInteractor; } }
@@ -506,10 +506,10 @@ namespace Elnevel.World
         private float moveSpeedModifier = 1.0f;
 
         /// <summary>
-        /// Config comes from og and is read without a null check, so sound setup requires a
+        /// Config comes from config and is read without a null check, so sound setup requires a
         /// DoorConfig.
         /// </summary>
-        private DoorConfig config { get { return og as DoorConfig; } }
+        private DoorConfig config { get { return base.config as DoorConfig; } }
 
         #region Interface
 
@@ -653,15 +653,15 @@ namespace Elnevel.World
                 soundParams = SoundParams.Default;
             }
 
-            if (oh && oh.Interaction)
+            if (base.model && base.model.Interaction)
             {
                 if (interaction.FrobOverride)
                 {
                     // A door with a frob override cannot be selected itself, and input events are
                     // not created for it.
-                    oh.Interaction.SetSelectable(false);
+                    base.model.Interaction.SetSelectable(false);
                 }
-                if (events.createInputEvents && oh.Interaction)
+                if (events.createInputEvents && base.model.Interaction)
                 {
                     CreateInputEvents();
                 }
@@ -831,7 +831,7 @@ namespace Elnevel.World
                     // Restores selection that Open or Close turned off while the door was moving.
                     if (events.disableInputDuringMotion)
                     {
-                        oh.Interaction.SetSelectable(true);
+                        base.model.Interaction.SetSelectable(true);
                     }
 
                     if (hasTarget)
@@ -1188,7 +1188,7 @@ namespace Elnevel.World
                 SetMoveState(MoveStates.Opening);
                 if (events.disableInputDuringMotion)
                 {
-                    oh.Interaction.SetSelectable(false);
+                    base.model.Interaction.SetSelectable(false);
                 }
             }
             else
@@ -1349,7 +1349,7 @@ namespace Elnevel.World
                 SetMoveState(MoveStates.Closing);
                 if (events.disableInputDuringMotion)
                 {
-                    oh.Interaction.SetSelectable(false);
+                    base.model.Interaction.SetSelectable(false);
                 }
             }
             else

@@ -109,10 +109,10 @@ namespace Elnevel.World
 		private int LightSourceCount { get; set; }
 
 		/// <summary>
-		/// Casts the shared config asset; any member reading config assumes og really is a
+		/// Casts the shared config asset; any member reading config assumes config really is a
 		/// FireSourceConfig.
 		/// </summary>
-		private FireSourceConfig config => og as FireSourceConfig;
+		private FireSourceConfig config => base.config as FireSourceConfig;
 
 		#region Save
 
@@ -193,7 +193,7 @@ namespace Elnevel.World
 			lastInstigator = gameObject;
 			LightSourceCount = lightSources != null ? lightSources.Length : 0;
 			
-			if (oh && oh.Interaction)
+			if (base.model && base.model.Interaction)
 			{
 				CreateInputEvents();
 			}

@@ -139,7 +139,7 @@ namespace Elnevel.World
         public int LinkedLockCount => linkedLocks.Length;
         public GameObject LastInstigator => lastInstigator;
 
-        private KeyLockConfig config => og as KeyLockConfig;
+        private KeyLockConfig config => base.config as KeyLockConfig;
 
         bool HasActiveKeyIds { get; set; }
         bool HasSetLockState { get; set; }

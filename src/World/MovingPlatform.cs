@@ -368,7 +368,7 @@ namespace Elnevel.World
 		private const float maxDistanceDeltaSq = maxDistanceDelta * maxDistanceDelta;
 		private const float maxAngleDelta = 0.1F;
 
-		private MovingPlatformConfig config { get => og as MovingPlatformConfig; }
+		private MovingPlatformConfig config { get => base.config as MovingPlatformConfig; }
 
 		public string LoadID { get { return "platform"; } }
 

@@ -51,7 +51,7 @@ namespace Elnevel.World
 
         public void SetIgnoreCollider(Collider other, bool ignore)
         {
-            Physics.IgnoreCollision(col, other, ignore);
+            UnityEngine.Physics.IgnoreCollision(col, other, ignore);
         }
     }
 }

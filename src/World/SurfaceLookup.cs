@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Elnevel.Entity;
-using Elnevel.Entity.Actions;
 using Elnevel.Rendering;
 using Elnevel.Sound;
 using Elnevel.Utility;

@@ -247,7 +247,7 @@ namespace Elnevel.AI.Tasks
 
             // Triggers are ignored. A hit on BlockLayer marks the direction blocked and reports
             // the hit point.
-            if (Physics.Linecast(checkStart, checkEnd, out RaycastHit hit, config.BlockLayer, QueryTriggerInteraction.Ignore))
+            if (UnityEngine.Physics.Linecast(checkStart, checkEnd, out RaycastHit hit, config.BlockLayer, QueryTriggerInteraction.Ignore))
             {
                 position = hit.point;
                 return false;

@@ -440,7 +440,7 @@ namespace Elnevel.AI.Tasks
 			// Check if within distance
 			if (distance > config.PartialPathRangeSq)
 			{
-				return Physics.Linecast(lineSource, targetPosition, (int)config.PartialPathBlockLayer) == false;
+				return UnityEngine.Physics.Linecast(lineSource, targetPosition, (int)config.PartialPathBlockLayer) == false;
 			}
 			return true;
 		}

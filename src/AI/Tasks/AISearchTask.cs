@@ -2335,7 +2335,7 @@ namespace Elnevel.AI.Tasks
 
                     // A candidate needs 3 units of clear space from the center, a complete path,
                     // and a path length between 3 and 30.
-                    if (!Physics.Raycast(center, (point - center).normalized, minFrontClearance, config.SweepBlockLayer) &&
+                    if (!UnityEngine.Physics.Raycast(center, (point - center).normalized, minFrontClearance, config.SweepBlockLayer) &&
                          owner.Mobility.TryCreatePath(point, out path) &&
                          path.IsComplete && path.length < sweepPathLengthMax && path.length > minFrontClearance)
                     {
@@ -2347,7 +2347,7 @@ namespace Elnevel.AI.Tasks
 
                         // If the end of the path is blocked ahead, the point is pulled back 3
                         // units from the hit to leave room to face it.
-                        if (Physics.Raycast(moveForward, endDirection, out ReusableArrayHolder.RaycastHits[0], 
+                        if (UnityEngine.Physics.Raycast(moveForward, endDirection, out ReusableArrayHolder.RaycastHits[0], 
                             minFrontClearance, config.SweepBlockLayer))
                         {
                             point = ReusableArrayHolder.RaycastHits[0].point + -endDirection * minFrontClearance;

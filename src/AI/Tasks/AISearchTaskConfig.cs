@@ -1,7 +1,3 @@
-using Elnevel.AI.Memory;
-using Elnevel.AI.Pathfinding;
-using Elnevel.AI.Sense;
-using Elnevel.Cues;
 using Elnevel.Locomotion;
 using Elnevel.Locomotion.Movements;
 using UnityEngine;

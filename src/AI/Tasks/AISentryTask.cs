@@ -149,7 +149,7 @@ namespace Elnevel.AI.Tasks
         public bool IsScanning => currentState == SentryState.Scan;
 
         // CONFIG
-        private AISentryConfig config => hu as AISentryConfig;
+        private AISentryConfig config => taskConfig as AISentryConfig;
 
         // BUILD TASK TREE
         public override ITaskTreeNode BuildTree()

@@ -1,5 +1,4 @@
 using Elnevel.Entity;
-using Elnevel.Entity.HitReactions;
 using Elnevel.Locomotion;
 using NewBlood.Attributes;
 using UnityEngine;

@@ -1,12 +1,9 @@
 using UnityEngine;
-using Elnevel.Static;
-using Elnevel.LevelComponents;
 using Elnevel.Entity;
 using Elnevel.Entity.AI;
 using Elnevel.Animation;
 using UnityEngine.AI;
 using System;
-using Elnevel.Sensory;
 
 namespace Elnevel.AI.Tasks
 {
@@ -107,7 +104,7 @@ namespace Elnevel.AI.Tasks
 
         public AISensoryTypeFlags AllowedSensoryFlags => allowedSenseTypes;
 
-        private AISleepConfig config => this.hu as AISleepConfig;
+        private AISleepConfig config => this.taskConfig as AISleepConfig;
 
         public override ITaskTreeNode BuildTree()
         {
@@ -485,7 +482,7 @@ namespace Elnevel.AI.Tasks
             {
                 Vector3 start = owner.transform.position;
                 Vector3 end = start;
-                if (Physics.Raycast(start, Vector3.down, out RaycastHit hit, 500.0f, owner.Mobility.BlockLayer))
+                if (UnityEngine.Physics.Raycast(start, Vector3.down, out RaycastHit hit, 500.0f, owner.Mobility.BlockLayer))
                 {
                     if (NavMesh.SamplePosition(hit.point, out NavMeshHit sample, 5.0f, owner.Mobility.AreaMask))
                     {

@@ -1,4 +1,3 @@
-using BehaviorTree;
 using Elnevel.Entity;
 using UnityEngine;
 using static Elnevel.Entity.AI.AIComponentFlags;

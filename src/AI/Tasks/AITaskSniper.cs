@@ -5,7 +5,6 @@ using Elnevel.Entity;
 using Elnevel.Entity.AI;
 using Elnevel.Entity.Sound;
 using Elnevel.Animation;
-using Elnevel.AI.Misc;
 
 namespace Elnevel.AI.Tasks
 {

@@ -1,4 +1,3 @@
-using Entity.AI;
 using Elnevel.Entity;
 using UnityEngine;
 namespace Elnevel.AI.Tasks {

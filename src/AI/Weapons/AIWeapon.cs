@@ -23,9 +23,9 @@ namespace Elnevel.AI.Weapons {
         
         private DifficultyPreset DifficultyPreset { get { return GameManager.DifficultySettings.GetDifficultyPreset(); } }
 
-        private AIEntity owner { get { return ox as AIEntity; } }
+        private AIEntity owner { get { return ownerEntity as AIEntity; } }
         private WeaponModel model { get { return base.model; } }
-        private AIWeaponConfig config { get { return og as AIWeaponConfig; } }
+        private AIWeaponConfig config { get { return base.config as AIWeaponConfig; } }
 
         public bool AnimEventControlled { get { return config.AnimEventControlled; } }
         public AIAnimationPlayProperty[] DrawAnimProperties { get { return config.DrawAnimProperties; } }

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.Serialization;
-using Elnevel.Entity.Sequence;
 
 namespace Elnevel.Entity.AI
 {

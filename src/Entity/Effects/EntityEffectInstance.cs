@@ -1,4 +1,3 @@
-using Elnevel.GameLoop;
 using Elnevel.Saving;
 using Elnevel.VFX;
 using NewBlood;

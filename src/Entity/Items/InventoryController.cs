@@ -2633,7 +2633,7 @@ namespace Elnevel.Entity.Items
             Vector3 dir = (goal - origin).normalized;
             float dist = Vector3.Distance(origin, goal) + radius;
 
-            if (!Physics.Raycast(origin, dir, out placementHit,
+            if (!UnityEngine.Physics.Raycast(origin, dir, out placementHit,
                     dist, (int) config.drop.blockLayer))
             {
                 return true;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Elnevel.UI;
 using Elnevel.Utility;
-using Elnevel.Utility.Variables;
 using Elnevel.Saving;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -156,7 +156,7 @@ namespace Elnevel.Entity.Items
 		/// Resolves the config type on every access; an item whose config is not an
 		/// InventoryItemConfig yields null here and fails on the first config member read.
 		/// </summary>
-		private InventoryItemConfig config => og as InventoryItemConfig;
+		private InventoryItemConfig config => base.config as InventoryItemConfig;
 		/// <summary>
 		/// Reads through itemGrid, so it is only usable while the item is on a grid.
 		/// </summary>
@@ -805,7 +805,7 @@ namespace Elnevel.Entity.Items
 
 		public void UpdateItemScales()
 		{
-			if (!itemGrid || !oh)
+			if (!itemGrid || !base.model)
 				return;
 
 			float gridItemScaleMod = itemGrid.GetItemScaleMod();
@@ -816,18 +816,18 @@ namespace Elnevel.Entity.Items
 			Vector3 offsetScale = new Vector3(scaleMod, scaleMod, scaleMod);
 			// The mask picks which axes take the uniform scale; a zero component flattens that
 			// axis.
-			oh.Transform.localScale = Vector3.Scale(offsetScale, mask);
+			base.model.Transform.localScale = Vector3.Scale(offsetScale, mask);
 
-			if (oh.Pivot)
+			if (base.model.Pivot)
 			{
 				Vector3 positionOffsetMod = config.GridModelOffsets.positionOffset * gridItemScaleMod;
 
 				// X is negated when taken into pivot space, and the model is then shifted so that
 				// its bounds center lands on that offset point.
-				Vector3 modelOffset = oh.Pivot.TransformPoint(new Vector3(-positionOffsetMod.x, positionOffsetMod.y, positionOffsetMod.z));
-				Vector3 difference = oh.GetBounds().center;
+				Vector3 modelOffset = base.model.Pivot.TransformPoint(new Vector3(-positionOffsetMod.x, positionOffsetMod.y, positionOffsetMod.z));
+				Vector3 difference = base.model.GetBounds().center;
 
-				oh.transform.position += (modelOffset - difference);
+				base.model.transform.position += (modelOffset - difference);
 			}
 
 			// Set icon scale (icon scale multiplied by item grid cell scale)
@@ -866,23 +866,23 @@ namespace Elnevel.Entity.Items
 
 		public void ShowModel(bool show)
 		{
-			if (oh)
+			if (base.model)
 			{
-				oh.gameObject.SetActive(show);
+				base.model.gameObject.SetActive(show);
 
 				if (!show)
-					oh.SetHighlight(false);
+					base.model.SetHighlight(false);
 			}
 		}
 		public void SetModelParent(Transform parent)
 		{
-			if (oh)
-				oh.Pivot.SetParent(parent, true);
+			if (base.model)
+				base.model.Pivot.SetParent(parent, true);
 		}
 		public void SetModelPositionAndRotation(Vector3 position, Quaternion rotation)
 		{
-			if (oh)
-				oh.Pivot.SetPositionAndRotation(position, rotation);
+			if (base.model)
+				base.model.Pivot.SetPositionAndRotation(position, rotation);
 		}
 
 		public bool HasShowFlags(InventoryShowFlags flags) => (showFlags & flags) == flags;
@@ -893,7 +893,7 @@ namespace Elnevel.Entity.Items
 		/// </summary>
 		public void ApplyShowFlags(bool instant)
 		{
-			if (oh)
+			if (base.model)
 				ShowModel(HasShowFlags(InventoryShowFlags.Model));
 
 			bool showIcons = HasShowFlags(InventoryShowFlags.Icons);

@@ -1,4 +1,3 @@
-using Elnevel.Saves;
 using System.Collections.Generic;
 using UnityEngine;
 

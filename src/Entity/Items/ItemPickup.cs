@@ -158,7 +158,7 @@ namespace Elnevel.Entity.Items
 
         public VFXSystem AttachFX { get { return attachFX; } }
 
-        private PickupConfig config { get { return og as PickupConfig; } }
+        private PickupConfig config { get { return base.config as PickupConfig; } }
 
         private ShopManager ShopManager { get { return GameManager.WorldManager.ShopManager; } }
         private bool HasSetItemValues { get; set; }
@@ -539,7 +539,7 @@ namespace Elnevel.Entity.Items
                 if (loadedType && config.ItemType && config.ItemType.Weapon && config.ItemType.Weapon.TryGetAmmoType(loadedType, out WeaponAmmoTypeConfig ammoType))
                 {
                     WeaponChamberStates state = loadedAmmo > 0 ? WeaponChamberStates.Chambered : WeaponChamberStates.Empty;
-                    if (oh && oh is ItemModel itemModel)
+                    if (base.model && base.model is ItemModel itemModel)
                     {
                         itemModel.SetLoadedType(ammoType);
                         itemModel.SetLoadedState(state);
@@ -733,10 +733,10 @@ namespace Elnevel.Entity.Items
 
         public void ShowModel(bool show)
         {
-            if (oh)
+            if (base.model)
             {
-                oh.SetRendered(show);
-                oh.SetLightState(show);
+                base.model.SetRendered(show);
+                base.model.SetLightState(show);
             }
         }
 
@@ -748,9 +748,9 @@ namespace Elnevel.Entity.Items
                 itemLink.SetLoadedType(loadedType);
             }
 
-            if (config.ItemType && config.ItemType.Weapon && config.ItemType.Weapon.TryGetAmmoType(loadedType, out WeaponAmmoTypeConfig ammoType) && oh)
+            if (config.ItemType && config.ItemType.Weapon && config.ItemType.Weapon.TryGetAmmoType(loadedType, out WeaponAmmoTypeConfig ammoType) && base.model)
             {
-                if (oh is ItemModel itemModel)
+                if (base.model is ItemModel itemModel)
                 {
                     itemModel.SetLoadedType(ammoType);
                 }
@@ -769,9 +769,9 @@ namespace Elnevel.Entity.Items
             if (loadedType)
             {
                 WeaponChamberStates state = loadedCount > 0 ? WeaponChamberStates.Chambered : WeaponChamberStates.Empty;
-                if (oh)
+                if (base.model)
                 {
-                    if (oh is ItemModel itemModel)
+                    if (base.model is ItemModel itemModel)
                     {
                         itemModel.SetLoadedState(state);
                     }
@@ -1100,7 +1100,7 @@ namespace Elnevel.Entity.Items
                             // If world or platform geometry lies between the item and the camera
                             // point, the animation aims just below the camera instead. This keeps
                             // the item from visibly passing through a wall.
-                            if (Physics.Linecast(pos, pickupPos, blockLayer))
+                            if (UnityEngine.Physics.Linecast(pos, pickupPos, blockLayer))
                             {
                                 targetPos = new Vector3(0f, -0.5f, 0f);
                             }
@@ -1273,9 +1273,9 @@ namespace Elnevel.Entity.Items
             {
                 if (player.Equipment.IsLuggageOpen)
                 {
-                    if (oh)
+                    if (base.model)
                     {
-                        oh.SetRendered(true);
+                        base.model.SetRendered(true);
                     }
 
                     player.Interact.StartPlacing(this);

@@ -96,7 +96,7 @@ namespace Elnevel.Entity.Items
 
         private bool HasCachedAnimation { get; set; }
         private bool HasSetup { get; set; }
-        private ItemReceptacleConfig config => og as ItemReceptacleConfig;
+        private ItemReceptacleConfig config => base.config as ItemReceptacleConfig;
 
         public struct StateData
         {
@@ -462,9 +462,9 @@ namespace Elnevel.Entity.Items
                             }
 
                             // The receptacle stays selectable while there is still room for more.
-                            if (oh && oh.Interaction)
+                            if (base.model && base.model.Interaction)
                             {
-                                oh.Interaction.SetSelectable(true);
+                                base.model.Interaction.SetSelectable(true);
                             }
                         }
                     }
@@ -602,9 +602,9 @@ namespace Elnevel.Entity.Items
                                 success = true;
                             }
 
-                            if (oh && oh.Interaction)
+                            if (base.model && base.model.Interaction)
                             {
-                                oh.Interaction.SetSelectable(true);
+                                base.model.Interaction.SetSelectable(true);
                             }
 
                             OnPartialSuccess?.Invoke(instigator);
@@ -748,9 +748,9 @@ namespace Elnevel.Entity.Items
         /// </summary>
         protected override void OnPreDestroy()
         {
-            if (oh && oh.Interaction)
+            if (base.model && base.model.Interaction)
             {
-                oh.Interaction.OnTryGameObjectTouch -= TryGameObjectTouch;
+                base.model.Interaction.OnTryGameObjectTouch -= TryGameObjectTouch;
             }
             
             SaveLoadManager.RemoveSaveObject(gameObject);
@@ -769,9 +769,9 @@ namespace Elnevel.Entity.Items
                 targetTransform = transform;
             }
 
-            if (oh && oh.Interaction)
+            if (base.model && base.model.Interaction)
             {
-                oh.Interaction.OnTryGameObjectTouch += TryGameObjectTouch;
+                base.model.Interaction.OnTryGameObjectTouch += TryGameObjectTouch;
             }
 
             // Without partial use, the capacity equals the requirement, so the receptacle fills in
@@ -909,10 +909,10 @@ namespace Elnevel.Entity.Items
                 showEntity.gameObject.SetActive(HasItemCount);
             }
 
-            if (oh && oh.Interaction)
+            if (base.model && base.model.Interaction)
             {
                 // The receptacle can no longer be selected once it is full.
-                oh.Interaction.SetSelectable(!HasMaxItemCount);
+                base.model.Interaction.SetSelectable(!HasMaxItemCount);
             }
 
             HasSetup = true;
@@ -1060,9 +1060,9 @@ namespace Elnevel.Entity.Items
                 highlightObject.Hide();
             }
 
-            if (oh && oh.Interaction)
+            if (base.model && base.model.Interaction)
             {
-                oh.Interaction.SetSelectable(false);
+                base.model.Interaction.SetSelectable(false);
             }
 
             return true;
@@ -1153,9 +1153,9 @@ namespace Elnevel.Entity.Items
                             highlightObject.Hide();
                         }
 
-                        if (oh && oh.Interaction)
+                        if (base.model && base.model.Interaction)
                         {
-                            oh.Interaction.SetSelectable(false);
+                            base.model.Interaction.SetSelectable(false);
                         }
                     }
 

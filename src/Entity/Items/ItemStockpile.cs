@@ -30,7 +30,7 @@ namespace Elnevel.Entity.Items
 		public int Quantity => quantity;
 		private bool HasSetup { get; set; }
 
-		private ItemStockpileConfig config => og as ItemStockpileConfig;
+		private ItemStockpileConfig config => base.config as ItemStockpileConfig;
 
 		/// <summary>
 		/// A finite stockpile still at its start quantity with no running cooldown needs no saved

@@ -3339,7 +3339,7 @@ namespace Elnevel.Entity.Items
 
                 dropDirection = (targetPoint - origin).normalized;
 
-                if (Physics.SphereCast(origin, raycastRadius, dropDirection, out rayhit, distanceCheck, config.drop.blockLayer))
+                if (UnityEngine.Physics.SphereCast(origin, raycastRadius, dropDirection, out rayhit, distanceCheck, config.drop.blockLayer))
                 {
                     targetPoint = rayhit.point;
                 }

@@ -11,7 +11,6 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using Elnevel.Animation;
-using Elnevel.Health;
 
 namespace Elnevel.Entity.Items {
 

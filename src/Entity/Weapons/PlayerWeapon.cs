@@ -2,7 +2,6 @@
 using System;
 
 using UnityEngine;
-using Elnevel.Entity.Movement;
 using Elnevel.Entity.Actors;
 using Elnevel.Input;
 using Elnevel.UI;
@@ -13,7 +12,6 @@ using Elnevel.Utility;
 using Elnevel.FX;
 using Elnevel.World;
 using Elnevel.Saving;
-using Elnevel.Rendering.Upscaling;
 using Elnevel.Rendering;
 using Elnevel.Entity.Weapons;
 #endregion
@@ -154,13 +152,13 @@ namespace Elnevel.Entity.Weapons
         #endregion
 
         #region Private Properties
-        private PlayerEntity owner => ox as PlayerEntity;
+        private PlayerEntity owner => ownerEntity as PlayerEntity;
         private PlayerInventory ownerInventory
         {
-            get => oy as PlayerInventory;
-            set => oy = value;
+            get => ownerInventory as PlayerInventory;
+            set => ownerInventory = value;
         }
-        private PlayerWeaponConfig config => og as PlayerWeaponConfig;
+        private PlayerWeaponConfig config => base.config as PlayerWeaponConfig;
         private InGameHUD InGameHUD => GameManager.UIManager.InGameHUD;
         private bool HasViewmodel { get; set; }
 
@@ -428,9 +426,9 @@ namespace Elnevel.Entity.Weapons
             // The forward hit counts only within the interact range of the owner. Otherwise the
             // downward cast from the far point lets the player place on floors just past where
             // they look.
-            if (Physics.Raycast(forwardTr.position, forwardTr.forward, out hit, 10f, placeLayer, QueryTriggerInteraction.Ignore) &&
+            if (UnityEngine.Physics.Raycast(forwardTr.position, forwardTr.forward, out hit, 10f, placeLayer, QueryTriggerInteraction.Ignore) &&
                 Vector3.SqrMagnitude(hit.point - owner.position) <= interactDisqr ||
-                Physics.Raycast(forwardTr.position + forwardTr.forward * interactDis, Vector3.down, out hit, 10f, placeLayer, QueryTriggerInteraction.Ignore))
+                UnityEngine.Physics.Raycast(forwardTr.position + forwardTr.forward * interactDis, Vector3.down, out hit, 10f, placeLayer, QueryTriggerInteraction.Ignore))
             {
                 point = hit.point + hit.normal * highlightNormalHeight;
                 rotation = Quaternion.LookRotation(hit.normal, Vector3.up);
@@ -1344,12 +1342,12 @@ namespace Elnevel.Entity.Weapons
             if (radius > 0f)
             {
                 Vector3 direction = (targetPoint - startPoint).normalized;
-                hitObstruction = Physics.SphereCast(startPoint, radius, direction, 
+                hitObstruction = UnityEngine.Physics.SphereCast(startPoint, radius, direction, 
                     out raycastHit, maxDistance, hitLayer);
             }
             else
             {
-                hitObstruction = Physics.Linecast(startPoint, targetPoint,
+                hitObstruction = UnityEngine.Physics.Linecast(startPoint, targetPoint,
                     out raycastHit, hitLayer);
             }
 
@@ -1380,7 +1378,7 @@ namespace Elnevel.Entity.Weapons
             Vector3 targetPoint, LayerMask hitLayer)
         {
             bool targetBetweenPoints = false;
-            if (Physics.Linecast(startPoint, targetPoint, out RaycastHit hit, hitLayer))
+            if (UnityEngine.Physics.Linecast(startPoint, targetPoint, out RaycastHit hit, hitLayer))
             {
                 targetBetweenPoints = hit.collider == collider;
             }
@@ -1395,7 +1393,7 @@ namespace Elnevel.Entity.Weapons
         /// </summary>
         private int CastCameraAimRay(LayerMask hitLayers, float length, out RaycastHit[] hits)
         {
-            int hitCount = Physics.RaycastNonAlloc(tr.position, tr.forward, ReusableArrayHolder.RaycastHits,
+            int hitCount = UnityEngine.Physics.RaycastNonAlloc(tr.position, tr.forward, ReusableArrayHolder.RaycastHits,
                 length, hitLayers);
 
             if (hitCount > 1)
@@ -1419,7 +1417,7 @@ namespace Elnevel.Entity.Weapons
         {
             try
             {
-                int hitCount = Physics.RaycastNonAlloc(owner.mainCameraTr.position, owner.mainCameraTr.forward,
+                int hitCount = UnityEngine.Physics.RaycastNonAlloc(owner.mainCameraTr.position, owner.mainCameraTr.forward,
                     ReusableArrayHolder.RaycastHits, length, hitLayers);
 
                 bool hasHit = hitCount > 0;

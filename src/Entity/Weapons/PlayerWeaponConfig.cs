@@ -1,7 +1,5 @@
 using Elnevel.Cameras;
 using Elnevel.Entity.Actors;
-using Elnevel.Navigation;
-using Elnevel.Player;
 using Elnevel.Sound;
 using Elnevel.VFX;
 using UnityEngine;

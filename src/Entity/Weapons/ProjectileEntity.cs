@@ -135,7 +135,7 @@ namespace Elnevel.Entity.Weapons
 
         private ProjectileConfig config
         {
-            get { return og as ProjectileConfig; }
+            get { return base.config as ProjectileConfig; }
         }
 
         // pooling
@@ -945,7 +945,7 @@ namespace Elnevel.Entity.Weapons
         {
             if (HasModel)
             {
-                oh.SetRendered(value);
+                base.model.SetRendered(value);
             }
 
             if (trailRenderer)
@@ -1281,9 +1281,9 @@ namespace Elnevel.Entity.Weapons
                 return;
             }
 
-            bool useModelPosition = hitSpawnObject.HitSpawnUseModelPosition && oh != null;
-            var position = useModelPosition ? oh.transform.position : tr.position;
-            var rotation = useModelPosition ? oh.transform.rotation : tr.rotation;
+            bool useModelPosition = hitSpawnObject.HitSpawnUseModelPosition && base.model != null;
+            var position = useModelPosition ? base.model.transform.position : tr.position;
+            var rotation = useModelPosition ? base.model.transform.rotation : tr.rotation;
             Transform parent = null;
             GameObject target;
 
@@ -1317,8 +1317,8 @@ namespace Elnevel.Entity.Weapons
                 return;
             }
 
-            bool useModelPosition = hitSpawnProperty.HitSpawnUseModelPosition && oh != null;
-            var positionTransform = useModelPosition ? oh.transform : tr;
+            bool useModelPosition = hitSpawnProperty.HitSpawnUseModelPosition && base.model != null;
+            var positionTransform = useModelPosition ? base.model.transform : tr;
             var position = positionTransform.position;
             var forward = positionTransform.forward;
             var rotation = positionTransform.rotation;
@@ -1520,9 +1520,9 @@ namespace Elnevel.Entity.Weapons
                     // SPAWN PARENTING
 
                     // Use bone attachment if found in configuration
-                    if (boneAttachParams.TargetBone && oh)
+                    if (boneAttachParams.TargetBone && base.model)
                     {
-                        if (oh is EntitySkeletalModel entityModel && entityModel.TryGetBone(
+                        if (base.model is EntitySkeletalModel entityModel && entityModel.TryGetBone(
                             boneAttachParams.TargetBone, out var bone))
                         {
                             fxPosition = bone.TransformPoint(boneAttachParams.PositionOffset);
@@ -1584,9 +1584,9 @@ namespace Elnevel.Entity.Weapons
                         Transform fxParent = GameObjectGenerator.DynamicTransform;
 
                         // Use bone attachment if found in configuration
-                        if (boneAttachParams.TargetBone && oh)
+                        if (boneAttachParams.TargetBone && base.model)
                         {
-                            if (oh is EntitySkeletalModel entityModel && entityModel.TryGetBone(
+                            if (base.model is EntitySkeletalModel entityModel && entityModel.TryGetBone(
                                 boneAttachParams.TargetBone, out var bone))
                             {
                                 fxPosition = bone.TransformPoint(boneAttachParams.PositionOffset);

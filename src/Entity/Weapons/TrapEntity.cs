@@ -87,7 +87,7 @@ namespace Elnevel.Entity.Weapons
 
         private bool HasSetup { get; set; } = false;
 
-        private TrapConfig TrapConfig => og as TrapConfig;
+        private TrapConfig TrapConfig => base.config as TrapConfig;
 
         public string LoadID => loadId;
 
@@ -293,7 +293,7 @@ namespace Elnevel.Entity.Weapons
 
             if (HasModel)
             {
-                if (oh is EntityAnimatedModel animatedModel)
+                if (base.model is EntityAnimatedModel animatedModel)
                 {
                     this.animatedModel = animatedModel;
                     animatedModel.SetAnimationBool(armedStateId, trapState == TrapState.Armed);
@@ -429,9 +429,9 @@ namespace Elnevel.Entity.Weapons
                     animatedModel.SetAnimationInt(stateAnimId, (int)state);
                 }
 
-                if (oh.Interaction)
+                if (base.model.Interaction)
                 {
-                    oh.Interaction.SetSelectable(true);
+                    base.model.Interaction.SetSelectable(true);
                 }
             }
         }
@@ -553,9 +553,9 @@ namespace Elnevel.Entity.Weapons
 
             if (HasModel)
             {
-                if (oh.Interaction)
+                if (base.model.Interaction)
                 {
-                    oh.Interaction.SetSelectable(false);
+                    base.model.Interaction.SetSelectable(false);
                 }
 
                 if (animatedModel)
@@ -1245,7 +1245,7 @@ namespace Elnevel.Entity.Weapons
             var groundDir = -tr.up;
             var layer = TrapConfig.GroundLayer;
 
-            return Physics.Raycast(groundPos, groundDir, out hit, distanceMax, layer);
+            return UnityEngine.Physics.Raycast(groundPos, groundDir, out hit, distanceMax, layer);
         }
 
         private bool IsGrounded()
@@ -1267,7 +1267,7 @@ namespace Elnevel.Entity.Weapons
             // Passes when the ray from just above the pivot hits the ground layer within
             // GroundDistanceMax and the hit normal is less than GroundNormalAngleMax degrees from
             // world up. A limit of 180 or more accepts any slope.
-            return Physics.Raycast(groundPos, groundDir, out groundCastHit, distanceMax, layer) && (normalAngle >= 180f || Vector3.Angle(Vector3.up, groundCastHit.normal) < normalAngle);
+            return UnityEngine.Physics.Raycast(groundPos, groundDir, out groundCastHit, distanceMax, layer) && (normalAngle >= 180f || Vector3.Angle(Vector3.up, groundCastHit.normal) < normalAngle);
         }
 
         private void CreateInputEvents()

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using FullSerializer;
 using Elnevel.AI;
-using Elnevel.Data.Scenes;
-using Elnevel.DialogueSystem;
 using Elnevel.Entity.Actors;
 using Elnevel.Entity.Effects;
 using Elnevel.Entity.Items;
-using Elnevel.Entity.Puzzle;
 using Elnevel.Entity.Sound;
 using Elnevel.Players;
 using Elnevel.Rendering;
@@ -221,8 +218,8 @@ namespace Elnevel.Entity.Weapons
 		public EntityBehaviour Owner => ownerEntity;
 		public WeaponModel Model => model as WeaponModel;
 		public WeaponConfig Config => config;
-		private WeaponConfig config => og as WeaponConfig;
-		protected WeaponModel model => oh as WeaponModel;
+		private WeaponConfig config => base.config as WeaponConfig;
+		protected WeaponModel model => base.model as WeaponModel;
 		
 		private DifficultyPreset DifficultyPreset => GameManager.DifficultySettings.GetDifficultyPreset();
 
@@ -2641,7 +2638,7 @@ namespace Elnevel.Entity.Weapons
 
 		private bool TryFindTarget(Vector3 originPosition, Vector3 targetDirection, float distance, LayerMask layers, out GameObject target)
 		{
-			int raycastCount = Physics.RaycastNonAlloc(originPosition, targetDirection, ReusableArrayHolder.RaycastHits,
+			int raycastCount = UnityEngine.Physics.RaycastNonAlloc(originPosition, targetDirection, ReusableArrayHolder.RaycastHits,
 				distance, layers);
 			if (raycastCount > 0)
 			{
@@ -2689,8 +2686,8 @@ namespace Elnevel.Entity.Weapons
 					direction += bone.TransformDirection(CalculateSpread(spread));
 					direction = direction.normalized;
 
-					if (raycastSphereRadius > 0f) hitCount = Physics.SphereCastNonAlloc(origin, raycastSphereRadius, direction, hits, rayLength, hitMask, QueryTriggerInteraction.Collide);
-					else hitCount = Physics.RaycastNonAlloc(origin, direction, hits, rayLength, hitMask, QueryTriggerInteraction.Collide);
+					if (raycastSphereRadius > 0f) hitCount = UnityEngine.Physics.SphereCastNonAlloc(origin, raycastSphereRadius, direction, hits, rayLength, hitMask, QueryTriggerInteraction.Collide);
+					else hitCount = UnityEngine.Physics.RaycastNonAlloc(origin, direction, hits, rayLength, hitMask, QueryTriggerInteraction.Collide);
 
 					if (hitCount > 0)
 					{
@@ -2850,7 +2847,7 @@ namespace Elnevel.Entity.Weapons
 
 					Vector3 parabolicForce = GetParabolicMotionForce(spawnPosition, parabolicMotionTargetPos, flightTime);
 
-					bool isObstructed = Physics.Raycast(spawnPosition, parabolicForce, projectileEvent.AimBlockCheckDistance, projectileEvent.AimBlockLayers);
+					bool isObstructed = UnityEngine.Physics.Raycast(spawnPosition, parabolicForce, projectileEvent.AimBlockCheckDistance, projectileEvent.AimBlockLayers);
 					if (isObstructed) 
 					{
 						// fallback to regular projectile behaviour in case there is an obstruction
@@ -2882,7 +2879,7 @@ namespace Elnevel.Entity.Weapons
 		{
 			Vector3 displacement = targetPosition - origin;
 
-			float gravityForce = Mathf.Abs(Physics.gravity.y);
+			float gravityForce = Mathf.Abs(UnityEngine.Physics.gravity.y);
 
 			Vector3 horizontalDisplacement = new Vector3(displacement.x, 0f, displacement.z);
 
@@ -2981,8 +2978,8 @@ namespace Elnevel.Entity.Weapons
 				LayerMask placeBlockMask = trapEvent.PlaceBlockLayer;
 
 				// check if there's a wall
-				if (Physics.Linecast(trapPosition, localPoint, out RaycastHit placeLineHit, placeBlockMask) || 
-				    Physics.SphereCast(trapPosition, placeRadius, placeDirection, out placeLineHit, Vector3.Distance(trapPosition, localPoint), placeBlockMask))
+				if (UnityEngine.Physics.Linecast(trapPosition, localPoint, out RaycastHit placeLineHit, placeBlockMask) || 
+				    UnityEngine.Physics.SphereCast(trapPosition, placeRadius, placeDirection, out placeLineHit, Vector3.Distance(trapPosition, localPoint), placeBlockMask))
 				{
 					// A wall in the way moves the trap back along the place direction by its
 					// radius, so it does not spawn inside the wall.

@@ -1,4 +1,3 @@
-using Elnevel.Combat;
 using Elnevel.VFX;
 using UnityEngine;
 

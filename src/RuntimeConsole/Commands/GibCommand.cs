@@ -51,7 +51,7 @@ namespace Elnevel.RuntimeConsole.Commands
 
             // The hit is written into a shared reusable buffer, slot 0, to avoid allocating. Read
             // it before any other code reuses the buffer.
-            if (Physics.Linecast(start, end, out ReusableArrayHolder.RaycastHits[0], killLayer))
+            if (UnityEngine.Physics.Linecast(start, end, out ReusableArrayHolder.RaycastHits[0], killLayer))
             {
                 if (ReusableArrayHolder.RaycastHits[0].collider.TryFindEntity(out var entity))
                 {

@@ -46,7 +46,7 @@ namespace Elnevel.RuntimeConsole.Commands
 
             // Uses the same shared hit buffer slot as GIB. Read it before anything else can
             // overwrite it.
-            if (Physics.Linecast(start, end, out ReusableArrayHolder.RaycastHits[0], killLayer))
+            if (UnityEngine.Physics.Linecast(start, end, out ReusableArrayHolder.RaycastHits[0], killLayer))
             {
                 if(ReusableArrayHolder.RaycastHits[0].collider.TryFindEntity(out var entity))
                 {

@@ -1,4 +1,3 @@
-using Elnevel.SaveData;
 
 namespace Elnevel.RuntimeConsole.Commands { 
     public static class LoadGameCommand {

@@ -4,7 +4,6 @@ using UnityEngine.Rendering.Universal;
 using Elnevel.AI;
 using Elnevel.Entity;
 using Elnevel.Entity.Items;
-using Elnevel.Entity.Emitters;
 using Elnevel.Entity.Weapons;
 using Elnevel.Saving;
 using Elnevel.Players;

@@ -411,7 +411,7 @@ namespace Elnevel.World.Lighting
 		{
 			get
 			{
-				return og as LightSourceConfig;
+				return base.config as LightSourceConfig;
 			}
 			set
 			{
@@ -688,7 +688,7 @@ namespace Elnevel.World.Lighting
 					pulseTimer = MathHelper.RandomFloat(0f, 1f);
 				}
 			}
-			if (createInputEvents && (bool)oh && (bool)oh.Interaction)
+			if (createInputEvents && (bool)base.model && (bool)base.model.Interaction)
 			{
 				CreateInputEvents();
 			}
@@ -1485,7 +1485,7 @@ namespace Elnevel.World.Lighting
 			{
 				// Ignored colliders are skipped; the first hit not on the ignore list blocks. The
 				// shared hit buffer caps how many hits are seen.
-				int num = Physics.RaycastNonAlloc(position, directionNormalized, ReusableArrayHolder.RaycastHits, distance, blockLayer);
+				int num = UnityEngine.Physics.RaycastNonAlloc(position, directionNormalized, ReusableArrayHolder.RaycastHits, distance, blockLayer);
 				for (int i = 0; i < num; i++)
 				{
 					bool flag = false;
@@ -1504,7 +1504,7 @@ namespace Elnevel.World.Lighting
 				}
 				return false;
 			}
-			return Physics.Raycast(position, directionNormalized, distance, blockLayer);
+			return UnityEngine.Physics.Raycast(position, directionNormalized, distance, blockLayer);
 		}
 
 		public bool IsWithinAngle(Vector3 position)
@@ -1555,7 +1555,7 @@ namespace Elnevel.World.Lighting
 					return false;
 				}
 			}
-			if (Physics.Linecast(LightPosition, position, blockLayer))
+			if (UnityEngine.Physics.Linecast(LightPosition, position, blockLayer))
 			{
 				return false;
 			}

@@ -346,7 +346,7 @@ namespace Elnevel.World.Rooms {
       var halfDimensions = boxCollider.size / 2f;
       var orientation = tr.rotation;
       // Hits go into a shared array; hits beyond its length are dropped.
-      int hitCount = Physics.OverlapBoxNonAlloc(position, halfDimensions, ReusableArrayHolder.ColliderHits, orientation, LayerHelper.Room);
+      int hitCount = UnityEngine.Physics.OverlapBoxNonAlloc(position, halfDimensions, ReusableArrayHolder.ColliderHits, orientation, LayerHelper.Room);
       if(hitCount > 0) {
         for(int i = 0; i < hitCount; ++i) {
           var hit = ReusableArrayHolder.ColliderHits[i];
@@ -367,7 +367,7 @@ namespace Elnevel.World.Rooms {
 
       var center = tr.TransformPoint(sphereCollider.center);
       float radius = sphereCollider.radius;
-      int hitCount = Physics.OverlapSphereNonAlloc(center, radius, ReusableArrayHolder.ColliderHits, LayerHelper.Room);
+      int hitCount = UnityEngine.Physics.OverlapSphereNonAlloc(center, radius, ReusableArrayHolder.ColliderHits, LayerHelper.Room);
       if(hitCount > 0) {
         for(int i = 0; i < hitCount; ++i) {
           var hit = ReusableArrayHolder.ColliderHits[i];
@@ -394,7 +394,7 @@ namespace Elnevel.World.Rooms {
       var point0 = origin + -halfHeight * direction;
       var point1 = origin + halfHeight * direction;
 
-      int hitCount = Physics.OverlapCapsuleNonAlloc(point0, point1, radius, ReusableArrayHolder.ColliderHits, LayerHelper.Room);
+      int hitCount = UnityEngine.Physics.OverlapCapsuleNonAlloc(point0, point1, radius, ReusableArrayHolder.ColliderHits, LayerHelper.Room);
       if(hitCount > 0) {
         for(int i = 0; i < hitCount; ++i) {
           var hit = ReusableArrayHolder.ColliderHits[i];
@@ -416,7 +416,7 @@ namespace Elnevel.World.Rooms {
       var position = tr.TransformPoint(meshBounds.center);
       var halfDimensions = meshBounds.size / 2f;
       var orientation = tr.rotation;
-      int hitCount = Physics.OverlapBoxNonAlloc(position, halfDimensions, ReusableArrayHolder.ColliderHits, orientation, LayerHelper.Room);
+      int hitCount = UnityEngine.Physics.OverlapBoxNonAlloc(position, halfDimensions, ReusableArrayHolder.ColliderHits, orientation, LayerHelper.Room);
       if(hitCount > 0) {
         for(int i = 0; i < hitCount; ++i) {
           var hit = ReusableArrayHolder.ColliderHits[i];

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.Audio;
 using Elnevel.AI;
 using Elnevel.Cameras;
-using Elnevel.Interactive;
 using Elnevel.Rendering;
 using Elnevel.Sound;
 using Elnevel.World.Lighting;
