@@ -8,6 +8,7 @@ namespace Elnevel
 	public enum LevelTransitionType
 	{
 		Fade,
-		Mirror
+		Mirror,
+		None
 	}
 }

@@ -48,6 +48,7 @@ namespace Elnevel
 		Water           = 1 << 1,
 		Doors           = 1 << 2,
 		Climbables      = 1 << 3,
-		Platform        = 1 << 4
+		Platform        = 1 << 4,
+		Set             = Water | Doors | Climbables | Platform
 	}
 }

@@ -764,6 +764,7 @@ namespace Elnevel
             Default = 0,
             IncludeChildCollisions = 1,
             IncludeChildCollisionsContinuous = 2,
+            Ignore = 3,
         }
     }
 }

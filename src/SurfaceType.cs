@@ -18,7 +18,7 @@ namespace Elnevel
 
     public static class SurfaceTypeHelpers
     {
-        public static SurfaceTypesBitmask ToBitmask(SurfaceTypes type)
+        public static SurfaceTypesBitmask ToBitmask(this SurfaceTypes type)
         {
             // Converts an enum index into a single-bit mask. For example, type 3 gives 2^3 = 8.
             // Indexes of 31 or more overflow int.

@@ -68,6 +68,9 @@ namespace Elnevel
 		Decal = 1 << 0,
 		VFX = 1 << 1,
 		Sound = 1 << 2,
+		Walkable = 1 << 3,
+		Origin = 1 << 4,
+		Ignore = 1 << 5,
 		All = Decal | VFX | Sound
 	}
 

@@ -58,10 +58,10 @@ namespace Elnevel.AI
 		private AnimationBlendFlags blendFlags = 0;
 
 		[SerializeField]
-		private AnimationPlayableTransitionParams enterTransition = null;
+		private AnimationPlayableTransitionParams enterTransition = default;
 
 		[SerializeField]
-		private AnimationPlayableTransitionParams exitTransition = null;
+		private AnimationPlayableTransitionParams exitTransition = default;
 
 		public string PropertyId => propertyId;
 

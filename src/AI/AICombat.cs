@@ -238,7 +238,7 @@ namespace Elnevel.AI
 
 		const string loadId = "combat";
 
-		static SaveVersion saveVersion = new SaveVersion(0);
+		static SaveVersion saveVersion = new SaveVersion(0, 0, 0);
 
 		struct StateData
 		{
@@ -1651,7 +1651,7 @@ namespace Elnevel.AI
 				moveGoal.speed = AIMoveSpeedType.Stopped;
 				moveGoal.speedMod = 1f;
 				moveGoal.accelerationMod = 1f;
-				moveGoal.face.faceType = state.AimTracking > 0f ? AIFaceType.Target : AIFaceType.SetPosition;
+				moveGoal.face.faceType = state.AimTracking > 0f ? AIFaceType.CombatTarget : AIFaceType.SetPosition;
 				moveGoal.face.target = faceDir;
 				moveGoal.face.faceSpeedMod = 1f;
 			}

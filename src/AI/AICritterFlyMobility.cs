@@ -324,13 +324,13 @@ namespace Elnevel.AI
                         // Builds a new path from the current position over the same points in
                         // reverse. The new path starts off its last segment, so the goal is not
                         // immediately reached again.
-                        AICritterFlightPathInfo revPath = new AICritterFlightPathInfo(transform.position, pathInfo, reverse: true);
+                        AICritterFlightPathInfo revPath = new AICritterFlightPathInfo(transform.position, pathInfo, invert: true);
                         MoveAlongPath(revPath);
                         break;
                     }
                 case AICritterPathEndBehaviour.Loop:
                     {
-                        AICritterFlightPathInfo path = new AICritterFlightPathInfo(transform.position, pathInfo, reverse: false);
+                        AICritterFlightPathInfo path = new AICritterFlightPathInfo(transform.position, pathInfo, invert: false);
                         MoveAlongPath(path);
                         break;
                     }
@@ -383,7 +383,7 @@ namespace Elnevel.AI
                 pathInfo = new AICritterFlightPathInfo(
                     transform.position,
                     pathPoints,
-                    reverse: false,
+                    faceEndPointDirection: false,
                     AICritterPathEndBehaviour.Stop,
                     config.UseSplines);
 

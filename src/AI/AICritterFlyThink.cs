@@ -474,7 +474,7 @@ namespace Elnevel.AI
                                     {
                                         // The cry is attributed to the instigator's GameObject
                                         // when one is known, otherwise to null.
-                                        ai.Sounds.PlaySoundCue("vocal_takeoff", EntitySoundChannels.Vocal, variant: 0, gameObject: instigator ? instigator.gameObject : null);
+                                        ai.Sounds.PlaySoundCue("vocal_takeoff", EntitySoundChannels.Vocal, soundChannelIndex: 0, instigator: instigator ? instigator.gameObject : null);
                                     }
 
                                     // Takeoff: feathers
@@ -549,7 +549,7 @@ namespace Elnevel.AI
                                 if (!canFly && instigator && sense.TryGetDetection(instigator, out AICritterSenseAlarm.DetectionInfo detectInfo)
                                     && detectInfo.detectFlags.HasFlag(AICritterSenseAlarmDetectFlags.FirstHand))
                                 {
-                                    ai.Sounds.SetBarkInstigator(instigator.gameObject, variant: (int)AIBarkVariant.Threatened);
+                                    ai.Sounds.SetBarkInstigator(instigator.gameObject);
                                 }
 
 

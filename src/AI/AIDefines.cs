@@ -11,12 +11,12 @@ namespace Elnevel.AI
         public AISoundChannels channel;
 
         /// <summary>
-        /// Sounds given no explicit channel play on Core.
+        /// Sounds given no explicit channel play on SFX.
         /// </summary>
         public AISoundInfo(SoundAsset asset)
         {
             this.asset = asset;
-            this.channel = AISoundChannels.Core;
+            this.channel = AISoundChannels.SFX;
         }
 
         public AISoundInfo(SoundAsset asset, AISoundChannels channel)

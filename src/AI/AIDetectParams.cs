@@ -61,6 +61,8 @@ namespace Elnevel.AI
             smellPosition = Vector3.zero
         };
 
+        public static AIDetectParams Default => defParams;
+
         public GameObject target;
         public GameObject source;
         public AimTarget aimTarget;

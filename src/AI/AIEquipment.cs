@@ -306,7 +306,7 @@ namespace Elnevel.AI
             if ((property.Weapon && TryGetWeapon(property.Weapon, out var weapon)) ||
                 TryGetWeapon(property.WeaponIndex, out weapon))
             {
-                if (property.ShowFlags != BoneShowFlags.None)
+                if (property.ShowFlags != WeaponShowFlags.None)
                     weapon.SetShowFlags(property.ShowFlags);
                 
                 if (property.DrawState != WeaponDrawStates.None)

@@ -87,10 +87,10 @@ namespace Elnevel.AI
                 {
                     var senseFlags = AIBehaviour.HasComponent(AIComponentFlags.Targeting)
                         ? AIBehaviour.Targeting.GetRelationship(sourceObj)
-                        : Rel_Type.Unknown;
+                        : AIRelationType.None;
                     // A despised source is treated as an attack and the method returns here, so
                     // neither the touch damage below nor Wake runs.
-                    if (senseFlags == Rel_Type.Despises)
+                    if (senseFlags == AIRelationType.Enemy)
                     {
                         var hitFlags = AISenseHitFlags.Indirect;
                         if (sourceObj.TryFindPlayer(out var player))

@@ -6,7 +6,6 @@ using Elnevel.AI.Tasks;
 using Elnevel.Entity;
 using Elnevel.Entity.AI;
 using Elnevel.Entity.Sound;
-using Elnevel.Environment;
 using Elnevel.Players;
 using Elnevel.Sound;
 

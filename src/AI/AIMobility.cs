@@ -1311,17 +1311,17 @@ namespace Elnevel.AI
                 int gripLayerId = self.Model.GetGripLayerId();
                 AnimationPlayParameters animParams = self.Model.GetAnimationParams();
                 animParams.animationId = AIAnimationIDs.Motion_Jump_Enter;
-                animParams.layerIdFlags = AIAnimationLayers.Motion;
+                animParams.layerIdFlags = (int)AIAnimationLayerFlags.Motion;
 
                 // Grip layer 0 plays the jump independently of the grip layer. Any other grip
                 // layer is synced with it.
                 switch (gripLayerId)
                 {
                     case 0:
-						animParams.layerBlendMode = AnimationBlendLayerMode.Independent;
+						animParams.layerBlendMode = AnimationBlendLayerMode.Override;
 						break;
                     default:
-						animParams.layerBlendMode = AnimationBlendLayerMode.Sync;
+						animParams.layerBlendMode = AnimationBlendLayerMode.Additive;
 						break;
                 }
 
@@ -1335,15 +1335,15 @@ namespace Elnevel.AI
 				animParams.Clear();
 
 				animParams.animationId = AIAnimationIDs.Motion_Jump_Loop;
-				animParams.layerIdFlags = AIAnimationLayers.Motion;
+				animParams.layerIdFlags = (int)AIAnimationLayerFlags.Motion;
 
 				switch (gripLayerId)
 				{
 					case 0:
-						animParams.layerBlendMode = AnimationBlendLayerMode.Independent;
+						animParams.layerBlendMode = AnimationBlendLayerMode.Override;
 						break;
 					default:
-						animParams.layerBlendMode = AnimationBlendLayerMode.Sync;
+						animParams.layerBlendMode = AnimationBlendLayerMode.Additive;
 						break;
 				}
 
@@ -1386,15 +1386,15 @@ namespace Elnevel.AI
 				int gripLayerId = self.Model.GetGripLayerId();
 				AnimationPlayParameters animParams = self.Model.GetAnimationParams();
 				animParams.animationId = AIAnimationIDs.Motion_Jump_Exit;
-				animParams.layerIdFlags = AIAnimationLayers.Motion;
+				animParams.layerIdFlags = (int)AIAnimationLayerFlags.Motion;
 
 				switch (gripLayerId)
 				{
 					case 0:
-						animParams.layerBlendMode = AnimationBlendLayerMode.Independent;
+						animParams.layerBlendMode = AnimationBlendLayerMode.Override;
 						break;
 					default:
-						animParams.layerBlendMode = AnimationBlendLayerMode.Sync;
+						animParams.layerBlendMode = AnimationBlendLayerMode.Additive;
 						break;
 				}
 
@@ -1756,7 +1756,7 @@ namespace Elnevel.AI
                 // The grip blend is raised only above the Search alert level, and only when the
                 // stance defines an alert modifier.
                 if (moveStance.GripMotionAlertModifier > 0f && self.HasComponent(AIComponentFlags.Sense) &&
-                    (AIShowAlertLevel)self.Sense.GetShowAlertLevel() > AIShowAlertLevel.Search)
+                    self.Sense.GetShowAlertLevel() > AIAlertLevel.Moderate)
                 {
                     navMeshMoveSpeedOffset += moveStance.GripMotionAlertModifier;
                 }
@@ -3202,14 +3202,14 @@ namespace Elnevel.AI
 
         private bool CanDealForceDamage(GameObject targetObj)
         {
-            if (config.ForceDamageFlags != AIMobilityForceDamageFlags.Nothing)
+            if (config.ForceDamageFlags != AIMobilityForceDamageFlags.None)
             {
                 // Force damage applies while the character is moving and mobile with the Motion
                 // flag, or while it is on a link with the NavMeshLink flag. The target must also
                 // be in ForceDamageLayers.
-                if ((config.ForceDamageFlags & AIMobilityForceDamageFlags.Motion) != AIMobilityForceDamageFlags.Nothing &&
+                if ((config.ForceDamageFlags & AIMobilityForceDamageFlags.Motion) != AIMobilityForceDamageFlags.None &&
                     (currentMoveSpeed > 0f && !IsImmobile) || 
-                    (config.ForceDamageFlags & AIMobilityForceDamageFlags.NavMeshLink) != AIMobilityForceDamageFlags.Nothing &&
+                    (config.ForceDamageFlags & AIMobilityForceDamageFlags.NavMeshLink) != AIMobilityForceDamageFlags.None &&
                     IsOnNavMeshLink)
                 {
                     return LayerHelper.Contains(config.ForceDamageLayers, targetObj);
@@ -3239,9 +3239,9 @@ namespace Elnevel.AI
                 else if(self.HasComponent(AIComponentFlags.Sense))
                 {
                     // Without a target, the instigator is the most detected enemy within 60 units
-                    // whose detection is above Lost.
+                    // whose detection is above None.
                     AIDetectInfo detectInfo = self.Sense.GetMostDetected(AIDetectSortFlags.Enemy, 60f);
-                    if (detectInfo != null && detectInfo.level > DetectionLevels.Lost)
+                    if (detectInfo != null && detectInfo.level > AIDetectLevel.None)
                     {
 						instigatingObject = detectInfo.target;
 					}

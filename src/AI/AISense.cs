@@ -752,7 +752,7 @@ namespace Elnevel.AI {
                             continue;
                         }
 
-                        if (target.TryFindEntity(out EntityBehaviour entity) && entity != this) {
+                        if (target.TryFindEntity(out EntityBehaviour entity) && entity != self) {
                             EntityGroupFlags entityGroupFlags = entity.EntityGroupFlags;
 
                             // Only the players and AI groups are filtered; other groups pass this
@@ -2022,6 +2022,42 @@ namespace Elnevel.AI {
 
         public EntitySoundCue GetAlertCue(AIDetectInfo detection, int levelModifier) {
             return GetAlertCue(detection, (int)alertLevel, levelModifier);
+        }
+
+        /// <summary>
+        /// The cue of the sense that detected the target, at level plus levelModifier held to
+        /// None..High.
+        /// </summary>
+        public EntitySoundCue GetAlertCue(AIDetectInfo detection, int level, int levelModifier) {
+            return GetAlertCue(GetSensoryType(detection), level + levelModifier);
+        }
+
+        /// <summary>
+        /// Smell has its own cues only at Low and Moderate; other senses without cues of their own
+        /// use the plain cues at None and High and the sight cues between.
+        /// </summary>
+        public EntitySoundCue GetAlertCue(AISensoryTypes sensoryType, int level) {
+            AIDetectLevel detectLevel = (AIDetectLevel)Mathf.Clamp(level, (int)AIDetectLevel.None, (int)AIDetectLevel.High);
+
+            switch (sensoryType) {
+                case AISensoryTypes.Sight:
+                    return GetSightAlertCue(detectLevel);
+                case AISensoryTypes.Sound:
+                    return GetHearAlertCue(detectLevel);
+                case AISensoryTypes.Smell when detectLevel == AIDetectLevel.Low:
+                    return AISoundCues.Vocal_AlertOne_Smell;
+                case AISensoryTypes.Smell when detectLevel == AIDetectLevel.Moderate:
+                    return AISoundCues.Vocal_AlertTwo_Smell;
+            }
+
+            switch (detectLevel) {
+                case AIDetectLevel.None:
+                    return AISoundCues.Vocal_AlertZero;
+                case AIDetectLevel.High:
+                    return AISoundCues.Vocal_AlertThree;
+                default:
+                    return GetSightAlertCue(detectLevel);
+            }
         }
 
         /// <summary>

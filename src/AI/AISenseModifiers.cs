@@ -27,7 +27,7 @@ namespace Elnevel.AI
         public AISenseModifiers(float value)
         {
             this.constrainY = false;
-            this.coneTypes = AISightConeTypes.None;
+            this.coneTypes = 0;
             this.angleXZ = value;
             this.angleY = value;
             this.rangeXZ = value;
@@ -50,7 +50,7 @@ namespace Elnevel.AI
             this.rangeY = rangeY;
             this.acuity = acquity;
             this.memory = memory;
-            this.coneTypes = AISightConeTypes.None;
+            this.coneTypes = 0;
             // The scales not passed in are set to 1, so they have no effect when multiplied.
             this.lighting = 1.0f;
             this.motion = 1.0f;
@@ -110,7 +110,7 @@ namespace Elnevel.AI
         public void Clear()
         {
             constrainY = false;
-            coneTypes = AISightConeTypes.None;
+            coneTypes = 0;
             angleXZ = 1.0f;
             angleY = 1.0f;
             rangeXZ = 1.0f;

@@ -230,9 +230,9 @@ namespace Elnevel.AI
 
 			if (self.HasComponent(AIComponentFlags.Sense))
 			{
-				// Below Suspicious, or when surprised without having been attacked, the AI holds
+				// Below Low, or when surprised without having been attacked, the AI holds
 				// no target. A hit lets it retaliate even while surprised.
-				if (self.Sense.AlertLevel < AIAlertLevel.Suspicious || 
+				if (self.Sense.AlertLevel < AIAlertLevel.Low || 
 				    (self.Sense.IsSurprised && !self.Sense.WasAttacked))
 				{
 					hasTarget = false;
@@ -375,7 +375,7 @@ namespace Elnevel.AI
 						if (target == obj)
 						{
 							if (self.HasComponent(AIComponentFlags.Sense))
-								self.Sense.SetLostContact();
+								self.Sense.SetLostContact(true);
 
 							target    = null;
 							hasTarget = false;
@@ -392,9 +392,9 @@ namespace Elnevel.AI
 			int detectedObjCount = self.Sense.GetDetectedObjects(out List<GameObject> objs);
 			if (detectedObjCount > 0)
 			{
-				// Once a target is held, a newcomer must reach Alerted rather than Suspicious to
+				// Once a target is held, a newcomer must reach High rather than Low to
 				// be added, so a weakly sensed object does not join the list.
-				AIDetectLevel minDetectLevel = target ? AIDetectLevel.Alerted : AIDetectLevel.Suspicious;
+				AIDetectLevel minDetectLevel = target ? AIDetectLevel.High : AIDetectLevel.Low;
 				for (int t = 0; t < detectedObjCount; t++)
 				{
 					GameObject obj = objs[t];
@@ -785,7 +785,7 @@ namespace Elnevel.AI
 			{
 				// A drawn weapon gives Moderate threat, or High inside 4.5 m. Being in territory
 				// or any damage overrides this to High.
-				level = info.distanceSq < targetCloseDistance * targetCloseDistance ? AIThreatLevel.High : AIThreatLevel.Moderate;
+				level = info.distanceSq < targetCloseDistance * targetCloseDistance ? AIThreatLevel.High : AIThreatLevel.Low;
 			}
 
 			if (info.inTerritory || (isPlayer && foundPlayerInTerritory))
@@ -846,7 +846,7 @@ namespace Elnevel.AI
 			if (config)
 			{
 				AIBetrayalEntityFlag flag = target is PlayerEntity 
-					? AIBetrayalEntityFlag.Player : AIBetrayalEntityFlag.NPC;
+					? AIBetrayalEntityFlag.Player : AIBetrayalEntityFlag.AI;
 				 
 				// When a config exists, betrayal only counts for the entity kinds enabled in
 				// BetrayalEntityFlag.

@@ -22,5 +22,7 @@ namespace Elnevel.AI
             max = -1,
             direction = 1
         };
+
+        public static AIWaypointPathParams Default => defaultParams;
     }
 }

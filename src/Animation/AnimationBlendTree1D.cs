@@ -35,7 +35,7 @@ namespace Elnevel.Animation
             int inputCount = blendGraph.BlendClipCount;
             if (inputCount > 0)
             {
-                DestroyInput(0, animationMixer);
+                DestroyInput(0, animationMixer, true);
 
                 // Reserves one extra mixer slot at the end for a transition clip, but only when
                 // the graph defines transitions. With 3 clips and any transitions, the mixer gets
@@ -46,7 +46,7 @@ namespace Elnevel.Animation
                     playableCount += 1;
                 }
                 
-                animationMixer = CreateMixer(0, 0, playableCount);
+                animationMixer = CreateMixer(0, 0, playableCount, 1f);
                 CreateWeights(inputCount);
                 
                 float weight = 0f;

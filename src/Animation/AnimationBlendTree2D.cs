@@ -60,8 +60,8 @@ namespace Elnevel.Animation
             {
                 // The old mixer at input 0 must be destroyed before the new one is created in that
                 // slot, otherwise two mixers would compete for it.
-                DestroyInput(0, animationMixer);
-                animationMixer = CreateMixer(0, 0, clipCount);
+                DestroyInput(0, animationMixer, true);
+                animationMixer = CreateMixer(0, 0, clipCount, 1f);
 
                 CreateWeights(clipCount);
 

@@ -18,7 +18,8 @@ namespace Elnevel.Cameras
         None = 0,
         Bob = 1 << 0,
         Tilt = 1 << 1,
-        Sway = 1 << 2
+        Sway = 1 << 2,
+        All = Bob | Tilt | Sway
     }
 
     public enum CameraTypes

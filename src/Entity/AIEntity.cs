@@ -1,11 +1,8 @@
 namespace Elnevel.Entity {
     using System;
-    using Elnevel.Attributes;
     using Elnevel.AI;
     using Elnevel.AI.Tasks;
-    using Elnevel.Projectors;
     using Elnevel.Rendering;
-    using Elnevel.StateMachine;
     using Elnevel.World.Rooms;
     using Elnevel.Saving;
     using Elnevel.Entity.AI;
@@ -384,7 +381,7 @@ namespace Elnevel.Entity {
             float nextInterval = 0f;
             // An AI with a target or a detection above medium priority updates every frame, an
             // interval of 0.
-            if (HasComponent(AIComponentFlags.Targeting) && Targeting.HasTarget || HasComponent(AIComponentFlags.Sense) && (int)Sense.GetPriority() > (int)AIDetectPriority.MediumPriority) { return nextInterval; }
+            if (HasComponent(AIComponentFlags.Targeting) && Targeting.HasTarget || HasComponent(AIComponentFlags.Sense) && (int)Sense.GetPriority() > (int)AIPriority.Moderate) { return nextInterval; }
             
             nextInterval = base.GetUpdateIntervalTime();
             return nextInterval;

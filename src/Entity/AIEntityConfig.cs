@@ -1,5 +1,4 @@
 namespace Elnevel.Entity {
-    using Elnevel.Attributes;
     using UnityEngine;
 
     [CreateAssetMenu(fileName = "AIEntity", menuName = "Entity/AI", order = 0)]

@@ -1,6 +1,5 @@
 namespace Elnevel.Entity {
     using Elnevel.Saving;
-    using CompositedGI.Volumes;
     using UnityEngine;
 
     /// <summary>

@@ -239,7 +239,7 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
             if ((bool)fxLoopSystem) {
                 // Prewarm makes the looping FX appear already in progress rather than starting
                 // from its first frame; ClearData turns it off again.
-                fxLoopSystem.SetPrewarm(value: true);
+                fxLoopSystem.SetPrewarm(prewarm: true);
                 fxLoopSystem.Play(activeInstigator.gameObject);
             }
 
@@ -632,7 +632,7 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
                 damageEvent.force.direction = normalized;
                 damageEvent.source = gameObject;
                 damageEvent.instigator = activeInstigator.gameObject;
-                info2.targetFlags = AttackTargetHitFlags.Target | AttackTargetHitFlags.TargetOwner;
+                info2.targetFlags = AttackTargetHitFlags.Enemies | AttackTargetHitFlags.Allies | AttackTargetHitFlags.Self;
                 info2.senseFlags = AISenseHitFlags.Indirect;
                 info2.source = gameObject;
                 info2.origin = originPoint;
@@ -867,7 +867,7 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
 
         if (HasCachedHitTargets) hitTargets.Clear();
 
-        if ((bool)fxLoopSystem) fxLoopSystem.SetPrewarm(value: false);
+        if ((bool)fxLoopSystem) fxLoopSystem.SetPrewarm(prewarm: false);
 
         if (HasCachedTouchList) {
             for (int i = touchEntityList.Count - 1; i >= 0; i--) RemoveEntity(touchEntityList[i]);

@@ -42,7 +42,7 @@ namespace Elnevel.Entity
                             keyLock.AddKeyId(propKeyLock.KeyId);
                             // The null argument and the three flags are passed unchanged for every
                             // lock.
-                            keyLock.SetLockState(propKeyLock.StartLocked, null, true, false, graphLink: true);
+                            keyLock.SetLockState(propKeyLock.StartLocked, null, true, false, includeLinked: true);
                         }
                     }
                 }

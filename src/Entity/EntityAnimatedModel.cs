@@ -120,11 +120,11 @@ namespace Elnevel.Entity
 
         /// <summary>
         /// Only Half and Quarter need per-update work. Always leaves the Animator enabled to run
-        /// itself, and Never stops it.
+        /// itself, and None stops it.
         /// </summary>
         protected virtual bool ShouldUpdateAnimator()
         {
-            return animatorEfficiency != AnimatorUpdateEfficiency.Never && animatorEfficiency != AnimatorUpdateEfficiency.Always;
+            return animatorEfficiency != AnimatorUpdateEfficiency.None && animatorEfficiency != AnimatorUpdateEfficiency.Always;
         }
 
         protected override void OnUpdate(float deltaTime)
@@ -291,7 +291,7 @@ namespace Elnevel.Entity
 
             // Animator is dereferenced without a HasAnimator check here, so call this only on
             // models that have one.
-            if(animatorEfficiency != AnimatorUpdateEfficiency.Never)
+            if(animatorEfficiency != AnimatorUpdateEfficiency.None)
             {
                 switch(animatorEfficiency)
                 {

@@ -16,7 +16,7 @@ namespace Elnevel.Entity
         private EntityGroupConfig entityGroup;
 
         [SerializeField]
-        private AI.AIFaction faction;
+        private Elnevel.AI.AIFaction faction;
 
         [Header("Modifiers")]
         [SerializeField]

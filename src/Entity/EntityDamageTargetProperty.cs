@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.Pool;
-using static EntityDefaultsHelper;
 
 namespace Elnevel.Entity
 {

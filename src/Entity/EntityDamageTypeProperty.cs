@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.Pool;
-using static EntityDefaultsHelper;
 
 namespace Elnevel.Entity
 {
@@ -68,7 +67,7 @@ namespace Elnevel.Entity
 
             DamageTypeConfig damageType = damageEvent.DamageType;
             // modifierGroup is read but not used in this method.
-            DamageModifierConfigAsset[] modifierGroup = damageEvent.ModifierGroup;
+            EntityDamageModifierGroup modifierGroup = damageEvent.ModifierGroup;
 
             if (HasDamageType(damageType))
             {

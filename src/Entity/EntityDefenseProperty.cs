@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using static EntityDefaultsHelper;
 
 namespace Elnevel.Entity
 {
@@ -128,13 +127,13 @@ namespace Elnevel.Entity
                     if (target is AIEntity targetAIEntity)
                     {
 
-                        AI.AIRelationType relationType = targetAIEntity.GetRelationship(instigator);
+                        Elnevel.AI.AIRelationType relationType = targetAIEntity.GetRelationship(instigator);
                         // Neutral or other relations keep the earlier result. Non-AI targets are
                         // never exempted by relation.
                         allowed = relationType switch
                         {
-                            AI.AIRelationType.Allied => !HasIgnoreTargetType(EntityTargetFlags.Allied),
-                            AI.AIRelationType.Enemy => !HasIgnoreTargetType(EntityTargetFlags.Hostile),
+                            Elnevel.AI.AIRelationType.Allied => !HasIgnoreTargetType(EntityTargetFlags.Allied),
+                            Elnevel.AI.AIRelationType.Enemy => !HasIgnoreTargetType(EntityTargetFlags.Hostile),
                             _ => allowed,
                         };
 

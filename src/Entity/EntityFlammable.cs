@@ -7,7 +7,6 @@ using Elnevel.World;
 using Elnevel.World.Lighting;
 using Elnevel.VFX;
 using UnityEngine;
-using Elnevel.Environment;
 
 namespace Elnevel.Entity
 {
@@ -505,7 +504,7 @@ namespace Elnevel.Entity
 
             if (fx.TryGetComponent(out SoundSource soundSource))
             {
-                soundSource.SetVolume(config.fireVolume);
+                soundSource.SetVolume(config.fireVolume, true);
             }
             return fx;
         }

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.Pool;
 using Elnevel.Animation;
 using Elnevel.Entity.Sound;
-using static EntityDefaultsHelper;
 
 namespace Elnevel.Entity
 {

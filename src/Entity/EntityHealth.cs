@@ -879,7 +879,7 @@ namespace Elnevel.Entity
                         {
                             if(stateInfo.mesh)
                             {
-                                entityBehaviour.Model.SetMesh(stateInfo.mesh, stateInfo.convexCollider, resetRenderState: true);
+                                entityBehaviour.Model.SetMesh(stateInfo.mesh, stateInfo.convexCollider, removeInvalidDecals: true);
                             }
 
                             if(entityBehaviour.Model.OccluderPortal)
@@ -1648,7 +1648,7 @@ namespace Elnevel.Entity
             if(playDeathSFX) PlayDeathSound(damageEvent);
 
             // Handle Object:            
-            if(od.DeathType != EntityDeathTypes.DoNothing && od.DeathType != EntityDeathTypes.Unchain)
+            if(od.DeathType != EntityDeathTypes.None && od.DeathType != EntityDeathTypes.Unchain)
             {
                 if(entityBehaviour.HasModel)
                 {
@@ -1705,7 +1705,7 @@ namespace Elnevel.Entity
             }
 
             // Handle Object:            
-            if(od.DeathType != EntityDeathTypes.DoNothing && entityBehaviour.Model)
+            if(od.DeathType != EntityDeathTypes.None && entityBehaviour.Model)
             {
                 entityBehaviour.Model.SetRendered(false);
             }
@@ -2506,7 +2506,7 @@ namespace Elnevel.Entity
                     // Detach everything if the corpse cannot carry items:
                     if(!corpseType.CanAttachItems)
                     {
-                        entityBehaviour.Model.DetachAll(destroy: true);
+                        entityBehaviour.Model.DetachAll(entitiesOnly: false);
                     }
 
                     // Remove attachments that dont work on corpses:

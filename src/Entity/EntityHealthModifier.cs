@@ -28,9 +28,8 @@ namespace Elnevel.Entity
             get { return flinchDurationMod; }
         }
 
-        /// <summary>
-        /// This private default is not used by the code here.
-        /// </summary>
         private static readonly EntityHealthModifier defaultValues = new EntityHealthModifier(1.0f, 1.0f);
+
+        public static EntityHealthModifier Default => defaultValues;
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using Elnevel.AI;
 using Elnevel.Entity.Sound;
-using Elnevel.Environment;
 using Elnevel.Physics;
 using Elnevel.Players;
 using Elnevel.Saving;

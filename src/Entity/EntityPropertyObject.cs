@@ -95,6 +95,8 @@ namespace Elnevel.Entity
 			instigator = null
 		};
 
+		public static EntityPropertyParams Default => defaultParams;
+
 		public int ApplyInt(int value) => MathHelper.ApplyIntOperation(value, this.intValue, this.operation);
 		
 		public float ApplyFloat(float value) => MathHelper.ApplyFloatOperation(value, this.floatValue, this.operation);
@@ -115,6 +117,8 @@ namespace Elnevel.Entity
 			floatValue = 0f,
 			stringValue = string.Empty
 		};
+
+		public static EntityPropertyResult Default => defaultParams;
 
 		/// <summary>
 		/// Every argument must hold: the first failing one returns false. An empty argument list

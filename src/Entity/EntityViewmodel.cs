@@ -64,7 +64,7 @@ namespace Elnevel.Entity {
                     // In cases where the owner of the weapon is removing ownership,
                     // we need to use the weapon framework to determine the players fps camera
                     if (weapon.Owner) {
-                        if (weapon.Owner is Players.PlayerEntity weaponPlayer) {
+                        if (weapon.Owner is Elnevel.Players.PlayerEntity weaponPlayer) {
                             if (motionController)
                                 motionController.SetOwner(weaponPlayer);
                     
@@ -73,7 +73,7 @@ namespace Elnevel.Entity {
                         }
                     }
                     break;
-                case Players.PlayerEntity player: // keeping for legacy reasons
+                case Elnevel.Players.PlayerEntity player: // keeping for legacy reasons
                     if (motionController)
                         motionController.SetOwner(player);
                     

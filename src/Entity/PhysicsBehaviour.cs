@@ -1322,6 +1322,13 @@ namespace Elnevel.Entity
             return value;
         }
 
+        /// <summary>
+        /// True when every flag given is set on the rigidbody.
+        /// </summary>
+        private static bool HasRBConstraint(Rigidbody rb, RigidbodyConstraints constraints) {
+            return (rb.constraints & constraints) == constraints;
+        }
+
         public Vector3 GetCarryCenter()
         {
             Vector3 position;
@@ -2063,7 +2070,7 @@ namespace Elnevel.Entity
                 airborneTimer = 0.0f;
 
                 bool isEntity = otherCollider.TryFindEntity(out EntityBehaviour otherEntity);
-                EntityTypes hitObstacleType = isEntity ? otherEntity.EntityType : EntityTypes.Default;
+                EntityTypes hitObstacleType = isEntity ? otherEntity.EntityType : EntityTypes.None;
                 bool allowHitEvent = true;
 
                 // Don't hit the same entity twice.

@@ -69,7 +69,7 @@ namespace Elnevel.Entity
 
             public Vector3 cameraOffsetRotation = Vector3.zero;
 
-            public ViewBuckParams cameraBuck = null;
+            public ViewBuckParams cameraBuck = default;
 
             public float moveSpeed = 1f;
 

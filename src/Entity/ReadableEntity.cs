@@ -61,7 +61,7 @@ namespace Elnevel.Entity
 		public SoundAsset OpenSound => config.OpenSound;
 		public ReadableConfig Config => config;
 
-		private ReadableConfig config => entityConfig as ReadableConfig;
+		private ReadableConfig config => base.config as ReadableConfig;
 		private bool HasCustomContentId
 		{
 			get;
@@ -124,7 +124,7 @@ namespace Elnevel.Entity
 
 		private void CreateInputEvents()
 		{
-			if (inventorySO && inventorySO.Interaction)
+			if (model && model.Interaction)
 			{
 				var inputParams = new InputParams()
 				{
@@ -135,7 +135,7 @@ namespace Elnevel.Entity
 				var examineEvent = new InteractionEvent();
 				examineEvent.AddListener(OnInputPress);
 
-				inventorySO.Interaction.AddInputEvent(inputParams, examineEvent);
+				model.Interaction.AddInputEvent(inputParams, examineEvent);
 			}
 		}
 

@@ -46,7 +46,7 @@ namespace Elnevel.Input
         public const string JOURNAL = "Journal";
         public const string LANTERN = "Lantern";
         public const string ZOOM = "Zoom";
-        public const string NEXT_WEAPON = "Next_Weapon";
+        public const string NEXT_WEAPON = "NextWeapon";
         public const string PREVIOUS_WEAPON = "PreviousWeapon";
         public const string LAST_WEAPON = "LastWeapon";
         public const string HOLSTER_WEAPON = "HolsterWeapon";

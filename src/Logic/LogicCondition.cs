@@ -1,6 +1,5 @@
 using UnityEngine;
 using Elnevel.Entity;
-using Elnevel.Inventory.Items;
 
 namespace Elnevel.Logic
 {

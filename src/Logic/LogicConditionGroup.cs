@@ -1,6 +1,5 @@
 using UnityEngine;
 using Elnevel.Saving;
-using Elnevel.Inventory.Items;
 
 namespace Elnevel.Logic
 {

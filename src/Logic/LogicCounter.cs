@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using Elnevel.Entity;
 using Elnevel.Saving;
-using Elnevel.Inventory.Items;
 
 namespace Elnevel.Logic
 {

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Elnevel.Inventory.Items;
 
 namespace Elnevel.Logic
 {

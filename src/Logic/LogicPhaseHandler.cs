@@ -2,7 +2,6 @@ using UnityEngine;
 using Elnevel.Logic;
 using Elnevel.Saving;
 using Elnevel.Logic.Encounters;
-using Elnevel.Inventory.Items;
 
 namespace Elnevel.Logic
 {

@@ -186,8 +186,8 @@ namespace Elnevel.Physics {
 
         [System.Serializable]
         public class TargetProperty {
-            [SerializeField, EnumMask] private Entity.EntityGroupFlags groupFlags = Entity.EntityGroupFlags.Humanoid
-                | Entity.EntityGroupFlags.Rat | Entity.EntityGroupFlags.Wolf;
+            [SerializeField, EnumMask] private Entity.EntityGroupFlags groupFlags = Entity.EntityGroupFlags.Players
+                | Entity.EntityGroupFlags.AI;
             [SerializeField] private float wadeSpeedModifier = 1f;
             [SerializeField] private float swimSpeedModifier = 1f;
             public Entity.EntityGroupFlags EntityGroupFlags => groupFlags;

@@ -1,6 +1,7 @@
 using UnityEngine;
 using Elnevel.Entity;
 using Elnevel.Entity.Items;
+using Elnevel.Saving;
 using UnityEngine.Assertions;
 
 namespace Elnevel.Players

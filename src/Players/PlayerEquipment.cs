@@ -147,7 +147,7 @@ namespace Elnevel.Players
         };
 
         private AnimationCurve luggageMoveCurve = null;
-        private Animation.TransformAnimation luggageAnimation = null;
+        private Animation.TransformAnimation luggageAnimation = default;
 
         private Vector3 luggageStartPosition;
         private Vector3 luggageLastPosition;
@@ -833,7 +833,7 @@ namespace Elnevel.Players
             if (result != ItemTransferResult.None && ShouldEquip(item) &&
                 item.ItemGroup == ItemGroups.Weapons)
             {
-                inventory.TryEquipItem(item, true);
+                inventory.TryEquipItem(item, true, false);
 
                 if(item.Weapon is PlayerWeapon weapon)
                 {
@@ -1131,7 +1131,7 @@ namespace Elnevel.Players
             inventory                                   = luggage.Inventory;
             inventory.SetOwner(self);
             luggage.SetTargetCamera(worldUICamera);
-            self.RegisterComponent(inventory, EntityComponentFlags.Inventory);
+            self.RegisterComponent(inventory, EntityComponentFlags.Inventory, true);
             luggageTr                                   = luggage.transform;
             luggageStartPosition                        = luggageTr.localPosition;
             luggageStartRotation                        = luggageTr.localRotation;
@@ -3825,7 +3825,7 @@ namespace Elnevel.Players
             if(currentOffhand && 
                 currentOffhand.TryGetLinkedItem(out InventoryItem item))
             {
-                if (item.IsItemType(config.offhands.lantern.ItemType))
+                if (item.IsItemType(config.offhands.lantern.ItemType, true))
                 {
                     weapon = currentOffhand;
                     return true;

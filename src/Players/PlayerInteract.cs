@@ -882,7 +882,7 @@ namespace Elnevel.Players
             {
                 if (item.ItemGroup == ItemGroups.Currency)
                 {
-                    pickup.Pickup(gameObject, addItemToInventory: true);
+                    pickup.Pickup(gameObject, true);
                     return;
                 }
 
@@ -929,7 +929,7 @@ namespace Elnevel.Players
 
                 placePhysics.SetInstigator(gameObject);
                 placePhysics.SetMassModifier(config.placing.massModifier);
-                placePhysics.SetLayer(config.placing.placeTargetLayer);
+                placePhysics.SetLayer((int)config.placing.placeTargetLayer);
                 placePhysics.OnPlacing(gameObject);
                 placePusher.SetIgnoreCollider(placePhysics.Collider, true);
             }
@@ -1667,7 +1667,7 @@ namespace Elnevel.Players
         /// back into the world in front of the player, pushed back from walls. A throw is turned
         /// into a plain drop when blocked up close or when crouching is not allowed.
         /// </summary>
-        public bool TryDropCarry(bool throwing)
+        public bool TryDropCarry(bool throwing = false)
         {
             if (HasNextCarry)
             {
@@ -1742,7 +1742,7 @@ namespace Elnevel.Players
             if (carrySelection)
             {
                 float selectDelay = carryConfig ? carryConfig.SelectDelay : dropSelectDelay;
-                carrySelection.SetSelectionDelay(selectDelay);
+                carrySelection.SetSelectionDelay(selectDelay, false);
                 if (carryModel)
                 {
                     carryModel.ClearHighlight();
@@ -1888,7 +1888,7 @@ namespace Elnevel.Players
         /// </summary>
         private Vector3 GetCarryPoint(PhysicsBehaviour physicsBehaviour)
         {
-            PhysicsCarryConfig carryConfig = physicsBehaviour.Config ? physicsBehaviour.Config : config.carrying.physicsConfig;
+            PhysicsConfig carryConfig = physicsBehaviour.Config ? physicsBehaviour.Config : config.carrying.physicsConfig;
             Vector3 combinedPositionOffset = physicsBehaviour.CarryConfig.PositionOffset;
             Vector3 combinedRotationOffset = physicsBehaviour.CarryConfig.RotationOffset;
             Vector3 playerOffset = new Vector3(combinedPositionOffset.x, combinedPositionOffset.y, config.carrying.holdDistance + combinedPositionOffset.z);

@@ -797,7 +797,7 @@ namespace Elnevel.Players
 
             // In any other control mode, motionVelocity keeps its last value, so the player keeps
             // drifting at that velocity.
-            if (controlMode == PlayerControlModes.Player || controlMode == PlayerControlModes.Journal)
+            if (controlMode == PlayerControlModes.FirstPerson || controlMode == PlayerControlModes.Journal)
             {
                 motionDirection = CalculateMoveDirection(moveInput);
                 motionVelocity = CalculateMoveVelocity(motionDirection, motionVelocity);
@@ -1263,7 +1263,7 @@ namespace Elnevel.Players
 
             if (IsOnOrNearGrounded || IsSwimming)
             {
-                cameraFXFlags = CameraFXFlags.SwayPosition | CameraFXFlags.SwayRotation | CameraFXFlags.Tilt;
+                cameraFXFlags = CameraFXFlags.Sway | CameraFXFlags.Tilt;
             }
 
             return cameraFXFlags;
@@ -3157,11 +3157,11 @@ namespace Elnevel.Players
                     // While mantling, the player's physics presence and AI tracking are switched
                     // off, so the transform can be moved freely through the ledge.
                     self.Model.SetPhysicsCollidable(false);
-                    self.Model.ClearPhysicsTracking(PhysicsTrackFlags.GlobalSight | PhysicsTrackFlags.HearingLocally | PhysicsTrackFlags.Thrown | PhysicsTrackFlags.VisualVelocity | PhysicsTrackFlags.WeaponImpact | PhysicsTrackFlags.TerritoryNoise | PhysicsTrackFlags.ServantAlert);
+                    self.Model.ClearPhysicsTracking(PhysicsTrackFlags.Set);
                     self.Model.ClearTerritory();
                     self.Model.ClearVisibilityVolumes();
 
-                    OnPhysicsDisabled(gameObject);
+                    OnPhysicsDisabled?.Invoke(gameObject);
 
                     IsGrounded = false;
                     WasGrounded = false;
@@ -4602,7 +4602,7 @@ namespace Elnevel.Players
 
             if (!canCollide)
             {
-                OnPhysicsDisabled(gameObject);
+                OnPhysicsDisabled?.Invoke(gameObject);
             }
         }
 

@@ -153,7 +153,7 @@ namespace Elnevel.Rendering
             }
         }
 
-        public void SetOcclusionOpen(bool open, bool instant)
+        public void SetOcclusionOpen(bool open, bool instant = false)
         {
             ApplyPortalFlags(open, instant);
         }

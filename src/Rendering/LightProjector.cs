@@ -45,7 +45,7 @@ namespace Elnevel.Rendering
             }
         }
 
-        public void SetParent(Transform parent, bool worldPositionStays)
+        public void SetParent(Transform parent, bool worldPositionStays = true)
         {
             tr.SetParent(parent, worldPositionStays);
         }

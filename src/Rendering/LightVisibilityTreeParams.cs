@@ -28,6 +28,8 @@ namespace Elnevel.Rendering
             blockLayer = LayerHelper.CreateMask(LayerTypes.World)
         };
 
+        public static LightVisibilityTreeParams Default => defaultParams;
+
         //+====================================================================+
         // Properties
         //+====================================================================+

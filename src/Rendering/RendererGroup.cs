@@ -522,7 +522,7 @@ namespace Elnevel.Rendering
             }
         }
 
-        public bool HasMaterialProperty(int shaderProperty, int rendererIndex, int materialIndex)
+        public bool HasMaterialProperty(int shaderProperty, int rendererIndex = 0, int materialIndex = 0)
         {
             return TryGetPropertyBlockGroup(rendererIndex, out PropertyBlockGroup block) && block.HasProperty(shaderProperty, materialIndex);
         }
@@ -592,7 +592,7 @@ namespace Elnevel.Rendering
             return false;
         }
 
-        public Color GetMaterialEmissiveStartColor(int rendererIndex, int materialIndex)
+        public Color GetMaterialEmissiveStartColor(int rendererIndex = 0, int materialIndex = 0)
         {
             if (!HasCachedRenderers)
             {
@@ -890,7 +890,7 @@ namespace Elnevel.Rendering
         /// <summary>
         /// Black is returned when the index is invalid or the material lacks the property.
         /// </summary>
-        public Color GetMaterialColor(int shaderProperty, int rendererIndex, int materialIndex)
+        public Color GetMaterialColor(int shaderProperty, int rendererIndex = 0, int materialIndex = 0)
         {
             if (TryGetPropertyBlockGroup(rendererIndex, out PropertyBlockGroup block) && block.HasProperty(shaderProperty, materialIndex))
             {

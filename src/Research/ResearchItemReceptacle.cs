@@ -173,13 +173,13 @@ namespace Elnevel.Research
 			{
 				instigator = instigatorGo;
 			}
-			if (SaveLoadManager.TryFindGameObject(stateData.researchPickupId, out GameObject researchPickupGo) && researchPickupGo.TryGetComponent(out ItemPickup researchPickup))
+			if (SaveLoadManager.TryFindGameObject(stateData.researchPickupId, out GameObject researchPickupGo) && researchPickupGo.TryGetComponent(out ItemPickup loadedResearchPickup))
 			{
-				this.researchPickup = researchPickup;
+				this.researchPickup = loadedResearchPickup;
 			}
-			if (SaveLoadManager.TryFindGameObject(stateData.syringePickupId, out GameObject syringePickupGo) && syringePickupGo.TryGetComponent(out ItemPickup syringePickup))
+			if (SaveLoadManager.TryFindGameObject(stateData.syringePickupId, out GameObject syringePickupGo) && syringePickupGo.TryGetComponent(out ItemPickup loadedSyringePickup))
 			{
-				this.syringePickup = syringePickup;
+				this.syringePickup = loadedSyringePickup;
 			}
 
 			// The saved state is turned into these flags first and applied in a fixed order below:
@@ -436,7 +436,7 @@ namespace Elnevel.Research
 			}
 			else
 			{
-				itemDisposalAnimationSequence = new TransformAnimationSequence(researchItemRestTarget);
+				itemDisposalAnimationSequence = new TransformAnimationSequence(researchItemRestTarget, 1);
 			}
 			
 			// The last segment of the dissolve calls EndItemDispose, so the item is hidden when
@@ -479,7 +479,7 @@ namespace Elnevel.Research
 			}
 			else
 			{
-				animationSequence = new TransformAnimationSequence(researchItemRestTarget);
+				animationSequence = new TransformAnimationSequence(researchItemRestTarget, 1);
 				doUpdateAnimation = true;
 			}
 
@@ -928,7 +928,7 @@ namespace Elnevel.Research
 				researchPickup.DelayTimer = 0.0f;
 
 				var success = researchPickup.Pickup(instigator.gameObject, false);
-				if (success == ItemTransferResult.Success)
+				if (success == ItemTransferResult.Complete)
 				{
 					// Block research receptacle from re-absorbing the item again
 					releaseTimer = releaseTimeout;
@@ -1012,7 +1012,7 @@ namespace Elnevel.Research
 				var success = syringePickup.Pickup(instigator.gameObject, false);
 				// Unlike the research item, a partial transfer also counts here. A stacked syringe
 				// may only partly fit.
-				if (success == ItemTransferResult.Success || success == ItemTransferResult.PartialSuccess)
+				if (success == ItemTransferResult.Complete || success == ItemTransferResult.Partial)
 				{
 					if (syringePickup.TryGetComponent(out PhysicsBehaviour physics))
 					{

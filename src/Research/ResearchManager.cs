@@ -330,7 +330,7 @@ namespace Elnevel.Research
         /// Marks an entry complete by discovering each of its item configs once. Items already
         /// discovered are skipped by CanResearchEntity.
         /// </summary>
-        public void SetResearchProgressComplete(ResearchEntryConfig researchEntry, ResearchLogFlags logFlags)
+        public void SetResearchProgressComplete(ResearchEntryConfig researchEntry, ResearchLogFlags logFlags = ResearchLogFlags.All)
         {
             string researchId = researchEntry.ResearchEntryID;
 

@@ -502,7 +502,7 @@ namespace Elnevel.Research
                 // Clears the pickup delay so the item goes straight back into the instigator's
                 // hands.
                 substancePickup.DelayTimer = 0f;
-                if (substancePickup.Pickup(instigator.gameObject, false) == ItemPickup.PickupState.Success)
+                if (substancePickup.Pickup(instigator.gameObject, false) == ItemTransferResult.Complete)
                 {
                     // Give a little time buffer before picking up object again
                     // This is to ensure the player doesn't instant pick up the object.

@@ -126,9 +126,9 @@ namespace Elnevel.Saving
 
         private void Awake()
         {
-            gameStateManager = this.GameManager.StateManager;
+            gameStateManager = GameManager.StateManager;
             levelManager = GameManager.LevelManager;
-            difficultySettings = this.GameManager.DifficultySettings;
+            difficultySettings = GameManager.DifficultySettings;
             settingsManager = GameManager.SettingsManager;
             dateStyle = DateTimeStyles.None;
             dateTimeFormat = new SaveInfoDateTimeFormat();
@@ -170,7 +170,7 @@ namespace Elnevel.Saving
                     }
                     else
                     {
-                        ActionLogWindow window = this.GameManager.UIManager.GetWindow<ActionLogWindow>(UIWindowTypes.ActionLog);
+                        ActionLogWindow window = GameManager.UIManager.GetWindow<ActionLogWindow>(UIWindowTypes.ActionLog);
                         window.OpenWindow();
                         window.AddMessage(saveMessage, Languages.LanguageDataTypes.Menus, 1, 1.5f);
                     }
@@ -423,9 +423,7 @@ namespace Elnevel.Saving
                 int saveSlot = 0;
                 bool found = false;
 
-                // The bound of 9 leaves out slot 9, although slots up to MaxSaveSlotCount - 1 are
-                // accepted when files are scanned.
-                while (!found && saveSlot < 9)
+                while (!found && saveSlot < MaxSaveSlotCount)
                 {
                     if (this.TryGetSaveInfo(saveSlot, out saveInfo))
                     {
@@ -446,7 +444,7 @@ namespace Elnevel.Saving
         }
 
         /// <summary>
-        /// Looks only at slots 0 to 8. Slots with a date that parses are compared by date, and the
+        /// Slots with a date that parses are compared by date, and the
         /// newest wins. A slot with no valid date only sets validSaveSlot, while validSaveFound
         /// stays false; if no slot has a date, the method returns false.
         /// </summary>
@@ -460,7 +458,7 @@ namespace Elnevel.Saving
                 int saveSlot = 0;
                 DateTime dateTime = default, confirmedDateTime = default;
 
-                while (saveSlot < 9)
+                while (saveSlot < MaxSaveSlotCount)
                 {
                     if (this.TryGetSaveInfo(saveSlot, out saveInfo))
                     {
@@ -1649,9 +1647,7 @@ namespace Elnevel.Saving
                     string levelName = levelManager.CurrentLevelName;
                     LevelStateData levelState = persistentState.BuildLevelData(levelName);
 
-                    // The level state is serialized as LevelData, but WriteSaveData uses
-                    // LevelStateData, and readers ask for LevelStateData.
-                    string serializedLevelState = Serialize(typeof(LevelData), levelState);
+                    string serializedLevelState = Serialize(typeof(LevelStateData), levelState);
                     this.CreateSaveFile(path, this.GetLevelFileName(levelState.levelID), serializedLevelState);
 
                     // Save world.
@@ -1785,7 +1781,7 @@ namespace Elnevel.Saving
             autoSaveInfo = this.GetOrCreateSaveFolder(autoSaveFolderName, SaveInfoType.Autosave);
             this.SaveGame(autoSaveInfo);
 
-            ActionLogWindow window = this.GameManager.UIManager.GetWindow<ActionLogWindow>(UIWindowTypes.ActionLog);
+            ActionLogWindow window = GameManager.UIManager.GetWindow<ActionLogWindow>(UIWindowTypes.ActionLog);
             window.OpenWindow();
             window.AddMessage(saveMessage, Languages.LanguageDataTypes.Menus, 2, 1.5f);
         }
@@ -1801,7 +1797,7 @@ namespace Elnevel.Saving
             quickSaveTimer = quickSaveDelay;
             this.SaveGame(quickSaveInfo);
 
-            ActionLogWindow window = this.GameManager.UIManager.GetWindow<ActionLogWindow>(UIWindowTypes.ActionLog);
+            ActionLogWindow window = GameManager.UIManager.GetWindow<ActionLogWindow>(UIWindowTypes.ActionLog);
             window.OpenWindow();
             window.AddMessage(saveMessage, Languages.LanguageDataTypes.Menus, 0, 1.5f);
         }

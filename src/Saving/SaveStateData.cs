@@ -341,7 +341,7 @@ namespace Elnevel.Saving
 			Vector4 value = Vector4.zero;
 
 			if (TryGetValue(fieldName, out string fieldValue))
-				fieldValue.TryParseVector4(CultureInfo.InvariantCulture, out value);
+				StringExtensions.TryParseVector4(fieldValue, CultureInfo.InvariantCulture, out value);
 
 			return value;
 		}
@@ -351,7 +351,7 @@ namespace Elnevel.Saving
 			Vector2Int value = Vector2Int.zero;
 
 			if (TryGetValue(fieldName, out string fieldValue))
-				fieldValue.TryParseVector2Int(CultureInfo.InvariantCulture, out value);
+				StringExtensions.TryParseVector2Int(fieldValue, CultureInfo.InvariantCulture, out value);
 
 			return value;
 		}
@@ -362,7 +362,7 @@ namespace Elnevel.Saving
 
 			if (TryGetValue(fieldName, out string fieldValue))
 			{
-				fieldValue.TryParseVector4(CultureInfo.InvariantCulture, out Vector4 d);
+				StringExtensions.TryParseVector4(fieldValue, CultureInfo.InvariantCulture, out Vector4 d);
 				value.x = d.x;
 				value.y = d.y;
 				value.z = d.z;

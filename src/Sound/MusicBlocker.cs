@@ -1,4 +1,3 @@
-using NewBlood.Interaction;
 using Elnevel.Saving;
 using UnityEngine;
 

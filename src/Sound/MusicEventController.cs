@@ -1,5 +1,4 @@
 using UnityEngine;
-using NewBlood.Interaction;
 
 namespace Elnevel.Sound
 {

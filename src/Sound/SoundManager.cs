@@ -155,6 +155,21 @@ namespace Elnevel.Sound
 
 			listenerList = new List<SoundListener>();
 			listenerIdHash = new HashSet<int>();
+
+			// Ambient tracks are looked up in the library by the track's name.
+			loadedLibrary = Instance.library;
+			ambientTrackCache = new Dictionary<AmbientTracks, AudioClip>();
+			if (loadedLibrary)
+			{
+				Dictionary<string, SoundAsset> assets = loadedLibrary.LoadAssets();
+				foreach (AmbientTracks track in Enum.GetValues(typeof(AmbientTracks)))
+				{
+					if (assets.TryGetValue(track.ToString(), out SoundAsset asset) && asset.ClipCount > 0)
+					{
+						ambientTrackCache[track] = asset.Clips[0];
+					}
+				}
+			}
 		}
 
 		public override void OnSceneSetup()

@@ -33,6 +33,8 @@ namespace Elnevel.Sound
 			debugFlags			= default
 		};
 
+		public static SoundParams Default => defParams;
+
 		// Core
 		public GameObject instigator;
 

@@ -436,13 +436,13 @@ namespace Elnevel.Sound
 
             int type = 0;
 
-            if (weatherManager.RainType != World.Weather.WeatherType.None)
+            if (weatherManager.RainType != World.Weather.RainTypes.None)
             {
-                // WeatherType None is taken as value 0, so the first real type maps to strength 0.
+                // None is value 0 in RainTypes and SnowTypes, so the first real type maps to strength 0.
                 // Example: a RainType of 2 gives strength 1.
                 type = (int)weatherManager.RainType - 1;
             }
-            else if (weatherManager.SnowType != World.Weather.WeatherType.None)
+            else if (weatherManager.SnowType != World.Weather.SnowTypes.None)
             {
                 type = (int)weatherManager.SnowType - 1;
             }

@@ -459,7 +459,7 @@ namespace Elnevel.UI
                     if (itemType.Weapon && itemType.Weapon.TryGetAmmoType(item.LoadedItemType, out WeaponAmmoTypeConfig ammoType))
                     {
                         itemModel.SetLoadedType(ammoType);
-                        itemModel.SetLoadedState(item.LoadedQuantity > 0 ? WeaponChamberStates.Filled : WeaponChamberStates.Empty);
+                        itemModel.SetLoadedState(item.LoadedQuantity > 0 ? WeaponChamberStates.Loaded : WeaponChamberStates.Empty);
                     }
                 }
             }

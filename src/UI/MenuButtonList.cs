@@ -301,11 +301,11 @@ namespace Elnevel.UI
         {
             // Hide every button first, since buttonList ("ALL") holds every button in every
             // category.
-            int count = buttonList.Count;
+            int count = this.buttonList.Count;
 
             for (int i = 0; i < count; i++)
             {
-                buttonList[i].gameObject.SetActive(value: false);
+                this.buttonList[i].gameObject.SetActive(value: false);
             }
 
             // This local buttonList shadows the field from here on, so the sort below acts on the

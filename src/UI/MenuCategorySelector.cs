@@ -399,7 +399,7 @@ namespace Elnevel.UI
 
                 if (categoryLabel)
                 {
-                    categoryLabel.SetLocalizedID(string.Empty, isLocalizationID: true);
+                    categoryLabel.SetLocalizedID(string.Empty, refreshText: true);
                 }
             }
         }

@@ -45,7 +45,7 @@ namespace Elnevel.UI
         private UIManager UIManager => GameManager.UIManager;
 
         //fade to a rendered copy of the scene
-        public void FadeIn(float duration, Action onComplete) {
+        public void FadeIn(float duration, Action onComplete = null) {
             // A fade in is refused while one runs or after one has finished, unless a fade out is
             // under way and the fade in replaces it.
             if (!fadingOut && (fading || hasFadedIn))
@@ -76,7 +76,7 @@ namespace Elnevel.UI
         }
 
         //fade from the scene to black
-        public void FadeOut(float duration, Action onComplete) {
+        public void FadeOut(float duration, Action onComplete = null) {
             fadeDuration = duration;
             onFadeOutComplete = onComplete;
             fadingOut = true;

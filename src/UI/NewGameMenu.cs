@@ -3,6 +3,7 @@ using UnityEngine;
 using TMPro;
 using Elnevel.Sound;
 using Elnevel.Levels;
+using Elnevel.Saving;
 
 namespace Elnevel.UI
 {

@@ -1,3 +1,4 @@
+using Elnevel.Entity;
 using Elnevel.Input;
 using Elnevel.Languages;
 using UnityEngine;

@@ -135,6 +135,19 @@ namespace Elnevel.VFX
         /// Called when taken from a pool: drops leftover delay, particles and scale from the last
         /// use, and refreshes the sound room for the new position.
         /// </summary>
+        /// <summary>
+        /// Spawns a copy of this prefab through GameObjectGenerator.
+        /// </summary>
+        public VFXSystem Create(Vector3 position, Quaternion rotation)
+        {
+            return GameObjectGenerator.Create(this, position, rotation);
+        }
+
+        public VFXSystem Create(Vector3 position, Quaternion rotation, Transform parent)
+        {
+            return GameObjectGenerator.Create(this, position, rotation, parent);
+        }
+
         public void OnRent(IPool<GameObject> pool)
         {
             this.ownerPool = pool;

@@ -155,7 +155,7 @@ namespace Elnevel.World
             }
         }
 
-        public void Stop(bool instant)
+        public void Stop(bool instant = false)
         {
             StopTrack(instant);
             StopSoundscape(instant);

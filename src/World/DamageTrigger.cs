@@ -3,7 +3,6 @@ using Debug = UnityEngine.Debug;
 using static UnityEngine.Mathf;
 using System;
 using System.Collections.Generic;
-using static Elnevel.Utility.UtilityFunctions;
 using Elnevel.Sound;
 using Elnevel.Entity;
 using Elnevel.Saving;

@@ -2130,7 +2130,7 @@ namespace Elnevel.World
                     {
                         frob.SetInstigator(lastInstigator);
                         frob.SetHoldDirection(direction);
-                        frob.SetHoldPercentage(openAmount);
+                        frob.SetHoldPercentage(openAmount, false);
                     }
                 }
             }
@@ -2167,7 +2167,7 @@ namespace Elnevel.World
                 for (int i = 0; i < HandleCount; i++)
                 {
                     FrobHandle handle = GetHandle(i);
-                    handle.AddRotatorTime(time, instigator);
+                    handle.AddRotatorTime(time, instigator, false, true);
                 }
             }
         }
@@ -2688,7 +2688,7 @@ namespace Elnevel.World
                     }
                 }
 
-                rendering.AreaPortal.SetPortalFlags(flags);
+                rendering.AreaPortal.SetPortalFlags(flags, false, true);
                 rendering.AreaPortal.SetOcclusionOpen(occludeOpen, true);
             }
         }
@@ -3105,7 +3105,7 @@ namespace Elnevel.World
 
             UpdateAreaPortal();
 
-            if (sounds.SoundBlocker && state.soundBlocking != SoundBlockerOpenFlags.None)
+            if (sounds.SoundBlocker && state.soundBlocking != SoundBlockerFlags.None)
             {
                 sounds.SoundBlocker.SetOpenState(state.soundBlocking);
             }

@@ -599,7 +599,7 @@ namespace Elnevel.World
 
                 targetEvent.source = gameObject;
                 targetEvent.instigator = instigator.gameObject;
-                targetEvent.targetFlags = AttackTargetHitFlags.Default;
+                targetEvent.targetFlags = AttackTargetHitFlags.Enemies;
                 targetEvent.hitLayer = TurretConfig.ProjectileType.TargetLayers;
                 // Replaces the instigator assigned two lines above; both refer to the same entity
                 // since instigatorEntity was just set.

@@ -198,7 +198,7 @@ namespace Elnevel.World
                 physListener.SetPhysicsParenter(this);
 
                 // If our listener's reporter mode is turned off, do nothing
-                if (physListener.ReporterMode != PhysicsListener.ReporterType.Off)
+                if (physListener.ReporterMode != PhysicsListener.PhysicsReporterMode.Ignore)
                 {
                     // Child colliders without their own non-kinematic Rigidbody get a reporter, so
                     // contacts on them reach this listener; the root object is left out.

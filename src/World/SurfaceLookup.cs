@@ -66,7 +66,7 @@ namespace Elnevel.World
             var hitCollider = hit.collider;
             if(hitCollider.TryGetComponent(out SurfaceOverride surfaceOverride)) surfaceType = surfaceOverride.GetSurfaceType();
             else {
-                if(entityLayer.Contains(hitCollider.gameObject)) {
+                if(LayerHelper.Contains(entityLayer, hitCollider.gameObject)) {
                     EntityBehaviour entity;
                     var entityFound = false;
                     if(hitCollider.TryGetComponent(out EntityHitbox hitboxEntity)) {
@@ -116,7 +116,7 @@ namespace Elnevel.World
             var hitCollider = hit.collider;
             if(hitCollider.TryGetComponent(out SurfaceOverride surfaceOverride)) surfaceType = surfaceOverride.GetSurfaceType();
             else {
-                if(entityLayer.Contains(hitCollider.gameObject)) {
+                if(LayerHelper.Contains(entityLayer, hitCollider.gameObject)) {
                     EntityBehaviour entity = null;
                     var entityFound = false;
                     if(hitCollider.TryGetComponent(out EntityHitbox hitboxEntity)) {

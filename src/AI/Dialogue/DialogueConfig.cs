@@ -41,12 +41,12 @@ namespace Elnevel.AI.Dialogue
         }
 
         /// <summary>
-        /// Only the Default order is handled; any other order returns false. The index list entries
+        /// Only the Linear order is handled; any other order returns false. The index list entries
         /// are not range-checked.
         /// </summary>
         public bool TryGetNode(DialogueNodeOrder nodeOrder, List<int> nodeIndexList, out DialogueNode node)
         {
-            if (nodeOrder == DialogueNodeOrder.Default)
+            if (nodeOrder == DialogueNodeOrder.Linear)
             {
                 if (nodeIndexList.Count > 0)
                 {
@@ -63,7 +63,7 @@ namespace Elnevel.AI.Dialogue
         //Removes the node from the list
         public bool TryGetNextNode(DialogueNodeOrder nodeOrder, ref List<int> nodeIndexList, out DialogueNode node)
         {
-            if (nodeOrder == DialogueNodeOrder.Default)
+            if (nodeOrder == DialogueNodeOrder.Linear)
             {
                 if (nodeIndexList.Count > 0)
                 {
@@ -96,7 +96,7 @@ namespace Elnevel.AI.Dialogue
         public float endDelay;
         
         [EnumMask]
-        public DialogueLookFlags lookFlags = DialogueLookFlags.AILook | DialogueLookFlags.AIMovement;
+        public DialogueLookFlags lookFlags = DialogueLookFlags.Speaker | DialogueLookFlags.Listeners;
 
         [Header("Legacy")]
         public bool customAnimation;

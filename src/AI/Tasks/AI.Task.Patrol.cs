@@ -42,7 +42,7 @@ namespace Elnevel.AI.Tasks
 		public AIWaypointPathInfo		PathInfo	{ get { return pathInfo; } }
 		public AIMoveSpeedType	TargetSpeed			{ get { return targetSpeed; } }
 
-		private AIPatrolConfig config { get { return baseConfig as AIPatrolConfig; } }
+		private AIPatrolConfig config { get { return taskConfig as AIPatrolConfig; } }
 
 		public override ITaskTreeNode BuildTree()
 		{
@@ -64,7 +64,6 @@ namespace Elnevel.AI.Tasks
 							.Do("HasReachedGoal",	(t) =>	UpdateMoveGoal())
 							.Repeater("Completed",	(t) =>	hasCompleted )
 						.End()
-					.End()
 				.End()
 			.Build();
 		}
@@ -361,7 +360,7 @@ namespace Elnevel.AI.Tasks
 
 		public override void OnAlertLevel(AIAlertLevel alertLevel)
 		{
-			if( alertLevel != AIAlertLevel.Unaware )
+			if( alertLevel != AIAlertLevel.None )
 				wasInterrupted = true;
 		}
 

@@ -431,7 +431,7 @@ namespace Elnevel.AI.Tasks
 		{
 			var flags = AIReactionCancelFlags.None;
 
-			if( owner.HasComponent(AIComponentFlags.Sense) && owner.Sense.AlertLevel > AIAlertLevel.Unaware )
+			if( owner.HasComponent(AIComponentFlags.Sense) && owner.Sense.AlertLevel > AIAlertLevel.None )
 				flags |= AIReactionCancelFlags.Alert;
 
 			if( owner.HasComponent(AIComponentFlags.Targeting) && owner.Targeting.HasTarget )

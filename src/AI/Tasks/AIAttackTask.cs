@@ -440,7 +440,7 @@ namespace Elnevel.AI.Tasks
                         moveGoal.speed = AIMoveSpeedType.Stopped;
                         // The owner faces the point only once it has had sight of the target. With
                         // a LOSTime of 0, facing is ignored.
-                        moveGoal.face.faceType = LOSTime <= 0f ? AIFaceType.Ignore : AIFaceType.Target;
+                        moveGoal.face.faceType = LOSTime <= 0f ? AIFaceType.FaceDirection : AIFaceType.SetPosition;
                         moveGoal.face.target = targetPoint;
                     }
                     else
@@ -456,7 +456,7 @@ namespace Elnevel.AI.Tasks
                 // Owners that cannot move, or are in turret mode, stand still and turn toward the
                 // point.
                 moveGoal.speed = AIMoveSpeedType.Stopped;
-                moveGoal.face.faceType = LOSTime <= 0f ? AIFaceType.Ignore : AIFaceType.Target;
+                moveGoal.face.faceType = LOSTime <= 0f ? AIFaceType.FaceDirection : AIFaceType.SetPosition;
                 moveGoal.face.target = targetPoint;
             }
             moveGoal.target = targetPoint;

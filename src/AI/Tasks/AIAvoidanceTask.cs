@@ -34,9 +34,9 @@ namespace Elnevel.AI.Tasks
         }
 
         /// <summary>
-        /// The `as` operator yields null when data is not an AIAvoidanceConfig.
+        /// The `as` operator yields null when taskConfig is not an AIAvoidanceConfig.
         /// </summary>
-        private AIAvoidanceConfig config => data as AIAvoidanceConfig;
+        private AIAvoidanceConfig config => taskConfig as AIAvoidanceConfig;
 
         public override ITaskTreeNode BuildTree()
         {

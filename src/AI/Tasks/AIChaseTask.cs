@@ -468,7 +468,7 @@ namespace Elnevel.AI.Tasks
             // The configured goal target is used only after line of sight has lasted TargetLOSTime
             // and the target is in range. Otherwise the goal falls back to the last detected
             // position.
-            AIGoalTargetFlags updateTarget  = losTime && inMaxRange ? config.GoalTarget : AIGoalTargetFlags.LastDetected;
+            AIGoalTargetFlags updateTarget  = losTime && inMaxRange ? config.GoalTarget : AIGoalTargetFlags.None;
             Vector3 targetPosition          = GetTargetPosition(updateTarget, detection);
             float stoppingDistance          = owner.Mobility.StoppingDistance;
             float stoppingDistanceSq        = owner.Mobility.StoppingDistanceSq;
@@ -481,7 +481,7 @@ namespace Elnevel.AI.Tasks
                 // Stop moving, current face logic should handle what to do next
                 moveGoal.target              = owner.Position;
                 moveGoal.speed               = AIMoveSpeedType.Stopped;
-                moveGoal.face.faceType       = hasLOS ? AIFaceType.CombatTarget : AIFaceType.None;
+                moveGoal.face.faceType       = hasLOS ? AIFaceType.CombatTarget : AIFaceType.FaceDirection;
                 moveGoal.face.faceSpeedMod   = 1f;
 
                 // If we can't move here, the target can't be reached
@@ -1107,7 +1107,7 @@ namespace Elnevel.AI.Tasks
                 owner.Equipment.HolsterWeapon();
 
             // Set a different motion layer if idle to not bland ai style
-            if (owner.Sense && owner.Sense.AlertLevel == AIAlertLevel.NonAlert && owner.HasAIModel)
+            if (owner.Sense && owner.Sense.AlertLevel == AIAlertLevel.None && owner.HasAIModel)
             {
                 owner.Model.SetMotionLayerPosition(AIAnimationIDs.Motion_Default);
                 owner.Model.SetGripLayerPosition(AIAnimationIDs.Grip_Idle);

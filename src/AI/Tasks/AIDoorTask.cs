@@ -206,7 +206,7 @@ namespace Elnevel.AI.Tasks
 
                 // Stop in place and override the current goal so the agent does not keep walking
                 // towards the previous door while the new one is set up.
-                owner.Mobility.SetMoveGoal(moveGoal, hasWaited: true, shouldOverride: true);
+                owner.Mobility.SetMoveGoal(moveGoal, instant: true, invokeOnPathChanged: true);
             }
 
             // The previous target is remembered so the return-to-leash and out-of-reach states can
@@ -790,7 +790,7 @@ namespace Elnevel.AI.Tasks
                 moveGoal.path.Clear();
             }
 
-            owner.Mobility.SetMoveGoal(moveGoal, hasWaited: true, shouldOverride: true);
+            owner.Mobility.SetMoveGoal(moveGoal, instant: true, invokeOnPathChanged: true);
 
             if (inAttackRange)
             {
@@ -841,7 +841,7 @@ namespace Elnevel.AI.Tasks
             }
 
             // Sprint when there is a target or sensed combat, otherwise fast.
-            moveGoal.speed = owner.Targeting.HasTarget || owner.Sense.HasSensedCombat ? AIMoveSpeedType.Sprint : AIMoveSpeedType.Fast;
+            moveGoal.speed = owner.Targeting.HasTarget || owner.Sense.HasSensedCombat ? AIMoveSpeedType.VeryFast : AIMoveSpeedType.Fast;
             moveGoal.speedMod = 1f;
             moveGoal.accelerationMod = 1f;
             moveGoal.target = aimPoint;
@@ -995,7 +995,7 @@ namespace Elnevel.AI.Tasks
                     moveGoal.speed = AIMoveSpeedType.Stopped;
                     moveGoal.face.faceType = AIFaceType.SetPosition;
                     moveGoal.face.target = TargetDoor.TargetPoint;
-                    owner.Mobility.SetMoveGoal(moveGoal, hasWaited: true, shouldOverride: false);
+                    owner.Mobility.SetMoveGoal(moveGoal, instant: true, invokeOnPathChanged: false);
                     inOutOfReachAction = true;
 
                     // Uses frame time directly rather than the task delta.
@@ -1012,7 +1012,7 @@ namespace Elnevel.AI.Tasks
                             // Shouldn't 'see' them through handle view so use low FOV here
                             AIDetectInfo sense = owner.Sense.GetMostDetected(AIDetectSortFlags.Enemy, 3f);
 
-                            if (sense != null && sense.sightLevel > AISenseLevel.None)
+                            if (sense != null && sense.sightLevel > AIDetectLevel.None)
                             {
                                 ClearActions();
                                 return TaskTreeStatus.Success;
@@ -1109,7 +1109,7 @@ namespace Elnevel.AI.Tasks
                 }
 
                 // No warning when the agent was sprinting before reaching the door.
-                if (lastMoveSpeed >= AIMoveSpeedType.Sprint)
+                if (lastMoveSpeed >= AIMoveSpeedType.VeryFast)
                 {
                     return false;
                 }
@@ -1142,7 +1142,7 @@ namespace Elnevel.AI.Tasks
                     // An explicit stopped goal at the current position replaces the cleared goal
                     // so the agent halts.
                     AIMoveGoal goal = new AIMoveGoal(owner.transform.position, AIMoveSpeedType.Stopped);
-                    owner.Mobility.SetMoveGoal(goal, hasWaited : false, shouldOverride : false);
+                    owner.Mobility.SetMoveGoal(goal, instant: false, invokeOnPathChanged: false);
                     ClearActions();
                     return true;
                 }

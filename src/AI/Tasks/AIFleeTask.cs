@@ -260,7 +260,7 @@ namespace Elnevel.AI.Tasks
 
             filter.instigator = owner;
             filter.position = owner.Position;
-            filter.sortFlags = AIFilterFlags.Allied | AIFilterFlags.InSight;
+            filter.sortFlags = AIFilterFlags.Allied | AIFilterFlags.LOS;
             filter.distanceMax = config.AllyDistance;
 
             

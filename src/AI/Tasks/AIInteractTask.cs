@@ -23,7 +23,6 @@ namespace Elnevel.AI.Tasks
                     .Condition("HasTarget", t => HasTarget)
                     .Do("MoveToTarget", t => TryMoveToTarget())
                 .End()
-                .End()
                 .Build();
         }
 

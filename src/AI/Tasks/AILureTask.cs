@@ -121,7 +121,7 @@ namespace Elnevel.AI.Tasks
 		public GameObject Target => target;
 		public bool InAction => inAction;
 		
-		private AILureConfig config => _config as AILureConfig;
+		private AILureConfig config => taskConfig as AILureConfig;
 
 		/// <summary>
 		/// Saved only while a target is held or a start delay is pending; an idle task writes
@@ -384,7 +384,7 @@ namespace Elnevel.AI.Tasks
 				&& owner.Sense.IgnoreLures == false)
 			{
 				targets.Clear();
-				var flags = AIDetectSortFlags.Lures | AIDetectSortFlags.Passive;
+				var flags = AIDetectSortFlags.Reactors;
 				// -1 appears to pass no range limit. The list is refilled in place, so the target
 				// list is rebuilt on every call.
 				int count = owner.Sense.GetDetected(flags, -1.0f, ref targets);
@@ -636,7 +636,7 @@ namespace Elnevel.AI.Tasks
 				{
 					var animParams = owner.Model.GetAnimationParams();
 					animParams.animationId = AIAnimationIDs.Lure_Enter;
-					animParams.layerIdFlags = LayerIDFlags.Base;
+					animParams.layerIdFlags = (int)AIAnimationLayerFlags.Action;
 					animParams.orderFlags = AnimationOrderFlags.Interrupt;
 					animParams.blendFlags = AnimationBlendFlags.BlendIn | AnimationBlendFlags.BlendOut;
 					owner.Model.PlayAnimation(animParams);
@@ -846,7 +846,7 @@ namespace Elnevel.AI.Tasks
 				{
 					var animParams = owner.Model.GetAnimationParams();
 					animParams.animationId = AIAnimationIDs.Eat_Enter;
-					animParams.layerIdFlags = LayerIDFlags.Base;
+					animParams.layerIdFlags = (int)AIAnimationLayerFlags.Action;
 					animParams.wrapMode = AnimationWrapFlags.Wait;
 					animParams.orderFlags = AnimationOrderFlags.Interrupt;
 					animParams.blendFlags = AnimationBlendFlags.BlendIn;
@@ -872,7 +872,7 @@ namespace Elnevel.AI.Tasks
 			{
 				var animParams = owner.Model.GetAnimationParams();
 				animParams.animationId = AIAnimationIDs.Eat_Exit;
-				animParams.layerIdFlags = LayerIDFlags.Base;
+				animParams.layerIdFlags = (int)AIAnimationLayerFlags.Action;
 				animParams.orderFlags = AnimationOrderFlags.Interrupt;
 				animParams.blendFlags = AnimationBlendFlags.BlendIn | AnimationBlendFlags.BlendOut;
 				owner.Model.PlayAnimation(animParams);
@@ -881,7 +881,7 @@ namespace Elnevel.AI.Tasks
 			// Stop the animation
 			else
 			{
-				owner.Model.StopAnimation(AnimationNodeTypes.Queue);
+				owner.Model.StopAnimation(AnimationNodeTypes.Queue, false);
 			}
 		}
 		#endregion

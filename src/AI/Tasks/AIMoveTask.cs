@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 
+using Elnevel.Entity;
 using Elnevel.Entity.AI;
 
 namespace Elnevel.AI.Tasks

@@ -413,7 +413,7 @@ namespace Elnevel.AI.Tasks
                         owner.Sense.ClearDetection(searchTarget);
                         owner.Sense.UpdateAlertness();
 
-                        alerted = detection.level >= AIDetectLevel.Aware;
+                        alerted = detection.level >= AIDetectLevel.Moderate;
                         hasDetection = true;
                     }
 
@@ -654,11 +654,11 @@ namespace Elnevel.AI.Tasks
                 return true;
             }
 
-            // In conversation any level above Unaware is enough. Outside of that, a lure or the
+            // In conversation any level above None is enough. Outside of that, a lure or the
             // default rule applies.
             if (owner.Think.TaskTree.InConversation)
             {
-                return detection.level > AIDetectLevel.Unaware;
+                return detection.level > AIDetectLevel.None;
             }
             else if (owner.Think.IsLured)
             {
@@ -673,9 +673,9 @@ namespace Elnevel.AI.Tasks
                     }
 
                     // While lured, only strong evidence pulls the agent off the lure: direct sight
-                    // above Unaware, hearing above Aware, or sensed combat.
-                    if ((detection.InDirectContact && detection.sightLevel > AIDetectLevel.Unaware) ||
-                        detection.hearLevel > AIDetectLevel.Aware || detection.HasSensedCombat)
+                    // above None, hearing above Moderate, or sensed combat.
+                    if ((detection.InDirectContact && detection.sightLevel > AIDetectLevel.None) ||
+                        detection.hearLevel > AIDetectLevel.Moderate || detection.HasSensedCombat)
                     {
                         return true;
                     }
@@ -825,7 +825,7 @@ namespace Elnevel.AI.Tasks
                 moveGoal.speed = AIMoveSpeedType.Stopped;
                 moveGoal.face.faceType = AIFaceType.FaceDirection;
 
-                if ((hasDetection && detection.processLevel > AIDetectLevel.Unaware && detection.WasHeard) ||
+                if ((hasDetection && detection.processLevel > AIDetectLevel.None && detection.WasHeard) ||
                     owner.Sense.HasSensedCombat)
                 {
                     moveGoal.face.faceType = AIFaceType.SetPosition;
@@ -912,9 +912,9 @@ namespace Elnevel.AI.Tasks
                 else
                 {
                     // Passes 1 to GetAlertCue instead of 0 when still on cancel cooldown and the
-                    // detection is at most Unaware; what the level changes is decided inside
+                    // detection is at most None; what the level changes is decided inside
                     // GetAlertCue.
-                    int alertLevel = OnCancelCooldown && detection.level <= AIDetectLevel.Unaware ? 1 : 0;
+                    int alertLevel = OnCancelCooldown && detection.level <= AIDetectLevel.None ? 1 : 0;
 
                     vocalSearchCue.SetSoundCueId(owner.Sense.GetAlertCue(detection, alertLevel));
                 }
@@ -956,9 +956,9 @@ namespace Elnevel.AI.Tasks
                 initialScan = true;
                 delayTimer = config.ScanDelay;
                 // The initial scan may only end in cancelling when the detection was at most
-                // Unaware. detection is dereferenced here even without a detection, so this branch
+                // None. detection is dereferenced here even without a detection, so this branch
                 // relies on one being present.
-                this.tryCancelSearch = tryCancelSearch && detection.level <= AIDetectLevel.Unaware;
+                this.tryCancelSearch = tryCancelSearch && detection.level <= AIDetectLevel.None;
                 nextState = SearchStates.Scanning;
             }
             else
@@ -991,7 +991,7 @@ namespace Elnevel.AI.Tasks
         private bool ShouldDoInitialScan(bool lostContact, bool hasSensedCombat, bool hasFoundBody, bool isSurprised)
         {
             // The initial standing scan only happens for a fresh, unpinned, low-alert search when
-            // the global alert is Unaware; any stronger signal sends the agent straight enroute.
+            // the global alert is None; any stronger signal sends the agent straight enroute.
             if(hasSetTarget)
             {
                 return false;
@@ -1007,7 +1007,7 @@ namespace Elnevel.AI.Tasks
                 return false;
             }
 
-            if (AIManager.GlobalAlertLevel != AIAlertLevel.Unaware)
+            if (AIManager.GlobalAlertLevel != AIAlertLevel.None)
             {
                 return false;
             }
@@ -1129,7 +1129,7 @@ namespace Elnevel.AI.Tasks
                             searchAnim.layerIdFlags = 1;
                             // With grip layer id zero the scan animation overrides the upper body;
                             // otherwise it blends on top of the held weapon pose.
-                            searchAnim.layerBlendMode = layerId == 0 ? AnimationBlendLayerMode.Override : AnimationBlendLayerMode.Combine;
+                            searchAnim.layerBlendMode = layerId == 0 ? AnimationBlendLayerMode.Override : AnimationBlendLayerMode.Additive;
                             searchAnim.blendFlags = AnimationBlendFlags.BlendIn | AnimationBlendFlags.BlendOut;
 
                             owner.Model.PlayAnimation(searchAnim);
@@ -1344,7 +1344,7 @@ namespace Elnevel.AI.Tasks
 
                     detectedTargetPosition = detection.lastPosition;
 
-                    alertLevelHigh = detection.level >= AIDetectLevel.Aware;
+                    alertLevelHigh = detection.level >= AIDetectLevel.Moderate;
 
                     // Only a contact newer than the stored one is handled, so the same sighting is
                     // never processed twice.
@@ -1527,9 +1527,9 @@ namespace Elnevel.AI.Tasks
                                         if (this.tryCancelSearch)
                                         {
                                             // The early cancel only fires if nothing stronger than
-                                            // Unaware was processed and no combat, corpse or lost
+                                            // None was processed and no combat, corpse or lost
                                             // contact came up; the try flag is used once.
-                                            if (detection.processLevel < AIDetectLevel.Unaware &&
+                                            if (detection.processLevel < AIDetectLevel.None &&
                                                 !hasSensedCombat &&
                                                 !foundCorpse &&
                                                 !lostContact)
@@ -1735,7 +1735,7 @@ namespace Elnevel.AI.Tasks
                 // last contact.
                 bool overThreshold = detection.level > senseLevelThreshold;
 
-                closeTargetTracking = detection.level >= AIDetectLevel.Detected;
+                closeTargetTracking = detection.level >= AIDetectLevel.High;
 
                 // The center moves to the sampled reachable point near the contact, or to the raw
                 // contact when sampling fails.
@@ -1874,7 +1874,7 @@ namespace Elnevel.AI.Tasks
                 return false;
             }
 
-            // During the initial scan only attacks or first-hand contacts with hearing at Aware or
+            // During the initial scan only attacks or first-hand contacts with hearing at Moderate or
             // above count.
             if (initialScan)
             {
@@ -1892,7 +1892,7 @@ namespace Elnevel.AI.Tasks
                     // demote requirement to be heard (normal run footsteps) if we're searching a target with sense..
                     // eg when just turned to corpse and first scan is done and target is infront of us
 
-                    return detection.hearLevel >= AIDetectLevel.Aware;
+                    return detection.hearLevel >= AIDetectLevel.Moderate;
                 }
             }
             else
@@ -1914,8 +1914,8 @@ namespace Elnevel.AI.Tasks
                 return false;
             }
 
-            // A contact needs sight or hearing at Aware or above.
-            if (detection.sightLevel < AIDetectLevel.Aware && detection.hearLevel < AIDetectLevel.Aware)
+            // A contact needs sight or hearing at Moderate or above.
+            if (detection.sightLevel < AIDetectLevel.Moderate && detection.hearLevel < AIDetectLevel.Moderate)
             {
                 return false;
             }
@@ -1973,7 +1973,7 @@ namespace Elnevel.AI.Tasks
             if (newContactFaceTimer <= 0f)
             {
                 // why >= here? because we passed the required threshold to reemit search
-                if (detection.hearLevel >= AIDetectLevel.Aware &&
+                if (detection.hearLevel >= AIDetectLevel.Moderate &&
                     owner.Mobility.GetFaceAngle(detection.lastPosition) > config.NewContactFaceAngle)
                 {
                     return true;
@@ -2007,9 +2007,9 @@ namespace Elnevel.AI.Tasks
 
                     if (!overThreshold)
                     {
-                        // Below threshold, a Detected-or-higher contact asks for hear level -1
+                        // Below threshold, a High contact asks for hear level -1
                         // instead of 0.
-                        hearLevel = detection.level >= AIDetectLevel.Detected ? -1 : 0;
+                        hearLevel = detection.level >= AIDetectLevel.High ? -1 : 0;
                     }
 
                     vocalSearchCue.SetSoundCueId(owner.Sense.GetAlertCue(detection, hearLevel));
@@ -2200,7 +2200,7 @@ namespace Elnevel.AI.Tasks
                 case SearchStates.Enroute:
                     // Enroute runs Fast on alert, a new contact, combat, a found body, or a path
                     // beyond 30 units, or 20 when alerted.
-                    return ((alert >= AIAlertLevel.Aware || hadNewContact) ||
+                    return ((alert >= AIAlertLevel.Moderate || hadNewContact) ||
                         hasSensedCombat || hasFoundBody || pathLength > GetEnrouteFastPathLength(alerted)) ?
                            AIMoveSpeedType.Fast : AIMoveSpeedType.Normal;
 
@@ -2461,8 +2461,8 @@ namespace Elnevel.AI.Tasks
                         EntitySoundCue emote = EntitySoundCue.None;
 
                         // Early or low-peak cancels play a mild alert cue; a search that reached
-                        // Aware plays the failure line.
-                        if (earlyCancel || peakLevel < AIDetectLevel.Aware)
+                        // Moderate plays the failure line.
+                        if (earlyCancel || peakLevel < AIDetectLevel.Moderate)
                         {
                             emote = owner.Sense.GetAlertCue(sensoryType, 0);
                         }
@@ -2560,8 +2560,8 @@ namespace Elnevel.AI.Tasks
             base.Complete();
 
             // The idle pose is restored only when the agent's alert level has dropped back to
-            // Unaware.
-            if (owner.Sense && owner.Sense.AlertLevel == AIAlertLevel.Unaware &&
+            // None.
+            if (owner.Sense && owner.Sense.AlertLevel == AIAlertLevel.None &&
                 owner.HasAIModel)
             {
                 owner.Model.SetMotionLayerPosition(AIAnimationIDs.Motion_Default);

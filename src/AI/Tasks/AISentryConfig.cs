@@ -1,5 +1,3 @@
-using Elnevel.Locomotion;
-using Elnevel.Locomotion.Movements;
 using UnityEngine;
 using UnityEngine.Serialization;
 namespace Elnevel.AI.Tasks {

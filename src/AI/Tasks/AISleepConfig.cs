@@ -1,6 +1,4 @@
 using Elnevel.Entity;
-using Elnevel.Locomotion;
-using NewBlood.Attributes;
 using UnityEngine;
 using UnityEngine.Serialization;
 namespace Elnevel.AI.Tasks {

@@ -82,7 +82,7 @@ namespace Elnevel.AI.Tasks
         /// This is true only when the wake-up has a configured action, such as falling to the
         /// ground.
         /// </summary>
-        public bool InWakeUpAction => currentAction == SleepActions.WakeUp && config.WakeUpAction != AISleepConfig.AIWakeUpAction.None;
+        public bool InWakeUpAction => currentAction == SleepActions.WakeUp && config.WakeUpAction != AISleepConfig.AIWakeUpAction.Default;
 
         public bool InAction => currentAction != SleepActions.None;
 
@@ -90,7 +90,7 @@ namespace Elnevel.AI.Tasks
         /// Death is postponed only for a sleeping AI whose config both asks for it and defines a
         /// wake-up action.
         /// </summary>
-        public bool ShouldDelayDeath => config.DelayDeathDuringWakeUpAction && isSleeping && config.WakeUpAction != AISleepConfig.AIWakeUpAction.None;
+        public bool ShouldDelayDeath => config.DelayDeathDuringWakeUpAction && isSleeping && config.WakeUpAction != AISleepConfig.AIWakeUpAction.Default;
 
         public bool IsAwake => !isSleeping;
 
@@ -215,7 +215,7 @@ namespace Elnevel.AI.Tasks
                     {
                         var prop = owner.Model.GetAnimationParams();
                         prop.animationId = AIAnimationIDs.Sleep_Enter;
-                        prop.layerIdFlags = AnimationLayerFlags.Upper;
+                        prop.layerIdFlags = (int)AIAnimationLayerFlags.Upperbody;
                         prop.orderFlags = AnimationOrderFlags.Interrupt;
                         prop.blendFlags = AnimationBlendFlags.BlendIn | AnimationBlendFlags.BlendOut;
                         owner.Model.PlayAnimation(prop);
@@ -441,7 +441,7 @@ namespace Elnevel.AI.Tasks
             {
                 var prop = owner.Model.GetAnimationParams();
                 prop.animationId = AIAnimationIDs.Sleep_Exit;
-                prop.layerIdFlags = AnimationLayerFlags.Upper;
+                prop.layerIdFlags = (int)AIAnimationLayerFlags.Upperbody;
                 prop.orderFlags = AnimationOrderFlags.Interrupt;
                 prop.blendFlags = AnimationBlendFlags.BlendIn | AnimationBlendFlags.BlendOut;
                 owner.Model.PlayAnimation(prop);
@@ -514,7 +514,7 @@ namespace Elnevel.AI.Tasks
             {
                 var prop = owner.Model.GetAnimationParams();
                 prop.animationId = AIAnimationIDs.Sleep_Enter;
-                prop.layerIdFlags = AnimationLayerFlags.Upper;
+                prop.layerIdFlags = (int)AIAnimationLayerFlags.Upperbody;
                 prop.orderFlags = AnimationOrderFlags.Interrupt;
                 prop.blendFlags = AnimationBlendFlags.BlendIn | AnimationBlendFlags.BlendOut;
                 owner.Model.PlayAnimation(prop);

@@ -1,5 +1,3 @@
-using Elnevel.Locomotion;
-using Elnevel.Locomotion.Movements;
 using UnityEngine;
 namespace Elnevel.AI.Tasks {
     [CreateAssetMenu(fileName = "AIStalk", menuName = "Entity/AI/Tasks/Stalk")]

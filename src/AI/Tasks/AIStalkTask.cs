@@ -64,7 +64,7 @@ namespace Elnevel.AI.Tasks {
 
 			if (owner.HasComponent(Sense)) {
 				AIDetectInfo detection = owner.Sense.GetMostDetected(AIDetectSortFlags.Enemy, 10);
-				if (detection == null || detection.level <= AIDetectionLevel.NotDetected)
+				if (detection == null || detection.level <= AIDetectLevel.None)
 					return false;
 			}
 
@@ -116,7 +116,7 @@ namespace Elnevel.AI.Tasks {
 			if (owner.Sense.HasSensedCombat || owner.Sense.WasAttacked)
 				return false;
 
-			return detection.sightLevel > AIDetectionLevel.NotDetected;
+			return detection.sightLevel > AIDetectLevel.None;
 		}
 
 		private TaskTreeStatus InitializeStalk() {
@@ -195,8 +195,8 @@ namespace Elnevel.AI.Tasks {
 			// and the out-of-reach timer runs.
 			if (hasValidMovePath && (movePath.IsComplete || movePath.IsPartial && pathEndSqDist > moveStopSq && actorPathEndSqDist <= moveStopSq)) {
 				if (actorPathEndSqDist < moveStopSq) { // We've made it to closest point on path
-					if (detection.processLevel == AIProcessLevel.Normal) {
-						// A Normal process level ends the stalk at the path end; other levels hold
+					if (detection.processLevel == AIDetectLevel.Moderate) {
+						// A Moderate process level ends the stalk at the path end; other levels hold
 						// position without clearing stalk state.
 						CancelStalk();
 					}

@@ -159,7 +159,7 @@ namespace Elnevel.AI.Tasks
                     move.SetWaypoint(waypoint, positionOffset);
 
                     //set apply leash
-                    if (applyLeash != AITaskConfigOptionBoolFlags.NA)
+                    if (applyLeash != AITaskConfigOptionBoolFlags.Default)
                     {
                         move.SetApplyLeash(applyLeash == AITaskConfigOptionBoolFlags.True);
                     }

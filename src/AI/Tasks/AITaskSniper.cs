@@ -322,8 +322,7 @@ namespace Elnevel.AI.Tasks
         private TaskTreeStatus HasAlertTarget()
         {
             if (owner.HasComponent(AIComponentFlags.Sense)
-                && owner.Sense.TryGetMostDetected(AIDetectSortFlags.ByLevel
-                | AIDetectSortFlags.Targetable | AIDetectSortFlags.Audible, 5, out AIDetectInfo info))
+                && owner.Sense.TryGetMostDetected(AIDetectSortFlags.Enemy, 5, out AIDetectInfo info))
             {
                 GameObject newTarget = info.target;
                 if (IsValidTarget(newTarget))
@@ -384,8 +383,8 @@ namespace Elnevel.AI.Tasks
                     int lastGripLayerId = owner.Model.GetGripLayerId();
                     AnimationPlayParameters playParameters = owner.Model.GetAnimationParams();
                     playParameters.animationId = AIAnimationIDs.Search_Enter;
-                    playParameters.layerIdFlags = 1 << AIAnimationIDs.LAYER_GripBase;
-                    playParameters.layerBlendMode = lastGripLayerId == 0 ? AnimationBlendLayerMode.Additive : AnimationBlendLayerMode.BlendOverwrite;
+                    playParameters.layerIdFlags = (int)AIAnimationLayerFlags.Grip;
+                    playParameters.layerBlendMode = lastGripLayerId == 0 ? AnimationBlendLayerMode.Additive : AnimationBlendLayerMode.Override;
                     playParameters.blendFlags = AnimationBlendFlags.BlendIn | AnimationBlendFlags.BlendOut;
                     ((EntityAnimatedModel)owner.Model).PlayAnimation(playParameters);
                     playParameters.Clear();
@@ -496,7 +495,7 @@ namespace Elnevel.AI.Tasks
             if (crouching)
             {
                 playParams.animationId = AIAnimationIDs.Crouch_Enter;
-                playParams.layerIdFlags = 1 << AIAnimationIDs.LAYER_GripBase;
+                playParams.layerIdFlags = (int)AIAnimationLayerFlags.Grip;
                 playParams.layerBlendMode = AnimationBlendLayerMode.Additive;
                 playParams.orderFlags = AnimationOrderFlags.Queue;
                 playParams.blendFlags = AnimationBlendFlags.BlendIn | AnimationBlendFlags.BlendOut;
@@ -509,7 +508,7 @@ namespace Elnevel.AI.Tasks
             {
                 playParams.animationId = AIAnimationIDs.Crouch_Exit;
                 playParams.layerBlendMode = AnimationBlendLayerMode.Additive;
-                playParams.layerIdFlags = 1 << AIAnimationIDs.LAYER_GripBase;
+                playParams.layerIdFlags = (int)AIAnimationLayerFlags.Grip;
                 playParams.orderFlags = AnimationOrderFlags.Queue;
                 playParams.blendFlags = AnimationBlendFlags.BlendIn | AnimationBlendFlags.BlendOut;
                 ((EntityAnimatedModel)owner.Model).PlayAnimation(playParams);

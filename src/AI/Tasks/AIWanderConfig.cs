@@ -1,6 +1,4 @@
 using Elnevel.Entity;
-using Elnevel.Locomotion;
-using Elnevel.Locomotion.Movements;
 using UnityEngine;
 namespace Elnevel.AI.Tasks {
     [CreateAssetMenu(fileName = "AIWander", menuName = "Entity/AI/Tasks/Wander")]

@@ -86,7 +86,7 @@ namespace Elnevel.AI.Tasks
         private bool CanWarn()
         {
             // Cannot warn if we are already in an alert state
-            if (owner.Sense && owner.Sense.AlertLevel > AIAlertLevel.Idle)
+            if (owner.Sense && owner.Sense.AlertLevel > AIAlertLevel.None)
                 return false;
 
             // Cannot warn if this is not a concern

@@ -88,7 +88,6 @@ namespace Elnevel.AI.Tasks
                             .Do("ApplyGoal", (t) => ApplyMoveGoal())// Assume pathing on to next goal
                         .End()  // AtGoal
                     .End()  // SetGoal                
-                .End() // Watch repeater
             .End().Build(); // Main tree
         }
 
@@ -160,7 +159,7 @@ namespace Elnevel.AI.Tasks
         {
             moveGoal.target = goalPosition;
             moveGoal.speed = AIMoveSpeedType.Stopped;
-            moveGoal.face.faceType = currentGoal.setFacing ? AIFaceType.Target : AIFaceType.MoveDirection;
+            moveGoal.face.faceType = currentGoal.setFacing ? AIFaceType.SetDirection : AIFaceType.MoveDirection;
             moveGoal.face.target = currentGoal.forward;
             moveGoal.path = movePath;
 

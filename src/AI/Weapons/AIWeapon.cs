@@ -3,7 +3,6 @@ namespace Elnevel.AI.Weapons {
     using UnityEngine;
     using Elnevel.Entity;
     using Elnevel.Entity.Weapons;
-    using Elnevel.Entity.Weapons.Projectiles;
     using Elnevel.Players;
     
     /// <summary>

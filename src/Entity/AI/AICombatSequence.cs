@@ -234,7 +234,7 @@ namespace Elnevel.Entity.AI
         /// </summary>
         public bool HasConditions(AITargetTypes targetType, float LOSTime, bool canMove, AIMotionPathableFlags pathableFlags, bool isEnraged, float combatTime, float outOfReachTime, AIInventory inventory)
         {
-            if (conditions != AICombatConditionFlags.None)
+            if (conditions != 0)
             {
                 if (HasConditionFlag(AICombatConditionFlags.LOS))
                 {

@@ -65,7 +65,7 @@ public class AIHealth : EntityHealth
 
 	private static PropertyID chokeReactPropertyId = "react_choke";
 
-	private static Elnevel.Animation.AnimationPlayableTransitionParams flinchExitTransition = new Elnevel.Animation.AnimationPlayableTransitionParams(includeRootTransition: true, 0.15f, ignoreRootBlendOutCurve: true);
+	private static Elnevel.Animation.AnimationPlayableTransitionParams flinchExitTransition = new Elnevel.Animation.AnimationPlayableTransitionParams(enabled: true, 0.15f, isFixedDuration: true);
 
 	private bool hasDeathStarted;
 
@@ -113,7 +113,7 @@ public class AIHealth : EntityHealth
 	/// Null when the assigned health config is not an AIHealthConfig. Members that read config then
 	/// throw.
 	/// </summary>
-	private AIHealthConfig config => base.healthConfig as AIHealthConfig;
+	private AIHealthConfig config => base.od as AIHealthConfig;
 
 	public override object SaveData()
 	{
@@ -141,11 +141,11 @@ public class AIHealth : EntityHealth
 			// Older EntityHealth.HealthData records are converted. They have no reaction fields,
 			// so reaction stays false and no reaction is restored.
 			AIHealthData result = ((!(dataIn is EntityHealth.HealthData dataIn2)) ? ((AIHealthData)dataIn) : ConvertToAIFormat(dataIn2));
-			// Zero or less means dead. The entity is put to sleep and hidden, without saving the
-			// death again or notifying anyone.
+			// Zero or less means dead. The entity is set dead at once, without creating a corpse
+			// or playing death events.
 			if (result.percentage <= 0f)
 			{
-				SetDead(sleep: true, hide: true, saveDeath: false, notify: false);
+				SetDead(dead: true, instant: true, createCorpse: false, playEvents: false);
 			}
 			else
 			{
@@ -315,7 +315,7 @@ public class AIHealth : EntityHealth
 		{
 			// Once combat has been sensed, merely noticing the instigator is enough to spoil a
 			// backstab. Before that, full sight is needed.
-			flag2 = detection.sightLevel >= (self.Sense.HasSensedCombat ? AIDetection.Noticed : AIDetection.Sighted);
+			flag2 = detection.sightLevel >= (self.Sense.HasSensedCombat ? AIDetectLevel.Low : AIDetectLevel.High);
 		}
 		// Dummies accept every flagged backstab, whatever they sense.
 		if (self.IsDummy)
@@ -403,7 +403,7 @@ public class AIHealth : EntityHealth
 			Vector3 position = damageEvent.point + damageEvent.normal * 0.02f;
 			Quaternion rotation = Quaternion.Euler(damageEvent.normal);
 			GameObjectGenerator.Create<VFXSystem>(defense.FXCriticalFail, position, rotation).Play(damageEvent.instigator);
-			surfaceContactFlags &= ~SurfaceContactFlags.FX;
+			surfaceContactFlags &= ~SurfaceContactFlags.VFX;
 		}
 		if (defense.SFXCriticalFail != null)
 		{
@@ -431,7 +431,7 @@ public class AIHealth : EntityHealth
 		if (TryGetCorpseProperty(damageEvent, out var property) && !property.GibletSet && self.AIMode == AIModes.Asleep && self.Think.TaskTree.TryGetSleepTask(out var task) && task.ShouldDelayDeath)
 		{
 			task.KillAfterWakingUp = true;
-			task.WakeUp(fromAwareness: false);
+			task.WakeUp(doDelay: false);
 		}
 		else
 		{
@@ -458,13 +458,13 @@ public class AIHealth : EntityHealth
 		}
 		if (self.HasComponent(AIComponentFlags.Combat) && self.Combat.InAction)
 		{
-			self.Combat.Interrupt(force: true);
+			self.Combat.Interrupt(cancelAnimation: true);
 		}
 		if (self.HasComponent(AIComponentFlags.Think))
 		{
 			if (self.Think.TryGetSleepTask(out var task) && !self.Think.IsASentry)
 			{
-				task.WakeUp(fromAwareness: false);
+				task.WakeUp(doDelay: false);
 			}
 			if (self.Think.TryGetReaction(blindReactPropertyId, out var value) && self.Think.TryGetReactTask(out var task2))
 			{
@@ -490,7 +490,7 @@ public class AIHealth : EntityHealth
 		{
 			if (!self.HasComponent(AIComponentFlags.Think) || !self.Think.IsASentry)
 			{
-				self.ApplyMode(AIModes.Awake, fromAwareness: false);
+				self.ApplyMode(AIModes.Awake, instant: false);
 			}
 			return;
 		}
@@ -741,7 +741,7 @@ public class AIHealth : EntityHealth
 				animationParams.animationId = property.GetAnimationId();
 				animationParams.layerIdFlags = 1;
 				// The full-body flinch blends over the grip layer only when one exists.
-				animationParams.layerBlendMode = ((gripLayerId == 0) ? Elnevel.Animation.AnimationBlendLayerMode.Interpolate : Elnevel.Animation.AnimationBlendLayerMode.Override);
+				animationParams.layerBlendMode = ((gripLayerId == 0) ? Elnevel.Animation.AnimationBlendLayerMode.Additive : Elnevel.Animation.AnimationBlendLayerMode.Override);
 				animationParams.orderFlags = Elnevel.Animation.AnimationOrderFlags.Interrupt;
 				animationParams.blendFlags = Elnevel.Animation.AnimationBlendFlags.BlendIn | Elnevel.Animation.AnimationBlendFlags.BlendOut;
 				animationParams.exitTransition = flinchExitTransition;
@@ -784,7 +784,7 @@ public class AIHealth : EntityHealth
 		{
 			if (self.Combat.InAction)
 			{
-				self.Combat.Interrupt(AIInterruptFlags.Control, actionBusyOverride: false, stopTasks: false);
+				self.Combat.Interrupt(AIInterruptFlags.Control, cancelAnimation: false, instant: false);
 			}
 			// Combat stays blocked 0.1 seconds past the end of the flinch.
 			self.Combat.DelayTime = num + 0.1f;
@@ -825,9 +825,9 @@ public class AIHealth : EntityHealth
 		}
 		if (self.HasComponent(AIComponentFlags.Combat) && self.Combat.InAction)
 		{
-			// The combat action is interrupted here before anything else, with actionBusyOverride
+			// The combat action is interrupted here before anything else, with cancelAnimation
 			// set.
-			self.Combat.Interrupt(AIInterruptFlags.Control, actionBusyOverride: true, stopTasks: false);
+			self.Combat.Interrupt(AIInterruptFlags.Control, cancelAnimation: true, instant: false);
 		}
 		float num = flinchProp.Duration;
 		poiseTickTimer = config.Poise.RecoveryDelayTime;
@@ -854,7 +854,7 @@ public class AIHealth : EntityHealth
 			{
 				animationParams.animationId = flinchProp.GetAnimationId();
 				animationParams.layerIdFlags = 1;
-				animationParams.layerBlendMode = ((gripLayerId == 0) ? Elnevel.Animation.AnimationBlendLayerMode.Interpolate : Elnevel.Animation.AnimationBlendLayerMode.Override);
+				animationParams.layerBlendMode = ((gripLayerId == 0) ? Elnevel.Animation.AnimationBlendLayerMode.Additive : Elnevel.Animation.AnimationBlendLayerMode.Override);
 				animationParams.orderFlags = Elnevel.Animation.AnimationOrderFlags.Interrupt;
 				animationParams.blendFlags = Elnevel.Animation.AnimationBlendFlags.BlendIn | Elnevel.Animation.AnimationBlendFlags.BlendOut;
 				animationParams.exitTransition = flinchExitTransition;
@@ -959,9 +959,9 @@ public class AIHealth : EntityHealth
 		EntityConfig swapTarget = property.SwapTarget;
 		position += property.SpawnPositionOffset;
 		// The global spawn flag is raised only around this creation.
-		Elnevel.Saving.SaveLoadManager.SetGlobalSpawnFlag(set: true);
+		Elnevel.Saving.SaveLoadManager.SetGlobalSpawnFlag(isActive: true);
 		instance = swapTarget.CreateEntity(position, rotation);
-		Elnevel.Saving.SaveLoadManager.SetGlobalSpawnFlag(set: false);
+		Elnevel.Saving.SaveLoadManager.SetGlobalSpawnFlag(isActive: false);
 		bool num = instance != null;
 		if (num)
 		{
@@ -1141,7 +1141,7 @@ public class AIHealth : EntityHealth
 				}
 				if ((bool)config.DamageFX)
 				{
-					surfaceContactFlags |= SurfaceContactFlags.FX | SurfaceContactFlags.Sound;
+					surfaceContactFlags |= SurfaceContactFlags.VFX | SurfaceContactFlags.Sound;
 					// The effect is placed at the model's bounds centre when configured, otherwise
 					// 0.02 units off the hit surface.
 					Vector3 position = ((config.CenterDamageFX && (bool)entityBehaviour.Model) ? entityBehaviour.Model.GetBoundsCenter() : (hit.point + hit.normal * 0.02f));

@@ -1505,7 +1505,7 @@ namespace Elnevel.Entity.Items
             item.UpdateIconOrientation(config.itemHoverHeight);
 
             item.SetIconShowFlags(InventoryIconFlags.Quantity);
-            item.SetShowFlags(InventoryShowFlags.HideModel | InventoryShowFlags.HideIcons);
+            item.SetShowFlags(InventoryShowFlags.Model | InventoryShowFlags.Icons);
             item.ApplyShowFlags();
 
             UpdateSelectionCellState(grid, item, point);
@@ -1599,7 +1599,7 @@ namespace Elnevel.Entity.Items
 
             if (activeGrid)
             {
-                selectedItem.SetShowFlags(InventoryShowFlags.HideModel | InventoryShowFlags.HideIcons);
+                selectedItem.SetShowFlags(InventoryShowFlags.Model | InventoryShowFlags.Icons);
                 selectedItem.ApplyShowFlags();
             }
 
@@ -1938,7 +1938,7 @@ namespace Elnevel.Entity.Items
                 // The model uses the canvas layer and sorting layer, so it renders with the
                 // inventory UI.
                 model.SetLayer(mainCanvas.gameObject.layer);
-                model.SetSortLayer(mainCanvas.sortingLayerID);
+                model.SetSortLayer(mainCanvas.sortingLayerID, 0);
                 model.SetLightProbeConfig(config.itemLightConfig);
                 item.SetModel(model);
                 
@@ -2480,10 +2480,10 @@ namespace Elnevel.Entity.Items
                 {
                     if (weapon.LoadedAmmoType != item)
                     {
-                        weapon.SetLoadedAmmoType(item.ItemType, true);
+                        weapon.SetLoadedAmmoType(item.ItemType, true, false);
                     }
 
-                    weapon.SetLoadedAmmoCount(targetItem.LoadedQuantity, true);
+                    weapon.SetLoadedAmmoCount(targetItem.LoadedQuantity, true, false);
                 }
             }
             
@@ -2551,7 +2551,7 @@ namespace Elnevel.Entity.Items
 
             if (ammoItemType)
             {
-                AudioClip magazineSound = item.ItemType.UnloadSound;
+                SoundAsset magazineSound = item.ItemType.UnloadSound;
                 InventoryItemConfig overrideVariant = null;
                 
                 if (ammoItemType.HasVariants &&

@@ -755,7 +755,7 @@ namespace Elnevel.Entity.Items
 	        // Min is inclusive and Max exclusive, so a 2x1 item at (1,0) covers (1,0) and (2,0).
 	        for (int x = start.x; x < target.x; x++)
 		        for (int y = start.y; y < target.y; y++) {
-			        SetCellState (new (x, y), state);
+			        SetCellState (new Vector2Int (x, y), state);
 		        }
         }
         
@@ -765,7 +765,7 @@ namespace Elnevel.Entity.Items
 	        
 	        for (int x = min.x; x < max.x; x++)
 		        for (int y = min.y; y < max.y; y++) {
-			        SetCellState (new (x, y), state);
+			        SetCellState (new Vector2Int (x, y), state);
 		        }
         }
 
@@ -1282,13 +1282,13 @@ namespace Elnevel.Entity.Items
 		/// <param name="height">The placement along the z axis</param>
 		public void PlaceItem (InventoryItem item, Vector2Int point, float height)
 		{
-			PlaceItem (item, new (point, item.RotatedIndex), height);
+			PlaceItem (item, new InventoryGridVector (point, item.RotatedIndex), height);
 		}
         
         /// <param name="height">The placement along the z axis</param>
         public void PlaceItem (InventoryItem item, Vector2Int point, int rotation, float height)
 		{
-			PlaceItem (item, new (point, rotation), height);
+			PlaceItem (item, new InventoryGridVector (point, rotation), height);
 		}
         
         /// <param name="height">The placement along the z axis</param>
@@ -1681,6 +1681,8 @@ namespace Elnevel.Entity.Items
 			// This is true if either orientation fits within the grid size.
 			return !(item.GridShape.x > Width || item.GridShape.y > Height) || (item.GridShape.y <= Width && item.GridShape.x <= Height);
 		}
+
+		public bool TryGetItemAtPoint (Vector2Int point, out InventoryItem item) => TryGetItemAtPoint<InventoryItem> (point, out item);
 
 		public bool TryGetItemAtPoint<T> (Vector2Int point, out T item) where T : InventoryItem
 		{

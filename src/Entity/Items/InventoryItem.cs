@@ -746,7 +746,7 @@ namespace Elnevel.Entity.Items
 			UpdateQuantityIcon();
 
 			if (itemModel && config.Weapon)
-				itemModel.SetLoadedState(quantity > 0 ? WeaponChamberStates.Chambered : WeaponChamberStates.Empty);
+				itemModel.SetLoadedState(quantity > 0 ? WeaponChamberStates.Loaded : WeaponChamberStates.Empty);
 
 			if (HasWeaponData)
 				IsWeaponDataDirty = true;
@@ -858,7 +858,7 @@ namespace Elnevel.Entity.Items
 					if (config.Weapon.TryGetAmmoType(loadedType, out WeaponAmmoTypeConfig ammoType))
 					{
 						itemModel.SetLoadedType(ammoType);
-						itemModel.SetLoadedState(loadedQuantity > 0 ? WeaponChamberStates.Chambered : WeaponChamberStates.Empty);
+						itemModel.SetLoadedState(loadedQuantity > 0 ? WeaponChamberStates.Loaded : WeaponChamberStates.Empty);
 					}
 				}
 			}
@@ -891,7 +891,7 @@ namespace Elnevel.Entity.Items
 		/// Existing icons are only toggled; missing icons are created lazily when their flags first
 		/// ask for them. UpdateItemScales runs last so that new icons get the grid scale.
 		/// </summary>
-		public void ApplyShowFlags(bool instant)
+		public void ApplyShowFlags(bool instant = false)
 		{
 			if (base.model)
 				ShowModel(HasShowFlags(InventoryShowFlags.Model));

@@ -69,7 +69,7 @@ namespace Elnevel.Entity.Items
         private bool forceAdd;
         [EnumMask]
         [SerializeField]
-        private InventoryGridTypeFlags allowedGridTypesForBinding = InventoryGridTypeFlags.Right | InventoryGridTypeFlags.Left;
+        private InventoryGridTypeFlags allowedGridTypesForBinding = InventoryGridTypeFlags.Equip | InventoryGridTypeFlags.Storage;
         [SerializeField]
         private InventoryItemConfig.ModelParameters gridModelOffsets;
         [SerializeField]

@@ -538,7 +538,7 @@ namespace Elnevel.Entity.Items
                 // already set them first. Loaded ammo above zero means chambered.
                 if (loadedType && config.ItemType && config.ItemType.Weapon && config.ItemType.Weapon.TryGetAmmoType(loadedType, out WeaponAmmoTypeConfig ammoType))
                 {
-                    WeaponChamberStates state = loadedAmmo > 0 ? WeaponChamberStates.Chambered : WeaponChamberStates.Empty;
+                    WeaponChamberStates state = loadedAmmo > 0 ? WeaponChamberStates.Loaded : WeaponChamberStates.Empty;
                     if (base.model && base.model is ItemModel itemModel)
                     {
                         itemModel.SetLoadedType(ammoType);
@@ -736,7 +736,7 @@ namespace Elnevel.Entity.Items
             if (base.model)
             {
                 base.model.SetRendered(show);
-                base.model.SetLightState(show);
+                base.model.SetLightState(show, true);
             }
         }
 
@@ -768,7 +768,7 @@ namespace Elnevel.Entity.Items
 
             if (loadedType)
             {
-                WeaponChamberStates state = loadedCount > 0 ? WeaponChamberStates.Chambered : WeaponChamberStates.Empty;
+                WeaponChamberStates state = loadedCount > 0 ? WeaponChamberStates.Loaded : WeaponChamberStates.Empty;
                 if (base.model)
                 {
                     if (base.model is ItemModel itemModel)
@@ -1046,7 +1046,7 @@ namespace Elnevel.Entity.Items
                         if (player.Equipment.HasLuggageCase)
                         {
                             player.Sounds.PlaySoundCue(PlayerSoundCues.Vocal_Think, EntitySoundChannels.Vocal);
-                            inventory.LogInventoryFullAction();
+                            inventory.LogInventoryFullAction(5.5f);
                         }
                         else if (hasPhysics && !HasVendor && !blockCarryOnPickup)
                         {
@@ -1175,7 +1175,7 @@ namespace Elnevel.Entity.Items
                 {
                     if (player.Inventory.CanStackItemType(loadTypeConfig, loadedCount) || player.Inventory.CanFitItemType(loadTypeConfig))
                     {
-                        ItemPickup itemPickup = itemConfig.CreatePickup(tr.position, tr.rotation);
+                        ItemPickup itemPickup = itemConfig.CreatePickup(tr.position, tr.rotation, null);
                         if (itemPickup)
                         {
                             itemPickup.SetQuantity(loadedCount);
@@ -1278,7 +1278,7 @@ namespace Elnevel.Entity.Items
                         base.model.SetRendered(true);
                     }
 
-                    player.Interact.StartPlacing(this);
+                    player.Interact.StartPlacing(this, true);
 
                     events.OnStartPlacing?.Invoke(this, instigator);
                     events.OnStartPlacing.RemoveAllListeners();
@@ -1311,7 +1311,7 @@ namespace Elnevel.Entity.Items
 
                 if (shouldEquip)
                 {
-                    player.Equipment.TrySelectItem(itemLink, WeaponDrawStates.Drawn);
+                    player.Equipment.TrySelectItem(itemLink, WeaponDrawStates.Drawn, false);
                 }
 
                 // Only a complete transfer parents the world object under its inventory item and

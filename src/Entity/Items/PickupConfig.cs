@@ -73,6 +73,6 @@ namespace Elnevel.Entity.Items
 		/// </summary>
 		public UI.FlashParams cameraFlash = UI.FlashParams.Clear;
 
-		public Sound.SoundClip soundClip;
+		public Elnevel.Sound.SoundClip soundClip;
 	}
 }

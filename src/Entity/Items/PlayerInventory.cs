@@ -1795,7 +1795,7 @@ namespace Elnevel.Entity.Items
         {
             if(item.PickupLink)
             {
-                if(!item.PickupLink.gameObject.HasSaveObjectFlags(SaveObjectFlags.Spawned))
+                if(!SaveLoadManager.HasSaveObjectFlags(item.PickupLink.gameObject, SaveObjectFlags.Spawned))
                 {
                     item.PickupLink.Transform.SetParent(itemContainer);
                 }

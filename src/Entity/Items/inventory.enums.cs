@@ -66,11 +66,12 @@ namespace Elnevel.Entity.Items
     }
 
     /// <summary>
-    /// Bit 0 is unused; Add starts at 2.
+    /// Bit 0 is Default; Add starts at 2.
     /// </summary>
     public enum InventoryOperationFlags
     {
         None = 0,
+        Default = 1 << 0,
         Add = 1 << 1,
         Remove = 1 << 2,
         Swap = 1 << 3,
@@ -81,6 +82,13 @@ namespace Elnevel.Entity.Items
         Equip = 1 << 6,
         Select = 1 << 7,
         Drop = 1 << 8,
+
+        Complete = 1 << 9,
+        Silent = 1 << 10,
+        Fit = 1 << 11,
+        Message = 1 << 12,
+        Weapon = 1 << 13,
+        Force = 1 << 14,
     }
 
     public enum InventoryPanelTypes
@@ -120,11 +128,9 @@ namespace Elnevel.Entity.Items
         KeyRing = 3,
     }
 
-    /// <summary>
-    /// No None member, so 0 stands for no action.
-    /// </summary>
     public enum ItemActionFlags
     {
+        None = 0,
         Equip = 1 << 0,
         Draw = 1 << 1,
         Use = 1 << 2,
@@ -148,6 +154,7 @@ namespace Elnevel.Entity.Items
     /// </summary>
     public enum ItemGroupSortFlags
     {
+        None = 0,
         Equipment = 1 << 0,
         Weapons = 1 << 1,
         Ammo = 1 << 2,
@@ -179,6 +186,16 @@ namespace Elnevel.Entity.Items
         Treasure = 9,
         LuggageCase = 10,
         Research = 11,
+        Miscellaneous = 12,
+    }
+
+    /// <summary>
+    /// Sub groups of the Miscellaneous item group; 0 is no sub group.
+    /// </summary>
+    public enum ItemMiscTypes
+    {
+        None = 0,
+        Journal = 1,
     }
 
     /// <summary>

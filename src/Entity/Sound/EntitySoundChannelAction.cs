@@ -74,6 +74,10 @@ namespace Elnevel.Entity.Sound
       this.channelIndex = channelIndex;
     }
 
+    public EntitySoundChannelKey( EntitySoundChannels channel ) : this( channel, 0 )
+    {
+    }
+
     public EntitySoundChannels SoundChannel
     {
       readonly get => channel;
@@ -194,6 +198,9 @@ namespace Elnevel.Entity.Sound
     }
 
     public override string ToString() => cueId;
+
+    public static EntitySoundCue None  => noneParams;
+    public static EntitySoundCue Empty => noneParams;
 
     private static readonly EntitySoundCue noneParams = new EntitySoundCue
     {
@@ -436,6 +443,9 @@ namespace Elnevel.Entity.Sound
       soundChannelIndex = 0;
       hasPropertyName     = false;
     }
+
+    public static EntitySoundCueParams Vocal => vocalParams;
+    public static EntitySoundCueParams None  => noneParams;
 
     private static readonly EntitySoundCueParams vocalParams = new EntitySoundCueParams
     {

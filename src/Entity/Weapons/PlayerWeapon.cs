@@ -263,7 +263,7 @@ namespace Elnevel.Entity.Weapons
                     // if dirty, update ammo type & count
                     if (linkedItem.IsWeaponDataDirty)
                     {
-                        SetLoadedAmmoType(linkedItem.LoadedItemType, true);
+                        SetLoadedAmmoType(linkedItem.LoadedItemType, true, false);
                         SetLoadedAmmoCount(linkedItem.LoadedQuantity);
 
                         weaponData = model.RefreshModelData(weaponData);
@@ -279,7 +279,7 @@ namespace Elnevel.Entity.Weapons
                     // ignore if loaded type is not set up
                     if (linkedItem.LoadedItemType && IsValidAmmoType(linkedItem.LoadedItemType))
                     {
-                        SetLoadedAmmoType(linkedItem.LoadedItemType, true);
+                        SetLoadedAmmoType(linkedItem.LoadedItemType, true, false);
                         SetLoadedAmmoCount(linkedItem.LoadedQuantity);
 
                         var weaponData = model.CreateModelData();
@@ -756,7 +756,7 @@ namespace Elnevel.Entity.Weapons
                         // check next weapon on destroy
                         if (itemType && ownerInventory.TryFindItem(itemType, out InventoryItem nextItem))
                         {
-                            ownerInventory.TryEquipItem(nextItem, true);
+                            ownerInventory.TryEquipItem(nextItem, true, false);
                             ownerInventory.DrawItem(nextItem);
                         }
                     }

@@ -385,7 +385,7 @@ namespace Elnevel.Entity.Weapons
                 // Trigger colliders keep FX but drop audio from the contact.
                 if (otherCollider.isTrigger)
                 {
-                    surfaceContact.contactFlags &= ~SurfaceContactFlags.Audio;
+                    surfaceContact.contactFlags &= ~SurfaceContactFlags.Sound;
                 }
 
                 OnImpactSurface(surfaceContact, CollideEventType.Collider, out var destroyProjectile);
@@ -418,7 +418,7 @@ namespace Elnevel.Entity.Weapons
                 // stand in for the point and normal.
                 surfaceContact.point = tr.position;
                 surfaceContact.normal = tr.forward;
-                surfaceContact.contactFlags = SurfaceContactFlags.Audio | SurfaceContactFlags.FX;
+                surfaceContact.contactFlags = SurfaceContactFlags.Sound | SurfaceContactFlags.VFX;
                 surfaceContact.surfaceType = SurfaceLookup.GetSurfaceType(other);
 
                 OnImpactSurface(surfaceContact, CollideEventType.Trigger, out var destroyProjectile);
@@ -494,8 +494,8 @@ namespace Elnevel.Entity.Weapons
                 // later compared with each hit-spawn's HitSurfaceSpawnCondition.
                 bool isSurfaceContactHit = (surfaceContact.surfaceType.ToBitmask() & config.SurfaceMask) != 0;
                 projectileSurfaceCondition = isSurfaceContactHit
-                    ? ProjectileSpawnCondition.SurfaceContact
-                    : ProjectileSpawnCondition.SurfaceInverted;
+                    ? ProjectileSpawnCondition.AllowedSurfaces
+                    : ProjectileSpawnCondition.RestrictedSurfaces;
 
                 // Additional condition check for destroy condition.
                 shouldDestroy = ShouldDestroyOnImpact(otherCollider);
@@ -1123,7 +1123,7 @@ namespace Elnevel.Entity.Weapons
 
                         if (raycastHit.collider.isTrigger)
                         {
-                            surfaceContact.contactFlags &= ~SurfaceContactFlags.Audio;
+                            surfaceContact.contactFlags &= ~SurfaceContactFlags.Sound;
                         }
 
                         if (OnImpactSurface(surfaceContact, CollideEventType.Raycast, out shouldDestroy))
@@ -1198,7 +1198,7 @@ namespace Elnevel.Entity.Weapons
                 targetEvent.contactTable = config.TargetContactFXTable;
             }
 
-            if (config.FrobActivateTypes != FrobActivateTypes.None)
+            if (config.FrobActivateTypes != FrobMotionFlags.None)
             {
                 if (entity is FrobEntity frobbableEntity)
                 {
@@ -1333,7 +1333,7 @@ namespace Elnevel.Entity.Weapons
             }
 
             // Check surface spawn conditions
-            if (hitSpawnProperty.HitSurfaceSpawnCondition != ProjectileSpawnCondition.AnySurface)
+            if (hitSpawnProperty.HitSurfaceSpawnCondition != ProjectileSpawnCondition.AllSurfaces)
             {
                 if (projectileSurfaceCondition != hitSpawnProperty.HitSurfaceSpawnCondition)
                 {

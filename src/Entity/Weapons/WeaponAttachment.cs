@@ -14,7 +14,7 @@ namespace Elnevel.Entity.Weapons
 		/// <summary>
 		/// Null when the entity's config is not an attachment config.
 		/// </summary>
-		WeaponAttachmentConfig config => base.base.config as WeaponAttachmentConfig;
+		WeaponAttachmentConfig config => base.config as WeaponAttachmentConfig;
 
 		public void SetWeapon( WeaponEntity weapon )
 		{

@@ -90,7 +90,7 @@ namespace Elnevel.Entity.Weapons
 		}
 
 		/// <summary>
-		/// The switch has no default, so any chamber state other than Empty, Expended or Loaded
+		/// The switch has no default, so any chamber state other than Empty, Casing or Loaded
 		/// leaves the visuals untouched.
 		/// </summary>
 		public void RefreshCartridgeState()
@@ -98,7 +98,7 @@ namespace Elnevel.Entity.Weapons
 			switch (currentState)
 			{
 				case WeaponChamberStates.Empty:
-				case WeaponChamberStates.Expended:
+				case WeaponChamberStates.Casing:
 				{
 					SetRendered(false);
 					break;

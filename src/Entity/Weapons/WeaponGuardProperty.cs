@@ -93,7 +93,7 @@ namespace Elnevel.Entity.Weapons
 				}
 			}
 
-			result = isGuardBreak ? WeaponGuardResult.Break : WeaponGuardResult.Guard;
+			result = isGuardBreak ? WeaponGuardResult.Partial : WeaponGuardResult.Success;
 
 			// Apply damage modifiers.
 			if (!isGuardBreak)

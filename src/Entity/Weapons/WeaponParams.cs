@@ -84,7 +84,7 @@ namespace Elnevel.Entity.Weapons
         private float breakTime = 1.5f;
 
         [SerializeField]
-        private Sound.SoundAsset breakSound;
+        private Elnevel.Sound.SoundAsset breakSound;
 
         [SerializeField]
         private AttackRecoilParams recoil;

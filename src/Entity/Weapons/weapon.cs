@@ -189,6 +189,8 @@ namespace Elnevel.Entity.Weapons
         TurnStart = 6,
         Turn = 7,
         TurnEnd = 8,
+
+        NumStates,
     }
 
     public enum WeaponShowFlags

@@ -82,7 +82,7 @@ namespace Elnevel.Rendering.Cameras
 
         protected override void OnUpdate(float deltaTime)
         {
-            if (!HasPlayerEntity || playerEntity.Control.ControlMode != GameControlMode.FirstPerson)
+            if (!HasPlayerEntity || playerEntity.Control.ControlMode != PlayerControlModes.FirstPerson)
             {
                 return;
             }

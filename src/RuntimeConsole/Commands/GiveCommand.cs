@@ -292,7 +292,7 @@ namespace Elnevel.RuntimeConsole.Commands
                                             }
 
                                             // Manual transfer success?
-                                            if (player.Equipment.AddItem(itemContext) != ItemTransferResult.Failed)
+                                            if (player.Equipment.AddItem(itemContext) != ItemTransferResult.None)
                                             {
                                                 inLuggage = true;
                                                 continue;
@@ -355,7 +355,7 @@ namespace Elnevel.RuntimeConsole.Commands
                                                     pickup.gameObject.SetActive(false);
                                                     break;
                                                 case ItemTransferResult.Partial:
-                                                case ItemTransferResult.Failed:
+                                                case ItemTransferResult.None:
                                                     DropPickup(player, pickup, dropCount);
                                                     dropCount++;
                                                     break;

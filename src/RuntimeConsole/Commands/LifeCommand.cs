@@ -48,7 +48,7 @@ namespace Elnevel.RuntimeConsole.Commands
             }
 
             // The percentage is shown to two decimals. Example: 45/60 shows 75%.
-            return $"Player health is '{hp.LifeAmount}/{hp.LifeAmountMax} ({Utility.MathHelper.Round(hp.LifePercentage * 100, 2)}%)'."; ;
+            return $"Player health is '{hp.LifeAmount}/{hp.LifeAmountMax} ({MathHelper.Round(hp.LifePercentage * 100, 2)}%)'."; ;
         }
     }
 }

@@ -235,10 +235,10 @@ namespace Elnevel.RuntimeConsole.Commands
                                             }
                                             else
                                             {
-                                                AddItemResult itemResult = player.Equipment.AddItem(item);
+                                                ItemTransferResult itemResult = player.Equipment.AddItem(item);
                                                 // Only a New result destroys the spawned object; any
                                                 // other result counts as added to the player.
-                                                if (itemResult != AddItemResult.New)
+                                                if (itemResult != ItemTransferResult.None)
                                                 {
                                                     hasAddedItemsToPlayer = true;
                                                 }

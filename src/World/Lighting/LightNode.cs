@@ -91,6 +91,7 @@ namespace Elnevel.World.Lighting
             // object.
             tr = lightAnchor ? lightAnchor : GetComponent<Transform>();
             r = GetComponent<Renderer>();
+            nodeManager = FindObjectOfType<LightNodeManager>();
         }
 
         private void Start()

@@ -1689,7 +1689,7 @@ namespace Elnevel.World.Lighting
 			// Without required power the flare stays hidden even when told to render.
 			if ((bool)flare && RequirePower && (GetLightFlags() & LightSourceFlags.Powered) == 0)
 			{
-				flare.SetRendered(rendered: false);
+				flare.SetRendered(isRendered: false);
 			}
 		}
 
@@ -1767,11 +1767,11 @@ namespace Elnevel.World.Lighting
 					if (num > 0f)
 					{
 						flare.SetBrightnessModifier(num);
-						flare.SetRendered(rendered: true);
+						flare.SetRendered(isRendered: true);
 					}
 					else
 					{
-						flare.SetRendered(rendered: false);
+						flare.SetRendered(isRendered: false);
 					}
 				}
 				if ((bool)particle)

@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
+using Elnevel.RuntimeConsole;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Elnevel.Host
+{
+    /// <summary>
+    /// Keyboard, mouse and console typing as Unity would deliver them. A background thread reads
+    /// standard input lines into a queue; before each frame at most one pending line is taken.
+    ///   !press KEY            KEY (a KeyCode name) down for one frame
+    ///   !hold KEY FRAMES      KEY down for FRAMES frames
+    ///   !axis NAME VALUE FRAMES   an input axis held at VALUE for FRAMES frames
+    ///   !click NAME           presses the active Button on the object named NAME
+    ///   !wait FRAMES          runs FRAMES frames before the next line
+    ///   anything else         typed into the console window and submitted with Return (the console
+    ///                         key opens the window first when it is closed)
+    /// When standard input ends, a few frames run and QUIT is typed.
+    /// </summary>
+    internal sealed class HostInput
+    {
+        private const int FramesBeforeInput = 3;
+        private const int FramesAfterEnd = 5;
+        private const int FramesToForceQuit = 600;
+
+        private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+        private readonly Queue<Action> steps = new Queue<Action>();
+        private readonly Dictionary<KeyCode, int> heldKeys = new Dictionary<KeyCode, int>();
+        private readonly Dictionary<string, int> heldAxes = new Dictionary<string, int>();
+        private int waitFrames;
+        private int frame;
+        private bool endHandled;
+        private int framesSinceQuitTyped = -1;
+
+        public void Start()
+        {
+            var reader = new Thread(() =>
+            {
+                string line;
+                while ((line = System.Console.In.ReadLine()) != null) lines.Add(line);
+                lines.CompleteAdding();
+            }) { IsBackground = true, Name = "stdin" };
+            reader.Start();
+        }
+
+        /// <summary>Sets what the coming frame reads: releases what expired, then runs one step or line.</summary>
+        public void BeforeFrame()
+        {
+            frame++;
+            Release();
+
+            if (framesSinceQuitTyped >= 0 && ++framesSinceQuitTyped > FramesToForceQuit)
+            {
+                System.Console.Error.WriteLine("[host] the game did not quit after QUIT; quitting");
+                Application.Quit();
+                return;
+            }
+            if (steps.Count > 0) { steps.Dequeue()(); return; }
+            if (waitFrames > 0) { waitFrames--; return; }
+            if (frame <= FramesBeforeInput || ConsoleController.Instance == null) return;
+
+            if (lines.TryTake(out string line, lines.IsAddingCompleted ? 0 : 16))
+            {
+                Handle(line.Trim());
+            }
+            else if (lines.IsCompleted && !endHandled)
+            {
+                endHandled = true;
+                waitFrames = FramesAfterEnd;
+            }
+            else if (endHandled && framesSinceQuitTyped < 0)
+            {
+                Type("QUIT");
+                framesSinceQuitTyped = 0;
+            }
+        }
+
+        private void Handle(string line)
+        {
+            if (line.Length == 0) return;
+            if (!line.StartsWith("!")) { Type(line); return; }
+
+            string[] a = line.Substring(1).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            string verb = a.Length > 0 ? a[0].ToLowerInvariant() : "";
+            switch (verb)
+            {
+                case "press" when a.Length >= 2 && TryKey(a[1], out KeyCode pk):
+                    Hold(pk, 1);
+                    break;
+                case "hold" when a.Length >= 3 && TryKey(a[1], out KeyCode hk) && int.TryParse(a[2], out int hf):
+                    Hold(hk, Math.Max(1, hf));
+                    break;
+                case "axis" when a.Length >= 4 && TryFloat(a[2], out float v) && int.TryParse(a[3], out int af):
+                    UnityEngine.Input.SetAxis(a[1], v);
+                    heldAxes[a[1]] = Math.Max(1, af);
+                    break;
+                case "click" when a.Length >= 2:
+                    Click(line.Substring(line.IndexOf(' ') + 1).Trim());
+                    break;
+                case "wait" when a.Length >= 2 && int.TryParse(a[1], out int wf):
+                    waitFrames = Math.Max(0, wf - 1);
+                    break;
+                default:
+                    System.Console.Error.WriteLine($"[host] not understood: {line}");
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Types a line into the console window as a player would: the console key first when the
+        /// window is closed, then the text in the input field and Return, each key for one frame.
+        /// </summary>
+        private void Type(string text)
+        {
+            ConsoleController console = ConsoleController.Instance;
+            if (!console.IsOpen)
+            {
+                Hold(KeyCode.BackQuote, 1);
+                steps.Enqueue(() => Submit(text));
+            }
+            else Submit(text);
+            steps.Enqueue(() => { });   // Return comes up again
+        }
+
+        private void Submit(string text)
+        {
+            ConsoleController.Instance.window.inputField.text = text;
+            Hold(KeyCode.Return, 1);
+        }
+
+        private void Click(string name)
+        {
+            foreach (Button button in UnityEngine.Object.FindObjectsOfType<Button>())
+            {
+                if (button.gameObject.name != name) continue;
+                button.Press();
+                return;
+            }
+            System.Console.Error.WriteLine($"[host] no active button named '{name}'");
+        }
+
+        private void Hold(KeyCode key, int frames)
+        {
+            UnityEngine.Input.SetKey(key, true);
+            heldKeys[key] = frames;
+        }
+
+        private void Release()
+        {
+            foreach (KeyCode key in new List<KeyCode>(heldKeys.Keys))
+                if (--heldKeys[key] <= 0) { heldKeys.Remove(key); UnityEngine.Input.SetKey(key, false); }
+            foreach (string axis in new List<string>(heldAxes.Keys))
+                if (--heldAxes[axis] <= 0) { heldAxes.Remove(axis); UnityEngine.Input.SetAxis(axis, 0f); }
+        }
+
+        private static bool TryKey(string name, out KeyCode key)
+        {
+            if (Enum.TryParse(name, true, out key)) return true;
+            System.Console.Error.WriteLine($"[host] no KeyCode named '{name}'");
+            return false;
+        }
+
+        private static bool TryFloat(string s, out float v) => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
+    }
+}

@@ -1,0 +1,155 @@
+using System;
+using Elnevel.AI;
+using Elnevel.Cameras;
+using Elnevel.Entity;
+using Elnevel.Entity.AI;
+using Elnevel.Levels;
+using Elnevel.Players;
+using Elnevel.UI;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using static Elnevel.Host.Build;
+
+namespace Elnevel.Host
+{
+    /// <summary>
+    /// The scenes of the build, each a method making the objects the scene file holds. LevelManager
+    /// loads a level by the scene id "Level_" + name ("DevLevel_" for developer levels).
+    /// </summary>
+    internal static class Scenes
+    {
+        public const string Title = "Level_" + Assets.TitleLevel;
+        public const string Loading = "Level_" + Assets.LoadingLevel;
+        public const string Play = "Level_" + Assets.PlayLevel;
+
+        /// <summary>Where the level's start marker stands.</summary>
+        public static readonly Vector3 StartPoint = new Vector3(4f, 0f, 6f);
+
+        private static Assets assets;
+        private static GameStartBehaviour watchedStart;
+
+        public static void Register(Assets a)
+        {
+            assets = a;
+            SceneManager.RegisterScene(Title, BuildTitle);
+            SceneManager.RegisterScene(Loading, BuildLoading);
+            SceneManager.RegisterScene(Play, BuildPlay);
+        }
+
+        private static GameStartBehaviour Start(GameStartupMethods method)
+        {
+            // First in the scene, so its Awake makes the GameManager and console before anything else wakes.
+            var start = Add<GameStartBehaviour>(Go("GameStart"), ("gameSetup", assets.GameSetup), ("levelSetupConfig", assets.LevelSetup));
+            start.StartMethod = method;
+            return start;
+        }
+
+        private static void BuildTitle()
+        {
+            Start(GameStartupMethods.TitleMenu);
+
+            GameObject cameraGo = Go("Title Camera", null, new Vector3(0f, 2f, -6f));
+            cameraGo.tag = "MainCamera";
+            cameraGo.AddComponent<Camera>();
+            var dolly = cameraGo.AddComponent<Animation.TransformAnimator>();
+            var titleCamera = Add<TitleCamera>(cameraGo, ("dolly", dolly));
+
+            GameObject canvasGo = Go("Title Canvas");
+            canvasGo.AddComponent<RectTransform>();
+            canvasGo.AddComponent<Canvas>();
+            var menu = Assets.Window<TitleMenu>(canvasGo.transform, "Title Menu", ("menuCamera", titleCamera));
+            // the buttons' On Click lists, as the scene file holds them
+            Button(canvasGo.transform, "New Game", menu.OpenNewGameMenu);
+            Button(canvasGo.transform, "Start Game", menu.OnPressStartGame);
+            Button(canvasGo.transform, "Load Game", menu.OpenLoadGameMenu);
+            Button(canvasGo.transform, "Settings", menu.OpenSettingsMenu);
+            Button(canvasGo.transform, "Quit", menu.OpenQuitConfirm);
+        }
+
+        private static void Button(Transform parent, string name, UnityEngine.Events.UnityAction onClick)
+        {
+            GameObject go = Go(name, parent);
+            go.AddComponent<RectTransform>();
+            go.AddComponent<Image>();
+            go.AddComponent<Button>().onClick.AddListener(onClick);
+        }
+
+        /// <summary>The loading scene: a loader that starts the target level's load at once.</summary>
+        private static void BuildLoading()
+        {
+            var loader = Add<LevelLoader>(Go("Level Loader"));
+            loader.loadOnStart = true;
+            GameObject cameraGo = Go("Loading Camera");
+            cameraGo.tag = "MainCamera";
+            cameraGo.AddComponent<Camera>();
+        }
+
+        private static void BuildPlay()
+        {
+            watchedStart = Start(GameStartupMethods.NewGame);
+
+            GameObject floor = Go("Floor", null, new Vector3(0f, -0.5f, 0f));
+            floor.layer = LayerMask.NameToLayer("Default");
+            floor.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 60f);
+
+            GameObject markerGo = Go("Player Start", null, StartPoint);
+            markerGo.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+            Add<EntityMarker>(markerGo, ("markerFlags", MarkerFlags.Start), ("controlMode", PlayerControlModes.FirstPerson));
+
+            Guard(new Vector3(14f, 0f, 6f));
+        }
+
+        /// <summary>One guard: the AI parts ai.md names, with config assets of plain values.</summary>
+        private static void Guard(Vector3 position)
+        {
+            GameObject go = Go("Guard", null, position);
+            go.AddComponent<Rigidbody>().isKinematic = true;
+            go.AddComponent<CapsuleCollider>();
+            go.AddComponent<NavMeshAgent>();
+
+            GameObject modelGo = Go("Model", go.transform);
+            var hitbox = modelGo.AddComponent<CapsuleCollider>();
+            var model = Add<AIModel>(modelGo, ("collider", hitbox), ("hitbox", hitbox), ("boneRig", Assets.BoneRig(modelGo.transform)),
+                ("config", Asset<ActorModelConfig>("Guard Model")));
+
+            var ai = Add<AIEntity>(go, ("config", assets.GuardConfig), ("model", model), ("faction", assets.GuardFaction),
+                ("startMode", AIModes.Awake));
+            Add<AIThink>(go, ("config", Asset<AIThinkConfig>("Guard Think", ("taskSetup", Asset<AI.Tasks.AITaskTreeSetup>("Guard Tasks")))));
+            Add<AISense>(go, ("config", Asset<AISenseConfig>("Guard Sense",
+                ("sightReader", Asset<AISightConfig>("Guard Sight")),
+                ("sightCones", Asset<AISightConeSet>("Guard Sight Cones")),
+                ("sightProficiency", Asset<AISenseModifierSetConfig>("Guard Sight Proficiency")),
+                ("hearingProficiency", Asset<AISenseModifierSetConfig>("Guard Hearing Proficiency")),
+                ("smellProficiency", Asset<AISenseModifierSetConfig>("Guard Smell Proficiency")),
+                ("alertModifiers", Asset<AISenseModifierSetConfig>("Guard Alert Modifiers")),
+                ("hearingRange", Asset<AIHearingConfig>("Guard Hearing")))));
+            Add<AITargeting>(go, ("config", Asset<AITargetingConfig>("Guard Targeting")));
+            Add<AIMobility>(go, ("of", Asset<AIMobilityConfig>("Guard Mobility")));
+            Add<AIHealth>(go, ("od", Asset<AIHealthConfig>("Guard Health")));
+        }
+
+        private static string Point(Vector3 p) => FormattableString.Invariant($"({p.x:0.##}, {p.y:0.##}, {p.z:0.##})");
+
+        /// <summary>
+        /// Reports the level start once the start behaviour has placed the player, as a player log
+        /// would show it.
+        /// </summary>
+        public static void AfterFrame()
+        {
+            if (watchedStart == null) return;
+            if (!watchedStart) { watchedStart = null; return; }
+            // every start path ends by switching physics simulation back on, after placing the player
+            if (!watchedStart.HasLoadedState || watchedStart.IsLoadingState || !UnityEngine.Physics.autoSimulation) return;
+            PlayerEntity player = GameManager.Player;
+            string where = player ? Point(player.transform.position) : "none";
+            string marker = "none";
+            foreach (EntityMarker m in EntityMarker.ActiveMarkers)
+                if (m.HasMarkerFlags(MarkerFlags.Start)) { marker = Point(m.transform.position); break; }
+            System.Console.Out.WriteLine($"[host] level '{SceneManager.GetActiveScene().name}' started ({watchedStart.StartMethod}): " +
+                $"player at {where}, start marker at {marker}, game state {GameStateManager.CurrentState}");
+            watchedStart = null;
+        }
+    }
+}

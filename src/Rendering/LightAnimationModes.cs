@@ -1,0 +1,9 @@
+namespace Elnevel.Rendering
+{
+    /// <summary>
+    /// How a light animates.
+    /// </summary>
+    public enum LightAnimationModes
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Elnevel.Sound
+{
+    public enum MusicPreset
+    {
+        None
+    }
+}

@@ -1,0 +1,14 @@
+namespace Elnevel.Sound
+{
+    /// <summary>
+    /// The volume channels of the audio settings.
+    /// </summary>
+    public enum SoundChannels
+    {
+        Master,
+        SFX,
+        Vocal,
+        Ambience,
+        Music
+    }
+}

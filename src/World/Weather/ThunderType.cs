@@ -1,0 +1,12 @@
+namespace Elnevel.World.Weather
+{
+    /// <summary>
+    /// How close thunder is.
+    /// </summary>
+    public enum ThunderType
+    {
+        None,
+        Near,
+        Far
+    }
+}

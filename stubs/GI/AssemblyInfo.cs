@@ -1,0 +1,1 @@
+// Stand-in for the lightmap compositor (GIManager): see README.md.

@@ -1,0 +1,95 @@
+// Stand-in for UnityEngine.EventSystems.EventSystem, UIBehaviour, BaseRaycaster and the event data types (Unity UI package).
+using System.Collections.Generic;
+using UnityEngine.UI;
+
+namespace UnityEngine.EventSystems
+{
+    public abstract partial class UIBehaviour : MonoBehaviour
+    {
+    }
+
+    public abstract partial class BaseRaycaster : UIBehaviour
+    {
+    }
+
+    /// <summary>
+    /// Holds the selected object. The current one is the one set, else the first live EventSystem found.
+    /// </summary>
+    public partial class EventSystem : UIBehaviour
+    {
+        static EventSystem s_Current;
+        GameObject m_Selected;
+
+        public static EventSystem current
+        {
+            get
+            {
+                if (s_Current == null) s_Current = FindObjectOfType<EventSystem>();
+                return s_Current;
+            }
+            set => s_Current = value;
+        }
+
+        public GameObject currentSelectedGameObject => m_Selected;
+        public bool alreadySelecting { get; private set; }
+
+        public void SetSelectedGameObject(GameObject selected)
+        {
+            if (alreadySelecting)
+            {
+                Debug.LogError("Attempting to select " + selected + " while already selecting an object.");
+                return;
+            }
+            alreadySelecting = true;
+            m_Selected = selected;
+            alreadySelecting = false;
+        }
+
+        /// <summary>
+        /// Whether a UI graphic lies under the mouse (Input.mousePosition) for any active
+        /// GraphicRaycaster.
+        /// </summary>
+        public bool IsPointerOverGameObject()
+        {
+            var data = new PointerEventData(this) { position = Input.mousePosition };
+            var results = new List<RaycastResult>();
+            foreach (GraphicRaycaster raycaster in FindObjectsOfType<GraphicRaycaster>())
+            {
+                if (!raycaster.isActiveAndEnabled) continue;
+                raycaster.Raycast(data, results);
+                if (results.Count > 0) return true;
+            }
+            return false;
+        }
+    }
+
+    public partial class BaseEventData
+    {
+        public BaseEventData(EventSystem eventSystem) { }
+    }
+
+    public partial class PointerEventData : BaseEventData
+    {
+        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+
+        public Vector2 position { get; set; }
+    }
+
+    /// <summary>A graphic hit by a raycaster.</summary>
+    public partial struct RaycastResult
+    {
+        public GameObject gameObject;
+        public float distance;
+        public Vector3 worldPosition;
+        public Vector3 worldNormal;
+    }
+
+    public partial interface IEventSystemHandler { }
+    public partial interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
+    public partial interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
+
+    /// <summary>Named by src/ only in a `using static`; holds nothing yet.</summary>
+    public partial class EventTrigger : MonoBehaviour
+    {
+    }
+}
