@@ -36,6 +36,12 @@ namespace Elnevel.Host
         private bool endHandled;
         private int framesSinceQuitTyped = -1;
 
+        /// <summary>Queues a line as if it were typed on standard input.</summary>
+        public void Enqueue(string line) => lines.Add(line);
+
+        /// <summary>Whether a queued line, key or wait is still to be played.</summary>
+        public bool Busy => lines.Count > 0 || steps.Count > 0 || waitFrames > 0 || heldKeys.Count > 0 || heldAxes.Count > 0;
+
         public void Start()
         {
             var reader = new Thread(() =>
