@@ -41,6 +41,8 @@ namespace Elnevel.Host
         public const string TitleLevel = "Title";
         public const string LoadingLevel = "Loading";
         public const string PlayLevel = "Tutorial";
+        /// <summary>The seasonal event the calendar runs every day of the year.</summary>
+        public const string YearRoundEvent = "founding_year";
 
         public GameSetup GameSetup;
         public LevelDatabase LevelDatabase;
@@ -90,7 +92,9 @@ namespace Elnevel.Host
             gm.languageManager = Add<LanguageManager>(root);
             gm.difficultySettings = Add<DifficultySettings>(root,
                 ("startDifficulty", DifficultyLevels.Normal), ("scheme", Difficulty()));
-            gm.dateTimeManager = Add<DateTimeManager>(root, ("calendar", Asset<Seasonal.SeasonalEventCalendar>("Seasonal Calendar")));
+            gm.dateTimeManager = Add<DateTimeManager>(root, ("calendar", Asset<Seasonal.SeasonalEventCalendar>("Seasonal Calendar",
+                ("seasonalEvents", new[] { Asset<Seasonal.SeasonalEvent>("Founding Year", ("eventId", YearRoundEvent),
+                    ("startDate", new Seasonal.SeasonalDate(1, 1)), ("endDate", new Seasonal.SeasonalDate(31, 12))) }))));
             gm.cheatsManager = Add<CheatsManager>(root);
             gm.levelManager = Add<LevelManager>(root, ("levelDatabase", LevelDatabase),
                 ("cinematicDatabase", Asset<LevelCinematicDatabase>("Level Cinematic Database")));
@@ -130,7 +134,7 @@ namespace Elnevel.Host
         private static DifficultyScheme Difficulty()
         {
             var presets = new DifficultyPreset[5];
-            string[] ids = { "DIFFICULTY_EASY", "DIFFICULTY_NORMAL", "DIFFICULTY_HARD", "DIFFICULTY_EXPERT", "DIFFICULTY_CUSTOM" };
+            string[] ids = { "Easy", "Normal", "Hard", "Expert", "Custom" };
             float[] damage = { 0.5f, 1f, 1.5f, 2f, 1f };
             for (int i = 0; i < presets.Length; i++)
                 presets[i] = Asset<DifficultyPreset>(ids[i], ("nameId", ids[i]), ("isCustomized", i == 4),
@@ -273,7 +277,7 @@ namespace Elnevel.Host
         {
             var menus = Window<MenuManager>(canvas, "Menus");
             Transform m = menus.transform;
-            menus.newGameMenu = Window<NewGameMenu>(m, "New Game");
+            menus.newGameMenu = NewGame(m);
             menus.loadGameMenu = SaveSlots(Window<LoadGameMenu>(m, "Load Game"));
             Set(menus.loadGameMenu, "quickSaveSlotPanel", Widget<SaveSlotPanel>(menus.loadGameMenu.transform, "Quicksave Slot"));
             menus.saveGameMenu = SaveSlots(Window<SaveGameMenu>(m, "Save Game"));
@@ -285,6 +289,42 @@ namespace Elnevel.Host
             Set(menus, "backgroundVignette", Widget<FadeImage>(m, "Vignette"));
             Set(menus, "soundSource", Source(m, "Menu Sound"));
             return menus;
+        }
+
+        /// <summary>The New Game window: a button a difficulty, and the texts its choice tags.</summary>
+        private NewGameMenu NewGame(Transform menus)
+        {
+            var menu = Window<NewGameMenu>(menus, "New Game");
+            Transform t = menu.transform;
+            var buttons = menu.difficulty.buttons;
+            buttons.easyButton = DifficultyButton(menu, t, "Easy", 0);
+            buttons.normalButton = DifficultyButton(menu, t, "Normal", 1);
+            buttons.hardButton = DifficultyButton(menu, t, "Hard", 2);
+            buttons.expertButton = DifficultyButton(menu, t, "Expert", 3);
+            menu.difficulty.promptText = TextLine(t, "Prompt");
+            menu.difficulty.descriptText = LocalizedLine(t, "Description", "DIFFICULTY_DESCRIPTION");
+            menu.difficulty.featuresText = LocalizedLine(t, "Features", "DIFFICULTY_FEATURES");
+            return menu;
+        }
+
+        private static MenuButton DifficultyButton(NewGameMenu menu, Transform parent, string name, int index)
+        {
+            GameObject go = Go(name, parent);
+            go.AddComponent<RectTransform>();
+            go.AddComponent<Image>();
+            go.AddComponent<Button>();
+            var button = Widgets(Add<MenuButton>(go, ("label", TextLine(go.transform, "Label"))));
+            button.Button.onClick.AddListener(() => menu.SelectDifficulty(index));
+            return button;
+        }
+
+        /// <summary>A text line whose content a LocalizedText looks up by id (plus the tags appended to it).</summary>
+        private static TextBehaviour LocalizedLine(Transform parent, string name, string contentId)
+        {
+            TextBehaviour text = TextLine(parent, name);
+            var localizer = Add<LocalizedText>(text.gameObject, ("contentId", contentId), ("contentType", LanguageDataTypes.Menus));
+            Set(text, "localizer", localizer);
+            return text;
         }
 
         /// <summary>The save slot panels and the modal prompt the load and save menus hold.</summary>
@@ -303,7 +343,8 @@ namespace Elnevel.Host
             var hud = Widget<InGameHUD>(canvas, "HUD");
             Transform h = hud.transform;
             hud.crosshair = Widget<Crosshair>(h, "Crosshair");
-            hud.visibility = Widget<VisibilityMeter>(h, "Visibility");
+            hud.visibility = Widget<VisibilityMeter>(h, "Visibility", ("sprites", new[] { Icon(0), Icon(1), Icon(2) }),
+                ("counterText", TextLine(h, "Visibility Text")));
             hud.health = Widget<StatusBar>(h, "Health");
             hud.bleeding = Widget<ScreenElement>(h, "Bleeding");
             hud.underwater = Widget<ScreenElement>(h, "Underwater");
@@ -311,6 +352,13 @@ namespace Elnevel.Host
             Set(hud, "inputStrengthMeter", Widget<StatusBar>(h, "Input Strength"));
             Set(hud, "flashController", Widget<FlashController>(h, "HUD Flash"));
             return hud;
+        }
+
+        private static Sprite Icon(int index)
+        {
+            Sprite sprite = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero);
+            sprite.name = "Visibility " + index;
+            return sprite;
         }
 
         /// <summary>A UI element on a RectTransform of its own, its Unity widgets in place.</summary>
@@ -361,14 +409,18 @@ namespace Elnevel.Host
 
         private EntityLibrary EntityLibrary()
         {
+            InventoryItemConfig ammo = Item("item_ammo_pistol", "ITEM_AMMO_PISTOL", ItemGroups.Ammo, 12);
+            InventoryItemConfig coin = Item("item_coin", "ITEM_COIN", ItemGroups.Currency, 50);
             var items = new EntityConfig[]
             {
-                Item("item_coin", "ITEM_COIN"),
-                Item("item_key_brass", "ITEM_KEY_BRASS"),
-                Item("item_bandage", "ITEM_BANDAGE"),
+                coin,
+                Pickup("pickup_coin", "PICKUP_COIN", coin, 1),
+                Item("item_key_brass", "ITEM_KEY_BRASS", ItemGroups.Keys),
+                Item("item_bandage", "ITEM_BANDAGE", ItemGroups.Consumables, 5),
                 Weapon("weapon_cane", "WEAPON_CANE"),
                 Weapon("weapon_pistol", "WEAPON_PISTOL"),
-                Asset<PickupConfig>("pickup_ammo_pistol", ("entityId", "pickup_ammo_pistol"), ("entityType", EntityTypes.Pickups), ("localizationId", "PICKUP_AMMO_PISTOL")),
+                ammo,
+                Pickup("pickup_ammo_pistol", "PICKUP_AMMO_PISTOL", ammo, 6),
                 GameSetup.player.Config,
             };
             GuardConfig = Asset<AIEntityConfig>("ai_guard", ("entityId", "ai_guard"), ("entityType", EntityTypes.AI), ("localizationId", "AI_GUARD"));
@@ -384,13 +436,31 @@ namespace Elnevel.Host
             return all;
         }
 
-        private InventoryItemConfig Item(string id, string loc)
+        private InventoryItemConfig Item(string id, string loc, ItemGroups group = ItemGroups.Equipment, int stack = 1)
         {
-            var config = Asset<InventoryItemConfig>(id, ("entityId", id), ("entityType", EntityTypes.Items), ("localizationId", loc));
+            var config = Asset<InventoryItemConfig>(id, ("entityId", id), ("entityType", EntityTypes.Items), ("localizationId", loc),
+                ("itemGroup", group), ("stackCountMax", stack));
             GameObject prefab = Prefab(id);
             prefab.AddComponent<BoxCollider>();
             Add<InventoryItem>(prefab, ("config", config));
             Set(config, "prefab", Add<EntityBehaviour>(prefab, ("config", config)));
+            return config;
+        }
+
+        /// <summary>A pickup in the world that gives its item, quantity on it.</summary>
+        private PickupConfig Pickup(string id, string loc, InventoryItemConfig item, int quantity)
+        {
+            var config = Asset<PickupConfig>(id, ("entityId", id), ("entityType", EntityTypes.Pickups), ("localizationId", loc), ("item", item));
+            Set(item, "pickup", config);
+            GameObject prefab = Prefab(id);
+            // the model the player looks at: a small box on the Interactive layer, selectable
+            GameObject modelGo = Go("Model", prefab.transform);
+            modelGo.layer = LayerMask.NameToLayer("Interactive");
+            var box = modelGo.AddComponent<BoxCollider>();
+            box.size = new Vector3(0.3f, 0.3f, 0.3f);
+            var interaction = Add<InteractiveBehaviour>(modelGo);
+            var model = Add<ItemModel>(modelGo, ("collider", box), ("interaction", interaction));
+            Set(config, "prefab", Add<ItemPickup>(prefab, ("config", config), ("model", model), ("startQuantity", quantity)));
             return config;
         }
 
@@ -436,23 +506,39 @@ namespace Elnevel.Host
             modelGo.AddComponent<Animator>();
             var hitbox = modelGo.AddComponent<CapsuleCollider>();
             var hands = Child<HandsManager>(modelGo.transform, "Hands");
-            var rooms = Child<RoomListener>(modelGo.transform, "Room Listener", ("collider", hitbox));
-            var probe = Add<DynamicProbeLighting>(modelGo, ("config", Asset<DynamicProbeLightingConfig>("Player Probe Lighting")));
+            var rooms = Add<RoomListener>(modelGo, ("collider", hitbox));
+            var probe = Add<DynamicProbeLighting>(modelGo, ("config", Asset<DynamicProbeLightingConfig>("Player Probe Lighting",
+                ("ignoreCulling", true), ("brightnessMax", 1f))));
             var model = Add<PlayerModel>(modelGo, ("hands", hands), ("roomListener", rooms), ("collider", hitbox), ("hitbox", hitbox),
                 ("probeLighting", probe), ("boneRig", BoneRig(modelGo.transform)),
                 ("animator", modelGo.GetComponent<Animator>()),
                 ("_visibility", Asset<VisibilityConfig>("Player Visibility")),
                 ("config", Asset<ActorModelConfig>("Player Model")));
 
-            var mobility = Add<PlayerMobility>(root, ("of", Asset<PlayerMobilityConfig>("Player Mobility")));
+            Set(model, "physics", PhysicsListeners(modelGo.transform));
+
+            // The layers the configs test against: the ground is World/Default, the level's walls
+            // that block a reach are World, pickups and doors sit on Interactive.
+            LayerMask world = LayerMask.GetMask("Default", "World");
+            var mobilityConfig = Asset<PlayerMobilityConfig>("Player Mobility");
+            object physics = Get(mobilityConfig, "physics");
+            Set(physics, "groundCastLayers", world);
+            // A jump launches at the capped fall speed (terminalVelocity 9.82); at 35 the feet rise
+            // about the config's jump height (1.55 world units).
+            Set(physics, "gravityStrength", 35f);
+            Set(Get(mobilityConfig, "jump"), "checkLayer", world);
+            Set(Get(mobilityConfig, "crouch"), "checkLayer", world);
+            var mobility = Add<PlayerMobility>(root, ("of", mobilityConfig));
             var player = Add<PlayerEntity>(root, ("config", config), ("model", model), ("movement", mobility));
             var camera = Add<PlayerCameraController>(cameraRig, ("config", Asset<PlayerCameraConfig>("Player Camera")),
-                ("player", player), ("cameras", cams));
+                ("player", player), ("cameras", cams), ("startClampAxisFlags", CameraAxisFlags.Pitch),
+                ("startRotationAxisMin", new Vector3(-85f, 0f, 0f)), ("startRotationAxisMax", new Vector3(85f, 0f, 0f)));
             Set(player, "cameraController", camera);
             Add<PlayerHealth>(root, ("od", Asset<PlayerHealthConfig>("Player Health")));
             Add<PlayerSounds>(root, ("config", Asset<EntitySoundConfig>("Player Sounds")),
-                ("library", Asset<EntitySoundLibrary>("Player Sound Library")));
-            Add<PlayerInteract>(root, ("config", Asset<PlayerInteractConfig>("Player Interact")), ("carrySlot", Go("Carry Slot", cameraRig.transform).transform));
+                ("library", Asset<EntitySoundLibrary>("Player Sound Library")), ("channels", SoundChannels(tr)));
+            Add<PlayerInteract>(root, ("config", Asset<PlayerInteractConfig>("Player Interact", ("interactLayer", (LayerMask)LayerMask.GetMask("Interactive")),
+                ("blockLayer", LayerHelper.World), ("blockLayerExclTrigger", LayerHelper.World))), ("carrySlot", Go("Carry Slot", cameraRig.transform).transform));
             Add<PlayerEquipment>(root, ("config", Equipment()), ("defaultLoadout", Asset<ItemLoadoutConfig>("Default Loadout")),
                 ("rightHandPivot", Go("Right Hand", cameraRig.transform).transform), ("leftHandPivot", Go("Left Hand", cameraRig.transform).transform));
             var presets = new PlayerControlState.Presets
@@ -470,8 +556,61 @@ namespace Elnevel.Host
                 dead = Preset("Dead"),
                 loading = Preset("Loading"),
             };
+            Add<PlayerBeastForm>(root, ("config", Asset<EntityBeastFormConfig>("Player Beast Form")));
             Add<PlayerControlState>(root, ("presetConfigs", presets));
+
+            // The player's objects sit on the Player layer, so its own colliders never count as
+            // ground, ceiling or blocker.
+            int playerLayer = LayerMask.NameToLayer("Player");
+            foreach (Transform t in root.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = playerLayer;
             return player;
+        }
+
+        /// <summary>The model's trigger spheres, head to feet, that tell mobility what each part touches.</summary>
+        private static EntityModelPhysicsLink[] PhysicsListeners(Transform model)
+        {
+            var parts = new (EntityModelPhysicsFlags flag, float y)[]
+            {
+                (EntityModelPhysicsFlags.Head, 1.6f), (EntityModelPhysicsFlags.Torso, 1.2f), (EntityModelPhysicsFlags.Body, 0.9f),
+                (EntityModelPhysicsFlags.Legs, 0.5f), (EntityModelPhysicsFlags.Feet, 0.1f),
+            };
+            var links = new EntityModelPhysicsLink[parts.Length];
+            for (int i = 0; i < parts.Length; i++)
+            {
+                GameObject go = Go(parts[i].flag.ToString(), model, new Vector3(0f, parts[i].y, 0f));
+                var sphere = go.AddComponent<SphereCollider>();
+                sphere.radius = 0.25f;
+                sphere.isTrigger = true;
+                links[i] = new EntityModelPhysicsLink();
+                Set(links[i], "physicsFlag", parts[i].flag);
+                Set(links[i], "physicsListener", Add<PhysicsListener>(go, ("collider", sphere)));
+            }
+            return links;
+        }
+
+        /// <summary>The sources each sound channel plays on, three a channel.</summary>
+        private static EntitySoundChannel[] SoundChannels(Transform root)
+        {
+            var channels = new System.Collections.Generic.List<EntitySoundChannel>();
+            foreach (EntitySoundChannels ch in Enum.GetValues(typeof(EntitySoundChannels)))
+                for (int i = 0; i < 3; i++)
+                {
+                    var channel = new EntitySoundChannel();
+                    Set(channel, "channel", ch);
+                    Set(channel, "channelIndex", i);
+                    Set(channel, "soundSource", Source(root, $"{ch} {i}"));
+                    channels.Add(channel);
+                }
+            return channels.ToArray();
+        }
+
+        /// <summary>An item icon prefab: a canvas with a counter text.</summary>
+        private TextIcon Icon(string name)
+        {
+            GameObject go = Prefab(name);
+            go.AddComponent<RectTransform>();
+            go.AddComponent<Canvas>();
+            return Widgets(Add<TextIcon>(go, ("counterText", TextLine(go.transform, "Counter"))));
         }
 
         /// <summary>The skeleton a model's bones are looked up on (a root bone only).</summary>
@@ -499,9 +638,13 @@ namespace Elnevel.Host
 
         private PlayerEquipmentConfig Equipment()
         {
+            // the case takes no grid cell: it is held, not stored in itself
+            InventoryItemConfig luggageItem = Set(Item("item_luggage", "ITEM_LUGGAGE"), "gridShape", Vector2Int.zero);
             var config = Asset<PlayerEquipmentConfig>("Player Equipment",
-                ("luggageItem", Item("item_luggage", "ITEM_LUGGAGE")), ("monocleItem", Item("item_monocle", "ITEM_MONOCLE")),
+                ("luggageItem", luggageItem), ("monocleItem", Item("item_monocle", "ITEM_MONOCLE")),
                 ("invalidPlacementLogText", Text("Invalid Placement", "INVENTORY_INVALID_PLACEMENT")));
+            // the case is given as its item and found again by it
+            config.inventory.item = luggageItem;
             config.inventory.prefab = Luggage();
             Set(Get(config, "journal"), "journalItem", Item("item_journal", "ITEM_JOURNAL"));
             GameObject monocle = Prefab("Monocle");
@@ -516,6 +659,9 @@ namespace Elnevel.Host
                 ("inventoryFullLogText", Text("Inventory Full", "INVENTORY_FULL")), ("itemLogText", Text("Item", "INVENTORY_ITEM")),
                 ("itemRequirementLogText", Text("Item Requirement", "INVENTORY_REQUIREMENT")),
                 ("itemDroppedText", Text("Item Dropped", "INVENTORY_DROPPED")), ("itemCannotUseText", Text("Item Cannot Use", "INVENTORY_CANNOT_USE")));
+            inventoryConfig.counterIcon = Icon("Counter Icon");
+            inventoryConfig.equipIcon = Icon("Equip Icon");
+            inventoryConfig.shortcutIcon = Icon("Shortcut Icon");
             var canvasGo = Go("Inventory Canvas", root.transform);
             canvasGo.AddComponent<RectTransform>();
             var canvas = canvasGo.AddComponent<Canvas>();
@@ -527,12 +673,16 @@ namespace Elnevel.Host
             var cell = Widgets(Add<InventoryCell>(cellGo, ("config", Asset<InventoryCellConfig>("Inventory Cell")),
                 ("fader", Widget<FadeImage>(cellGo.transform, "Fader"))));
             var grid = Window<InventoryGrid>(canvasGo.transform, "Grid", ("gridId", "main"), ("inventory", inventory), ("cellPrefab", cell),
-                ("controller", controller), ("size", new Vector2Int(8, 6)));
+                ("controller", controller), ("size", new Vector2Int(8, 6)), ("gridType", InventoryGridTypeFlags.Storage),
+                ("itemSortFlags", (ItemGroupSortFlags)((1 << 11) - 1)));
             Set(inventory, "controller", controller);
             Set(inventory, "grids", new[] { grid });
             var model = Go("Model", root.transform);
-            return Add<LuggageCase>(root, ("inventory", inventory), ("controller", controller), ("model", model),
+            var luggage = Add<LuggageCase>(root, ("inventory", inventory), ("controller", controller), ("model", model),
                 ("animator", model.AddComponent<Animator>()), ("soundSource", Source(root.transform, "Sound")));
+            var shelfGo = Go("Shelf", model.transform);
+            Set(luggage, "shelf", Add<LuggageCaseShelf>(shelfGo, ("luggageCase", luggage), ("soundSource", Source(shelfGo.transform, "Shelf Sound"))));
+            return luggage;
         }
     }
 }

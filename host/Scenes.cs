@@ -53,7 +53,15 @@ namespace Elnevel.Host
             GameObject cameraGo = Go("Title Camera", null, new Vector3(0f, 2f, -6f));
             cameraGo.tag = "MainCamera";
             cameraGo.AddComponent<Camera>();
-            var dolly = cameraGo.AddComponent<Animation.TransformAnimator>();
+            // the dolly the camera runs when a new game starts: a slow push in toward the menu
+            var dolly = Add<Animation.TransformAnimator>(cameraGo, ("target", cameraGo.transform));
+            var push = new Animation.TransformAnimationBuilder.AnimationSegment
+            {
+                name = "Push In", positionSpace = Space.World, startPosition = cameraGo.transform.position,
+                targetPosition = new Vector3(0f, 2f, -3f), speed = 0.5f,
+            };
+            Defaults(push);
+            Set(Get(dolly, "animationBuilder"), "segments", new[] { push });
             var titleCamera = Add<TitleCamera>(cameraGo, ("dolly", dolly));
 
             GameObject canvasGo = Go("Title Canvas");
@@ -119,7 +127,8 @@ namespace Elnevel.Host
             Add<AIThink>(go, ("config", Asset<AIThinkConfig>("Guard Think", ("taskSetup", Asset<AI.Tasks.AITaskTreeSetup>("Guard Tasks")))));
             Add<AISense>(go, ("config", Asset<AISenseConfig>("Guard Sense",
                 ("sightReader", Asset<AISightConfig>("Guard Sight")),
-                ("sightCones", Asset<AISightConeSet>("Guard Sight Cones")),
+                ("sightCones", Asset<AISightConeSet>("Guard Sight Cones", ("cones", new[] { Asset<AISightConeConfig>("Guard Cone",
+                    ("angleXZ", 120f), ("rangeXZ", 20f), ("rangeY", 10f), ("acuity", 1f), ("coneType", AISightConeTypes.Direct)) }))),
                 ("sightProficiency", Asset<AISenseModifierSetConfig>("Guard Sight Proficiency")),
                 ("hearingProficiency", Asset<AISenseModifierSetConfig>("Guard Hearing Proficiency")),
                 ("smellProficiency", Asset<AISenseModifierSetConfig>("Guard Smell Proficiency")),

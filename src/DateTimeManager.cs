@@ -24,12 +24,10 @@ namespace Elnevel
         private DateTime activeEventsDate = DateTime.MinValue;
         private bool seasonalContent = true;
 
-        public bool SeasonalContent => seasonalContent;
-
         /// <summary>
         /// Today's date; the active events are worked out again when it changes.
         /// </summary>
-        public DateTime CurrentDate => DateTime.Now.Date;
+        private DateTime CurrentDate => DateTime.Now.Date;
 
         public void RegisterSeasonalObject(SeasonalObject seasonalObject)
         {

@@ -284,7 +284,7 @@ namespace Elnevel.Languages
 
             if (textBehaviour)
             {
-                textBehaviour.SetString(finalContent);
+                textBehaviour.SetString(finalContent, false, true);
             }
         }
         

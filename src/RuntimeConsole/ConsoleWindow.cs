@@ -23,8 +23,6 @@ namespace Elnevel.RuntimeConsole
 
         private readonly List<string> outputLines = new List<string>();
 
-        public IReadOnlyList<string> OutputLines => outputLines;
-
         /// <summary>
         /// Appends a line to the output; an empty result still takes a line so the transcript
         /// keeps its shape.

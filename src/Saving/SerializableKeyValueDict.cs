@@ -25,8 +25,6 @@ namespace Elnevel.Saving
             public string[] values;
         }
 
-        public int Count => values.Count;
-
         public bool TryGetValue(string key, out string value)
         {
             if (key != null && values.TryGetValue(key, out value))

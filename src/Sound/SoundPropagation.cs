@@ -394,6 +394,8 @@ namespace Elnevel.Sound
             {
                 return false;
             }
+            // A player made from the prefab after scene setup is not the one OnSceneSetup cached.
+            player = GameManager.Player;
             
             SoundAsset asset;
             Vector3 source_pos = source.Position;

@@ -29,6 +29,10 @@ namespace Elnevel.Tests
             if (input != null) return;
             Root = Path.Combine(Path.GetTempPath(), "elnevel-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("ELNEVEL_ROOT", Root);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+            {
+                try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            };
             Elnevel.Console.OnConsoleLog += line => Log.Add(line);
             Assets = Assets.Create();
             Scenes.Register(Assets);

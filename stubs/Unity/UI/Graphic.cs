@@ -7,7 +7,9 @@ namespace UnityEngine.UI
     /// <summary>
     /// A UI element's colour, material and raycast switch. A cross-fade tints the element's
     /// CanvasRenderer, as in Unity: at once when the duration is 0, else over the frames that follow.
+    /// Adding one adds the CanvasRenderer it draws through (callers look it up on any text or image).
     /// </summary>
+    [RequireComponent(typeof(CanvasRenderer))]
     public abstract partial class Graphic : UIBehaviour
     {
         Color m_Color = Color.white;

@@ -1,0 +1,89 @@
+using System.IO;
+using System.Threading;
+using Elnevel.Saving;
+using UnityEngine;
+using Xunit;
+
+namespace Elnevel.Tests
+{
+    public class CoreSaveTests
+    {
+        private static SaveLoadManager Saves => GameManager.SaveLoadManager;
+
+        [Fact]
+        public void SaveToSlotThenLoadRestoresState()
+        {
+            Core.Play();
+            Core.Run("SET global lever_pulled 5");
+            Core.Run("DIFFICULTY hard");
+            Assert.Equal("Saving the game in slot 1.", Core.Run("SAVEGAME 1"));
+            Game.Frames(3);
+
+            string slot = Path.Combine(Core.Saves, "Slot_1");
+            foreach (string file in new[] { "SaveInfo.txt", "SaveData.sav", "PlayerData.sav", "ResearchData.sav", "WorldData.sav",
+                "LevelData_Tutorial.sav", "Screenshot.jpg" })
+                Assert.True(File.Exists(Path.Combine(slot, file)), file);
+            Assert.Contains("\"Tutorial\"", File.ReadAllText(Path.Combine(slot, "SaveInfo.txt")));
+
+            // the game goes on, then the save is loaded again
+            Core.Run("SET global lever_pulled 9");
+            Core.Run("DIFFICULTY easy");
+            Core.Run("LIFE 40");
+            Assert.Equal("Loading the saved game in slot 1.", Core.Run("LOADGAME 1"));
+            Game.Frames(60);
+            Core.CloseConsole();
+
+            Assert.Equal(GameStartupMethods.LoadSave, GameStartBehaviour.LastStartMethod);
+            Assert.Equal(GameStates.Playing, GameStateManager.CurrentState);
+            Assert.Equal("Global key 'lever_pulled' has value '5'.", Core.Run("GET global lever_pulled"));
+            Assert.Equal(DifficultyLevels.Hard, GameManager.DifficultySettings.DifficultyLevel);
+            Assert.Equal(100, GameManager.Player.Health.LifeAmount);
+            Core.Run("DIFFICULTY normal");
+        }
+
+        [Fact]
+        public void LoadingAnEmptySlotIsRefused()
+        {
+            Core.Play();
+            Assert.Equal("Failed to load save game in slot 7.", Core.Run("LOADGAME 7"));
+            Game.Frames(10);
+            Assert.Equal(GameStartupMethods.Developer, GameStartBehaviour.LastStartMethod);
+            Assert.False(Directory.Exists(Path.Combine(Core.Saves, "Slot_7")));
+        }
+
+        [Fact]
+        public void QuicksaveAndQuickloadKeys()
+        {
+            Core.Play();
+            Core.Run("SET global bell_rung 1");
+            Core.CloseConsole();
+            Core.Press(KeyCode.F6);
+            string quick = Path.Combine(Core.Saves, "QuickSave");
+            Assert.True(File.Exists(Path.Combine(quick, "SaveInfo.txt")));
+            Assert.Equal(SaveInfoType.Quicksave, Saves.QuickSaveInfo.saveType);
+
+            Core.Run("SET global bell_rung 2");
+            Core.CloseConsole();
+            Game.Frames(40);   // the quicksave cooldown
+            Core.Press(KeyCode.F9, 60);
+            Core.CloseConsole();
+
+            Assert.Equal(GameStartupMethods.LoadSave, GameStartBehaviour.LastStartMethod);
+            Assert.Equal("Global key 'bell_rung' has value '1'.", Core.Run("GET global bell_rung"));
+        }
+
+        [Fact]
+        public void MostRecentSaveIsFoundInLastSlot()
+        {
+            Core.Play();
+            Thread.Sleep(1100);   // save times are kept to the second: this save is the newest
+            Core.Run("SAVEGAME 9");
+            Game.Frames(3);
+            Assert.True(File.Exists(Path.Combine(Core.Saves, "Slot_9", "SaveInfo.txt")));
+
+            Saves.FindSaveFiles();
+            Assert.True(Saves.TryGetMostRecentValidSaveInfo(out SaveInfo newest));
+            Assert.Equal(9, newest.SaveSlot);
+        }
+    }
+}

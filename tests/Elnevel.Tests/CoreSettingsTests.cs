@@ -1,0 +1,164 @@
+using System;
+using System.IO;
+using System.Linq;
+using Elnevel.Input;
+using Elnevel.Languages;
+using Elnevel.Seasonal;
+using UnityEngine;
+using Xunit;
+using static Elnevel.Host.Build;
+
+namespace Elnevel.Tests
+{
+    public class CoreSettingsTests
+    {
+        private static SettingsManager Settings => GameManager.SettingsManager;
+        private static string UserIni => Path.Combine(Game.Root, "user.ini");
+
+        /// <summary>The value user.ini holds for a key ("Key = value" lines), or null.</summary>
+        private static string IniValue(string key) =>
+            File.ReadAllLines(UserIni).Select(l => l.Split('=', 2)).Where(p => p.Length == 2 && p[0].Trim() == key)
+                .Select(p => p[1].Trim()).FirstOrDefault();
+
+        [Fact]
+        public void UserIniIsReadAndKeptInTheDefaultsLayout()
+        {
+            Game.Boot();
+            string saved = File.ReadAllText(UserIni);
+            // a user file edited by hand: a changed value, a key missing, a section the game does not know
+            File.WriteAllText(UserIni, string.Join("\n", saved.Split('\n').Where(l => !l.StartsWith("Tutorials"))
+                .Select(l => l.StartsWith("FieldOfView") ? "FieldOfView = 75" : l)) + "\n[Mods]\nEnabled = 1\n");
+
+            Settings.LoadSettings();
+            Assert.Equal(75, Settings.FieldOfView);
+            Assert.True(Settings.Tutorials);
+            Assert.Equal("1", IniValue("Tutorials"));
+            Assert.DoesNotContain("[Mods]", File.ReadAllText(UserIni));
+
+            File.WriteAllText(UserIni, saved);
+            Settings.LoadSettings();
+        }
+
+        [Fact]
+        public void CrosshairCommandSavesTheSetting()
+        {
+            Game.Boot();
+            Assert.Equal("Crosshair shown has been set to 'False'.", Core.Run("CROSSHAIR 0"));
+            Assert.Equal("0", IniValue("Crosshair"));
+            Assert.Equal("Input 'maybe' is not a recognizable value.", Core.Run("CROSSHAIR maybe"));
+            Core.Run("CROSSHAIR 1");
+            Assert.Equal("1", IniValue("Crosshair"));
+        }
+
+        [Fact]
+        public void ReboundNextWeaponIsSavedAndReadBack()
+        {
+            Game.Boot();
+            // what the key binding menu does, then its apply: bind, save settings
+            InputManager.SetKeybind(KeyCode.N, InputActions.NextWeapon);
+            InputManager.Instance.RefreshInputStates();
+            Settings.SaveSettings();
+            Assert.Equal("N", IniValue("NextWeapon"));
+
+            // the settings file read again, as at the next start, whose input manager loads these binds
+            Settings.LoadSettings();
+            Assert.Contains(new InputKeybindData(new InputKeybind(KeyCode.N), InputActions.NextWeapon), Settings.Keybinds);
+
+            InputManager.SetDefaultKeybinds();
+            Settings.SaveSettings();
+            Settings.LoadSettings();
+            Assert.Equal("MouseWheelUp", IniValue("NextWeapon"));
+        }
+
+        [Fact]
+        public void LocalizedTextIsLookedUpByTableAndElement()
+        {
+            Game.Boot();
+            LanguageManager languages = GameManager.LanguageManager;
+            Assert.Equal("New Game", languages.GetLocalizedContent(LanguageDataTypes.Menus, "MENU_NEW_GAME"));
+            Assert.Equal("A Torn Note", languages.GetLocalizedContent(LanguageDataTypes.Documents, LanguageElementTypes.Title, "NOTE_EXAMPLE"));
+            Assert.Equal("The rest of the page has been torn away.",
+                languages.GetLocalizedContent(LanguageDataTypes.Documents, LanguageElementTypes.Body, "NOTE_EXAMPLE"));
+            Assert.False(languages.TryGetLocalizedContent(LanguageDataTypes.Items, "MENU_NEW_GAME", out _));
+            Assert.Equal("", languages.GetLocalizedContent("NO_SUCH_TEXT"));
+            Assert.True(File.Exists(Path.Combine(Game.Root, "Localization", "English", "English_Menus")));
+        }
+
+        [Fact]
+        public void DifficultyCommandAppliesPreset()
+        {
+            Game.Boot();
+            DifficultySettings difficulty = GameManager.DifficultySettings;
+            Assert.Equal("Difficulty has been set to 'Hard'.", Core.Run("DIFFICULTY hard"));
+            Assert.Equal(1.5f, difficulty.PlayerDamageInputMod);
+            Assert.False(difficulty.AllowQuicksaving);
+            Assert.Equal(1, difficulty.SaveItemCost);
+            Assert.Equal("Hard", difficulty.GetDifficultyName());
+
+            Assert.Equal("Difficulty has been set to 'Easy'.", Core.Run("DIFFICULTY 0"));
+            Assert.Equal(0.5f, difficulty.PlayerDamageInputMod);
+            Assert.Equal("Current difficulty level is 'Easy'.", Core.Run("DIFFICULTY"));
+            Assert.Equal("Input 'impossible' is not a recognizable value.", Core.Run("DIFFICULTY impossible"));
+
+            // custom keeps the values of the preset before it
+            Core.Run("DIFFICULTY 4");
+            Assert.Equal(DifficultyLevels.Custom, difficulty.DifficultyLevel);
+            Assert.Equal(0.5f, difficulty.PlayerDamageInputMod);
+            Core.Run("DIFFICULTY normal");
+            Assert.Equal(1f, difficulty.PlayerDamageInputMod);
+        }
+
+        [Fact]
+        public void SeasonalContentSettingSwitchesSeasonalObjects()
+        {
+            Core.Play();
+            // a scene object with a festive and a plain look, for the event the calendar runs all year
+            GameObject root = Go("Lantern");
+            GameObject festive = Go("Festive", root.transform);
+            GameObject plain = Go("Plain", root.transform);
+            var targets = Array.CreateInstance(typeof(SeasonalObject).GetNestedType("TargetObject", System.Reflection.BindingFlags.NonPublic), 2);
+            targets.SetValue(Target(festive, SeasonalObject.TargetObjectEnableFlags.Seasonal, targets.GetType().GetElementType()), 0);
+            targets.SetValue(Target(plain, SeasonalObject.TargetObjectEnableFlags.Default, targets.GetType().GetElementType()), 1);
+            var modifier = new SeasonalModifier();
+            Set(modifier, "seasonalEventId", Host.Assets.YearRoundEvent);
+            Add<SeasonalObject>(root, ("targetObjects", targets), ("applyOnStart", true), ("modifiers", new[] { modifier }));
+            Game.Frames(2);
+            Assert.True(festive.activeSelf);
+            Assert.False(plain.activeSelf);
+
+            // the settings menu's toggle: set, then apply
+            Settings.SetSeasonalContent(false);
+            Settings.ApplySeasonalContent();
+            Assert.False(festive.activeSelf);
+            Assert.True(plain.activeSelf);
+
+            Settings.SetSeasonalContent(true);
+            Settings.ApplySeasonalContent();
+            Assert.True(festive.activeSelf);
+            Assert.False(plain.activeSelf);
+        }
+
+        private static object Target(GameObject go, SeasonalObject.TargetObjectEnableFlags flags, Type type)
+        {
+            object target = Activator.CreateInstance(type, true);
+            Defaults(target);
+            Set(target, "gameObject", go);
+            Set(target, "enableFlags", flags);
+            return target;
+        }
+
+        [Fact]
+        public void ScreenshotKeyWritesPng()
+        {
+            Core.Play();
+            string folder = Path.Combine(Game.Root, "Screenshots");
+            int before = Directory.Exists(folder) ? Directory.GetFiles(folder, "Screen_*.png").Length : 0;
+            var log = Game.Console("!press F12", 3);
+            Assert.Contains(log, l => l.StartsWith("Screenshot 'Screen_") && l.EndsWith("' captured."));
+            string[] shots = Directory.GetFiles(folder, "Screen_*.png");
+            Assert.Equal(before + 1, shots.Length);
+            byte[] png = File.ReadAllBytes(shots.OrderBy(File.GetLastWriteTimeUtc).Last());
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4).ToArray());
+        }
+    }
+}
