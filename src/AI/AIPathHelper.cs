@@ -52,11 +52,11 @@ namespace Elnevel.AI
 
                 // This guards against a path whose ends were snapped far away from the requested
                 // points.
-                if (MathHelper.InDistance(startPoint, pathStart, pointDistance, pointHeight) &&
-                    MathHelper.InDistance(endPoint, pathEnd, pointDistance, pointHeight))
+                if (startPoint.InDistance(pathStart, pointDistance, pointHeight) &&
+                    endPoint.InDistance(pathEnd, pointDistance, pointHeight))
                 {
                     pathInfo.points = currentPath;
-                    pathInfo.length = MathHelper.Distance(currentPath);
+                    pathInfo.length = currentPath.Distance();
                     pathInfo.areaMask = areaMask;
                     pathInfo.status = navPath.status;
                     pathInfo.sourcePath = navPath;
@@ -74,7 +74,7 @@ namespace Elnevel.AI
             // This call always searches every area (-1), and areaMask is not used here.
             if (NavMesh.FindClosestEdge(sourcePoint, out NavMeshHit hit, -1))
             {
-                if (MathHelper.InDistance(sourcePoint, hit.position, distance, height))
+                if (sourcePoint.InDistance(hit.position, distance, height))
                 {
                     point = hit.position;
                     edgeFound = true;
@@ -124,7 +124,7 @@ namespace Elnevel.AI
             {
                 point = hit.position;
 
-                if (MathHelper.DistanceY(sourcePoint, point) <= height)
+                if (sourcePoint.DistanceY(point) <= height)
                 {
                     pointFound = true;
                 }

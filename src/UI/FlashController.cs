@@ -14,8 +14,6 @@ namespace Elnevel.UI
         private float elapsed;
         private bool isFlashing;
 
-        public bool IsFlashing => isFlashing;
-
         /// <summary>
         /// Flashes the colour and fades it out to transparent over time seconds.
         /// </summary>

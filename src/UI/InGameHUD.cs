@@ -38,13 +38,10 @@ namespace Elnevel.UI
         private HUDFlags developerFlags;
 
         public StatusBar InputStrengthMeter => inputStrengthMeter;
-        public HUDFlags ShownFlags => shownFlags;
-        public HUDFlags BlockFlags => blockFlags;
-        public HUDFlags DeveloperFlags => developerFlags;
         /// <summary>
         /// The elements visible now, from the shown, blocked and developer flags.
         /// </summary>
-        public HUDFlags VisibleFlags => (shownFlags & ~blockFlags) | developerFlags;
+        private HUDFlags VisibleFlags => (shownFlags & ~blockFlags) | developerFlags;
 
         /// <summary>
         /// Replaces the shown elements; anything hidden by Hide() is forgotten.
@@ -183,17 +180,11 @@ namespace Elnevel.UI
         }
 
         /// <summary>
-        /// Picks the flash controller for a channel the same way UIManager does: 1 is this HUD's,
-        /// any other the main one.
+        /// Picks the flash controller for a channel as UIManager does: 1 is this HUD's, any other
+        /// the main one.
         /// </summary>
         public bool TryGetFlashController(int flashChannelIndex, out FlashController controller)
         {
-            if (flashChannelIndex == 1)
-            {
-                controller = flashController;
-                return controller != null;
-            }
-
             return GameManager.UIManager.TryGetFlashController(flashChannelIndex, out controller);
         }
 

@@ -22,7 +22,7 @@ namespace Elnevel.UI
         private float fadeTime;
         private bool isFading;
 
-        public Image Image
+        private Image Image
         {
             get
             {
@@ -34,8 +34,6 @@ namespace Elnevel.UI
                 return image;
             }
         }
-
-        public bool IsFading => isFading;
 
         public void SetColor(Color color)
         {

@@ -160,7 +160,7 @@ namespace Elnevel
             return Mathf.Sqrt(x * x + z * z);
         }
 
-        public static float DistanceY(Vector3 a, Vector3 b)
+        public static float DistanceY(this Vector3 a, Vector3 b)
         {
             return Mathf.Abs(a.y - b.y);
         }
@@ -168,7 +168,7 @@ namespace Elnevel
         /// <summary>
         /// The length of the path through the points in order.
         /// </summary>
-        public static float Distance(Vector3[] points)
+        public static float Distance(this Vector3[] points)
         {
             float length = 0.0f;
             for (int i = 1; i < points.Length; i++)
@@ -181,7 +181,7 @@ namespace Elnevel
         /// <summary>
         /// True when b is within epsilonXZ of a on the XZ plane and within epsilonY vertically.
         /// </summary>
-        public static bool InDistance(Vector3 a, Vector3 b, float epsilonXZ, float epsilonY)
+        public static bool InDistance(this Vector3 a, Vector3 b, float epsilonXZ, float epsilonY)
         {
             return DistanceXZ(a, b) <= epsilonXZ && DistanceY(a, b) <= epsilonY;
         }
@@ -311,7 +311,7 @@ namespace Elnevel
             return Compare(value, operand, compare) ? ApplyFloatOperation(value, operand, operation) : value;
         }
 
-        public static bool Compare(float a, float b, MathCompareOperation compare)
+        private static bool Compare(float a, float b, MathCompareOperation compare)
         {
             switch (compare)
             {
