@@ -275,11 +275,20 @@ namespace Elnevel.Host
 
         private MenuManager Menus(Transform canvas)
         {
-            var menus = Window<MenuManager>(canvas, "Menus");
-            Transform m = menus.transform;
+            // The manager stays awake on its own object to listen for Escape while closed; it shows
+            // and hides the canvas on its child, which holds the menus.
+            GameObject root = Go("Menus", canvas);
+            root.AddComponent<RectTransform>();
+            GameObject canvasGo = Go("Menus Canvas", root.transform);
+            canvasGo.AddComponent<RectTransform>();
+            var menus = Widgets(Add<MenuManager>(root, ("canvas", canvasGo.AddComponent<Canvas>()),
+                ("updateMode", UIWindowUpdateMode.Open | UIWindowUpdateMode.Closed)));
+            Transform m = canvasGo.transform;
             menus.newGameMenu = NewGame(m);
             menus.loadGameMenu = SaveSlots(Window<LoadGameMenu>(m, "Load Game"));
-            Set(menus.loadGameMenu, "quickSaveSlotPanel", Widget<SaveSlotPanel>(menus.loadGameMenu.transform, "Quicksave Slot"));
+            Set(menus.loadGameMenu, "quickSaveSlotPanel", SlotPanel(menus.loadGameMenu.transform, "Quicksave Slot"));
+            menus.loadGameMenu.title = Go("Title", menus.loadGameMenu.transform);
+            menus.loadGameMenu.noSaveTitle = Go("No Save Title", menus.loadGameMenu.transform);
             menus.saveGameMenu = SaveSlots(Window<SaveGameMenu>(m, "Save Game"));
             menus.pauseMenu = Window<PauseMenu>(m, "Pause");
             menus.settingsMenu = Window<SettingsMenu>(m, "Settings");
@@ -287,7 +296,7 @@ namespace Elnevel.Host
             menus.titleConfirmWindow = Window<TitleConfirmWindow>(m, "Title Confirm");
             menus.quitConfirmWindow = Window<QuitConfirmWindow>(m, "Quit Confirm");
             Set(menus, "backgroundVignette", Widget<FadeImage>(m, "Vignette"));
-            Set(menus, "soundSource", Source(m, "Menu Sound"));
+            Set(menus, "soundSource", Source(root.transform, "Menu Sound"));
             return menus;
         }
 
@@ -332,10 +341,19 @@ namespace Elnevel.Host
         {
             Transform t = menu.transform;
             Set(menu, "modalPrompt", Widget<ModalPrompt>(t, "Modal Prompt"));
-            Set(menu, "modalSlotPanel", Widget<SaveSlotPanel>(t, "Modal Slot"));
-            Set(menu, "saveSlotTemplate", Widget<SaveSlotPanel>(prefabs, "Save Slot"));
-            Set(menu, "emptySlotTemplate", Widget<SaveSlotPanel>(prefabs, "Empty Slot"));
+            Set(menu, "modalSlotPanel", SlotPanel(t, "Modal Slot"));
+            Set(menu, "saveSlotTemplate", SlotPanel(prefabs, "Save Slot"));
+            Set(menu, "emptySlotTemplate", SlotPanel(prefabs, "Empty Slot"));
             return menu;
+        }
+
+        /// <summary>A save slot panel with the text lines it fills from a save file.</summary>
+        private static SaveSlotPanel SlotPanel(Transform parent, string name)
+        {
+            var panel = Widget<SaveSlotPanel>(parent, name);
+            foreach (string text in new[] { "slotLabel", "slotIndex", "fileName", "fileDescription", "fileDifficulty", "fileVersion", "compatibilityText" })
+                Set(panel, text, TextLine(panel.transform, text));
+            return panel;
         }
 
         private InGameHUD Hud(Transform canvas)
@@ -385,7 +403,7 @@ namespace Elnevel.Host
             GameObject go = Go(name, parent);
             go.AddComponent<RectTransform>();
             var mesh = go.AddComponent<TextMeshProUGUI>();
-            return Widgets(Add<TextBehaviour>(go, ("textMesh", mesh), ("localizeOnStart", false)));
+            return Add<TextBehaviour>(go, ("textMesh", mesh), ("localizeOnStart", false));
         }
 
         private TextBehaviour TextTemplate(string name) => TextLine(prefabs, name);
@@ -543,12 +561,14 @@ namespace Elnevel.Host
                 ("rightHandPivot", Go("Right Hand", cameraRig.transform).transform), ("leftHandPivot", Go("Left Hand", cameraRig.transform).transform));
             var presets = new PlayerControlState.Presets
             {
-                FPS = Preset("FPS", movement: true, look: true, interact: true, weapons: true, inventory: true, pause: true),
-                inventory = Preset("Inventory", pause: true, inventory: true),
+                FPS = Preset("FPS", movement: true, look: true, interact: true, weapons: true, inventory: true, pause: true,
+                    flags: PlayerControlFlags.Weapons | PlayerControlFlags.Inventory | PlayerControlFlags.Journal | PlayerControlFlags.Camera),
+                inventory = Preset("Inventory", pause: true, inventory: true, flags: PlayerControlFlags.Inventory),
                 inventoryExamine = Preset("Inventory Examine", pause: true),
-                examine = Preset("Examine", pause: true),
+                // Escape closes an examined object and the journal, so it does not pause there
+                examine = Preset("Examine"),
                 frob = Preset("Frob", look: true),
-                journal = Preset("Journal", pause: true),
+                journal = Preset("Journal", flags: PlayerControlFlags.Journal),
                 telescope = Preset("Telescope", look: true),
                 menu = Preset("Menu"),
                 wait = Preset("Wait"),
@@ -628,9 +648,10 @@ namespace Elnevel.Host
         }
 
         private static PlayerControlPreset Preset(string name, bool movement = false, bool look = false, bool interact = false,
-            bool weapons = false, bool inventory = false, bool pause = false)
+            bool weapons = false, bool inventory = false, bool pause = false, PlayerControlFlags? flags = null)
         {
             var p = Asset<PlayerControlPreset>(name);
+            if (flags.HasValue) Set(p, "controlFlags", flags.Value);
             p.movement = movement; p.freeLook = look; p.interact = interact; p.examine = interact;
             p.weapons = weapons; p.inventory = inventory; p.allowPause = pause; p.cameraFX = look;
             return p;

@@ -15,8 +15,7 @@ namespace Elnevel.Tests
     {
         /// <summary>
         /// The journal controller prefab the equipment config names (the host's config names none),
-        /// and the Journal control flag on the first-person preset, as the project's assets have
-        /// them. Returns what undoes it.
+        /// as the project's assets have it. Returns what undoes it.
         /// </summary>
         internal static Action JournalPrefab()
         {
@@ -28,14 +27,9 @@ namespace Elnevel.Tests
             GameObject book = Go("Book", go.transform);
             Set(journal, "journalController", Add<PlayerJournal>(go, ("config", Asset<JournalConfig>("Journal Config")),
                 ("controller", book.transform), ("viewmodel", Add<EntityViewmodel>(Go("Viewmodel", book.transform)))));
-
-            var presets = (PlayerControlState.Presets)Get(GameManager.Player.Control, "presetConfigs");
-            var flags = presets.FPS.ControlFlags;
-            Set(presets.FPS, "controlFlags", flags | PlayerControlFlags.Journal);
             return () =>
             {
                 Set(journal, "journalController", null);
-                Set(presets.FPS, "controlFlags", flags);
                 Object.Destroy(holder);
             };
         }

@@ -15,32 +15,17 @@ namespace Elnevel.Tests
         private static InGameHUD Hud => GameManager.UIManager.inGameHUD;
         private static bool Crosshair => Hud.crosshair.targetImage.gameObject.activeSelf;
 
-        /// <summary>
-        /// A fresh level with the console closed, and the menu manager listening for Escape as the
-        /// scene has it: its canvas on a child, so that its own object stays awake while closed.
-        /// (The host puts the canvas on the manager's object, which hides with it.)
-        /// </summary>
-        private static void Play(bool listen = true)
+        /// <summary>A fresh level with the console closed.</summary>
+        private static void Play()
         {
             Game.StartLevel();
             Game.Console("!press Escape", 3);
-            if (!listen) return;
-            GameObject canvas = Go("Menu Canvas", Menus.transform);
-            canvas.SetActive(false);
-            Set(Menus, "canvas", canvas.AddComponent<Canvas>());
-            Set(Menus, "updateMode", UIWindowUpdateMode.Open | UIWindowUpdateMode.Closed);
-            Menus.gameObject.SetActive(true);
         }
 
-        /// <summary>The manager as the host made it again.</summary>
+        /// <summary>The menus closed and the game running again.</summary>
         private static void End()
         {
             Menus.CloseWindow();
-            var canvas = (Canvas)Get(Menus, "canvas");
-            Set(Menus, "canvas", Menus.GetComponent<Canvas>());
-            Set(Menus, "updateMode", UIWindowUpdateMode.Open);
-            Object.Destroy(canvas.gameObject);
-            Menus.gameObject.SetActive(false);
             GameManager.SetPause(false);
             Game.Frames(2);
         }
@@ -71,14 +56,6 @@ namespace Elnevel.Tests
             try
             {
                 var load = Menus.loadGameMenu;
-                foreach (string template in new[] { "saveSlotTemplate", "emptySlotTemplate", "quickSaveSlotPanel" })
-                {
-                    var panel = (SaveSlotPanel)Get(load, template);
-                    foreach (string text in new[] { "slotLabel", "slotIndex", "fileName", "fileDescription", "fileDifficulty" })
-                        if (!(TextBehaviour)Get(panel, text)) Set(panel, text, Elnevel.Host.Assets.TextLine(panel.transform, text));
-                }
-                foreach (string title in new[] { "title", "noSaveTitle" })
-                    if (!(GameObject)Get(load, title)) Set(load, title, Go(title, load.transform));
                 Game.Console("SAVEGAME 3", 5);
                 Game.Console("!press Escape", 3);
 
@@ -150,7 +127,7 @@ namespace Elnevel.Tests
         [Fact]
         public void HudCommandForcesTheCrosshairAndTurnsTheHudOff()
         {
-            Play(listen: false);
+            Play();
             Hud.Hide(HUDFlags.Crosshair);
             Assert.False(Crosshair);
 

@@ -155,8 +155,8 @@ namespace Elnevel.Entity.Weapons
         private PlayerEntity owner => ownerEntity as PlayerEntity;
         private PlayerInventory ownerInventory
         {
-            get => ownerInventory as PlayerInventory;
-            set => ownerInventory = value;
+            get => base.ownerInventory as PlayerInventory;
+            set => base.ownerInventory = value;
         }
         private PlayerWeaponConfig config => base.config as PlayerWeaponConfig;
         private InGameHUD InGameHUD => GameManager.UIManager.InGameHUD;
