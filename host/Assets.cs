@@ -121,11 +121,11 @@ namespace Elnevel.Host
                 ("researchAtlas", Asset<ResearchEntryAtlas>("Research Entries")),
                 ("researchSerumAtlas", Asset<ResearchSerumAtlas>("Research Serums")),
                 ("researchSubstanceAtlas", Asset<ResearchSubstanceAtlas>("Research Substances")),
-                ("researchItemLogText", Text("Research Item", "RESEARCH_ITEM")),
-                ("duplicateResearchLogText", Text("Research Duplicate", "RESEARCH_DUPLICATE")),
-                ("researchFormulaLogText", Text("Research Formula", "RESEARCH_FORMULA")),
-                ("researchCompleteLogText", Text("Research Complete", "RESEARCH_COMPLETE")),
-                ("researchPassiveLogText", Text("Research Passive", "RESEARCH_PASSIVE")));
+                ("researchItemLogText", ItemText("Research Item", "RESEARCH_ITEM")),
+                ("duplicateResearchLogText", ItemText("Research Duplicate", "RESEARCH_DUPLICATE")),
+                ("researchFormulaLogText", ItemText("Research Formula", "RESEARCH_FORMULA")),
+                ("researchCompleteLogText", ItemText("Research Complete", "RESEARCH_COMPLETE")),
+                ("researchPassiveLogText", ItemText("Research Passive", "RESEARCH_PASSIVE")));
             gm.captionManager = Add<CaptionManager>(root, ("config", Captions()), ("channelCount", 3));
             gm.screenshots = Add<Screenshotter>(root);
             return gm;
@@ -164,7 +164,15 @@ namespace Elnevel.Host
                 ("speakerContentGradient", ScriptableObject.CreateInstance<TMP_ColorGradient>()));
         }
 
-        /// <summary>A text asset of lines, each a localized id of the Menus table.</summary>
+        /// <summary>A one-line text asset whose "{0}" is filled with the message's argument (an item's name).</summary>
+        private static TextEntryAsset ItemText(string name, string id)
+        {
+            TextEntryAsset asset = Text(name, id);
+            asset.GetLine(0).tags = new[] { new TextTag { id = "{0}", tagType = TextTagType.Argument, argumentIndex = 0 } };
+            return asset;
+        }
+
+        /// <summary>A text asset of lines, each a localized id of the Prompts table.</summary>
         private static TextEntryAsset Text(string name, params string[] ids)
         {
             var lines = new TextLine[ids.Length];
@@ -677,8 +685,8 @@ namespace Elnevel.Host
         {
             GameObject root = Prefab("Luggage");
             var inventoryConfig = Asset<InventoryConfig>("Inventory",
-                ("inventoryFullLogText", Text("Inventory Full", "INVENTORY_FULL")), ("itemLogText", Text("Item", "INVENTORY_ITEM")),
-                ("itemRequirementLogText", Text("Item Requirement", "INVENTORY_REQUIREMENT")),
+                ("inventoryFullLogText", Text("Inventory Full", "INVENTORY_FULL")), ("itemLogText", ItemText("Item", "INVENTORY_ITEM")),
+                ("itemRequirementLogText", ItemText("Item Requirement", "INVENTORY_REQUIREMENT")),
                 ("itemDroppedText", Text("Item Dropped", "INVENTORY_DROPPED")), ("itemCannotUseText", Text("Item Cannot Use", "INVENTORY_CANNOT_USE")));
             inventoryConfig.counterIcon = Icon("Counter Icon");
             inventoryConfig.equipIcon = Icon("Equip Icon");
