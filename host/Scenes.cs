@@ -94,7 +94,7 @@ namespace Elnevel.Host
             cameraGo.AddComponent<Camera>();
         }
 
-        private static void BuildPlay()
+        internal static void BuildPlay()
         {
             watchedStart = Start(GameStartupMethods.NewGame);
 
@@ -105,6 +105,9 @@ namespace Elnevel.Host
             GameObject markerGo = Go("Player Start", null, StartPoint);
             markerGo.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
             Add<EntityMarker>(markerGo, ("markerFlags", MarkerFlags.Start), ("controlMode", PlayerControlModes.FirstPerson));
+
+            // The level holds the player, so what wakes with the scene (the guard) finds him.
+            GameObjectGenerator.Create(assets.GameSetup.player, StartPoint, markerGo.transform.rotation);
 
             Guard(new Vector3(14f, 0f, 6f));
         }

@@ -21,15 +21,15 @@ namespace Elnevel.Tests
     {
         public static PlayerEntity Level()
         {
-            SceneManager.sceneLoaded += Build;
+            // The area is part of the level, so it is built with it, before its objects wake.
+            SceneManager.RegisterScene(Scenes.Play, () => { Build(); Scenes.BuildPlay(); });
             try { AIWorld.Level(); }
-            finally { SceneManager.sceneLoaded -= Build; }
+            finally { SceneManager.RegisterScene(Scenes.Play, Scenes.BuildPlay); }
             return GameManager.Player;
         }
 
-        private static void Build(Scene scene, LoadSceneMode mode)
+        private static void Build()
         {
-            if (scene.name != Scenes.Play) return;
             var config = (DynamicProbeLightingConfig)Get(Game.Assets.GameSetup.player.Model.ProbeLighting, "config");
             config.ignoreCulling = true;
             config.brightnessMax = 1f;
