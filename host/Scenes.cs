@@ -113,6 +113,7 @@ namespace Elnevel.Host
             BuildWorld();
             BuildSoundAndLight();
             BuildPlayerThings();
+            BuildSeasonalAndDifficulty();
         }
 
         private static string Point(Vector3 p) => FormattableString.Invariant($"({p.x:0.##}, {p.y:0.##}, {p.z:0.##})");
