@@ -63,14 +63,15 @@ namespace Elnevel.Host
         {
             InventoryItemConfig ammo = Item("item_ammo_pistol", "ITEM_AMMO_PISTOL", ItemGroups.Ammo, 12);
             InventoryItemConfig coin = Item("item_coin", "ITEM_COIN", ItemGroups.Currency, 50);
+            PlayerWeaponConfig cane = Cane(), pistol = Pistol(ammo);
             var items = new EntityConfig[]
             {
                 coin,
                 Pickup("pickup_coin", "PICKUP_COIN", coin, 1),
                 Item("item_key_brass", "ITEM_KEY_BRASS", ItemGroups.Keys),
                 Item("item_bandage", "ITEM_BANDAGE", ItemGroups.Consumables, 5),
-                Weapon("weapon_cane", "WEAPON_CANE"),
-                Weapon("weapon_pistol", "WEAPON_PISTOL"),
+                cane, cane.ItemType,
+                pistol, pistol.ItemType,
                 ammo,
                 Pickup("pickup_ammo_pistol", "PICKUP_AMMO_PISTOL", ammo, 6),
                 GameSetup.player.Config,
@@ -115,12 +116,83 @@ namespace Elnevel.Host
             return config;
         }
 
-        private WeaponConfig Weapon(string id, string loc)
+        /// <summary>
+        /// The cane: one swing on the fire button, a short ray ahead that strikes what stands on the
+        /// AI layer within reach.
+        /// </summary>
+        private PlayerWeaponConfig Cane()
         {
-            var config = Asset<WeaponConfig>(id, ("entityId", id), ("entityType", EntityTypes.Weapons), ("localizationId", loc));
-            GameObject prefab = Prefab(id);
-            Set(config, "prefab", Add<WeaponEntity>(prefab, ("config", config)));
-            return config;
+            LayerMask ai = LayerHelper.CreateMask(LayerTypes.AI);
+            WeaponAttackState swing = Asset<WeaponAttackState>("Cane Swing", ("duration", 0.3f), ("hitLayer", ai),
+                ("hitscans", new[] { Hitscan(2.5f, ai) }),
+                ("damage", Asset<DamageConfig>("Cane Damage", ("amountMin", 15), ("amountMax", 15))));
+            return PlayerWeapon("weapon_cane", "WEAPON_CANE", "item_cane", Attack("Cane", "swing", swing, null, 0));
+        }
+
+        /// <summary>
+        /// The pistol: each shot a long ray that costs one loaded round of pistol ammunition; a
+        /// magazine of six, reloaded a round at a time from the ammunition the player carries.
+        /// </summary>
+        private PlayerWeaponConfig Pistol(InventoryItemConfig ammo)
+        {
+            LayerMask hit = LayerHelper.CreateMask(LayerTypes.AI, LayerTypes.World, LayerTypes.Hitbox);
+            WeaponAttackState shot = Asset<WeaponAttackState>("Pistol Shot", ("duration", 0.4f), ("hitLayer", hit),
+                ("ammoCost", 1), ("hitscans", new[] { Hitscan(40f, hit) }),
+                ("contactTable", Asset<SurfaceContactFXTable>("Pistol Impact FX")),
+                ("damage", Asset<DamageConfig>("Pistol Damage", ("amountMin", 40), ("amountMax", 40), ("damageType", DamageTypeFlags.Ballistic))));
+            PlayerWeaponConfig pistol = PlayerWeapon("weapon_pistol", "WEAPON_PISTOL", "item_pistol", Attack("Pistol", "fire", shot, ammo, 1));
+            var round = Asset<WeaponAmmoTypeConfig>("Pistol Round", ("itemType", ammo));
+            var feed = Asset<WeaponReloadState>("Pistol Feed", ("duration", 0.3f), ("ammoFeedCount", 1));
+            Set(pistol, "ammoTypes", Asset<WeaponAmmoTypeGroupConfig>("Pistol Ammo Types", ("ammoTypes", new[] { round })));
+            Set(pistol, "ammoCapacityMax", 6);
+            Set(pistol, "reload", Asset<WeaponReloadSequence>("Pistol Reload", ("open", State("Pistol Open", 0.3f)), ("feed", feed),
+                ("close", State("Pistol Close", 0.3f)), ("playAnimation", false)));
+            Set(pistol.ItemType, "loadedType", ammo);
+            Set(pistol.ItemType, "loadedCountMax", 6);
+            return pistol;
+        }
+
+        private static WeaponHitscanEvent Hitscan(float reach, LayerMask layers)
+        {
+            var ray = new WeaponHitscanEvent();
+            Defaults(ray);
+            Set(ray, "rayDistance", reach);
+            Set(ray, "rayHitLayers", layers);
+            return ray;
+        }
+
+        /// <summary>An attack on the fire button: one press runs one sequence of the given state, paying its ammunition.</summary>
+        private static PlayerWeaponAttack Attack(string weapon, string id, WeaponAttackState state, InventoryItemConfig ammo, int cost)
+        {
+            var sequence = Asset<WeaponAttackSequence>(weapon + " Attack Sequence", ("states", new WeaponState[] { state }), ("playAnimation", false));
+            var input = new PlayerWeaponInput();
+            Defaults(input);
+            Set(input, "sequence", sequence);
+            return Asset<PlayerWeaponAttack>(weapon + " Attack", ("attackId", id), ("input", new[] { input }), ("ammoType", ammo), ("ammoCost", cost));
+        }
+
+        private static WeaponState State(string name, float duration) => Asset<WeaponState>(name, ("duration", duration));
+
+        private static WeaponBasicSequence Basic(string name) =>
+            Asset<WeaponBasicSequence>(name, ("states", new[] { State(name + " State", 0.2f) }), ("playAnimation", false));
+
+        /// <summary>
+        /// A player weapon and the inventory item that carries it (group Weapons): the item is what
+        /// GIVE, SPAWN and pickups hand over, the weapon what is drawn from it.
+        /// </summary>
+        private PlayerWeaponConfig PlayerWeapon(string id, string loc, string itemId, PlayerWeaponAttack attack)
+        {
+            var weapon = Asset<PlayerWeaponConfig>(id, ("entityId", id), ("entityType", EntityTypes.Weapons), ("localizationId", loc),
+                ("attacks", new WeaponAttack[] { attack }), ("requireReleaseAfterDraw", false),
+                ("draw", Basic(loc + " Draw")), ("holster", Basic(loc + " Holster")));
+            Set(weapon, "prefab", Add<PlayerWeapon>(Prefab(id), ("config", weapon)));
+            // the model in the player's hands, drawn by the viewmodel camera
+            GameObject viewmodel = Prefab(id + " Viewmodel");
+            Set(weapon, "viewmodel", Add<WeaponViewmodel>(viewmodel, ("animator", viewmodel.AddComponent<Animator>())));
+            InventoryItemConfig item = Item(itemId, loc, ItemGroups.Weapons);
+            Set(item, "weapon", weapon);
+            Set(weapon, "itemType", item);
+            return weapon;
         }
 
         // ------------------------------------------------------------------ player prefab
@@ -139,10 +211,12 @@ namespace Elnevel.Host
 
             // children the components find: camera rig, model, hands
             Transform tr = root.transform;
-            var cameraRig = Go("Camera Rig", tr, new Vector3(0f, 1.6f, 0f));
+            // the main camera carries the camera controller, the other cameras hang under it
+            var cameraRig = Go("Main Camera", tr, new Vector3(0f, 1.6f, 0f));
+            cameraRig.tag = "MainCamera";
             var cams = new PlayerCameraController.CameraSettings
             {
-                mainCamera = Camera(cameraRig.transform, "Main Camera", "MainCamera"),
+                mainCamera = cameraRig.AddComponent<Camera>(),
                 flareCamera = Camera(cameraRig.transform, "Flare Camera", null),
                 viewmodelCamera = Camera(cameraRig.transform, "Viewmodel Camera", null),
                 worldUICamera = Camera(cameraRig.transform, "World UI Camera", null),
@@ -185,7 +259,8 @@ namespace Elnevel.Host
                 ("player", player), ("cameras", cams), ("startClampAxisFlags", CameraAxisFlags.Pitch),
                 ("startRotationAxisMin", new Vector3(-85f, 0f, 0f)), ("startRotationAxisMax", new Vector3(85f, 0f, 0f)));
             Set(player, "cameraController", camera);
-            Add<PlayerHealth>(root, ("od", Asset<PlayerHealthConfig>("Player Health")));
+            // the body stays where it fell: the game resets to the last save after the death sequence
+            Add<PlayerHealth>(root, ("od", Asset<PlayerHealthConfig>("Player Health", ("deathType", EntityDeathTypes.None))));
             Add<PlayerSounds>(root, ("config", Asset<EntitySoundConfig>("Player Sounds")),
                 ("library", Asset<EntitySoundLibrary>("Player Sound Library")), ("channels", SoundChannels(tr)));
             Add<PlayerInteract>(root, ("config", Asset<PlayerInteractConfig>("Player Interact", ("interactLayer", (LayerMask)LayerMask.GetMask("Interactive")),
@@ -195,14 +270,14 @@ namespace Elnevel.Host
             var presets = new PlayerControlState.Presets
             {
                 FPS = Preset("FPS", movement: true, look: true, interact: true, weapons: true, inventory: true, pause: true,
-                    flags: PlayerControlFlags.Weapons | PlayerControlFlags.Inventory | PlayerControlFlags.Journal | PlayerControlFlags.Camera),
-                inventory = Preset("Inventory", pause: true, inventory: true, flags: PlayerControlFlags.Inventory),
+                    hud: HUDFlags.Crosshair | HUDFlags.Visibility, flags: PlayerControlFlags.Weapons | PlayerControlFlags.Inventory | PlayerControlFlags.Journal | PlayerControlFlags.Camera),
+                inventory = Preset("Inventory", pause: true, inventory: true, hud: HUDFlags.Cursor, flags: PlayerControlFlags.Inventory),
                 inventoryExamine = Preset("Inventory Examine", pause: true),
                 // Escape closes an examined object and the journal, so it does not pause there
                 examine = Preset("Examine"),
-                frob = Preset("Frob", look: true),
+                frob = Preset("Frob", look: true, hud: HUDFlags.Crosshair | HUDFlags.Visibility),
                 journal = Preset("Journal", flags: PlayerControlFlags.Journal),
-                telescope = Preset("Telescope", look: true),
+                telescope = Preset("Telescope", look: true, hud: HUDFlags.Visibility),
                 menu = Preset("Menu"),
                 wait = Preset("Wait"),
                 cutscene = Preset("Cutscene"),
@@ -281,9 +356,9 @@ namespace Elnevel.Host
         }
 
         private static PlayerControlPreset Preset(string name, bool movement = false, bool look = false, bool interact = false,
-            bool weapons = false, bool inventory = false, bool pause = false, PlayerControlFlags? flags = null)
+            bool weapons = false, bool inventory = false, bool pause = false, HUDFlags hud = HUDFlags.None, PlayerControlFlags? flags = null)
         {
-            var p = Asset<PlayerControlPreset>(name);
+            var p = Asset<PlayerControlPreset>(name, ("HUDFlags", hud));
             if (flags.HasValue) Set(p, "controlFlags", flags.Value);
             p.movement = movement; p.freeLook = look; p.interact = interact; p.examine = interact;
             p.weapons = weapons; p.inventory = inventory; p.allowPause = pause; p.cameraFX = look;

@@ -311,7 +311,8 @@ namespace Elnevel.RuntimeConsole.Commands
                                 isEntitySpoiler = false;
                             }
                         }
-                        if (addedToInventory)
+                        // A name without "item" would retry itself without end.
+                        if (addedToInventory && args[itemArgId].Contains("item"))
                         {
                             // args is modified in place and the command runs again, so the
                             // caller's array changes; itemArgId counts configs, not argument
