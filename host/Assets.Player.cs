@@ -47,8 +47,19 @@ namespace Elnevel.Host
             Set(hud, "cursor", Widget<ScreenElement>(h, "Cursor"));
             Set(hud, "inputStrengthMeter", Widget<StatusBar>(h, "Input Strength"));
             Set(hud, "flashController", Widget<FlashController>(h, "HUD Flash"));
+            // the full-screen overlays: the monocle's lens, the beast form's flash, the water's tint
+            Set(hud, "overlays", new[]
+            {
+                Overlay(HUDOverlayFlags.Monocle, Widget<ScreenElement>(h, "Monocle Overlay")),
+                Overlay(HUDOverlayFlags.Beastform, Widget<FlashController>(h, "Beastform Overlay")),
+                Overlay(HUDOverlayFlags.Underwater, hud.underwater),
+                Overlay(HUDOverlayFlags.Bleeding, hud.bleeding),
+            });
             return hud;
         }
+
+        private static InGameHUD.HUDOverlay Overlay(HUDOverlayFlags flag, ScreenElement element) =>
+            new InGameHUD.HUDOverlay { flag = flag, element = element };
 
         private static Sprite Icon(int index)
         {
@@ -63,18 +74,20 @@ namespace Elnevel.Host
         {
             InventoryItemConfig ammo = Item("item_ammo_pistol", "ITEM_AMMO_PISTOL", ItemGroups.Ammo, 12);
             InventoryItemConfig coin = Item("item_coin", "ITEM_COIN", ItemGroups.Currency, 50);
-            PlayerWeaponConfig cane = Cane(), pistol = Pistol(ammo);
+            PlayerWeaponConfig cane = Cane(), pistol = Pistol(ammo), lantern = equipment.offhands.lantern;
             var items = new EntityConfig[]
             {
                 coin,
                 Pickup("pickup_coin", "PICKUP_COIN", coin, 1),
                 Item("item_key_brass", "ITEM_KEY_BRASS", ItemGroups.Keys),
-                Item("item_bandage", "ITEM_BANDAGE", ItemGroups.Consumables, 5),
+                Bandage(),
                 cane, cane.ItemType,
                 pistol, pistol.ItemType,
                 ammo,
                 Pickup("pickup_ammo_pistol", "PICKUP_AMMO_PISTOL", ammo, 6),
                 GameSetup.player.Config,
+                luggageItem, monocleItem, journalItem,
+                lantern, lantern.ItemType,
             };
             var package = Asset<EntityPackage>("Core", ("assets", Append(items, Guard())));
             return Asset<EntityLibrary>("EntityLibrary", ("packages", new[] { package }));
@@ -97,6 +110,19 @@ namespace Elnevel.Host
             Add<InventoryItem>(prefab, ("config", config));
             Set(config, "prefab", Add<EntityBehaviour>(prefab, ("config", config)));
             return config;
+        }
+
+        /// <summary>A bandage: using one spends one of the stack and gives back 25 life at once.</summary>
+        private InventoryItemConfig Bandage()
+        {
+            var heal = new Entity.Effects.EntityStatModifier();
+            Defaults(heal);
+            Set(heal, "stat", EntityStats.LifeAmount);
+            Set(heal, "modifyType", EntityStatModifyType.Add);
+            Set(heal, "valueMin", 25f);
+            Set(heal, "valueMax", 25f);
+            var effect = Asset<Entity.Effects.EntityEffect>("Bandage Heal", ("effectId", "heal_bandage"), ("modifiers", new[] { heal }));
+            return Set(Set(Item("item_bandage", "ITEM_BANDAGE", ItemGroups.Consumables, 5), "useEffect", effect), "allowQuickUse", true);
         }
 
         /// <summary>A pickup in the world that gives its item, quantity on it.</summary>
@@ -183,7 +209,7 @@ namespace Elnevel.Host
         private PlayerWeaponConfig PlayerWeapon(string id, string loc, string itemId, PlayerWeaponAttack attack)
         {
             var weapon = Asset<PlayerWeaponConfig>(id, ("entityId", id), ("entityType", EntityTypes.Weapons), ("localizationId", loc),
-                ("attacks", new WeaponAttack[] { attack }), ("requireReleaseAfterDraw", false),
+                ("attacks", attack ? new WeaponAttack[] { attack } : new WeaponAttack[0]), ("requireReleaseAfterDraw", false),
                 ("draw", Basic(loc + " Draw")), ("holster", Basic(loc + " Holster")));
             Set(weapon, "prefab", Add<PlayerWeapon>(Prefab(id), ("config", weapon)));
             // the model in the player's hands, drawn by the viewmodel camera
@@ -284,7 +310,9 @@ namespace Elnevel.Host
                 dead = Preset("Dead"),
                 loading = Preset("Loading"),
             };
-            Add<PlayerBeastForm>(root, ("config", Asset<EntityBeastFormConfig>("Player Beast Form")));
+            Add<PlayerBeastForm>(root, ("config", BeastForm()));
+            // what items' use effects and the beast form's transitions apply to
+            Add<Entity.Effects.EntityStatus>(root);
             Add<PlayerControlState>(root, ("presetConfigs", presets));
 
             // The player's objects sit on the Player layer, so its own colliders never count as
@@ -292,6 +320,23 @@ namespace Elnevel.Host
             int playerLayer = LayerMask.NameToLayer("Player");
             foreach (Transform t in root.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = playerLayer;
             return player;
+        }
+
+        /// <summary>
+        /// The player's beast form: one mode, the wolf, entered and left with a flash of the HUD's
+        /// beast form overlay.
+        /// </summary>
+        private static EntityBeastFormConfig BeastForm()
+        {
+            var config = Asset<EntityBeastFormConfig>("Player Beast Form",
+                ("modes", new[] { Asset<EntityBeastFormMode>("Wolf Form", ("modeId", "form_wolf")) }));
+            foreach (string transition in new[] { "formEnterTransition", "formExitWarningTransition", "formExitTransition" })
+            {
+                object t = Get(config, transition);
+                Set(t, "duration", 0.5f);
+                Set(t, "screenFlash", Asset<ScreenFlashConfig>("Beast Form Flash"));
+            }
+            return config;
         }
 
         /// <summary>The model's trigger spheres, head to feet, that tell mobility what each part touches.</summary>
@@ -365,20 +410,57 @@ namespace Elnevel.Host
             return p;
         }
 
+        private PlayerEquipmentConfig equipment;
+        private InventoryItemConfig luggageItem, monocleItem, journalItem;
+
         private PlayerEquipmentConfig Equipment()
         {
             // the case takes no grid cell: it is held, not stored in itself
-            InventoryItemConfig luggageItem = Set(Item("item_luggage", "ITEM_LUGGAGE"), "gridShape", Vector2Int.zero);
+            luggageItem = Set(Item("item_luggage", "ITEM_LUGGAGE"), "gridShape", Vector2Int.zero);
+            monocleItem = Set(Item("item_monocle", "ITEM_MONOCLE"), "subGroupIndex", (int)ItemEquipmentTypes.Eye);
+            // the journal is kept with the case, not in a grid cell
+            journalItem = Set(Set(Item("item_journal", "ITEM_JOURNAL", ItemGroups.Miscellaneous), "subGroupIndex", (int)ItemMiscTypes.Journal),
+                "gridShape", Vector2Int.zero);
             var config = Asset<PlayerEquipmentConfig>("Player Equipment",
-                ("luggageItem", luggageItem), ("monocleItem", Item("item_monocle", "ITEM_MONOCLE")),
+                ("luggageItem", luggageItem), ("monocleItem", monocleItem),
                 ("invalidPlacementLogText", Text("Invalid Placement", "INVENTORY_INVALID_PLACEMENT")));
             // the case is given as its item and found again by it
             config.inventory.item = luggageItem;
             config.inventory.prefab = Luggage();
-            Set(Get(config, "journal"), "journalItem", Item("item_journal", "ITEM_JOURNAL"));
+            object journal = Get(config, "journal");
+            Set(journal, "journalItem", journalItem);
+            Set(journal, "journalController", Journal());
             GameObject monocle = Prefab("Monocle");
             Set(config, "monocle", Add<LensZoom>(monocle, ("soundSrc", Source(monocle.transform, "Sound"))));
-            return config;
+            config.offhands.lantern = Lantern();
+            return equipment = config;
+        }
+
+        /// <summary>The journal the journal key opens: the book in the player's hands.</summary>
+        private PlayerJournal Journal()
+        {
+            GameObject go = Prefab("Journal");
+            GameObject book = Go("Book", go.transform);
+            return Add<PlayerJournal>(go, ("config", Asset<JournalConfig>("Journal Config")), ("controller", book.transform),
+                ("viewmodel", Add<EntityViewmodel>(Go("Viewmodel", book.transform))), ("soundSource", Source(go.transform, "Sound")));
+        }
+
+        /// <summary>
+        /// The hand lantern, held in the off hand: a player weapon without attacks that the lantern
+        /// key draws and holsters, its light on the lantern's model.
+        /// </summary>
+        private PlayerWeaponConfig Lantern()
+        {
+            PlayerWeaponConfig lantern = PlayerWeapon("weapon_lantern", "ITEM_LANTERN", "item_lantern", null);
+            Set(Set(lantern.ItemType, "itemGroup", ItemGroups.Equipment), "subGroupIndex", (int)ItemEquipmentTypes.Offhand);
+            GameObject prefab = lantern.Prefab.gameObject;
+            GameObject lightGo = Go("Light", prefab.transform);
+            var light = lightGo.AddComponent<Light>();
+            var group = Add<RendererGroup>(lightGo);
+            Add<HandLantern>(prefab, ("config", Asset<HandLanternConfig>("Hand Lantern")), ("weapon", prefab.GetComponent<PlayerWeapon>()),
+                ("renderGroup", group), ("light", light),
+                ("lightSource", Add<Elnevel.World.Lighting.LightSource>(lightGo, ("lights", new[] { light }), ("rendererGroup", group))));
+            return lantern;
         }
 
         private LuggageCase Luggage()

@@ -98,7 +98,7 @@ namespace Elnevel.Tests
         public void ListNamesEntitiesAndLevels()
         {
             Game.Boot();
-            Assert.Equal(" item_ammo_pistol\n item_bandage\n item_coin\n item_key_brass", Core.Run("LIST item"));
+            Assert.Equal(" weapon_cane\n weapon_lantern\n weapon_pistol", Core.Run("LIST weapon"));
             Assert.Equal(" Loading\n Title\n Tutorial", Core.Run("LIST levels"));
             Assert.Equal("No entries for ghosts was found.", Core.Run("LIST ghosts"));
         }

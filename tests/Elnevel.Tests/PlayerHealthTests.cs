@@ -32,9 +32,12 @@ namespace Elnevel.Tests
         }
 
         [Fact]
-        public void LethalDamageKillsThePlayerAndTakesAwayControl()
+        public void LethalDamageKillsThePlayerAndTheGameResetsToTheLastSave()
         {
             PlayerEntity p = PlayerRig.Start();
+            p.Health.TakeDamage(30);
+            int saved = p.Health.LifeAmount;
+            PlayerRig.Command("SAVEGAME 1");
             p.Health.TakeDamage(p.Health.LifeAmount + 50);
             Game.Frames(30);
             Assert.True(p.Health.IsDead);
@@ -43,6 +46,11 @@ namespace Elnevel.Tests
             Assert.Equal(PlayerControlModes.Dead, p.Control.ControlMode);
             // a dead player takes no more damage
             Assert.Equal(0, p.Health.TakeDamage(10).amount);
+
+            // after the death sequence the saved game is loaded again: a living player with the saved life
+            for (int i = 0; i < 100 && (GameManager.Player == p || GameStateManager.CurrentState != GameStates.Playing); i++) Game.Frames(10);
+            Assert.Equal(GameStates.Playing, GameStateManager.CurrentState);
+            Assert.Contains(PlayerRig.Command("LIFE"), l => l.Contains($"'{saved}/"));
         }
     }
 }

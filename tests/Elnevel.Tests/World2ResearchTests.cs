@@ -63,7 +63,6 @@ namespace Elnevel.Tests
             Action undo = Start();
             var log = GameManager.UIManager.GetWindow<ActionLogWindow>(UIWindowTypes.ActionLog);
             int lines = (int)Get(log, "activeLineCount");
-            Action restoreJournal = UI2JournalTests.JournalPrefab();
 
             Assert.Contains("Item 'item_bandage' has been researched.", Game.Console("RESEARCH item_bandage"));
             Assert.Equal(1, Data().uniqueDiscoveryCount);
@@ -82,7 +81,6 @@ namespace Elnevel.Tests
             Assert.True(GameManager.Player.Equipment.TryGetOrCreateJournal(out PlayerJournal journal));
             Assert.True(journal.TryGetResearchData(EntryId, out ResearchData inJournal));
             Assert.Equal(2, inJournal.uniqueDiscoveryCount);
-            restoreJournal();
             undo();
         }
 
