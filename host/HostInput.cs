@@ -14,8 +14,10 @@ namespace Elnevel.Host
     /// standard input lines into a queue; before each frame at most one pending line is taken.
     ///   !press KEY            KEY (a KeyCode name) down for one frame
     ///   !hold KEY FRAMES      KEY down for FRAMES frames
-    ///   !axis NAME VALUE FRAMES   an input axis held at VALUE for FRAMES frames
+    ///   !axis NAME VALUE FRAMES   an input axis held at VALUE for FRAMES frames (NAME may hold spaces)
+    ///   !mouse DX DY FRAMES   the mouse moved by (DX, DY) in each of FRAMES frames
     ///   !click NAME           presses the active Button on the object named NAME
+    ///   !look                 prints what is on screen and playing (see <see cref="Look"/>)
     ///   !wait FRAMES          runs FRAMES frames before the next line
     ///   anything else         typed into the console window and submitted with Return (the console
     ///                         key opens the window first when it is closed)
@@ -31,16 +33,21 @@ namespace Elnevel.Host
         private readonly Queue<Action> steps = new Queue<Action>();
         private readonly Dictionary<KeyCode, int> heldKeys = new Dictionary<KeyCode, int>();
         private readonly Dictionary<string, int> heldAxes = new Dictionary<string, int>();
+        private Vector2 mouseDelta;
+        private int mouseFrames;
         private int waitFrames;
         private int frame;
         private bool endHandled;
         private int framesSinceQuitTyped = -1;
 
+        /// <summary>Where the host's readouts go (standard output unless set).</summary>
+        public Action<string> Print = line => System.Console.Out.WriteLine(line);
+
         /// <summary>Queues a line as if it were typed on standard input.</summary>
         public void Enqueue(string line) => lines.Add(line);
 
         /// <summary>Whether a queued line, key or wait is still to be played.</summary>
-        public bool Busy => lines.Count > 0 || steps.Count > 0 || waitFrames > 0 || heldKeys.Count > 0 || heldAxes.Count > 0;
+        public bool Busy => lines.Count > 0 || steps.Count > 0 || waitFrames > 0 || heldKeys.Count > 0 || heldAxes.Count > 0 || mouseFrames > 0;
 
         public void Start()
         {
@@ -100,9 +107,18 @@ namespace Elnevel.Host
                 case "hold" when a.Length >= 3 && TryKey(a[1], out KeyCode hk) && int.TryParse(a[2], out int hf):
                     Hold(hk, Math.Max(1, hf));
                     break;
-                case "axis" when a.Length >= 4 && TryFloat(a[2], out float v) && int.TryParse(a[3], out int af):
-                    UnityEngine.Input.SetAxis(a[1], v);
-                    heldAxes[a[1]] = Math.Max(1, af);
+                case "axis" when a.Length >= 4 && TryFloat(a[^2], out float v) && int.TryParse(a[^1], out int af):
+                    string axis = string.Join(" ", a, 1, a.Length - 3);
+                    UnityEngine.Input.SetAxis(axis, v);
+                    heldAxes[axis] = Math.Max(1, af);
+                    break;
+                case "mouse" when a.Length >= 4 && TryFloat(a[1], out float dx) && TryFloat(a[2], out float dy) && int.TryParse(a[3], out int mf):
+                    mouseDelta = new Vector2(dx, dy);
+                    mouseFrames = Math.Max(1, mf);
+                    UnityEngine.Input.SetMouseDelta(mouseDelta);
+                    break;
+                case "look":
+                    foreach (string shown in Look.Lines()) Print(shown);
                     break;
                 case "click" when a.Length >= 2:
                     Click(line.Substring(line.IndexOf(' ') + 1).Trim());
@@ -160,7 +176,8 @@ namespace Elnevel.Host
             foreach (KeyCode key in new List<KeyCode>(heldKeys.Keys))
                 if (--heldKeys[key] <= 0) { heldKeys.Remove(key); UnityEngine.Input.SetKey(key, false); }
             foreach (string axis in new List<string>(heldAxes.Keys))
-                if (--heldAxes[axis] <= 0) { heldAxes.Remove(axis); UnityEngine.Input.SetAxis(axis, 0f); }
+                if (--heldAxes[axis] <= 0) { heldAxes.Remove(axis); UnityEngine.Input.ReleaseAxis(axis); }
+            if (mouseFrames > 0 && --mouseFrames > 0) UnityEngine.Input.SetMouseDelta(mouseDelta);
         }
 
         private static bool TryKey(string name, out KeyCode key)

@@ -36,7 +36,7 @@ namespace Elnevel.Tests
             Elnevel.Console.OnConsoleLog += line => Log.Add(line);
             Assets = Assets.Create();
             Scenes.Register(Assets);
-            input = new HostInput();
+            input = new HostInput { Print = line => Log.Add(line) };
             SceneManager.LoadSceneNow(Scenes.Title);
             Frames(5);
         }
@@ -62,6 +62,9 @@ namespace Elnevel.Tests
             Frames(framesAfter);
             return Log.GetRange(start, Log.Count - start);
         }
+
+        /// <summary>The host's `!look` readout: what is on screen and playing now, one line each.</summary>
+        public static List<string> Look() => Console("!look", 0).FindAll(l => l.StartsWith("[screen] ") || l.StartsWith("[sound] "));
 
         /// <summary>Starts the playable level through the LEVEL command, with the player at its start marker.</summary>
         public static void StartLevel()

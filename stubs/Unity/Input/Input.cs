@@ -45,6 +45,8 @@ namespace UnityEngine
         public static void SetMouseButton(int button, bool down) => SetKey(KeyCode.Mouse0 + button, down);
         public static void SetButton(string buttonName, bool down) { if (down) hostButtons.Add(buttonName); else hostButtons.Remove(buttonName); }
         public static void SetAxis(string axisName, float value) => hostAxes[axisName] = value;
+        /// <summary>Lets an axis go back to what the keys and mouse give.</summary>
+        public static void ReleaseAxis(string axisName) => hostAxes.Remove(axisName);
         public static void SetMousePosition(Vector3 position) => mousePosition = position;
         public static void SetMouseDelta(Vector2 delta) => pendingMouseDelta += delta;
         public static void SetScrollDelta(Vector2 delta) => pendingScroll += delta;
