@@ -48,13 +48,16 @@ namespace Elnevel.Host
             Set(hud, "inputStrengthMeter", Widget<StatusBar>(h, "Input Strength"));
             Set(hud, "flashController", Widget<FlashController>(h, "HUD Flash"));
             // the full-screen overlays: the monocle's lens, the beast form's flash, the water's tint
-            Set(hud, "overlays", new[]
+            // and the bleeding vignette, their images clear until the game fades them in
+            var overlays = new[]
             {
                 Overlay(HUDOverlayFlags.Monocle, Widget<ScreenElement>(h, "Monocle Overlay")),
                 Overlay(HUDOverlayFlags.Beastform, Widget<FlashController>(h, "Beastform Overlay")),
                 Overlay(HUDOverlayFlags.Underwater, hud.underwater),
                 Overlay(HUDOverlayFlags.Bleeding, hud.bleeding),
-            });
+            };
+            foreach (InGameHUD.HUDOverlay overlay in overlays) overlay.element.targetImage.color = Color.clear;
+            Set(hud, "overlays", overlays);
             return hud;
         }
 
