@@ -71,7 +71,44 @@ namespace Elnevel.Host
             return sprite;
         }
 
+        /// <summary>
+        /// The window a readable opens in: the note's pages (title, body, page number) and the map,
+        /// one shown at a time.
+        /// </summary>
+        private ReadableWindow ReadableWindow()
+        {
+            var window = Window<ReadableWindow>(prefabs, "Readable Window");
+            Transform w = window.transform;
+            var note = Widget<ReadableNoteUI>(w, "Note");
+            Transform n = note.transform;
+            GameObject pageGo = Go("Page", n);
+            pageGo.AddComponent<RectTransform>();
+            Transform pt = pageGo.transform;
+            var page = Widgets(Add<ReadableWindowPage>(pageGo, ("titleText", TextLine(pt, "Readable Title")),
+                ("contentText", TextLine(pt, "Readable Text")), ("pageNumberText", TextLine(pt, "Readable Page Number"))));
+            var paginator = Widget<Paginator>(n, "Paginator", ("leftText", TextLine(n, "Page Left")), ("rightText", TextLine(n, "Page Right")),
+                ("pageLeftNumberText", TextLine(n, "Page Left Number")), ("pageRightNumberText", TextLine(n, "Page Right Number")),
+                ("spriteConfig", Asset<PageSpriteConfig>("Page Sprites")));
+            Set(Set(note, "pageWindow", page), "paginator", paginator);
+            Set(window, "readableNote", note);
+            // the map, with its side panel listing the maps of its set, one button each
+            GameObject panel = Go("Map Areas", w);
+            panel.AddComponent<RectTransform>();
+            RectTransform contents = Widget<RectTransform>(panel.transform, "Contents");
+            GameObject button = Go("Map Area Button", contents);
+            button.AddComponent<RectTransform>();
+            button.AddComponent<Button>().targetGraphic = button.AddComponent<Image>();
+            Widget<TextMeshProUGUI>(button.transform, "Label");
+            Set(window, "readableMap", Widget<ReadableMapUI>(w, "Map", ("areaPanel", panel), ("areaContents", contents),
+                ("areaButtonTemplate", button)));
+            return window;
+        }
+
         // ------------------------------------------------------------------ entities
+
+        /// <summary>The readables the level places: a note on paper, and a map that the journal keeps.</summary>
+        public ReadableConfig Note, Map;
+        public EntityConfig Crate;
 
         private EntityLibrary EntityLibrary()
         {
@@ -92,6 +129,13 @@ namespace Elnevel.Host
                 luggageItem, monocleItem, journalItem,
                 lantern, lantern.ItemType,
             };
+            Note = Asset<ReadableConfig>("readable_note_cellar", ("entityId", "readable_note_cellar"), ("entityType", EntityTypes.Readables),
+                ("localizationId", "NOTE_CELLAR"), ("readableType", ReadableTypes.Document), ("showTitle", true));
+            Map = Asset<MapConfig>("readable_map_grounds", ("entityId", "readable_map_grounds"), ("entityType", EntityTypes.Readables),
+                ("localizationId", "MAP_GROUNDS"), ("readableType", ReadableTypes.Map), ("showTitle", true),
+                ("mapSprite", Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero)));
+            Crate = CrateConfig();
+            items = Append(Append(Append(items, Note), Map), Crate);
             var package = Asset<EntityPackage>("Core", ("assets", Append(items, Guard())));
             return Asset<EntityLibrary>("EntityLibrary", ("packages", new[] { package }));
         }
@@ -112,6 +156,27 @@ namespace Elnevel.Host
             prefab.AddComponent<BoxCollider>();
             Add<InventoryItem>(prefab, ("config", config));
             Set(config, "prefab", Add<EntityBehaviour>(prefab, ("config", config)));
+            return config;
+        }
+
+        /// <summary>
+        /// A wooden crate: a loose body the player lifts and throws, its model a box on the
+        /// Interactive layer with a sound source for its knocks.
+        /// </summary>
+        private EntityConfig CrateConfig()
+        {
+            var config = Asset<EntityConfig>("prop_crate", ("entityId", "prop_crate"), ("entityType", EntityTypes.Props), ("localizationId", "PROP_CRATE"));
+            GameObject prefab = Prefab("prop_crate");
+            prefab.AddComponent<Rigidbody>();
+            GameObject modelGo = Go("Model", prefab.transform);
+            modelGo.layer = LayerMask.NameToLayer("Interactive");
+            var box = modelGo.AddComponent<BoxCollider>();
+            box.size = new Vector3(0.4f, 0.4f, 0.4f);
+            var model = Add<EntityModel>(modelGo, ("collider", box), ("interaction", Add<InteractiveBehaviour>(modelGo)),
+                ("soundSources", new[] { Source(modelGo.transform, "Impact Sound") }));
+            Add<PhysicsBehaviour>(prefab, ("config", Asset<PhysicsConfig>("Crate Physics")),
+                ("carryConfig", Asset<PhysicsCarryConfig>("Crate Carry")), ("collider", box));
+            Set(config, "prefab", Add<PhysicsEntity>(prefab, ("config", config), ("model", model)));
             return config;
         }
 
@@ -293,7 +358,7 @@ namespace Elnevel.Host
             Add<PlayerSounds>(root, ("config", Asset<EntitySoundConfig>("Player Sounds")),
                 ("library", Asset<EntitySoundLibrary>("Player Sound Library")), ("channels", SoundChannels(tr)));
             Add<PlayerInteract>(root, ("config", Asset<PlayerInteractConfig>("Player Interact", ("interactLayer", (LayerMask)LayerMask.GetMask("Interactive")),
-                ("blockLayer", LayerHelper.World), ("blockLayerExclTrigger", LayerHelper.World))), ("carrySlot", Go("Carry Slot", cameraRig.transform).transform));
+                ("blockLayer", LayerHelper.World), ("blockLayerExclTrigger", LayerHelper.World), ("examinableWindow", ReadableWindow()))), ("carrySlot", Go("Carry Slot", cameraRig.transform).transform));
             Add<PlayerEquipment>(root, ("config", Equipment()), ("defaultLoadout", Asset<ItemLoadoutConfig>("Default Loadout")),
                 ("rightHandPivot", Go("Right Hand", cameraRig.transform).transform), ("leftHandPivot", Go("Left Hand", cameraRig.transform).transform));
             var presets = new PlayerControlState.Presets
@@ -302,8 +367,9 @@ namespace Elnevel.Host
                     hud: HUDFlags.Crosshair | HUDFlags.Visibility, flags: PlayerControlFlags.Weapons | PlayerControlFlags.Inventory | PlayerControlFlags.Journal | PlayerControlFlags.Camera),
                 inventory = Preset("Inventory", pause: true, inventory: true, hud: HUDFlags.Cursor, flags: PlayerControlFlags.Inventory),
                 inventoryExamine = Preset("Inventory Examine", pause: true),
-                // Escape closes an examined object and the journal, so it does not pause there
-                examine = Preset("Examine"),
+                // Escape closes an examined object and the journal, so it does not pause there; the
+                // interact key closes what is examined
+                examine = Preset("Examine", interact: true),
                 frob = Preset("Frob", look: true, hud: HUDFlags.Crosshair | HUDFlags.Visibility),
                 journal = Preset("Journal", flags: PlayerControlFlags.Journal),
                 telescope = Preset("Telescope", look: true, hud: HUDFlags.Visibility),

@@ -1,0 +1,58 @@
+using Elnevel.Entity;
+using Elnevel.Players;
+using Elnevel.UI;
+using UnityEngine;
+using Xunit;
+
+namespace Elnevel.Tests
+{
+    /// <summary>The level's note and map on the board behind the player's start: read with the interact key; the map kept in the journal.</summary>
+    public class PlayerReadTests
+    {
+        /// <summary>A fresh level, the player turned round to face the board behind his start (-x).</summary>
+        internal static PlayerEntity FacingBack()
+        {
+            PlayerEntity p = PlayerRig.Start();
+            PlayerRig.Command("NOTARGET 1");
+            Turn(180f);
+            return p;
+        }
+
+        [Fact]
+        public void InteractReadsTheNoteAndShowsItsText()
+        {
+            PlayerEntity p = FacingBack();
+            Assert.True(p.Interact.HasSelection, "the note ahead is selected");
+            Game.Console("!press F", 10);
+            Assert.Equal(PlayerControlModes.Examine, p.Control.ControlMode);
+            Assert.Contains(Game.Console("!look"), l => l.Contains("The cellar key hangs behind the clock"));
+            Game.Console("!press F", 40);
+            Assert.False(p.Interact.IsExamining);
+            Assert.DoesNotContain(Game.Console("!look"), l => l.Contains("The cellar key"));
+            Assert.Equal(PlayerControlModes.FirstPerson, p.Control.ControlMode);
+            PlayerRig.Command("NOTARGET 0");
+        }
+    
+        /// <summary>Turns the view by the given degrees to the right (the host's mouse gives 0.05 degrees a pixel).</summary>
+        internal static void Turn(float degrees) => Game.Console($"!mouse {degrees:0.##} 0 20", 10);
+
+        [Fact]
+        public void AMapReadIsKeptInTheJournalAndTheMapKeyOpensItAgain()
+        {
+            PlayerEntity p = FacingBack();
+            PlayerRig.Command("GIVE item_luggage");
+            Turn(31.2f);   // the map, beside the note
+            Game.Console("!press F", 10);
+            Assert.Contains(Game.Console("!look"), l => l.Contains("window Readable Window"));
+            Game.Console("!press F", 40);
+            Assert.False(GameObject.Find("readable_map_grounds"), "the map is taken from the board");
+            Assert.True(p.Equipment.HasReadable("MAP_GROUNDS"), "and kept in the journal");
+
+            Game.Console("!press M", 10);
+            Assert.True(p.Interact.IsExamining);
+            Game.Console("!press M", 40);
+            Assert.False(p.Interact.IsExamining);
+            PlayerRig.Command("NOTARGET 0");
+        }
+    }
+}
