@@ -109,18 +109,21 @@ namespace Elnevel.Host
         /// <summary>The readables the level places: a note on paper, and a map that the journal keeps.</summary>
         public ReadableConfig Note, Map;
         public EntityConfig Crate;
+        /// <summary>What the level's shop counter sells.</summary>
+        public InventoryItemConfig ShopStock;
 
         private EntityLibrary EntityLibrary()
         {
             InventoryItemConfig ammo = Item("item_ammo_pistol", "ITEM_AMMO_PISTOL", ItemGroups.Ammo, 12);
             InventoryItemConfig coin = Item("item_coin", "ITEM_COIN", ItemGroups.Currency, 50);
             PlayerWeaponConfig cane = Cane(), pistol = Pistol(ammo), lantern = equipment.offhands.lantern;
+            InventoryItemConfig bandage = ShopStock = Bandage(coin);
             var items = new EntityConfig[]
             {
                 coin,
                 Pickup("pickup_coin", "PICKUP_COIN", coin, 1),
                 Item("item_key_brass", "ITEM_KEY_BRASS", ItemGroups.Keys),
-                Bandage(),
+                bandage, bandage.Pickup,
                 cane, cane.ItemType,
                 pistol, pistol.ItemType,
                 ammo,
@@ -181,7 +184,7 @@ namespace Elnevel.Host
         }
 
         /// <summary>A bandage: using one spends one of the stack and gives back 25 life at once.</summary>
-        private InventoryItemConfig Bandage()
+        private InventoryItemConfig Bandage(InventoryItemConfig coin)
         {
             var heal = new Entity.Effects.EntityStatModifier();
             Defaults(heal);
@@ -190,7 +193,11 @@ namespace Elnevel.Host
             Set(heal, "valueMin", 25f);
             Set(heal, "valueMax", 25f);
             var effect = Asset<Entity.Effects.EntityEffect>("Bandage Heal", ("effectId", "heal_bandage"), ("modifiers", new[] { heal }));
-            return Set(Set(Item("item_bandage", "ITEM_BANDAGE", ItemGroups.Consumables, 5), "useEffect", effect), "allowQuickUse", true);
+            InventoryItemConfig bandage = Set(Set(Item("item_bandage", "ITEM_BANDAGE", ItemGroups.Consumables, 5), "useEffect", effect), "allowQuickUse", true);
+            // sold for ten coins, bought back for five
+            Set(bandage, "tradeValue", new[] { new ItemTypeValue { itemType = coin, buyValue = 10, sellValue = 5 } });
+            Pickup("pickup_bandage", "PICKUP_BANDAGE", bandage, 1);
+            return bandage;
         }
 
         /// <summary>A pickup in the world that gives its item, quantity on it.</summary>

@@ -35,6 +35,52 @@ namespace Elnevel.Host
             shelf.layer = LayerMask.NameToLayer("Default");
             shelf.AddComponent<BoxCollider>().size = new Vector3(0.6f, 1.4f, 0.8f);
             UnityEngine.Object.Instantiate(assets.Crate.Prefab.gameObject, new Vector3(2.6f, 1.6f, 8f), Quaternion.identity).name = "Crate";
+
+            ShopCounter(new Vector3(2.6f, 0f, 4.5f));
+        }
+
+        /// <summary>
+        /// A shop counter: one display on it stocked from the shop's one inventory, a bandage at
+        /// ten coins, bought with the interact key.
+        /// </summary>
+        private static ShopManager ShopCounter(Vector3 position)
+        {
+            GameObject counter = Go("Shop Counter", null, position + new Vector3(0f, 0.7f, 0f));
+            counter.layer = LayerMask.NameToLayer("Default");
+            counter.AddComponent<BoxCollider>().size = new Vector3(0.6f, 1.4f, 1f);
+
+            GameObject displayGo = Go("Shop Display", null, position + new Vector3(0f, 1.6f, 0f));
+            displayGo.SetActive(false);
+            GameObject modelGo = Go("Model", displayGo.transform);
+            modelGo.layer = LayerMask.NameToLayer("Interactive");
+            var box = modelGo.AddComponent<BoxCollider>();
+            box.size = new Vector3(0.4f, 0.4f, 0.4f);
+            var interaction = Add<InteractiveBehaviour>(modelGo);
+            var spawner = Child<Entity.Items.ItemPickupSpawner>(displayGo.transform, "Spawn Point", ("spawnOnStart", false));
+            var display = Add<ShopItemDisplay>(displayGo, ("config", Asset<EntityConfig>("shop_display", ("entityId", "shop_display"))),
+                ("model", Add<EntityModel>(modelGo, ("collider", box), ("interaction", interaction))), ("spawner", spawner),
+                ("displayType", ShopDisplayType.Stand), ("selectionBox", interaction));
+
+            var entry = new Entity.Items.ShopItemEntry();
+            Defaults(entry);
+            Set(entry, "itemType", assets.ShopStock);
+            Set(entry, "displayTypes", ShopDisplayType.Stand);
+            Set(entry, "stackQuantity", 1);
+            var stock = Asset<ShopInventoryConfig>("Counter Stock", ("inventoryId", "counter"), ("items", new[] { entry }));
+            GameObject shopGo = Go("Shop", null, position);
+            shopGo.SetActive(false);
+            var shop = Add<ShopManager>(shopGo, ("config", Asset<ShopConfig>("Counter Shop", ("merchant", Asset<MerchantConfig>("Counter Merchant")),
+                ("inventories", new[] { stock }))), ("displays", new[] { display }), ("transactionSound", Sound(shopGo.transform)));
+            displayGo.SetActive(true);
+            shopGo.SetActive(true);
+            return shop;
+        }
+
+        private static Sound.SoundSource Sound(Transform parent)
+        {
+            GameObject go = Go("Till", parent);
+            go.AddComponent<AudioSource>();
+            return Widgets(Add<Sound.SoundSource>(go));
         }
 
         /// <summary>A sheet pinned to the board facing +x, read with the interact key; a kept one goes into the journal.</summary>
