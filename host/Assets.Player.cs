@@ -124,13 +124,13 @@ namespace Elnevel.Host
                 Pickup("pickup_coin", "PICKUP_COIN", coin, 1),
                 Item("item_key_brass", "ITEM_KEY_BRASS", ItemGroups.Keys),
                 bandage, bandage.Pickup,
-                cane, cane.ItemType,
-                pistol, pistol.ItemType,
+                cane, cane.ItemType, cane.ItemType.Pickup,
+                pistol, pistol.ItemType, pistol.ItemType.Pickup,
                 ammo,
                 Pickup("pickup_ammo_pistol", "PICKUP_AMMO_PISTOL", ammo, 6),
                 GameSetup.player.Config,
                 luggageItem, monocleItem, journalItem,
-                lantern, lantern.ItemType,
+                lantern, lantern.ItemType, lantern.ItemType.Pickup,
             };
             Note = Asset<ReadableConfig>("readable_note_cellar", ("entityId", "readable_note_cellar"), ("entityType", EntityTypes.Readables),
                 ("localizationId", "NOTE_CELLAR"), ("readableType", ReadableTypes.Document), ("showTitle", true));
@@ -293,6 +293,8 @@ namespace Elnevel.Host
             InventoryItemConfig item = Item(itemId, loc, ItemGroups.Weapons);
             Set(item, "weapon", weapon);
             Set(weapon, "itemType", item);
+            // lying in the world, it is picked up as its item
+            Pickup(itemId.Replace("item_", "pickup_"), loc, item, 1);
             return weapon;
         }
 
