@@ -243,11 +243,18 @@ namespace Elnevel.Host
                 ("damage", Asset<DamageConfig>("Pistol Damage", ("amountMin", 40), ("amountMax", 40), ("damageType", DamageTypeFlags.Ballistic))));
             PlayerWeaponConfig pistol = PlayerWeapon("weapon_pistol", "WEAPON_PISTOL", "item_pistol", Attack("Pistol", "fire", shot, ammo, 1));
             var round = Asset<WeaponAmmoTypeConfig>("Pistol Round", ("itemType", ammo));
-            var feed = Asset<WeaponReloadState>("Pistol Feed", ("duration", 0.3f), ("ammoFeedCount", 1));
+            // each feed plays the reload clip, whose event puts one round in
+            var feed = Asset<WeaponReloadState>("Pistol Feed", ("duration", 0.3f), ("ammoFeedCount", 1), ("playAnimation", true));
             Set(pistol, "ammoTypes", Asset<WeaponAmmoTypeGroupConfig>("Pistol Ammo Types", ("ammoTypes", new[] { round })));
             Set(pistol, "ammoCapacityMax", 6);
             Set(pistol, "reload", Asset<WeaponReloadSequence>("Pistol Reload", ("open", State("Pistol Open", 0.3f)), ("feed", feed),
                 ("close", State("Pistol Close", 0.3f)), ("playAnimation", false)));
+            var reloadClip = new AnimationClip { name = "Reload", length = 0.3f };
+            reloadClip.events = new[] { new AnimationEvent { time = 0.1f, functionName = "OnReloadFeed", intParameter = 1 } };
+            var viewmodel = (WeaponViewmodel)Get(pistol, "viewmodel");
+            viewmodel.GetComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController(new[] { reloadClip },
+                new AnimatorControllerParameter { name = "Reload" });
+            Add<WeaponAnimEventListener>(viewmodel.gameObject, ("target", viewmodel));
             Set(pistol.ItemType, "loadedType", ammo);
             Set(pistol.ItemType, "loadedCountMax", 6);
             return pistol;

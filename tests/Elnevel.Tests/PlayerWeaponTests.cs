@@ -34,7 +34,7 @@ namespace Elnevel.Tests
         }
 
         [Fact]
-        public void APistolShotSpendsALoadedRoundUnlessAmmoIsInfinite()
+        public void APistolShotSpendsALoadedRoundUnlessAmmoIsInfiniteAndRReloads()
         {
             PlayerEntity p = PlayerRig.Start();
             PlayerRig.Command("GIVE weapon_pistol");
@@ -52,6 +52,14 @@ namespace Elnevel.Tests
             Assert.Equal(5, pistol.LoadedAmmoCount);
             PlayerRig.Command("INFINITE AMMO 0");
             PlayerRig.Command("CHEATS 0");
+
+            // R feeds rounds from the ammunition carried until the magazine is full
+            Game.Console("!press Mouse0", 40);
+            Assert.Equal(4, pistol.LoadedAmmoCount);
+            PlayerRig.Command("GIVE item_ammo_pistol 3");
+            Game.Console("!press R", 120);
+            Assert.Equal(6, pistol.LoadedAmmoCount);
+            Assert.Equal(1, PlayerShopTests.Count(p, "item_ammo_pistol"));
         }
     }
 }

@@ -160,9 +160,15 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => m_Bools[id] = value;
 
-        /// <summary>A trigger stays set until reset (the state machine that would consume it is not modelled).</summary>
+        /// <summary>A trigger stays set until reset (the state machine that would consume it is not modelled), except that a
+        /// trigger named as one of the controller's clips enters that clip's state from its start, as an Any State
+        /// transition on the trigger would.</summary>
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
-        public void SetTrigger(int id) => m_Triggers.Add(id);
+        public void SetTrigger(int id)
+        {
+            if (StateClip(id) != null) Play(id, 0, 0f);
+            else m_Triggers.Add(id);
+        }
         public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
         public void ResetTrigger(int id) => m_Triggers.Remove(id);
         internal bool IsTriggerSet(int id) => m_Triggers.Contains(id);
@@ -214,11 +220,21 @@ namespace UnityEngine
         /// <summary>No transitions run here, so there is never a next state.</summary>
         public void GetNextAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips) => clips.Clear();
 
-        /// <summary>Advances every layer's state by deltaTime at the animator's speed.</summary>
+        /// <summary>Advances every layer's state by deltaTime at the animator's speed, sending the events of the state's
+        /// clip whose times it passed to the scripts on the Animator's object.</summary>
         public void Update(float deltaTime)
         {
             foreach (LayerState s in m_Layers)
-                if (s.stateHash != 0) s.normalizedTime += deltaTime * speed / StateLength(s.stateHash);
+                if (s.stateHash != 0)
+                {
+                    float before = s.normalizedTime;
+                    s.normalizedTime += deltaTime * speed / StateLength(s.stateHash);
+                    AnimationClip clip = StateClip(s.stateHash);
+                    if (clip == null || s.weight <= 0f) continue;
+                    float a = before * StateLength(s.stateHash), b = s.normalizedTime * StateLength(s.stateHash);
+                    foreach (AnimationEvent e in clip.EventsRaw)
+                        if ((e.time > a || (a == 0f && e.time == 0f)) && e.time <= b) GraphData.Send(this, e.CopyFor(new AnimatorClipInfo(clip, s.weight)));
+                }
         }
 
 

@@ -213,7 +213,7 @@ namespace UnityEngine.Playables
             }
         }
 
-        private static void Send(Animator animator, AnimationEvent e)
+        internal static void Send(Animator animator, AnimationEvent e)
         {
             if (animator.gameObject == null || string.IsNullOrEmpty(e.functionName)) return;
             bool received = false;
