@@ -82,9 +82,12 @@ namespace Elnevel.Host
         private GameManager GameManager()
         {
             GameObject root = Prefab("GameManager");
-            // Component order is the Awake order Unity's execution order gives: GameManager first,
-            // settings before the managers reading them, UI before captions.
+            // Component order is the Awake and Start order Unity's execution order gives: GameManager
+            // first, input before settings (InputManager.Start loads the keybinds that
+            // SettingsManager.Start writes back to user.ini), settings before the managers reading
+            // them, UI before captions.
             var gm = Add<GameManager>(root, ("gameSetup", GameSetup));
+            gm.inputManager = Add<Input.InputManager>(root);
             gm.settingsManager = Add<SettingsManager>(root);
             gm.settingsManager.SettingsChanged = new UnityEngine.Events.UnityEvent();
             gm.stateManager = Add<GameStateManager>(root);
@@ -102,7 +105,6 @@ namespace Elnevel.Host
             gm.entityManager = Add<EntityManager>(root,
                 ("stimLibrary", Asset<EntityStimLibrary>("Stim Library")),
                 ("effectLibrary", Asset<Entity.Effects.EntityEffectLibrary>("Effect Library")));
-            gm.inputManager = Add<Input.InputManager>(root);
             gm.playerManager = Add<PlayerManager>(root, ("playerPrefab", GameSetup.player));
             gm.physicsManager = Add<PhysicsManager>(root);
             gm.aiManager = Add<AIManager>(root, ("factionTable", Factions()),

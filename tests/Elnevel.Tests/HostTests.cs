@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using Elnevel.RuntimeConsole;
 using Xunit;
 
@@ -54,6 +57,43 @@ namespace Elnevel.Tests
                 Assert.Equal(yaw, Yaw(), 1);
             }
             finally { settings.RawLookInput = true; }
+        }
+
+        /// <summary>Runs the host program on ROOT with the given lines on standard input, as a player starts the game.</summary>
+        private static void RunHost(string root, string input)
+        {
+            var start = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
+            };
+            start.ArgumentList.Add(typeof(Elnevel.Host.Program).Assembly.Location);
+            start.ArgumentList.Add("--root");
+            start.ArgumentList.Add(root);
+            using Process host = Process.Start(start);
+            host.StandardInput.Write(input);
+            host.StandardInput.Close();
+            host.StandardOutput.ReadToEndAsync();
+            host.StandardError.ReadToEndAsync();
+            Assert.True(host.WaitForExit(120000));
+        }
+
+        [Fact]
+        public void KeybindsInUserIniLastFromOneStartToTheNext()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "elnevel-keybinds-" + Guid.NewGuid().ToString("N"));
+            string ini = Path.Combine(root, "user.ini");
+            try
+            {
+                RunHost(root, "VERSION\n");
+                RunHost(root, "VERSION\n");
+                Assert.Contains("Quicksave = F6", File.ReadAllLines(ini));
+
+                File.WriteAllText(ini, File.ReadAllText(ini).Replace("Quicksave = F6", "Quicksave = F5"));
+                RunHost(root, "LEVEL Tutorial\n!wait 40\n!press BackQuote\n!wait 3\n!press F5\n!wait 30\n");
+                Assert.True(Directory.Exists(Path.Combine(root, "Saves", "QuickSave")));
+                Assert.Contains("Quicksave = F5", File.ReadAllLines(ini));
+            }
+            finally { Directory.Delete(root, true); }
         }
     }
 }
