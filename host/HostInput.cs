@@ -16,7 +16,11 @@ namespace Elnevel.Host
     ///   !hold KEY FRAMES      KEY down for FRAMES frames
     ///   !axis NAME VALUE FRAMES   an input axis held at VALUE for FRAMES frames (NAME may hold spaces)
     ///   !mouse DX DY FRAMES   the mouse moved by (DX, DY) in each of FRAMES frames
-    ///   !click NAME           presses the active Button on the object named NAME
+    ///   !click NAME [right]   the mouse moves onto the active object named NAME (pointer enter and exit
+    ///                         go to its handlers through the event system) and clicks there with the
+    ///                         left (or right) button; a Button clicked with the left button is pressed
+    ///   !drag FROM TO         the left button goes down over the object FROM, the mouse moves onto TO,
+    ///                         the button comes up there
     ///   !look                 prints what is on screen and playing (see <see cref="Look"/>)
     ///   !wait FRAMES          runs FRAMES frames before the next line
     ///   anything else         typed into the console window and submitted with Return (the console
@@ -32,6 +36,7 @@ namespace Elnevel.Host
         private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
         private readonly Queue<Action> steps = new Queue<Action>();
         private readonly Dictionary<KeyCode, int> heldKeys = new Dictionary<KeyCode, int>();
+        private readonly HashSet<KeyCode> releasedKeys = new HashSet<KeyCode>();
         private readonly Dictionary<string, int> heldAxes = new Dictionary<string, int>();
         private Vector2 mouseDelta;
         private int mouseFrames;
@@ -60,8 +65,18 @@ namespace Elnevel.Host
             reader.Start();
         }
 
-        /// <summary>Sets what the coming frame reads: releases what expired, then runs one step or line.</summary>
+        /// <summary>
+        /// Sets what the coming frame reads: releases what expired, then runs one step or line. A step
+        /// that throws (a click whose handler fails) is logged, as Unity logs an exception from an
+        /// input handler, and the input goes on.
+        /// </summary>
         public void BeforeFrame()
+        {
+            try { Step(); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
+
+        private void Step()
         {
             frame++;
             Release();
@@ -121,7 +136,12 @@ namespace Elnevel.Host
                     foreach (string shown in Look.Lines()) Print(shown);
                     break;
                 case "click" when a.Length >= 2:
-                    Click(line.Substring(line.IndexOf(' ') + 1).Trim());
+                    string target = line.Substring(line.IndexOf(' ') + 1).Trim();
+                    bool right = a.Length >= 3 && a[^1].Equals("right", StringComparison.OrdinalIgnoreCase);
+                    Click(right ? target.Substring(0, target.Length - 5).TrimEnd() : target, right);
+                    break;
+                case "drag" when a.Length >= 3:
+                    Drag(a[1..]);
                     break;
                 case "wait" when a.Length >= 2 && int.TryParse(a[1], out int wf):
                     waitFrames = Math.Max(0, wf - 1);
@@ -154,27 +174,85 @@ namespace Elnevel.Host
             Hold(KeyCode.Return, 1);
         }
 
-        private void Click(string name)
+        /// <summary>
+        /// A click as the mouse gives it: the pointer moves onto the named object (the event system
+        /// sends pointer exit and enter to the handlers on the way), the button goes down for a
+        /// frame there and comes up; a Button clicked with the left button is pressed then.
+        /// </summary>
+        private void Click(string name, bool right)
         {
-            foreach (Button button in UnityEngine.Object.FindObjectsOfType<Button>())
+            GameObject target = Find(name);
+            if (target == null) return;
+            PointAt(target);
+            Hold(right ? KeyCode.Mouse1 : KeyCode.Mouse0, 1);
+            if (!right && target.GetComponent<Button>() is Button button) steps.Enqueue(() => button.Press());
+        }
+
+        /// <summary>
+        /// A drag: the left button goes down over the object FROM, the pointer moves onto TO while
+        /// it is held, and it comes up there. Names may hold spaces: the words are split where both
+        /// halves name active objects.
+        /// </summary>
+        private void Drag(string[] words)
+        {
+            for (int i = 1; i < words.Length; i++)
             {
-                if (button.gameObject.name != name) continue;
-                button.Press();
+                GameObject from = Find(string.Join(" ", words[..i]), false), to = Find(string.Join(" ", words[i..]), false);
+                if (from == null || to == null) continue;
+                PointAt(from);
+                Hold(KeyCode.Mouse0, 3);
+                steps.Enqueue(() => PointAt(to));
                 return;
             }
-            System.Console.Error.WriteLine($"[host] no active button named '{name}'");
+            System.Console.Error.WriteLine($"[host] no two active objects named '{string.Join(" ", words)}'");
+        }
+
+        /// <summary>The active object named NAME, a Button first.</summary>
+        private static GameObject Find(string name, bool report = true)
+        {
+            foreach (Button button in UnityEngine.Object.FindObjectsOfType<Button>())
+                if (button.gameObject.name == name) return button.gameObject;
+            foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>())
+                if (go.name == name) return go;
+            if (report) System.Console.Error.WriteLine($"[host] no active object named '{name}'");
+            return null;
+        }
+
+        /// <summary>Moves the mouse onto the object's centre on screen and tells the event system that the pointer is over it.</summary>
+        private static void PointAt(GameObject target)
+        {
+            Vector2 position;
+            if (target.transform is RectTransform rect)
+            {
+                Vector3 centre = rect.TransformPoint(rect.rect.center);
+                Canvas canvas = target.GetComponentInParent<Canvas>();
+                Camera cam = canvas == null || canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera;
+                position = cam == null ? (Vector2)centre : (Vector2)cam.WorldToScreenPoint(centre);
+            }
+            else position = Camera.main != null ? (Vector2)Camera.main.WorldToScreenPoint(target.transform.position) : Vector2.zero;
+            UnityEngine.Input.SetMousePosition(position);
+            UnityEngine.EventSystems.EventSystem.current?.SetPointerOver(target, position);
         }
 
         private void Hold(KeyCode key, int frames)
         {
+            if (heldKeys.ContainsKey(key) || releasedKeys.Contains(key))
+            {
+                // still down, or let up only now: it comes up for a frame first, so that this is a press of its own
+                heldKeys.Remove(key);
+                UnityEngine.Input.SetKey(key, false);
+                steps.Enqueue(() => Hold(key, frames));
+                return;
+            }
             UnityEngine.Input.SetKey(key, true);
             heldKeys[key] = frames;
         }
 
         private void Release()
         {
+            releasedKeys.Clear();
             foreach (KeyCode key in new List<KeyCode>(heldKeys.Keys))
-                if (--heldKeys[key] <= 0) { heldKeys.Remove(key); UnityEngine.Input.SetKey(key, false); }
+                if (--heldKeys[key] <= 0) { heldKeys.Remove(key); releasedKeys.Add(key); UnityEngine.Input.SetKey(key, false); }
             foreach (string axis in new List<string>(heldAxes.Keys))
                 if (--heldAxes[axis] <= 0) { heldAxes.Remove(axis); UnityEngine.Input.ReleaseAxis(axis); }
             if (mouseFrames > 0 && --mouseFrames > 0) UnityEngine.Input.SetMouseDelta(mouseDelta);

@@ -40,8 +40,9 @@ namespace Elnevel.Host
 
             while (!EngineLoop.QuitRequested)
             {
+                // Unity logs an exception thrown inside its frame or an input handler and goes on
+                // (BeforeFrame logs one from an input step itself).
                 input.BeforeFrame();
-                // Unity logs an exception thrown inside its frame and goes on with the next one.
                 try { EngineLoop.RunFrame(); }
                 catch (Exception e) { Debug.LogException(e); }
                 Scenes.AfterFrame();

@@ -52,12 +52,15 @@ namespace Elnevel.Tests
             }
         }
 
-        /// <summary>Types a line into the console as the host does; returns what the game logged meanwhile.</summary>
+        /// <summary>
+        /// Types a line into the console as the host does (lines split at '\n' come one after
+        /// another, as on standard input); returns what the game logged meanwhile.
+        /// </summary>
         public static List<string> Console(string line, int framesAfter = 2)
         {
             Boot();
             int start = Log.Count;
-            input.Enqueue(line);
+            foreach (string each in line.Split('\n')) input.Enqueue(each);
             for (int i = 0; i < 200 && input.Busy; i++) Frames(1);
             Frames(framesAfter);
             return Log.GetRange(start, Log.Count - start);

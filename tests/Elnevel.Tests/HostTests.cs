@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using Elnevel.RuntimeConsole;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Elnevel.Tests
@@ -57,6 +59,39 @@ namespace Elnevel.Tests
                 Assert.Equal(yaw, Yaw(), 1);
             }
             finally { settings.RawLookInput = true; }
+        }
+
+        [Fact]
+        public void TheSameKeyOnTwoLinesInARowIsTwoPresses()
+        {
+            Game.Boot();
+            bool open = ConsoleController.Instance.IsOpen;
+            Game.Console("!press BackQuote\n!press BackQuote", 3);
+            Assert.Equal(open, ConsoleController.Instance.IsOpen);
+        }
+
+        [Fact]
+        public void AClickWhoseHandlerThrowsIsLoggedAndTheNextLineIsAnswered()
+        {
+            Game.Console("LEVEL " + Elnevel.Host.Assets.TitleLevel, 60);
+            Button quit = System.Array.Find(UnityEngine.Object.FindObjectsOfType<Button>(), b => b.name == "Quit");
+            UnityEngine.Events.UnityAction fail = () => throw new System.InvalidOperationException("the quit button fails");
+            var exceptions = new List<string>();
+            Application.LogCallback logged = (text, trace, type) => { if (type == LogType.Exception) exceptions.Add(text); };
+            quit.onClick.AddListener(fail);
+            Application.logMessageReceived += logged;
+            try
+            {
+                List<string> log = Game.Console("!click Quit\nVERSION", 3);
+                Assert.NotEmpty(exceptions);
+                Assert.Contains(log, l => l.StartsWith("Elnevel Development v"));
+            }
+            finally
+            {
+                Application.logMessageReceived -= logged;
+                quit.onClick.RemoveListener(fail);
+                Game.Console("!press Escape", 5);
+            }
         }
 
         /// <summary>Runs the host program on ROOT with the given lines on standard input, as a player starts the game.</summary>

@@ -45,6 +45,38 @@ namespace UnityEngine.EventSystems
             alreadySelecting = false;
         }
 
+        // ---- host side: the input module's pointer, moved by the host ----
+        PointerEventData m_Pointer;
+        GameObject m_PointerOver;
+
+        /// <summary>
+        /// The pointer is now over OVER at the screen POSITION: as the hovered object changes, the
+        /// objects it leaves (from the old one up to the parent both share) get OnPointerExit and
+        /// the ones it enters get OnPointerEnter, each on every enabled handler of theirs.
+        /// </summary>
+        public void SetPointerOver(GameObject over, Vector2 position)
+        {
+            m_Pointer ??= new PointerEventData(this);
+            m_Pointer.position = position;
+            if (m_PointerOver == over) return;
+            Transform shared = null;
+            for (Transform t = over != null ? over.transform : null; t != null && shared == null; t = t.parent)
+                if (m_PointerOver != null && m_PointerOver.transform.IsChildOf(t)) shared = t;
+            for (Transform t = m_PointerOver != null ? m_PointerOver.transform : null; t != null && t != shared; t = t.parent)
+                foreach (IPointerExitHandler h in Handlers<IPointerExitHandler>(t)) h.OnPointerExit(m_Pointer);
+            m_PointerOver = over;
+            for (Transform t = over != null ? over.transform : null; t != null && t != shared; t = t.parent)
+                foreach (IPointerEnterHandler h in Handlers<IPointerEnterHandler>(t)) h.OnPointerEnter(m_Pointer);
+        }
+
+        static List<T> Handlers<T>(Transform t)
+        {
+            var list = new List<T>();
+            foreach (Component c in t.GetComponents<Component>())
+                if (c is T h && (!(c is Behaviour b) || b.isActiveAndEnabled)) list.Add(h);
+            return list;
+        }
+
         /// <summary>
         /// Whether a UI graphic lies under the mouse (Input.mousePosition) for any active
         /// GraphicRaycaster.
