@@ -126,9 +126,10 @@ namespace Elnevel.Host
             var presets = new DifficultyPreset[5];
             string[] ids = { "Easy", "Normal", "Hard", "Expert", "Custom" };
             float[] damage = { 0.5f, 1f, 1.5f, 2f, 1f };
+            var health = new[] { DifficultyQuantityPropOptions.High, DifficultyQuantityPropOptions.Medium, DifficultyQuantityPropOptions.Low, DifficultyQuantityPropOptions.Low, DifficultyQuantityPropOptions.Medium };
             for (int i = 0; i < presets.Length; i++)
                 presets[i] = Asset<DifficultyPreset>(ids[i], ("nameId", ids[i]), ("isCustomized", i == 4),
-                    ("playerDamageInput", damage[i]), ("allowQuicksave", i < 2), ("saveItemCost", i < 2 ? 0 : 1));
+                    ("playerDamageInput", damage[i]), ("healthPickupQuantity", health[i]), ("allowQuicksave", i < 2), ("saveItemCost", i < 2 ? 0 : 1));
             return Asset<DifficultyScheme>("Difficulty Scheme", ("presets", presets));
         }
 

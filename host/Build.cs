@@ -137,9 +137,12 @@ namespace Elnevel.Host
         /// field of a Unity UI/engine component type gets a child holding that component, each empty
         /// field of an art type (texture, sprite, mesh, clip, material, mixer) a blank placeholder.
         /// </summary>
-        public static T Widgets<T>(T c) where T : Component
+        public static T Widgets<T>(T c) where T : Component => Widgets(c, c.transform);
+
+        /// <summary>The same, with the placeholder children made under <paramref name="owner"/> (a window's canvas).</summary>
+        public static T Widgets<T>(T c, Transform owner) where T : Component
         {
-            Fill(c, c.transform, 0);
+            Fill(c, owner, 0);
             return c;
         }
 
@@ -176,8 +179,10 @@ namespace Elnevel.Host
             foreach (Type art in ArtTypes)
                 if (type.IsAssignableFrom(art)) return Blank(art, name);
             if (!typeof(Component).IsAssignableFrom(type) || type == typeof(Transform)) return null;
-            // a reference to a component of the object itself, as prefabs mostly wire them
-            if (owner.GetComponent(type) is Component own) return own;
+            // a reference to a component of the object itself, as prefabs mostly wire them; but a
+            // graphic a script names (a highlight, an icon, a target image) is a child of its own,
+            // since the script shows and hides it by switching that object on and off
+            if (!typeof(UnityEngine.UI.Graphic).IsAssignableFrom(type) && owner.GetComponent(type) is Component own) return own;
             // bodies and colliders are placed by hand: a stray one would stop physics queries
             if (typeof(Collider).IsAssignableFrom(type) || typeof(Rigidbody).IsAssignableFrom(type)) return null;
             Type concrete = type == typeof(TMPro.TMP_Text) ? typeof(TMPro.TextMeshProUGUI) : type;

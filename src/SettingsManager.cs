@@ -319,7 +319,7 @@ namespace Elnevel {
       ApplyAmbienceVolume();
       ApplyMusicVolume();
       ApplySubtitleMode();
-      
+      ApplySeasonalContent();
 
       if (player) {
         player.Camera.LookSmoothing = LookSmoothing;

@@ -81,6 +81,10 @@ namespace Elnevel.Tests
                 languages.GetLocalizedContent(LanguageDataTypes.Documents, LanguageElementTypes.Body, "NOTE_EXAMPLE"));
             Assert.False(languages.TryGetLocalizedContent(LanguageDataTypes.Items, "MENU_NEW_GAME", out _));
             Assert.Equal("", languages.GetLocalizedContent("NO_SUCH_TEXT"));
+            // each id in the table its reader asks: the save messages in Menus, item names in Items
+            Assert.Equal("Game saved.", languages.GetLocalizedContent(LanguageDataTypes.Menus, "SAVE_QUICKSAVE"));
+            Assert.True(Entity.EntityManager.TryFindEntityType("item_bandage", out Entity.EntityConfig bandage));
+            Assert.Equal("Bandage", bandage.GetLocalizedName());
             Assert.True(File.Exists(Path.Combine(Game.Root, "Localization", "English", "English_Menus")));
         }
 
@@ -109,42 +113,50 @@ namespace Elnevel.Tests
         }
 
         [Fact]
-        public void SeasonalContentSettingSwitchesSeasonalObjects()
+        public void SeasonalContentInUserIniShowsOrHidesTheSeasonalBanner()
         {
             Core.Play();
-            // a scene object with a festive and a plain look, for the event the calendar runs all year
-            GameObject root = Go("Lantern");
-            GameObject festive = Go("Festive", root.transform);
-            GameObject plain = Go("Plain", root.transform);
-            var targets = Array.CreateInstance(typeof(SeasonalObject).GetNestedType("TargetObject", System.Reflection.BindingFlags.NonPublic), 2);
-            targets.SetValue(Target(festive, SeasonalObject.TargetObjectEnableFlags.Seasonal, targets.GetType().GetElementType()), 0);
-            targets.SetValue(Target(plain, SeasonalObject.TargetObjectEnableFlags.Default, targets.GetType().GetElementType()), 1);
-            var modifier = new SeasonalModifier();
-            Set(modifier, "seasonalEventId", Host.Assets.YearRoundEvent);
-            Add<SeasonalObject>(root, ("targetObjects", targets), ("applyOnStart", true), ("modifiers", new[] { modifier }));
-            Game.Frames(2);
-            Assert.True(festive.activeSelf);
-            Assert.False(plain.activeSelf);
+            Assert.True(Banner().activeSelf);   // the calendar's event runs all year, and a new user.ini allows it
+            string saved = File.ReadAllText(UserIni);
+            try
+            {
+                File.WriteAllText(UserIni, saved.Replace("SeasonalContent = 1", "SeasonalContent = 0"));
+                Settings.LoadSettings();
+                Settings.ApplySettings();   // what the start does with user.ini
+                Assert.False(Banner().activeSelf);
 
-            // the settings menu's toggle: set, then apply
-            Settings.SetSeasonalContent(false);
-            Settings.ApplySeasonalContent();
-            Assert.False(festive.activeSelf);
-            Assert.True(plain.activeSelf);
-
-            Settings.SetSeasonalContent(true);
-            Settings.ApplySeasonalContent();
-            Assert.True(festive.activeSelf);
-            Assert.False(plain.activeSelf);
+                Game.Console("RESTART", 60);
+                Core.CloseConsole();
+                Assert.False(Banner().activeSelf);
+            }
+            finally
+            {
+                File.WriteAllText(UserIni, saved);
+                Settings.LoadSettings();
+                Settings.ApplySettings();
+            }
+            Assert.True(Banner().activeSelf);
         }
 
-        private static object Target(GameObject go, SeasonalObject.TargetObjectEnableFlags flags, Type type)
+        private static GameObject Banner() =>
+            UnityEngine.Object.FindObjectOfType<SeasonalObject>().transform.Find(Host.Scenes.SeasonalBanner).gameObject;
+
+        [Fact]
+        public void DifficultyDecidesWhetherTheBandageCacheIsInTheLevel()
         {
-            object target = Activator.CreateInstance(type, true);
-            Defaults(target);
-            Set(target, "gameObject", go);
-            Set(target, "enableFlags", flags);
-            return target;
+            Core.Play();
+            try
+            {
+                Assert.NotNull(GameObject.Find(Host.Scenes.BandageCache));
+                foreach (var (difficulty, present) in new[] { ("expert", false), ("easy", true) })
+                {
+                    Core.Run("DIFFICULTY " + difficulty);
+                    Game.Console("RESTART", 60);
+                    Core.CloseConsole();
+                    Assert.Equal(present, GameObject.Find(Host.Scenes.BandageCache) != null);
+                }
+            }
+            finally { Core.Run("DIFFICULTY normal"); }
         }
 
         [Fact]
