@@ -1,24 +1,149 @@
 using System;
-using Elnevel.AI;
-using Elnevel.Cameras;
 using Elnevel.Entity;
-using Elnevel.Entity.AI;
 using Elnevel.Levels;
-using Elnevel.Players;
-using Elnevel.UI;
+using Elnevel.Logic;
+using Elnevel.Physics;
+using Elnevel.World;
 using UnityEngine;
-using UnityEngine.AI;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
+using UnityEngine.Events;
 using static Elnevel.Host.Build;
 
 namespace Elnevel.Host
 {
-    /// <summary>The level's world rows: z >= 14.</summary>
+    /// <summary>
+    /// The level's world rows: z >= 14. The player walks the lane x = 4 (strafing), facing the
+    /// objects that are used at x = 5.5; the volumes walked into sit behind the lane at x = 1.
+    /// What happens is written to LogicGlobal keys by the level's logic, as a level wires it.
+    /// </summary>
     internal static partial class Scenes
     {
+        /// <summary>Where the row objects stand, in front of the lane.</summary>
+        private const float RowX = 5.5f;
+
+        private static Transform world, worldLogic;
+
         private static void BuildWorld()
         {
+            // the rows wake together once built, as a scene's objects do on load
+            world = Go("World").transform;
+            world.gameObject.SetActive(false);
+            worldLogic = Go("World Logic", world).transform;
+
+            // z = 14: a door with a key lock (cellar)
+            KeyLock cellarLock = Add<KeyLock>(Go("Cellar Lock", world, new Vector3(RowX, 1f, 14f)),
+                ("config", Asset<KeyLockConfig>("lock_cellar", ("entityId", "lock_cellar"))), ("keyIds", new[] { "cellar" }));
+            Door cellar = Door("Cellar Door", new Vector3(RowX, 0f, 14f), "door");
+            cellar.Interaction.KeyLocks = new[] { cellarLock };
+            cellar.Interaction.ControlLocks = true;
+            On((UnityEvent<GameObject>)Get(cellarLock, "OnUnlock"), Count("door_unlocked"));
+
+            LeverPlatformAndCircuit(16f);
+
+            world.gameObject.SetActive(true);
         }
+
+        /// <summary>
+        /// A hinged door of the level, its model on the Interactive layer; its opens and closes
+        /// counted in the globals prefix_opened and prefix_closed.
+        /// </summary>
+        private static Door Door(string name, Vector3 at, string prefix)
+        {
+            GameObject go = Go(name, world, at);
+            GameObject hinge = Go("Hinge", go.transform);
+            GameObject modelGo = Go("Model", hinge.transform, new Vector3(0f, 1f, 0f));
+            modelGo.layer = LayerMask.NameToLayer("Interactive");
+            var box = modelGo.AddComponent<BoxCollider>();
+            box.size = new Vector3(0.1f, 2f, 1f);
+            var model = Add<EntityModel>(modelGo, ("interaction", Add<InteractiveBehaviour>(modelGo)), ("collider", box), ("hitbox", box));
+            var door = Add<Door>(go, ("config", Asset<DoorConfig>("door_" + prefix, ("entityId", "door_" + prefix))), ("model", model));
+            Set(door.Motion, "transform", hinge.transform);
+            door.Motion.Enabled = true;
+            door.Motion.MotionFlags = DoorMotionFlags.Rotation;
+            door.Motion.OpenSpeed = 2f;
+            door.Motion.CloseSpeed = 2f;
+            door.Motion.EndRotation = new Vector3(0f, 90f, 0f);
+            var events = (Door.EventSettings)Get(door, "events");
+            On(events.OnOpenEnd, Count(prefix + "_opened"));
+            On(events.OnCloseEnd, Count(prefix + "_closed"));
+            return door;
+        }
+
+        /// <summary>
+        /// A lever (z) whose toggles move a lift one node along its track (beyond the rows, x = 12)
+        /// and close or open a circuit of a generator that powers a lamp: lever_on, platform_node
+        /// and lamp_powered hold each state.
+        /// </summary>
+        private static void LeverPlatformAndCircuit(float z)
+        {
+            GameObject leverGo = Go("Lever", world, new Vector3(RowX, 1.5f, z));
+            var lever = Add<FrobEntity>(leverGo, ("config", Asset<FrobEntityConfig>("frob_lever", ("entityId", "frob_lever"))),
+                ("model", Model(leverGo.transform, new Vector3(0.2f, 0.6f, 0.8f))));
+            var leverEvents = (FrobEntity.Events)Get(lever, "events");
+
+            GameObject trackGo = Go("Lift Track", world);
+            Vector3[] points = { new Vector3(12f, 0f, z), new Vector3(12f, 3f, z) };
+            var nodes = new PlatformTrackNode[points.Length];
+            for (int i = 0; i < nodes.Length; i++)
+            {
+                nodes[i] = new PlatformTrackNode();
+                Defaults(nodes[i]);
+                Set(nodes[i], "transform", Go("Node " + i, trackGo.transform, points[i]).transform);
+                On(nodes[i].OnEnterEvent, Global("platform_node", i));
+            }
+            var track = Add<PlatformTrack>(trackGo, ("nodes", nodes));
+            GameObject liftGo = Go("Lift", world, points[0]);
+            liftGo.AddComponent<BoxCollider>().size = new Vector3(2f, 0.2f, 2f);
+            var lift = Add<MovingPlatform>(liftGo, ("config", Asset<MovingPlatformConfig>("platform_lift", ("entityId", "platform_lift"))));
+            object motion = Get(lift, "motion");
+            Set(motion, "enabled", true);
+            Set(motion, "motionType", MovingPlatform.MotionTypes.Track);
+            Set(motion, "motionFlags", PlatformTransformMotionFlags.Position);
+            Set(motion, "track", track);
+            Set(motion, "speed", 2f);
+            Set(motion, "acceleration", 100f);
+
+            GameObject generatorGo = Go("Generator", world, new Vector3(12f, 0f, z + 1.5f));
+            var generator = Add<ElectricalSource>(generatorGo);
+            var circuit = Add<ElectricalCircuit>(Go("Circuit Switch", generatorGo.transform), ("electricSource", generator), ("startOpen", false));
+            var lamp = Add<ElectricalBehaviour>(Go("Lamp", generatorGo.transform, new Vector3(0f, 2f, 0f)), ("electricCircuit", circuit));
+            On(lamp.OnPowerOn, Global("lamp_powered", 1));
+            On(lamp.OnPowerOff, Global("lamp_powered", 0));
+
+            leverEvents.OnToggledOn.AddListener(lift.MoveForward);
+            leverEvents.OnToggledOn.AddListener(circuit.Open);
+            On(leverEvents.OnToggledOn, Global("lever_on", 1));
+            leverEvents.OnToggledOff.AddListener(lift.MoveBackward);
+            leverEvents.OnToggledOff.AddListener(circuit.Close);
+            On(leverEvents.OnToggledOff, Global("lever_on", 0));
+        }
+
+        /// <summary>The model of a used object: a box on the Interactive layer that the player selects.</summary>
+        private static EntityModel Model(Transform owner, Vector3 size)
+        {
+            GameObject modelGo = Go("Model", owner);
+            modelGo.layer = LayerMask.NameToLayer("Interactive");
+            var box = modelGo.AddComponent<BoxCollider>();
+            box.size = size;
+            return Add<EntityModel>(modelGo, ("interaction", Add<InteractiveBehaviour>(modelGo)), ("collider", box), ("hitbox", box));
+        }
+
+        /// <summary>A LogicGlobal that adds one to a key each time it is applied.</summary>
+        private static LogicGlobal Count(string key) => Global(key, 1, LogicArithmeticOperation.Add);
+
+        /// <summary>A LogicGlobal of the level's logic that applies one change to a key.</summary>
+        private static LogicGlobal Global(string key, int value, LogicArithmeticOperation operation = LogicArithmeticOperation.Equal)
+        {
+            object variable = new LogicVariable();
+            Set(variable, "varName", key);
+            Set(variable, "varType", LogicVariableTypes.Int);
+            Set(variable, "operation", operation);
+            Set(variable, "intValue", value);
+            return Add<LogicGlobal>(Go("Global " + key, worldLogic), ("target", (LogicVariable)variable));
+        }
+
+        /// <summary>An event's persistent call to a global's Apply, as the level's inspector wires it.</summary>
+        private static void On<T>(UnityEvent<T> e, LogicGlobal global) => e.AddListener(_ => global.Apply());
+
+        private static void On(UnityEvent e, LogicGlobal global) => e.AddListener(global.Apply);
     }
 }

@@ -57,7 +57,7 @@ namespace Elnevel.Entity
             {
                 if (entityTypeName.Equals(entityTypeNamesPlural[i], comparer))
                 {
-                    entityType = (EntityTypes)i;
+                    entityType = entityTypes[i];
                     return true;
                 }
             }
