@@ -34,9 +34,14 @@ namespace Elnevel.Host
     /// <summary>The world's assets: research, and the entities the level's world rows use.</summary>
     internal sealed partial class Assets
     {
-        private static ResearchManager Research(GameObject root) =>
+        private ResearchManager Research(GameObject root) =>
             Add<ResearchManager>(root,
-                ("researchAtlas", Asset<ResearchEntryAtlas>("Research Entries")),
+                ("researchAtlas", Asset<ResearchEntryAtlas>("Research Entries", ("researchEntries", new[]
+                {
+                    // the coin and the key share one identifier: researching either teaches both
+                    Entry("curios", Researchable("bandage", "item_bandage"), Researchable("metal", "item_coin", "item_key_brass")),
+                    Entry("munitions", Researchable("pistol_round", "item_ammo_pistol")),
+                }))),
                 ("researchSerumAtlas", Asset<ResearchSerumAtlas>("Research Serums")),
                 ("researchSubstanceAtlas", Asset<ResearchSubstanceAtlas>("Research Substances")),
                 ("researchItemLogText", ItemText("Research Item", "RESEARCH_ITEM")),
@@ -44,5 +49,32 @@ namespace Elnevel.Host
                 ("researchFormulaLogText", ItemText("Research Formula", "RESEARCH_FORMULA")),
                 ("researchCompleteLogText", ItemText("Research Complete", "RESEARCH_COMPLETE")),
                 ("researchPassiveLogText", ItemText("Research Passive", "RESEARCH_PASSIVE")));
+
+        private static ResearchEntryConfig Entry(string id, params ResearchItemProperty[] researchables) =>
+            Asset<ResearchEntryConfig>(id, ("researchEntryID", id), ("researchables", researchables));
+
+        /// <summary>What research learns from the library's items of the ids: one identifier.</summary>
+        private ResearchItemProperty Researchable(string identifier, params string[] itemIds)
+        {
+            var property = new ResearchItemProperty();
+            Defaults(property);
+            Set(property, "identifier", Asset<ResearchItemIdentifier>(identifier, ("identifierId", identifier)));
+            var items = new InventoryItemConfig[itemIds.Length];
+            for (int i = 0; i < items.Length; i++) items[i] = (InventoryItemConfig)LibraryEntity(itemIds[i]);
+            return Set(property, "itemConfigs", items);
+        }
+
+        /// <summary>The library's entity of the id, as an asset field of the level references it.</summary>
+        internal EntityConfig LibraryEntity(string id)
+        {
+            GameSetup.EntityLibrary.TryGetPackages(out EntityPackage[] packages);
+            foreach (EntityPackage package in packages)
+            {
+                package.RetrieveAssets(out EntityConfig[] assets);
+                foreach (EntityConfig config in assets)
+                    if (config.EntityId == id) return config;
+            }
+            throw new ArgumentException("no library entity " + id);
+        }
     }
 }

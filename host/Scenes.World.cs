@@ -2,6 +2,7 @@ using System;
 using Elnevel.Entity;
 using Elnevel.Levels;
 using Elnevel.Logic;
+using Elnevel.Logic.Encounters;
 using Elnevel.Physics;
 using Elnevel.World;
 using UnityEngine;
@@ -38,6 +39,7 @@ namespace Elnevel.Host
             On((UnityEvent<GameObject>)Get(cellarLock, "OnUnlock"), Count("door_unlocked"));
 
             LeverPlatformAndCircuit(16f);
+            Logic(14f, 16f);
 
             world.gameObject.SetActive(true);
         }
@@ -116,6 +118,51 @@ namespace Elnevel.Host
             leverEvents.OnToggledOff.AddListener(circuit.Close);
             On(leverEvents.OnToggledOff, Global("lever_on", 0));
         }
+
+        /// <summary>
+        /// Behind the lane (x = 1): a doorstep trigger counting the player's entries (trigger_entries)
+        /// into a counter whose max (2) sets counter_max; and an encounter trigger that sets the
+        /// level's "ambush" encounter and evaluates it: the encounter, off at start
+        /// (encounter_active 0), turns on (1) and its spawn group spawns a coin pickup from the
+        /// library (encounter_spawned).
+        /// </summary>
+        private static void Logic(float counterZ, float encounterZ)
+        {
+            LogicTrigger doorstep = Trigger("Doorstep Trigger", new Vector3(1f, 1.5f, counterZ), false);
+            var counter = Add<LogicCounter>(Go("Doorstep Counter", worldLogic), ("maxValue", 2));
+            On(Events(doorstep).OnEnterEvent, Count("trigger_entries"));
+            Events(doorstep).OnEnterEvent.AddListener(_ => counter.Add(1));
+            On((LogicEvent)Get(counter, "OnMaxValue"), Global("counter_max", 1));
+
+            LogicTrigger ambush = Trigger("Ambush Trigger", new Vector3(1f, 1.5f, encounterZ), true);
+            var set = Add<EncounterLogicSet>(Go("Ambush Set", worldLogic), ("encounters", new[]
+            {
+                new EncounterLogicSet.EncounterVariable { encounterId = "ambush", levelId = Assets.PlayLevel, encounterValue = 1 },
+            }));
+            GameObject groupGo = Go("Ambush Spawns", world, new Vector3(1f, 0.2f, encounterZ + 1f));
+            var spawn = Add<EntitySpawn>(Go("Coin Spawn", groupGo.transform), ("entity", assets.LibraryEntity("pickup_coin")), ("spawnOnStart", false));
+            On((UnityEvent<EntityBehaviour>)Get(spawn, "OnSpawnComplete"), Count("encounter_spawned"));
+            var group = Add<EntitySpawnGroup>(groupGo, ("spawners", new[] { spawn }));
+            var start = Add<EncounterLogicStart>(Go("Ambush Start", worldLogic), ("encounterId", "ambush"), ("spawnGroup", group),
+                ("entitySpawns", new EntitySpawn[0]), ("triggers", new LogicTrigger[0]));
+            On((UnityEvent)Get(start, "OnEncounterActive"), Global("encounter_active", 1));
+            On((UnityEvent)Get(start, "OnEncounterInactive"), Global("encounter_active", 0));
+            Events(ambush).OnEnterEvent.AddListener(_ => set.Apply());
+            Events(ambush).OnEnterEvent.AddListener(_ => start.Evaluate());
+            Events(ambush).OnEnterEvent.AddListener(_ => group.Spawn());
+        }
+
+        /// <summary>A trigger volume of the level's logic that the player walks into.</summary>
+        private static LogicTrigger Trigger(string name, Vector3 at, bool playOnce)
+        {
+            GameObject go = Go(name, world, at);
+            var box = go.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(2f, 3f, 1.5f);
+            return Add<LogicTrigger>(go, ("playOnce", playOnce));
+        }
+
+        private static LogicTrigger.EventSettings Events(LogicTrigger trigger) => (LogicTrigger.EventSettings)Get(trigger, "events");
 
         /// <summary>The model of a used object: a box on the Interactive layer that the player selects.</summary>
         private static EntityModel Model(Transform owner, Vector3 size)
