@@ -40,6 +40,8 @@ namespace Elnevel.Host
 
             LeverPlatformAndCircuit(16f);
             Logic(14f, 16f);
+            SavePoints(18f);
+            FireAndHazards(20f, 22f);
 
             world.gameObject.SetActive(true);
         }
@@ -79,7 +81,7 @@ namespace Elnevel.Host
         {
             GameObject leverGo = Go("Lever", world, new Vector3(RowX, 1.5f, z));
             var lever = Add<FrobEntity>(leverGo, ("config", Asset<FrobEntityConfig>("frob_lever", ("entityId", "frob_lever"))),
-                ("model", Model(leverGo.transform, new Vector3(0.2f, 0.6f, 0.8f))));
+                ("model", Model(leverGo.transform, new Vector3(0.2f, 0.6f, 1.2f))));
             var leverEvents = (FrobEntity.Events)Get(lever, "events");
 
             GameObject trackGo = Go("Lift Track", world);
@@ -150,6 +152,55 @@ namespace Elnevel.Host
             Events(ambush).OnEnterEvent.AddListener(_ => set.Apply());
             Events(ambush).OnEnterEvent.AddListener(_ => start.Evaluate());
             Events(ambush).OnEnterEvent.AddListener(_ => group.Spawn());
+        }
+
+        /// <summary>
+        /// A phonograph save point in the row (z): a tap of F saves, paid in bandages (its wax
+        /// cylinders) on a difficulty whose saves cost an item (phonograph_saved); a hold opens
+        /// the save menu. Behind the lane, an autosave volume whose trigger writes the autosave
+        /// (autosaved).
+        /// </summary>
+        private static void SavePoints(float z)
+        {
+            GameObject go = Go("Phonograph", world, new Vector3(RowX, 0f, z));
+            var phonograph = Add<Phonograph>(go, ("config", Asset<PhonographConfig>("entity_phonograph", ("entityId", "entity_phonograph"))),
+                ("model", Model(Go("Horn", go.transform, new Vector3(0f, 1.5f, 0f)).transform, new Vector3(0.5f, 1f, 1.2f))),
+                ("waxCylinder", assets.LibraryEntity("item_bandage")));
+            On((UnityEvent)Get(phonograph, "OnActivate"), Count("phonograph_saved"));
+
+            LogicTrigger volume = Trigger("Autosave Volume", new Vector3(1f, 1.5f, z), true);
+            var autoSave = Add<Saving.AutoSave>(volume.gameObject);
+            Events(volume).OnEnterEvent.AddListener(_ => autoSave.Save());
+            On(Events(volume).OnEnterEvent, Count("autosaved"));
+        }
+
+        /// <summary>
+        /// In the row: a burning brazier that F puts out and lights again (its flames are a
+        /// particle system); a breakable box (its health's death breaks it: breakable_broken).
+        /// Behind the lane: a hazard that hurts whoever walks in, 10 a step in.
+        /// </summary>
+        private static void FireAndHazards(float z, float breakableZ)
+        {
+            GameObject brazierGo = Go("Brazier", world, new Vector3(RowX, 0f, z));
+            GameObject flames = Go("Flames", brazierGo.transform, new Vector3(0f, 1.5f, 0f));
+            flames.AddComponent<ParticleSystem>();
+            var flameFX = Add<VFX.VFXSystem>(flames, ("targetComponents", new VFX.VFXComponent[] { Add<VFX.ParticleFX>(flames) }));
+            Add<FireSource>(brazierGo, ("config", Asset<FireSourceConfig>("fire_brazier", ("entityId", "fire_brazier"))),
+                ("model", Model(flames.transform, new Vector3(0.6f, 0.6f, 1.2f))), ("flameFX", flameFX), ("startHealth", 50));
+
+            GameObject boxGo = Go("Breakable Box", world, new Vector3(RowX, 1.5f, breakableZ));
+            boxGo.layer = LayerMask.NameToLayer("PhysicsMedium");
+            boxGo.AddComponent<BoxCollider>().size = new Vector3(0.6f, 1f, 1.2f);
+            Add<EntityHealth>(boxGo, ("od", Asset<EntityHealthConfig>("Box Health", ("amountMax", 20))));
+            var box = Add<BreakableEntity>(boxGo, ("config", Asset<BreakableConfig>("breakable_box", ("entityId", "breakable_box"))),
+                ("startIntegrity", 20), ("integrityMax", 20));
+            On((UnityEvent<GameObject>)Get(box, "OnBreak"), Count("breakable_broken"));
+
+            GameObject hazardGo = Go("Spike Hazard", world, new Vector3(1f, 1f, z));
+            var hazardBox = hazardGo.AddComponent<BoxCollider>();
+            hazardBox.isTrigger = true;
+            hazardBox.size = new Vector3(2f, 2f, 1.5f);
+            Add<DamageTrigger>(hazardGo, ("damageConfig", Asset<DamageConfig>("Spike Damage", ("amountMin", 10), ("amountMax", 10))));
         }
 
         /// <summary>A trigger volume of the level's logic that the player walks into.</summary>

@@ -14,14 +14,11 @@ namespace Elnevel.Saving
         }
 
         /// <summary>
-        /// Saves first so the notice shows SaveManager's current save message.
+        /// Writes the autosave (its own folder), which also shows SaveManager's save message.
         /// </summary>
         public void Save()
         {
-            saveManager.SaveGame();
-            ActionLogWindow w = GameManager.UIManager.GetWindow<ActionLogWindow>(UIWindowTypes.ActionLog);
-            w.OpenWindow();
-            w.AddMessage(saveManager.SaveMessage, LanguageDataTypes.Menus, 2, 1.5f);
+            saveManager.Save(SaveInfoType.Autosave);
         }
     }
 }
