@@ -34,6 +34,9 @@ namespace Elnevel.Host
     /// <summary>The world's assets: research, and the entities the level's world rows use.</summary>
     internal sealed partial class Assets
     {
+        /// <summary>The second level, reached through the tutorial's exit door.</summary>
+        public const string CellarLevel = "Cellar";
+
         private ResearchManager Research(GameObject root) =>
             Add<ResearchManager>(root,
                 ("researchAtlas", Asset<ResearchEntryAtlas>("Research Entries", ("researchEntries", new[]

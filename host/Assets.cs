@@ -62,7 +62,7 @@ namespace Elnevel.Host
             a.LevelDatabase = Asset<LevelDatabase>("Level Database",
                 ("splashLevel", TitleLevel), ("titleLevel", TitleLevel), ("loadingLevel", LoadingLevel),
                 ("loadTransitionLevel", LoadingLevel), ("titleLevels", new[] { TitleLevel }),
-                ("mainLevels", new[] { PlayLevel }), ("includeDevLevels", false), ("devLevels", new string[0]));
+                ("mainLevels", new[] { PlayLevel, CellarLevel }), ("includeDevLevels", false), ("devLevels", new string[0]));
             a.LevelSetup = Asset<LevelSetupConfig>("Level Setup");
 
             a.GameSetup = Asset<GameSetup>("GameSetup",

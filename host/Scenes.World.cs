@@ -4,6 +4,7 @@ using Elnevel.Levels;
 using Elnevel.Logic;
 using Elnevel.Logic.Encounters;
 using Elnevel.Physics;
+using Elnevel.Players;
 using Elnevel.World;
 using UnityEngine;
 using UnityEngine.Events;
@@ -42,6 +43,7 @@ namespace Elnevel.Host
             Logic(14f, 16f);
             SavePoints(18f);
             FireAndHazards(20f, 22f);
+            LevelExit(Assets.CellarLevel, new Vector3(RowX, 0f, 26f));
 
             world.gameObject.SetActive(true);
         }
@@ -201,6 +203,39 @@ namespace Elnevel.Host
             hazardBox.isTrigger = true;
             hazardBox.size = new Vector3(2f, 2f, 1.5f);
             Add<DamageTrigger>(hazardGo, ("damageConfig", Asset<DamageConfig>("Spike Damage", ("amountMin", 10), ("amountMax", 10))));
+        }
+
+        /// <summary>
+        /// A door (F) whose level trigger takes the player to the connected level (connection 0),
+        /// and the marker where the player arrives from there, in front of the door.
+        /// </summary>
+        private static void LevelExit(string connectedLevel, Vector3 at)
+        {
+            Door door = Door(connectedLevel + " Exit", at, "exit");
+            door.Interaction.LevelTrigger = Add<LevelTrigger>(door.gameObject, ("connectedLevel", connectedLevel),
+                ("transitionType", LevelTransitionType.Fade), ("door", door), ("fadeTime", 0.5f));
+            GameObject arrival = Go("From " + connectedLevel, world, at + new Vector3(-1.5f, 0f, 0f));
+            arrival.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+            Add<EntityMarker>(arrival, ("markerFlags", MarkerFlags.Transition), ("connectedLevel", connectedLevel),
+                ("controlMode", PlayerControlModes.FirstPerson));
+        }
+
+        /// <summary>
+        /// The second level, the cellar below the tutorial: a floor, its start, the player, and the
+        /// door back up with the marker where the player arrives from the tutorial.
+        /// </summary>
+        private static void BuildCellar()
+        {
+            watchedStart = Start(GameStartupMethods.NewGame);
+            GameObject floor = Go("Floor", null, new Vector3(0f, -0.5f, 0f));
+            floor.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
+            // the level holds the player, as the tutorial does; the start moves him to his marker
+            GameObjectGenerator.Create(assets.GameSetup.player, Vector3.zero, Quaternion.identity);
+            world = Go("World").transform;
+            world.gameObject.SetActive(false);
+            worldLogic = Go("World Logic", world).transform;
+            LevelExit(Assets.PlayLevel, new Vector3(RowX, 0f, 0f));
+            world.gameObject.SetActive(true);
         }
 
         /// <summary>A trigger volume of the level's logic that the player walks into.</summary>

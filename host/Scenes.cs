@@ -36,6 +36,7 @@ namespace Elnevel.Host
             SceneManager.RegisterScene(Title, BuildTitle);
             SceneManager.RegisterScene(Loading, BuildLoading);
             SceneManager.RegisterScene(Play, BuildPlay);
+            SceneManager.RegisterScene("Level_" + Assets.CellarLevel, BuildCellar);
         }
 
         private static GameStartBehaviour Start(GameStartupMethods method)
