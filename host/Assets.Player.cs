@@ -151,6 +151,7 @@ namespace Elnevel.Host
             };
             cams.worldUICamera.gameObject.AddComponent<CameraController>();
             cams.mainCamera.gameObject.AddComponent<BrightnessContrastGamma>();
+            CameraEffects(cams.mainCamera);
             cameraRig.AddComponent<BoxCollider>();
 
             var modelGo = Go("Model", tr);

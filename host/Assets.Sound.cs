@@ -22,6 +22,7 @@ using Elnevel.UI.Journal;
 using Elnevel.Utility;
 using Elnevel.World;
 using Elnevel.World.Rooms;
+using Elnevel.World.Lighting;
 using Elnevel.World.Weather;
 using TMPro;
 using UnityEngine;
@@ -34,18 +35,64 @@ namespace Elnevel.Host
     /// <summary>Sound, music, ambience, weather, rooms and post-process assets, on the GameManager prefab.</summary>
     internal sealed partial class Assets
     {
-        private static RoomManager Rooms(GameObject root) =>
-            Add<RoomManager>(root, ("globalRoomConfigDefault", Asset<RoomConfig>("Global Room")));
+        /// <summary>The music track the cellar room plays, by its id in the music library.</summary>
+        public const string CellarTrackId = "music_cellar";
+
+        /// <summary>The rooms of the level's sound rows: the rainy cellar (music, soundscape, thunder) and the snowy yard.</summary>
+        public RoomConfig CellarRoom, YardRoom;
+        /// <summary>The level's lamp.</summary>
+        public LightSourceConfig LampConfig = Asset<LightSourceConfig>("Lamp", ("entityId", "light_lamp"), ("localizationId", "LAMP"));
+
+        private RoomManager Rooms(GameObject root)
+        {
+            var rain = Asset<WeatherConfig>("Cellar Rain");
+            rain.rain.enabled = true;
+            rain.rain.type = RainTypes.Light;
+            Set(rain, "thunder", new ThunderPreset { type = ThunderType.Near, intervalTimeMin = 2f, intervalTimeMax = 3f,
+                thunderColor = Color.white, thunderLightColor = Color.white });
+            var snow = Asset<WeatherConfig>("Yard Snow");
+            snow.snow.enabled = true;
+            snow.snow.type = SnowTypes.Light;
+            var soundscape = Asset<Soundscape>("Cellar Soundscape", ("intervalMin", 4f), ("intervalMax", 6f),
+                ("ambientTrack", Track("Cellar Drips", "ambience_cellar_drips", 12f)),
+                ("ambientFX", new[] { Effect("Dripping", Track("Drip", "", 0.5f)) }));
+            CellarRoom = Asset<RoomConfig>("Cellar", ("indoors", true), ("weather", rain), ("soundscape", soundscape),
+                ("playMusic", true), ("musicTrackId", CellarTrackId));
+            YardRoom = Asset<RoomConfig>("Yard", ("weather", snow));
+            return Add<RoomManager>(root, ("globalRoomConfigDefault", Asset<RoomConfig>("Global Room")));
+        }
+
+        /// <summary>A sound asset of one clip (a blank placeholder of the clip's length).</summary>
+        private static SoundAsset Track(string name, string id, float seconds) =>
+            Asset<SoundAsset>(name, ("assetId", id), ("clips", new[] { AudioClip.Create(name, (int)(44100 * seconds), 1, 44100, false) }));
+
+        private static SoundscapeAmbientEffect Effect(string name, SoundAsset sound)
+        {
+            var effect = new SoundscapeAmbientEffect();
+            Defaults(effect);
+            Set(effect, "propertyId", name);
+            return Set(effect, "ambientSound", sound);
+        }
 
         private static MusicManager Music(GameObject root) =>
-            Add<MusicManager>(root, ("musicLibrary", Asset<SoundLibrary>("Music Library")),
+            Add<MusicManager>(root, ("musicLibrary", Asset<SoundLibrary>("Music Library",
+                    ("assets", new[] { Track("Cellar Theme", CellarTrackId, 30f) }))),
                 ("mainSource", Source(root.transform, "Music A")), ("alternateSource", Source(root.transform, "Music B")));
 
         private static PostProcessManager PostProcess(GameObject root)
         {
             var manager = Add<PostProcessManager>(root);
-            Child<DetectLifePostProcessManager>(root.transform, "Detect Life");
+            Child<DetectLifePostProcessManager>(root.transform, "Detect Life",
+                ("defaultConfig", Asset<EntityDetectLifeConfig>("Detect Life", ("detectLifeFlags", DetectLifeTypeFlag.Everything))));
             return manager;
+        }
+
+        /// <summary>What the main camera of the player prefab carries for post-process: bloom and detect life's desaturate pass.</summary>
+        private static void CameraEffects(Camera mainCamera)
+        {
+            mainCamera.gameObject.AddComponent<BloomRenderer>();
+            Add<DetectLifePostProcessDesaturateLayer>(mainCamera.gameObject,
+                ("imageEffectMaterial", new Material((Shader)null) { name = "Detect Life Desaturate" }));
         }
 
         private CaptionConfig Captions()
@@ -69,8 +116,23 @@ namespace Elnevel.Host
         private static WorldManager World(Transform root)
         {
             var go = Go("World", root);
-            var ambience = Add<AmbienceManager>(go, ("ambientTrackLibrary", Asset<SoundLibrary>("Ambience Library")),
-                ("mainSource", Source(go.transform, "Ambience A")), ("alternateSource", Source(go.transform, "Ambience B")));
+            var soundscapes = Go("Soundscape", go.transform);
+            var soundscape = Add<SoundscapeEmitter>(soundscapes, ("crossfadeTime", 2f),
+                ("trackSourceMain", Source(soundscapes.transform, "Soundscape A")), ("trackSourceAlt", Source(soundscapes.transform, "Soundscape B")),
+                ("effectSource", Source(soundscapes.transform, "Soundscape Effect")));
+            var weatherSounds = Go("Weather Sound", go.transform);
+            var rainTrack = new WeatherAmbientTrack { weatherTrack = Track("Rain On Roof", "weather_rain_int", 8f), volume = 1f };
+            var openRain = new WeatherAmbientTrack { weatherTrack = Track("Rain", "weather_rain_ext", 8f), volume = 1f };
+            var wind = new WeatherAmbientTrack { weatherTrack = Track("Snow Wind", "weather_snow", 8f), volume = 1f };
+            var profile = Asset<WeatherSoundProfile>("Weather Sounds", ("weatherTracks", new WeatherTrackGroup(
+                new[] { rainTrack }, new[] { openRain }, new[] { wind }, new[] { wind })));
+            var weather = Add<WeatherSoundEmitter>(weatherSounds, ("defaultWeatherProfile", profile), ("crossfadeTime", 1f),
+                ("slowCrossfadeTime", 2f), ("trackSourceMain", Source(weatherSounds.transform, "Weather A")),
+                ("trackSourceAlt", Source(weatherSounds.transform, "Weather B")));
+            var ambience = Add<AmbienceManager>(go, ("ambientTrackLibrary", Asset<SoundLibrary>("Ambience Library",
+                    ("assets", new[] { Track("Wind", "ambience_wind", 12f) }))),
+                ("mainSource", Source(go.transform, "Ambience A")), ("alternateSource", Source(go.transform, "Ambience B")),
+                ("soundscapeEmitter", soundscape), ("weatherSoundEmitter", weather));
             return Add<WorldManager>(go, ("ambienceManager", ambience));
         }
 
@@ -88,8 +150,11 @@ namespace Elnevel.Host
             snow.snowEffectHeavy = WeatherFx("Snow Heavy");
             Set(weather, "config", Asset<WeatherConfig>("Weather"));
             var thunder = Go("Thunder", go.transform);
-            Widgets(Add<ThunderController>(thunder, ("nearSoundSource", Source(thunder.transform, "Near")),
-                ("farSoundSource", Source(thunder.transform, "Far")), ("thunderboltPrefab", Bolt())));
+            var thunderController = Widgets(Add<ThunderController>(thunder, ("nearSoundSource", Source(thunder.transform, "Near")),
+                ("farSoundSource", Source(thunder.transform, "Far")), ("thunderboltPrefab", Bolt()),
+                ("nearThunderAsset", Track("Thunder Near", "thunder_near", 3f)), ("farThunderAsset", Track("Thunder Far", "thunder_far", 3f))));
+            // the ambience's thunder emitter is the weather's controller
+            Set(root.GetComponentInChildren<AmbienceManager>(true), "thunderEmitter", thunderController);
             return weather;
         }
 

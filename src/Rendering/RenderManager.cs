@@ -326,7 +326,11 @@ namespace Elnevel.Rendering
 
             var treeData = HasLevelConfig ? levelConfig.lightVisibilityTree : LightVisibilityTreeParams.Default;
             
-            lightVisibilityTree = new LightVisibilityTree(treeData);
+            var tree = new LightVisibilityTree(treeData);
+            // A light that wakes while the cells are generated registers into a tree built for
+            // it meanwhile; that tree, holding the light, is kept.
+            if (HasBuiltLightVisibilityTree) return lightVisibilityTree;
+            lightVisibilityTree = tree;
             HasBuiltLightVisibilityTree = true;
             
             return lightVisibilityTree;

@@ -132,10 +132,6 @@ namespace Elnevel.VFX
         }
         
         /// <summary>
-        /// Called when taken from a pool: drops leftover delay, particles and scale from the last
-        /// use, and refreshes the sound room for the new position.
-        /// </summary>
-        /// <summary>
         /// Spawns a copy of this prefab through GameObjectGenerator.
         /// </summary>
         public VFXSystem Create(Vector3 position, Quaternion rotation)
@@ -148,6 +144,10 @@ namespace Elnevel.VFX
             return GameObjectGenerator.Create(this, position, rotation, parent);
         }
 
+        /// <summary>
+        /// Called when taken from a pool: drops leftover delay, particles and scale from the last
+        /// use, and refreshes the sound room for the new position.
+        /// </summary>
         public void OnRent(IPool<GameObject> pool)
         {
             this.ownerPool = pool;
