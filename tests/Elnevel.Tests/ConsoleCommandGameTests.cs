@@ -99,7 +99,7 @@ namespace Elnevel.Tests
         {
             Game.Boot();
             Assert.Equal(" weapon_cane\n weapon_lantern\n weapon_pistol", Core.Run("LIST weapon"));
-            Assert.Equal(" Loading\n Title\n Tutorial", Core.Run("LIST levels"));
+            Assert.Equal(" Cellar\n Loading\n Title\n Tutorial", Core.Run("LIST levels"));
             Assert.Equal("No entries for ghosts was found.", Core.Run("LIST ghosts"));
         }
 

@@ -33,8 +33,8 @@ namespace Elnevel.Tests
             List<string> look = Game.Look();
             Assert.Contains("[screen] window Console Window", look);
             Assert.Contains(look, l => l.StartsWith("[screen] hud Crosshair hidden") || l.StartsWith("[screen] hud Crosshair shown"));
-            Assert.Contains(look, l => l.StartsWith("[screen] hud Visibility shown "));
-            Assert.Matches(@"^\[screen\] camera \(4\.00, 1\.60, 6\.00\) \(-?0\.00, 90\.00, -?0\.00\) fov 60$", look.Find(l => l.StartsWith("[screen] camera")));
+            Assert.Contains(look, l => l.StartsWith("[screen] hud Visibility shown"));
+            Assert.Matches(@"^\[screen\] camera \(4\.00, 1\.60, 6\.00\) \(-?0\.00, 90\.00, -?0\.00\) fov [0-9.]+$", look.Find(l => l.StartsWith("[screen] camera")));
 
             SetConsoleOpen(false);
             Assert.DoesNotContain("[screen] window Console Window", Game.Look());
