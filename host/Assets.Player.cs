@@ -47,8 +47,19 @@ namespace Elnevel.Host
             Set(hud, "cursor", Widget<ScreenElement>(h, "Cursor"));
             Set(hud, "inputStrengthMeter", Widget<StatusBar>(h, "Input Strength"));
             Set(hud, "flashController", Widget<FlashController>(h, "HUD Flash"));
+            // the full-screen overlays: the monocle's lens, the beast form's flash, the water's tint
+            Set(hud, "overlays", new[]
+            {
+                Overlay(HUDOverlayFlags.Monocle, Widget<ScreenElement>(h, "Monocle Overlay")),
+                Overlay(HUDOverlayFlags.Beastform, Widget<FlashController>(h, "Beastform Overlay")),
+                Overlay(HUDOverlayFlags.Underwater, hud.underwater),
+                Overlay(HUDOverlayFlags.Bleeding, hud.bleeding),
+            });
             return hud;
         }
+
+        private static InGameHUD.HUDOverlay Overlay(HUDOverlayFlags flag, ScreenElement element) =>
+            new InGameHUD.HUDOverlay { flag = flag, element = element };
 
         private static Sprite Icon(int index)
         {
@@ -63,17 +74,20 @@ namespace Elnevel.Host
         {
             InventoryItemConfig ammo = Item("item_ammo_pistol", "ITEM_AMMO_PISTOL", ItemGroups.Ammo, 12);
             InventoryItemConfig coin = Item("item_coin", "ITEM_COIN", ItemGroups.Currency, 50);
+            PlayerWeaponConfig cane = Cane(), pistol = Pistol(ammo), lantern = equipment.offhands.lantern;
             var items = new EntityConfig[]
             {
                 coin,
                 Pickup("pickup_coin", "PICKUP_COIN", coin, 1),
                 Item("item_key_brass", "ITEM_KEY_BRASS", ItemGroups.Keys),
-                Item("item_bandage", "ITEM_BANDAGE", ItemGroups.Consumables, 5),
-                Weapon("weapon_cane", "WEAPON_CANE"),
-                Weapon("weapon_pistol", "WEAPON_PISTOL"),
+                Bandage(),
+                cane, cane.ItemType,
+                pistol, pistol.ItemType,
                 ammo,
                 Pickup("pickup_ammo_pistol", "PICKUP_AMMO_PISTOL", ammo, 6),
                 GameSetup.player.Config,
+                luggageItem, monocleItem, journalItem,
+                lantern, lantern.ItemType,
             };
             var package = Asset<EntityPackage>("Core", ("assets", Append(items, Guard())));
             return Asset<EntityLibrary>("EntityLibrary", ("packages", new[] { package }));
@@ -98,6 +112,19 @@ namespace Elnevel.Host
             return config;
         }
 
+        /// <summary>A bandage: using one spends one of the stack and gives back 25 life at once.</summary>
+        private InventoryItemConfig Bandage()
+        {
+            var heal = new Entity.Effects.EntityStatModifier();
+            Defaults(heal);
+            Set(heal, "stat", EntityStats.LifeAmount);
+            Set(heal, "modifyType", EntityStatModifyType.Add);
+            Set(heal, "valueMin", 25f);
+            Set(heal, "valueMax", 25f);
+            var effect = Asset<Entity.Effects.EntityEffect>("Bandage Heal", ("effectId", "heal_bandage"), ("modifiers", new[] { heal }));
+            return Set(Set(Item("item_bandage", "ITEM_BANDAGE", ItemGroups.Consumables, 5), "useEffect", effect), "allowQuickUse", true);
+        }
+
         /// <summary>A pickup in the world that gives its item, quantity on it.</summary>
         private PickupConfig Pickup(string id, string loc, InventoryItemConfig item, int quantity)
         {
@@ -115,12 +142,83 @@ namespace Elnevel.Host
             return config;
         }
 
-        private WeaponConfig Weapon(string id, string loc)
+        /// <summary>
+        /// The cane: one swing on the fire button, a short ray ahead that strikes what stands on the
+        /// AI layer within reach.
+        /// </summary>
+        private PlayerWeaponConfig Cane()
         {
-            var config = Asset<WeaponConfig>(id, ("entityId", id), ("entityType", EntityTypes.Weapons), ("localizationId", loc));
-            GameObject prefab = Prefab(id);
-            Set(config, "prefab", Add<WeaponEntity>(prefab, ("config", config)));
-            return config;
+            LayerMask ai = LayerHelper.CreateMask(LayerTypes.AI);
+            WeaponAttackState swing = Asset<WeaponAttackState>("Cane Swing", ("duration", 0.3f), ("hitLayer", ai),
+                ("hitscans", new[] { Hitscan(2.5f, ai) }),
+                ("damage", Asset<DamageConfig>("Cane Damage", ("amountMin", 15), ("amountMax", 15))));
+            return PlayerWeapon("weapon_cane", "WEAPON_CANE", "item_cane", Attack("Cane", "swing", swing, null, 0));
+        }
+
+        /// <summary>
+        /// The pistol: each shot a long ray that costs one loaded round of pistol ammunition; a
+        /// magazine of six, reloaded a round at a time from the ammunition the player carries.
+        /// </summary>
+        private PlayerWeaponConfig Pistol(InventoryItemConfig ammo)
+        {
+            LayerMask hit = LayerHelper.CreateMask(LayerTypes.AI, LayerTypes.World, LayerTypes.Hitbox);
+            WeaponAttackState shot = Asset<WeaponAttackState>("Pistol Shot", ("duration", 0.4f), ("hitLayer", hit),
+                ("ammoCost", 1), ("hitscans", new[] { Hitscan(40f, hit) }),
+                ("contactTable", Asset<SurfaceContactFXTable>("Pistol Impact FX")),
+                ("damage", Asset<DamageConfig>("Pistol Damage", ("amountMin", 40), ("amountMax", 40), ("damageType", DamageTypeFlags.Ballistic))));
+            PlayerWeaponConfig pistol = PlayerWeapon("weapon_pistol", "WEAPON_PISTOL", "item_pistol", Attack("Pistol", "fire", shot, ammo, 1));
+            var round = Asset<WeaponAmmoTypeConfig>("Pistol Round", ("itemType", ammo));
+            var feed = Asset<WeaponReloadState>("Pistol Feed", ("duration", 0.3f), ("ammoFeedCount", 1));
+            Set(pistol, "ammoTypes", Asset<WeaponAmmoTypeGroupConfig>("Pistol Ammo Types", ("ammoTypes", new[] { round })));
+            Set(pistol, "ammoCapacityMax", 6);
+            Set(pistol, "reload", Asset<WeaponReloadSequence>("Pistol Reload", ("open", State("Pistol Open", 0.3f)), ("feed", feed),
+                ("close", State("Pistol Close", 0.3f)), ("playAnimation", false)));
+            Set(pistol.ItemType, "loadedType", ammo);
+            Set(pistol.ItemType, "loadedCountMax", 6);
+            return pistol;
+        }
+
+        private static WeaponHitscanEvent Hitscan(float reach, LayerMask layers)
+        {
+            var ray = new WeaponHitscanEvent();
+            Defaults(ray);
+            Set(ray, "rayDistance", reach);
+            Set(ray, "rayHitLayers", layers);
+            return ray;
+        }
+
+        /// <summary>An attack on the fire button: one press runs one sequence of the given state, paying its ammunition.</summary>
+        private static PlayerWeaponAttack Attack(string weapon, string id, WeaponAttackState state, InventoryItemConfig ammo, int cost)
+        {
+            var sequence = Asset<WeaponAttackSequence>(weapon + " Attack Sequence", ("states", new WeaponState[] { state }), ("playAnimation", false));
+            var input = new PlayerWeaponInput();
+            Defaults(input);
+            Set(input, "sequence", sequence);
+            return Asset<PlayerWeaponAttack>(weapon + " Attack", ("attackId", id), ("input", new[] { input }), ("ammoType", ammo), ("ammoCost", cost));
+        }
+
+        private static WeaponState State(string name, float duration) => Asset<WeaponState>(name, ("duration", duration));
+
+        private static WeaponBasicSequence Basic(string name) =>
+            Asset<WeaponBasicSequence>(name, ("states", new[] { State(name + " State", 0.2f) }), ("playAnimation", false));
+
+        /// <summary>
+        /// A player weapon and the inventory item that carries it (group Weapons): the item is what
+        /// GIVE, SPAWN and pickups hand over, the weapon what is drawn from it.
+        /// </summary>
+        private PlayerWeaponConfig PlayerWeapon(string id, string loc, string itemId, PlayerWeaponAttack attack)
+        {
+            var weapon = Asset<PlayerWeaponConfig>(id, ("entityId", id), ("entityType", EntityTypes.Weapons), ("localizationId", loc),
+                ("attacks", attack ? new WeaponAttack[] { attack } : new WeaponAttack[0]), ("requireReleaseAfterDraw", false),
+                ("draw", Basic(loc + " Draw")), ("holster", Basic(loc + " Holster")));
+            Set(weapon, "prefab", Add<PlayerWeapon>(Prefab(id), ("config", weapon)));
+            // the model in the player's hands, drawn by the viewmodel camera
+            GameObject viewmodel = Prefab(id + " Viewmodel");
+            Set(weapon, "viewmodel", Add<WeaponViewmodel>(viewmodel, ("animator", viewmodel.AddComponent<Animator>())));
+            InventoryItemConfig item = Item(itemId, loc, ItemGroups.Weapons);
+            Set(item, "weapon", weapon);
+            Set(weapon, "itemType", item);
+            return weapon;
         }
 
         // ------------------------------------------------------------------ player prefab
@@ -139,10 +237,12 @@ namespace Elnevel.Host
 
             // children the components find: camera rig, model, hands
             Transform tr = root.transform;
-            var cameraRig = Go("Camera Rig", tr, new Vector3(0f, 1.6f, 0f));
+            // the main camera carries the camera controller, the other cameras hang under it
+            var cameraRig = Go("Main Camera", tr, new Vector3(0f, 1.6f, 0f));
+            cameraRig.tag = "MainCamera";
             var cams = new PlayerCameraController.CameraSettings
             {
-                mainCamera = Camera(cameraRig.transform, "Main Camera", "MainCamera"),
+                mainCamera = cameraRig.AddComponent<Camera>(),
                 flareCamera = Camera(cameraRig.transform, "Flare Camera", null),
                 viewmodelCamera = Camera(cameraRig.transform, "Viewmodel Camera", null),
                 worldUICamera = Camera(cameraRig.transform, "World UI Camera", null),
@@ -151,6 +251,7 @@ namespace Elnevel.Host
             };
             cams.worldUICamera.gameObject.AddComponent<CameraController>();
             cams.mainCamera.gameObject.AddComponent<BrightnessContrastGamma>();
+            CameraEffects(cams.mainCamera);
             cameraRig.AddComponent<BoxCollider>();
 
             var modelGo = Go("Model", tr);
@@ -185,7 +286,8 @@ namespace Elnevel.Host
                 ("player", player), ("cameras", cams), ("startClampAxisFlags", CameraAxisFlags.Pitch),
                 ("startRotationAxisMin", new Vector3(-85f, 0f, 0f)), ("startRotationAxisMax", new Vector3(85f, 0f, 0f)));
             Set(player, "cameraController", camera);
-            Add<PlayerHealth>(root, ("od", Asset<PlayerHealthConfig>("Player Health")));
+            // the body stays where it fell: the game resets to the last save after the death sequence
+            Add<PlayerHealth>(root, ("od", Asset<PlayerHealthConfig>("Player Health", ("deathType", EntityDeathTypes.None))));
             Add<PlayerSounds>(root, ("config", Asset<EntitySoundConfig>("Player Sounds")),
                 ("library", Asset<EntitySoundLibrary>("Player Sound Library")), ("channels", SoundChannels(tr)));
             Add<PlayerInteract>(root, ("config", Asset<PlayerInteractConfig>("Player Interact", ("interactLayer", (LayerMask)LayerMask.GetMask("Interactive")),
@@ -195,21 +297,23 @@ namespace Elnevel.Host
             var presets = new PlayerControlState.Presets
             {
                 FPS = Preset("FPS", movement: true, look: true, interact: true, weapons: true, inventory: true, pause: true,
-                    flags: PlayerControlFlags.Weapons | PlayerControlFlags.Inventory | PlayerControlFlags.Journal | PlayerControlFlags.Camera),
-                inventory = Preset("Inventory", pause: true, inventory: true, flags: PlayerControlFlags.Inventory),
+                    hud: HUDFlags.Crosshair | HUDFlags.Visibility, flags: PlayerControlFlags.Weapons | PlayerControlFlags.Inventory | PlayerControlFlags.Journal | PlayerControlFlags.Camera),
+                inventory = Preset("Inventory", pause: true, inventory: true, hud: HUDFlags.Cursor, flags: PlayerControlFlags.Inventory),
                 inventoryExamine = Preset("Inventory Examine", pause: true),
                 // Escape closes an examined object and the journal, so it does not pause there
                 examine = Preset("Examine"),
-                frob = Preset("Frob", look: true),
+                frob = Preset("Frob", look: true, hud: HUDFlags.Crosshair | HUDFlags.Visibility),
                 journal = Preset("Journal", flags: PlayerControlFlags.Journal),
-                telescope = Preset("Telescope", look: true),
+                telescope = Preset("Telescope", look: true, hud: HUDFlags.Visibility),
                 menu = Preset("Menu"),
                 wait = Preset("Wait"),
                 cutscene = Preset("Cutscene"),
                 dead = Preset("Dead"),
                 loading = Preset("Loading"),
             };
-            Add<PlayerBeastForm>(root, ("config", Asset<EntityBeastFormConfig>("Player Beast Form")));
+            Add<PlayerBeastForm>(root, ("config", BeastForm()));
+            // what items' use effects and the beast form's transitions apply to
+            Add<Entity.Effects.EntityStatus>(root);
             Add<PlayerControlState>(root, ("presetConfigs", presets));
 
             // The player's objects sit on the Player layer, so its own colliders never count as
@@ -217,6 +321,23 @@ namespace Elnevel.Host
             int playerLayer = LayerMask.NameToLayer("Player");
             foreach (Transform t in root.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = playerLayer;
             return player;
+        }
+
+        /// <summary>
+        /// The player's beast form: one mode, the wolf, entered and left with a flash of the HUD's
+        /// beast form overlay.
+        /// </summary>
+        private static EntityBeastFormConfig BeastForm()
+        {
+            var config = Asset<EntityBeastFormConfig>("Player Beast Form",
+                ("modes", new[] { Asset<EntityBeastFormMode>("Wolf Form", ("modeId", "form_wolf")) }));
+            foreach (string transition in new[] { "formEnterTransition", "formExitWarningTransition", "formExitTransition" })
+            {
+                object t = Get(config, transition);
+                Set(t, "duration", 0.5f);
+                Set(t, "screenFlash", Asset<ScreenFlashConfig>("Beast Form Flash"));
+            }
+            return config;
         }
 
         /// <summary>The model's trigger spheres, head to feet, that tell mobility what each part touches.</summary>
@@ -281,29 +402,66 @@ namespace Elnevel.Host
         }
 
         private static PlayerControlPreset Preset(string name, bool movement = false, bool look = false, bool interact = false,
-            bool weapons = false, bool inventory = false, bool pause = false, PlayerControlFlags? flags = null)
+            bool weapons = false, bool inventory = false, bool pause = false, HUDFlags hud = HUDFlags.None, PlayerControlFlags? flags = null)
         {
-            var p = Asset<PlayerControlPreset>(name);
+            var p = Asset<PlayerControlPreset>(name, ("HUDFlags", hud));
             if (flags.HasValue) Set(p, "controlFlags", flags.Value);
             p.movement = movement; p.freeLook = look; p.interact = interact; p.examine = interact;
             p.weapons = weapons; p.inventory = inventory; p.allowPause = pause; p.cameraFX = look;
             return p;
         }
 
+        private PlayerEquipmentConfig equipment;
+        private InventoryItemConfig luggageItem, monocleItem, journalItem;
+
         private PlayerEquipmentConfig Equipment()
         {
             // the case takes no grid cell: it is held, not stored in itself
-            InventoryItemConfig luggageItem = Set(Item("item_luggage", "ITEM_LUGGAGE"), "gridShape", Vector2Int.zero);
+            luggageItem = Set(Item("item_luggage", "ITEM_LUGGAGE"), "gridShape", Vector2Int.zero);
+            monocleItem = Set(Item("item_monocle", "ITEM_MONOCLE"), "subGroupIndex", (int)ItemEquipmentTypes.Eye);
+            // the journal is kept with the case, not in a grid cell
+            journalItem = Set(Set(Item("item_journal", "ITEM_JOURNAL", ItemGroups.Miscellaneous), "subGroupIndex", (int)ItemMiscTypes.Journal),
+                "gridShape", Vector2Int.zero);
             var config = Asset<PlayerEquipmentConfig>("Player Equipment",
-                ("luggageItem", luggageItem), ("monocleItem", Item("item_monocle", "ITEM_MONOCLE")),
+                ("luggageItem", luggageItem), ("monocleItem", monocleItem),
                 ("invalidPlacementLogText", Text("Invalid Placement", "INVENTORY_INVALID_PLACEMENT")));
             // the case is given as its item and found again by it
             config.inventory.item = luggageItem;
             config.inventory.prefab = Luggage();
-            Set(Get(config, "journal"), "journalItem", Item("item_journal", "ITEM_JOURNAL"));
+            object journal = Get(config, "journal");
+            Set(journal, "journalItem", journalItem);
+            Set(journal, "journalController", Journal());
             GameObject monocle = Prefab("Monocle");
             Set(config, "monocle", Add<LensZoom>(monocle, ("soundSrc", Source(monocle.transform, "Sound"))));
-            return config;
+            config.offhands.lantern = Lantern();
+            return equipment = config;
+        }
+
+        /// <summary>The journal the journal key opens: the book in the player's hands.</summary>
+        private PlayerJournal Journal()
+        {
+            GameObject go = Prefab("Journal");
+            GameObject book = Go("Book", go.transform);
+            return Add<PlayerJournal>(go, ("config", Asset<JournalConfig>("Journal Config")), ("controller", book.transform),
+                ("viewmodel", Add<EntityViewmodel>(Go("Viewmodel", book.transform))), ("soundSource", Source(go.transform, "Sound")));
+        }
+
+        /// <summary>
+        /// The hand lantern, held in the off hand: a player weapon without attacks that the lantern
+        /// key draws and holsters, its light on the lantern's model.
+        /// </summary>
+        private PlayerWeaponConfig Lantern()
+        {
+            PlayerWeaponConfig lantern = PlayerWeapon("weapon_lantern", "ITEM_LANTERN", "item_lantern", null);
+            Set(Set(lantern.ItemType, "itemGroup", ItemGroups.Equipment), "subGroupIndex", (int)ItemEquipmentTypes.Offhand);
+            GameObject prefab = lantern.Prefab.gameObject;
+            GameObject lightGo = Go("Light", prefab.transform);
+            var light = lightGo.AddComponent<Light>();
+            var group = Add<RendererGroup>(lightGo);
+            Add<HandLantern>(prefab, ("config", Asset<HandLanternConfig>("Hand Lantern")), ("weapon", prefab.GetComponent<PlayerWeapon>()),
+                ("renderGroup", group), ("light", light),
+                ("lightSource", Add<Elnevel.World.Lighting.LightSource>(lightGo, ("lights", new[] { light }), ("rendererGroup", group))));
+            return lantern;
         }
 
         private LuggageCase Luggage()
