@@ -94,6 +94,25 @@ namespace Elnevel.Tests
             }
         }
 
+        [Fact]
+        public void ThePointerEntersWhatItClicksAndDragsOntoAndLeavesWhatItLeaves()
+        {
+            Game.Console("LEVEL " + Elnevel.Host.Assets.TitleLevel, 60);
+            Game.Console("!press Escape", 5);
+            Game.Console("!click New Game", 5);
+            var buttons = GameManager.UIManager.MenuManager.newGameMenu.difficulty.buttons;
+            try
+            {
+                Game.Console("!click Easy right", 3);
+                Assert.True(buttons.easyButton.IsPointerOver);
+
+                Game.Console("!drag Easy Expert", 5);
+                Assert.False(buttons.easyButton.IsPointerOver);
+                Assert.True(buttons.expertButton.IsPointerOver);
+            }
+            finally { Game.Console("!press Escape", 5); }
+        }
+
         /// <summary>Runs the host program on ROOT with the given lines on standard input, as a player starts the game.</summary>
         private static void RunHost(string root, string input)
         {
