@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Elnevel.RuntimeConsole;
 using Elnevel.UI;
 using UnityEngine;
@@ -83,7 +84,9 @@ namespace Elnevel.Host
             {
                 if (!text.IsShowing) continue;
                 string s = Read(text);
-                if (!string.IsNullOrEmpty(s)) lines.Add($"[screen] text {text.gameObject.name}: {s.Replace('\n', ' ')}");
+                // as drawn: rich-text tags (colour, gradient, sprite) are not shown as text
+                if (!string.IsNullOrEmpty(s)) s = Regex.Replace(s, "<[^<>]+>", "").Replace('\n', ' ').Trim();
+                if (!string.IsNullOrEmpty(s)) lines.Add($"[screen] text {text.gameObject.name}: {s}");
             }
         }
 

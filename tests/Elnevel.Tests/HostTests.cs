@@ -40,6 +40,10 @@ namespace Elnevel.Tests
 
             SetConsoleOpen(false);
             Assert.DoesNotContain("[screen] window Console Window", Game.Look());
+            Game.Console("!press Escape", 5);
+            Assert.Contains("[screen] window Pause", Game.Look());
+            Game.Console("!press Escape", 5);
+            Assert.DoesNotContain("[screen] window Pause", Game.Look());
         }
 
         [Fact]
