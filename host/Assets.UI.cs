@@ -297,7 +297,7 @@ namespace Elnevel.Host
                 ("tutorials", "Tutorials", 'T', 0, 0), ("allowQuicksave", "Allow Quicksave", 'T', 0, 0),
                 ("crosshair", "Crosshair", 'T', 0, 0), ("actionLog", "Action Log", 'D', 0, 2),
                 ("highlights", "Highlights", 'T', 0, 0), ("highlightBrightness", "Highlight Brightness", 'S', 0, 1),
-                ("highlightColor", "Highlight Color", '-', 0, 0), ("inventoryGridOpacity", "Inventory Grid Opacity", 'S', 0, 1),
+                ("highlightColor", "Highlight Color", 'C', 0, 1), ("inventoryGridOpacity", "Inventory Grid Opacity", 'S', 0, 1),
                 ("inventorySelectOpacity", "Inventory Select Opacity", 'S', 0, 1), ("visionCones", "Vision Cones", 'D', 0, 3),
                 ("seasonalContent", "Seasonal Content", 'T', 0, 0), ("developerConsole", "Developer Console", 'T', 0, 0));
             Options(Tab(menu, "cameraMenu", "Camera"),
@@ -305,7 +305,7 @@ namespace Elnevel.Host
                 ("viewInvertY", "Invert Y", 'T', 0, 0), ("viewSmoothing", "Look Smoothing", 'T', 0, 0),
                 ("viewBobAmount", "View Bob", 'S', 0, 1), ("viewSwayAmount", "View Sway", 'S', 0, 1));
             object video = Options(Tab(menu, "videoMenu", "Video"),
-                ("display", "Display", '-', 0, 0), ("resolution", "Resolution", '-', 0, 0),
+                ("display", "Display", 'P', 0, 0), ("resolution", "Resolution", 'R', 0, 0),
                 ("fullscreen", "Fullscreen", 'D', 0, 3), ("brightness", "Brightness", 'S', -1, 1),
                 ("contrast", "Contrast", 'S', -1, 1), ("gamma", "Gamma", 'S', -1, 1), ("vsync", "VSync", 'T', 0, 0),
                 ("framerate", "Framerate", 'I', 30, 240), ("antialiasing", "Antialiasing", 'D', 0, 4),
@@ -345,7 +345,8 @@ namespace Elnevel.Host
 
         /// <summary>
         /// The options of a tab, each (field, label, control, min, max): 'T' a toggle, 'S' a slider,
-        /// 'I' a slider of whole numbers, 'D' a dropdown of max choices, '-' one that shows no control.
+        /// 'I' a slider of whole numbers, 'D' a dropdown of max choices, 'C' a red, green and blue
+        /// slider group, 'P' the display and 'R' the resolution selector.
         /// </summary>
         private static object Options(object sub, params (string field, string label, char control, float min, float max)[] options)
         {
@@ -374,24 +375,44 @@ namespace Elnevel.Host
                     break;
                 case 'S':
                 case 'I':
-                    // the arrows step the slider, the slider shows its value and hands it to the option
-                    bool whole = control == 'I';
-                    var menuSlider = Add<MenuSlider>(Go("Slider", t), ("increment", whole ? 5f : 0.1f), ("roundPlaceValue", whole ? 0 : 2),
-                        ("valueText", TextLine(t, "Value")));
-                    var slider = Add<Slider>(Go(label + " Slider", menuSlider.transform));
-                    slider.maxValue = max;
-                    slider.minValue = min;
-                    slider.onValueChanged.AddPersistentListener(menuSlider, nameof(MenuSlider.HasChangedValue));
-                    MenuButton less = MenuButtonOn(menuSlider.transform, label + " -");
-                    MenuButton more = MenuButtonOn(menuSlider.transform, label + " +");
-                    OnPress(less, menuSlider, nameof(MenuSlider.DecrementSliderValue));
-                    OnPress(more, menuSlider, nameof(MenuSlider.IncrementSliderValue));
-                    Set(menuSlider, "slider", slider);
-                    Set(menuSlider, "leftArrowButton", less);
-                    Set(menuSlider, "rightArrowButton", more);
+                    var menuSlider = SliderControl(t, label, min, max, control == 'I');
                     ((UnityEngine.Events.UnityEvent<float>)Get(menuSlider, "OnSliderChanged"))
-                        .AddPersistentListener(option, whole ? nameof(MenuOption.SetFloatToIntValue) : nameof(MenuOption.SetFloatValue));
+                        .AddPersistentListener(option, control == 'I' ? nameof(MenuOption.SetFloatToIntValue) : nameof(MenuOption.SetFloatValue));
                     Set(option, "sliders", new[] { menuSlider });
+                    break;
+                case 'C':
+                    // each arrow steps its slider, then the group hands the colour to the option
+                    var group = Add<MenuSliderGroup>(Go("Color", t));
+                    var channels = new[] { "Red", "Green", "Blue" };
+                    var sliders = new MenuSlider[channels.Length];
+                    for (int i = 0; i < channels.Length; i++)
+                    {
+                        sliders[i] = SliderControl(group.transform, label + " " + channels[i], min, max, false);
+                        OnPress((MenuButton)Get(sliders[i], "leftArrowButton"), group, nameof(MenuSliderGroup.HasChangedValue));
+                        OnPress((MenuButton)Get(sliders[i], "rightArrowButton"), group, nameof(MenuSliderGroup.HasChangedValue));
+                    }
+                    Set(group, "sliders", sliders);
+                    ((UnityEngine.Events.UnityEvent<Color>)Get(group, "OnSliderGroupChangedColor")).AddPersistentListener(option, nameof(MenuOption.SetColorValue));
+                    Set(option, "sliderGroup", group);
+                    break;
+                case 'P':
+                case 'R':
+                    // the screen's displays or resolutions in a dropdown, the arrows step through them
+                    GameObject selectorGo = Go(label + " Dropdown", t);
+                    selectorGo.AddComponent<RectTransform>();
+                    var list = selectorGo.AddComponent<TMP_Dropdown>();
+                    bool resolution = control == 'R';
+                    var selector = Add<MenuResolutionSelector>(selectorGo, ("dropdown", list),
+                        ("selectorType", resolution ? MenuResolutionSelector.SelectorType.Resolution : MenuResolutionSelector.SelectorType.Display));
+                    list.onValueChanged.AddPersistentListener(selector, nameof(MenuResolutionSelector.HasChangedValue));
+                    if (resolution)
+                    {
+                        ((UnityEngine.Events.UnityEvent<Resolution>)Get(selector, "OnResolutionChanged")).AddPersistentListener(option, nameof(MenuOption.SetResolutionValue));
+                        OnClick(t, label + " -", selector, nameof(MenuResolutionSelector.SetPreviousResolution));
+                        OnClick(t, label + " +", selector, nameof(MenuResolutionSelector.SetNextResolution));
+                    }
+                    else ((UnityEngine.Events.UnityEvent<int>)Get(selector, "OnDisplayChanged")).AddPersistentListener(option, nameof(MenuOption.SetDisplayValue));
+                    Set(option, resolution ? "resolution" : "display", selector);
                     break;
                 case 'D':
                     // the dropdown's choice goes through the menu dropdown to the option
@@ -406,6 +427,25 @@ namespace Elnevel.Host
                     break;
             }
             return option;
+        }
+
+        /// <summary>A slider with its value text and arrows: the arrows step it, it shows its value and reports it.</summary>
+        private static MenuSlider SliderControl(Transform parent, string label, float min, float max, bool whole)
+        {
+            var menuSlider = Add<MenuSlider>(Go(label + " Control", parent), ("increment", whole ? 5f : 0.1f), ("roundPlaceValue", whole ? 0 : 2));
+            Set(menuSlider, "valueText", TextLine(menuSlider.transform, "Value"));
+            var slider = Add<Slider>(Go(label + " Slider", menuSlider.transform));
+            slider.maxValue = max;
+            slider.minValue = min;
+            slider.onValueChanged.AddPersistentListener(menuSlider, nameof(MenuSlider.HasChangedValue));
+            MenuButton less = MenuButtonOn(menuSlider.transform, label + " -");
+            MenuButton more = MenuButtonOn(menuSlider.transform, label + " +");
+            OnPress(less, menuSlider, nameof(MenuSlider.DecrementSliderValue));
+            OnPress(more, menuSlider, nameof(MenuSlider.IncrementSliderValue));
+            Set(menuSlider, "slider", slider);
+            Set(menuSlider, "leftArrowButton", less);
+            Set(menuSlider, "rightArrowButton", more);
+            return menuSlider;
         }
 
         /// <summary>
