@@ -212,9 +212,9 @@ namespace Elnevel {
     bool switchingDisplays;
     public UnityEngine.Events.UnityEvent SettingsChanged;
     /// <summary>
-    /// Pushes every loaded value to the screen, quality settings, shaders, audio, captions, AI and
-    /// the player. Player-specific values are skipped while there is no player and are applied by
-    /// the per-setting methods or a later call.
+    /// Pushes every loaded value to the screen, quality settings, shaders, audio, captions, seasonal
+    /// content, AI and the player. Player-specific values are skipped while there is no player and
+    /// are applied by the per-setting methods or a later call.
     /// </summary>
     public void ApplySettings() {
       var player = GameManager.Player;
