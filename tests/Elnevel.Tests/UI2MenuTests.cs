@@ -44,6 +44,10 @@ namespace Elnevel.Tests
                 Assert.True(Menus.loadGameMenu.IsOpen);
                 Game.Console("!press Escape", 5);
                 Assert.False(Menus.loadGameMenu.IsOpen);
+                Game.Console("!click Settings", 5);
+                Assert.True(Menus.settingsMenu.IsOpen);
+                Game.Console("!click Settings Back", 5);
+                Assert.False(Menus.settingsMenu.IsOpen);
 
                 Game.Console("!click Quit to Title", 5);
                 Assert.True(Menus.titleConfirmWindow.IsOpen);
