@@ -125,7 +125,7 @@ namespace Elnevel.Host
 
         /// <summary>
         /// Behind the lane (x = 1): a doorstep trigger counting the player's entries (trigger_entries)
-        /// into a counter whose max (2) sets counter_max; and an encounter trigger that sets the
+        /// into a counter whose max (2) counts in counter_max; and an encounter trigger that sets the
         /// level's "ambush" encounter and evaluates it: the encounter, off at start
         /// (encounter_active 0), turns on (1) and its spawn group spawns a coin pickup from the
         /// library (encounter_spawned).
@@ -136,7 +136,7 @@ namespace Elnevel.Host
             var counter = Add<LogicCounter>(Go("Doorstep Counter", worldLogic), ("maxValue", 2));
             On(Events(doorstep).OnEnterEvent, Count("trigger_entries"));
             Events(doorstep).OnEnterEvent.AddListener(_ => counter.Add(1));
-            On((LogicEvent)Get(counter, "OnMaxValue"), Global("counter_max", 1));
+            On((LogicEvent)Get(counter, "OnMaxValue"), Count("counter_max"));
 
             LogicTrigger ambush = Trigger("Ambush Trigger", new Vector3(1f, 1.5f, encounterZ), true);
             var set = Add<EncounterLogicSet>(Go("Ambush Set", worldLogic), ("encounters", new[]

@@ -13,8 +13,8 @@ namespace Elnevel.Entity
     {
         private static StringComparison comparer = StringComparison.CurrentCultureIgnoreCase;
         /// <summary>
-        /// Index i must match the EntityTypes value at the same index, because IsEntityTypePlural
-        /// casts the index straight to the enum.
+        /// Index i of both arrays names the same type: a plural name's index picks its type in
+        /// entityTypes.
         /// </summary>
         private static string[] entityTypeNamesPlural = new string[]{string.Empty, "ai", "corpse", "item", "weapon", "pickup", "prop", "readable"};
         private static EntityTypes[] entityTypes = new EntityTypes[]{EntityTypes.None, EntityTypes.AI, EntityTypes.Corpse, EntityTypes.Items, EntityTypes.Weapons, EntityTypes.Pickups, EntityTypes.Props, EntityTypes.Readables};

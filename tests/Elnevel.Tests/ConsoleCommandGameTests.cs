@@ -99,7 +99,7 @@ namespace Elnevel.Tests
         {
             Game.Boot();
             Assert.Equal(" item_ammo_pistol\n item_bandage\n item_coin\n item_key_brass", Core.Run("LIST item"));
-            Assert.Equal(" Loading\n Title\n Tutorial", Core.Run("LIST levels"));
+            Assert.Equal(" Cellar\n Loading\n Title\n Tutorial", Core.Run("LIST levels"));
             Assert.Equal("No entries for ghosts was found.", Core.Run("LIST ghosts"));
         }
 

@@ -2,45 +2,54 @@ using Elnevel.Entity;
 using Elnevel.World;
 using UnityEngine;
 using Xunit;
-using static Elnevel.Host.Build;
 
 namespace Elnevel.Tests
 {
-    /// <summary>Fire sources (braziers, torches): a burning one lights an unlit one brought into its flames.</summary>
+    /// <summary>
+    /// The brazier (z = 20), the breakable box (z = 22) and the spike hazard behind the lane
+    /// (x = 1, z = 20).
+    /// </summary>
     public class World2FireTests
     {
-        private static FireSource Fire(Vector3 at, bool burning, bool canSpread)
+        [Fact]
+        public void TheInteractKeyPutsTheBrazierOutAndLightsItAgain()
         {
-            GameObject go = Go(burning ? "Brazier" : "Torch", null, at);
-            go.SetActive(false);
-            var box = go.AddComponent<BoxCollider>();
-            box.isTrigger = true;
-            if (!burning) go.AddComponent<Rigidbody>().isKinematic = true;   // a torch is carried
-            var config = Asset<FireSourceConfig>("fire_test", ("entityId", "fire_test"), ("canSpread", canSpread), ("spreadLayer", (LayerMask)~0));
-            var fire = Add<FireSource>(go, ("config", config), ("startHealth", burning ? 50 : 0));
-            go.SetActive(true);
-            return fire;
+            WorldRig.Start();
+            FireSource brazier = GameObject.Find("Brazier").GetComponent<FireSource>();
+            Assert.True(brazier.IsBurning);
+            WorldRig.At(20f);
+            WorldRig.F();
+            Assert.False(brazier.IsBurning);
+            WorldRig.F();
+            Assert.True(brazier.IsBurning);
+            WorldRig.End();
         }
 
         [Fact]
-        public void AnUnlitTorchBroughtIntoASpreadingFireCatchesIt()
+        public void TheSpikeHazardHurtsThePlayerOnceEachTimeHeStepsIn()
         {
-            Game.StartLevel();
-            Game.Console("!press Escape", 3);
-            FireSource brazier = Fire(new Vector3(10f, 1f, 20f), true, true), stove = Fire(new Vector3(20f, 1f, 20f), true, false);
-            FireSource torch = Fire(new Vector3(10f, 1f, 26f), false, true), candle = Fire(new Vector3(20f, 1f, 26f), false, true);
-            Game.Frames(3);
-            Assert.True(brazier.IsBurning);
-            Assert.False(torch.IsBurning);
+            WorldRig.Start();
+            WorldRig.At(20f);
+            WorldRig.Walk("S", 50);
+            Game.Frames(60);
+            Assert.Contains("90/100", string.Join(" ", PlayerRig.Command("LIFE")));
+            WorldRig.Walk("W", 50);
+            WorldRig.Walk("S", 50);
+            Assert.Contains("80/100", string.Join(" ", PlayerRig.Command("LIFE")));
+            WorldRig.End();
+        }
 
-            torch.transform.position = new Vector3(10.5f, 1f, 20f);
-            candle.transform.position = new Vector3(20.5f, 1f, 20f);   // a fire that doesn't spread
-            Game.Frames(3);
-
-            Assert.True(torch.IsBurning);
-            Assert.False(candle.IsBurning);
-            foreach (FireSource f in new[] { brazier, stove, torch, candle }) Object.Destroy(f.gameObject);
-            Game.Frames(1);
+        [Fact]
+        public void KillingTheBoxInTheCrosshairBreaksIt()
+        {
+            WorldRig.Start();
+            BreakableEntity box = GameObject.Find("Breakable Box").GetComponent<BreakableEntity>();
+            int broken = WorldRig.Count("breakable_broken");
+            WorldRig.At(22f);
+            Assert.Contains("Killed entity 'Breakable Box'", string.Join(" ", PlayerRig.Command("KILL")));
+            Assert.Equal(broken + 1, WorldRig.Count("breakable_broken"));
+            Assert.True(box.IsBroken);
+            WorldRig.End();
         }
     }
 }

@@ -1,60 +1,49 @@
+using System.IO;
 using Elnevel.Entity;
 using Elnevel.Entity.Items;
-using Elnevel.World;
-using UnityEngine;
-using UnityEngine.Events;
 using Xunit;
-using static Elnevel.Host.Build;
 
 namespace Elnevel.Tests
 {
     /// <summary>
-    /// The phonograph save point in front of the player: a tap of the interact key saves the game,
-    /// paid in wax cylinders on a difficulty whose saves cost an item.
+    /// The phonograph save point (z = 18): a tap of the interact key saves the game, paid in wax
+    /// cylinders (bandages) on a difficulty whose saves cost an item; and the autosave volume
+    /// behind the lane (x = 1, z = 18).
     /// </summary>
     public class World2PhonographTests
     {
-        /// <summary>The cylinder item type the phonograph asks for (a stackable item of the library).</summary>
-        private const string Cylinder = "item_bandage";
-
-        private static Phonograph Phonograph(InventoryItemConfig cylinder)
-        {
-            GameObject go = Go("Phonograph", null, new Vector3(5.5f, 0f, 6f));
-            go.SetActive(false);
-            GameObject modelGo = Go("Model", go.transform, new Vector3(0f, 1f, 0f));
-            modelGo.layer = LayerMask.NameToLayer("Interactive");
-            var box = modelGo.AddComponent<BoxCollider>();
-            box.size = new Vector3(0.5f, 2f, 1f);
-            var model = Add<EntityModel>(modelGo, ("interaction", Add<InteractiveBehaviour>(modelGo)), ("collider", box), ("hitbox", box));
-            var phonograph = Add<Phonograph>(go, ("config", Asset<PhonographConfig>("entity_phonograph", ("entityId", "entity_phonograph"))),
-                ("model", model), ("waxCylinder", cylinder));
-            go.SetActive(true);
-            return phonograph;
-        }
-
         [Fact]
         public void TapSavesOnlyWhenTheCylinderCostIsPaid()
         {
-            Game.StartLevel();
-            Game.Console("DIFFICULTY hard");   // a save costs one cylinder
-            Game.Console("!press Escape", 3);
-            Assert.True(EntityManager.TryFindEntityType(Cylinder, out InventoryItemConfig cylinder));
-            var phonograph = Phonograph(cylinder);
-            int saves = 0;
-            ((UnityEvent)Get(phonograph, "OnActivate")).AddListener(() => saves++);
-            Game.Frames(2);
-            Game.Console("!press F", 30);
-            Assert.Equal(0, saves);
+            WorldRig.Start();
+            PlayerRig.Command("DIFFICULTY hard");   // a save costs one cylinder
+            int saved = WorldRig.Count("phonograph_saved");
+            WorldRig.At(18f);
+            WorldRig.F(30);
+            Assert.Equal(saved, WorldRig.Count("phonograph_saved"));
 
-            Game.Console("GIVE " + Cylinder + " 2");
-            Game.Console("!press Escape", 3);
-            Game.Console("!press F", 30);
-            Assert.Equal(1, saves);
+            PlayerRig.Command("GIVE item_bandage 2");
+            WorldRig.F(30);
+            Assert.Equal(saved + 1, WorldRig.Count("phonograph_saved"));
+            Assert.True(EntityManager.TryFindEntityType("item_bandage", out InventoryItemConfig cylinder));
             Assert.Equal(1, GameManager.Player.Inventory.GetItemQuantity(cylinder));
+            PlayerRig.Command("DIFFICULTY normal");
+            WorldRig.End();
+        }
 
-            Game.Console("DIFFICULTY normal");
-            Object.Destroy(phonograph.gameObject);
-            Game.Frames(1);
+        [Fact]
+        public void WalkingIntoTheAutosaveVolumeWritesTheAutosave()
+        {
+            WorldRig.Start();
+            string folder = Path.Combine(Game.Root, "Saves", "AutoSave");
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            int saved = WorldRig.Count("autosaved");
+            WorldRig.At(18f);
+            WorldRig.Walk("S", 50);
+            Game.Frames(5);
+            Assert.Equal(saved + 1, WorldRig.Count("autosaved"));
+            Assert.NotEmpty(Directory.GetFiles(folder, "*", SearchOption.AllDirectories));
+            WorldRig.End();
         }
     }
 }

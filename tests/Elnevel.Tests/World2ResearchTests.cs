@@ -12,43 +12,18 @@ using Object = UnityEngine.Object;
 namespace Elnevel.Tests
 {
     /// <summary>
-    /// Research through the RESEARCH command: an entry of two researchables (the bandage, and the
-    /// coin and the key sharing one identifier), as a research atlas lists it.
+    /// Research through the RESEARCH command, on the atlas's "curios" entry: two researchables, the
+    /// bandage, and the coin and the key sharing one identifier.
     /// </summary>
     public class World2ResearchTests
     {
-        private const string EntryId = "test_remedies";
+        private const string EntryId = "curios";
         private static ResearchManager Research => GameManager.ResearchManager;
 
         private static InventoryItemConfig Item(string id)
         {
             Assert.True(EntityManager.TryFindEntityType(id, out InventoryItemConfig item));
             return item;
-        }
-
-        private static ResearchItemProperty Researchable(string identifier, params string[] items)
-        {
-            var property = new ResearchItemProperty();
-            Set(property, "identifier", Asset<ResearchItemIdentifier>(identifier, ("identifierId", identifier)));
-            Set(property, "itemConfigs", items.Select(Item).ToArray());
-            return property;
-        }
-
-        /// <summary>A fresh level whose research atlas holds the entry; returns what undoes it.</summary>
-        private static Action Start()
-        {
-            Game.StartLevel();
-            Game.Console("!press Escape", 3);
-            var entry = Asset<ResearchEntryConfig>(EntryId, ("researchEntryID", EntryId),
-                ("researchables", new[] { Researchable("bandage", "item_bandage"), Researchable("metal", "item_coin", "item_key_brass") }));
-            var atlas = (ResearchEntryAtlas)Get(Research, "researchAtlas");
-            Set(atlas, "researchEntries", new[] { entry });
-            Research.Initialize();
-            return () =>
-            {
-                Set(atlas, "researchEntries", new ResearchEntryConfig[0]);
-                Research.Initialize();
-            };
         }
 
         private static ResearchData Data()
@@ -60,7 +35,8 @@ namespace Elnevel.Tests
         [Fact]
         public void ResearchingEachIdentifierCompletesTheEntryAndLogsIt()
         {
-            Action undo = Start();
+            Game.StartLevel();
+            PlayerRig.CloseConsole();
             var log = GameManager.UIManager.GetWindow<ActionLogWindow>(UIWindowTypes.ActionLog);
             int lines = (int)Get(log, "activeLineCount");
             Action restoreJournal = UI2JournalTests.JournalPrefab();
@@ -83,18 +59,16 @@ namespace Elnevel.Tests
             Assert.True(journal.TryGetResearchData(EntryId, out ResearchData inJournal));
             Assert.Equal(2, inJournal.uniqueDiscoveryCount);
             restoreJournal();
-            undo();
         }
 
         [Fact]
         public void ResearchCommandOnAnEntryIdCompletesIt()
         {
-            Action undo = Start();
+            Game.StartLevel();
             Assert.Contains("Entry '" + EntryId + "' has been researched.", Game.Console("RESEARCH " + EntryId));
             Assert.True(Research.IsEntryComplete(EntryId));
             Assert.True(Research.HasResearchedItem(Item("item_coin")));
             Assert.False(Research.HasResearchedItem(Item("item_key_brass")));   // its identifier came through the coin
-            undo();
         }
     }
 }

@@ -1,123 +1,137 @@
+using System.Collections.Generic;
 using Elnevel.Entity;
-using Elnevel.Entity.Items;
-using Elnevel.Entity.Players;
 using Elnevel.World;
 using UnityEngine;
 using Xunit;
-using static Elnevel.Host.Build;
 
 namespace Elnevel.Tests
 {
     /// <summary>
-    /// Doors and their key locks, built as a level places them, in front of the player at the
-    /// level's start (the player faces +x), used with the interact key.
+    /// The level's world rows (z >= 14), used as a player would: the player stands in the lane
+    /// x = 4 facing the row's objects (+x), with the guard told not to target him.
     /// </summary>
+    internal static class WorldRig
+    {
+        /// <summary>A fresh level, NOTARGET on, the console closed.</summary>
+        public static void Start()
+        {
+            PlayerRig.Start();
+            PlayerRig.Command("NOTARGET 1");
+        }
+
+        /// <summary>Puts NOTARGET (and THIEF) back as the other areas' tests expect them.</summary>
+        public static void End()
+        {
+            PlayerRig.Command("THIEF 0");
+            PlayerRig.Command("NOTARGET 0");
+        }
+
+        /// <summary>Stands the player in the lane at z, facing the row.</summary>
+        public static void At(float z, float x = 4f)
+        {
+            GameManager.Player.movement.Teleport(new Vector3(x, 0f, z));
+            Game.Frames(5);
+        }
+
+        /// <summary>The interact key, then time for what it starts to finish.</summary>
+        public static void F(int frames = 60) => Game.Console("!press F", frames);
+
+        /// <summary>Holds a key for some frames, then lets the game run on a little.</summary>
+        public static void Walk(string key, int frames) => Game.Console($"!hold {key} {frames}", 5);
+
+        /// <summary>
+        /// What `GET global key` reads: the value, or null when the key was never written. The
+        /// globals outlive a level restart, so counts are compared with their value before.
+        /// </summary>
+        public static string Global(string key)
+        {
+            List<string> log = PlayerRig.Command("GET global " + key);
+            string line = log.Find(l => l.StartsWith("Global key"));
+            return line?.Split('\'')[3];
+        }
+
+        /// <summary>A counting global's value, 0 before its first count.</summary>
+        public static int Count(string key) => int.Parse(Global(key) ?? "0");
+    }
+
+    /// <summary>The cellar door (z = 14) and its key lock ("cellar"), opened with the interact key.</summary>
     public class WorldDoorTests
     {
-        private const string KeyId = "cellar";
-
-        private static KeyLock Lock(string name)
-        {
-            GameObject go = Go(name);
-            go.SetActive(false);
-            var keyLock = Add<KeyLock>(go, ("config", Asset<KeyLockConfig>("lock_test", ("entityId", "lock_test"))),
-                ("keyIds", new[] { KeyId }));
-            go.SetActive(true);
-            return keyLock;
-        }
-
-        private static Door Door(KeyLock keyLock = null, float x = 5.5f)
-        {
-            GameObject go = Go("Door", null, new Vector3(x, 0f, 6f));
-            go.SetActive(false);
-            GameObject hinge = Go("Hinge", go.transform);
-            GameObject modelGo = Go("Model", hinge.transform, new Vector3(0f, 1f, 0f));
-            var box = modelGo.AddComponent<BoxCollider>();
-            box.size = new Vector3(0.1f, 2f, 1f);
-            var interactive = Add<InteractiveBehaviour>(modelGo);
-            var model = Add<EntityModel>(modelGo, ("interaction", interactive), ("collider", box), ("hitbox", box));
-            var door = Add<Door>(go, ("config", Asset<DoorConfig>("door_test", ("entityId", "door_test"))), ("model", model));
-            Set(door.Motion, "transform", hinge.transform);
-            door.Motion.Enabled = true;
-            door.Motion.MotionFlags = DoorMotionFlags.Rotation;
-            door.Motion.OpenSpeed = 2f;
-            door.Motion.CloseSpeed = 2f;
-            door.Motion.EndRotation = new Vector3(0f, 90f, 0f);
-            if (keyLock) door.Interaction.KeyLocks = new[] { keyLock };
-            door.Interaction.ControlLocks = true;
-            go.SetActive(true);
-            return door;
-        }
-
-        private static LayerMask interactLayer;
-
-        /// <summary>A fresh level with the console closed and the interact reach taking every layer.</summary>
-        private static PlayerInteractConfig Start()
-        {
-            Game.StartLevel();
-            Game.Console("!press Escape", 3);
-            var config = (PlayerInteractConfig)Get(GameManager.Player.Interact, "config");
-            interactLayer = config.interactLayer;
-            config.interactLayer = ~0;
-            return config;
-        }
-
-        private static void End(PlayerInteractConfig config, params Component[] made)
-        {
-            config.interactLayer = interactLayer;
-            foreach (Component c in made) Object.Destroy(c.gameObject);
-            Game.Frames(1);
-        }
-
-        private static void Interact() => Game.Console("!press F", 60);
+        private static Door Cellar => GameObject.Find("Cellar Door").GetComponent<Door>();
 
         [Fact]
-        public void InteractKeyOpensThenClosesTheDoor()
+        public void TheCellarDoorOpensOnlyOnceTheCellarKeyUnlocksIt()
         {
-            var config = Start();
-            var door = Door();
-            int openEnds = 0;
-            ((Door.EventSettings)Get(door, "events")).OnOpenEnd.AddListener(_ => openEnds++);
-            Game.Frames(2);
+            WorldRig.Start();
+            int unlocked = WorldRig.Count("door_unlocked"), opened = WorldRig.Count("door_opened"), closed = WorldRig.Count("door_closed");
+            WorldRig.At(14f);
+            WorldRig.F();
+            Assert.Equal(unlocked, WorldRig.Count("door_unlocked"));
 
-            Interact();
-            Assert.True(door.OpenAmount >= 1f);
-            Assert.Equal(90f, door.MotionTransform.rotation.eulerAngles.y, 1);
-            Assert.Equal(1, openEnds);
+            PlayerRig.Command("GIVE item_key_brass keyid:attic");
+            WorldRig.F();
+            Assert.Equal(unlocked, WorldRig.Count("door_unlocked"));
+            Assert.True(Cellar.IsClosed);
 
-            Interact();
-            Assert.True(door.IsClosed);
-            Assert.Equal(0f, door.MotionTransform.rotation.eulerAngles.y, 1);
-            End(config, door);
+            PlayerRig.Command("GIVE item_key_brass keyid:cellar");
+            WorldRig.F();   // the first use unlocks, the next one opens
+            Assert.Equal(unlocked + 1, WorldRig.Count("door_unlocked"));
+            Assert.Equal(opened, WorldRig.Count("door_opened"));
+            WorldRig.F();
+            Assert.Equal(opened + 1, WorldRig.Count("door_opened"));
+            Assert.Equal(90f, Cellar.MotionTransform.rotation.eulerAngles.y, 1);
+            WorldRig.F();
+            Assert.Equal(closed + 1, WorldRig.Count("door_closed"));
+            Assert.True(Cellar.IsClosed);
+            WorldRig.End();
         }
 
         [Fact]
-        public void LockedDoorStaysShutUntilThePlayerHoldsItsKey()
+        public void ThiefModeUnlocksTheCellarDoorWithoutAKey()
         {
-            var config = Start();
-            var keyLock = Lock("Lock");
-            var door = Door(keyLock);
-            Game.Frames(2);
-            Assert.True(door.IsLocked);
+            WorldRig.Start();
+            int opened = WorldRig.Count("door_opened");
+            PlayerRig.Command("THIEF 1");
+            WorldRig.At(14f);
+            WorldRig.F();
+            WorldRig.F();
+            Assert.Equal(opened + 1, WorldRig.Count("door_opened"));
+            WorldRig.End();
+        }
 
-            Interact();
-            Assert.True(door.IsClosed);
-            Assert.True(keyLock.IsLocked);
+        [Fact]
+        public void TheGuardCannotUnlockTheCellarDoorWhoseLockIsNotForAI()
+        {
+            WorldRig.Start();
+            GameObject guard = Object.FindObjectOfType<AIEntity>().gameObject;
+            // what the AI's door task asks when it reaches a locked door: open, unlocking if it may
+            Assert.False(Cellar.TryOpen(false, true, false, guard));
+            Assert.False(Cellar.TryOpen(false, true, false, guard));
+            Game.Frames(60);
+            Assert.True(Cellar.IsLocked);
+            Assert.True(Cellar.IsClosed);
+            WorldRig.End();
+        }
 
-            Assert.True(EntityManager.TryFindEntityType("item_key_brass", out InventoryItemConfig keyType));
-            var group = keyType.ItemGroup;
-            Set(keyType, "itemGroup", ItemGroups.Keys);
-            Game.Console("GIVE item_key_brass keyid:" + KeyId);
-            Game.Console("!press Escape", 3);
-            Set(keyType, "itemGroup", group);
-
-            // the first use unlocks, the next one opens
-            Interact();
-            Assert.False(keyLock.IsLocked);
-            Assert.True(door.IsClosed);
-            Interact();
+        [Fact]
+        public void ALockAskedForWhileOpenIsAppliedOnceTheDoorHasClosed()
+        {
+            WorldRig.Start();
+            GameObject player = GameManager.Player.gameObject;
+            Door door = Cellar;
+            Assert.True(door.TryUnlock(player, false));
+            Assert.True(door.TryOpen(player));
+            Game.Frames(60);
             Assert.True(door.IsOpen);
-            End(config, door, keyLock);
+
+            door.SetLockOnClose(true);
+            Assert.False(door.IsLocked);   // not while it stands open
+            Assert.True(door.TryClose(player));
+            Game.Frames(60);
+            Assert.True(door.IsClosed);
+            Assert.True(door.IsLocked);
+            Assert.True(door.Interaction.KeyLocks[0].IsLocked);
+            WorldRig.End();
         }
     }
 }

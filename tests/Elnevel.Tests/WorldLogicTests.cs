@@ -1,66 +1,51 @@
-using System.Collections.Generic;
-using Elnevel.Logic;
+using Elnevel.Entity.Items;
 using UnityEngine;
 using Xunit;
-using static Elnevel.Host.Build;
 
 namespace Elnevel.Tests
 {
-    /// <summary>The level's logic graph: a trigger volume feeding a counter whose limit fires its event.</summary>
+    /// <summary>
+    /// The level's logic behind the lane (x = 1): the doorstep trigger counting entries up to its
+    /// counter's max (z = 14), and the ambush encounter its play-once trigger sets (z = 16).
+    /// </summary>
     public class WorldLogicTests
     {
-        private static LogicTrigger Trigger(Vector3 at, bool playOnce)
+        [Fact]
+        public void WalkingIntoTheDoorstepTwiceDrivesItsCounterToItsMax()
         {
-            GameObject go = Go("Logic Trigger", null, at);
-            go.SetActive(false);
-            var box = go.AddComponent<BoxCollider>();
-            box.isTrigger = true;
-            box.size = new Vector3(1f, 3f, 4f);
-            var trigger = Add<LogicTrigger>(go, ("playOnce", playOnce));
-            go.SetActive(true);
-            return trigger;
-        }
+            WorldRig.Start();
+            int entries = WorldRig.Count("trigger_entries"), max = WorldRig.Count("counter_max");
+            WorldRig.At(14f);
+            WorldRig.Walk("S", 50);
+            Assert.Equal(entries + 1, WorldRig.Count("trigger_entries"));
+            Assert.Equal(max, WorldRig.Count("counter_max"));
 
-        private static LogicCounter Counter(int max)
-        {
-            GameObject go = Go("Logic Counter");
-            go.SetActive(false);
-            var counter = Add<LogicCounter>(go, ("maxValue", max));
-            go.SetActive(true);
-            return counter;
-        }
-
-        private static LogicEvent Enter(LogicTrigger t) => ((LogicTrigger.EventSettings)Get(t, "events")).OnEnterEvent;
-        private static LogicEvent Exit(LogicTrigger t) => ((LogicTrigger.EventSettings)Get(t, "events")).OnExitEvent;
-
-        /// <summary>Puts the player at a point of the floor and lets the physics step see it there.</summary>
-        private static void PlacePlayer(float x)
-        {
-            GameManager.Player.transform.position = new Vector3(x, 0f, 6f);
-            Game.Frames(3);
+            WorldRig.Walk("W", 50);
+            WorldRig.Walk("S", 50);
+            Assert.Equal(entries + 2, WorldRig.Count("trigger_entries"));
+            Assert.Equal(max + 1, WorldRig.Count("counter_max"));
+            WorldRig.End();
         }
 
         [Fact]
-        public void PlayerWalkingIntoTriggerDrivesCounterToItsMaxEvent()
+        public void TheAmbushTriggerTurnsTheEncounterOnOnceAndSpawnsItsCoin()
         {
-            Game.StartLevel();
-            Game.Console("!press Escape", 3);
-            var trigger = Trigger(new Vector3(6f, 1f, 6f), playOnce: true);
-            var counter = Counter(2);
-            var fired = new List<GameObject>();
-            Enter(trigger).AddListener(go => counter.Add(1, go));
-            Exit(trigger).AddListener(go => counter.Add(1, go));
-            ((LogicEvent)Get(counter, "OnMaxValue")).AddListener(fired.Add);
-            Game.Frames(2);
+            WorldRig.Start();
+            Assert.Equal("0", WorldRig.Global("encounter_active"));
+            int spawned = WorldRig.Count("encounter_spawned");
+            int pickups = Object.FindObjectsOfType<ItemPickup>().Length;
 
-            PlacePlayer(6f);
-            Assert.Equal(1, counter.Value);
-            PlacePlayer(9f);
-            Assert.Equal(2, counter.Value);
-            Assert.Single(fired);
-            Assert.True(fired[0].TryFindPlayer(out _));
-            Object.Destroy(trigger.gameObject);
-            Object.Destroy(counter.gameObject);
+            WorldRig.At(16f);
+            WorldRig.Walk("S", 50);
+            Assert.Equal("1", WorldRig.Global("encounter_active"));
+            Assert.Equal(spawned + 1, WorldRig.Count("encounter_spawned"));
+            Assert.Equal(pickups + 1, Object.FindObjectsOfType<ItemPickup>().Length);
+
+            // the trigger plays once: a second visit sets nothing again
+            WorldRig.Walk("W", 50);
+            WorldRig.Walk("S", 50);
+            Assert.Equal(spawned + 1, WorldRig.Count("encounter_spawned"));
+            WorldRig.End();
         }
     }
 }

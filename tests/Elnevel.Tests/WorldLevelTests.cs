@@ -1,0 +1,49 @@
+using Elnevel.Entity;
+using Elnevel.Entity.Items;
+using Elnevel.Players;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Elnevel.Tests
+{
+    /// <summary>The exit door (z = 26) to the second level, the cellar, and its door back up.</summary>
+    public class WorldLevelTests
+    {
+        private static int Bandages() =>
+            EntityManager.TryFindEntityType("item_bandage", out InventoryItemConfig bandage) ? GameManager.Player.Inventory.GetItemQuantity(bandage) : -1;
+
+        [Fact]
+        public void TheExitDoorTakesThePlayerToTheCellarAndBackWithHisHealthAndItems()
+        {
+            WorldRig.Start();
+            PlayerRig.Command("GIVE item_bandage");
+            PlayerRig.Command("LIFE 40");
+            WorldRig.At(26f);
+            WorldRig.F(200);
+            Assert.Equal("Level_Cellar", SceneManager.GetActiveScene().name);
+            Assert.Contains("40/100", string.Join(" ", PlayerRig.Command("LIFE")));
+            Assert.Equal(1, Bandages());
+            Assert.Equal(new Vector3(4f, 0f, 0f), GameManager.Player.transform.position);   // at the marker by the door up
+
+            WorldRig.F(200);
+            Assert.Equal("Level_Tutorial", SceneManager.GetActiveScene().name);
+            Assert.Equal(new Vector3(4f, 0f, 26f), GameManager.Player.transform.position);
+            Assert.Equal(1, Bandages());
+            WorldRig.End();
+        }
+
+        [Fact]
+        public void SpawningByAPluralTypeNameTakesThatType()
+        {
+            WorldRig.Start();
+            int players = Object.FindObjectsOfType<PlayerEntity>().Length;
+            int pickups = Object.FindObjectsOfType<ItemPickup>().Length;
+            Assert.DoesNotContain("spawned", string.Join(" ", PlayerRig.Command("SPAWN readable")));
+            Assert.Equal(players, Object.FindObjectsOfType<PlayerEntity>().Length);
+            Assert.Contains("from group 'Pickups'", string.Join(" ", PlayerRig.Command("SPAWN pickup")));
+            Assert.True(Object.FindObjectsOfType<ItemPickup>().Length > pickups);
+            WorldRig.End();
+        }
+    }
+}
