@@ -43,6 +43,7 @@ namespace Elnevel.Host
             Logic(14f, 16f);
             SavePoints(18f);
             FireAndHazards(20f, 22f);
+            CombinationDoor(24f);
             LevelExit(Assets.CellarLevel, new Vector3(RowX, 0f, 26f));
 
             world.gameObject.SetActive(true);
@@ -206,6 +207,30 @@ namespace Elnevel.Host
         }
 
         /// <summary>
+        /// A strongroom door (x = 7.5, z) behind a combination lock: two dials in the row, at
+        /// z - 0.5 and z + 0.5, each turned one digit on by F; the code is 31. The door is seen
+        /// between them (strongroom_opened).
+        /// </summary>
+        private static void CombinationDoor(float z)
+        {
+            GameObject lockGo = Go("Strongroom Lock", world, new Vector3(RowX, 1.6f, z));
+            var dials = new CombinationDial[2];
+            for (int i = 0; i < dials.Length; i++)
+            {
+                Transform dialGo = Go("Dial " + i, lockGo.transform, new Vector3(0f, 0f, i - 0.5f)).transform;
+                EntityModel model = Model(dialGo, new Vector3(0.1f, 0.3f, 0.45f));
+                dials[i] = Add<CombinationDial>(dialGo.gameObject, ("config", Asset<EntityConfig>("dial_strongroom", ("entityId", "dial_strongroom"))),
+                    ("model", model), ("createInputEvents", true), ("interactive", model.Interaction), ("turnSpeed", 4f),
+                    ("soundSource", Sound(dialGo, "Click")));
+            }
+            var combination = Add<CombinationLock>(lockGo, ("config", Asset<EntityConfig>("lock_strongroom", ("entityId", "lock_strongroom"))),
+                ("dials", dials), ("code", 31));
+            Door door = Door("Strongroom Door", new Vector3(7.5f, 0f, z), "strongroom");
+            door.Interaction.CombinationLocks = new[] { combination };
+            door.Interaction.ControlLocks = true;
+        }
+
+        /// <summary>
         /// A door (F) whose level trigger takes the player to the connected level (connection 0),
         /// and the marker where the player arrives from there, in front of the door.
         /// </summary>
@@ -249,6 +274,14 @@ namespace Elnevel.Host
         }
 
         private static LogicTrigger.EventSettings Events(LogicTrigger trigger) => (LogicTrigger.EventSettings)Get(trigger, "events");
+
+        /// <summary>A sound source of an object, its clip a blank placeholder.</summary>
+        private static Sound.SoundSource Sound(Transform owner, string name)
+        {
+            GameObject go = Go(name, owner);
+            go.AddComponent<AudioSource>();
+            return Widgets(Add<Sound.SoundSource>(go));
+        }
 
         /// <summary>The model of a used object: a box on the Interactive layer that the player selects.</summary>
         private static EntityModel Model(Transform owner, Vector3 size)

@@ -54,7 +54,10 @@ namespace Elnevel.Tests
         public static int Count(string key) => int.Parse(Global(key) ?? "0");
     }
 
-    /// <summary>The cellar door (z = 14) and its key lock ("cellar"), opened with the interact key.</summary>
+    /// <summary>
+    /// The cellar door (z = 14) and its key lock ("cellar"), and the strongroom door (z = 24) and
+    /// its combination lock (31), used with the interact key.
+    /// </summary>
     public class WorldDoorTests
     {
         private static Door Cellar => GameObject.Find("Cellar Door").GetComponent<Door>();
@@ -131,6 +134,28 @@ namespace Elnevel.Tests
             Assert.True(door.IsClosed);
             Assert.True(door.IsLocked);
             Assert.True(door.Interaction.KeyLocks[0].IsLocked);
+            WorldRig.End();
+        }
+
+        [Fact]
+        public void TheStrongroomDoorOpensOnlyWithTheDialsAtItsCode()
+        {
+            WorldRig.Start();
+            int opened = WorldRig.Count("strongroom_opened");
+            WorldRig.At(24f);
+            WorldRig.F();
+            WorldRig.F();
+            Assert.Equal(opened, WorldRig.Count("strongroom_opened"));
+
+            // the dials, either side of the door: 3 on the first, 1 on the second
+            WorldRig.At(23.5f);
+            for (int i = 0; i < 3; i++) WorldRig.F(30);
+            WorldRig.At(24.5f);
+            WorldRig.F(20);
+            WorldRig.At(24f);
+            WorldRig.F();   // the first use unlocks, the next one opens
+            WorldRig.F();
+            Assert.Equal(opened + 1, WorldRig.Count("strongroom_opened"));
             WorldRig.End();
         }
     }
