@@ -179,6 +179,7 @@ namespace Elnevel.Host
             Set(physics, "gravityStrength", 35f);
             Set(Get(mobilityConfig, "jump"), "checkLayer", world);
             Set(Get(mobilityConfig, "crouch"), "checkLayer", world);
+            Set(Get(mobilityConfig, "climbable"), "grabCheckLayer", (LayerMask)LayerMask.GetMask("Climbable"));
             var mobility = Add<PlayerMobility>(root, ("of", mobilityConfig));
             var player = Add<PlayerEntity>(root, ("config", config), ("model", model), ("movement", mobility));
             var camera = Add<PlayerCameraController>(cameraRig, ("config", Asset<PlayerCameraConfig>("Player Camera")),

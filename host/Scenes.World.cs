@@ -44,6 +44,8 @@ namespace Elnevel.Host
             SavePoints(18f);
             FireAndHazards(20f, 22f);
             CombinationDoor(24f);
+            Pool(22f);
+            Ladder(28f);
             LevelExit(Assets.CellarLevel, new Vector3(RowX, 0f, 26f));
 
             world.gameObject.SetActive(true);
@@ -274,6 +276,37 @@ namespace Elnevel.Host
         }
 
         private static LogicTrigger.EventSettings Events(LogicTrigger trigger) => (LogicTrigger.EventSettings)Get(trigger, "events");
+
+        /// <summary>
+        /// Behind the lane (x = 1, z): a flooded pit, its water up over the head, so the player
+        /// who walks in swims underwater.
+        /// </summary>
+        private static void Pool(float z)
+        {
+            GameObject poolGo = Go("Pool", world, new Vector3(1f, 0f, z));
+            GameObject cell = Go("Water Cell", poolGo.transform, new Vector3(0f, 1f, 0f));
+            cell.layer = LayerMask.NameToLayer("Water");
+            var box = cell.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(2f, 3f, 1.5f);
+            Add<Water>(poolGo, ("config", Asset<WaterConfig>("Pool Water")));
+        }
+
+        /// <summary>A ladder in the row (z), 4 high against a wall: walking into it (W) climbs it.</summary>
+        private static void Ladder(float z)
+        {
+            GameObject go = Go("Ladder", world, new Vector3(RowX, 0f, z));
+            GameObject rungs = Go("Rungs", go.transform, new Vector3(0f, 2f, 0f));
+            rungs.layer = LayerMask.NameToLayer("Climbable");
+            rungs.AddComponent<BoxCollider>().size = new Vector3(0.2f, 4f, 1f);
+            GameObject volume = Go("Ladder Volume", go.transform, new Vector3(-0.3f, 2f, 0f));
+            var box = volume.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(0.6f, 4f, 1f);
+            Add<ClimbableEntity>(go, ("config", Asset<ClimbableConfig>("climbable_ladder", ("entityId", "climbable_ladder"))),
+                ("climbableType", ClimbableTypeFlags.Ladder), ("climbableCollider", Add<ClimbableCollider>(rungs)),
+                ("climbableTrigger", Add<LadderTrigger>(volume)));
+        }
 
         /// <summary>A sound source of an object, its clip a blank placeholder.</summary>
         private static Sound.SoundSource Sound(Transform owner, string name)

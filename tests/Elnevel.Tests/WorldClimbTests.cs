@@ -1,0 +1,33 @@
+using Elnevel.Players;
+using Xunit;
+
+namespace Elnevel.Tests
+{
+    /// <summary>The ladder in the row (z = 28) and the pool behind the lane (x = 1, z = 22).</summary>
+    public class WorldClimbTests
+    {
+        [Fact]
+        public void WalkingIntoTheLadderClimbsIt()
+        {
+            WorldRig.Start();
+            WorldRig.At(28f);
+            WorldRig.Walk("W", 60);
+            PlayerMobility mobility = GameManager.Player.movement;
+            Assert.True(mobility.OnClimbable);
+            Assert.True(GameManager.Player.transform.position.y > 2f, GameManager.Player.transform.position.ToString());
+            WorldRig.End();
+        }
+
+        [Fact]
+        public void WalkingIntoThePoolSwimsUnderwater()
+        {
+            WorldRig.Start();
+            WorldRig.At(22f);
+            WorldRig.Walk("S", 50);
+            PlayerMobility mobility = GameManager.Player.movement;
+            Assert.True(mobility.IsSwimming);
+            Assert.True(mobility.IsUnderwater);
+            WorldRig.End();
+        }
+    }
+}
