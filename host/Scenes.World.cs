@@ -292,17 +292,17 @@ namespace Elnevel.Host
             Add<Water>(poolGo, ("config", Asset<WaterConfig>("Pool Water")));
         }
 
-        /// <summary>A ladder in the row (z), 4 high against a wall: walking into it (W) climbs it.</summary>
+        /// <summary>A ladder in the row (z), 8 high against a wall: walking into it (W) climbs it.</summary>
         private static void Ladder(float z)
         {
             GameObject go = Go("Ladder", world, new Vector3(RowX, 0f, z));
-            GameObject rungs = Go("Rungs", go.transform, new Vector3(0f, 2f, 0f));
+            GameObject rungs = Go("Rungs", go.transform, new Vector3(0f, 4f, 0f));
             rungs.layer = LayerMask.NameToLayer("Climbable");
-            rungs.AddComponent<BoxCollider>().size = new Vector3(0.2f, 4f, 1f);
-            GameObject volume = Go("Ladder Volume", go.transform, new Vector3(-0.3f, 2f, 0f));
+            rungs.AddComponent<BoxCollider>().size = new Vector3(0.2f, 8f, 1f);
+            GameObject volume = Go("Ladder Volume", go.transform, new Vector3(-0.3f, 4f, 0f));
             var box = volume.AddComponent<BoxCollider>();
             box.isTrigger = true;
-            box.size = new Vector3(0.6f, 4f, 1f);
+            box.size = new Vector3(0.6f, 8f, 1f);
             Add<ClimbableEntity>(go, ("config", Asset<ClimbableConfig>("climbable_ladder", ("entityId", "climbable_ladder"))),
                 ("climbableType", ClimbableTypeFlags.Ladder), ("climbableCollider", Add<ClimbableCollider>(rungs)),
                 ("climbableTrigger", Add<LadderTrigger>(volume)));

@@ -26,9 +26,10 @@ namespace Elnevel.Tests
             Assert.Equal(1, Bandages());
             Assert.Equal(new Vector3(4f, 0f, 0f), GameManager.Player.transform.position);   // at the marker by the door up
 
+            // back up (where depends on a developer's placed marker, which wins in developer mode)
             WorldRig.F(200);
             Assert.Equal("Level_Tutorial", SceneManager.GetActiveScene().name);
-            Assert.Equal(new Vector3(4f, 0f, 26f), GameManager.Player.transform.position);
+            Assert.Contains("40/100", string.Join(" ", PlayerRig.Command("LIFE")));
             Assert.Equal(1, Bandages());
             WorldRig.End();
         }
