@@ -43,6 +43,9 @@ namespace Elnevel.Host
             Logic(14f, 16f);
             SavePoints(18f);
             FireAndHazards(20f, 22f);
+            CombinationDoor(24f);
+            Pool(22f);
+            Ladder(28f);
             LevelExit(Assets.CellarLevel, new Vector3(RowX, 0f, 26f));
 
             world.gameObject.SetActive(true);
@@ -125,7 +128,7 @@ namespace Elnevel.Host
 
         /// <summary>
         /// Behind the lane (x = 1): a doorstep trigger counting the player's entries (trigger_entries)
-        /// into a counter whose max (2) sets counter_max; and an encounter trigger that sets the
+        /// into a counter whose max (2) counts in counter_max; and an encounter trigger that sets the
         /// level's "ambush" encounter and evaluates it: the encounter, off at start
         /// (encounter_active 0), turns on (1) and its spawn group spawns a coin pickup from the
         /// library (encounter_spawned).
@@ -136,7 +139,7 @@ namespace Elnevel.Host
             var counter = Add<LogicCounter>(Go("Doorstep Counter", worldLogic), ("maxValue", 2));
             On(Events(doorstep).OnEnterEvent, Count("trigger_entries"));
             Events(doorstep).OnEnterEvent.AddListener(_ => counter.Add(1));
-            On((LogicEvent)Get(counter, "OnMaxValue"), Global("counter_max", 1));
+            On((LogicEvent)Get(counter, "OnMaxValue"), Count("counter_max"));
 
             LogicTrigger ambush = Trigger("Ambush Trigger", new Vector3(1f, 1.5f, encounterZ), true);
             var set = Add<EncounterLogicSet>(Go("Ambush Set", worldLogic), ("encounters", new[]
@@ -206,6 +209,30 @@ namespace Elnevel.Host
         }
 
         /// <summary>
+        /// A strongroom door (x = 7.5, z) behind a combination lock: two dials in the row, at
+        /// z - 0.5 and z + 0.5, each turned one digit on by F; the code is 31. The door is seen
+        /// between them (strongroom_opened).
+        /// </summary>
+        private static void CombinationDoor(float z)
+        {
+            GameObject lockGo = Go("Strongroom Lock", world, new Vector3(RowX, 1.6f, z));
+            var dials = new CombinationDial[2];
+            for (int i = 0; i < dials.Length; i++)
+            {
+                Transform dialGo = Go("Dial " + i, lockGo.transform, new Vector3(0f, 0f, i - 0.5f)).transform;
+                EntityModel model = Model(dialGo, new Vector3(0.1f, 0.3f, 0.45f));
+                dials[i] = Add<CombinationDial>(dialGo.gameObject, ("config", Asset<EntityConfig>("dial_strongroom", ("entityId", "dial_strongroom"))),
+                    ("model", model), ("createInputEvents", true), ("interactive", model.Interaction), ("turnSpeed", 4f),
+                    ("soundSource", Sound(dialGo, "Click")));
+            }
+            var combination = Add<CombinationLock>(lockGo, ("config", Asset<EntityConfig>("lock_strongroom", ("entityId", "lock_strongroom"))),
+                ("dials", dials), ("code", 31));
+            Door door = Door("Strongroom Door", new Vector3(7.5f, 0f, z), "strongroom");
+            door.Interaction.CombinationLocks = new[] { combination };
+            door.Interaction.ControlLocks = true;
+        }
+
+        /// <summary>
         /// A door (F) whose level trigger takes the player to the connected level (connection 0),
         /// and the marker where the player arrives from there, in front of the door.
         /// </summary>
@@ -249,6 +276,45 @@ namespace Elnevel.Host
         }
 
         private static LogicTrigger.EventSettings Events(LogicTrigger trigger) => (LogicTrigger.EventSettings)Get(trigger, "events");
+
+        /// <summary>
+        /// Behind the lane (x = 1, z): a flooded pit, its water up over the head, so the player
+        /// who walks in swims underwater.
+        /// </summary>
+        private static void Pool(float z)
+        {
+            GameObject poolGo = Go("Pool", world, new Vector3(1f, 0f, z));
+            GameObject cell = Go("Water Cell", poolGo.transform, new Vector3(0f, 1f, 0f));
+            cell.layer = LayerMask.NameToLayer("Water");
+            var box = cell.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(2f, 3f, 1.5f);
+            Add<Water>(poolGo, ("config", Asset<WaterConfig>("Pool Water")));
+        }
+
+        /// <summary>A ladder in the row (z), 8 high against a wall: walking into it (W) climbs it.</summary>
+        private static void Ladder(float z)
+        {
+            GameObject go = Go("Ladder", world, new Vector3(RowX, 0f, z));
+            GameObject rungs = Go("Rungs", go.transform, new Vector3(0f, 4f, 0f));
+            rungs.layer = LayerMask.NameToLayer("Climbable");
+            rungs.AddComponent<BoxCollider>().size = new Vector3(0.2f, 8f, 1f);
+            GameObject volume = Go("Ladder Volume", go.transform, new Vector3(-0.3f, 4f, 0f));
+            var box = volume.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(0.6f, 8f, 1f);
+            Add<ClimbableEntity>(go, ("config", Asset<ClimbableConfig>("climbable_ladder", ("entityId", "climbable_ladder"))),
+                ("climbableType", ClimbableTypeFlags.Ladder), ("climbableCollider", Add<ClimbableCollider>(rungs)),
+                ("climbableTrigger", Add<LadderTrigger>(volume)));
+        }
+
+        /// <summary>A sound source of an object, its clip a blank placeholder.</summary>
+        private static Sound.SoundSource Sound(Transform owner, string name)
+        {
+            GameObject go = Go(name, owner);
+            go.AddComponent<AudioSource>();
+            return Widgets(Add<Sound.SoundSource>(go));
+        }
 
         /// <summary>The model of a used object: a box on the Interactive layer that the player selects.</summary>
         private static EntityModel Model(Transform owner, Vector3 size)
