@@ -29,6 +29,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using static Elnevel.Host.Build;
+using Channel = Elnevel.Sound.SoundChannels;
 
 namespace Elnevel.Host
 {
@@ -59,7 +60,16 @@ namespace Elnevel.Host
             CellarRoom = Asset<RoomConfig>("Cellar", ("indoors", true), ("weather", rain), ("soundscape", soundscape),
                 ("playMusic", true), ("musicTrackId", CellarTrackId));
             YardRoom = Asset<RoomConfig>("Yard", ("weather", snow));
-            return Add<RoomManager>(root, ("globalRoomConfigDefault", Asset<RoomConfig>("Global Room")));
+            return Add<RoomManager>(root, ("globalRoomConfigDefault", Asset<RoomConfig>("Global Room", ("weather", Asset<WeatherConfig>("Dry")))));
+        }
+
+        /// <summary>A source heard the same everywhere (music, ambience, weather): not propagated through the rooms.</summary>
+        private static SoundSource Track2D(Transform parent, string name, Channel channel)
+        {
+            SoundSource source = Source(parent, name);
+            Set(source, "channel", channel);
+            ((SoundSource.PropagationSettings)Get(source, "propagation")).enabled = false;
+            return source;
         }
 
         /// <summary>A sound asset of one clip (a blank placeholder of the clip's length).</summary>
@@ -77,7 +87,7 @@ namespace Elnevel.Host
         private static MusicManager Music(GameObject root) =>
             Add<MusicManager>(root, ("musicLibrary", Asset<SoundLibrary>("Music Library",
                     ("assets", new[] { Track("Cellar Theme", CellarTrackId, 30f) }))),
-                ("mainSource", Source(root.transform, "Music A")), ("alternateSource", Source(root.transform, "Music B")));
+                ("mainSource", Track2D(root.transform, "Music A", Channel.Music)), ("alternateSource", Track2D(root.transform, "Music B", Channel.Music)));
 
         private static PostProcessManager PostProcess(GameObject root)
         {
@@ -93,6 +103,7 @@ namespace Elnevel.Host
             mainCamera.gameObject.AddComponent<BloomRenderer>();
             Add<DetectLifePostProcessDesaturateLayer>(mainCamera.gameObject,
                 ("imageEffectMaterial", new Material((Shader)null) { name = "Detect Life Desaturate" }));
+            mainCamera.GetComponent<DetectLifePostProcessDesaturateLayer>().enabled = false;   // off until the sense is used
         }
 
         private CaptionConfig Captions()
@@ -107,7 +118,9 @@ namespace Elnevel.Host
 
         private static SoundManager Sound(GameObject root)
         {
-            var sound = Add<SoundManager>(root, ("library", Asset<SoundLibrary>("Sound Library")));
+            // the ambient tracks the sound manager caches, each under its AmbientTracks name
+            var sound = Add<SoundManager>(root, ("library", Asset<SoundLibrary>("Sound Library",
+                ("assets", new[] { Track("Wind", AmbientTracks.Wind.ToString(), 12f) }))));
             Widgets(sound);   // mixers: blank mixer and groups
             Set(Get(sound, "propagation"), "config", Asset<SoundPropagationConfig>("Sound Propagation"));
             return sound;
@@ -118,8 +131,8 @@ namespace Elnevel.Host
             var go = Go("World", root);
             var soundscapes = Go("Soundscape", go.transform);
             var soundscape = Add<SoundscapeEmitter>(soundscapes, ("crossfadeTime", 2f),
-                ("trackSourceMain", Source(soundscapes.transform, "Soundscape A")), ("trackSourceAlt", Source(soundscapes.transform, "Soundscape B")),
-                ("effectSource", Source(soundscapes.transform, "Soundscape Effect")));
+                ("trackSourceMain", Track2D(soundscapes.transform, "Soundscape A", Channel.Ambience)), ("trackSourceAlt", Track2D(soundscapes.transform, "Soundscape B", Channel.Ambience)),
+                ("effectSource", Track2D(soundscapes.transform, "Soundscape Effect", Channel.Ambience)));
             var weatherSounds = Go("Weather Sound", go.transform);
             var rainTrack = new WeatherAmbientTrack { weatherTrack = Track("Rain On Roof", "weather_rain_int", 8f), volume = 1f };
             var openRain = new WeatherAmbientTrack { weatherTrack = Track("Rain", "weather_rain_ext", 8f), volume = 1f };
@@ -127,11 +140,11 @@ namespace Elnevel.Host
             var profile = Asset<WeatherSoundProfile>("Weather Sounds", ("weatherTracks", new WeatherTrackGroup(
                 new[] { rainTrack }, new[] { openRain }, new[] { wind }, new[] { wind })));
             var weather = Add<WeatherSoundEmitter>(weatherSounds, ("defaultWeatherProfile", profile), ("crossfadeTime", 1f),
-                ("slowCrossfadeTime", 2f), ("trackSourceMain", Source(weatherSounds.transform, "Weather A")),
-                ("trackSourceAlt", Source(weatherSounds.transform, "Weather B")));
+                ("slowCrossfadeTime", 2f), ("trackSourceMain", Track2D(weatherSounds.transform, "Weather A", Channel.Ambience)),
+                ("trackSourceAlt", Track2D(weatherSounds.transform, "Weather B", Channel.Ambience)));
             var ambience = Add<AmbienceManager>(go, ("ambientTrackLibrary", Asset<SoundLibrary>("Ambience Library",
                     ("assets", new[] { Track("Wind", "ambience_wind", 12f) }))),
-                ("mainSource", Source(go.transform, "Ambience A")), ("alternateSource", Source(go.transform, "Ambience B")),
+                ("mainSource", Track2D(go.transform, "Ambience A", Channel.Ambience)), ("alternateSource", Track2D(go.transform, "Ambience B", Channel.Ambience)),
                 ("soundscapeEmitter", soundscape), ("weatherSoundEmitter", weather));
             return Add<WorldManager>(go, ("ambienceManager", ambience));
         }
@@ -150,9 +163,9 @@ namespace Elnevel.Host
             snow.snowEffectHeavy = WeatherFx("Snow Heavy");
             Set(weather, "config", Asset<WeatherConfig>("Weather"));
             var thunder = Go("Thunder", go.transform);
-            var thunderController = Widgets(Add<ThunderController>(thunder, ("nearSoundSource", Source(thunder.transform, "Near")),
-                ("farSoundSource", Source(thunder.transform, "Far")), ("thunderboltPrefab", Bolt()),
-                ("nearThunderAsset", Track("Thunder Near", "thunder_near", 3f)), ("farThunderAsset", Track("Thunder Far", "thunder_far", 3f))));
+            var thunderController = Widgets(Add<ThunderController>(thunder, ("nearSoundSource", Track2D(thunder.transform, "Near", Channel.Ambience)),
+                ("farSoundSource", Track2D(thunder.transform, "Far", Channel.Ambience)), ("thunderboltPrefab", Bolt()),
+                ("nearThunderAsset", Track("Thunder Near", "thunder_near", 3f)), ("intervalTimeMin", 4f), ("intervalTimeMax", 6f), ("farThunderAsset", Track("Thunder Far", "thunder_far", 3f))));
             // the ambience's thunder emitter is the weather's controller
             Set(root.GetComponentInChildren<AmbienceManager>(true), "thunderEmitter", thunderController);
             return weather;

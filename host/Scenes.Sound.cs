@@ -30,7 +30,7 @@ namespace Elnevel.Host
     internal static partial class Scenes
     {
         /// <summary>Where the lamp hangs, and the row the lamp, mirror and video screen stand on.</summary>
-        public static readonly Vector3 LampPoint = new Vector3(8f, 1.6f, -3f);
+        public static readonly Vector3 LampPoint = new Vector3(8f, 1.6f, -3.5f);
         public static readonly Vector3 CellarCentre = new Vector3(4f, 0f, -9f);
         public static readonly Vector3 YardCentre = new Vector3(4f, 0f, -15f);
         public static readonly Vector3 MirrorPoint = new Vector3(-4f, 1.5f, -3f);
@@ -46,6 +46,13 @@ namespace Elnevel.Host
             GameObject doorway = Go("Cellar Doorway", null, new Vector3(4f, 1f, -6f));
             Add<RoomPortal>(doorway, ("room1", cellar), ("soundBlocker", Add<SoundBlocker>(doorway)));
             Add<RoomPortal>(Go("Yard Gate", null, new Vector3(4f, 1f, -12f)), ("room1", cellar), ("room2", yard));
+
+            // the wind heard over the yard, from the sound manager's ambient tracks
+            GameObject wind = Go("Yard Wind", null, YardCentre);
+            wind.SetActive(false);
+            Set(Add<AmbientTrackPlayer>(wind, ("mainSource", wind.AddComponent<AudioSource>()), ("altSource", Go("Alt", wind.transform).AddComponent<AudioSource>()),
+                ("startTrack", AmbientTracks.Wind)), "playOnStart", true);
+            wind.SetActive(true);
 
             LightArea();
             Lamp();
@@ -98,12 +105,12 @@ namespace Elnevel.Host
             var light = go.AddComponent<Light>();
             light.type = LightType.Point;
             light.range = 5f;
-            light.intensity = 2f;
+            light.intensity = 3f;
             light.color = Color.white;
             GameObject shade = Go("Shade", go.transform);
             shade.layer = LayerMask.NameToLayer("Interactive");
             var box = shade.AddComponent<BoxCollider>();
-            box.size = new Vector3(0.3f, 0.3f, 0.3f);
+            box.size = new Vector3(0.6f, 0.6f, 0.6f);
             var model = Add<EntityModel>(shade, ("collider", box), ("interaction", Add<InteractiveBehaviour>(shade)));
             GameObject flareGo = Go("Flare", go.transform);
             flareGo.AddComponent<LensFlare>();
@@ -164,6 +171,7 @@ namespace Elnevel.Host
             GameObject go = Go("Video Screen", null, VideoPoint + new Vector3(0f, 1f, -2f));
             go.SetActive(false);
             var player = go.AddComponent<VideoPlayer>();
+            player.playOnAwake = false;
             player.clip = new VideoClip(90, 30.0, 640, 360) { name = "Founding Film" };
             var image = Assets.Widget<RawImage>(go.transform, "Image");
             var video = Add<PlayVideo>(go, ("playOnStart", false), ("rawImage", image), ("videoPlayer", player),

@@ -5,6 +5,7 @@ namespace Elnevel.Sound
     /// </summary>
     public enum AmbientTracks
     {
-        None
+        None,
+        Wind
     }
 }

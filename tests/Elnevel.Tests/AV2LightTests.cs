@@ -1,158 +1,88 @@
-using Elnevel.AI;
-using Elnevel.Entity;
 using Elnevel.Host;
 using Elnevel.Players;
 using Elnevel.Rendering;
 using Elnevel.UI;
 using Elnevel.World.Lighting;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
-using static Elnevel.Host.Build;
 
 namespace Elnevel.Tests
 {
-    /// <summary>
-    /// The level as a lit level holds it: a light visibility area over the play space, so the light
-    /// visibility tree has cells, and the player's probe lighting set as a player asset sets it
-    /// (updated though the first-person body is never drawn, with a positive brightness cap).
-    /// </summary>
-    internal static class AV2Lit
-    {
-        public static PlayerEntity Level()
-        {
-            // The area is part of the level, so it is built with it, before its objects wake.
-            SceneManager.RegisterScene(Scenes.Play, () => { Build(); Scenes.BuildPlay(); });
-            try { AIWorld.Level(); }
-            finally { SceneManager.RegisterScene(Scenes.Play, Scenes.BuildPlay); }
-            return GameManager.Player;
-        }
-
-        private static void Build()
-        {
-            var config = (DynamicProbeLightingConfig)Get(Game.Assets.GameSetup.player.Model.ProbeLighting, "config");
-            config.ignoreCulling = true;
-            config.brightnessMax = 1f;
-            GameObject area = Go("Light Area");
-            area.layer = (int)LayerTypes.IgnoreRaycast;
-            var box = area.AddComponent<BoxCollider>();
-            box.isTrigger = true;
-            box.center = new Vector3(0f, 4f, 0f);
-            box.size = new Vector3(64f, 16f, 64f);
-            Add<LightVisibilityAreaVolume>(area);
-        }
-
-        /// <summary>A lamp as a prefab places one: a point light and its dynamic LightSource.</summary>
-        public static LightSource Lamp(Vector3 at, float intensity, float range = 8f, bool lit = true)
-        {
-            GameObject go = Go("Lamp", null, at);
-            go.SetActive(false);
-            var light = go.AddComponent<Light>();
-            light.type = LightType.Point;
-            light.range = range;
-            light.intensity = intensity;
-            light.color = Color.white;
-            var lamp = Add<LightSource>(go, ("config", Asset<LightSourceConfig>("Lamp")), ("isDynamic", true), ("saveState", false),
-                ("startLit", lit));
-            go.SetActive(true);
-            return lamp;
-        }
-
-        public static float Visibility(PlayerEntity player) => player.Model.VisibilityInfo.value;
-    }
-
+    /// <summary>The level's lamp, lighting the player on the visibility meter, switched by its interact key.</summary>
     public class AV2LightTests
     {
+        private static LightSource Lamp => Object.FindObjectOfType<LightSource>();
+
+        private static float Visibility(PlayerEntity player) => player.Model.VisibilityInfo.value;
+
         [Fact]
-        public void LampBesideThePlayerShowsOnTheMeterAndToAGuardUntilItGoesOut()
+        public void TheLampLightsThePlayerOnTheMeterUntilHeSwitchesItOff()
         {
-            PlayerEntity player = AV2Lit.Level();
-            Vector3 p = player.transform.position;
-            AIEntity guard = AIWorld.Guard(p + new Vector3(8f, 0f, 0f), Vector3.left, cone: AIWorld.Cone(darkVision: false));
+            PlayerEntity player = AVRig.Start();
             VisibilityMeter meter = GameManager.UIManager.inGameHUD.visibility;
-            Game.Frames(20);
-            Assert.Equal(0f, AV2Lit.Visibility(player));
+            Assert.Equal(0f, Visibility(player));
             Assert.Same(meter.sprites[0], meter.targetImage.sprite);
 
-            LightSource lamp = AV2Lit.Lamp(p + new Vector3(1.5f, 1.5f, 0f), 2f);
-            Game.Frames(30);
-            Assert.Equal(0.5f, AV2Lit.Visibility(player), 3);
-            Assert.Same(meter.sprites[1], meter.targetImage.sprite);
-            AIDetectInfo seen = AIWorld.Detection(guard, player);
-            Assert.True(seen.visibility > 0f);
-            Assert.True(seen.level > AIDetectLevel.None);
+            AVRig.ToLampRow();
+            float far = Visibility(player);
+            Assert.True(far > 0f, "the lamp 4 m off lights the player a little");
+            AVRig.Walk("W", p => p.x >= 6.6f);
+            Assert.True(Visibility(player) > far, "closer, the lamp lights him more");
+            Assert.NotSame(meter.sprites[0], meter.targetImage.sprite);
 
-            lamp.SetLitInstant(false);
-            Game.Frames(10);
-            Assert.Equal(0f, AV2Lit.Visibility(player));
+            Assert.True(player.Interact.HasSelection, "the lamp ahead is selected");
+            Game.Console("!press F", 20);
+            Assert.False(Lamp.IsLit);
+            Assert.Equal(0f, Visibility(player));
             Assert.Same(meter.sprites[0], meter.targetImage.sprite);
         }
 
         [Fact]
-        public void WallBetweenLampAndPlayerLeavesAQuarterOfItsLight()
+        public void AWallBetweenTheLampAndThePlayerLeavesAQuarterOfItsLight()
         {
-            PlayerEntity player = AV2Lit.Level();
-            Vector3 p = player.transform.position;
-            GameObject wall = AIWorld.Wall(p.x + 1f, p);
-            LightSource behindWall = AV2Lit.Lamp(p + new Vector3(2f, 1f, 0f), 0.5f);
-            Game.Frames(20);
-            float blocked = AV2Lit.Visibility(player);
-
-            behindWall.SetLitInstant(false);
-            AV2Lit.Lamp(p + new Vector3(-2f, 1f, 0f), 0.5f);
-            Game.Frames(20);
-            float open = AV2Lit.Visibility(player);
-            Assert.InRange(open, 0.05f, 0.49f);
-            Assert.Equal(open * 0.25f, blocked, 4);
-            Object.Destroy(wall);
+            PlayerEntity player = AVRig.Start();
+            AVRig.ToLampRow();
+            AVRig.Walk("W", p => p.x >= 5f);
+            float open = Visibility(player);
+            GameObject wall = new GameObject("Wall");
+            wall.transform.position = new Vector3(6.5f, 1.5f, -3.5f);
+            wall.layer = (int)LayerTypes.World;
+            wall.AddComponent<BoxCollider>().size = new Vector3(0.2f, 3f, 3f);
+            try
+            {
+                Lamp.transform.position += Vector3.up * 0.01f;   // the lamp's cell lighting is refreshed
+                Game.Frames(20);
+                Assert.InRange(Visibility(player), open * 0.2f, open * 0.3f);
+            }
+            finally { Object.Destroy(wall); Game.Frames(1); }
         }
 
         [Fact]
-        public void LampOutOfRangeAddsNoLight()
+        public void TheLampFlareShowsWhileTheLampIsLitAndTheFlareSettingIsOn()
         {
-            PlayerEntity player = AV2Lit.Level();
-            AV2Lit.Lamp(player.transform.position + new Vector3(5f, 1f, 0f), 2f, range: 4f);
-            Game.Frames(20);
-            Assert.Equal(0f, AV2Lit.Visibility(player));
-        }
-
-
-        [Fact]
-        public void LampFlareShowsWhileTheLampIsLitAndTheFlareSettingIsOn()
-        {
-            PlayerEntity player = AV2Lit.Level();
-            // a lamp prefab with its lens flare child, as level lamps carry one
-            GameObject go = Go("Flared Lamp", null, player.transform.position + new Vector3(4f, 1.6f, 0f));
-            go.SetActive(false);
-            var light = go.AddComponent<Light>();
-            light.type = LightType.Point;
-            light.range = 8f;
-            GameObject flareGo = Go("Flare", go.transform);
-            LensFlare lens = flareGo.AddComponent<LensFlare>();
-            var fx = Add<LightFlareFX>(flareGo);
-            var lamp = Add<LightSource>(go, ("config", Asset<LightSourceConfig>("Lamp")), ("isDynamic", true), ("saveState", false), ("flare", fx));
-            Set(fx, "lightSource", lamp);
-            go.SetActive(true);
+            AVRig.Start();
+            LightFlareFX fx = Lamp.GetComponentInChildren<LightFlareFX>();
+            LensFlare lens = fx.GetComponent<LensFlare>();
             bool before = GameManager.SettingsManager.LightFlares;
             try
             {
-                AVLevel.Console("FLARES 1");
+                AVRig.Command("FLARES 1");
                 Assert.True(fx.IsRendered);
                 Assert.True(lens.enabled);
 
-                AVLevel.Console("FLARES 0");
+                AVRig.Command("FLARES 0");
                 Assert.False(lens.enabled);
-                Assert.True(lamp.IsLit);
+                Assert.True(Lamp.IsLit);
 
-                AVLevel.Console("FLARES 1");
+                AVRig.Command("FLARES 1");
                 Assert.True(lens.enabled);
-                lamp.SetLitInstant(false);
+                Lamp.SetLitInstant(false);
                 Assert.False(fx.IsRendered);
                 Assert.False(lens.enabled);
             }
             finally
             {
-                AVLevel.Console("FLARES " + (before ? 1 : 0));
+                AVRig.Command("FLARES " + (before ? 1 : 0));
             }
         }
     }

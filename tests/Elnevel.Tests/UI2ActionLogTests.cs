@@ -1,3 +1,4 @@
+using System.Linq;
 using Elnevel.UI;
 using Xunit;
 using static Elnevel.Host.Build;
@@ -11,25 +12,29 @@ namespace Elnevel.Tests
 
         private static int ActiveLines => (int)Get(Log, "activeLineCount");
 
+        private static string[] Shown() => Log.GetComponentsInChildren<TextBehaviour>().Select(t => t.GetString()).ToArray();
+
         [Fact]
         public void PickingUpAKeyLogsItUnlessTheSettingIsOff()
         {
-            Game.StartLevel();
-            Game.Console("!press Escape", 3);
+            AVRig.Start();
             int setting = GameManager.SettingsManager.ActionLog;
             Log.CloseWindow();
             int before = ActiveLines;
+            try
+            {
+                GameManager.SettingsManager.ActionLog = 0;
+                AVRig.Command("GIVE item_key_brass keyid:log_a");
+                Assert.False(Log.IsOpen);
+                Assert.Equal(before, ActiveLines);
 
-            GameManager.SettingsManager.ActionLog = 0;
-            Game.Console("GIVE item_key_brass keyid:log_a");
-            Assert.False(Log.IsOpen);
-            Assert.Equal(before, ActiveLines);
-
-            GameManager.SettingsManager.ActionLog = 1;
-            Game.Console("GIVE item_key_brass keyid:log_b");
-            Assert.True(Log.IsOpen);
-            Assert.Equal(before + 1, ActiveLines);
-            GameManager.SettingsManager.ActionLog = setting;
+                GameManager.SettingsManager.ActionLog = 1;
+                AVRig.Command("GIVE item_key_brass keyid:log_b");
+                Assert.True(Log.IsOpen);
+                Assert.Equal(before + 1, ActiveLines);
+                Assert.Contains(Shown(), l => l.Contains("Picked up <gradient=\"tagGradient\">KEY_log_b"));
+            }
+            finally { GameManager.SettingsManager.ActionLog = setting; }
         }
     }
 }
