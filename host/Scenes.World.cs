@@ -1,24 +1,282 @@
 using System;
-using Elnevel.AI;
-using Elnevel.Cameras;
 using Elnevel.Entity;
-using Elnevel.Entity.AI;
 using Elnevel.Levels;
+using Elnevel.Logic;
+using Elnevel.Logic.Encounters;
+using Elnevel.Physics;
 using Elnevel.Players;
-using Elnevel.UI;
+using Elnevel.World;
 using UnityEngine;
-using UnityEngine.AI;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
+using UnityEngine.Events;
 using static Elnevel.Host.Build;
 
 namespace Elnevel.Host
 {
-    /// <summary>The level's world rows: z >= 14.</summary>
+    /// <summary>
+    /// The level's world rows: z >= 14. The player walks the lane x = 4 (strafing), facing the
+    /// objects that are used at x = 5.5; the volumes walked into sit behind the lane at x = 1.
+    /// What happens is written to LogicGlobal keys by the level's logic, as a level wires it.
+    /// </summary>
     internal static partial class Scenes
     {
+        /// <summary>Where the row objects stand, in front of the lane.</summary>
+        private const float RowX = 5.5f;
+
+        private static Transform world, worldLogic;
+
         private static void BuildWorld()
         {
+            // the rows wake together once built, as a scene's objects do on load
+            world = Go("World").transform;
+            world.gameObject.SetActive(false);
+            worldLogic = Go("World Logic", world).transform;
+
+            // z = 14: a door with a key lock (cellar)
+            KeyLock cellarLock = Add<KeyLock>(Go("Cellar Lock", world, new Vector3(RowX, 1f, 14f)),
+                ("config", Asset<KeyLockConfig>("lock_cellar", ("entityId", "lock_cellar"))), ("keyIds", new[] { "cellar" }));
+            Door cellar = Door("Cellar Door", new Vector3(RowX, 0f, 14f), "door");
+            cellar.Interaction.KeyLocks = new[] { cellarLock };
+            cellar.Interaction.ControlLocks = true;
+            On((UnityEvent<GameObject>)Get(cellarLock, "OnUnlock"), Count("door_unlocked"));
+
+            LeverPlatformAndCircuit(16f);
+            Logic(14f, 16f);
+            SavePoints(18f);
+            FireAndHazards(20f, 22f);
+            LevelExit(Assets.CellarLevel, new Vector3(RowX, 0f, 26f));
+
+            world.gameObject.SetActive(true);
         }
+
+        /// <summary>
+        /// A hinged door of the level, its model on the Interactive layer; its opens and closes
+        /// counted in the globals prefix_opened and prefix_closed.
+        /// </summary>
+        private static Door Door(string name, Vector3 at, string prefix)
+        {
+            GameObject go = Go(name, world, at);
+            GameObject hinge = Go("Hinge", go.transform);
+            GameObject modelGo = Go("Model", hinge.transform, new Vector3(0f, 1f, 0f));
+            modelGo.layer = LayerMask.NameToLayer("Interactive");
+            var box = modelGo.AddComponent<BoxCollider>();
+            box.size = new Vector3(0.1f, 2f, 1f);
+            var model = Add<EntityModel>(modelGo, ("interaction", Add<InteractiveBehaviour>(modelGo)), ("collider", box), ("hitbox", box));
+            var door = Add<Door>(go, ("config", Asset<DoorConfig>("door_" + prefix, ("entityId", "door_" + prefix))), ("model", model));
+            Set(door.Motion, "transform", hinge.transform);
+            door.Motion.Enabled = true;
+            door.Motion.MotionFlags = DoorMotionFlags.Rotation;
+            door.Motion.OpenSpeed = 2f;
+            door.Motion.CloseSpeed = 2f;
+            door.Motion.EndRotation = new Vector3(0f, 90f, 0f);
+            var events = (Door.EventSettings)Get(door, "events");
+            On(events.OnOpenEnd, Count(prefix + "_opened"));
+            On(events.OnCloseEnd, Count(prefix + "_closed"));
+            return door;
+        }
+
+        /// <summary>
+        /// A lever (z) whose toggles move a lift one node along its track (beyond the rows, x = 12)
+        /// and close or open a circuit of a generator that powers a lamp: lever_on, platform_node
+        /// and lamp_powered hold each state.
+        /// </summary>
+        private static void LeverPlatformAndCircuit(float z)
+        {
+            GameObject leverGo = Go("Lever", world, new Vector3(RowX, 1.5f, z));
+            var lever = Add<FrobEntity>(leverGo, ("config", Asset<FrobEntityConfig>("frob_lever", ("entityId", "frob_lever"))),
+                ("model", Model(leverGo.transform, new Vector3(0.2f, 0.6f, 1.2f))));
+            var leverEvents = (FrobEntity.Events)Get(lever, "events");
+
+            GameObject trackGo = Go("Lift Track", world);
+            Vector3[] points = { new Vector3(12f, 0f, z), new Vector3(12f, 3f, z) };
+            var nodes = new PlatformTrackNode[points.Length];
+            for (int i = 0; i < nodes.Length; i++)
+            {
+                nodes[i] = new PlatformTrackNode();
+                Defaults(nodes[i]);
+                Set(nodes[i], "transform", Go("Node " + i, trackGo.transform, points[i]).transform);
+                On(nodes[i].OnEnterEvent, Global("platform_node", i));
+            }
+            var track = Add<PlatformTrack>(trackGo, ("nodes", nodes));
+            GameObject liftGo = Go("Lift", world, points[0]);
+            liftGo.AddComponent<BoxCollider>().size = new Vector3(2f, 0.2f, 2f);
+            var lift = Add<MovingPlatform>(liftGo, ("config", Asset<MovingPlatformConfig>("platform_lift", ("entityId", "platform_lift"))));
+            object motion = Get(lift, "motion");
+            Set(motion, "enabled", true);
+            Set(motion, "motionType", MovingPlatform.MotionTypes.Track);
+            Set(motion, "motionFlags", PlatformTransformMotionFlags.Position);
+            Set(motion, "track", track);
+            Set(motion, "speed", 2f);
+            Set(motion, "acceleration", 100f);
+
+            GameObject generatorGo = Go("Generator", world, new Vector3(12f, 0f, z + 1.5f));
+            var generator = Add<ElectricalSource>(generatorGo);
+            var circuit = Add<ElectricalCircuit>(Go("Circuit Switch", generatorGo.transform), ("electricSource", generator), ("startOpen", false));
+            var lamp = Add<ElectricalBehaviour>(Go("Lamp", generatorGo.transform, new Vector3(0f, 2f, 0f)), ("electricCircuit", circuit));
+            On(lamp.OnPowerOn, Global("lamp_powered", 1));
+            On(lamp.OnPowerOff, Global("lamp_powered", 0));
+
+            leverEvents.OnToggledOn.AddListener(lift.MoveForward);
+            leverEvents.OnToggledOn.AddListener(circuit.Open);
+            On(leverEvents.OnToggledOn, Global("lever_on", 1));
+            leverEvents.OnToggledOff.AddListener(lift.MoveBackward);
+            leverEvents.OnToggledOff.AddListener(circuit.Close);
+            On(leverEvents.OnToggledOff, Global("lever_on", 0));
+        }
+
+        /// <summary>
+        /// Behind the lane (x = 1): a doorstep trigger counting the player's entries (trigger_entries)
+        /// into a counter whose max (2) sets counter_max; and an encounter trigger that sets the
+        /// level's "ambush" encounter and evaluates it: the encounter, off at start
+        /// (encounter_active 0), turns on (1) and its spawn group spawns a coin pickup from the
+        /// library (encounter_spawned).
+        /// </summary>
+        private static void Logic(float counterZ, float encounterZ)
+        {
+            LogicTrigger doorstep = Trigger("Doorstep Trigger", new Vector3(1f, 1.5f, counterZ), false);
+            var counter = Add<LogicCounter>(Go("Doorstep Counter", worldLogic), ("maxValue", 2));
+            On(Events(doorstep).OnEnterEvent, Count("trigger_entries"));
+            Events(doorstep).OnEnterEvent.AddListener(_ => counter.Add(1));
+            On((LogicEvent)Get(counter, "OnMaxValue"), Global("counter_max", 1));
+
+            LogicTrigger ambush = Trigger("Ambush Trigger", new Vector3(1f, 1.5f, encounterZ), true);
+            var set = Add<EncounterLogicSet>(Go("Ambush Set", worldLogic), ("encounters", new[]
+            {
+                new EncounterLogicSet.EncounterVariable { encounterId = "ambush", levelId = Assets.PlayLevel, encounterValue = 1 },
+            }));
+            GameObject groupGo = Go("Ambush Spawns", world, new Vector3(1f, 0.2f, encounterZ + 1f));
+            var spawn = Add<EntitySpawn>(Go("Coin Spawn", groupGo.transform), ("entity", assets.LibraryEntity("pickup_coin")), ("spawnOnStart", false));
+            On((UnityEvent<EntityBehaviour>)Get(spawn, "OnSpawnComplete"), Count("encounter_spawned"));
+            var group = Add<EntitySpawnGroup>(groupGo, ("spawners", new[] { spawn }));
+            var start = Add<EncounterLogicStart>(Go("Ambush Start", worldLogic), ("encounterId", "ambush"), ("spawnGroup", group),
+                ("entitySpawns", new EntitySpawn[0]), ("triggers", new LogicTrigger[0]));
+            On((UnityEvent)Get(start, "OnEncounterActive"), Global("encounter_active", 1));
+            On((UnityEvent)Get(start, "OnEncounterInactive"), Global("encounter_active", 0));
+            Events(ambush).OnEnterEvent.AddListener(_ => set.Apply());
+            Events(ambush).OnEnterEvent.AddListener(_ => start.Evaluate());
+            Events(ambush).OnEnterEvent.AddListener(_ => group.Spawn());
+        }
+
+        /// <summary>
+        /// A phonograph save point in the row (z): a tap of F saves, paid in bandages (its wax
+        /// cylinders) on a difficulty whose saves cost an item (phonograph_saved); a hold opens
+        /// the save menu. Behind the lane, an autosave volume whose trigger writes the autosave
+        /// (autosaved).
+        /// </summary>
+        private static void SavePoints(float z)
+        {
+            GameObject go = Go("Phonograph", world, new Vector3(RowX, 0f, z));
+            var phonograph = Add<Phonograph>(go, ("config", Asset<PhonographConfig>("entity_phonograph", ("entityId", "entity_phonograph"))),
+                ("model", Model(Go("Horn", go.transform, new Vector3(0f, 1.5f, 0f)).transform, new Vector3(0.5f, 1f, 1.2f))),
+                ("waxCylinder", assets.LibraryEntity("item_bandage")));
+            On((UnityEvent)Get(phonograph, "OnActivate"), Count("phonograph_saved"));
+
+            LogicTrigger volume = Trigger("Autosave Volume", new Vector3(1f, 1.5f, z), true);
+            var autoSave = Add<Saving.AutoSave>(volume.gameObject);
+            Events(volume).OnEnterEvent.AddListener(_ => autoSave.Save());
+            On(Events(volume).OnEnterEvent, Count("autosaved"));
+        }
+
+        /// <summary>
+        /// In the row: a burning brazier that F puts out and lights again (its flames are a
+        /// particle system); a breakable box (its health's death breaks it: breakable_broken).
+        /// Behind the lane: a hazard that hurts whoever walks in, 10 a step in.
+        /// </summary>
+        private static void FireAndHazards(float z, float breakableZ)
+        {
+            GameObject brazierGo = Go("Brazier", world, new Vector3(RowX, 0f, z));
+            GameObject flames = Go("Flames", brazierGo.transform, new Vector3(0f, 1.5f, 0f));
+            flames.AddComponent<ParticleSystem>();
+            var flameFX = Add<VFX.VFXSystem>(flames, ("targetComponents", new VFX.VFXComponent[] { Add<VFX.ParticleFX>(flames) }));
+            Add<FireSource>(brazierGo, ("config", Asset<FireSourceConfig>("fire_brazier", ("entityId", "fire_brazier"))),
+                ("model", Model(flames.transform, new Vector3(0.6f, 0.6f, 1.2f))), ("flameFX", flameFX), ("startHealth", 50));
+
+            GameObject boxGo = Go("Breakable Box", world, new Vector3(RowX, 1.5f, breakableZ));
+            boxGo.layer = LayerMask.NameToLayer("PhysicsMedium");
+            boxGo.AddComponent<BoxCollider>().size = new Vector3(0.6f, 1f, 1.2f);
+            Add<EntityHealth>(boxGo, ("od", Asset<EntityHealthConfig>("Box Health", ("amountMax", 20))));
+            var box = Add<BreakableEntity>(boxGo, ("config", Asset<BreakableConfig>("breakable_box", ("entityId", "breakable_box"))),
+                ("startIntegrity", 20), ("integrityMax", 20));
+            On((UnityEvent<GameObject>)Get(box, "OnBreak"), Count("breakable_broken"));
+
+            GameObject hazardGo = Go("Spike Hazard", world, new Vector3(1f, 1f, z));
+            var hazardBox = hazardGo.AddComponent<BoxCollider>();
+            hazardBox.isTrigger = true;
+            hazardBox.size = new Vector3(2f, 2f, 1.5f);
+            Add<DamageTrigger>(hazardGo, ("damageConfig", Asset<DamageConfig>("Spike Damage", ("amountMin", 10), ("amountMax", 10))));
+        }
+
+        /// <summary>
+        /// A door (F) whose level trigger takes the player to the connected level (connection 0),
+        /// and the marker where the player arrives from there, in front of the door.
+        /// </summary>
+        private static void LevelExit(string connectedLevel, Vector3 at)
+        {
+            Door door = Door(connectedLevel + " Exit", at, "exit");
+            door.Interaction.LevelTrigger = Add<LevelTrigger>(door.gameObject, ("connectedLevel", connectedLevel),
+                ("transitionType", LevelTransitionType.Fade), ("door", door), ("fadeTime", 0.5f));
+            GameObject arrival = Go("From " + connectedLevel, world, at + new Vector3(-1.5f, 0f, 0f));
+            arrival.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+            Add<EntityMarker>(arrival, ("markerFlags", MarkerFlags.Transition), ("connectedLevel", connectedLevel),
+                ("controlMode", PlayerControlModes.FirstPerson));
+        }
+
+        /// <summary>
+        /// The second level, the cellar below the tutorial: a floor, its start, the player, and the
+        /// door back up with the marker where the player arrives from the tutorial.
+        /// </summary>
+        private static void BuildCellar()
+        {
+            watchedStart = Start(GameStartupMethods.NewGame);
+            GameObject floor = Go("Floor", null, new Vector3(0f, -0.5f, 0f));
+            floor.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
+            // the level holds the player, as the tutorial does; the start moves him to his marker
+            GameObjectGenerator.Create(assets.GameSetup.player, Vector3.zero, Quaternion.identity);
+            world = Go("World").transform;
+            world.gameObject.SetActive(false);
+            worldLogic = Go("World Logic", world).transform;
+            LevelExit(Assets.PlayLevel, new Vector3(RowX, 0f, 0f));
+            world.gameObject.SetActive(true);
+        }
+
+        /// <summary>A trigger volume of the level's logic that the player walks into.</summary>
+        private static LogicTrigger Trigger(string name, Vector3 at, bool playOnce)
+        {
+            GameObject go = Go(name, world, at);
+            var box = go.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(2f, 3f, 1.5f);
+            return Add<LogicTrigger>(go, ("playOnce", playOnce));
+        }
+
+        private static LogicTrigger.EventSettings Events(LogicTrigger trigger) => (LogicTrigger.EventSettings)Get(trigger, "events");
+
+        /// <summary>The model of a used object: a box on the Interactive layer that the player selects.</summary>
+        private static EntityModel Model(Transform owner, Vector3 size)
+        {
+            GameObject modelGo = Go("Model", owner);
+            modelGo.layer = LayerMask.NameToLayer("Interactive");
+            var box = modelGo.AddComponent<BoxCollider>();
+            box.size = size;
+            return Add<EntityModel>(modelGo, ("interaction", Add<InteractiveBehaviour>(modelGo)), ("collider", box), ("hitbox", box));
+        }
+
+        /// <summary>A LogicGlobal that adds one to a key each time it is applied.</summary>
+        private static LogicGlobal Count(string key) => Global(key, 1, LogicArithmeticOperation.Add);
+
+        /// <summary>A LogicGlobal of the level's logic that applies one change to a key.</summary>
+        private static LogicGlobal Global(string key, int value, LogicArithmeticOperation operation = LogicArithmeticOperation.Equal)
+        {
+            object variable = new LogicVariable();
+            Set(variable, "varName", key);
+            Set(variable, "varType", LogicVariableTypes.Int);
+            Set(variable, "operation", operation);
+            Set(variable, "intValue", value);
+            return Add<LogicGlobal>(Go("Global " + key, worldLogic), ("target", (LogicVariable)variable));
+        }
+
+        /// <summary>An event's persistent call to a global's Apply, as the level's inspector wires it.</summary>
+        private static void On<T>(UnityEvent<T> e, LogicGlobal global) => e.AddListener(_ => global.Apply());
+
+        private static void On(UnityEvent e, LogicGlobal global) => e.AddListener(global.Apply);
     }
 }
