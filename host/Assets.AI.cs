@@ -1,7 +1,10 @@
 using System;
 using Elnevel.AI;
+using Elnevel.AI.Tasks;
+using Elnevel.AI.Weapons;
 using Elnevel.Cameras;
 using Elnevel.Entity;
+using Elnevel.Entity.AI;
 using Elnevel.Entity.Actors;
 using Elnevel.Entity.Items;
 using Elnevel.Entity.Players;
@@ -25,31 +28,195 @@ using Elnevel.World.Rooms;
 using Elnevel.World.Weather;
 using TMPro;
 using UnityEngine;
+using UnityEngine.AI;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using static Elnevel.Host.Build;
 
 namespace Elnevel.Host
 {
-    /// <summary>The AI's assets: the guard.</summary>
+    /// <summary>The AI's assets: the guard prefab and its configs, the factions, the critter prefab.</summary>
     internal sealed partial class Assets
     {
+        public AIEntity GuardPrefab;
+        public EntityConfig CritterConfig;
+        public AIFaction CritterFaction;
+        private AIFactionTable factionTable;
+
+        /// <summary>The guard's entity config, whose prefab is the guard the level places and SPAWN makes.</summary>
         private EntityConfig Guard()
         {
+            Factions();
             GuardConfig = Asset<AIEntityConfig>("ai_guard", ("entityId", "ai_guard"), ("entityType", EntityTypes.AI), ("localizationId", "AI_GUARD"));
+            GuardPrefab = GuardBody();
+            Set(GuardConfig, "prefab", GuardPrefab);
+            CritterConfig = Critter();
             return GuardConfig;
+        }
+
+        /// <summary>
+        /// A pigeon, which a level's entity spawn places by its roost: a small AI with a flying
+        /// mobility, grounded on the level's floor, whose startled cry on takeoff carries to AI ears
+        /// (Moderate).
+        /// </summary>
+        private EntityConfig Critter()
+        {
+            var config = Asset<AIEntityConfig>("ai_pigeon", ("entityId", "ai_pigeon"), ("entityType", EntityTypes.AI), ("localizationId", "AI_PIGEON"));
+            GameObject go = Prefab("Pigeon");
+            go.layer = (int)LayerTypes.AI;
+            var body = go.AddComponent<SphereCollider>();
+            body.radius = 0.2f;
+            body.center = new Vector3(0f, 0.2f, 0f);
+            GameObject modelGo = Go("Model", go.transform);
+            var model = Add<AIModel>(modelGo, ("collider", body), ("hitbox", body), ("boneRig", BoneRig(modelGo.transform)),
+                ("animator", modelGo.AddComponent<Animator>()), ("config", Asset<AIModelConfig>("Pigeon Model")));
+            var ai = Add<AIEntity>(go, ("config", config), ("model", model), ("faction", CritterFaction), ("startMode", AIModes.Awake));
+            Add<AICritterFlyMobility>(go, ("config", Asset<AICritterFlyMobilityConfig>("Pigeon Mobility",
+                ("groundLayer", (LayerMask)LayerMask.GetMask("Default", "World")))));
+            object cry = new EntitySoundCueField();
+            Set(cry, "soundCueId", "vocal_takeoff");
+            Set(cry, "soundAsset", Asset<SoundAsset>("Pigeon Takeoff", ("clips", new[] { AudioClip.Create("pigeon_takeoff", 22050, 1, 44100, false) }),
+                ("AILevelMin", AISoundType.Moderate), ("AILevelMax", AISoundType.Moderate), ("rangeMax", 20f)));
+            Add<AISounds>(go, ("config", Asset<AISoundConfig>("Pigeon Sounds")), ("channels", SoundChannels(go.transform)),
+                ("library", Asset<AISoundCueLibrary>("Pigeon Sound Cues", ("customCues", new[] { (EntitySoundCueField)cry }))));
+            Set(config, "prefab", ai);
+            return config;
+        }
+
+        /// <summary>
+        /// The guard prefab: on the AI layer, a capsule a man's height, eyes that see in the dark,
+        /// ears, a club in hand, the tasks of a fighting guard, and his debug switches on.
+        /// </summary>
+        private AIEntity GuardBody()
+        {
+            GameObject go = Prefab("Guard");
+            go.AddComponent<Rigidbody>().isKinematic = true;
+            Capsule(go);
+            go.AddComponent<NavMeshAgent>();
+
+            GameObject modelGo = Go("Model", go.transform);
+            var hitbox = Capsule(modelGo);
+            // the skinned body and animator a model prefab holds (combat sets both to animate offscreen)
+            var body = Go("Body", modelGo.transform).AddComponent<SkinnedMeshRenderer>();
+            body.sharedMesh = new Mesh();
+            var model = Add<AIModel>(modelGo, ("collider", hitbox), ("hitbox", hitbox), ("boneRig", BoneRig(modelGo.transform)),
+                ("skinnedMeshRenderer", body), ("animator", modelGo.AddComponent<Animator>()), ("config", Asset<AIModelConfig>("Guard Model")));
+
+            var ai = Add<AIEntity>(go, ("config", GuardConfig), ("model", model), ("faction", GuardFaction), ("startMode", AIModes.Awake));
+            Add<AIThink>(go, ("config", Asset<AIThinkConfig>("Guard Think", ("taskSetup", GuardTasks()))));
+            var levels = Asset<AISenseModifierSetConfig>("Guard Levels");
+            var sense = Add<AISense>(go, ("config", Asset<AISenseConfig>("Guard Sense",
+                ("sightReader", Asset<AISightConfig>("Guard Sight")),
+                ("sightCones", Asset<AISightConeSet>("Guard Sight Cones", ("cones", new[] { Asset<AISightConeConfig>("Guard Cone",
+                    ("angleXZ", 120f), ("rangeXZ", 20f), ("rangeY", 10f), ("acuity", 1f),
+                    ("coneType", AISightConeTypes.Direct | AISightConeTypes.DarkVision)) }))),
+                ("sightProficiency", levels), ("hearingProficiency", levels), ("smellProficiency", levels), ("alertModifiers", levels),
+                ("hearingRange", Asset<AIHearingConfig>("Guard Hearing")), ("smellRange", Asset<AISmellConfig>("Guard Smell")))));
+            Set(Get(sense, "hearing"), "logEvents", true);
+            Add<AITargeting>(go, ("config", Asset<AITargetingConfig>("Guard Targeting")));
+            Add<AIMobility>(go, ("of", GuardMobility()), ("debugMode", true));
+            Add<AIHealth>(go, ("od", Asset<AIHealthConfig>("Guard Health")));
+            Add<AICombat>(go, ("config", GuardCombat(2.5f)));
+            Add<AISounds>(go, ("config", Asset<AISoundConfig>("Guard Sounds")), ("library", Asset<AISoundCueLibrary>("Guard Sound Cues")));
+            Add<AIInteract>(go, ("config", Asset<AIInteractConfig>("Guard Interact",
+                ("doors", Asset<AIDoorConfig>("Guard Doors", ("canOpen", true))))));
+            Child<SoundListener>(go.transform, "Ears", ("owner", go));
+
+            GameObject clubGo = Go("Club", go.transform, new Vector3(0.4f, 1f, 0.3f));
+            clubGo.AddComponent<BoxCollider>().isTrigger = true;
+            var entry = new AIEquipment.AIWeaponEntry { weapon = Add<AIWeapon>(clubGo, ("config", Club(10, 2.5f))), drawn = true };
+            Defaults(entry);
+            Add<AIEquipment>(go, ("startWeapons", new[] { entry }));
+
+            // the body on the AI layer (what KILL and GIB aim at); the club keeps its own
+            go.layer = modelGo.layer = (int)LayerTypes.AI;
+            return ai;
+        }
+
+        /// <summary>A capsule a man's height standing on the object's feet: it reaches the eye line of a player facing it.</summary>
+        private static CapsuleCollider Capsule(GameObject go)
+        {
+            var capsule = go.AddComponent<CapsuleCollider>();
+            capsule.height = 1.9f;
+            capsule.radius = 0.35f;
+            capsule.center = new Vector3(0f, 0.95f, 0f);
+            return capsule;
+        }
+
+        /// <summary>A fighting guard's tasks: move (his leash), chase with its attack, search, flee from fire, wander, sleep and stalk.</summary>
+        private static AITaskTreeSetup GuardTasks()
+        {
+            var move = Asset<AIMoveConfig>("Guard Move");
+            var chase = Asset<AIChaseTaskConfig>("Guard Chase", ("moveConfig", move), ("attackConfig", Asset<AIAttackTaskConfig>("Guard Attack")));
+            return Asset<AITaskTreeSetup>("Guard Tasks", ("move", move), ("combat", chase), ("search", Asset<AISearchTaskConfig>("Guard Search")),
+                ("flee", Asset<AIFleeConfig>("Guard Flee")), ("react", Asset<AIReactConfig>("Guard React")));
+        }
+
+        /// <summary>Move stances by speed type (stopped, slow, normal, fast, very fast).</summary>
+        private static AIMobilityConfig GuardMobility()
+        {
+            float[] speeds = { 0f, 1f, 2f, 4f, 5f };
+            var stances = new AIMobilityMoveStance[speeds.Length];
+            for (int i = 0; i < speeds.Length; i++)
+            {
+                stances[i] = new AIMobilityMoveStance();
+                Defaults(stances[i]);
+                Set(stances[i], "moveSpeed", speeds[i]);
+                Set(stances[i], "moveAcceleration", 20f);
+                Set(stances[i], "stoppingDistance", 1f);
+            }
+            return Asset<AIMobilityConfig>("Guard Mobility", ("motionStances", stances));
+        }
+
+        /// <summary>
+        /// A club: one attack, one sequence, one state that hits what it aims at within reach
+        /// (auto hit) for the given damage.
+        /// </summary>
+        private static AIWeaponConfig Club(int damage, float reach)
+        {
+            var state = Asset<WeaponAttackState>("Club Swing", ("duration", 0.3f), ("autoHitRange", reach), ("targetFlags", AttackTargetHitFlags.Enemies),
+                ("damage", Asset<DamageConfig>("Club Damage", ("amountMin", damage), ("amountMax", damage))));
+            var sequence = Asset<WeaponAttackSequence>("Club Sequence", ("states", new WeaponState[] { state }), ("playAnimation", false));
+            var attack = Asset<AIWeaponAttack>("Club Attack", ("attackId", "swing"), ("sequences", new WeaponSequence[] { sequence }));
+            return Asset<AIWeaponConfig>("Club", ("attacks", new WeaponAttack[] { attack }));
+        }
+
+        /// <summary>The guard's combat: one sequence, in reach, whose one state swings the weapon in hand.</summary>
+        private static AICombatConfig GuardCombat(float reach)
+        {
+            var swing = Asset<AICombatState>("Swing", ("useWeapon", true), ("duration", 0.5f), ("weaponIndex", 0), ("attackIndex", 0));
+            var sequence = Asset<AICombatSequence>("Strike", ("rangeMin", 0f), ("rangeMax", reach), ("states", new[] { swing }), ("playAnimation", false));
+            return Asset<AICombatConfig>("Guard Combat", ("sequences", new[] { sequence }), ("intervalTimeMin", 0.2f), ("intervalTimeMax", 0.3f));
+        }
+
+        /// <summary>
+        /// The player's footsteps, as his mobility config gives them: a step every metre and a half
+        /// or so, and a footstep table with one step sound for every surface, quiet for the ears of
+        /// AI (Minor, heard within a hearing config's minor range).
+        /// </summary>
+        internal static void PlayerFootsteps(PlayerMobilityConfig config)
+        {
+            Set(Get(config, "motion"), "stepCycleSpeed", 6f);
+            Set(Get(config, "run"), "stepCycleSpeed", 6f);
+            var step = Asset<SoundAsset>("Footstep", ("clips", new[] { AudioClip.Create("footstep", 4410, 1, 44100, false) }),
+                ("AILevelMin", AISoundType.Minor), ("AILevelMax", AISoundType.Minor), ("rangeMax", 10f));
+            Set(Get(config, "physics"), "footstepFXTable", Asset<SurfaceContactFXTable>("Player Footsteps",
+                ("contactType", SurfaceContactTypes.Footstep), ("generic", Asset<SurfaceContactFXConfig>("Footstep Generic", ("contactSound", step)))));
         }
 
         private AIFactionTable Factions()
         {
+            if (factionTable) return factionTable;
             PlayerFaction = Asset<AIFaction>("Player");
             GuardFaction = Asset<AIFaction>("Guards");
+            CritterFaction = Asset<AIFaction>("Critters");
             var players = Asset<AIFactionGroup>("Player Group", ("groupId", "player"), ("factions", new[] { PlayerFaction }));
             var guards = Asset<AIFactionGroup>("Guard Group", ("groupId", "guards"), ("factions", new[] { GuardFaction }));
             var enemies = Asset<AIFactionRelationship>("Guards vs Player", ("factionGroupA", guards), ("factionGroupB", players),
                 ("relationType", AIRelationType.Enemy));
-            return Asset<AIFactionTable>("Faction Table", ("relationships", new[] { enemies }),
-                ("aiFactions", new[] { PlayerFaction, GuardFaction }), ("playerFaction", PlayerFaction));
+            factionTable = Asset<AIFactionTable>("Faction Table", ("relationships", new[] { enemies }),
+                ("aiFactions", new[] { PlayerFaction, GuardFaction, CritterFaction }), ("playerFaction", PlayerFaction));
+            return factionTable;
         }
     }
 }

@@ -177,6 +177,7 @@ namespace Elnevel.Host
             // A jump launches at the capped fall speed (terminalVelocity 9.82); at 35 the feet rise
             // about the config's jump height (1.55 world units).
             Set(physics, "gravityStrength", 35f);
+            PlayerFootsteps(mobilityConfig);
             Set(Get(mobilityConfig, "jump"), "checkLayer", world);
             Set(Get(mobilityConfig, "crouch"), "checkLayer", world);
             var mobility = Add<PlayerMobility>(root, ("of", mobilityConfig));

@@ -783,7 +783,7 @@ namespace Elnevel.AI
 			
 			if (info.weaponDrawn)
 			{
-				// A drawn weapon gives Moderate threat, or High inside 4.5 m. Being in territory
+				// A drawn weapon gives Low threat, or High inside 4.5 m. Being in territory
 				// or any damage overrides this to High.
 				level = info.distanceSq < targetCloseDistance * targetCloseDistance ? AIThreatLevel.High : AIThreatLevel.Low;
 			}
