@@ -103,7 +103,8 @@ namespace Elnevel.Host
                 ("skinnedMeshRenderer", body), ("animator", modelGo.AddComponent<Animator>()), ("config", Asset<AIModelConfig>("Guard Model")));
 
             var ai = Add<AIEntity>(go, ("config", GuardConfig), ("model", model), ("faction", GuardFaction), ("startMode", AIModes.Awake));
-            Add<AIThink>(go, ("config", Asset<AIThinkConfig>("Guard Think", ("taskSetup", GuardTasks()))));
+            Add<AIThink>(go, ("config", Asset<AIThinkConfig>("Guard Think", ("taskSetup", GuardTasks()),
+                ("reactions", new[] { Reaction("react_blind", 4f), Reaction("react_choke", 3f) }))));
             var levels = Asset<AISenseModifierSetConfig>("Guard Levels");
             var sense = Add<AISense>(go, ("config", Asset<AISenseConfig>("Guard Sense",
                 ("sightReader", Asset<AISightConfig>("Guard Sight")),
@@ -143,13 +144,27 @@ namespace Elnevel.Host
             return capsule;
         }
 
-        /// <summary>A fighting guard's tasks: move (his leash), chase with its attack, search, flee from fire, wander, sleep and stalk.</summary>
+        /// <summary>
+        /// A fighting guard's tasks: move (his leash), chase with its attack, search, stalk, flee
+        /// (from fire), wander and sleep (when nothing is given him), and react.
+        /// </summary>
         private static AITaskTreeSetup GuardTasks()
         {
             var move = Asset<AIMoveConfig>("Guard Move");
             var chase = Asset<AIChaseTaskConfig>("Guard Chase", ("moveConfig", move), ("attackConfig", Asset<AIAttackTaskConfig>("Guard Attack")));
             return Asset<AITaskTreeSetup>("Guard Tasks", ("move", move), ("combat", chase), ("search", Asset<AISearchTaskConfig>("Guard Search")),
-                ("flee", Asset<AIFleeConfig>("Guard Flee")), ("react", Asset<AIReactConfig>("Guard React")));
+                ("stalk", Asset<AIStalkConfig>("Guard Stalk")), ("flee", Asset<AIFleeConfig>("Guard Flee")), ("wander", Asset<AIWanderConfig>("Guard Wander")),
+                ("sleep", Asset<AISleepConfig>("Guard Sleep")), ("react", Asset<AIReactConfig>("Guard React")));
+        }
+
+        /// <summary>A one-state reaction of the given length (a blinded or choking guard stands and suffers it).</summary>
+        private static AIReaction Reaction(string id, float duration)
+        {
+            var state = new AIReactionState();
+            Defaults(state);
+            Set(state, "name", id);
+            Set(state, "duration", duration);
+            return Asset<AIReaction>(id, ("reactId", id), ("states", new[] { state }), ("cooldown", 10f), ("applyCooldownOnEndOfReaction", true));
         }
 
         /// <summary>Move stances by speed type (stopped, slow, normal, fast, very fast).</summary>

@@ -67,8 +67,10 @@ namespace Elnevel.Host
         }
 
         /// <summary>
-        /// A plain door standing across the x axis: a Door-layer panel on a hinge, which AI may open and
-        /// close, with the trigger that tells an AI walking into it; its opening writes guard_door_opened.
+        /// A plain door standing across the x axis: a panel on a hinge that the player opens, with
+        /// the Door-layer blocker by which AI on their way find it (they may open and close it) and
+        /// the trigger that tells an AI walking into it. Its opening writes guard_door_opened. Left
+        /// open by the player, it is a reaction target that guards react to.
         /// </summary>
         private static Door GuardDoor(Vector3 at)
         {
@@ -76,20 +78,30 @@ namespace Elnevel.Host
             go.SetActive(false);
             GameObject hinge = Go("Hinge", go.transform);
             GameObject modelGo = Go("Model", hinge.transform, new Vector3(0f, 1.5f, 0f));
-            modelGo.layer = (int)LayerTypes.Door;
+            modelGo.layer = (int)LayerTypes.Interactive;
             var box = modelGo.AddComponent<BoxCollider>();
             box.size = new Vector3(0.1f, 3f, 1.5f);
             var model = Add<EntityModel>(modelGo, ("interaction", Add<InteractiveBehaviour>(modelGo)), ("collider", box), ("hitbox", box));
             var door = Add<Door>(go, ("config", Asset<DoorConfig>("door_guard", ("entityId", "door_guard"))), ("model", model));
-            // the panel names its door: the door task counts a door on its path only by a DoorCollider/DoorBlocker hit 2 m up
-            Add<DoorCollider>(modelGo, ("collider", box), ("ownerDoor", door));
+            GameObject blockerGo = Go("AI Blocker", modelGo.transform);
+            blockerGo.layer = (int)LayerTypes.Door;
+            var blocker = blockerGo.AddComponent<BoxCollider>();
+            blocker.size = box.size;
+            // the door task counts a door on its path only by a DoorCollider/DoorBlocker hit 2 m up
+            Add<DoorCollider>(blockerGo, ("collider", blocker), ("ownerDoor", door));
             Set(door.Motion, "transform", hinge.transform);
             door.Motion.Enabled = true;
             door.Motion.MotionFlags = DoorMotionFlags.Rotation;
             door.Motion.OpenSpeed = 4f;
             door.Motion.CloseSpeed = 4f;
             door.Motion.EndRotation = new Vector3(0f, 90f, 0f);
-            Set(Get(door, "AI"), "interactFlags", DoorAIInteractFlags.Open | DoorAIInteractFlags.Close);
+            object ai = Get(door, "AI");
+            Set(ai, "interactFlags", DoorAIInteractFlags.Open | DoorAIInteractFlags.Close);
+            var leftOpen = new AIReactCondition(assets.GuardFaction, AIAlertLevel.Moderate, AIReactionFlags.Door, DoorReactionFlags.Opened);
+            Set(ai, "reactionTarget", Add<AIReactionTarget>(go, ("startReactive", false),
+                ("config", Asset<AIReactionTargetConfig>("Door Left Open", ("reactions", new[] { leftOpen })))));
+            Set(ai, "reactionFlags", DoorReactionFlags.Opened);
+            Set(ai, "reactOpenThreshold", 0.5f);
 
             GameObject triggerGo = Go("AI Trigger", go.transform, new Vector3(0f, 1f, 0f));
             triggerGo.layer = (int)LayerTypes.Trigger;

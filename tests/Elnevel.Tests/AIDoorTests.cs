@@ -1,18 +1,32 @@
+using Elnevel.AI;
+using Elnevel.World;
 using UnityEngine;
 using Xunit;
 
 namespace Elnevel.Tests
 {
-    /// <summary>Doors: the guard's own door task opens the level's door at x = 9 on his way to the player.</summary>
+    /// <summary>Reactions and doors: the level's door at x = 9, left open by the player, is a reaction target for the guard.</summary>
     public class AIDoorTests
     {
         [Fact]
-        public void ChasingGuardOpensTheDoorOnHisWay()
+        public void GuardReactsToTheDoorThePlayerLeftOpen()
         {
-            var player = AIWorld.Level();
+            AIWorld.Level();
             var guard = AIWorld.LevelGuard();
-            Assert.True(AIWorld.Until(() => guard.transform.position.x < 9f, 600));
+            var door = Object.FindObjectOfType<Door>();
+            var leftOpen = door.GetComponent<AIReactionTarget>();
+            AIWorld.Command("NOTARGET 1");
+            Game.Console("!hold W 42", 0);
+            Game.Console("!press F", 60);
+            Assert.True(door.IsOpen);
             Assert.Equal("Global key 'guard_door_opened' has value '1'.", AIWorld.Command("GET global guard_door_opened"));
+            Game.Frames(60);
+            // what the player does unseen is not held against him
+            Assert.False(leftOpen.HasInvestigated(guard));
+
+            AIWorld.Command("NOTARGET 0");
+            Assert.True(AIWorld.Until(() => leftOpen.HasInvestigated(guard), 300));
+            Assert.True(guard.Sense.AlertLevel >= AIAlertLevel.Moderate);
         }
     }
 }

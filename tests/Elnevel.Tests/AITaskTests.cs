@@ -3,11 +3,11 @@ using Xunit;
 
 namespace Elnevel.Tests
 {
-    /// <summary>Tasks: the guard's round from the level's patrol, then chase and attack when he sees the player.</summary>
+    /// <summary>Tasks: the guard's round from the level's patrol, then chase through his door and attack when he sees the player.</summary>
     public class AITaskTests
     {
         [Fact]
-        public void GuardPatrolsHisTwoPointsThenChasesAndStrikesThePlayer()
+        public void GuardPatrolsHisTwoPointsThenChasesThroughHisDoorAndStrikesThePlayer()
         {
             var player = AIWorld.Level();
             var guard = AIWorld.LevelGuard();
@@ -20,6 +20,7 @@ namespace Elnevel.Tests
             string life = AIWorld.Command("LIFE");
             AIWorld.Command("NOTARGET 0");
             Assert.True(AIWorld.Until(() => guard.Combat.InAction, 600));
+            Assert.Equal("Global key 'guard_door_opened' has value '1'.", AIWorld.Command("GET global guard_door_opened"));
             Assert.True(AIWorld.Until(() => AIWorld.Command("LIFE") != life, 120));
             Assert.True(Vector3.Distance(guard.transform.position, player.transform.position) < 2.5f);
         }
