@@ -1,9 +1,10 @@
 using Elnevel.AI;
+using UnityEngine;
 using Xunit;
 
 namespace Elnevel.Tests
 {
-    /// <summary>Sight and targeting: the level's guard, facing the start, sees the player there.</summary>
+    /// <summary>Sight and targeting: the level's guard, facing the start, sees the player there; then the rules his senses rest on.</summary>
     public class AISenseTests
     {
         [Fact]
@@ -25,6 +26,38 @@ namespace Elnevel.Tests
 
             AIWorld.Command("NOTARGET 0");
             Assert.True(AIWorld.Until(() => guard.Targeting.GetTarget() == player.gameObject, 300));
+        }
+
+        [Fact]
+        public void GuardWithoutDarkVisionDoesNotSeeTheUnlitPlayerInHisCone()
+        {
+            var player = AIWorld.Level();
+            Vector3 p = player.transform.position;
+            var guard = AIWorld.Guard(p + new Vector3(6f, 0f, -3f), new Vector3(-6f, 0f, 3f), AIWorld.Cone(darkVision: false));
+            Game.Frames(30);
+
+            var seen = AIWorld.Detection(guard, player);
+            Assert.True(seen.LOS);
+            Assert.Equal(0f, seen.visibility);
+            Assert.Equal(AIDetectLevel.None, seen.level);
+            Object.Destroy(guard.gameObject);
+        }
+
+        [Fact]
+        public void GuardHearsALoudNoiseBehindHimButNotASilentOne()
+        {
+            var player = AIWorld.Level();
+            var guard = AIWorld.LevelGuard();
+            AIWorld.UntilGuardTurnsAway(guard);
+            Vector3 behind = guard.transform.position - 3f * guard.transform.forward;
+
+            AIWorld.Noise(behind, AISoundType.None, player.gameObject);
+            Game.Frames(10);
+            Assert.Equal(AIDetectLevel.None, AIWorld.Detection(guard, player)?.level ?? AIDetectLevel.None);
+
+            AIWorld.Noise(behind, AISoundType.Major, player.gameObject);
+            Assert.True(AIWorld.Until(() => AIWorld.Detection(guard, player)?.level > AIDetectLevel.None, 30));
+            Assert.False(AIWorld.Detection(guard, player).WasSeen);
         }
     }
 }
