@@ -17,7 +17,7 @@ namespace Elnevel.Tests
             AIWorld.UntilGuardTurnsAway(guard);
             int since = Game.Log.Count;
 
-            Game.Console("!hold A 40", 0);
+            Game.Console("!hold A 40", 20);
             Assert.True(AIWorld.Until(() => pigeon.transform.position.y > 2f, 120));
             Assert.True(AIWorld.Logged(since, "'Guard' heard 'Pigeon Takeoff'"));
         }

@@ -16,7 +16,7 @@ namespace Elnevel.Tests
             var door = Object.FindObjectOfType<Door>();
             var leftOpen = door.GetComponent<AIReactionTarget>();
             AIWorld.Command("NOTARGET 1");
-            Game.Console("!hold W 42", 0);
+            Game.Console("!hold W 42", 20);
             Game.Console("!press F", 60);
             Assert.True(door.IsOpen);
             Assert.Equal("Global key 'guard_door_opened' has value '1'.", AIWorld.Command("GET global guard_door_opened"));

@@ -15,8 +15,8 @@ namespace Elnevel.Tests
             int since = Game.Log.Count;
 
             // round the door and up behind him
-            Game.Console("!hold A 30", 0);
-            Game.Console("!hold W 60", 0);
+            Game.Console("!hold A 30", 20);
+            Game.Console("!hold W 60", 20);
             Assert.True(AIWorld.Logged(since, "'Guard' heard 'Footstep'"));
             Assert.True(AIWorld.Until(() => guard.Sense.AlertLevel > AIAlertLevel.None, 120));
             Assert.True(AIWorld.Until(() => guard.transform.forward.x < 0f, 300));
