@@ -146,7 +146,7 @@ namespace Elnevel.Host
 
         /// <summary>
         /// A fighting guard's tasks: move (his leash), chase with its attack, search, stalk, flee
-        /// (from fire), wander and sleep (when nothing is given him), and react.
+        /// (from fire), wander and sleep (when nothing is given him; a noise wakes him), and react.
         /// </summary>
         private static AITaskTreeSetup GuardTasks()
         {
@@ -154,7 +154,7 @@ namespace Elnevel.Host
             var chase = Asset<AIChaseTaskConfig>("Guard Chase", ("moveConfig", move), ("attackConfig", Asset<AIAttackTaskConfig>("Guard Attack")));
             return Asset<AITaskTreeSetup>("Guard Tasks", ("move", move), ("combat", chase), ("search", Asset<AISearchTaskConfig>("Guard Search")),
                 ("stalk", Asset<AIStalkConfig>("Guard Stalk")), ("flee", Asset<AIFleeConfig>("Guard Flee")), ("wander", Asset<AIWanderConfig>("Guard Wander")),
-                ("sleep", Asset<AISleepConfig>("Guard Sleep")), ("react", Asset<AIReactConfig>("Guard React")));
+                ("sleep", Asset<AISleepConfig>("Guard Sleep", ("allowedSenseTypes", AISensoryTypeFlags.Sound))), ("react", Asset<AIReactConfig>("Guard React")));
         }
 
         /// <summary>A one-state reaction of the given length (a blinded or choking guard stands and suffers it).</summary>

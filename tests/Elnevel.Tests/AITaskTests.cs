@@ -1,3 +1,6 @@
+using Elnevel.AI;
+using Elnevel.Entity;
+using Elnevel.Entity.AI;
 using UnityEngine;
 using Xunit;
 
@@ -23,6 +26,41 @@ namespace Elnevel.Tests
             Assert.Equal("Global key 'guard_door_opened' has value '1'.", AIWorld.Command("GET global guard_door_opened"));
             Assert.True(AIWorld.Until(() => AIWorld.Command("LIFE") != life, 120));
             Assert.True(Vector3.Distance(guard.transform.position, player.transform.position) < 2.5f);
+        }
+    
+        [Fact]
+        public void BlindedGuardSuffersHisReactionItsLengthThenItCoolsDown()
+        {
+            var player = AIWorld.Level();
+            var guard = AIWorld.LevelGuard();
+            AIWorld.Command("NOTARGET 1");
+            Assert.True(guard.Think.TryGetReaction("react_blind", out AIReaction blind));
+
+            // what a blinding flash hands him through his blind property
+            guard.GetComponent<AIHealth>().ReactBlind(player.gameObject, player.gameObject);
+            Assert.True(guard.Think.InReaction);
+            Game.Frames(180);
+            Assert.True(guard.Think.InReaction);
+            Assert.True(AIWorld.Until(() => !guard.Think.InReaction, 120));
+            Assert.False(guard.Think.CanPlayReaction(blind));
+        }
+
+        [Fact]
+        public void SleepingGuardWakesOnALoudNoiseButNotOnASilentOne()
+        {
+            var player = AIWorld.Level();
+            AIWorld.Command("NOTARGET 1");
+            var guard = AIWorld.Guard(new Vector3(14f, 0f, 10f), Vector3.forward, startMode: AIModes.Asleep);
+            Game.Frames(60);
+            Assert.True(guard.IsAsleep);
+            AIWorld.Command("NOTARGET 0");
+
+            AIWorld.Noise(guard.transform.position - 2f * Vector3.forward, AISoundType.None, player.gameObject);
+            Game.Frames(60);
+            Assert.True(guard.IsAsleep);
+            AIWorld.Noise(guard.transform.position - 2f * Vector3.forward, AISoundType.Major, player.gameObject);
+            Assert.True(AIWorld.Until(() => !guard.IsAsleep, 300));
+            Object.Destroy(guard.gameObject);
         }
     }
 }

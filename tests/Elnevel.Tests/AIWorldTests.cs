@@ -53,8 +53,8 @@ namespace Elnevel.Tests
             Asset<AISightConeConfig>("Guard Cone", ("angleXZ", angle), ("rangeXZ", range), ("rangeY", 10f), ("acuity", 1f),
                 ("coneType", darkVision ? AISightConeTypes.Direct | AISightConeTypes.DarkVision : AISightConeTypes.Direct));
 
-        /// <summary>A guard of the library's prefab placed at a point, facing a direction (with another sight cone if given).</summary>
-        public static AIEntity Guard(Vector3 position, Vector3 facing, AISightConeConfig cone = null)
+        /// <summary>A guard of the library's prefab placed at a point, facing a direction (with another sight cone or start mode if given).</summary>
+        public static AIEntity Guard(Vector3 position, Vector3 facing, AISightConeConfig cone = null, AIModes startMode = AIModes.Awake)
         {
             GameObject prefab = Game.Assets.GuardPrefab.gameObject;
             prefab.SetActive(false);
@@ -67,6 +67,7 @@ namespace Elnevel.Tests
                 Set(config, "sightCones", Asset<AISightConeSet>("Guard Sight Cones", ("cones", new[] { cone })));
                 Set(sense, "config", config);
             }
+            Set(go.GetComponent<AIEntity>(), "startMode", startMode);
             go.SetActive(true);
             return go.GetComponent<AIEntity>();
         }
