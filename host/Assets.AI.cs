@@ -118,7 +118,12 @@ namespace Elnevel.Host
             Add<AIMobility>(go, ("of", GuardMobility()), ("debugMode", true));
             Add<AIHealth>(go, ("od", Asset<AIHealthConfig>("Guard Health")));
             Add<AICombat>(go, ("config", GuardCombat(2.5f)));
-            Add<AISounds>(go, ("config", Asset<AISoundConfig>("Guard Sounds")), ("library", Asset<AISoundCueLibrary>("Guard Sound Cues")));
+            // the barks by which he warns and informs his allies (he tells them only with a bark to say)
+            var library = Asset<AISoundCueLibrary>("Guard Sound Cues");
+            var bark = Asset<SoundAsset>("Guard Bark", ("clips", new[] { AudioClip.Create("guard_bark", 4410, 1, 44100, false) }));
+            Set(Get(library, "vocal"), "combatWarnAlly", bark);
+            Set(Get(library, "vocal"), "informFoundPlayer", bark);
+            Add<AISounds>(go, ("config", Asset<AISoundConfig>("Guard Sounds")), ("library", library));
             Add<AIInteract>(go, ("config", Asset<AIInteractConfig>("Guard Interact",
                 ("doors", Asset<AIDoorConfig>("Guard Doors", ("canOpen", true))))));
             Child<SoundListener>(go.transform, "Ears", ("owner", go));

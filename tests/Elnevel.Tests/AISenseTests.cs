@@ -39,7 +39,8 @@ namespace Elnevel.Tests
             var seen = AIWorld.Detection(guard, player);
             Assert.True(seen.LOS);
             Assert.Equal(0f, seen.visibility);
-            Assert.Equal(AIDetectLevel.None, seen.level);
+            // what he knows he has from the level's guard, who sees the player and tells him
+            Assert.False(seen.WasSeen);
             Object.Destroy(guard.gameObject);
         }
 
@@ -58,6 +59,19 @@ namespace Elnevel.Tests
             AIWorld.Noise(behind, AISoundType.Major, player.gameObject);
             Assert.True(AIWorld.Until(() => AIWorld.Detection(guard, player)?.level > AIDetectLevel.None, 30));
             Assert.False(AIWorld.Detection(guard, player).WasSeen);
+        }
+    
+        [Fact]
+        public void GuardWhoSeesThePlayerInformsAnAllyWhoDoesNot()
+        {
+            var player = AIWorld.Level();
+            // in the level guard's sight, facing away from the start
+            var ally = AIWorld.Guard(new Vector3(8f, 0f, 9f), Vector3.forward);
+            Assert.True(AIWorld.Until(() => AIWorld.Detection(ally, player)?.level > AIDetectLevel.None, 120));
+            var told = AIWorld.Detection(ally, player);
+            Assert.False(told.WasSeen);
+            Assert.True(told.WasHeard);
+            Object.Destroy(ally.gameObject);
         }
     }
 }
