@@ -335,6 +335,7 @@ namespace Elnevel.Host
             };
             cams.worldUICamera.gameObject.AddComponent<CameraController>();
             cams.mainCamera.gameObject.AddComponent<BrightnessContrastGamma>();
+            CameraEffects(cams.mainCamera);
             cameraRig.AddComponent<BoxCollider>();
 
             var modelGo = Go("Model", tr);
@@ -361,8 +362,10 @@ namespace Elnevel.Host
             // A jump launches at the capped fall speed (terminalVelocity 9.82); at 35 the feet rise
             // about the config's jump height (1.55 world units).
             Set(physics, "gravityStrength", 35f);
+            PlayerFootsteps(mobilityConfig);
             Set(Get(mobilityConfig, "jump"), "checkLayer", world);
             Set(Get(mobilityConfig, "crouch"), "checkLayer", world);
+            Set(Get(mobilityConfig, "climbable"), "grabCheckLayer", (LayerMask)LayerMask.GetMask("Climbable"));
             var mobility = Add<PlayerMobility>(root, ("of", mobilityConfig));
             var player = Add<PlayerEntity>(root, ("config", config), ("model", model), ("movement", mobility));
             var camera = Add<PlayerCameraController>(cameraRig, ("config", Asset<PlayerCameraConfig>("Player Camera")),

@@ -62,7 +62,7 @@ namespace Elnevel.Host
             a.LevelDatabase = Asset<LevelDatabase>("Level Database",
                 ("splashLevel", TitleLevel), ("titleLevel", TitleLevel), ("loadingLevel", LoadingLevel),
                 ("loadTransitionLevel", LoadingLevel), ("titleLevels", new[] { TitleLevel }),
-                ("mainLevels", new[] { PlayLevel }), ("includeDevLevels", false), ("devLevels", new string[0]));
+                ("mainLevels", new[] { PlayLevel, CellarLevel }), ("includeDevLevels", false), ("devLevels", new string[0]));
             a.LevelSetup = Asset<LevelSetupConfig>("Level Setup");
 
             a.GameSetup = Asset<GameSetup>("GameSetup",
@@ -82,9 +82,12 @@ namespace Elnevel.Host
         private GameManager GameManager()
         {
             GameObject root = Prefab("GameManager");
-            // Component order is the Awake order Unity's execution order gives: GameManager first,
-            // settings before the managers reading them, UI before captions.
+            // Component order is the Awake and Start order Unity's execution order gives: GameManager
+            // first, input before settings (InputManager.Start loads the keybinds that
+            // SettingsManager.Start writes back to user.ini), settings before the managers reading
+            // them, UI before captions.
             var gm = Add<GameManager>(root, ("gameSetup", GameSetup));
+            gm.inputManager = Add<Input.InputManager>(root);
             gm.settingsManager = Add<SettingsManager>(root);
             gm.settingsManager.SettingsChanged = new UnityEngine.Events.UnityEvent();
             gm.stateManager = Add<GameStateManager>(root);
@@ -102,7 +105,6 @@ namespace Elnevel.Host
             gm.entityManager = Add<EntityManager>(root,
                 ("stimLibrary", Asset<EntityStimLibrary>("Stim Library")),
                 ("effectLibrary", Asset<Entity.Effects.EntityEffectLibrary>("Effect Library")));
-            gm.inputManager = Add<Input.InputManager>(root);
             gm.playerManager = Add<PlayerManager>(root, ("playerPrefab", GameSetup.player));
             gm.physicsManager = Add<PhysicsManager>(root);
             gm.aiManager = Add<AIManager>(root, ("factionTable", Factions()),
@@ -126,9 +128,10 @@ namespace Elnevel.Host
             var presets = new DifficultyPreset[5];
             string[] ids = { "Easy", "Normal", "Hard", "Expert", "Custom" };
             float[] damage = { 0.5f, 1f, 1.5f, 2f, 1f };
+            var health = new[] { DifficultyQuantityPropOptions.High, DifficultyQuantityPropOptions.Medium, DifficultyQuantityPropOptions.Low, DifficultyQuantityPropOptions.Low, DifficultyQuantityPropOptions.Medium };
             for (int i = 0; i < presets.Length; i++)
                 presets[i] = Asset<DifficultyPreset>(ids[i], ("nameId", ids[i]), ("isCustomized", i == 4),
-                    ("playerDamageInput", damage[i]), ("allowQuicksave", i < 2), ("saveItemCost", i < 2 ? 0 : 1));
+                    ("playerDamageInput", damage[i]), ("healthPickupQuantity", health[i]), ("allowQuicksave", i < 2), ("saveItemCost", i < 2 ? 0 : 1));
             return Asset<DifficultyScheme>("Difficulty Scheme", ("presets", presets));
         }
 

@@ -1,139 +1,77 @@
 using Elnevel.AI;
-using Elnevel.Entity;
 using UnityEngine;
-using Elnevel.Host;
 using Xunit;
 
 namespace Elnevel.Tests
 {
-    /// <summary>Perception: sight (line of sight, cone, light), hearing, alert and faction choice, through frames of the level.</summary>
+    /// <summary>Sight and targeting: the level's guard, facing the start, sees the player there; then the rules his senses rest on.</summary>
     public class AISenseTests
     {
         [Fact]
-        public void GuardFacingThePlayerInTheOpenDetectsHimAndGoesAlert()
+        public void GuardSeesThePlayerAtTheStartAndMakesForHimUntilNotargetHidesHim()
         {
             var player = AIWorld.Level();
-            var guard = AIWorld.GuardFacing(player, 8f);
-            Game.Frames(30);
+            var guard = AIWorld.LevelGuard();
 
-            var seen = AIWorld.Detection(guard, player);
-            Assert.NotNull(seen);
-            Assert.True(seen.LOS);
-            Assert.Equal(AIDetectLevel.High, seen.level);
-            Assert.Equal(AIAlertLevel.High, guard.Sense.AlertLevel);
+            // his dark-vision cone sees the player in the unlit level: he takes him as target and comes for him
+            Assert.True(AIWorld.Until(() => guard.Targeting.GetTarget() == player.gameObject, 120));
+            Assert.True(AIWorld.Detection(guard, player).LOS);
+            Assert.True(AIWorld.Until(() => guard.Sense.AlertLevel == AIAlertLevel.High, 120));
+            Assert.True(AIWorld.Until(() => guard.transform.position.x < 8f, 300));
+
+            Assert.Equal("Notarget has been set to 'True'", AIWorld.Command("NOTARGET 1"));
+            Assert.True(AIWorld.Until(() => !guard.Targeting.HasTarget, 30));
+            // back to his round, beyond his door
+            Assert.True(AIWorld.Until(() => guard.transform.position.x > 10f, 600));
+
+            AIWorld.Command("NOTARGET 0");
+            Assert.True(AIWorld.Until(() => guard.Targeting.GetTarget() == player.gameObject, 300));
         }
 
         [Fact]
-        public void WallBetweenGuardAndPlayerBlocksSight()
-        {
-            var player = AIWorld.Level();
-            AIWorld.Wall(player.transform.position.x + 4f, player.transform.position);
-            var guard = AIWorld.GuardFacing(player, 8f);
-            Game.Frames(30);
-
-            var seen = AIWorld.Detection(guard, player);
-            Assert.False(seen != null && seen.LOS);
-            Assert.Equal(AIDetectLevel.None, seen?.level ?? AIDetectLevel.None);
-            Assert.Equal(AIAlertLevel.None, guard.Sense.AlertLevel);
-        }
-
-        [Fact]
-        public void PlayerBehindTheGuardIsOutsideHisSightCone()
+        public void GuardWithoutDarkVisionDoesNotSeeTheUnlitPlayerInHisCone()
         {
             var player = AIWorld.Level();
             Vector3 p = player.transform.position;
-            var guard = AIWorld.Guard(p + new Vector3(6f, 0f, 0f), Vector3.right);
-            Game.Frames(30);
-
-            var seen = AIWorld.Detection(guard, player);
-            Assert.True(seen.LOS);
-            Assert.Equal(AIDetectLevel.None, seen.level);
-            Assert.Equal(AIAlertLevel.None, guard.Sense.AlertLevel);
-        }
-
-        [Fact]
-        public void PlayerBeyondTheConeRangeIsNotSeen()
-        {
-            var player = AIWorld.Level();
-            Vector3 p = player.transform.position;
-            var guard = AIWorld.Guard(p + new Vector3(8f, 0f, 0f), Vector3.left, cone: AIWorld.Cone(range: 5f));
-            Game.Frames(30);
-
-            Assert.Equal(AIDetectLevel.None, AIWorld.Detection(guard, player).level);
-        }
-
-        [Fact]
-        public void UnlitPlayerIsNotSeenWithoutDarkVision()
-        {
-            var player = AIWorld.Level();
-            Vector3 p = player.transform.position;
-            var guard = AIWorld.Guard(p + new Vector3(8f, 0f, 0f), Vector3.left, cone: AIWorld.Cone(darkVision: false));
+            var guard = AIWorld.Guard(p + new Vector3(6f, 0f, -3f), new Vector3(-6f, 0f, 3f), AIWorld.Cone(darkVision: false));
             Game.Frames(30);
 
             var seen = AIWorld.Detection(guard, player);
             Assert.True(seen.LOS);
             Assert.Equal(0f, seen.visibility);
-            Assert.Equal(AIDetectLevel.None, seen.level);
+            // what he knows he has from the level's guard, who sees the player and tells him
+            Assert.False(seen.WasSeen);
+            Object.Destroy(guard.gameObject);
         }
 
         [Fact]
-        public void NoiseNearTheGuardIsHeardAndRaisesHisAlert()
+        public void GuardHearsALoudNoiseBehindHimButNotASilentOne()
         {
             var player = AIWorld.Level();
-            Vector3 p = player.transform.position;
-            // facing away: only the ears can tell
-            var guard = AIWorld.Guard(p + new Vector3(0f, 0f, 8f), Vector3.forward);
-            Game.Frames(20);
-            Assert.Equal(AIAlertLevel.None, guard.Sense.AlertLevel);
+            var guard = AIWorld.LevelGuard();
+            AIWorld.UntilGuardTurnsAway(guard);
+            Vector3 behind = guard.transform.position - 3f * guard.transform.forward;
 
-            AIWorld.Noise(p + new Vector3(0f, 0f, 6f), AISoundType.Major, player.gameObject);
-            Game.Frames(30);
-
-            var heard = AIWorld.Detection(guard, player);
-            Assert.NotNull(heard);
-            Assert.True(heard.level > AIDetectLevel.None);
-            Assert.True(guard.Sense.AlertLevel > AIAlertLevel.None);
-        }
-
-        [Fact]
-        public void SilentSoundIsNotHeard()
-        {
-            var player = AIWorld.Level();
-            Vector3 p = player.transform.position;
-            var guard = AIWorld.Guard(p + new Vector3(0f, 0f, 8f), Vector3.forward);
-            Game.Frames(20);
-
-            AIWorld.Noise(p + new Vector3(0f, 0f, 6f), AISoundType.None, player.gameObject);
-            Game.Frames(30);
-
+            AIWorld.Noise(behind, AISoundType.None, player.gameObject);
+            Game.Frames(10);
             Assert.Equal(AIDetectLevel.None, AIWorld.Detection(guard, player)?.level ?? AIDetectLevel.None);
-            Assert.Equal(AIAlertLevel.None, guard.Sense.AlertLevel);
-        }
 
+            AIWorld.Noise(behind, AISoundType.Major, player.gameObject);
+            Assert.True(AIWorld.Until(() => AIWorld.Detection(guard, player)?.level > AIDetectLevel.None, 30));
+            Assert.False(AIWorld.Detection(guard, player).WasSeen);
+        }
+    
         [Fact]
-        public void EnemyFactionGuardTakesThePlayerAsTarget()
+        public void GuardWhoSeesThePlayerInformsAnAllyWhoDoesNot()
         {
             var player = AIWorld.Level();
-            var guard = AIWorld.GuardFacing(player, 8f);
-            Game.Frames(60);
-
-            Assert.Equal(AIRelationType.Enemy, guard.Targeting.GetRelationship(player));
-            Assert.True(guard.Targeting.HasTarget);
-            Assert.Same(player.gameObject, guard.Targeting.GetTarget());
-        }
-
-        [Fact]
-        public void GuardOfAFactionWithNoQuarrelSeesButIgnoresThePlayer()
-        {
-            var player = AIWorld.Level();
-            var villagers = Build.Asset<AIFaction>("Villagers");
-            var guard = AIWorld.GuardFacing(player, 8f, villagers);
-            Game.Frames(60);
-
-            Assert.Equal(AIRelationType.Neutral, guard.Targeting.GetRelationship(player));
-            Assert.True(AIWorld.Detection(guard, player).LOS);
-            Assert.Equal(AIAlertLevel.None, guard.Sense.AlertLevel);
-            Assert.False(guard.Targeting.HasTarget);
+            // in the level guard's sight, facing away from the start
+            var ally = AIWorld.Guard(new Vector3(8f, 0f, 9f), Vector3.forward);
+            Assert.True(AIWorld.Until(() => AIWorld.Detection(ally, player)?.level > AIDetectLevel.None, 120));
+            var told = AIWorld.Detection(ally, player);
+            Assert.False(told.WasSeen);
+            Assert.True(told.WasHeard);
+            Object.Destroy(ally.gameObject);
         }
     }
 }

@@ -11,7 +11,7 @@ namespace Elnevel.Tests
         [Fact]
         public void QuickUsingASpawnedBandageHeals()
         {
-            PlayerEntity p = PlayerRig.Start();
+            PlayerEntity p = PlayerReadTests.FacingBack();   // the way ahead is open there: the bandage lands within reach
             PlayerRig.Command("LIFE 50");
             // a fresh player has no case yet: the bandage is put down in front of him as a pickup
             Assert.Contains(PlayerRig.Command("SPAWN item_bandage"), l => l.Contains("spawned 1 of 'item_bandage'"));
@@ -22,6 +22,7 @@ namespace Elnevel.Tests
             Game.Console("!press Mouse1", 10);
             Assert.Equal(75, p.Health.LifeAmount);
             Assert.False(pickup.gameObject.activeSelf, "the bandage is used up");
+            PlayerRig.Command("NOTARGET 0");
         }
     }
 }
