@@ -164,7 +164,7 @@ namespace Elnevel.Host
             LayerMask hit = LayerHelper.CreateMask(LayerTypes.AI, LayerTypes.World, LayerTypes.Hitbox);
             WeaponAttackState shot = Asset<WeaponAttackState>("Pistol Shot", ("duration", 0.4f), ("hitLayer", hit),
                 ("ammoCost", 1), ("hitscans", new[] { Hitscan(40f, hit) }),
-                ("contactTable", Asset<SurfaceContactFXTable>("Pistol Impact FX")),
+                ("contactTable", ImpactFX),
                 ("damage", Asset<DamageConfig>("Pistol Damage", ("amountMin", 40), ("amountMax", 40), ("damageType", DamageTypeFlags.Ballistic))));
             PlayerWeaponConfig pistol = PlayerWeapon("weapon_pistol", "WEAPON_PISTOL", "item_pistol", Attack("Pistol", "fire", shot, ammo, 1));
             var round = Asset<WeaponAmmoTypeConfig>("Pistol Round", ("itemType", ammo));

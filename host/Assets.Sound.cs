@@ -18,6 +18,7 @@ using Elnevel.Saving;
 using Elnevel.Shaders;
 using Elnevel.Sound;
 using Elnevel.UI;
+using Elnevel.VFX;
 using Elnevel.UI.Journal;
 using Elnevel.Utility;
 using Elnevel.World;
@@ -169,6 +170,36 @@ namespace Elnevel.Host
             // the ambience's thunder emitter is the weather's controller
             Set(root.GetComponentInChildren<AmbienceManager>(true), "thunderEmitter", thunderController);
             return weather;
+        }
+
+        private SurfaceContactFXTable impactFX;
+
+        /// <summary>
+        /// What a bullet leaves where it hits, on any surface: a puff of dust (a VFX system) and a
+        /// bullet hole (a decal that recycles after a while). A weapon's attack or projectile takes
+        /// it as its contact table.
+        /// </summary>
+        public SurfaceContactFXTable ImpactFX => impactFX ??= Asset<SurfaceContactFXTable>("Bullet Impacts",
+            ("generic", Asset<SurfaceContactFXConfig>("Bullet Impact", ("contactFX", ImpactPuff()), ("contactDecal", BulletHole()))));
+
+        private VFXSystem ImpactPuff()
+        {
+            GameObject go = Prefab("Impact Puff");
+            Go("Dust", go.transform).AddComponent<ParticleSystem>();
+            Add<ParticleFX>(go);
+            return Add<VFXSystem>(go, ("fxId", "impact_puff"), ("lifetime", 1f));
+        }
+
+        private GameObject BulletHole()
+        {
+            GameObject go = Prefab("Bullet Hole");
+            var mesh = Go("Mesh", go.transform);
+            mesh.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Bullet Hole" };
+            var renderer = mesh.AddComponent<MeshRenderer>();
+            renderer.sharedMaterial = new Material((Shader)null) { name = "Bullet Hole" };
+            var recycle = Add<ObjectRecycle>(go);
+            Add<DecalRenderer>(go, ("meshRenderer", renderer), ("recycler", recycle));
+            return go;
         }
 
         private GameObject Bolt()

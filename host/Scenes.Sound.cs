@@ -56,6 +56,10 @@ namespace Elnevel.Host
 
             LightArea();
             Lamp();
+            // the brick wall closing the lamp row, beyond the lamp
+            GameObject wall = Go("Lamp Row Wall", null, new Vector3(12f, 1.5f, -3.5f));
+            wall.layer = (int)LayerTypes.World;
+            wall.AddComponent<BoxCollider>().size = new Vector3(0.4f, 3f, 3f);
             Mirror();
             Video();
         }

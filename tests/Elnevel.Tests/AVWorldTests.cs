@@ -1,5 +1,8 @@
+using System.Linq;
 using Elnevel.Host;
 using Elnevel.Players;
+using Elnevel.Rendering;
+using Elnevel.VFX;
 using Elnevel.Shaders;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -64,9 +67,52 @@ namespace Elnevel.Tests
             for (int i = 0; i < 60 && SceneManager.GetActiveScene().name == Scenes.Play; i++) Game.Frames(5);
             for (int i = 0; i < 100 && SceneManager.GetActiveScene().name != Scenes.Play; i++) Game.Frames(5);
             Game.Frames(150);
-            Assert.InRange(GameManager.Player.transform.position.x - Scenes.MirrorPoint.x, 3.5f, 4.5f);   // at the marker before the mirror
+            // the level loaded again by the mirror's connection (the player stands at its marker
+            // unless a developer's runtime marker takes him)
+            Assert.Equal(Scenes.MirrorConnection, GameManager.LevelManager.ConnectionIndex);
+            Assert.False(GameManager.UIManager.MirrorFX.IsInTransition);
             Assert.Contains(Game.Console("GET global has_fast_traveled"), l => l.Contains("has value"));
             AVRig.CloseConsole();
+        }
+
+        [Fact]
+        public void APistolShotAtTheLampRowsWallPlaysAPuffAndLeavesABulletHole()
+        {
+            AVRig.Start();
+            AVRig.ToLampRow();
+            AVRig.Command("GIVE weapon_pistol");
+            Game.Frames(60);
+            Game.Console("!press Mouse0", 10);
+            VFXSystem puff = Object.FindObjectsOfType<VFXSystem>().Single(v => v.name.StartsWith("Impact Puff"));
+            Assert.True(puff.IsPlaying);
+            Assert.InRange(puff.transform.position.x, 11.5f, 11.85f);   // on the wall's near face
+            Assert.Contains(Object.FindObjectsOfType<DecalRenderer>(), d => d.name.StartsWith("Bullet Hole"));
+        }
+
+        [Fact]
+        public void AReturnedBulletHoleIsRentedAgainFromItsPool()
+        {
+            AVRig.Start();
+            Game.Assets.ImpactFX.TryGetContactFX(SurfaceTypes.Stone, out var impact);
+            GameObject prefab = impact.contactDecal;
+
+            GameObject first = GameObjectGenerator.Create(prefab, Vector3.one, Quaternion.identity, null, true);
+            Assert.True(first.activeSelf);
+            first.GetComponent<DecalRenderer>().Return();
+            Assert.False(first.activeSelf);
+
+            GameObject second = GameObjectGenerator.Create(prefab, Vector3.up, Quaternion.identity, null, true);
+            Assert.Same(first, second);
+            Assert.True(second.activeSelf);
+            Assert.Equal(Vector3.up, second.transform.position);
+
+            // a decal returns at most once, so a second Return leaves the rented object alone
+            second.GetComponent<DecalRenderer>().Return();
+            second.GetComponent<DecalRenderer>().Return();
+            GameObject third = GameObjectGenerator.Create(prefab, Vector3.zero, Quaternion.identity, null, true);
+            Assert.Same(second, third);
+            GameObject fourth = GameObjectGenerator.Create(prefab, Vector3.zero, Quaternion.identity, null, true);
+            Assert.NotSame(third, fourth);
         }
     }
 }
