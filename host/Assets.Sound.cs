@@ -61,6 +61,9 @@ namespace Elnevel.Host
             CellarRoom = Asset<RoomConfig>("Cellar", ("indoors", true), ("weather", rain), ("soundscape", soundscape),
                 ("playMusic", true), ("musicTrackId", CellarTrackId));
             YardRoom = Asset<RoomConfig>("Yard", ("weather", snow));
+            // the materials an area portal's occluder shows, closed and fading
+            Set(LevelSetup, "portalOccludeMat", new Material((Shader)null) { name = "Portal Occluder" });
+            Set(LevelSetup, "portalFadeMat", new Material((Shader)null) { name = "Portal Fade" });
             return Add<RoomManager>(root, ("globalRoomConfigDefault", Asset<RoomConfig>("Global Room", ("weather", Asset<WeatherConfig>("Dry")))));
         }
 

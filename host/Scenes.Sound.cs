@@ -46,6 +46,13 @@ namespace Elnevel.Host
             GameObject doorway = Go("Cellar Doorway", null, new Vector3(4f, 1f, -6f));
             Add<RoomPortal>(doorway, ("room1", cellar), ("soundBlocker", Add<SoundBlocker>(doorway)));
             Add<RoomPortal>(Go("Yard Gate", null, new Vector3(4f, 1f, -12f)), ("room1", cellar), ("room2", yard));
+            // the yard seen through the gate: drawn while the player is indoors, else only within 4 m
+            GameObject window = Go("Yard Gate Window", null, new Vector3(4f, 1f, -12f));
+            window.AddComponent<OcclusionPortal>();
+            var occluder = window.AddComponent<MeshRenderer>();
+            occluder.sharedMaterial = new Material((Shader)null) { name = "Yard Gate" };
+            Add<AreaPortalWindow>(window, ("occluderMesh", occluder), ("startPortalFlags", AreaPortalFlags.Distance),
+                ("roomLayerFlags", RoomLayerFlags.Outdoors), ("customPortalDistance", true), ("portalDistance", 4f));
 
             // the wind heard over the yard, from the sound manager's ambient tracks
             GameObject wind = Go("Yard Wind", null, YardCentre);

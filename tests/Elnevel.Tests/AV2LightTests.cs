@@ -1,7 +1,6 @@
 using Elnevel.Host;
 using Elnevel.Players;
 using Elnevel.Rendering;
-using Elnevel.UI;
 using Elnevel.World.Lighting;
 using UnityEngine;
 using Xunit;
@@ -19,22 +18,18 @@ namespace Elnevel.Tests
         public void TheLampLightsThePlayerOnTheMeterUntilHeSwitchesItOff()
         {
             PlayerEntity player = AVRig.Start();
-            VisibilityMeter meter = GameManager.UIManager.inGameHUD.visibility;
-            Assert.Equal(0f, Visibility(player));
-            Assert.Same(meter.sprites[0], meter.targetImage.sprite);
+            Assert.Equal(0f, AVRig.Meter());
 
             AVRig.ToLampRow();
-            float far = Visibility(player);
+            float far = AVRig.Meter();
             Assert.True(far > 0f, "the lamp 4 m off lights the player a little");
             AVRig.Walk("W", p => p.x >= 6.6f);
-            Assert.True(Visibility(player) > far, "closer, the lamp lights him more");
-            Assert.NotSame(meter.sprites[0], meter.targetImage.sprite);
+            Assert.True(AVRig.Meter() > far, "closer, the lamp lights him more");
 
             Assert.True(player.Interact.HasSelection, "the lamp ahead is selected");
             Game.Console("!press F", 20);
             Assert.False(Lamp.IsLit);
-            Assert.Equal(0f, Visibility(player));
-            Assert.Same(meter.sprites[0], meter.targetImage.sprite);
+            Assert.Equal(0f, AVRig.Meter());
         }
 
         [Fact]

@@ -55,9 +55,15 @@ namespace Elnevel.Tests
 
         public static Room ActiveRoom => Player.Model.RoomListener.ActiveRoom;
 
-        /// <summary>The clips playing on the level's and managers' audio sources, as the speakers would sound them.</summary>
-        public static string[] Playing() => UnityEngine.Object.FindObjectsOfType<AudioSource>()
-            .Where(a => a.isPlaying && a.volume > 0f && a.clip).Select(a => a.clip.name).ToArray();
+        /// <summary>The clips heard, from the host's `!look` lines "[sound] SOURCE: CLIP volume V".</summary>
+        public static string[] Playing() => Game.Look().Where(l => l.StartsWith("[sound] ") && l.Contains(": ") && !l.EndsWith(" volume 0"))
+            .Select(l => l.Substring(l.IndexOf(": ") + 2, l.LastIndexOf(" volume ") - l.IndexOf(": ") - 2)).ToArray();
+
+        /// <summary>A `!look` screen line for a HUD element: "[screen] hud NAME shown|hidden [VALUE]".</summary>
+        public static string Hud(string element) => Game.Look().FirstOrDefault(l => l.StartsWith($"[screen] hud {element} "));
+
+        /// <summary>The visibility meter's level, as `!look` shows it.</summary>
+        public static float Meter() => float.Parse(Hud("Visibility").Split(' ').Last(), System.Globalization.CultureInfo.InvariantCulture);
     }
 
     /// <summary>Music, ambience, rooms and weather in the level's cellar and yard.</summary>
@@ -84,8 +90,15 @@ namespace Elnevel.Tests
         public void RoomsFollowThePlayerThroughTheirPortals()
         {
             AVRig.Start();
+            // the yard's gate window is culled from the global room beyond 4 m, drawn from the cellar
+            var gate = GameObject.Find("Yard Gate Window").GetComponent<OcclusionPortal>();
             Assert.True(AVRig.ActiveRoom.isGlobal);
+            AVRig.Walk("D", p => p.z <= -5f);
+            Assert.True(AVRig.ActiveRoom.isGlobal);
+            Assert.False(gate.open);
             AVRig.Walk("D", p => p.z <= -7.5f);
+            Game.Frames(60);
+            Assert.True(gate.open);
             Assert.Equal("cellar", AVRig.ActiveRoom.RoomId);
             Assert.Equal(RoomLayerFlags.Indoors, AVRig.Player.Model.RoomListener.GetRoomLayerFlags());
             Room cellar = AVRig.ActiveRoom;

@@ -18,6 +18,9 @@ namespace Elnevel.Tests
         public void PickingUpAKeyLogsItUnlessTheSettingIsOff()
         {
             AVRig.Start();
+            // in play the HUD shows the crosshair and the visibility meter
+            Assert.Equal("[screen] hud Crosshair shown", AVRig.Hud("Crosshair"));
+            Assert.StartsWith("[screen] hud Visibility shown", AVRig.Hud("Visibility"));
             int setting = GameManager.SettingsManager.ActionLog;
             Log.CloseWindow();
             int before = ActiveLines;
@@ -33,6 +36,7 @@ namespace Elnevel.Tests
                 Assert.True(Log.IsOpen);
                 Assert.Equal(before + 1, ActiveLines);
                 Assert.Contains(Shown(), l => l.Contains("Picked up <gradient=\"tagGradient\">KEY_log_b"));
+                Assert.Contains(Game.Look(), l => l.StartsWith("[screen] text Action Log Line") && l.Contains("Picked up"));
             }
             finally { GameManager.SettingsManager.ActionLog = setting; }
         }
