@@ -216,9 +216,9 @@ namespace Elnevel.Host
         private WeatherParticleSystem WeatherFx(string name)
         {
             GameObject go = Prefab(name);
-            var inner = Child<WeatherParticleSystemLayer>(go.transform, "Inner");
+            var inner = Child<WeatherParticleSystemLayer>(go.transform, name + " Inner");
             inner.gameObject.AddComponent<ParticleSystem>();
-            var outer = Child<WeatherParticleSystemLayer>(go.transform, "Outer");
+            var outer = Child<WeatherParticleSystemLayer>(go.transform, name + " Outer");
             outer.gameObject.AddComponent<ParticleSystem>();
             return Add<WeatherParticleSystem>(go, ("innerParticles", inner), ("outerParticles", outer));
         }

@@ -14,7 +14,7 @@ namespace Elnevel.Tests
     public class AVWorldTests
     {
         [Fact]
-        public void DetectLifeAndBloomSwitchTheMainCamerasPasses()
+        public void DetectLifeBloomAndFullbrightSwitchTheirRendering()
         {
             PlayerEntity player = AVRig.Start();
             var desaturate = player.mainCamera.GetComponent<DetectLifePostProcessDesaturateLayer>();
@@ -35,10 +35,16 @@ namespace Elnevel.Tests
                 Assert.False(bloom.enabled);
                 Assert.Contains(AVRig.Command("Bloom on"), l => l.Contains("not a recognizable value"));
                 Assert.False(bloom.enabled);
+
+                AVRig.Command("FULLBRIGHT 1");
+                Assert.True(GameManager.RenderManager.IsFullbright);
+                Assert.Contains(AVRig.Command("FULLBRIGHT maybe"), l => l.Contains("not a recognizable value"));
+                Assert.True(GameManager.RenderManager.IsFullbright);
             }
             finally
             {
                 AVRig.Command("Bloom " + (bloomBefore ? 1 : 0));
+                AVRig.Command("FULLBRIGHT 0");
             }
         }
 
