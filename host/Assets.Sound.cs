@@ -42,6 +42,9 @@ namespace Elnevel.Host
 
         /// <summary>The rooms of the level's sound rows: the rainy cellar (music, soundscape, thunder) and the snowy yard.</summary>
         public RoomConfig CellarRoom, YardRoom;
+        /// <summary>What the player hears with his head under water: a muffled rumble.</summary>
+        public Soundscape UnderwaterSoundscape = Asset<Soundscape>("Underwater", ("instantTransition", true),
+            ("ambientTrack", Track("Underwater Rumble", "ambience_underwater", 6f)));
         /// <summary>The level's lamp.</summary>
         public LightSourceConfig LampConfig = Asset<LightSourceConfig>("Lamp", ("entityId", "light_lamp"), ("localizationId", "LAMP"));
 
