@@ -24,8 +24,8 @@ namespace Elnevel.Host
     /// <summary>
     /// The level's sound, light, weather and room rows: z &lt;= -2. Strafing right (D) from the start
     /// reaches the lamp row at z = -3 (ahead the lamp at x = 8; behind, the video screen's trigger
-    /// at x = 1 and the mirror's travel trigger at x = -2), then the cellar's doorway at z = -6 and
-    /// the yard's gate at z = -12.
+    /// at x = 1 and the mirror's travel trigger at x = -2; at x = 12 a brick wall), then the cellar's
+    /// doorway at z = -6 and the yard's gate (and its area portal window) at z = -12.
     /// </summary>
     internal static partial class Scenes
     {
@@ -57,8 +57,8 @@ namespace Elnevel.Host
             // the wind heard over the yard, from the sound manager's ambient tracks
             GameObject wind = Go("Yard Wind", null, YardCentre);
             wind.SetActive(false);
-            Set(Add<AmbientTrackPlayer>(wind, ("mainSource", wind.AddComponent<AudioSource>()), ("altSource", Go("Alt", wind.transform).AddComponent<AudioSource>()),
-                ("startTrack", AmbientTracks.Wind)), "playOnStart", true);
+            Add<AmbientTrackPlayer>(wind, ("mainSource", wind.AddComponent<AudioSource>()), ("altSource", Go("Alt", wind.transform).AddComponent<AudioSource>()),
+                ("startTrack", AmbientTracks.Wind), ("playOnStart", true));
             wind.SetActive(true);
 
             LightArea();
