@@ -118,7 +118,12 @@ namespace Elnevel.Host
             Add<AIMobility>(go, ("of", GuardMobility()), ("debugMode", true));
             Add<AIHealth>(go, ("od", Asset<AIHealthConfig>("Guard Health")));
             Add<AICombat>(go, ("config", GuardCombat(2.5f)));
-            Add<AISounds>(go, ("config", Asset<AISoundConfig>("Guard Sounds")), ("library", Asset<AISoundCueLibrary>("Guard Sound Cues")));
+            // the barks by which he warns and informs his allies (he tells them only with a bark to say)
+            var library = Asset<AISoundCueLibrary>("Guard Sound Cues");
+            var bark = Asset<SoundAsset>("Guard Bark", ("clips", new[] { AudioClip.Create("guard_bark", 4410, 1, 44100, false) }));
+            Set(Get(library, "vocal"), "combatWarnAlly", bark);
+            Set(Get(library, "vocal"), "informFoundPlayer", bark);
+            Add<AISounds>(go, ("config", Asset<AISoundConfig>("Guard Sounds")), ("library", library));
             Add<AIInteract>(go, ("config", Asset<AIInteractConfig>("Guard Interact",
                 ("doors", Asset<AIDoorConfig>("Guard Doors", ("canOpen", true))))));
             Child<SoundListener>(go.transform, "Ears", ("owner", go));
@@ -146,7 +151,7 @@ namespace Elnevel.Host
 
         /// <summary>
         /// A fighting guard's tasks: move (his leash), chase with its attack, search, stalk, flee
-        /// (from fire), wander and sleep (when nothing is given him), and react.
+        /// (from fire), wander and sleep (when nothing is given him; a noise wakes him), and react.
         /// </summary>
         private static AITaskTreeSetup GuardTasks()
         {
@@ -154,7 +159,7 @@ namespace Elnevel.Host
             var chase = Asset<AIChaseTaskConfig>("Guard Chase", ("moveConfig", move), ("attackConfig", Asset<AIAttackTaskConfig>("Guard Attack")));
             return Asset<AITaskTreeSetup>("Guard Tasks", ("move", move), ("combat", chase), ("search", Asset<AISearchTaskConfig>("Guard Search")),
                 ("stalk", Asset<AIStalkConfig>("Guard Stalk")), ("flee", Asset<AIFleeConfig>("Guard Flee")), ("wander", Asset<AIWanderConfig>("Guard Wander")),
-                ("sleep", Asset<AISleepConfig>("Guard Sleep")), ("react", Asset<AIReactConfig>("Guard React")));
+                ("sleep", Asset<AISleepConfig>("Guard Sleep", ("allowedSenseTypes", AISensoryTypeFlags.Sound))), ("react", Asset<AIReactConfig>("Guard React")));
         }
 
         /// <summary>A one-state reaction of the given length (a blinded or choking guard stands and suffers it).</summary>
