@@ -24,8 +24,8 @@ namespace Elnevel.Host
     /// <summary>
     /// The level's sound, light, weather and room rows: z &lt;= -2. Strafing right (D) from the start
     /// reaches the lamp row at z = -3 (ahead the lamp at x = 8; behind, the video screen's trigger
-    /// at x = 1 and the mirror's travel trigger at x = -2), then the cellar's doorway at z = -6 and
-    /// the yard's gate at z = -12.
+    /// at x = 1 and the mirror's travel trigger at x = -2; at x = 12 a brick wall), then the cellar's
+    /// doorway at z = -6 and the yard's gate (and its area portal window) at z = -12.
     /// </summary>
     internal static partial class Scenes
     {
@@ -46,16 +46,27 @@ namespace Elnevel.Host
             GameObject doorway = Go("Cellar Doorway", null, new Vector3(4f, 1f, -6f));
             Add<RoomPortal>(doorway, ("room1", cellar), ("soundBlocker", Add<SoundBlocker>(doorway)));
             Add<RoomPortal>(Go("Yard Gate", null, new Vector3(4f, 1f, -12f)), ("room1", cellar), ("room2", yard));
+            // the yard seen through the gate: drawn while the player is indoors, else only within 4 m
+            GameObject window = Go("Yard Gate Window", null, new Vector3(4f, 1f, -12f));
+            window.AddComponent<OcclusionPortal>();
+            var occluder = window.AddComponent<MeshRenderer>();
+            occluder.sharedMaterial = new Material((Shader)null) { name = "Yard Gate" };
+            Add<AreaPortalWindow>(window, ("occluderMesh", occluder), ("startPortalFlags", AreaPortalFlags.Distance),
+                ("roomLayerFlags", RoomLayerFlags.Outdoors), ("customPortalDistance", true), ("portalDistance", 4f));
 
             // the wind heard over the yard, from the sound manager's ambient tracks
             GameObject wind = Go("Yard Wind", null, YardCentre);
             wind.SetActive(false);
-            Set(Add<AmbientTrackPlayer>(wind, ("mainSource", wind.AddComponent<AudioSource>()), ("altSource", Go("Alt", wind.transform).AddComponent<AudioSource>()),
-                ("startTrack", AmbientTracks.Wind)), "playOnStart", true);
+            Add<AmbientTrackPlayer>(wind, ("mainSource", wind.AddComponent<AudioSource>()), ("altSource", Go("Alt", wind.transform).AddComponent<AudioSource>()),
+                ("startTrack", AmbientTracks.Wind), ("playOnStart", true));
             wind.SetActive(true);
 
             LightArea();
             Lamp();
+            // the brick wall closing the lamp row, beyond the lamp
+            GameObject wall = Go("Lamp Row Wall", null, new Vector3(12f, 1.5f, -3.5f));
+            wall.layer = (int)LayerTypes.World;
+            wall.AddComponent<BoxCollider>().size = new Vector3(0.4f, 3f, 3f);
             Mirror();
             Video();
         }
