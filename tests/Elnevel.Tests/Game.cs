@@ -34,6 +34,8 @@ namespace Elnevel.Tests
                 try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             };
             Elnevel.Console.OnConsoleLog += line => Log.Add(line);
+            // one seed, so that what the game draws at random is the same in every run
+            UnityEngine.Random.InitState(1);
             Assets = Assets.Create();
             Scenes.Register(Assets);
             input = new HostInput { Print = line => Log.Add(line) };
