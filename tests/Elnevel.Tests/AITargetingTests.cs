@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Elnevel.Tests
 {
-    /// <summary>KILL, GIB and SPAWN on the guard ahead of the player: the level's guard and the library's.</summary>
+    /// <summary>KILL, GIB and SPAWN on the guard ahead of the player: the level's guard and the library's, who hunts the player as the level's does.</summary>
     public class AITargetingTests
     {
         [Fact]
@@ -16,7 +16,7 @@ namespace Elnevel.Tests
             Assert.StartsWith("Killed entity 'Guard'", AIWorld.Command("KILL"));
             Assert.True(guard.Health.IsDead);
 
-            AIWorld.Level();
+            var player = AIWorld.Level();
             guard = AIWorld.LevelGuard();
             Assert.StartsWith("Gibbed entity 'Guard'", AIWorld.Command("GIB"));
             Assert.True(guard.Health.IsDead);
@@ -25,6 +25,10 @@ namespace Elnevel.Tests
             AIEntity second = System.Array.Find(Object.FindObjectsOfType<AIEntity>(), ai => ai.name.StartsWith("Guard(") && ai.Health.IsAlive);
             Assert.NotNull(second.GetComponentInChildren<Sound.SoundListener>());
             Assert.Equal(AIModes.Awake, second.AIMode);
+            // spawned at the aim point on the wall, he stands on the ground under it, sees the player and comes for him
+            Assert.True(AIWorld.Until(() => second.Targeting.GetTarget() == player.gameObject, 120));
+            Assert.True(AIWorld.Until(() => second.transform.position.x < 16f, 300));
+            Assert.Equal(0f, second.transform.position.y, 2);
             Assert.StartsWith("Killed entity 'Guard(", AIWorld.Command("KILL"));
             Assert.True(second.Health.IsDead);
         }

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.AI.NavMesh, NavMeshHit, NavMeshPath, NavMeshPathStatus, NavMeshQueryFilter and NavMeshBuildSettings (Unity engine).
-// No mesh is baked here: the walkable world is flat and open, so every point is on the mesh and every path is straight.
+// No mesh is baked here: the walkable world is open, its ground the top of the static colliders, and every path is straight.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -79,10 +79,53 @@ namespace UnityEngine.AI
         private static NavMeshHit OnMesh(Vector3 position, float distance)
             => new NavMeshHit { position = position, distance = distance };
 
-        /// <summary>Every point is on the open mesh: the nearest mesh point is the point itself.</summary>
+        /// <summary>How far under the ground a point may lie and still be on it (a step).</summary>
+        private const float StepHeight = 0.5f;
+
+        /// <summary>
+        /// The walkable ground under a point: the top of the nearest static collider below it (one that is neither a trigger,
+        /// a moving body nor a character). A point with nothing under it is on the open mesh as it is.
+        /// </summary>
+        internal static Vector3 Ground(Vector3 point)
+        {
+            var hits = new RaycastHit[32];
+            int n = Physics.RaycastNonAlloc(point + Vector3.up * StepHeight, Vector3.down, hits, float.PositiveInfinity, ~0, QueryTriggerInteraction.Ignore);
+            int ground = Array.FindIndex(hits, 0, n, hit => IsStatic(hit.collider));
+            return ground < 0 ? point : hits[ground].point;
+        }
+
+        /// <summary>A point of the ground moved off the static colliders beside it, so that a body of the radius stands there clear of walls.</summary>
+        internal static Vector3 Clear(Vector3 ground, float radius)
+        {
+            // the body, above a step, is pushed out of the walls it reaches into
+            Vector3 body = ground + Vector3.up * (StepHeight + radius);
+            var near = new Collider[32];
+            int n = Physics.OverlapSphereNonAlloc(body, radius, near, ~0, QueryTriggerInteraction.Ignore);
+            for (int i = 0; i < n; i++)
+            {
+                if (!IsStatic(near[i])) continue;
+                Vector3 away = Flat(body - near[i].ClosestPoint(body));
+                // on its face: first a hair out, on the side away from its centre
+                if (away.sqrMagnitude < 1e-8f)
+                {
+                    body += Flat(body - near[i].bounds.center).normalized * 0.01f;
+                    away = Flat(body - near[i].ClosestPoint(body));
+                }
+                float d = away.magnitude;
+                if (d > 1e-4f && d < radius) body += away * ((radius - d) / d);
+            }
+            return new Vector3(body.x, ground.y, body.z);
+        }
+
+        private static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
+
+        private static bool IsStatic(Collider c) => c.attachedRigidbody == null && !(c is CharacterController);
+
+        /// <summary>The nearest mesh point is the ground under the point.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = OnMesh(sourcePosition, 0f);
+            Vector3 ground = Ground(sourcePosition);
+            hit = OnMesh(ground, Vector3.Distance(sourcePosition, ground));
             return true;
         }
 
@@ -103,10 +146,10 @@ namespace UnityEngine.AI
             return false;
         }
 
-        /// <summary>A straight path [source, target], complete.</summary>
+        /// <summary>A straight path over the ground from under the source to under the target, complete.</summary>
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
-            path.Set(new[] { sourcePosition, targetPosition }, NavMeshPathStatus.PathComplete);
+            path.Set(new[] { Ground(sourcePosition), Ground(targetPosition) }, NavMeshPathStatus.PathComplete);
             return true;
         }
     }

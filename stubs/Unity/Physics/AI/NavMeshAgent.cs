@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AI.NavMeshAgent (Unity engine): follows its straight path over the open mesh at its speed, once a frame.
+// Stand-in for UnityEngine.AI.NavMeshAgent (Unity engine): stands on the ground under it and follows its straight path over the open mesh at its speed, once a frame.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -126,9 +126,26 @@ namespace UnityEngine.AI
             m_Status = NavMeshPathStatus.PathComplete;
         }
 
-        /// <summary>Moves the agent to the position at once; a current path goes on straight from there to its end.</summary>
+        /// <summary>Where the agent stands for a point: on the ground under it, its radius clear of walls.</summary>
+        private Vector3 Place(Vector3 point) => NavMesh.Clear(NavMesh.Ground(point), radius);
+
+        /// <summary>An agent enabled stands on the ground under where it is.</summary>
+        internal override void OnEnabledChanged()
+        {
+            base.OnEnabledChanged();
+            if (!isActiveAndEnabled) return;
+            m_Position = Place(transform.position - Vector3.up * baseOffset);
+            m_PositionSet = true;
+            transform.position = m_Position + Vector3.up * baseOffset;
+        }
+
+        /// <summary>
+        /// Moves the agent at once to the position, to stand there if it is enabled (a disabled one is moved as it is); a current
+        /// path goes on straight from there to its end.
+        /// </summary>
         public bool Warp(Vector3 newPosition)
         {
+            if (isActiveAndEnabled) newPosition = Place(newPosition);
             m_Position = newPosition;
             m_PositionSet = true;
             transform.position = newPosition + Vector3.up * baseOffset;
