@@ -46,6 +46,7 @@ namespace Elnevel.Host
             CombinationDoor(24f);
             Pool(22f);
             Ladder(28f);
+            TrapAndAlarm(24f);
             LevelExit(Assets.CellarLevel, new Vector3(RowX, 0f, 26f));
 
             world.gameObject.SetActive(true);
@@ -290,6 +291,31 @@ namespace Elnevel.Host
             box.isTrigger = true;
             box.size = new Vector3(2f, 3f, 1.5f);
             Add<Water>(poolGo, ("config", Asset<WaterConfig>("Pool Water")));
+        }
+
+        /// <summary>
+        /// Behind the lane (x = 1, z): a creaking floorboard (a sound trap) that whoever steps on
+        /// it, player or guard, springs (trap_sprung); it sets off the alarm bell above it
+        /// (alarm_rung), which rings for 5 seconds and arms again.
+        /// </summary>
+        private static void TrapAndAlarm(float z)
+        {
+            GameObject bellGo = Go("Alarm Bell", world, new Vector3(1f, 3f, z));
+            var bell = Add<AlarmEntity>(bellGo, ("config", Asset<EntityConfig>("alarm_bell", ("entityId", "alarm_bell"))),
+                ("triggerDuration", 5f));
+            On((UnityEvent<GameObject>)Get(bell, "OnTriggered"), Count("alarm_rung"));
+
+            GameObject boardGo = Go("Creaking Board", world, new Vector3(1f, 0.5f, z));
+            var box = boardGo.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(2f, 1f, 1.5f);
+            var creak = new SurfaceContactOverride();
+            Defaults(creak);
+            var trap = Add<SoundTrap>(boardGo, ("config", Asset<SoundTrapConfig>("trap_board", ("entityId", "trap_board"),
+                ("contactOverrides", new[] { creak }))), ("soundSource", Sound(boardGo.transform, "Creak")));
+            var sprung = (UnityEvent<GameObject>)Get(trap, "OnTrigger");
+            On(sprung, Count("trap_sprung"));
+            sprung.AddListener(bell.TryTrigger);
         }
 
         /// <summary>A ladder in the row (z), 8 high against a wall: walking into it (W) climbs it.</summary>

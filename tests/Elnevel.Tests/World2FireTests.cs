@@ -6,8 +6,8 @@ using Xunit;
 namespace Elnevel.Tests
 {
     /// <summary>
-    /// The brazier (z = 20), the breakable box (z = 22) and the spike hazard behind the lane
-    /// (x = 1, z = 20).
+    /// The brazier (z = 20), the breakable box (z = 22), and behind the lane (x = 1) the spike
+    /// hazard (z = 20) and the creaking board that rings the alarm bell (z = 24).
     /// </summary>
     public class World2FireTests
     {
@@ -49,6 +49,18 @@ namespace Elnevel.Tests
             Assert.Contains("Killed entity 'Breakable Box'", string.Join(" ", PlayerRig.Command("KILL")));
             Assert.Equal(broken + 1, WorldRig.Count("breakable_broken"));
             Assert.True(box.IsBroken);
+            WorldRig.End();
+        }
+
+        [Fact]
+        public void SteppingOnTheCreakingBoardSpringsItAndRingsTheAlarm()
+        {
+            WorldRig.Start();
+            int sprung = WorldRig.Count("trap_sprung"), rung = WorldRig.Count("alarm_rung");
+            WorldRig.At(24f);
+            WorldRig.Walk("S", 50);
+            Assert.Equal(sprung + 1, WorldRig.Count("trap_sprung"));
+            Assert.Equal(rung + 1, WorldRig.Count("alarm_rung"));
             WorldRig.End();
         }
     }
