@@ -131,8 +131,8 @@ namespace Elnevel.Host
         /// Behind the lane (x = 1): a doorstep trigger counting the player's entries (trigger_entries)
         /// into a counter whose max (2) counts in counter_max; and an encounter trigger that sets the
         /// level's "ambush" encounter and evaluates it: the encounter, off at start
-        /// (encounter_active 0), turns on (1) and its spawn group spawns a coin pickup from the
-        /// library (encounter_spawned).
+        /// (encounter_active 0), turns on (1), its spawn group spawns a coin pickup from the
+        /// library (encounter_spawned) and its object spawner a box of pistol rounds.
         /// </summary>
         private static void Logic(float counterZ, float encounterZ)
         {
@@ -154,6 +154,10 @@ namespace Elnevel.Host
             var start = Add<EncounterLogicStart>(Go("Ambush Start", worldLogic), ("encounterId", "ambush"), ("spawnGroup", group),
                 ("entitySpawns", new EntitySpawn[0]), ("triggers", new LogicTrigger[0]));
             On((UnityEvent)Get(start, "OnEncounterActive"), Global("encounter_active", 1));
+            // the encounter also drops a box of pistol rounds from its object spawner
+            var spawner = Add<ObjectSpawner>(Go("Ammo Drop", world, new Vector3(1f, 0.2f, encounterZ - 1f)));
+            spawner.prefab = assets.LibraryEntity("pickup_ammo_pistol").Prefab.gameObject;
+            ((UnityEvent)Get(start, "OnEncounterActive")).AddListener(spawner.Spawn);
             On((UnityEvent)Get(start, "OnEncounterInactive"), Global("encounter_active", 0));
             Events(ambush).OnEnterEvent.AddListener(_ => set.Apply());
             Events(ambush).OnEnterEvent.AddListener(_ => start.Evaluate());

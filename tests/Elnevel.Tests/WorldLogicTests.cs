@@ -28,7 +28,7 @@ namespace Elnevel.Tests
         }
 
         [Fact]
-        public void TheAmbushTriggerTurnsTheEncounterOnOnceAndSpawnsItsCoin()
+        public void TheAmbushTriggerTurnsTheEncounterOnOnceAndSpawnsItsPickups()
         {
             WorldRig.Start();
             Assert.Equal("0", WorldRig.Global("encounter_active"));
@@ -39,12 +39,14 @@ namespace Elnevel.Tests
             WorldRig.Walk("S", 50);
             Assert.Equal("1", WorldRig.Global("encounter_active"));
             Assert.Equal(spawned + 1, WorldRig.Count("encounter_spawned"));
-            Assert.Equal(pickups + 1, Object.FindObjectsOfType<ItemPickup>().Length);
+            // the coin from its spawn group, the pistol rounds from its object spawner
+            Assert.Equal(pickups + 2, Object.FindObjectsOfType<ItemPickup>().Length);
 
             // the trigger plays once: a second visit sets nothing again
             WorldRig.Walk("W", 50);
             WorldRig.Walk("S", 50);
             Assert.Equal(spawned + 1, WorldRig.Count("encounter_spawned"));
+            Assert.Equal(pickups + 2, Object.FindObjectsOfType<ItemPickup>().Length);
             WorldRig.End();
         }
     }
