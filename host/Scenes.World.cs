@@ -47,6 +47,7 @@ namespace Elnevel.Host
             Pool(22f);
             Ladder(28f);
             TrapAndAlarm(24f);
+            Turret(29.5f);
             LevelExit(Assets.CellarLevel, new Vector3(RowX, 0f, 26f));
 
             world.gameObject.SetActive(true);
@@ -192,9 +193,8 @@ namespace Elnevel.Host
         private static void FireAndHazards(float z, float breakableZ)
         {
             GameObject brazierGo = Go("Brazier", world, new Vector3(RowX, 0f, z));
-            GameObject flames = Go("Flames", brazierGo.transform, new Vector3(0f, 1.5f, 0f));
-            flames.AddComponent<ParticleSystem>();
-            var flameFX = Add<VFX.VFXSystem>(flames, ("targetComponents", new VFX.VFXComponent[] { Add<VFX.ParticleFX>(flames) }));
+            VFX.VFXSystem flameFX = Particles(brazierGo.transform, "Flames", new Vector3(0f, 1.5f, 0f));
+            GameObject flames = flameFX.gameObject;
             Add<FireSource>(brazierGo, ("config", Asset<FireSourceConfig>("fire_brazier", ("entityId", "fire_brazier"))),
                 ("model", Model(flames.transform, new Vector3(0.6f, 0.6f, 1.2f))), ("flameFX", flameFX), ("startHealth", 50));
 
@@ -322,6 +322,23 @@ namespace Elnevel.Host
             sprung.AddListener(bell.TryTrigger);
         }
 
+        /// <summary>
+        /// A mounted cannon in the row (z), stocked: F on its fuse lights it, and a second later
+        /// it fires, smoke from its muzzle.
+        /// </summary>
+        private static void Turret(float z)
+        {
+            GameObject go = Go("Cannon", world, new Vector3(RowX, 0f, z));
+            VFX.VFXSystem muzzleSmoke = Particles(go.transform, "Muzzle Smoke", new Vector3(0.5f, 1.2f, 0f));
+            EntityModel fuse = Model(Go("Fuse", go.transform, new Vector3(0f, 1.5f, 0f)).transform, new Vector3(0.3f, 0.4f, 0.8f));
+            var turret = Add<MountedTurret>(go, ("config", Asset<MountedTurretConfig>("turret_cannon", ("entityId", "turret_cannon"))),
+                ("muzzleSmoke", muzzleSmoke), ("fuseTime", 1f), ("fuseTrigger", fuse.Interaction),
+                ("startStockFlags", MountedTurretStockFlags.Propellant | MountedTurretStockFlags.Ammunition | MountedTurretStockFlags.Fuse));
+            var light = new InteractionEvent();
+            light.AddListener(turret.TryLightFuseTouch);
+            Set(fuse.Interaction, "InputActions", new[] { new InteractionAction(new Input.InputParams(Input.InputActions.Interact), light) });
+        }
+
         /// <summary>A ladder in the row (z), 8 high against a wall: walking into it (W) climbs it.</summary>
         private static void Ladder(float z)
         {
@@ -336,6 +353,15 @@ namespace Elnevel.Host
             Add<ClimbableEntity>(go, ("config", Asset<ClimbableConfig>("climbable_ladder", ("entityId", "climbable_ladder"))),
                 ("climbableType", ClimbableTypeFlags.Ladder), ("climbableCollider", Add<ClimbableCollider>(rungs)),
                 ("climbableTrigger", Add<LadderTrigger>(volume)));
+        }
+
+        /// <summary>An effect of an object: a particle system that plays when the effect is played.</summary>
+        private static VFX.VFXSystem Particles(Transform owner, string name, Vector3 at)
+        {
+            GameObject go = Go(name, owner, at);
+            var main = go.AddComponent<ParticleSystem>().main;
+            main.playOnAwake = false;
+            return Add<VFX.VFXSystem>(go, ("targetComponents", new VFX.VFXComponent[] { Add<VFX.ParticleFX>(go) }));
         }
 
         /// <summary>A sound source of an object, its clip a blank placeholder.</summary>

@@ -17,11 +17,13 @@ namespace Elnevel.Tests
             WorldRig.Start();
             FireSource brazier = GameObject.Find("Brazier").GetComponent<FireSource>();
             Assert.True(brazier.IsBurning);
+            ParticleSystem flames = GameObject.Find("Flames").GetComponent<ParticleSystem>();
             WorldRig.At(20f);
             WorldRig.F();
             Assert.False(brazier.IsBurning);
             WorldRig.F();
             Assert.True(brazier.IsBurning);
+            Assert.True(flames.isPlaying);
             WorldRig.End();
         }
 
