@@ -36,7 +36,7 @@ namespace Elnevel.Tests
             Elnevel.Console.OnConsoleLog += line => Log.Add(line);
             Assets = Assets.Create();
             Scenes.Register(Assets);
-            input = new HostInput();
+            input = new HostInput { Print = line => Log.Add(line) };
             SceneManager.LoadSceneNow(Scenes.Title);
             Frames(5);
         }
@@ -52,16 +52,22 @@ namespace Elnevel.Tests
             }
         }
 
-        /// <summary>Types a line into the console as the host does; returns what the game logged meanwhile.</summary>
+        /// <summary>
+        /// Types a line into the console as the host does (lines split at '\n' come one after
+        /// another, as on standard input); returns what the game logged meanwhile.
+        /// </summary>
         public static List<string> Console(string line, int framesAfter = 2)
         {
             Boot();
             int start = Log.Count;
-            input.Enqueue(line);
+            foreach (string each in line.Split('\n')) input.Enqueue(each);
             for (int i = 0; i < 200 && input.Busy; i++) Frames(1);
             Frames(framesAfter);
             return Log.GetRange(start, Log.Count - start);
         }
+
+        /// <summary>The host's `!look` readout: what is on screen and playing now, one line each.</summary>
+        public static List<string> Look() => Console("!look", 0).FindAll(l => l.StartsWith("[screen] ") || l.StartsWith("[sound] "));
 
         /// <summary>Starts the playable level through the LEVEL command, with the player at its start marker.</summary>
         public static void StartLevel()

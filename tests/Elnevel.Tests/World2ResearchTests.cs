@@ -39,7 +39,6 @@ namespace Elnevel.Tests
             PlayerRig.CloseConsole();
             var log = GameManager.UIManager.GetWindow<ActionLogWindow>(UIWindowTypes.ActionLog);
             int lines = (int)Get(log, "activeLineCount");
-            Action restoreJournal = UI2JournalTests.JournalPrefab();
 
             Assert.Contains("Item 'item_bandage' has been researched.", Game.Console("RESEARCH item_bandage"));
             Assert.Equal(1, Data().uniqueDiscoveryCount);
@@ -58,7 +57,6 @@ namespace Elnevel.Tests
             Assert.True(GameManager.Player.Equipment.TryGetOrCreateJournal(out PlayerJournal journal));
             Assert.True(journal.TryGetResearchData(EntryId, out ResearchData inJournal));
             Assert.Equal(2, inJournal.uniqueDiscoveryCount);
-            restoreJournal();
         }
 
         [Fact]
