@@ -294,7 +294,7 @@ namespace Elnevel.Host
             var box = cell.AddComponent<BoxCollider>();
             box.isTrigger = true;
             box.size = new Vector3(2f, 3f, 1.5f);
-            Add<Water>(poolGo, ("config", Asset<WaterConfig>("Pool Water")));
+            Add<Water>(poolGo, ("config", Asset<WaterConfig>("Pool Water", ("soundscape", Asset<Sound.Soundscape>("Underwater")))));
         }
 
         /// <summary>

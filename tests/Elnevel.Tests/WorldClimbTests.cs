@@ -24,6 +24,7 @@ namespace Elnevel.Tests
             WorldRig.Start();
             WorldRig.At(22f);
             WorldRig.Walk("S", 50);
+            Game.Frames(10);
             PlayerMobility mobility = GameManager.Player.movement;
             Assert.True(mobility.IsSwimming);
             Assert.True(mobility.IsUnderwater);
