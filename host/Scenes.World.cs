@@ -31,7 +31,10 @@ namespace Elnevel.Host
             world.gameObject.SetActive(false);
             worldLogic = Go("World Logic", world).transform;
 
-            // z = 14: a door with a key lock (cellar)
+            // the row (x = 5.5): z 14 cellar door, 16 lever, 18 phonograph, 20 brazier, 22 box,
+            // 23.5/24.5 dials of the strongroom door (x = 7.5, z 24), 26 exit, 28 ladder, 29.5 cannon;
+            // behind the lane (x = 1): z 14 doorstep, 16 ambush, 18 autosave, 20 spikes, 22 pool,
+            // 24 creaking board and alarm bell
             KeyLock cellarLock = Add<KeyLock>(Go("Cellar Lock", world, new Vector3(RowX, 1f, 14f)),
                 ("config", Asset<KeyLockConfig>("lock_cellar", ("entityId", "lock_cellar"))), ("keyIds", new[] { "cellar" }));
             Door cellar = Door("Cellar Door", new Vector3(RowX, 0f, 14f), "door");
@@ -40,15 +43,15 @@ namespace Elnevel.Host
             On((UnityEvent<GameObject>)Get(cellarLock, "OnUnlock"), Count("door_unlocked"));
 
             LeverPlatformAndCircuit(16f);
-            Logic(14f, 16f);
             SavePoints(18f);
             FireAndHazards(20f, 22f);
             CombinationDoor(24f);
-            Pool(22f);
-            Ladder(28f);
-            TrapAndAlarm(24f);
-            Turret(29.5f);
             LevelExit(Assets.CellarLevel, new Vector3(RowX, 0f, 26f));
+            Ladder(28f);
+            Turret(29.5f);
+            Logic(14f, 16f);
+            Pool(22f);
+            TrapAndAlarm(24f);
 
             world.gameObject.SetActive(true);
         }

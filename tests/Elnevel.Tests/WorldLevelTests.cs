@@ -27,7 +27,9 @@ namespace Elnevel.Tests
             Assert.Equal(new Vector3(4f, 0f, 0f), GameManager.Player.transform.position);   // at the marker by the door up
 
             // back up (where depends on a developer's placed marker, which wins in developer mode)
-            WorldRig.F(200);
+            WorldRig.F(5);
+            for (int i = 0; i < 60 && SceneManager.GetActiveScene().name != "Level_Tutorial"; i++) Game.Frames(5);
+            Game.Frames(30);
             Assert.Equal("Level_Tutorial", SceneManager.GetActiveScene().name);
             Assert.Contains("40/100", string.Join(" ", PlayerRig.Command("LIFE")));
             Assert.Equal(1, Bandages());
