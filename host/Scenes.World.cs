@@ -34,7 +34,7 @@ namespace Elnevel.Host
             // the row (x = 5.5): z 14 cellar door, 16 lever, 18 phonograph, 20 brazier, 22 box,
             // 23.5/24.5 dials of the strongroom door (x = 7.5, z 24), 26 exit, 28 ladder, 29.5 cannon;
             // behind the lane (x = 1): z 14 doorstep, 16 ambush, 18 autosave, 20 spikes, 22 pool,
-            // 24 creaking board and alarm bell
+            // 24 creaking board and alarm bell, 26 the guard's line
             KeyLock cellarLock = Add<KeyLock>(Go("Cellar Lock", world, new Vector3(RowX, 1f, 14f)),
                 ("config", Asset<KeyLockConfig>("lock_cellar", ("entityId", "lock_cellar"))), ("keyIds", new[] { "cellar" }));
             Door cellar = Door("Cellar Door", new Vector3(RowX, 0f, 14f), "door");
@@ -52,6 +52,7 @@ namespace Elnevel.Host
             Logic(14f, 16f);
             Pool(22f);
             TrapAndAlarm(24f);
+            Choreography(26f);
 
             world.gameObject.SetActive(true);
         }
@@ -323,6 +324,22 @@ namespace Elnevel.Host
             var sprung = (UnityEvent<GameObject>)Get(trap, "OnTrigger");
             On(sprung, Count("trap_sprung"));
             sprung.AddListener(bell.TryTrigger);
+        }
+
+        /// <summary>
+        /// Behind the lane (x = 1, z): a play-once trigger that starts a choreographed line of the
+        /// guard (choreography_started), reporting its end (choreography_completed).
+        /// </summary>
+        private static void Choreography(float z)
+        {
+            var line = new AI.Dialogue.DialogueNode();
+            Defaults(line);
+            var dialogue = Asset<AI.Dialogue.DialogueConfig>("Guard Grumble", ("nodes", new[] { line }));
+            var choreographer = Add<LogicChoreographer>(Go("Guard Grumble", worldLogic), ("dialogue", dialogue),
+                ("targets", new EntityBehaviour[] { UnityEngine.Object.FindObjectOfType<AIEntity>() }));
+            On((UnityEvent)Get(choreographer, "OnStart"), Count("choreography_started"));
+            On((UnityEvent)Get(choreographer, "OnComplete"), Count("choreography_completed"));
+            Events(Trigger("Grumble Trigger", new Vector3(1f, 1.5f, z), true)).OnEnterEvent.AddListener(_ => choreographer.Play());
         }
 
         /// <summary>

@@ -28,6 +28,7 @@ namespace Elnevel.Tests
             Assert.True(EntityManager.TryFindEntityType("item_bandage", out InventoryItemConfig cylinder));
             Assert.Equal(1, GameManager.Player.Inventory.GetItemQuantity(cylinder));
             PlayerRig.Command("DIFFICULTY normal");
+            WorldRig.F(30);   // the last save, which a death goes back to, is a normal one again
             WorldRig.End();
         }
 
