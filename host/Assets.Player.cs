@@ -109,25 +109,28 @@ namespace Elnevel.Host
         /// <summary>The readables the level places: a note on paper, and a map that the journal keeps.</summary>
         public ReadableConfig Note, Map;
         public EntityConfig Crate;
+        /// <summary>What the level's shop counter sells.</summary>
+        public InventoryItemConfig ShopStock;
 
         private EntityLibrary EntityLibrary()
         {
             InventoryItemConfig ammo = Item("item_ammo_pistol", "ITEM_AMMO_PISTOL", ItemGroups.Ammo, 12);
             InventoryItemConfig coin = Item("item_coin", "ITEM_COIN", ItemGroups.Currency, 50);
             PlayerWeaponConfig cane = Cane(), pistol = Pistol(ammo), lantern = equipment.offhands.lantern;
+            InventoryItemConfig bandage = ShopStock = Bandage(coin);
             var items = new EntityConfig[]
             {
                 coin,
                 Pickup("pickup_coin", "PICKUP_COIN", coin, 1),
                 Item("item_key_brass", "ITEM_KEY_BRASS", ItemGroups.Keys),
-                Bandage(),
-                cane, cane.ItemType,
-                pistol, pistol.ItemType,
+                bandage, bandage.Pickup,
+                cane, cane.ItemType, cane.ItemType.Pickup,
+                pistol, pistol.ItemType, pistol.ItemType.Pickup,
                 ammo,
                 Pickup("pickup_ammo_pistol", "PICKUP_AMMO_PISTOL", ammo, 6),
                 GameSetup.player.Config,
                 luggageItem, monocleItem, journalItem,
-                lantern, lantern.ItemType,
+                lantern, lantern.ItemType, lantern.ItemType.Pickup,
             };
             Note = Asset<ReadableConfig>("readable_note_cellar", ("entityId", "readable_note_cellar"), ("entityType", EntityTypes.Readables),
                 ("localizationId", "NOTE_CELLAR"), ("readableType", ReadableTypes.Document), ("showTitle", true));
@@ -181,7 +184,7 @@ namespace Elnevel.Host
         }
 
         /// <summary>A bandage: using one spends one of the stack and gives back 25 life at once.</summary>
-        private InventoryItemConfig Bandage()
+        private InventoryItemConfig Bandage(InventoryItemConfig coin)
         {
             var heal = new Entity.Effects.EntityStatModifier();
             Defaults(heal);
@@ -190,7 +193,11 @@ namespace Elnevel.Host
             Set(heal, "valueMin", 25f);
             Set(heal, "valueMax", 25f);
             var effect = Asset<Entity.Effects.EntityEffect>("Bandage Heal", ("effectId", "heal_bandage"), ("modifiers", new[] { heal }));
-            return Set(Set(Item("item_bandage", "ITEM_BANDAGE", ItemGroups.Consumables, 5), "useEffect", effect), "allowQuickUse", true);
+            InventoryItemConfig bandage = Set(Set(Item("item_bandage", "ITEM_BANDAGE", ItemGroups.Consumables, 5), "useEffect", effect), "allowQuickUse", true);
+            // sold for ten coins, bought back for five
+            Set(bandage, "tradeValue", new[] { new ItemTypeValue { itemType = coin, buyValue = 10, sellValue = 5 } });
+            Pickup("pickup_bandage", "PICKUP_BANDAGE", bandage, 1);
+            return bandage;
         }
 
         /// <summary>A pickup in the world that gives its item, quantity on it.</summary>
@@ -232,15 +239,22 @@ namespace Elnevel.Host
             LayerMask hit = LayerHelper.CreateMask(LayerTypes.AI, LayerTypes.World, LayerTypes.Hitbox);
             WeaponAttackState shot = Asset<WeaponAttackState>("Pistol Shot", ("duration", 0.4f), ("hitLayer", hit),
                 ("ammoCost", 1), ("hitscans", new[] { Hitscan(40f, hit) }),
-                ("contactTable", Asset<SurfaceContactFXTable>("Pistol Impact FX")),
+                ("contactTable", ImpactFX),
                 ("damage", Asset<DamageConfig>("Pistol Damage", ("amountMin", 40), ("amountMax", 40), ("damageType", DamageTypeFlags.Ballistic))));
             PlayerWeaponConfig pistol = PlayerWeapon("weapon_pistol", "WEAPON_PISTOL", "item_pistol", Attack("Pistol", "fire", shot, ammo, 1));
             var round = Asset<WeaponAmmoTypeConfig>("Pistol Round", ("itemType", ammo));
-            var feed = Asset<WeaponReloadState>("Pistol Feed", ("duration", 0.3f), ("ammoFeedCount", 1));
+            // each feed plays the reload clip, whose event puts one round in
+            var feed = Asset<WeaponReloadState>("Pistol Feed", ("duration", 0.3f), ("ammoFeedCount", 1), ("playAnimation", true));
             Set(pistol, "ammoTypes", Asset<WeaponAmmoTypeGroupConfig>("Pistol Ammo Types", ("ammoTypes", new[] { round })));
             Set(pistol, "ammoCapacityMax", 6);
             Set(pistol, "reload", Asset<WeaponReloadSequence>("Pistol Reload", ("open", State("Pistol Open", 0.3f)), ("feed", feed),
                 ("close", State("Pistol Close", 0.3f)), ("playAnimation", false)));
+            var reloadClip = new AnimationClip { name = "Reload", length = 0.3f };
+            reloadClip.events = new[] { new AnimationEvent { time = 0.1f, functionName = "OnReloadFeed", intParameter = 1 } };
+            var viewmodel = (WeaponViewmodel)Get(pistol, "viewmodel");
+            viewmodel.GetComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController(new[] { reloadClip },
+                new AnimatorControllerParameter { name = "Reload" });
+            Add<WeaponAnimEventListener>(viewmodel.gameObject, ("target", viewmodel));
             Set(pistol.ItemType, "loadedType", ammo);
             Set(pistol.ItemType, "loadedCountMax", 6);
             return pistol;
@@ -286,6 +300,8 @@ namespace Elnevel.Host
             InventoryItemConfig item = Item(itemId, loc, ItemGroups.Weapons);
             Set(item, "weapon", weapon);
             Set(weapon, "itemType", item);
+            // lying in the world, it is picked up as its item
+            Pickup(itemId.Replace("item_", "pickup_"), loc, item, 1);
             return weapon;
         }
 

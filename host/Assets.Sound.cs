@@ -18,6 +18,7 @@ using Elnevel.Saving;
 using Elnevel.Shaders;
 using Elnevel.Sound;
 using Elnevel.UI;
+using Elnevel.VFX;
 using Elnevel.UI.Journal;
 using Elnevel.Utility;
 using Elnevel.World;
@@ -41,6 +42,9 @@ namespace Elnevel.Host
 
         /// <summary>The rooms of the level's sound rows: the rainy cellar (music, soundscape, thunder) and the snowy yard.</summary>
         public RoomConfig CellarRoom, YardRoom;
+        /// <summary>What the player hears with his head under water: a muffled rumble.</summary>
+        public Soundscape UnderwaterSoundscape = Asset<Soundscape>("Underwater", ("instantTransition", true),
+            ("ambientTrack", Track("Underwater Rumble", "ambience_underwater", 6f)));
         /// <summary>The level's lamp.</summary>
         public LightSourceConfig LampConfig = Asset<LightSourceConfig>("Lamp", ("entityId", "light_lamp"), ("localizationId", "LAMP"));
 
@@ -60,6 +64,9 @@ namespace Elnevel.Host
             CellarRoom = Asset<RoomConfig>("Cellar", ("indoors", true), ("weather", rain), ("soundscape", soundscape),
                 ("playMusic", true), ("musicTrackId", CellarTrackId));
             YardRoom = Asset<RoomConfig>("Yard", ("weather", snow));
+            // the materials an area portal's occluder shows, closed and fading
+            Set(LevelSetup, "portalOccludeMat", new Material((Shader)null) { name = "Portal Occluder" });
+            Set(LevelSetup, "portalFadeMat", new Material((Shader)null) { name = "Portal Fade" });
             return Add<RoomManager>(root, ("globalRoomConfigDefault", Asset<RoomConfig>("Global Room", ("weather", Asset<WeatherConfig>("Dry")))));
         }
 
@@ -171,6 +178,36 @@ namespace Elnevel.Host
             return weather;
         }
 
+        private SurfaceContactFXTable impactFX;
+
+        /// <summary>
+        /// What a bullet leaves where it hits, on any surface: a puff of dust (a VFX system) and a
+        /// bullet hole (a decal that recycles after a while). A weapon's attack or projectile takes
+        /// it as its contact table.
+        /// </summary>
+        public SurfaceContactFXTable ImpactFX => impactFX ??= Asset<SurfaceContactFXTable>("Bullet Impacts",
+            ("generic", Asset<SurfaceContactFXConfig>("Bullet Impact", ("contactFX", ImpactPuff()), ("contactDecal", BulletHole()))));
+
+        private VFXSystem ImpactPuff()
+        {
+            GameObject go = Prefab("Impact Puff");
+            Go("Dust", go.transform).AddComponent<ParticleSystem>();
+            Add<ParticleFX>(go);
+            return Add<VFXSystem>(go, ("fxId", "impact_puff"), ("lifetime", 1f));
+        }
+
+        private GameObject BulletHole()
+        {
+            GameObject go = Prefab("Bullet Hole");
+            var mesh = Go("Mesh", go.transform);
+            mesh.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Bullet Hole" };
+            var renderer = mesh.AddComponent<MeshRenderer>();
+            renderer.sharedMaterial = new Material((Shader)null) { name = "Bullet Hole" };
+            var recycle = Add<ObjectRecycle>(go);
+            Add<DecalRenderer>(go, ("meshRenderer", renderer), ("recycler", recycle));
+            return go;
+        }
+
         private GameObject Bolt()
         {
             GameObject bolt = Prefab("Thunderbolt");
@@ -182,9 +219,9 @@ namespace Elnevel.Host
         private WeatherParticleSystem WeatherFx(string name)
         {
             GameObject go = Prefab(name);
-            var inner = Child<WeatherParticleSystemLayer>(go.transform, "Inner");
+            var inner = Child<WeatherParticleSystemLayer>(go.transform, name + " Inner");
             inner.gameObject.AddComponent<ParticleSystem>();
-            var outer = Child<WeatherParticleSystemLayer>(go.transform, "Outer");
+            var outer = Child<WeatherParticleSystemLayer>(go.transform, name + " Outer");
             outer.gameObject.AddComponent<ParticleSystem>();
             return Add<WeatherParticleSystem>(go, ("innerParticles", inner), ("outerParticles", outer));
         }

@@ -298,7 +298,7 @@ namespace Elnevel.Host
             var box = cell.AddComponent<BoxCollider>();
             box.isTrigger = true;
             box.size = new Vector3(2f, 3f, 1.5f);
-            Add<Water>(poolGo, ("config", Asset<WaterConfig>("Pool Water", ("soundscape", Asset<Sound.Soundscape>("Underwater")))));
+            Add<Water>(poolGo, ("config", Asset<WaterConfig>("Pool Water", ("soundscape", assets.UnderwaterSoundscape))));
         }
 
         /// <summary>
