@@ -31,7 +31,10 @@ namespace Elnevel.Host
             world.gameObject.SetActive(false);
             worldLogic = Go("World Logic", world).transform;
 
-            // z = 14: a door with a key lock (cellar)
+            // the row (x = 5.5): z 14 cellar door, 16 lever, 18 phonograph, 20 brazier, 22 box,
+            // 23.5/24.5 dials of the strongroom door (x = 7.5, z 24), 26 exit, 28 ladder, 29.5 cannon;
+            // behind the lane (x = 1): z 14 doorstep, 16 ambush, 18 autosave, 20 spikes, 22 pool,
+            // 24 creaking board and alarm bell, 26 the guard's line
             KeyLock cellarLock = Add<KeyLock>(Go("Cellar Lock", world, new Vector3(RowX, 1f, 14f)),
                 ("config", Asset<KeyLockConfig>("lock_cellar", ("entityId", "lock_cellar"))), ("keyIds", new[] { "cellar" }));
             Door cellar = Door("Cellar Door", new Vector3(RowX, 0f, 14f), "door");
@@ -40,13 +43,16 @@ namespace Elnevel.Host
             On((UnityEvent<GameObject>)Get(cellarLock, "OnUnlock"), Count("door_unlocked"));
 
             LeverPlatformAndCircuit(16f);
-            Logic(14f, 16f);
             SavePoints(18f);
             FireAndHazards(20f, 22f);
             CombinationDoor(24f);
-            Pool(22f);
-            Ladder(28f);
             LevelExit(Assets.CellarLevel, new Vector3(RowX, 0f, 26f));
+            Ladder(28f);
+            Turret(29.5f);
+            Logic(14f, 16f);
+            Pool(22f);
+            TrapAndAlarm(24f);
+            Choreography(26f);
 
             world.gameObject.SetActive(true);
         }
@@ -130,8 +136,8 @@ namespace Elnevel.Host
         /// Behind the lane (x = 1): a doorstep trigger counting the player's entries (trigger_entries)
         /// into a counter whose max (2) counts in counter_max; and an encounter trigger that sets the
         /// level's "ambush" encounter and evaluates it: the encounter, off at start
-        /// (encounter_active 0), turns on (1) and its spawn group spawns a coin pickup from the
-        /// library (encounter_spawned).
+        /// (encounter_active 0), turns on (1), its spawn group spawns a coin pickup from the
+        /// library (encounter_spawned) and its object spawner a box of pistol rounds.
         /// </summary>
         private static void Logic(float counterZ, float encounterZ)
         {
@@ -153,6 +159,10 @@ namespace Elnevel.Host
             var start = Add<EncounterLogicStart>(Go("Ambush Start", worldLogic), ("encounterId", "ambush"), ("spawnGroup", group),
                 ("entitySpawns", new EntitySpawn[0]), ("triggers", new LogicTrigger[0]));
             On((UnityEvent)Get(start, "OnEncounterActive"), Global("encounter_active", 1));
+            // the encounter also drops a box of pistol rounds from its object spawner
+            var spawner = Add<ObjectSpawner>(Go("Ammo Drop", world, new Vector3(1f, 0.2f, encounterZ - 1f)));
+            spawner.prefab = assets.LibraryEntity("pickup_ammo_pistol").Prefab.gameObject;
+            ((UnityEvent)Get(start, "OnEncounterActive")).AddListener(spawner.Spawn);
             On((UnityEvent)Get(start, "OnEncounterInactive"), Global("encounter_active", 0));
             Events(ambush).OnEnterEvent.AddListener(_ => set.Apply());
             Events(ambush).OnEnterEvent.AddListener(_ => start.Evaluate());
@@ -187,9 +197,8 @@ namespace Elnevel.Host
         private static void FireAndHazards(float z, float breakableZ)
         {
             GameObject brazierGo = Go("Brazier", world, new Vector3(RowX, 0f, z));
-            GameObject flames = Go("Flames", brazierGo.transform, new Vector3(0f, 1.5f, 0f));
-            flames.AddComponent<ParticleSystem>();
-            var flameFX = Add<VFX.VFXSystem>(flames, ("targetComponents", new VFX.VFXComponent[] { Add<VFX.ParticleFX>(flames) }));
+            VFX.VFXSystem flameFX = Particles(brazierGo.transform, "Flames", new Vector3(0f, 1.5f, 0f));
+            GameObject flames = flameFX.gameObject;
             Add<FireSource>(brazierGo, ("config", Asset<FireSourceConfig>("fire_brazier", ("entityId", "fire_brazier"))),
                 ("model", Model(flames.transform, new Vector3(0.6f, 0.6f, 1.2f))), ("flameFX", flameFX), ("startHealth", 50));
 
@@ -292,6 +301,64 @@ namespace Elnevel.Host
             Add<Water>(poolGo, ("config", Asset<WaterConfig>("Pool Water", ("soundscape", assets.UnderwaterSoundscape))));
         }
 
+        /// <summary>
+        /// Behind the lane (x = 1, z): a creaking floorboard (a sound trap) that whoever steps on
+        /// it, player or guard, springs (trap_sprung); it sets off the alarm bell above it
+        /// (alarm_rung), which rings for 5 seconds and arms again.
+        /// </summary>
+        private static void TrapAndAlarm(float z)
+        {
+            GameObject bellGo = Go("Alarm Bell", world, new Vector3(1f, 3f, z));
+            var bell = Add<AlarmEntity>(bellGo, ("config", Asset<EntityConfig>("alarm_bell", ("entityId", "alarm_bell"))),
+                ("triggerDuration", 5f));
+            On((UnityEvent<GameObject>)Get(bell, "OnTriggered"), Count("alarm_rung"));
+
+            GameObject boardGo = Go("Creaking Board", world, new Vector3(1f, 0.5f, z));
+            var box = boardGo.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(2f, 1f, 1.5f);
+            var creak = new SurfaceContactOverride();
+            Defaults(creak);
+            var trap = Add<SoundTrap>(boardGo, ("config", Asset<SoundTrapConfig>("trap_board", ("entityId", "trap_board"),
+                ("contactOverrides", new[] { creak }))), ("soundSource", Sound(boardGo.transform, "Creak")));
+            var sprung = (UnityEvent<GameObject>)Get(trap, "OnTrigger");
+            On(sprung, Count("trap_sprung"));
+            sprung.AddListener(bell.TryTrigger);
+        }
+
+        /// <summary>
+        /// Behind the lane (x = 1, z): a play-once trigger that starts a choreographed line of the
+        /// guard (choreography_started), reporting its end (choreography_completed).
+        /// </summary>
+        private static void Choreography(float z)
+        {
+            var line = new AI.Dialogue.DialogueNode();
+            Defaults(line);
+            var dialogue = Asset<AI.Dialogue.DialogueConfig>("Guard Grumble", ("nodes", new[] { line }));
+            var choreographer = Add<LogicChoreographer>(Go("Guard Grumble", worldLogic), ("dialogue", dialogue),
+                ("targets", new EntityBehaviour[] { UnityEngine.Object.FindObjectOfType<AIEntity>() }));
+            On((UnityEvent)Get(choreographer, "OnStart"), Count("choreography_started"));
+            On((UnityEvent)Get(choreographer, "OnComplete"), Count("choreography_completed"));
+            Events(Trigger("Grumble Trigger", new Vector3(1f, 1.5f, z), true)).OnEnterEvent.AddListener(_ => choreographer.Play());
+        }
+
+        /// <summary>
+        /// A mounted cannon in the row (z), stocked: F on its fuse lights it, and a second later
+        /// it fires, smoke from its muzzle.
+        /// </summary>
+        private static void Turret(float z)
+        {
+            GameObject go = Go("Cannon", world, new Vector3(RowX, 0f, z));
+            VFX.VFXSystem muzzleSmoke = Particles(go.transform, "Muzzle Smoke", new Vector3(0.5f, 1.2f, 0f));
+            EntityModel fuse = Model(Go("Fuse", go.transform, new Vector3(0f, 1.5f, 0f)).transform, new Vector3(0.3f, 0.4f, 0.8f));
+            var turret = Add<MountedTurret>(go, ("config", Asset<MountedTurretConfig>("turret_cannon", ("entityId", "turret_cannon"))),
+                ("muzzleSmoke", muzzleSmoke), ("fuseTime", 1f), ("fuseTrigger", fuse.Interaction),
+                ("startStockFlags", MountedTurretStockFlags.Propellant | MountedTurretStockFlags.Ammunition | MountedTurretStockFlags.Fuse));
+            var light = new InteractionEvent();
+            light.AddListener(turret.TryLightFuseTouch);
+            Set(fuse.Interaction, "InputActions", new[] { new InteractionAction(new Input.InputParams(Input.InputActions.Interact), light) });
+        }
+
         /// <summary>A ladder in the row (z), 8 high against a wall: walking into it (W) climbs it.</summary>
         private static void Ladder(float z)
         {
@@ -306,6 +373,15 @@ namespace Elnevel.Host
             Add<ClimbableEntity>(go, ("config", Asset<ClimbableConfig>("climbable_ladder", ("entityId", "climbable_ladder"))),
                 ("climbableType", ClimbableTypeFlags.Ladder), ("climbableCollider", Add<ClimbableCollider>(rungs)),
                 ("climbableTrigger", Add<LadderTrigger>(volume)));
+        }
+
+        /// <summary>An effect of an object: a particle system that plays when the effect is played.</summary>
+        private static VFX.VFXSystem Particles(Transform owner, string name, Vector3 at)
+        {
+            GameObject go = Go(name, owner, at);
+            var main = go.AddComponent<ParticleSystem>().main;
+            main.playOnAwake = false;
+            return Add<VFX.VFXSystem>(go, ("targetComponents", new VFX.VFXComponent[] { Add<VFX.ParticleFX>(go) }));
         }
 
         /// <summary>A sound source of an object, its clip a blank placeholder.</summary>
