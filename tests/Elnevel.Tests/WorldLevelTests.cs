@@ -36,14 +36,19 @@ namespace Elnevel.Tests
             WorldRig.End();
         }
 
+        private static int Readables() =>
+            System.Linq.Enumerable.Count(Object.FindObjectsOfType<EntityBehaviour>(), e => e.Config && e.Config.EntityType == EntityTypes.Readables);
+
         [Fact]
         public void SpawningByAPluralTypeNameTakesThatType()
         {
             WorldRig.Start();
             int players = Object.FindObjectsOfType<PlayerEntity>().Length;
             int pickups = Object.FindObjectsOfType<ItemPickup>().Length;
-            Assert.DoesNotContain("spawned", string.Join(" ", PlayerRig.Command("SPAWN readable")));
-            Assert.Equal(players, Object.FindObjectsOfType<PlayerEntity>().Length);
+            int readables = Readables();
+            PlayerRig.Command("SPAWN readable");
+            Assert.Equal(players, Object.FindObjectsOfType<PlayerEntity>().Length);   // the type at index 7 is Player
+            Assert.True(Readables() > readables);
             Assert.Contains("from group 'Pickups'", string.Join(" ", PlayerRig.Command("SPAWN pickup")));
             Assert.True(Object.FindObjectsOfType<ItemPickup>().Length > pickups);
             WorldRig.End();
