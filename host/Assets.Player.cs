@@ -156,7 +156,6 @@ namespace Elnevel.Host
             var config = Asset<InventoryItemConfig>(id, ("entityId", id), ("entityType", EntityTypes.Items), ("localizationId", loc),
                 ("itemGroup", group), ("stackCountMax", stack));
             GameObject prefab = Prefab(id);
-            prefab.AddComponent<BoxCollider>();
             Add<InventoryItem>(prefab, ("config", config));
             Set(config, "prefab", Add<EntityBehaviour>(prefab, ("config", config)));
             return config;
@@ -515,6 +514,12 @@ namespace Elnevel.Host
             // the case is given as its item and found again by it
             config.inventory.item = luggageItem;
             config.inventory.prefab = Luggage();
+            // the case is set down on the ground in front of the feet, clear of the level's walls
+            config.inventory.placeLayer = LayerMask.GetMask("Default", "World");
+            config.inventory.blockLayer = LayerHelper.World;
+            config.inventory.placePoint = new Vector3(0f, 0f, 0.8f);
+            config.inventory.placeRadius = 0.2f;
+            config.inventory.placeMaxHeight = 1f;
             object journal = Get(config, "journal");
             Set(journal, "journalItem", journalItem);
             Set(journal, "journalController", Journal());
@@ -571,7 +576,14 @@ namespace Elnevel.Host
             cellGo.AddComponent<Image>();
             var cell = Widgets(Add<InventoryCell>(cellGo, ("config", Asset<InventoryCellConfig>("Inventory Cell")),
                 ("fader", Widget<FadeImage>(cellGo.transform, "Fader"))));
-            var grid = Window<InventoryGrid>(canvasGo.transform, "Grid", ("gridId", "main"), ("inventory", inventory), ("cellPrefab", cell),
+            // the storage side of the case: the panel the open case shows, the grid on it
+            GameObject panelGo = Go("Storage Panel", canvasGo.transform);
+            panelGo.AddComponent<RectTransform>();
+            panelGo.AddComponent<Canvas>();
+            panelGo.AddComponent<GraphicRaycaster>();
+            var panel = Widgets(Add<InventoryPanel>(panelGo, ("inventory", inventory), ("panelType", InventoryPanelTypes.Storage)));
+            Set(controller, "panels", new[] { panel });
+            var grid = Window<InventoryGrid>(panelGo.transform, "Grid", ("gridId", "main"), ("inventory", inventory), ("cellPrefab", cell), ("panel", panel),
                 ("controller", controller), ("size", new Vector2Int(8, 6)), ("gridType", InventoryGridTypeFlags.Storage),
                 ("itemSortFlags", (ItemGroupSortFlags)((1 << 11) - 1)));
             Set(inventory, "controller", controller);
