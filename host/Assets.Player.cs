@@ -569,6 +569,8 @@ namespace Elnevel.Host
             var canvasGo = Go("Inventory Canvas", root.transform);
             canvasGo.AddComponent<RectTransform>();
             var canvas = canvasGo.AddComponent<Canvas>();
+            // the case's grids are drawn on the case itself, seen through the world UI camera
+            canvas.renderMode = RenderMode.WorldSpace;
             var inventory = Add<PlayerInventory>(root, ("config", inventoryConfig), ("itemContainer", Go("Items", root.transform).transform));
             var controller = Add<InventoryController>(root, ("config", inventoryConfig), ("inventory", inventory), ("mainCanvas", canvas));
             GameObject cellGo = Prefab("Inventory Cell");

@@ -54,7 +54,8 @@ namespace UnityEngine
         public static Vector2 mouseDeltaThisFrame => mouseDelta;
 
         // ---- game side ----
-        public static Vector3 mousePosition { get; private set; }
+        /// <summary>Where the pointer is; it starts at the centre of the screen.</summary>
+        public static Vector3 mousePosition { get; private set; } = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
         public static Vector2 mouseScrollDelta => scrollDelta;
 
         public static bool GetKey(KeyCode key) => keys.Contains(key);

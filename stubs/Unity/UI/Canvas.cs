@@ -11,8 +11,24 @@ namespace UnityEngine
     /// <summary>Holds its render settings; nothing is drawn.</summary>
     public partial class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; }
-        public Camera worldCamera { get; set; }
+        RenderMode m_renderMode;
+        Camera m_worldCamera;
+
+        /// <summary>A nested canvas renders as its root canvas does: the root's mode and camera are read.</summary>
+        public RenderMode renderMode { get => rootCanvas.m_renderMode; set => m_renderMode = value; }
+        public Camera worldCamera { get => rootCanvas.m_worldCamera; set => m_worldCamera = value; }
+
+        /// <summary>The topmost canvas above this one (itself when none is above).</summary>
+        public Canvas rootCanvas
+        {
+            get
+            {
+                Canvas root = this;
+                for (Transform t = transform.parent; t != null; t = t.parent)
+                    if (t.GetComponent<Canvas>() is Canvas c) root = c;
+                return root;
+            }
+        }
         public int sortingLayerID { get; set; }
 
         /// <summary>Layout is computed when read, so there is nothing to bring up to date.</summary>
