@@ -556,6 +556,18 @@ namespace Elnevel.Host
             return lantern;
         }
 
+        /// <summary>
+        /// The window a right click on an item in the case opens: a button for each action the item
+        /// allows (use, examine, drop, ...); F presses the one selected.
+        /// </summary>
+        private ItemActionWindow ActionWindow()
+        {
+            var window = Window<ItemActionWindow>(prefabs, "Item Action Window", ("buttonPrefab", MenuButtonOn(prefabs, "Item Action Button")));
+            GameObject background = Go("Background", window.transform);
+            Set(window, "background", background.AddComponent<RectTransform>());
+            return window;
+        }
+
         private LuggageCase Luggage()
         {
             GameObject root = Prefab("Luggage");
@@ -566,13 +578,15 @@ namespace Elnevel.Host
             inventoryConfig.counterIcon = Icon("Counter Icon");
             inventoryConfig.equipIcon = Icon("Equip Icon");
             inventoryConfig.shortcutIcon = Icon("Shortcut Icon");
+            inventoryConfig.actionWindowPrefab = ActionWindow();
             var canvasGo = Go("Inventory Canvas", root.transform);
             canvasGo.AddComponent<RectTransform>();
             var canvas = canvasGo.AddComponent<Canvas>();
             // the case's grids are drawn on the case itself, seen through the world UI camera
             canvas.renderMode = RenderMode.WorldSpace;
             var inventory = Add<PlayerInventory>(root, ("config", inventoryConfig), ("itemContainer", Go("Items", root.transform).transform));
-            var controller = Add<InventoryController>(root, ("config", inventoryConfig), ("inventory", inventory), ("mainCanvas", canvas));
+            var controller = Add<InventoryController>(root, ("config", inventoryConfig), ("inventory", inventory), ("mainCanvas", canvas),
+                ("soundSource", Source(root.transform, "Inventory Sound")));
             GameObject cellGo = Prefab("Inventory Cell");
             cellGo.AddComponent<RectTransform>();
             cellGo.AddComponent<Image>();

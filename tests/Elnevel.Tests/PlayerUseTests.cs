@@ -25,12 +25,44 @@ namespace Elnevel.Tests
             PlayerRig.Command("NOTARGET 0");
         }
 
+        /// <summary>
+        /// Tab sets the case down in front of the player and opens it; the pointer is put on the case
+        /// while it lands, as a hand would rest there (at a screen edge the open case's view scrolls).
+        /// </summary>
+        private static void OpenCase()
+        {
+            Game.Console("!press Tab", 40);
+            Game.Console("!click Luggage(Clone)", 90);
+        }
+
+        [Fact]
+        public void UsingABandageFromTheOpenCaseHealsAndTakesOneFromTheStack()
+        {
+            PlayerEntity p = PlayerRig.Start();
+            PlayerRig.Command("GIVE item_bandage 3");
+            PlayerRig.Command("LIFE 50");
+            PlayerRig.Command("NOTARGET 1");   // the guard would break the case open
+            OpenCase();
+            Assert.True(p.Inventory.TryGetGrid("main", out InventoryGrid grid));
+            Assert.True(grid.TryGetItemAtPoint(Vector2Int.zero, out InventoryItem bandage));
+
+            Game.Console("!click Cell 0 right", 10);   // the bandage's actions open on their first row
+            Assert.Contains("[screen] window Item Action Window(Clone)", Game.Look());
+            Game.Console("!press S", 3);                // down to Use
+            Game.Console("!press F", 10);
+            Assert.Equal(75, p.Health.LifeAmount);
+            Assert.Equal(2, bandage.Quantity);
+            Game.Console("!press Tab", 60);
+            PlayerRig.Command("NOTARGET 0");
+        }
+
         [Fact]
         public void DraggingABandageInTheOpenCaseMovesItToTheCellItIsLaidOn()
         {
             PlayerEntity p = PlayerRig.Start();
             PlayerRig.Command("GIVE item_bandage 3");
-            Game.Console("!press Tab", 130);   // the case is set down in front of the player and opens
+            PlayerRig.Command("NOTARGET 1");
+            OpenCase();
             Assert.Contains("[screen] window Storage Panel", Game.Look());
             Assert.True(p.Inventory.TryGetGrid("main", out InventoryGrid grid));
             Assert.True(grid.TryGetItemAtPoint(Vector2Int.zero, out InventoryItem bandage), "the bandages lie in the first cell");
@@ -41,6 +73,7 @@ namespace Elnevel.Tests
             Assert.True(grid.TryGetItemAtPoint(new Vector2Int(5, 1), out InventoryItem there) && there == bandage);
             Assert.False(grid.TryGetItemAtPoint(Vector2Int.zero, out _), "its first cell is free");
             Game.Console("!press Tab", 60);
+            PlayerRig.Command("NOTARGET 0");
         }
     }
 }
