@@ -1,10 +1,7 @@
 using System;
-using Elnevel.AI;
 using Elnevel.Cameras;
 using Elnevel.Entity;
-using Elnevel.Entity.Actors;
 using Elnevel.Entity.Items;
-using Elnevel.Entity.Players;
 using Elnevel.Entity.Sound;
 using Elnevel.Entity.Weapons;
 using Elnevel.Languages;
@@ -13,7 +10,6 @@ using Elnevel.Physics;
 using Elnevel.Players;
 using Elnevel.Rendering;
 using Elnevel.Research;
-using Elnevel.RuntimeConsole;
 using Elnevel.Saving;
 using Elnevel.Shaders;
 using Elnevel.Sound;
@@ -25,7 +21,6 @@ using Elnevel.World.Rooms;
 using Elnevel.World.Weather;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using static Elnevel.Host.Build;
 

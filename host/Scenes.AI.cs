@@ -1,15 +1,12 @@
 using System;
 using Elnevel.AI;
 using Elnevel.AI.Tasks;
-using Elnevel.Cameras;
 using Elnevel.Entity;
-using Elnevel.Entity.AI;
 using Elnevel.Levels;
 using Elnevel.Players;
 using Elnevel.UI;
 using Elnevel.World;
 using UnityEngine;
-using UnityEngine.AI;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using static Elnevel.Host.Build;

@@ -1,14 +1,11 @@
-using System;
 using Elnevel.AI;
 using Elnevel.Cameras;
 using Elnevel.Entity;
-using Elnevel.Entity.AI;
 using Elnevel.Levels;
 using Elnevel.Players;
 using Elnevel.UI;
 using Elnevel.World;
 using UnityEngine;
-using UnityEngine.AI;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using static Elnevel.Host.Build;

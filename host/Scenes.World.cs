@@ -1,4 +1,3 @@
-using System;
 using Elnevel.Entity;
 using Elnevel.Levels;
 using Elnevel.Logic;

@@ -1,13 +1,10 @@
 using System;
-using Elnevel.AI;
 using Elnevel.Cameras;
 using Elnevel.Entity;
-using Elnevel.Entity.AI;
 using Elnevel.Levels;
 using Elnevel.Players;
 using Elnevel.UI;
 using UnityEngine;
-using UnityEngine.AI;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using static Elnevel.Host.Build;
