@@ -133,7 +133,7 @@ namespace Elnevel.Host
             Crate = CrateConfig();
             items = Append(Append(Append(items, Note), Map), Crate);
             var package = Asset<EntityPackage>("Core", ("assets", Append(items, Guard())));
-            return Asset<EntityLibrary>("EntityLibrary", ("packages", new[] { package }));
+            return Asset<EntityLibrary>("EntityLibrary", ("packages", new[] { package, ResearchPackage() }));
         }
 
         private static EntityConfig[] Append(EntityConfig[] list, EntityConfig more)
@@ -369,7 +369,8 @@ namespace Elnevel.Host
             Add<PlayerSounds>(root, ("config", Asset<EntitySoundConfig>("Player Sounds")),
                 ("library", Asset<EntitySoundLibrary>("Player Sound Library")), ("channels", SoundChannels(tr)));
             Add<PlayerInteract>(root, ("config", Asset<PlayerInteractConfig>("Player Interact", ("interactLayer", (LayerMask)LayerMask.GetMask("Interactive")),
-                ("blockLayer", LayerHelper.World), ("blockLayerExclTrigger", LayerHelper.World), ("examinableWindow", ReadableWindow()))), ("carrySlot", Go("Carry Slot", cameraRig.transform).transform));
+                ("blockLayer", LayerHelper.World), ("blockLayerExclTrigger", LayerHelper.World), ("examinableWindow", ReadableWindow()),
+                ("placing", new PlayerInteractConfig.PlaceSettings { placeLayers = LayerMask.GetMask("Default", "World", "Interactive"), placeTargetLayer = LayerTypes.Placement }))), ("carrySlot", Go("Carry Slot", cameraRig.transform).transform));
             Add<PlayerEquipment>(root, ("config", Equipment()), ("defaultLoadout", Asset<ItemLoadoutConfig>("Default Loadout")),
                 ("rightHandPivot", Go("Right Hand", cameraRig.transform).transform), ("leftHandPivot", Go("Left Hand", cameraRig.transform).transform));
             var presets = new PlayerControlState.Presets

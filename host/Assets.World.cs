@@ -39,9 +39,11 @@ namespace Elnevel.Host
                     // the coin and the key share one identifier: researching either teaches both
                     Entry("curios", Researchable("bandage", "item_bandage"), Researchable("metal", "item_coin", "item_key_brass")),
                     Entry("munitions", Researchable("pistol_round", "item_ammo_pistol")),
+                    RatEntry(out ResearchSerumConfig ratSerum),
                 }))),
-                ("researchSerumAtlas", Asset<ResearchSerumAtlas>("Research Serums")),
-                ("researchSubstanceAtlas", Asset<ResearchSubstanceAtlas>("Research Substances")),
+                ("researchSerumAtlas", Asset<ResearchSerumAtlas>("Research Serums", ("researchSerumList", new[] { ratSerum }))),
+                ("researchSubstanceAtlas", Asset<ResearchSubstanceAtlas>("Research Substances", ("researchSubstanceList", ratSerum.SerumSubstances))),
+                ("failedSerum", (InventoryItemConfig)LibraryEntity("item_serum_spoiled")),
                 ("researchItemLogText", ItemText("Research Item", "RESEARCH_ITEM")),
                 ("duplicateResearchLogText", ItemText("Research Duplicate", "RESEARCH_DUPLICATE")),
                 ("researchFormulaLogText", ItemText("Research Formula", "RESEARCH_FORMULA")),

@@ -52,6 +52,7 @@ namespace Elnevel.Host
             Pool(22f);
             TrapAndAlarm(24f);
             Choreography(26f);
+            BuildResearchTable();
 
             world.gameObject.SetActive(true);
         }

@@ -59,6 +59,58 @@ namespace Elnevel.Tests
             Assert.Equal(2, inJournal.uniqueDiscoveryCount);
         }
 
+        /// <summary>
+        /// Gives the item, opens the case and drags the item from its first cell onto the named part
+        /// of the research table (x = 5.5, z 32 to 36), which the player stands facing; then closes the case.
+        /// </summary>
+        private static void PlaceOnTable(string item, string part)
+        {
+            PlayerRig.Command("GIVE " + item);
+            Game.Console("!press Tab", 40);
+            Game.Console("!click Luggage(Clone)", 90);
+            Game.Console("!drag Cell 0 " + part, 30);
+            Game.Console("!press Tab", 60);
+            // the drag left the view raised toward the receptacle: the player looks level again
+            double pitch = Math.Asin(Camera.main.transform.forward.y) * 180.0 / Math.PI;
+            Game.Console(FormattableString.Invariant($"!mouse 0 {-pitch:0.##} 20"), 10);
+        }
+
+        [Fact]
+        public void AtTheTableTheLensStudiesAPlacedSkullAndTheBurnerDistillsItWithBothSubstancesIntoASerum()
+        {
+            WorldRig.Start();
+            int studied = WorldRig.Count("research_studied"), started = WorldRig.Count("distillation_started"),
+                ended = WorldRig.Count("distillation_ended"), taken = WorldRig.Count("serum_taken");
+            WorldRig.At(32f);
+            PlaceOnTable("item_specimen_rat", "Item Receptacle");
+            Assert.Equal(0, GameManager.Player.Inventory.GetItemQuantity(Item("item_specimen_rat")));
+            WorldRig.At(33f);
+            WorldRig.F();   // the lens
+            Assert.Equal(studied + 1, WorldRig.Count("research_studied"));
+            Assert.Contains("Item 'item_specimen_rat' has already been researched.", PlayerRig.Command("RESEARCH item_specimen_rat"));
+            Assert.True(Research.IsEntryComplete("rat"));
+
+            WorldRig.At(32f);
+            PlaceOnTable("item_specimen_rat", "Item Receptacle");
+            WorldRig.At(36f);
+            WorldRig.F();   // the burner, with no substances yet
+            Assert.Equal(started, WorldRig.Count("distillation_started"));
+            WorldRig.At(34f);
+            PlaceOnTable("item_substance_salts", "Substance Receptacle 0");
+            WorldRig.At(35f);
+            PlaceOnTable("item_substance_bile", "Substance Receptacle 1");
+            WorldRig.At(36f);
+            WorldRig.F();
+            Assert.Equal(started + 1, WorldRig.Count("distillation_started"));
+            Game.Frames(200);
+            Assert.Equal(ended + 1, WorldRig.Count("distillation_ended"));
+            WorldRig.At(32f);
+            WorldRig.F();   // the syringe
+            Assert.Equal(taken + 1, WorldRig.Count("serum_taken"));
+            Assert.Equal(1, GameManager.Player.Inventory.GetItemQuantity(Item("item_serum_rat")));
+            WorldRig.End();
+        }
+
         [Fact]
         public void ResearchCommandOnAnEntryIdCompletesIt()
         {
