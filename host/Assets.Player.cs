@@ -333,17 +333,22 @@ namespace Elnevel.Host
             var modelGo = Go("Model", tr);
             modelGo.AddComponent<Animator>();
             var hitbox = modelGo.AddComponent<CapsuleCollider>();
+            // the body's hitbox, as tall as the controller: what strikes and touch senses meet
+            GameObject hitboxGo = Go("Hitbox", modelGo.transform);
+            var bodyHitbox = hitboxGo.AddComponent<CapsuleCollider>();
+            bodyHitbox.height = cc.height; bodyHitbox.radius = cc.radius; bodyHitbox.center = cc.center;
             var hands = Child<HandsManager>(modelGo.transform, "Hands");
             var rooms = Add<RoomListener>(modelGo, ("collider", hitbox));
             var probe = Add<DynamicProbeLighting>(modelGo, ("config", Asset<DynamicProbeLightingConfig>("Player Probe Lighting",
                 ("ignoreCulling", true), ("brightnessMax", 1f))));
-            var model = Add<PlayerModel>(modelGo, ("hands", hands), ("roomListener", rooms), ("collider", hitbox), ("hitbox", hitbox),
+            var model = Add<PlayerModel>(modelGo, ("hands", hands), ("roomListener", rooms), ("collider", hitbox), ("hitbox", bodyHitbox),
                 ("probeLighting", probe), ("boneRig", BoneRig(modelGo.transform)),
                 ("animator", modelGo.GetComponent<Animator>()),
                 ("_visibility", Asset<VisibilityConfig>("Player Visibility")),
                 ("config", Asset<ActorModelConfig>("Player Model")));
 
             Set(model, "physics", PhysicsListeners(modelGo.transform));
+            Set(model, "hitboxes", new EntityHitbox[] { Add<PlayerHitbox>(hitboxGo, ("collider", bodyHitbox)) });
 
             // The layers the configs test against: the ground is World/Default, the level's walls
             // that block a reach are World, pickups and doors sit on Interactive.
@@ -399,7 +404,22 @@ namespace Elnevel.Host
             // ground, ceiling or blocker.
             int playerLayer = LayerMask.NameToLayer("Player");
             foreach (Transform t in root.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = playerLayer;
+            // but the hitbox sits on the Hitbox layer, apart from the volumes the body walks into
+            hitboxGo.layer = (int)LayerTypes.Hitbox;
+            HitboxCollisions();
             return player;
+        }
+
+        /// <summary>
+        /// The project's collision matrix for the Hitbox layer: a hitbox meets only what strikes or
+        /// touches it (other hitboxes, hurtboxes, projectiles) and the world's solid surfaces, not
+        /// the trigger volumes, water or rooms that the body's controller and listeners enter.
+        /// </summary>
+        private static void HitboxCollisions()
+        {
+            foreach (LayerTypes layer in Enum.GetValues(typeof(LayerTypes)))
+                if (layer != LayerTypes.Hitbox && layer != LayerTypes.Hurtbox && layer != LayerTypes.Projectile && layer != LayerTypes.World)
+                    UnityEngine.Physics.IgnoreLayerCollision((int)LayerTypes.Hitbox, (int)layer);
         }
 
         /// <summary>

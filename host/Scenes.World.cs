@@ -297,7 +297,8 @@ namespace Elnevel.Host
             var box = cell.AddComponent<BoxCollider>();
             box.isTrigger = true;
             box.size = new Vector3(2f, 3f, 1.5f);
-            Add<Water>(poolGo, ("config", Asset<WaterConfig>("Pool Water", ("soundscape", assets.UnderwaterSoundscape))));
+            Add<Water>(poolGo, ("config", Asset<WaterConfig>("Pool Water", ("soundscape", assets.UnderwaterSoundscape),
+                ("underwaterColor", new Color(0.1f, 0.3f, 0.35f, 0.6f)))));
         }
 
         /// <summary>

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using Elnevel.Players;
+using UnityEngine;
 using Xunit;
 
 namespace Elnevel.Tests
@@ -21,14 +23,30 @@ namespace Elnevel.Tests
         [Fact]
         public void WalkingIntoThePoolSwimsUnderwater()
         {
-            WorldRig.Start();
-            WorldRig.At(22f);
-            WorldRig.Walk("S", 50);
-            Game.Frames(10);
-            PlayerMobility mobility = GameManager.Player.movement;
-            Assert.True(mobility.IsSwimming);
-            Assert.True(mobility.IsUnderwater);
-            WorldRig.End();
+            var exceptions = new List<string>();
+            Application.LogCallback logged = (text, trace, type) => { if (type == LogType.Exception) exceptions.Add(text); };
+            Application.logMessageReceived += logged;
+            try
+            {
+                WorldRig.Start();
+                WorldRig.At(22f);
+                WorldRig.Walk("S", 50);
+                Game.Frames(10);
+                PlayerMobility mobility = GameManager.Player.movement;
+                Assert.True(mobility.IsSwimming);
+                Assert.True(mobility.IsUnderwater);
+                Assert.Contains("[screen] hud Underwater shown", Game.Look());
+
+                WorldRig.Walk("W", 60);
+                Assert.False(mobility.IsUnderwater);
+                Assert.Contains("[screen] hud Underwater hidden", Game.Look());
+                Assert.Empty(exceptions);
+            }
+            finally
+            {
+                Application.logMessageReceived -= logged;
+                WorldRig.End();
+            }
         }
     }
 }
