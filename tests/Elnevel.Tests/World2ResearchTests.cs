@@ -13,7 +13,9 @@ namespace Elnevel.Tests
 {
     /// <summary>
     /// Research through the RESEARCH command, on the atlas's "curios" entry: two researchables, the
-    /// bandage, and the coin and the key sharing one identifier.
+    /// bandage, and the coin and the key sharing one identifier; and at the level's research table
+    /// (x = 5.5, z 32 to 36), on the "rat" entry, whose skull the lens studies and whose serum the
+    /// burner distills from the skull, salts and bile.
     /// </summary>
     public class World2ResearchTests
     {
@@ -108,6 +110,26 @@ namespace Elnevel.Tests
             WorldRig.F();   // the syringe
             Assert.Equal(taken + 1, WorldRig.Count("serum_taken"));
             Assert.Equal(1, GameManager.Player.Inventory.GetItemQuantity(Item("item_serum_rat")));
+            WorldRig.End();
+        }
+
+        [Fact]
+        public void AMixThatIsNotTheSerumsFormulaDistillsASpoiledSerum()
+        {
+            WorldRig.Start();
+            int spoiled = GameManager.Player.Inventory.GetItemQuantity(Item("item_serum_spoiled"));
+            WorldRig.At(32f);
+            PlaceOnTable("item_specimen_rat", "Item Receptacle");
+            WorldRig.At(34f);
+            PlaceOnTable("item_substance_salts", "Substance Receptacle 0");
+            WorldRig.At(35f);
+            PlaceOnTable("item_substance_salts", "Substance Receptacle 1");   // salts twice, no bile
+            WorldRig.At(36f);
+            WorldRig.F();
+            Game.Frames(200);
+            WorldRig.At(32f);
+            WorldRig.F();
+            Assert.Equal(spoiled + 1, GameManager.Player.Inventory.GetItemQuantity(Item("item_serum_spoiled")));
             WorldRig.End();
         }
 
