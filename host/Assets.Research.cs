@@ -23,8 +23,8 @@ namespace Elnevel.Host
         private ResearchTableConfig researchTableConfig;
 
         /// <summary>
-        /// The library's research package: specimens and substances lie in the world as loose
-        /// bodies that the player places from the case onto the table's receptacles.
+        /// The library's research package: the pickups of its items are loose bodies, so that the
+        /// player can take them out of the case and place them onto the table's receptacles.
         /// </summary>
         private EntityPackage ResearchPackage() => Asset<EntityPackage>("Research", ("assets", new EntityConfig[]
         {
