@@ -358,6 +358,7 @@ namespace Elnevel.Host
             Set(Get(mobilityConfig, "jump"), "checkLayer", world);
             Set(Get(mobilityConfig, "crouch"), "checkLayer", world);
             Set(Get(mobilityConfig, "climbable"), "grabCheckLayer", (LayerMask)LayerMask.GetMask("Climbable"));
+            Set(Get(mobilityConfig, "climbable"), "ropeControllerRadius", 0.2f);   // narrower than the 0.3 capsule, on a rope
             var mobility = Add<PlayerMobility>(root, ("of", mobilityConfig));
             var player = Add<PlayerEntity>(root, ("config", config), ("model", model), ("movement", mobility));
             var camera = Add<PlayerCameraController>(cameraRig, ("config", Asset<PlayerCameraConfig>("Player Camera")),

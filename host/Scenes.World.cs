@@ -31,9 +31,10 @@ namespace Elnevel.Host
             worldLogic = Go("World Logic", world).transform;
 
             // the row (x = 5.5): z 14 cellar door, 16 lever, 18 phonograph, 20 brazier, 22 box,
-            // 23.5/24.5 dials of the strongroom door (x = 7.5, z 24), 26 exit, 28 ladder, 29.5 cannon;
-            // behind the lane (x = 1): z 14 doorstep, 16 ambush, 18 autosave, 20 spikes, 22 pool,
-            // 24 creaking board and alarm bell, 26 the guard's line
+            // 23.5/24.5 dials of the strongroom door (x = 7.5, z 24), 26 exit, 28 ladder, 29.5 cannon,
+            // 31 rope; behind the lane (x = 1): z 14 doorstep, 16 ambush, 18 autosave, 20 spikes,
+            // 22 pool, 24 creaking board and alarm bell, 26 the guard's line; the rows past the
+            // level's floor (z > 30) stand on their own floor
             KeyLock cellarLock = Add<KeyLock>(Go("Cellar Lock", world, new Vector3(RowX, 1f, 14f)),
                 ("config", Asset<KeyLockConfig>("lock_cellar", ("entityId", "lock_cellar"))), ("keyIds", new[] { "cellar" }));
             Door cellar = Door("Cellar Door", new Vector3(RowX, 0f, 14f), "door");
@@ -48,6 +49,8 @@ namespace Elnevel.Host
             LevelExit(Assets.CellarLevel, new Vector3(RowX, 0f, 26f));
             Ladder(28f);
             Turret(29.5f);
+            FarFloor();
+            Rope(31f);
             Logic(14f, 16f);
             Pool(22f);
             TrapAndAlarm(24f);
@@ -372,6 +375,33 @@ namespace Elnevel.Host
             Add<ClimbableEntity>(go, ("config", Asset<ClimbableConfig>("climbable_ladder", ("entityId", "climbable_ladder"))),
                 ("climbableType", ClimbableTypeFlags.Ladder), ("climbableCollider", Add<ClimbableCollider>(rungs)),
                 ("climbableTrigger", Add<LadderTrigger>(volume)));
+        }
+
+        /// <summary>The floor of the rows' far end, past the level's floor (z 30..38).</summary>
+        private static void FarFloor()
+        {
+            GameObject floor = Go("Far Floor", world, new Vector3(4f, -0.5f, 34f));
+            floor.AddComponent<BoxCollider>().size = new Vector3(12f, 1f, 8f);
+        }
+
+        /// <summary>
+        /// A rope in the row (z), hung from a beam 6 up and let down to the floor: walking into it
+        /// (W) climbs it.
+        /// </summary>
+        private static void Rope(float z)
+        {
+            GameObject go = Go("Rope", world, new Vector3(RowX, 6f, z));
+            go.layer = LayerMask.NameToLayer("Climbable");
+            go.AddComponent<BoxCollider>();
+            go.AddComponent<LineRenderer>().useWorldSpace = false;
+            GameObject volume = Go("Rope Volume", go.transform);
+            var box = volume.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(1.2f, 6f, 1.2f);
+            Add<ClimbableRope>(go, ("config", Asset<ClimbableConfig>("climbable_rope", ("entityId", "climbable_rope"))),
+                ("climbableType", ClimbableTypeFlags.Rope), ("climbableCollider", Add<ClimbableCollider>(go)),
+                ("climbableTrigger", Add<RopeTrigger>(volume)), ("maxLength", 6f), ("extendRate", 2f), ("retractRate", 2f),
+                ("groundCheckMask", (LayerMask)LayerMask.GetMask("Default")));
         }
 
         /// <summary>An effect of an object: a particle system that plays when the effect is played.</summary>

@@ -3,7 +3,10 @@ using Xunit;
 
 namespace Elnevel.Tests
 {
-    /// <summary>The ladder in the row (z = 28) and the pool behind the lane (x = 1, z = 22).</summary>
+    /// <summary>
+    /// The ladder (z = 28) and the rope (z = 31) in the row, and the pool behind the lane (x = 1,
+    /// z = 22).
+    /// </summary>
     public class WorldClimbTests
     {
         [Fact]
@@ -14,6 +17,18 @@ namespace Elnevel.Tests
             WorldRig.Walk("W", 60);
             PlayerMobility mobility = GameManager.Player.movement;
             Assert.True(mobility.OnClimbable);
+            Assert.True(GameManager.Player.transform.position.y > 2f, GameManager.Player.transform.position.ToString());
+            WorldRig.End();
+        }
+
+        [Fact]
+        public void WalkingIntoTheRopeClimbsIt()
+        {
+            WorldRig.Start();
+            WorldRig.At(31f);
+            WorldRig.Walk("W", 60);
+            PlayerMobility mobility = GameManager.Player.movement;
+            Assert.Equal(Elnevel.Physics.ClimbableTypeFlags.Rope, mobility.ActiveClimbable.ClimbableType);
             Assert.True(GameManager.Player.transform.position.y > 2f, GameManager.Player.transform.position.ToString());
             WorldRig.End();
         }
