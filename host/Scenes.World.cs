@@ -222,7 +222,9 @@ namespace Elnevel.Host
         /// <summary>
         /// A strongroom door (x = 7.5, z) behind a combination lock: two dials in the row, at
         /// z - 0.5 and z + 0.5, each turned one digit on by F; the code is 31. The door is seen
-        /// between them (strongroom_opened).
+        /// between them (strongroom_opened). The lock is trapped: its trap code 13 opens the door
+        /// too, but lets out a cloud of gas over the lane in front of it that hurts whoever stands
+        /// there (20).
         /// </summary>
         private static void CombinationDoor(float z)
         {
@@ -237,10 +239,21 @@ namespace Elnevel.Host
                     ("soundSource", Sound(dialGo, "Click")));
             }
             var combination = Add<CombinationLock>(lockGo, ("config", Asset<EntityConfig>("lock_strongroom", ("entityId", "lock_strongroom"))),
-                ("dials", dials), ("code", 31));
+                ("dials", dials), ("code", 31), ("startTrapped", true), ("trapCode", 13));
             Door door = Door("Strongroom Door", new Vector3(7.5f, 0f, z), "strongroom");
             door.Interaction.CombinationLocks = new[] { combination };
             door.Interaction.ControlLocks = true;
+
+            GameObject gasGo = Go("Strongroom Gas", world, new Vector3(4f, 1f, z));
+            var gasBox = gasGo.AddComponent<BoxCollider>();
+            gasBox.isTrigger = true;
+            gasBox.size = new Vector3(2f, 2.5f, 2f);
+            var gasTarget = new AreaEffectTargetProperty();
+            Defaults(gasTarget);
+            Set(gasTarget, "damage", Asset<DamageConfig>("Gas Damage", ("amountMin", 20), ("amountMax", 20)));
+            Set(door.Interaction, "areaEffect", Add<AreaEffectController>(gasGo,
+                ("config", Asset<AreaEffectConfig>("effect_gas", ("entityId", "effect_gas"), ("targetProperties", new[] { gasTarget }))),
+                ("duration", 5f), ("fxLoopSystem", Particles(gasGo.transform, "Gas Cloud", Vector3.zero))));
         }
 
         /// <summary>

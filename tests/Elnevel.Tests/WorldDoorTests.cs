@@ -56,7 +56,7 @@ namespace Elnevel.Tests
 
     /// <summary>
     /// The cellar door (z = 14) and its key lock ("cellar"), and the strongroom door (z = 24) and
-    /// its combination lock (31), used with the interact key.
+    /// its combination lock (31, trap code 13), used with the interact key.
     /// </summary>
     public class WorldDoorTests
     {
@@ -156,6 +156,25 @@ namespace Elnevel.Tests
             WorldRig.F();   // the first use unlocks, the next one opens
             WorldRig.F();
             Assert.Equal(opened + 1, WorldRig.Count("strongroom_opened"));
+            WorldRig.End();
+        }
+
+        [Fact]
+        public void TheStrongroomTrapCodeOpensItButLetsOutGas()
+        {
+            WorldRig.Start();
+            int opened = WorldRig.Count("strongroom_opened");
+            // the trap code 13: 1 on the first dial, 3 on the second
+            WorldRig.At(23.5f);
+            WorldRig.F(30);
+            WorldRig.At(24.5f);
+            for (int i = 0; i < 3; i++) WorldRig.F(30);
+            WorldRig.At(24f);
+            Assert.Contains("100/100", string.Join(" ", PlayerRig.Command("LIFE")));
+            WorldRig.F();   // the trap opens it at once
+            Assert.Equal(opened + 1, WorldRig.Count("strongroom_opened"));
+            Assert.Contains("80/100", string.Join(" ", PlayerRig.Command("LIFE")));
+            Assert.Contains(Game.Look(), l => l.Contains("particles Gas Cloud"));
             WorldRig.End();
         }
     }
