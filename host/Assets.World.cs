@@ -6,6 +6,7 @@ using Elnevel.Entity.Sound;
 using Elnevel.Entity.Weapons;
 using Elnevel.Languages;
 using Elnevel.Levels;
+using Elnevel.Logic;
 using Elnevel.Physics;
 using Elnevel.Players;
 using Elnevel.Rendering;
@@ -73,6 +74,56 @@ namespace Elnevel.Host
                     if (config.EntityId == id) return config;
             }
             throw new ArgumentException("no library entity " + id);
+        }
+
+        /// <summary>
+        /// Adds the library's world package: the storeroom door that a level's door spawner
+        /// places.
+        /// </summary>
+        private void WorldPackage(EntityLibrary library)
+        {
+            library.TryGetPackages(out EntityPackage[] packages);
+            var all = new EntityPackage[packages.Length + 1];
+            packages.CopyTo(all, 0);
+            all[packages.Length] = Asset<EntityPackage>("World", ("assets", new EntityConfig[] { StoreroomDoor() }));
+            Set(library, "packages", all);
+        }
+
+        /// <summary>
+        /// A hinged door (door_storeroom) with one key lock, locked and keyless as the prefab holds
+        /// it: the spawner that places it gives the lock its key id and whether it starts locked.
+        /// Its own logic counts its opens in the global storeroom_opened.
+        /// </summary>
+        private DoorConfig StoreroomDoor()
+        {
+            var config = Asset<DoorConfig>("door_storeroom", ("entityId", "door_storeroom"), ("entityType", EntityTypes.Props));
+            GameObject prefab = Prefab("door_storeroom");
+            GameObject hinge = Go("Hinge", prefab.transform);
+            GameObject modelGo = Go("Model", hinge.transform, new Vector3(0f, 1f, 0f));
+            modelGo.layer = LayerMask.NameToLayer("Interactive");
+            var box = modelGo.AddComponent<BoxCollider>();
+            box.size = new Vector3(0.1f, 2f, 1f);
+            var model = Add<EntityModel>(modelGo, ("interaction", Add<InteractiveBehaviour>(modelGo)), ("collider", box), ("hitbox", box));
+            var keyLock = Add<KeyLock>(Go("Lock", prefab.transform, new Vector3(0f, 1f, 0f)),
+                ("config", Asset<KeyLockConfig>("lock_storeroom", ("entityId", "lock_storeroom"))));
+            var door = Add<Door>(prefab, ("config", config), ("model", model));
+            Set(door.Motion, "transform", hinge.transform);
+            door.Motion.Enabled = true;
+            door.Motion.MotionFlags = DoorMotionFlags.Rotation;
+            door.Motion.OpenSpeed = 2f;
+            door.Motion.CloseSpeed = 2f;
+            door.Motion.EndRotation = new Vector3(0f, 90f, 0f);
+            door.Interaction.KeyLocks = new[] { keyLock };
+            door.Interaction.ControlLocks = true;
+            object opened = new LogicVariable();
+            Set(opened, "varName", "storeroom_opened");
+            Set(opened, "varType", LogicVariableTypes.Int);
+            Set(opened, "operation", LogicArithmeticOperation.Add);
+            Set(opened, "intValue", 1);
+            var global = Add<LogicGlobal>(Go("Global storeroom_opened", prefab.transform), ("target", (LogicVariable)opened));
+            ((Door.EventSettings)Get(door, "events")).OnOpenEnd.AddVoidPersistentListener(global, nameof(LogicGlobal.Apply));
+            Set(config, "prefab", door);
+            return config;
         }
     }
 }

@@ -62,6 +62,7 @@ namespace Elnevel.Host
                 ("saveVersion", new SaveVersion(1, 0, 0)));
             a.GameSetup.player = a.Player();
             Set(a.GameSetup, "entityLibrary", a.EntityLibrary());
+            a.WorldPackage(a.GameSetup.EntityLibrary);
             a.GameSetup.console = a.Console();
             a.GameSetup.gameManager = a.GameManager();
             return a;

@@ -32,9 +32,10 @@ namespace Elnevel.Host
 
             // the row (x = 5.5): z 14 cellar door, 16 lever, 18 phonograph, 20 brazier, 22 box,
             // 23.5/24.5 dials of the strongroom door (x = 7.5, z 24), 26 exit, 28 ladder, 29.5 cannon,
-            // 31 rope; behind the lane (x = 1): z 14 doorstep, 16 ambush, 18 autosave, 20 spikes,
-            // 22 pool, 24 creaking board and alarm bell, 26 the guard's line; the rows past the
-            // level's floor (z > 30) stand on their own floor
+            // 31 storeroom door (spawned), 33 rope; on the lane at z 24 the strongroom's gas trap;
+            // behind the lane (x = 1): z 14 doorstep, 16 ambush, 18 autosave, 20 spikes, 22 pool,
+            // 24 creaking board and alarm bell, 26 the guard's line; the rows past the level's floor
+            // (z > 30) stand on their own floor
             KeyLock cellarLock = Add<KeyLock>(Go("Cellar Lock", world, new Vector3(RowX, 1f, 14f)),
                 ("config", Asset<KeyLockConfig>("lock_cellar", ("entityId", "lock_cellar"))), ("keyIds", new[] { "cellar" }));
             Door cellar = Door("Cellar Door", new Vector3(RowX, 0f, 14f), "door");
@@ -50,7 +51,8 @@ namespace Elnevel.Host
             Ladder(28f);
             Turret(29.5f);
             FarFloor();
-            Rope(31f);
+            SpawnedDoor(31f);
+            Rope(33f);
             Logic(14f, 16f);
             Pool(22f);
             TrapAndAlarm(24f);
@@ -415,6 +417,22 @@ namespace Elnevel.Host
                 ("climbableType", ClimbableTypeFlags.Rope), ("climbableCollider", Add<ClimbableCollider>(go)),
                 ("climbableTrigger", Add<RopeTrigger>(volume)), ("maxLength", 6f), ("extendRate", 2f), ("retractRate", 2f),
                 ("groundCheckMask", (LayerMask)LayerMask.GetMask("Default")));
+        }
+
+        /// <summary>
+        /// A door spawner in the row (z) that places the library's storeroom door as the level
+        /// starts (door_spawned), its lock given the key id "storeroom" and set unlocked, so F
+        /// opens it.
+        /// </summary>
+        private static void SpawnedDoor(float z)
+        {
+            var keyLock = new DoorSpawner.KeyLockProperty();
+            Defaults(keyLock);
+            Set(keyLock, "keyId", "storeroom");
+            var spawner = Add<DoorSpawner>(Go("Storeroom Door Spawner", world, new Vector3(RowX, 0f, z)),
+                ("entity", assets.LibraryEntity("door_storeroom")));
+            Set(Get(spawner, "interact"), "keyLocks", new[] { keyLock });
+            On((UnityEvent<EntityBehaviour>)Get(spawner, "OnSpawnComplete"), Count("door_spawned"));
         }
 
         /// <summary>An effect of an object: a particle system that plays when the effect is played.</summary>

@@ -4,7 +4,7 @@ using Xunit;
 namespace Elnevel.Tests
 {
     /// <summary>
-    /// The ladder (z = 28) and the rope (z = 31) in the row, and the pool behind the lane (x = 1,
+    /// The ladder (z = 28) and the rope (z = 33) in the row, and the pool behind the lane (x = 1,
     /// z = 22).
     /// </summary>
     public class WorldClimbTests
@@ -25,7 +25,7 @@ namespace Elnevel.Tests
         public void WalkingIntoTheRopeClimbsIt()
         {
             WorldRig.Start();
-            WorldRig.At(31f);
+            WorldRig.At(33f);
             WorldRig.Walk("W", 60);
             PlayerMobility mobility = GameManager.Player.movement;
             Assert.Equal(Elnevel.Physics.ClimbableTypeFlags.Rope, mobility.ActiveClimbable.ClimbableType);

@@ -55,8 +55,9 @@ namespace Elnevel.Tests
     }
 
     /// <summary>
-    /// The cellar door (z = 14) and its key lock ("cellar"), and the strongroom door (z = 24) and
-    /// its combination lock (31, trap code 13), used with the interact key.
+    /// The cellar door (z = 14) and its key lock ("cellar"), the strongroom door (z = 24) and its
+    /// combination lock (31, trap code 13), and the storeroom door that a spawner places (z = 31),
+    /// used with the interact key.
     /// </summary>
     public class WorldDoorTests
     {
@@ -156,6 +157,17 @@ namespace Elnevel.Tests
             WorldRig.F();   // the first use unlocks, the next one opens
             WorldRig.F();
             Assert.Equal(opened + 1, WorldRig.Count("strongroom_opened"));
+            WorldRig.End();
+        }
+
+        [Fact]
+        public void TheStoreroomDoorFromTheSpawnerOpensWithF()
+        {
+            WorldRig.Start();
+            int opened = WorldRig.Count("storeroom_opened");
+            WorldRig.At(31f);
+            WorldRig.F();   // the prefab's lock starts locked; the spawner unlocks it
+            Assert.Equal(opened + 1, WorldRig.Count("storeroom_opened"));
             WorldRig.End();
         }
 
