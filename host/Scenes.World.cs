@@ -225,8 +225,8 @@ namespace Elnevel.Host
         /// A strongroom door (x = 7.5, z) behind a combination lock: two dials in the row, at
         /// z - 0.5 and z + 0.5, each turned one digit on by F; the code is 31. The door is seen
         /// between them (strongroom_opened). The lock is trapped: its trap code 13 opens the door
-        /// too, but lets out a cloud of gas over the lane in front of it that hurts whoever stands
-        /// there (20).
+        /// too, but lets out a cloud of gas over the lane in front of it for 5 seconds that hurts
+        /// whoever is in it, once each (20).
         /// </summary>
         private static void CombinationDoor(float z)
         {
@@ -255,7 +255,7 @@ namespace Elnevel.Host
             Set(gasTarget, "damage", Asset<DamageConfig>("Gas Damage", ("amountMin", 20), ("amountMax", 20)));
             Set(door.Interaction, "areaEffect", Add<AreaEffectController>(gasGo,
                 ("config", Asset<AreaEffectConfig>("effect_gas", ("entityId", "effect_gas"), ("targetProperties", new[] { gasTarget }))),
-                ("duration", 5f), ("fxLoopSystem", Particles(gasGo.transform, "Gas Cloud", Vector3.zero))));
+                ("duration", 5f), ("hitCountMax", 1), ("fxLoopSystem", Particles(gasGo.transform, "Gas Cloud", Vector3.zero))));
         }
 
         /// <summary>
@@ -400,8 +400,8 @@ namespace Elnevel.Host
         }
 
         /// <summary>
-        /// A rope in the row (z), hung from a beam 6 up and let down to the floor: walking into it
-        /// (W) climbs it.
+        /// A rope in the row (z), hung 6 up and let down to a metre above the floor: walking into
+        /// it (W) climbs it.
         /// </summary>
         private static void Rope(float z)
         {
@@ -415,8 +415,7 @@ namespace Elnevel.Host
             box.size = new Vector3(1.2f, 6f, 1.2f);
             Add<ClimbableRope>(go, ("config", Asset<ClimbableConfig>("climbable_rope", ("entityId", "climbable_rope"))),
                 ("climbableType", ClimbableTypeFlags.Rope), ("climbableCollider", Add<ClimbableCollider>(go)),
-                ("climbableTrigger", Add<RopeTrigger>(volume)), ("maxLength", 6f), ("extendRate", 2f), ("retractRate", 2f),
-                ("groundCheckMask", (LayerMask)LayerMask.GetMask("Default")));
+                ("climbableTrigger", Add<RopeTrigger>(volume)), ("maxLength", 6f), ("groundCheckMask", (LayerMask)LayerMask.GetMask("Default")));
         }
 
         /// <summary>
