@@ -31,9 +31,11 @@ namespace Elnevel.Host
             worldLogic = Go("World Logic", world).transform;
 
             // the row (x = 5.5): z 14 cellar door, 16 lever, 18 phonograph, 20 brazier, 22 box,
-            // 23.5/24.5 dials of the strongroom door (x = 7.5, z 24), 26 exit, 28 ladder, 29.5 cannon;
+            // 23.5/24.5 dials of the strongroom door (x = 7.5, z 24), 26 exit, 28 ladder, 29.5 cannon,
+            // 31 storeroom door (spawned), 33 rope; on the lane at z 24 the strongroom's gas trap;
             // behind the lane (x = 1): z 14 doorstep, 16 ambush, 18 autosave, 20 spikes, 22 pool,
-            // 24 creaking board and alarm bell, 26 the guard's line
+            // 24 creaking board and alarm bell, 26 the guard's line; the rows past the level's floor
+            // (z > 30) stand on their own floor
             KeyLock cellarLock = Add<KeyLock>(Go("Cellar Lock", world, new Vector3(RowX, 1f, 14f)),
                 ("config", Asset<KeyLockConfig>("lock_cellar", ("entityId", "lock_cellar"))), ("keyIds", new[] { "cellar" }));
             Door cellar = Door("Cellar Door", new Vector3(RowX, 0f, 14f), "door");
@@ -48,6 +50,9 @@ namespace Elnevel.Host
             LevelExit(Assets.CellarLevel, new Vector3(RowX, 0f, 26f));
             Ladder(28f);
             Turret(29.5f);
+            FarFloor();
+            SpawnedDoor(31f);
+            Rope(33f);
             Logic(14f, 16f);
             Pool(22f);
             TrapAndAlarm(24f);
@@ -220,7 +225,9 @@ namespace Elnevel.Host
         /// <summary>
         /// A strongroom door (x = 7.5, z) behind a combination lock: two dials in the row, at
         /// z - 0.5 and z + 0.5, each turned one digit on by F; the code is 31. The door is seen
-        /// between them (strongroom_opened).
+        /// between them (strongroom_opened). The lock is trapped: its trap code 13 opens the door
+        /// too, but lets out a cloud of gas over the lane in front of it for 5 seconds that hurts
+        /// whoever is in it, once each (20).
         /// </summary>
         private static void CombinationDoor(float z)
         {
@@ -235,10 +242,21 @@ namespace Elnevel.Host
                     ("soundSource", Sound(dialGo, "Click")));
             }
             var combination = Add<CombinationLock>(lockGo, ("config", Asset<EntityConfig>("lock_strongroom", ("entityId", "lock_strongroom"))),
-                ("dials", dials), ("code", 31));
+                ("dials", dials), ("code", 31), ("startTrapped", true), ("trapCode", 13));
             Door door = Door("Strongroom Door", new Vector3(7.5f, 0f, z), "strongroom");
             door.Interaction.CombinationLocks = new[] { combination };
             door.Interaction.ControlLocks = true;
+
+            GameObject gasGo = Go("Strongroom Gas", world, new Vector3(4f, 1f, z));
+            var gasBox = gasGo.AddComponent<BoxCollider>();
+            gasBox.isTrigger = true;
+            gasBox.size = new Vector3(2f, 2.5f, 2f);
+            var gasTarget = new AreaEffectTargetProperty();
+            Defaults(gasTarget);
+            Set(gasTarget, "damage", Asset<DamageConfig>("Gas Damage", ("amountMin", 20), ("amountMax", 20)));
+            Set(door.Interaction, "areaEffect", Add<AreaEffectController>(gasGo,
+                ("config", Asset<AreaEffectConfig>("effect_gas", ("entityId", "effect_gas"), ("targetProperties", new[] { gasTarget }))),
+                ("duration", 5f), ("hitCountMax", 1), ("fxLoopSystem", Particles(gasGo.transform, "Gas Cloud", Vector3.zero))));
         }
 
         /// <summary>
@@ -374,6 +392,48 @@ namespace Elnevel.Host
             Add<ClimbableEntity>(go, ("config", Asset<ClimbableConfig>("climbable_ladder", ("entityId", "climbable_ladder"))),
                 ("climbableType", ClimbableTypeFlags.Ladder), ("climbableCollider", Add<ClimbableCollider>(rungs)),
                 ("climbableTrigger", Add<LadderTrigger>(volume)));
+        }
+
+        /// <summary>The floor of the rows' far end, past the level's floor (z 30..38).</summary>
+        private static void FarFloor()
+        {
+            GameObject floor = Go("Far Floor", world, new Vector3(4f, -0.5f, 34f));
+            floor.AddComponent<BoxCollider>().size = new Vector3(12f, 1f, 8f);
+        }
+
+        /// <summary>
+        /// A rope in the row (z), hung 6 up and let down to a metre above the floor: walking into
+        /// it (W) climbs it.
+        /// </summary>
+        private static void Rope(float z)
+        {
+            GameObject go = Go("Rope", world, new Vector3(RowX, 6f, z));
+            go.layer = LayerMask.NameToLayer("Climbable");
+            go.AddComponent<BoxCollider>();
+            go.AddComponent<LineRenderer>().useWorldSpace = false;
+            GameObject volume = Go("Rope Volume", go.transform);
+            var box = volume.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(1.2f, 6f, 1.2f);
+            Add<ClimbableRope>(go, ("config", Asset<ClimbableConfig>("climbable_rope", ("entityId", "climbable_rope"))),
+                ("climbableType", ClimbableTypeFlags.Rope), ("climbableCollider", Add<ClimbableCollider>(go)),
+                ("climbableTrigger", Add<RopeTrigger>(volume)), ("maxLength", 6f), ("groundCheckMask", (LayerMask)LayerMask.GetMask("Default")));
+        }
+
+        /// <summary>
+        /// A door spawner in the row (z) that places the library's storeroom door as the level
+        /// starts (door_spawned), its lock given the key id "storeroom" and set unlocked, so F
+        /// opens it.
+        /// </summary>
+        private static void SpawnedDoor(float z)
+        {
+            var keyLock = new DoorSpawner.KeyLockProperty();
+            Defaults(keyLock);
+            Set(keyLock, "keyId", "storeroom");
+            var spawner = Add<DoorSpawner>(Go("Storeroom Door Spawner", world, new Vector3(RowX, 0f, z)),
+                ("entity", assets.LibraryEntity("door_storeroom")));
+            Set(Get(spawner, "interact"), "keyLocks", new[] { keyLock });
+            On((UnityEvent<EntityBehaviour>)Get(spawner, "OnSpawnComplete"), Count("door_spawned"));
         }
 
         /// <summary>An effect of an object: a particle system that plays when the effect is played.</summary>
