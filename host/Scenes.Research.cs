@@ -7,25 +7,24 @@ using static Elnevel.Host.Build;
 
 namespace Elnevel.Host
 {
-    /// <summary>The research table in the world rows (x = 5.5, z 32 to 36).</summary>
+    /// <summary>The research table at the end of the world rows (x = 5.5, z 35 to 39), past the rope.</summary>
     internal static partial class Scenes
     {
         /// <summary>
-        /// The research table, its parts along the row: the item receptacle (z 32) that takes a
-        /// specimen placed onto it from the case, the lens (z 33) that studies it, the two substance
-        /// receptacles (z 34, 35) and the burner (z 36) whose use distills their substances with the
+        /// The research table, its parts along the row: the item receptacle (z 35) that takes a
+        /// specimen placed onto it from the case, the lens (z 36) that studies it, the two substance
+        /// receptacles (z 37, 38) and the burner (z 39) whose use distills their substances with the
         /// specimen into a serum, handed out by the item receptacle. The level's logic counts a
         /// study (research_studied), a distillation's start and end (distillation_started,
         /// distillation_ended) and the serum taken (serum_taken).
         /// </summary>
         private static void BuildResearchTable()
         {
-            // the floor runs on past the level's main floor (z 30) under the table's end of the row
-            GameObject floor = Go("Research Floor", world, new Vector3(5f, -0.5f, 35f));
-            floor.layer = LayerMask.NameToLayer("Default");
-            floor.AddComponent<BoxCollider>().size = new Vector3(10f, 1f, 10f);
+            // the floor runs on past the rows' far floor (z 38) under the table's end of the row
+            GameObject floor = Go("Research Floor", world, new Vector3(4f, -0.5f, 39.5f));
+            floor.AddComponent<BoxCollider>().size = new Vector3(12f, 1f, 3f);
 
-            GameObject tableGo = Go("Research Table", world, new Vector3(RowX, 0f, 32f));
+            GameObject tableGo = Go("Research Table", world, new Vector3(RowX, 0f, 35f));
             Transform table = tableGo.transform;
 
             GameObject receptacleGo = Go("Item Receptacle", table, new Vector3(0f, 1.6f, 0f));

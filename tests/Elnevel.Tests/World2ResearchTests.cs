@@ -14,7 +14,7 @@ namespace Elnevel.Tests
     /// <summary>
     /// Research through the RESEARCH command, on the atlas's "curios" entry: two researchables, the
     /// bandage, and the coin and the key sharing one identifier; and at the level's research table
-    /// (x = 5.5, z 32 to 36), on the "rat" entry, whose skull the lens studies and whose serum the
+    /// (x = 5.5, z 35 to 39), on the "rat" entry, whose skull the lens studies and whose serum the
     /// burner distills from the skull, salts and bile.
     /// </summary>
     public class World2ResearchTests
@@ -63,7 +63,7 @@ namespace Elnevel.Tests
 
         /// <summary>
         /// Gives the item, opens the case and drags the item from its first cell onto the named part
-        /// of the research table (x = 5.5, z 32 to 36), which the player stands facing; then closes the case.
+        /// of the research table (x = 5.5, z 35 to 39), which the player stands facing; then closes the case.
         /// </summary>
         private static void PlaceOnTable(string item, string part)
         {
@@ -83,30 +83,30 @@ namespace Elnevel.Tests
             WorldRig.Start();
             int studied = WorldRig.Count("research_studied"), started = WorldRig.Count("distillation_started"),
                 ended = WorldRig.Count("distillation_ended"), taken = WorldRig.Count("serum_taken");
-            WorldRig.At(32f);
+            WorldRig.At(35f);
             PlaceOnTable("item_specimen_rat", "Item Receptacle");
             Assert.Equal(0, GameManager.Player.Inventory.GetItemQuantity(Item("item_specimen_rat")));
-            WorldRig.At(33f);
+            WorldRig.At(36f);
             WorldRig.F();   // the lens
             Assert.Equal(studied + 1, WorldRig.Count("research_studied"));
             Assert.Contains("Item 'item_specimen_rat' has already been researched.", PlayerRig.Command("RESEARCH item_specimen_rat"));
             Assert.True(Research.IsEntryComplete("rat"));
 
-            WorldRig.At(32f);
+            WorldRig.At(35f);
             PlaceOnTable("item_specimen_rat", "Item Receptacle");
-            WorldRig.At(36f);
+            WorldRig.At(39f);
             WorldRig.F();   // the burner, with no substances yet
             Assert.Equal(started, WorldRig.Count("distillation_started"));
-            WorldRig.At(34f);
+            WorldRig.At(37f);
             PlaceOnTable("item_substance_salts", "Substance Receptacle 0");
-            WorldRig.At(35f);
+            WorldRig.At(38f);
             PlaceOnTable("item_substance_bile", "Substance Receptacle 1");
-            WorldRig.At(36f);
+            WorldRig.At(39f);
             WorldRig.F();
             Assert.Equal(started + 1, WorldRig.Count("distillation_started"));
             Game.Frames(200);
             Assert.Equal(ended + 1, WorldRig.Count("distillation_ended"));
-            WorldRig.At(32f);
+            WorldRig.At(35f);
             WorldRig.F();   // the syringe
             Assert.Equal(taken + 1, WorldRig.Count("serum_taken"));
             Assert.Equal(1, GameManager.Player.Inventory.GetItemQuantity(Item("item_serum_rat")));
@@ -118,16 +118,16 @@ namespace Elnevel.Tests
         {
             WorldRig.Start();
             int spoiled = GameManager.Player.Inventory.GetItemQuantity(Item("item_serum_spoiled"));
-            WorldRig.At(32f);
-            PlaceOnTable("item_specimen_rat", "Item Receptacle");
-            WorldRig.At(34f);
-            PlaceOnTable("item_substance_salts", "Substance Receptacle 0");
             WorldRig.At(35f);
+            PlaceOnTable("item_specimen_rat", "Item Receptacle");
+            WorldRig.At(37f);
+            PlaceOnTable("item_substance_salts", "Substance Receptacle 0");
+            WorldRig.At(38f);
             PlaceOnTable("item_substance_salts", "Substance Receptacle 1");   // salts twice, no bile
-            WorldRig.At(36f);
+            WorldRig.At(39f);
             WorldRig.F();
             Game.Frames(200);
-            WorldRig.At(32f);
+            WorldRig.At(35f);
             WorldRig.F();
             Assert.Equal(spoiled + 1, GameManager.Player.Inventory.GetItemQuantity(Item("item_serum_spoiled")));
             WorldRig.End();
