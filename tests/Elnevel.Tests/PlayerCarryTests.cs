@@ -5,11 +5,15 @@ using Xunit;
 
 namespace Elnevel.Tests
 {
-    /// <summary>The level's crate on the shelf behind the player's start: the interact key lifts it into the carry slot, the fire key throws it.</summary>
+    /// <summary>
+    /// The level's crate on the shelf behind the player's start: the interact key lifts it into the
+    /// carry slot, the fire key throws it, and it flies, lands on the floor away from the player and
+    /// comes to rest there.
+    /// </summary>
     public class PlayerCarryTests
     {
         [Fact]
-        public void InteractLiftsTheCrateIntoTheCarrySlotAndFireThrowsIt()
+        public void InteractLiftsTheCrateAndFireThrowsItToLandOnTheFloorAway()
         {
             PlayerEntity p = PlayerReadTests.FacingBack();
             PlayerReadTests.Turn(55f);   // the crate on the shelf
@@ -19,9 +23,15 @@ namespace Elnevel.Tests
             Assert.True(p.Interact.IsCarrying);
             Assert.Same(crate, p.Interact.CarryPhysics);
 
-            Game.Console("!press Mouse0", 10);
+            PlayerReadTests.Turn(-145f);            // the open floor toward -z
+            Game.Console("!mouse 0 -45 20", 10);   // looking down at it
+            Game.Console("!press Mouse0", 90);
             Assert.False(p.Interact.IsCarrying);
-            Assert.True(crate.WasThrown);
+            Assert.False(crate.WasThrown, "its landing was reported as an impact");
+            Assert.True(crate.Rigidbody.IsSleeping(), "it has come to rest");
+            Vector3 at = crate.transform.position, from = p.transform.position;
+            Assert.InRange(at.y, 0.19f, 0.22f);   // its 0.4 m box stands on the floor
+            Assert.InRange(Vector2.Distance(new Vector2(at.x, at.z), new Vector2(from.x, from.z)), 3f, 10f);
             PlayerRig.Command("NOTARGET 0");
         }
     }
