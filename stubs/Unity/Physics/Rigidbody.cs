@@ -130,7 +130,7 @@ namespace UnityEngine
             }
             return b;
         }
-    
+
         // ---------------------------------------------------------------- the fixed step
 
         /// <summary>Colliders closer than this touch; what touches from below holds the body up.</summary>
