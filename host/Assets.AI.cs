@@ -33,6 +33,7 @@ namespace Elnevel.Host
     {
         public AIEntity GuardPrefab;
         public EntityConfig CritterConfig;
+        public EntityCorpseConfig GuardCorpseConfig;
         public AIFaction CritterFaction;
         private AIFactionTable factionTable;
 
@@ -43,6 +44,7 @@ namespace Elnevel.Host
             GuardConfig = Asset<AIEntityConfig>("ai_guard", ("entityId", "ai_guard"), ("entityType", EntityTypes.AI), ("localizationId", "AI_GUARD"));
             GuardPrefab = GuardBody();
             Set(GuardConfig, "prefab", GuardPrefab);
+            GuardCorpseConfig = GuardCorpse();
             CritterConfig = Critter();
             return GuardConfig;
         }
@@ -73,6 +75,29 @@ namespace Elnevel.Host
             Add<AISounds>(go, ("config", Asset<AISoundConfig>("Pigeon Sounds")), ("channels", SoundChannels(go.transform)),
                 ("library", Asset<AISoundCueLibrary>("Pigeon Sound Cues", ("customCues", new[] { (EntitySoundCueField)cry }))));
             Set(config, "prefab", ai);
+            return config;
+        }
+
+        /// <summary>
+        /// The guard's corpse, whose owner is the guard: a body lying on the PhysicsLarge layer with
+        /// the guard's skinned model, as a level's corpse spawner places it.
+        /// </summary>
+        private EntityCorpseConfig GuardCorpse()
+        {
+            var config = Asset<EntityCorpseConfig>("ai_guard_corpse", ("entityId", "ai_guard_corpse"), ("entityType", EntityTypes.Corpse),
+                ("localizationId", "AI_GUARD"), ("owner", GuardConfig));
+            GameObject go = Prefab("Guard Corpse");
+            go.layer = (int)LayerTypes.PhysicsLarge;
+            var box = go.AddComponent<BoxCollider>();
+            box.size = new Vector3(0.6f, 0.4f, 1.9f);
+            box.center = new Vector3(0f, 0.2f, 0f);
+            GameObject modelGo = Go("Model", go.transform);
+            var body = Go("Body", modelGo.transform).AddComponent<SkinnedMeshRenderer>();
+            body.sharedMesh = new Mesh();
+            var model = Add<AIModel>(modelGo, ("collider", box), ("hitbox", box), ("boneRig", BoneRig(modelGo.transform)),
+                ("skinnedMeshRenderer", body), ("animator", modelGo.AddComponent<Animator>()), ("config", Asset<AIModelConfig>("Guard Corpse Model")));
+            var corpse = Add<AICorpse>(go, ("config", config), ("model", model), ("ownerType", GuardConfig));
+            Set(config, "prefab", corpse);
             return config;
         }
 

@@ -32,6 +32,21 @@ namespace Elnevel.Host
             wall.AddComponent<BoxCollider>().size = new Vector3(0.5f, 2.4f, 12f);
             Patrol(guard.GetComponent<AIEntity>(), new Vector3(16f, 0f, 6f), new Vector3(11f, 0f, 6f));
             Roost(new Vector3(8f, 0f, 11.5f));
+            Corpse(new Vector3(12f, 0f, 11f));
+        }
+
+        /// <summary>
+        /// A guard's body lying at the edge of his ground, off his round: the corpse spawner places the
+        /// library's guard corpse in a resting pose when the level starts, and each spawn counts one in corpse_spawned.
+        /// </summary>
+        private static void Corpse(Vector3 at)
+        {
+            GameObject go = Go("Guard Corpse Spawn", null, at);
+            go.SetActive(false);
+            var spawner = Add<CorpseSpawner>(go, ("entity", assets.GuardCorpseConfig), ("corpsePose", 1));
+            var global = Add<Logic.LogicGlobal>(go);
+            ((UnityEngine.Events.UnityEvent<EntityBehaviour>)Get(spawner, "OnSpawnComplete")).AddListener(_ => global.AddIntValue("corpse_spawned", 1));
+            go.SetActive(true);
         }
 
         /// <summary>
@@ -130,7 +145,8 @@ namespace Elnevel.Host
         {
             GameObject go = Go("Waypoint", parent);
             go.transform.position = at;
-            return Add<AIWaypoint>(go, ("waitTimeMin", 1f), ("waitTimeMax", 2f));
+            // he stands 3 to 4 s at each end: a choreographed line starts only once its speakers have stood still 2.5 s
+            return Add<AIWaypoint>(go, ("waitTimeMin", 3f), ("waitTimeMax", 4f));
         }
     }
 }

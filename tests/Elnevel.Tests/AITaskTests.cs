@@ -29,6 +29,20 @@ namespace Elnevel.Tests
         }
     
         [Fact]
+        public void TheGrumbleTriggerPlaysTheGuardsLineOnceHePausesOnHisRound()
+        {
+            WorldRig.Start();
+            int started = WorldRig.Count("choreography_started"), completed = WorldRig.Count("choreography_completed");
+            WorldRig.At(26f);
+            WorldRig.Walk("S", 50);
+            // the line holds while he walks his round, and plays once he has stood 2.5 s at a waypoint
+            Game.Frames(600);
+            Assert.Equal(started + 1, WorldRig.Count("choreography_started"));
+            Assert.Equal(completed + 1, WorldRig.Count("choreography_completed"));
+            WorldRig.End();
+        }
+
+        [Fact]
         public void BlindedGuardSuffersHisReactionItsLengthThenItCoolsDown()
         {
             var player = AIWorld.Level();
