@@ -188,7 +188,10 @@ namespace Elnevel.Host
             InventoryItemConfig bandage = Set(Set(Item("item_bandage", "ITEM_BANDAGE", ItemGroups.Consumables, 5), "useEffect", effect), "allowQuickUse", true);
             // sold for ten coins, bought back for five
             Set(bandage, "tradeValue", new[] { new ItemTypeValue { itemType = coin, buyValue = 10, sellValue = 5 } });
-            Pickup("pickup_bandage", "PICKUP_BANDAGE", bandage, 1);
+            // a loose body: laid down where the player places it, and weighed on the merchant's scale
+            GameObject body = Pickup("pickup_bandage", "PICKUP_BANDAGE", bandage, 1).Prefab.gameObject;
+            body.AddComponent<Rigidbody>();
+            Add<PhysicsBehaviour>(body, ("config", Asset<PhysicsConfig>("Bandage Physics")), ("collider", body.GetComponentInChildren<BoxCollider>()));
             return bandage;
         }
 
@@ -369,7 +372,8 @@ namespace Elnevel.Host
             Add<PlayerSounds>(root, ("config", Asset<EntitySoundConfig>("Player Sounds")),
                 ("library", Asset<EntitySoundLibrary>("Player Sound Library")), ("channels", SoundChannels(tr)));
             Add<PlayerInteract>(root, ("config", Asset<PlayerInteractConfig>("Player Interact", ("interactLayer", (LayerMask)LayerMask.GetMask("Interactive")),
-                ("blockLayer", LayerHelper.World), ("blockLayerExclTrigger", LayerHelper.World), ("examinableWindow", ReadableWindow()))), ("carrySlot", Go("Carry Slot", cameraRig.transform).transform));
+                ("blockLayer", LayerHelper.World), ("blockLayerExclTrigger", LayerHelper.World), ("examinableWindow", ReadableWindow()),
+                ("placing", new PlayerInteractConfig.PlaceSettings { placeLayers = LayerMask.GetMask("Default", "World") }))), ("carrySlot", Go("Carry Slot", cameraRig.transform).transform));
             Add<PlayerEquipment>(root, ("config", Equipment()), ("defaultLoadout", Asset<ItemLoadoutConfig>("Default Loadout")),
                 ("rightHandPivot", Go("Right Hand", cameraRig.transform).transform), ("leftHandPivot", Go("Left Hand", cameraRig.transform).transform));
             var presets = new PlayerControlState.Presets

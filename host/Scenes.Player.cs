@@ -15,7 +15,7 @@ namespace Elnevel.Host
     /// <summary>
     /// The player's things in the level: x 0..3 near z = 6, behind the player's start (he turns
     /// round to face -x). A board at x = 2.3 holds the note (z = 6) and the map (z = 7); a crate
-    /// stands on a shelf at z = 8.
+    /// stands on a shelf at z = 8; the shop counter at z = 4.5, its merchant scale beside it at z = 3.2.
     /// </summary>
     internal static partial class Scenes
     {
@@ -33,7 +33,7 @@ namespace Elnevel.Host
             shelf.AddComponent<BoxCollider>().size = new Vector3(0.6f, 1.4f, 0.8f);
             UnityEngine.Object.Instantiate(assets.Crate.Prefab.gameObject, new Vector3(2.6f, 1.6f, 8f), Quaternion.identity).name = "Crate";
 
-            ShopCounter(new Vector3(2.6f, 0f, 4.5f));
+            MerchantScale(ShopCounter(new Vector3(2.6f, 0f, 4.5f)), new Vector3(2.6f, 0f, 3.2f));
         }
 
         /// <summary>
@@ -71,6 +71,72 @@ namespace Elnevel.Host
             displayGo.SetActive(true);
             shopGo.SetActive(true);
             return shop;
+        }
+
+        /// <summary>
+        /// The merchant's scale: an item laid on its platform is weighed into a sale; once the pan has been
+        /// still a while, coins worth its sell value stand in the tray and the receipt is printed
+        /// and slides out; taking the coins sells the items on the platform. Register cards above show
+        /// the sum. Items weighed count in scale_items, sales in scale_sales.
+        /// </summary>
+        private static MerchantShopScale MerchantScale(ShopManager shop, Vector3 position)
+        {
+            GameObject root = Go("Merchant Scale", null, position);
+            root.SetActive(false);
+            // a platform scale: the platform on the floor, a column behind it with the coin tray,
+            // the receipt slot and the register on top
+            GameObject pan = Go("Scale Platform", root.transform, new Vector3(0f, 0.05f, 0f));
+            pan.layer = LayerMask.NameToLayer("Default");
+            pan.AddComponent<BoxCollider>().size = new Vector3(0.8f, 0.1f, 0.8f);
+            GameObject column = Go("Scale Column", root.transform, new Vector3(-0.45f, 0.6f, 0f));
+            column.layer = LayerMask.NameToLayer("Default");
+            column.AddComponent<BoxCollider>().size = new Vector3(0.1f, 1.2f, 0.1f);
+            // what lies on the platform is weighed: a trigger over it on the Trigger layer, which
+            // placing passes through down to the platform
+            root.layer = LayerMask.NameToLayer("Trigger");
+            var weighed = root.AddComponent<BoxCollider>();
+            weighed.isTrigger = true;
+            weighed.center = new Vector3(0f, 0.5f, 0f);
+            weighed.size = new Vector3(0.9f, 0.8f, 0.9f);
+
+            var stacker = Child<CurrencyStacker>(root.transform, "Coin Tray", ("currencyPrefab", (Entity.Items.ItemPickup)assets.ShopStock.TradeValue[0].itemType.Pickup.Prefab));
+            stacker.transform.localPosition = new Vector3(0.1f, 1f, 0.55f);
+            Transform slot = Go("Receipt Slot", root.transform, new Vector3(-0.45f, 1.2f, 0.1f)).transform;
+            GameObject paper = Go("Receipt", slot);
+            var paperBox = paper.AddComponent<BoxCollider>();
+            paperBox.size = new Vector3(0.01f, 0.3f, 0.1f);
+            paperBox.enabled = false;
+
+            var scale = Add<MerchantShopScale>(root, ("shopManager", shop), ("stacker", stacker), ("receiptOrigin", slot), ("receipt", paper.transform),
+                ("receiptCollider", paperBox), ("receiptRT", assets.ReceiptTexture), ("shopReceiptUI", assets.ReceiptPrinter(root.transform)),
+                ("receiptAnimCurve", AnimationCurve.EaseInOut(0f, 0f, 1f, 1f)), ("receiptAnimationTime", 0.75f),
+                ("receiptSoundSource", Sound(root.transform, "Printer")), ("updateDelay", 0.5f));
+            // the receipt is printed again whenever the weighed items change: its slide back in
+            // outlasts the settle delay, so it comes out again with the new sum
+            scale.ItemAdded.AddListener(_ => scale.StartRetractingReceipt());
+            scale.ItemRemoved.AddListener(_ => scale.StartRetractingReceipt());
+            scale.ValueChanged.AddListener(RegisterCards(root.transform).SetValue);
+            On(scale.ItemAdded, Count("scale_items"));
+            On(stacker.OnCollected, Count("scale_sales"));
+            root.SetActive(true);
+            return scale;
+        }
+
+        /// <summary>Six digit cards in a row, each a five by two atlas of the digits.</summary>
+        private static MerchantRegisterCards RegisterCards(Transform parent)
+        {
+            Transform container = Go("Register", parent, new Vector3(-0.45f, 1.5f, 0f)).transform;
+            var cards = System.Array.CreateInstance(typeof(MerchantRegisterCards).GetNestedType("RegisterCard", System.Reflection.BindingFlags.NonPublic), 6);
+            for (int i = 0; i < cards.Length; i++)
+            {
+                GameObject card = Go("Card " + i, container, new Vector3(0f, 0f, 0.25f - 0.1f * i));
+                object entry = System.Activator.CreateInstance(cards.GetType().GetElementType());
+                Set(entry, "transform", card.transform);
+                Set(entry, "atlas", Add<TextureAtlas>(card, ("columns", 5), ("rows", 2)));
+                cards.SetValue(entry, i);
+            }
+            return Add<MerchantRegisterCards>(container.gameObject, ("cardContainer", container), ("cards", cards),
+                ("animCurve", AnimationCurve.EaseInOut(0f, 0f, 1f, 1f)), ("soundSource", Sound(container, "Card Flap")));
         }
 
         private static Sound.SoundSource Sound(Transform parent)
