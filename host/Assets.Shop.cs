@@ -19,7 +19,8 @@ namespace Elnevel.Host
         /// <summary>
         /// The receipt printer under <paramref name="parent"/>: a camera rendering into the receipt
         /// texture, and a canvas before it with the item and value columns, their row templates
-        /// (inactive, copied for each listing) and fillers below the last row, and the total.
+        /// (inactive, copied for each listing) and fillers below the last row, and the total; its
+        /// lines are the game's text lines, which the host's readout reads.
         /// </summary>
         public ShopReceiptUI ReceiptPrinter(Transform parent)
         {
@@ -33,15 +34,16 @@ namespace Elnevel.Host
             canvas.renderMode = RenderMode.ScreenSpaceCamera;
             canvas.worldCamera = cam;
             RectTransform items = Widget<RectTransform>(canvasGo.transform, "Items"), values = Widget<RectTransform>(canvasGo.transform, "Values");
-            return Add<ShopReceiptUI>(canvasGo, ("cam", cam), ("itemTemplate", Row(items, "Item")), ("valueTemplate", Row(values, "Value")),
+            return Add<ShopReceiptUI>(canvasGo, ("cam", cam), ("itemTemplate", Row(items, "Receipt Item")), ("valueTemplate", Row(values, "Receipt Value")),
                 ("itemsList", items), ("itemsFiller", Widget<RectTransform>(items, "Filler")),
                 ("valuesList", values), ("valuesFiller", Widget<RectTransform>(values, "Filler")),
-                ("totalText", Widget<TextMeshProUGUI>(canvasGo.transform, "Total")));
+                ("totalText", TextLine(canvasGo.transform, "Receipt Total").GetComponent<TextMeshProUGUI>()));
         }
 
+        /// <summary>A row template: a line of text, inactive until copied.</summary>
         private static GameObject Row(Transform list, string name)
         {
-            GameObject row = Widget<TextMeshProUGUI>(list, name + " Template").gameObject;
+            GameObject row = TextLine(list, name).gameObject;
             row.SetActive(false);
             return row;
         }

@@ -49,7 +49,7 @@ namespace Elnevel.Tests
             Assert.Equal(0, Count(p, "item_bandage"));
             ItemPickup sold = System.Array.Find(Object.FindObjectsOfType<ItemPickup>(), i => i.name == "pickup_bandage" && !i.HasVendor);
             Assert.True(sold, "the bandage lies on the scale");
-            Assert.Contains(GameObject.Find("Merchant Scale").GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.text == "Bandage");
+            Assert.Contains("[screen] text Receipt Item(Clone): Bandage", Game.Look());
 
             PlayerReadTests.Turn(3.4f);
             Game.Console("!mouse 0 -260 1", 10);   // the coins in the tray
