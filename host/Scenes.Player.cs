@@ -74,10 +74,10 @@ namespace Elnevel.Host
         }
 
         /// <summary>
-        /// The merchant's scale: an item laid on its platform is weighed into a sale; once the pan has been
-        /// still a while, coins worth its sell value stand in the tray and the receipt is printed
-        /// and slides out; taking the coins sells the items on the platform. Register cards above show
-        /// the sum. Items weighed count in scale_items, sales in scale_sales.
+        /// The merchant's scale: an item laid on its platform is weighed into a sale; once the
+        /// platform has been still a while, coins worth its sell value stand in the tray and the
+        /// receipt is printed and slides out; taking the coins sells the items on the platform.
+        /// Register cards above show the sum. Items weighed count in scale_items, sales in scale_sales.
         /// </summary>
         private static MerchantShopScale MerchantScale(ShopManager shop, Vector3 position)
         {
