@@ -188,7 +188,10 @@ namespace Elnevel.Host
             InventoryItemConfig bandage = Set(Set(Item("item_bandage", "ITEM_BANDAGE", ItemGroups.Consumables, 5), "useEffect", effect), "allowQuickUse", true);
             // sold for ten coins, bought back for five
             Set(bandage, "tradeValue", new[] { new ItemTypeValue { itemType = coin, buyValue = 10, sellValue = 5 } });
-            Pickup("pickup_bandage", "PICKUP_BANDAGE", bandage, 1);
+            // a loose body: laid down where the player places it, and weighed on the merchant's scale
+            GameObject body = Pickup("pickup_bandage", "PICKUP_BANDAGE", bandage, 1).Prefab.gameObject;
+            body.AddComponent<Rigidbody>();
+            Add<PhysicsBehaviour>(body, ("config", Asset<PhysicsConfig>("Bandage Physics")), ("collider", body.GetComponentInChildren<BoxCollider>()));
             return bandage;
         }
 
