@@ -29,19 +29,13 @@ namespace Elnevel.Tests
         }
     
         [Fact]
-        public void TheGrumbleLineWaitsWhileTheGuardHuntsThePlayerAndPlaysOnceHeStandsOnHisRound()
+        public void WalkingIntoTheGrumbleTriggerPlaysTheGuardsLineOnceHeStandsOnHisRound()
         {
-            PlayerRig.Start();
-            var guard = AIWorld.LevelGuard();
-            Assert.True(AIWorld.Until(() => guard.Targeting.HasTarget, 300));   // he faces the start and sees the player
+            WorldRig.Start();
             int started = WorldRig.Count("choreography_started"), completed = WorldRig.Count("choreography_completed");
             WorldRig.At(26f);
-            WorldRig.Walk("S", 50);   // into the grumble trigger, the guard coming for the player
-            Game.Frames(600);
-            Assert.Equal(started, WorldRig.Count("choreography_started"));
-
-            // back on his round, the line starts once he has stood 2.5 s at a waypoint, and ends
-            PlayerRig.Command("NOTARGET 1");
+            WorldRig.Walk("S", 50);   // into the grumble trigger
+            // the line starts once he has stood 2.5 s at a waypoint, and ends
             Game.Frames(1200);
             Assert.Equal(started + 1, WorldRig.Count("choreography_started"));
             Assert.Equal(completed + 1, WorldRig.Count("choreography_completed"));

@@ -16,7 +16,8 @@ namespace Elnevel.Tests
             // a fresh player has no case yet: the bandage is put down in front of him as a pickup
             Assert.Contains(PlayerRig.Command("SPAWN item_bandage"), l => l.Contains("spawned 1 of 'item_bandage'"));
             ItemPickup pickup = System.Array.Find(Object.FindObjectsOfType<ItemPickup>(), k => !k.HasVendor && k.ItemType.EntityId == "item_bandage");   // not the shop's
-            Game.Frames(10);
+            Game.Frames(40);   // it falls to the floor ahead
+            Game.Console("!mouse 0 -45 20", 10);
             Assert.True(p.Interact.HasSelection, "the bandage ahead is selected");
 
             Game.Console("!press Mouse1", 10);
