@@ -211,13 +211,13 @@ namespace Elnevel.Host
 
         /// <summary>
         /// The cane: one swing on the fire button, a short ray ahead that strikes what stands on the
-        /// AI layer within reach.
+        /// AI or a physics layer within reach.
         /// </summary>
         private PlayerWeaponConfig Cane()
         {
-            LayerMask ai = LayerHelper.CreateMask(LayerTypes.AI);
-            WeaponAttackState swing = Asset<WeaponAttackState>("Cane Swing", ("duration", 0.3f), ("hitLayer", ai),
-                ("hitscans", new[] { Hitscan(2.5f, ai) }),
+            LayerMask hit = LayerHelper.CreateMask(LayerTypes.AI, LayerTypes.PhysicsSmall, LayerTypes.PhysicsMedium, LayerTypes.PhysicsLarge);
+            WeaponAttackState swing = Asset<WeaponAttackState>("Cane Swing", ("duration", 0.3f), ("hitLayer", hit),
+                ("hitscans", new[] { Hitscan(2.5f, hit) }),
                 ("damage", Asset<DamageConfig>("Cane Damage", ("amountMin", 15), ("amountMax", 15))));
             return PlayerWeapon("weapon_cane", "WEAPON_CANE", "item_cane", Attack("Cane", "swing", swing, null, 0));
         }

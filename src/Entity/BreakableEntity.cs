@@ -133,9 +133,11 @@ namespace Elnevel.Entity
 
         private void OnKilled(DamageEventInfo damageEvent)
         {
-            // The kill path breaks without the sound; the damage path plays it.
+            // The kill path breaks without the sound; the damage path plays it. A fatal hit is
+            // killed before its damage event, so integrity goes to zero and that event is ignored.
             if (integrityAmount > 0)
             {
+                SetIntegrityAmount(0);
                 Break(damageEvent, false);
             }
         }

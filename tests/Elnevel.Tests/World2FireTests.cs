@@ -42,13 +42,18 @@ namespace Elnevel.Tests
         }
 
         [Fact]
-        public void KillingTheBoxInTheCrosshairBreaksIt()
+        public void TwoCaneSwingsFromTheLaneBreakTheBoxOnce()
         {
             WorldRig.Start();
             BreakableEntity box = GameObject.Find("Breakable Box").GetComponent<BreakableEntity>();
             int broken = WorldRig.Count("breakable_broken");
+            PlayerRig.Command("GIVE weapon_cane");
+            Game.Frames(60);
             WorldRig.At(22f);
-            Assert.Contains("Killed entity 'Breakable Box'", string.Join(" ", PlayerRig.Command("KILL")));
+            Game.Console("!press Mouse0", 60);
+            Assert.Equal(0.25f, box.IntegrityPercentage);   // 15 of its 20
+            Assert.Equal(broken, WorldRig.Count("breakable_broken"));
+            Game.Console("!press Mouse0", 60);
             Assert.Equal(broken + 1, WorldRig.Count("breakable_broken"));
             Assert.True(box.IsBroken);
             WorldRig.End();

@@ -2470,9 +2470,9 @@ namespace Elnevel.Entity.Weapons
 
 			if (damageConfig) damageEvent.ApplyValues(damageConfig);
 
-			Vector3 origin = tr.position;
+			Vector3 origin = GetBaseAimOrigin();
 
-			Vector3 forward = tr.forward;
+			Vector3 forward = GetBaseAimDirection();
 
 			Vector3 direction = forward;
 
