@@ -92,6 +92,27 @@ namespace Elnevel.Host
         }
 
         /// <summary>
+        /// A door on go that swings 90 degrees on its hinge, its model on the Interactive layer.
+        /// </summary>
+        internal static Door HingedDoor(GameObject go, DoorConfig config)
+        {
+            GameObject hinge = Go("Hinge", go.transform);
+            GameObject modelGo = Go("Model", hinge.transform, new Vector3(0f, 1f, 0f));
+            modelGo.layer = LayerMask.NameToLayer("Interactive");
+            var box = modelGo.AddComponent<BoxCollider>();
+            box.size = new Vector3(0.1f, 2f, 1f);
+            var model = Add<EntityModel>(modelGo, ("interaction", Add<InteractiveBehaviour>(modelGo)), ("collider", box), ("hitbox", box));
+            var door = Add<Door>(go, ("config", config), ("model", model));
+            Set(door.Motion, "transform", hinge.transform);
+            door.Motion.Enabled = true;
+            door.Motion.MotionFlags = DoorMotionFlags.Rotation;
+            door.Motion.OpenSpeed = 2f;
+            door.Motion.CloseSpeed = 2f;
+            door.Motion.EndRotation = new Vector3(0f, 90f, 0f);
+            return door;
+        }
+
+        /// <summary>
         /// A hinged door (door_storeroom) with one key lock, locked and keyless as the prefab holds
         /// it: the spawner that places it gives the lock its key id and whether it starts locked.
         /// Its own logic counts its opens in the global storeroom_opened.
@@ -100,21 +121,9 @@ namespace Elnevel.Host
         {
             var config = Asset<DoorConfig>("door_storeroom", ("entityId", "door_storeroom"), ("entityType", EntityTypes.Props));
             GameObject prefab = Prefab("door_storeroom");
-            GameObject hinge = Go("Hinge", prefab.transform);
-            GameObject modelGo = Go("Model", hinge.transform, new Vector3(0f, 1f, 0f));
-            modelGo.layer = LayerMask.NameToLayer("Interactive");
-            var box = modelGo.AddComponent<BoxCollider>();
-            box.size = new Vector3(0.1f, 2f, 1f);
-            var model = Add<EntityModel>(modelGo, ("interaction", Add<InteractiveBehaviour>(modelGo)), ("collider", box), ("hitbox", box));
             var keyLock = Add<KeyLock>(Go("Lock", prefab.transform, new Vector3(0f, 1f, 0f)),
                 ("config", Asset<KeyLockConfig>("lock_storeroom", ("entityId", "lock_storeroom"))));
-            var door = Add<Door>(prefab, ("config", config), ("model", model));
-            Set(door.Motion, "transform", hinge.transform);
-            door.Motion.Enabled = true;
-            door.Motion.MotionFlags = DoorMotionFlags.Rotation;
-            door.Motion.OpenSpeed = 2f;
-            door.Motion.CloseSpeed = 2f;
-            door.Motion.EndRotation = new Vector3(0f, 90f, 0f);
+            Door door = HingedDoor(prefab, config);
             door.Interaction.KeyLocks = new[] { keyLock };
             door.Interaction.ControlLocks = true;
             object opened = new LogicVariable();

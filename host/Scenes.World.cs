@@ -68,20 +68,7 @@ namespace Elnevel.Host
         /// </summary>
         private static Door Door(string name, Vector3 at, string prefix)
         {
-            GameObject go = Go(name, world, at);
-            GameObject hinge = Go("Hinge", go.transform);
-            GameObject modelGo = Go("Model", hinge.transform, new Vector3(0f, 1f, 0f));
-            modelGo.layer = LayerMask.NameToLayer("Interactive");
-            var box = modelGo.AddComponent<BoxCollider>();
-            box.size = new Vector3(0.1f, 2f, 1f);
-            var model = Add<EntityModel>(modelGo, ("interaction", Add<InteractiveBehaviour>(modelGo)), ("collider", box), ("hitbox", box));
-            var door = Add<Door>(go, ("config", Asset<DoorConfig>("door_" + prefix, ("entityId", "door_" + prefix))), ("model", model));
-            Set(door.Motion, "transform", hinge.transform);
-            door.Motion.Enabled = true;
-            door.Motion.MotionFlags = DoorMotionFlags.Rotation;
-            door.Motion.OpenSpeed = 2f;
-            door.Motion.CloseSpeed = 2f;
-            door.Motion.EndRotation = new Vector3(0f, 90f, 0f);
+            Door door = Assets.HingedDoor(Go(name, world, at), Asset<DoorConfig>("door_" + prefix, ("entityId", "door_" + prefix)));
             var events = (Door.EventSettings)Get(door, "events");
             On(events.OnOpenEnd, Count(prefix + "_opened"));
             On(events.OnCloseEnd, Count(prefix + "_closed"));
