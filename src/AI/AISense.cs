@@ -1905,7 +1905,7 @@ namespace Elnevel.AI {
         /// every 12 seconds.
         /// </summary>
         public bool AllyInformFoundPlayer(AIEntity ally) {
-            if (self.HasComponent(AIComponentFlags.Sound) && commandCooldownTimer <= 0f && self.Sounds.HasSoundCue(AISoundCues.Vocal_Inform_FoundPlayer) && ally.HasComponent(AIComponentFlags.Targeting) && !ally.Targeting.HasTarget && self.Sense.playerInfo.WasSeen && !ally.Sense.HasSensedPlayer) {
+            if (self.HasComponent(AIComponentFlags.Sound) && commandCooldownTimer <= 0f && self.Sounds.HasSoundCue(AISoundCues.Vocal_Inform_FoundPlayer) && ally.HasComponent(AIComponentFlags.Targeting) && !ally.Targeting.HasTarget && self.Sense.playerInfo != null && self.Sense.playerInfo.WasSeen && !ally.Sense.HasSensedPlayer) {
                 commandCooldownTimer = commandCooldown;
                 ally.Sense.InformFrom(self);
                 ally.Sense.playerInfo = self.Sense.playerInfo;

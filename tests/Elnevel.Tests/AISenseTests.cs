@@ -1,4 +1,5 @@
 using Elnevel.AI;
+using Elnevel.Entity;
 using UnityEngine;
 using Xunit;
 
@@ -61,6 +62,26 @@ namespace Elnevel.Tests
             Assert.False(AIWorld.Detection(guard, player).WasSeen);
         }
     
+        [Fact]
+        public void ASpawnedGuardWhoSeesTheLevelsGuardBeforeSensingThePlayerLogsNoException()
+        {
+            AIWorld.Level();
+            var guard = AIWorld.LevelGuard();
+            AIWorld.Command("NOTARGET 1");
+            AIEntity second = null;
+            var log = AIWorld.Logging(() =>
+            {
+                // at the back wall of his ground, where the player's aim meets it
+                Assert.StartsWith("Spawned 'ai_guard'", AIWorld.Command("SPAWN ai_guard"));
+                second = System.Array.Find(Object.FindObjectsOfType<AIEntity>(), ai => ai.name.StartsWith("Guard("));
+                Assert.True(AIWorld.Until(() => guard.Sense.GetDetection(second.gameObject)?.WasSeen == true
+                    && second.Sense.GetDetection(guard.gameObject)?.WasSeen == true, 900));
+                Game.Frames(60);
+            });
+            Assert.False(second.Sense.HasSensedPlayer);
+            Assert.DoesNotContain(log, l => l.type == LogType.Exception);
+        }
+
         [Fact]
         public void GuardWhoSeesThePlayerInformsAnAllyWhoDoesNot()
         {

@@ -108,5 +108,16 @@ namespace Elnevel.Tests
         }
 
         public static AIDetectInfo Detection(AIEntity ai, PlayerEntity player) => ai.Sense.GetDetection(player.gameObject);
+
+        /// <summary>What the game logs through Unity's log (the guard's move goals, exceptions) while the action runs, one line each.</summary>
+        public static System.Collections.Generic.List<(string text, LogType type)> Logging(Action action)
+        {
+            var lines = new System.Collections.Generic.List<(string, LogType)>();
+            Application.LogCallback logged = (text, trace, type) => lines.Add((text, type));
+            Application.logMessageReceived += logged;
+            try { action(); }
+            finally { Application.logMessageReceived -= logged; }
+            return lines;
+        }
     }
 }
