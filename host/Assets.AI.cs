@@ -175,7 +175,7 @@ namespace Elnevel.Host
         {
             var move = Asset<AIMoveConfig>("Guard Move");
             var chase = Asset<AIChaseTaskConfig>("Guard Chase", ("moveConfig", move), ("attackConfig", Asset<AIAttackTaskConfig>("Guard Attack")));
-            return Asset<AITaskTreeSetup>("Guard Tasks", ("move", move), ("combat", chase), ("search", Asset<AISearchTaskConfig>("Guard Search")),
+            return Asset<AITaskTreeSetup>("Guard Tasks", ("move", move), ("combat", chase), ("search", Asset<AISearchTaskConfig>("Guard Search", ("moveConfig", move))),
                 ("stalk", Asset<AIStalkConfig>("Guard Stalk")), ("flee", Asset<AIFleeConfig>("Guard Flee")), ("wander", Asset<AIWanderConfig>("Guard Wander")),
                 ("sleep", Asset<AISleepConfig>("Guard Sleep", ("allowedSenseTypes", AISensoryTypeFlags.Sound))), ("react", Asset<AIReactConfig>("Guard React")));
         }
