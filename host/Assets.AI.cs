@@ -28,19 +28,24 @@ using static Elnevel.Host.Build;
 
 namespace Elnevel.Host
 {
-    /// <summary>The AI's assets: the guard prefab and its configs, the factions, the critter prefab.</summary>
+    /// <summary>The AI's assets: the guard prefab and its configs, the factions, the critter prefab, the stims that reach him and the library's blinding flash.</summary>
     internal sealed partial class Assets
     {
         public AIEntity GuardPrefab;
         public EntityConfig CritterConfig;
         public EntityCorpseConfig GuardCorpseConfig;
         public AIFaction CritterFaction;
+        /// <summary>The stims that reach a guard's health through his receiver: the strongroom's gas chokes, the library's flash blinds.</summary>
+        public EntityStimAction ChokeStim, BlindStim;
+        private EntityStimReaction chokeReaction, blindReaction;
         private AIFactionTable factionTable;
 
         /// <summary>The guard's entity config, whose prefab is the guard the level places and SPAWN makes.</summary>
         private EntityConfig Guard()
         {
             Factions();
+            (ChokeStim, chokeReaction) = HealthStim("choke");
+            (BlindStim, blindReaction) = HealthStim("blind");
             GuardConfig = Asset<AIEntityConfig>("ai_guard", ("entityId", "ai_guard"), ("entityType", EntityTypes.AI), ("localizationId", "AI_GUARD"));
             GuardPrefab = GuardBody();
             Set(GuardConfig, "prefab", GuardPrefab);
@@ -136,6 +141,8 @@ namespace Elnevel.Host
             Add<AIMobility>(go, ("of", GuardMobility()), ("debugMode", true));
             Add<AIHealth>(go, ("od", Asset<AIHealthConfig>("Guard Health")));
             Add<AICombat>(go, ("config", GuardCombat(2.5f)));
+            // what reaches him as a stim: a choking or blinding one sets his health's property of that name
+            Add<EntityStimReceiver>(go, ("reactions", new[] { chokeReaction, blindReaction }));
             // the barks by which he warns and informs his allies (he tells them only with a bark to say)
             var library = Asset<AISoundCueLibrary>("Guard Sound Cues");
             var bark = Asset<SoundAsset>("Guard Bark", ("clips", new[] { AudioClip.Create("guard_bark", 4410, 1, 44100, false) }));
@@ -155,6 +162,54 @@ namespace Elnevel.Host
             // the body on the AI layer (what KILL and GIB aim at); the club keeps its own
             go.layer = modelGo.layer = (int)LayerTypes.AI;
             return ai;
+        }
+
+        /// <summary>
+        /// A stim of the id: its tag, the action that carries it (an area effect or a projectile
+        /// hands it on), and the reaction by which a receiver sets the property of that name on its
+        /// entity's health (1: choke or blind him).
+        /// </summary>
+        private static (EntityStimAction, EntityStimReaction) HealthStim(string id)
+        {
+            var tag = Asset<EntityStimTag>("stim_" + id, ("id", id));
+            var property = new EntityStimProperty();
+            Defaults(property);
+            Set(property, "componentId", "component_health");
+            Set(property, "propertyId", id);
+            Set(property, "intValue", 1);
+            var effect = new EntityStimEffect();
+            Set(effect, "name", id);
+            Set(effect, "properties", new[] { property });
+            return (Asset<EntityStimAction>("Stim " + id, ("tags", new[] { tag })),
+                Asset<EntityStimReaction>("React " + id, ("tags", new[] { tag }), ("effects", new[] { effect })));
+        }
+
+        /// <summary>
+        /// The AI's package of the library: a blinding flash (effect_flash), as SPAWN plays an effect
+        /// entity. For half a second it blinds, once, each AI within 4 m that nothing of the world
+        /// hides from it.
+        /// </summary>
+        private void AIPackage(EntityLibrary library)
+        {
+            var target = new AreaEffectTargetProperty();
+            Defaults(target);
+            Set(Get(target, "targetFilter"), "targetLayers", LayerHelper.AI);
+            Set(target, "conditionFlags", AreaEffectTargetConditionFlags.LOS);
+            Set(target, "sightcastBlockLayers", LayerHelper.World);
+            Set(target, "stimActions", new[] { BlindStim });
+            var config = Asset<AreaEffectConfig>("effect_flash", ("entityId", "effect_flash"), ("entityType", EntityTypes.Effect),
+                ("targetProperties", new[] { target }));
+            GameObject go = Prefab("Flash");
+            var light = go.AddComponent<SphereCollider>();
+            light.isTrigger = true;
+            light.radius = 4f;
+            Set(config, "prefab", Add<AreaEffectController>(go, ("config", config), ("duration", 0.5f), ("hitCountMax", 1)));
+
+            library.TryGetPackages(out EntityPackage[] packages);
+            var all = new EntityPackage[packages.Length + 1];
+            packages.CopyTo(all, 0);
+            all[packages.Length] = Asset<EntityPackage>("AI", ("assets", new EntityConfig[] { config }));
+            Set(library, "packages", all);
         }
 
         /// <summary>A capsule a man's height standing on the object's feet: it reaches the eye line of a player facing it.</summary>

@@ -63,6 +63,7 @@ namespace Elnevel.Host
             a.GameSetup.player = a.Player();
             Set(a.GameSetup, "entityLibrary", a.EntityLibrary());
             a.WorldPackage(a.GameSetup.EntityLibrary);
+            a.AIPackage(a.GameSetup.EntityLibrary);
             a.GameSetup.console = a.Console();
             a.GameSetup.gameManager = a.GameManager();
             return a;

@@ -241,6 +241,7 @@ namespace Elnevel.Host
             var gasTarget = new AreaEffectTargetProperty();
             Defaults(gasTarget);
             Set(gasTarget, "damage", Asset<DamageConfig>("Gas Damage", ("amountMin", 20), ("amountMax", 20)));
+            Set(gasTarget, "stimActions", new[] { assets.ChokeStim });   // and chokes them
             Set(door.Interaction, "areaEffect", Add<AreaEffectController>(gasGo,
                 ("config", Asset<AreaEffectConfig>("effect_gas", ("entityId", "effect_gas"), ("targetProperties", new[] { gasTarget }))),
                 ("duration", 5f), ("hitCountMax", 1), ("fxLoopSystem", Particles(gasGo.transform, "Gas Cloud", Vector3.zero))));

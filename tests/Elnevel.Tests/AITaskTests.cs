@@ -6,7 +6,10 @@ using Xunit;
 
 namespace Elnevel.Tests
 {
-    /// <summary>Tasks: the guard's round from the level's patrol, then chase through his door and attack when he sees the player.</summary>
+    /// <summary>
+    /// Tasks: the guard's round from the level's patrol, then chase through his door and attack when
+    /// he sees the player; his reactions to a flash and to the strongroom's gas; his search.
+    /// </summary>
     public class AITaskTests
     {
         [Fact]
@@ -43,20 +46,75 @@ namespace Elnevel.Tests
         }
 
         [Fact]
-        public void BlindedGuardSuffersHisReactionItsLengthThenItCoolsDown()
+        public void AFlashSpawnedBeforeTheGuardBlindsHimForHisReactionsLengthThenItCoolsDown()
         {
-            var player = AIWorld.Level();
+            AIWorld.Level();
             var guard = AIWorld.LevelGuard();
             AIWorld.Command("NOTARGET 1");
             Assert.True(guard.Think.TryGetReaction("react_blind", out AIReaction blind));
+            // on his way to the far end of his round, facing the back wall where the player's aim meets it
+            Assert.True(AIWorld.Until(() => guard.transform.position.x > 14.5f, 600));
 
-            // what a blinding flash hands him through his blind property
-            guard.GetComponent<AIHealth>().ReactBlind(player.gameObject, player.gameObject);
-            Assert.True(guard.Think.InReaction);
+            var log = AIWorld.Logging(() =>
+            {
+                Assert.Equal("Player(Clone) spawned 1 of 'effect_flash'.", AIWorld.Command("SPAWN effect_flash"));
+                Assert.True(AIWorld.Until(() => guard.Think.InReaction, 30));
+            });
+            // he stands and turns to the flash
+            Assert.Contains(log, l => l.text.StartsWith("'Guard' setting move goal") && l.text.Contains("Speed: Stopped") && l.text.Contains("Face type: SetDirection"));
+            Assert.True(guard.Think.TryGetReactTask(out var react));
+            Assert.Equal(blind, react.Reaction);
             Game.Frames(180);
             Assert.True(guard.Think.InReaction);
             Assert.True(AIWorld.Until(() => !guard.Think.InReaction, 120));
             Assert.False(guard.Think.CanPlayReaction(blind));
+        }
+
+        [Fact]
+        public void AGuardInTheStrongroomGasChokesOnIt()
+        {
+            AIWorld.Level();
+            AIWorld.Command("NOTARGET 1");
+            // the strongroom's trap code 13 (1 on the first dial, 3 on the second): its door lets the gas out over the lane
+            WorldRig.At(23.5f);
+            WorldRig.F(30);
+            WorldRig.At(24.5f);
+            for (int i = 0; i < 3; i++) WorldRig.F(30);
+            WorldRig.At(24f);
+            WorldRig.F(1);
+            // a guard of the library, spawned where the player looks down into the cloud before him
+            Game.Console("!mouse 0 -120 10", 0);
+            AIEntity guard = null;
+            var log = AIWorld.Logging(() =>
+            {
+                Assert.StartsWith("Spawned 'ai_guard'", AIWorld.Command("SPAWN ai_guard"));
+                guard = System.Array.Find(Object.FindObjectsOfType<AIEntity>(), ai => ai.name.StartsWith("Guard("));
+                Assert.True(AIWorld.Until(() => guard.Think.InReaction, 30));
+            });
+            // he stands where the gas caught him
+            Assert.Contains(log, l => l.text.StartsWith("'Guard(Clone)' setting move goal") && l.text.Contains("Speed: Stopped"));
+            Assert.True(guard.Think.TryGetReactTask(out var react));
+            Assert.Equal("react_choke", react.Reaction.ReactId);
+        }
+
+        [Fact]
+        public void GuardWhoLosesThePlayerSweepsSlowlyAboutWhereHeLastWas()
+        {
+            var player = AIWorld.Level();
+            var guard = AIWorld.LevelGuard();
+            Assert.True(AIWorld.Until(() => guard.Targeting.GetTarget() == player.gameObject, 120));
+
+            var log = AIWorld.Logging(() =>
+            {
+                // up and away out of his sight
+                AIWorld.Command("NOCLIP 1");
+                Game.Console("!mouse 0 20 20", 0);
+                Game.Console("!hold W 200", 0);
+                Assert.True(AIWorld.Until(() => !guard.Targeting.HasTarget, 1200));
+                Game.Frames(600);
+            });
+            Assert.DoesNotContain(log, l => l.type == LogType.Exception);
+            Assert.Contains(log, l => l.text.StartsWith("'Guard' setting move goal") && l.text.Contains("Speed: Slow"));
         }
 
         [Fact]
