@@ -128,8 +128,9 @@ namespace Elnevel.Host
         /// Behind the lane (x = 1): a doorstep trigger counting the player's entries (trigger_entries)
         /// into a counter whose max (2) counts in counter_max; and an encounter trigger that sets the
         /// level's "ambush" encounter and evaluates it: the encounter, off at start
-        /// (encounter_active 0), turns on (1), its spawn group spawns a coin pickup from the
-        /// library (encounter_spawned) and its object spawner a box of pistol rounds.
+        /// (encounter_active 0), turns on (1), and as it turns on (on a level start too, once set)
+        /// its spawn group spawns a coin pickup from the library (encounter_spawned) and its
+        /// object spawner a box of pistol rounds.
         /// </summary>
         private static void Logic(float counterZ, float encounterZ)
         {
@@ -151,6 +152,7 @@ namespace Elnevel.Host
             var start = Add<EncounterLogicStart>(Go("Ambush Start", worldLogic), ("encounterId", "ambush"), ("spawnGroup", group),
                 ("entitySpawns", new EntitySpawn[0]), ("triggers", new LogicTrigger[0]));
             On((UnityEvent)Get(start, "OnEncounterActive"), Global("encounter_active", 1));
+            ((UnityEvent)Get(start, "OnEncounterActive")).AddListener(group.Spawn);
             // the encounter also drops a box of pistol rounds from its object spawner
             var spawner = Add<ObjectSpawner>(Go("Ammo Drop", world, new Vector3(1f, 0.2f, encounterZ - 1f)));
             spawner.prefab = assets.LibraryEntity("pickup_ammo_pistol").Prefab.gameObject;
@@ -158,7 +160,6 @@ namespace Elnevel.Host
             On((UnityEvent)Get(start, "OnEncounterInactive"), Global("encounter_active", 0));
             Events(ambush).OnEnterEvent.AddListener(_ => set.Apply());
             Events(ambush).OnEnterEvent.AddListener(_ => start.Evaluate());
-            Events(ambush).OnEnterEvent.AddListener(_ => group.Spawn());
         }
 
         /// <summary>
@@ -350,12 +351,12 @@ namespace Elnevel.Host
 
         /// <summary>
         /// A mounted cannon in the row (z), stocked: F on its fuse lights it, and a second later
-        /// it fires, smoke from its muzzle.
+        /// it fires, a puff of smoke from its muzzle.
         /// </summary>
         private static void Turret(float z)
         {
             GameObject go = Go("Cannon", world, new Vector3(RowX, 0f, z));
-            VFX.VFXSystem muzzleSmoke = Particles(go.transform, "Muzzle Smoke", new Vector3(0.5f, 1.2f, 0f));
+            VFX.VFXSystem muzzleSmoke = Particles(go.transform, "Muzzle Smoke", new Vector3(0.5f, 1.2f, 0f), false);
             EntityModel fuse = Model(Go("Fuse", go.transform, new Vector3(0f, 1.5f, 0f)).transform, new Vector3(0.3f, 0.4f, 0.8f));
             var turret = Add<MountedTurret>(go, ("config", Asset<MountedTurretConfig>("turret_cannon", ("entityId", "turret_cannon"))),
                 ("muzzleSmoke", muzzleSmoke), ("fuseTime", 1f), ("fuseTrigger", fuse.Interaction),
@@ -409,8 +410,8 @@ namespace Elnevel.Host
 
         /// <summary>
         /// A door spawner in the row (z) that places the library's storeroom door as the level
-        /// starts (door_spawned), its lock given the key id "storeroom" and set unlocked, so F
-        /// opens it.
+        /// starts, in its first frame, not a game frame later (door_spawned), its lock given the
+        /// key id "storeroom" and set unlocked, so F opens it.
         /// </summary>
         private static void SpawnedDoor(float z)
         {
@@ -418,17 +419,23 @@ namespace Elnevel.Host
             Defaults(keyLock);
             Set(keyLock, "keyId", "storeroom");
             var spawner = Add<DoorSpawner>(Go("Storeroom Door Spawner", world, new Vector3(RowX, 0f, z)),
-                ("entity", assets.LibraryEntity("door_storeroom")));
+                ("entity", assets.LibraryEntity("door_storeroom")), ("delayFrames", 0));
             Set(Get(spawner, "interact"), "keyLocks", new[] { keyLock });
             On((UnityEvent<EntityBehaviour>)Get(spawner, "OnSpawnComplete"), Count("door_spawned"));
         }
 
-        /// <summary>An effect of an object: a particle system that plays when the effect is played.</summary>
-        private static VFX.VFXSystem Particles(Transform owner, string name, Vector3 at)
+        /// <summary>
+        /// An effect of an object: a particle system that plays when the effect is played. A loop
+        /// emits until the effect is stopped, a one-shot for a second; its particles live a second.
+        /// </summary>
+        private static VFX.VFXSystem Particles(Transform owner, string name, Vector3 at, bool loop = true)
         {
             GameObject go = Go(name, owner, at);
             var main = go.AddComponent<ParticleSystem>().main;
             main.playOnAwake = false;
+            main.loop = loop;
+            main.duration = 1f;
+            main.startLifetime = 1f;
             return Add<VFX.VFXSystem>(go, ("targetComponents", new VFX.VFXComponent[] { Add<VFX.ParticleFX>(go) }));
         }
 

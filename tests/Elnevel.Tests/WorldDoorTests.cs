@@ -163,7 +163,17 @@ namespace Elnevel.Tests
         [Fact]
         public void TheStoreroomDoorFromTheSpawnerOpensWithF()
         {
-            WorldRig.Start();
+            int spawned = WorldRig.Count("door_spawned");
+            Game.StartLevel();
+            // placed as the level starts, while the console that started it is still up
+            Assert.Equal(spawned + 1, WorldRig.Count("door_spawned"));
+            // and once in a new game, which starts from no globals
+            Core.Title();
+            Game.Console("!click New Game", 3);
+            Game.Console("!click Normal", 3);
+            Game.Console("!click Start Game", 300);
+            Assert.Equal("1", WorldRig.Global("door_spawned"));
+            PlayerRig.Command("NOTARGET 1");
             int opened = WorldRig.Count("storeroom_opened");
             WorldRig.At(31f);
             WorldRig.F();   // the prefab's lock starts locked; the spawner unlocks it
@@ -187,6 +197,9 @@ namespace Elnevel.Tests
             Assert.Equal(opened + 1, WorldRig.Count("strongroom_opened"));
             Assert.Contains("80/100", string.Join(" ", PlayerRig.Command("LIFE")));
             Assert.Contains(Game.Look(), l => l.Contains("particles Gas Cloud"));
+            // the cloud lasts its 5 seconds, then clears
+            Game.Frames(360);
+            Assert.DoesNotContain(Game.Look(), l => l.Contains("particles Gas Cloud"));
             WorldRig.End();
         }
     }

@@ -47,7 +47,28 @@ namespace Elnevel.Tests
             WorldRig.Walk("S", 50);
             Assert.Equal(spawned + 1, WorldRig.Count("encounter_spawned"));
             Assert.Equal(pickups + 2, Object.FindObjectsOfType<ItemPickup>().Length);
+            PlayerRig.Command("SET encounter ambush 0");
             WorldRig.End();
+        }
+
+        [Fact]
+        public void ALevelStartedWithTheAmbushOnSpawnsBothItsPickupsWithoutTheTrigger()
+        {
+            WorldRig.Start();
+            try
+            {
+                PlayerRig.Command("SET encounter ambush 1");
+                int spawned = WorldRig.Count("encounter_spawned");
+                WorldRig.Start();
+                Assert.Equal("1", WorldRig.Global("encounter_active"));
+                // the coin from its spawn group, with the pistol rounds, as the encounter turns on
+                Assert.Equal(spawned + 1, WorldRig.Count("encounter_spawned"));
+            }
+            finally
+            {
+                PlayerRig.Command("SET encounter ambush 0");
+                WorldRig.End();
+            }
         }
     }
 }

@@ -18,5 +18,17 @@ namespace Elnevel.Tests
             Assert.True(smoke.isPlaying);
             WorldRig.End();
         }
+
+        [Fact]
+        public void TheCannonsMuzzleSmokeIsOnePuff()
+        {
+            WorldRig.Start();
+            WorldRig.At(29.5f);
+            WorldRig.F(70);
+            Assert.Contains(Game.Look(), l => l == "[sound] particles Muzzle Smoke");
+            Game.Frames(180);
+            Assert.DoesNotContain(Game.Look(), l => l == "[sound] particles Muzzle Smoke");
+            WorldRig.End();
+        }
     }
 }
