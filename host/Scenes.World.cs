@@ -311,13 +311,18 @@ namespace Elnevel.Host
         /// <summary>
         /// Behind the lane (x = 1, z): a creaking floorboard (a sound trap) that whoever steps on
         /// it, player or guard, springs (trap_sprung); it sets off the alarm bell above it
-        /// (alarm_rung), which rings for 5 seconds and arms again.
+        /// (alarm_rung), which rings for 5 seconds and arms again. Its ringing loops, loud for the
+        /// ears of AI (Max, heard within a hearing config's max range: the guard's whole round).
         /// </summary>
         private static void TrapAndAlarm(float z)
         {
             GameObject bellGo = Go("Alarm Bell", world, new Vector3(1f, 3f, z));
+            Sound.SoundSource ring = Sound(bellGo.transform, "Ring");
+            Set(ring, "playPreset", Elnevel.Sound.SoundPlayPresets.LoopOnDemand);
+            Set(ring, "asset", Asset<Sound.SoundAsset>("Alarm Bell", ("clips", new[] { AudioClip.Create("alarm_bell", 44100, 1, 44100, false) }),
+                ("AILevelMin", AI.AISoundType.Max), ("AILevelMax", AI.AISoundType.Max), ("rangeMax", 30f)));
             var bell = Add<AlarmEntity>(bellGo, ("config", Asset<EntityConfig>("alarm_bell", ("entityId", "alarm_bell"))),
-                ("triggerDuration", 5f));
+                ("triggerDuration", 5f), ("loopSource", ring));
             On((UnityEvent<GameObject>)Get(bell, "OnTriggered"), Count("alarm_rung"));
 
             GameObject boardGo = Go("Creaking Board", world, new Vector3(1f, 0.5f, z));

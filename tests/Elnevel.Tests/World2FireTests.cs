@@ -70,5 +70,20 @@ namespace Elnevel.Tests
             Assert.Equal(rung + 1, WorldRig.Count("alarm_rung"));
             WorldRig.End();
         }
+
+        [Fact]
+        public void TheRungBellIsHeardByThePlayerAndByTheGuardOnHisRound()
+        {
+            // the guard is not told to ignore the player, whose step sets the bell off
+            PlayerRig.Start();
+            int since = Game.Log.Count;
+            WorldRig.At(24f);
+            WorldRig.Walk("S", 50);
+            Assert.Contains(Game.Look(), l => l.StartsWith("[sound] Ring: alarm_bell"));
+            Assert.True(AIWorld.Until(() => AIWorld.Logged(since, "'Guard' heard 'Alarm Bell'"), 60));
+            // it rings its 5 seconds, then stops
+            Game.Frames(300);
+            Assert.DoesNotContain(Game.Look(), l => l.StartsWith("[sound] Ring:"));
+        }
     }
 }
