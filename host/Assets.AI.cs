@@ -141,7 +141,7 @@ namespace Elnevel.Host
             var bark = Asset<SoundAsset>("Guard Bark", ("clips", new[] { AudioClip.Create("guard_bark", 4410, 1, 44100, false) }));
             Set(Get(library, "vocal"), "combatWarnAlly", bark);
             Set(Get(library, "vocal"), "informFoundPlayer", bark);
-            Add<AISounds>(go, ("config", Asset<AISoundConfig>("Guard Sounds")), ("library", library));
+            Add<AISounds>(go, ("config", Asset<AISoundConfig>("Guard Sounds")), ("channels", SoundChannels(go.transform)), ("library", library));
             Add<AIInteract>(go, ("config", Asset<AIInteractConfig>("Guard Interact",
                 ("doors", Asset<AIDoorConfig>("Guard Doors", ("canOpen", true))))));
             Child<SoundListener>(go.transform, "Ears", ("owner", go));

@@ -376,7 +376,8 @@ namespace Elnevel.Host
             // the body stays where it fell: the game resets to the last save after the death sequence
             Add<PlayerHealth>(root, ("od", Asset<PlayerHealthConfig>("Player Health", ("deathType", EntityDeathTypes.None))));
             Add<PlayerSounds>(root, ("config", Asset<EntitySoundConfig>("Player Sounds")),
-                ("library", Asset<EntitySoundLibrary>("Player Sound Library")), ("channels", SoundChannels(tr)));
+                ("library", Asset<EntitySoundLibrary>("Player Sound Library")), ("channels", SoundChannels(tr)),
+                ("listener", Child<Elnevel.Sound.SoundListener>(cameraRig.transform, "Ears", ("owner", root), ("roomListener", rooms))));
             Add<PlayerInteract>(root, ("config", Asset<PlayerInteractConfig>("Player Interact", ("interactLayer", (LayerMask)LayerMask.GetMask("Interactive")),
                 ("blockLayer", LayerHelper.World), ("blockLayerExclTrigger", LayerHelper.World), ("examinableWindow", ReadableWindow()),
                 ("placing", new PlayerInteractConfig.PlaceSettings { placeLayers = LayerMask.GetMask("Default", "World", "Interactive"), placeTargetLayer = LayerTypes.Placement }))), ("carrySlot", Go("Carry Slot", cameraRig.transform).transform));

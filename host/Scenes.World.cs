@@ -340,12 +340,15 @@ namespace Elnevel.Host
 
         /// <summary>
         /// Behind the lane (x = 1, z): a play-once trigger that starts a choreographed line of the
-        /// guard (choreography_started), reporting its end (choreography_completed).
+        /// guard (choreography_started), reporting its end (choreography_completed). The line is
+        /// captioned as dialogue from the Dialogue table (GUARD_IDLE).
         /// </summary>
         private static void Choreography(float z)
         {
             var line = new AI.Dialogue.DialogueNode();
             Defaults(line);
+            line.asset = Asset<Sound.SoundAsset>("Guard Grumble", ("clips", new[] { AudioClip.Create("guard_idle", 88200, 1, 44100, false) }),
+                ("captioned", true), ("captionId", "guard_idle"), ("captionType", Languages.CaptionMode.Dialogue));
             var dialogue = Asset<AI.Dialogue.DialogueConfig>("Guard Grumble", ("nodes", new[] { line }));
             var choreographer = Add<LogicChoreographer>(Go("Guard Grumble", worldLogic), ("dialogue", dialogue),
                 ("targets", new EntityBehaviour[] { UnityEngine.Object.FindObjectOfType<AIEntity>() }));

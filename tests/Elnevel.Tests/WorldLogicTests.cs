@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using Elnevel.Entity.Items;
+using Elnevel.Languages;
 using UnityEngine;
 using Xunit;
 
@@ -6,7 +8,8 @@ namespace Elnevel.Tests
 {
     /// <summary>
     /// The level's logic behind the lane (x = 1): the doorstep trigger counting entries up to its
-    /// counter's max (z = 14), and the ambush encounter its play-once trigger sets (z = 16).
+    /// counter's max (z = 14), the ambush encounter its play-once trigger sets (z = 16), and the
+    /// guard's line its trigger starts (z = 26).
     /// </summary>
     public class WorldLogicTests
     {
@@ -67,6 +70,31 @@ namespace Elnevel.Tests
             finally
             {
                 PlayerRig.Command("SET encounter ambush 0");
+                WorldRig.End();
+            }
+        }
+
+        [Fact]
+        public void TheGuardsLineShowsItsCaptionWhileItPlays()
+        {
+            WorldRig.Start();
+            SettingsManager settings = GameManager.SettingsManager;
+            int before = settings.GetSubtitleMode();
+            try
+            {
+                settings.SetSubtitleMode((int)CaptionMode.Dialogue);
+                settings.ApplySubtitleMode();
+                WorldRig.At(26f);
+                WorldRig.Walk("S", 50);   // into the grumble trigger
+                // the line starts once he has stood a while at a waypoint of his round
+                List<string> look = null;
+                Assert.True(AIWorld.Until(() => (look = Game.Look()).Exists(l => l.StartsWith("[sound] Vocal 0: guard_idle")), 1200));
+                Assert.Contains("[screen] text Text: Quiet night.", look);
+            }
+            finally
+            {
+                settings.SetSubtitleMode(before);
+                settings.ApplySubtitleMode();
                 WorldRig.End();
             }
         }
