@@ -95,6 +95,7 @@ namespace Elnevel.Tests
             {
                 settings.SetSubtitleMode(before);
                 settings.ApplySubtitleMode();
+                GameManager.CaptionManager.ClearChannels();
                 WorldRig.End();
             }
         }
