@@ -14,11 +14,14 @@ namespace Elnevel.Saving
         }
 
         /// <summary>
-        /// Writes the autosave (its own folder), which also shows SaveManager's save message.
+        /// Saves first so the notice shows SaveManager's current save message.
         /// </summary>
         public void Save()
         {
-            saveManager.Save(SaveInfoType.Autosave);
+            saveManager.SaveGame();
+            ActionLogWindow w = GameManager.UIManager.GetWindow<ActionLogWindow>(UIWindowTypes.ActionLog);
+            w.OpenWindow();
+            w.AddMessage(saveManager.SaveMessage, LanguageDataTypes.Menus, 2, 1.5f);
         }
     }
 }

@@ -42,6 +42,24 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void DeathAfterTheAutosaveVolumeComesBackToIt()
+        {
+            WorldRig.Start();
+            PlayerRig.Command("LIFE 30");
+            PlayerRig.Command("SAVEGAME 2");
+            WorldRig.At(18f);
+            PlayerRig.Command("LIFE 50");
+            WorldRig.Walk("S", 50);   // back into the autosave volume behind the lane (x = 1)
+            PlayerRig.Command("LIFE 0");
+            for (int i = 0; i < 100 && GameStartBehaviour.LastStartMethod != GameStartupMethods.LoadSave; i++) Game.Frames(10);
+            Game.Frames(60);
+
+            Assert.Contains(PlayerRig.Command("LIFE"), l => l.Contains("'50/100"));
+            Assert.True(GameManager.Player.transform.position.x < 3f && GameManager.Player.transform.position.z > 17f);
+            WorldRig.End();
+        }
+
+        [Fact]
         public void LoadingAnEmptySlotIsRefused()
         {
             Core.Play();

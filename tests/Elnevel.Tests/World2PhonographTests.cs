@@ -36,8 +36,7 @@ namespace Elnevel.Tests
         public void WalkingIntoTheAutosaveVolumeWritesTheAutosave()
         {
             WorldRig.Start();
-            string folder = Path.Combine(Game.Root, "Saves", "AutoSave");
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            string folder = Path.Combine(Game.Root, "Saves", "Slot_" + GameManager.SaveLoadManager.CurrentSaveSlot);
             int saved = WorldRig.Count("autosaved");
             WorldRig.At(18f);
             WorldRig.Walk("S", 50);
