@@ -87,6 +87,17 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void TheCellarsDripsPlayBetweenItsAmbience()
+        {
+            AVRig.Start();
+            AVRig.Walk("D", p => p.z <= -7.5f);
+            // a drip every 4 to 6 seconds, half a second long
+            for (int i = 0; i < 100 && !AVRig.Playing().Contains("Drip"); i++) Game.Frames(5);
+            Assert.Contains("Drip", AVRig.Playing());
+            GameManager.MusicManager.StopTrack(true);
+        }
+
+        [Fact]
         public void RoomsFollowThePlayerThroughTheirPortals()
         {
             AVRig.Start();

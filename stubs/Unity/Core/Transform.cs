@@ -168,7 +168,12 @@ namespace UnityEngine
         internal void SetParentRaw(Transform p)
         {
             if (parentInternal == p) return;
-            if (parentInternal != null) parentInternal.childrenInternal.Remove(this);
+            if (parentInternal != null)
+            {
+                // an object taken out of a hierarchy stays in that hierarchy's scene
+                gameObject.m_Scene = parentInternal.gameObject.scene;
+                parentInternal.childrenInternal.Remove(this);
+            }
             else if (p != null) SceneManagement.SceneManager.NoteRootChange();
             parentInternal = p;
             if (p != null)
