@@ -152,6 +152,21 @@ namespace Elnevel.Tests
             GameManager.MusicManager.StopTrack(true);
         }
 
+        [Fact]
+        public void TheRainsSoundStopsPastTheYardWhileItsDropsStillFall()
+        {
+            AVRig.Start();
+            AVRig.Walk("D", p => p.z <= -7.5f);
+            Assert.Contains("Rain", AVRig.Playing());
+            // through the snowy yard and out past its far side before the cellar's drops are down
+            AVRig.Walk("D", p => p.z <= -19f);
+            Assert.True(AVRig.ActiveRoom.isGlobal);
+            Game.Frames(300);
+            Assert.DoesNotContain("Rain", AVRig.Playing());
+            AVRig.Walk("A", p => p.z >= -4f);
+            GameManager.MusicManager.StopTrack(true);
+        }
+
         /// <summary>A sound asset with one clip of the given length.</summary>
         private static SoundAsset Sound(string name, float seconds, params (string n, object v)[] fields)
         {

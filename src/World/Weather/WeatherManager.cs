@@ -1161,9 +1161,9 @@ namespace Elnevel.World.Weather
             if (isChristmas && CanApplyChristmas)
                 preset = christmasConfig.SeasonalConfig.rain;
 
-            // Same preset with rain still playing means nothing changes except the location, which
-            // is forced to InRoom even if the preset came from the global room.
-            if (preset == rainPreset && activeRainEffect != null && activeRainEffect.IsPlaying)
+            // Same preset with rain still on (not just dying out) means nothing changes except the
+            // location, which is forced to InRoom even if the preset came from the global room.
+            if (preset == rainPreset && currentRainType != RainTypes.None && activeRainEffect != null && activeRainEffect.IsPlaying)
             {
                 rainLocation = WeatherLocation.InRoom;
                 return;
