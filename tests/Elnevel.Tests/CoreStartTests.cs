@@ -3,13 +3,11 @@ using System.Linq;
 using System.Text.Json;
 using Elnevel.Entity;
 using Elnevel.Host;
-using Elnevel.Levels;
 using Elnevel.Players;
 using Elnevel.RuntimeConsole;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
-using static Elnevel.Host.Build;
 
 namespace Elnevel.Tests
 {
@@ -135,22 +133,20 @@ namespace Elnevel.Tests
         [Fact]
         public void LevelExitSavesPersistentStateAndStartsTargetLevel()
         {
-            Core.Play();
+            WorldRig.Start();
             Assert.Equal("Global key 'door_count' has been set to value '3'.", Core.Run("SET global door_count 3"));
             Core.CloseConsole();
 
-            // a level exit as a scene holds one: a trigger whose StartTransition a door's event calls
-            var trigger = Add<LevelTrigger>(Go("Exit"), ("connectedLevel", Assets.PlayLevel), ("transitionType", LevelTransitionType.Fade),
-                ("fadeTime", 0.2f));
-            Game.Frames(2);
-            trigger.StartTransition();
+            // the level's exit door (z = 26): its use starts the level trigger's fade to the cellar
+            WorldRig.At(26f);
+            Game.Console("!press F", 5);
             Assert.Equal(PlayerControlModes.Wait, GameManager.Player.Control.ControlMode);
             Assert.True(GameManager.Player.Health.Invulnerable);
-            Game.Frames(90);
+            Game.Frames(200);
 
+            Assert.Equal("Level_" + Assets.CellarLevel, SceneManager.GetActiveScene().name);
             Assert.Equal(GameStartupMethods.LoadTransition, GameStartBehaviour.LastStartMethod);
             Assert.Equal(GameStates.Playing, GameStateManager.CurrentState);
-            Assert.Equal(Scenes.StartPoint, GameManager.Player.transform.position);
 
             string persist = Path.Combine(Core.Saves, "PersistentData");
             foreach (string file in new[] { "SaveInfo.txt", "SaveData.sav", "PlayerData.sav", "WorldData.sav", "LevelData_Tutorial.sav" })
@@ -162,6 +158,7 @@ namespace Elnevel.Tests
             using var level = JsonDocument.Parse(File.ReadAllText(Path.Combine(persist, "LevelData_Tutorial.sav")));
             Assert.False(level.RootElement.TryGetProperty("$type", out _));
             Assert.Equal(Assets.PlayLevel, level.RootElement.GetProperty("levelID").GetString());
+            WorldRig.End();
         }
 
         [Fact]

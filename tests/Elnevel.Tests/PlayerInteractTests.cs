@@ -19,14 +19,18 @@ namespace Elnevel.Tests
 
         private static int Count(PlayerEntity p, InventoryItemConfig item) => p.Inventory.GetItemTypeQuantity(item, false);
 
-        /// <summary>A pickup from the library placed at eye height ahead of the player (who faces +X), as a level holds it.</summary>
-        private static ItemPickup PlacePickup(string id, float ahead = 1.2f)
+        /// <summary>
+        /// The coin pickup that the level's ambush trigger (x = 1, z = 16) spawns at z = 17: the
+        /// player walks back into the trigger, then stands before the coin and looks down at it.
+        /// </summary>
+        private static ItemPickup AmbushCoin()
         {
-            PlayerEntity p = PlayerRig.Player;
-            Vector3 at = p.transform.position + new Vector3(ahead, 1.6f, 0f);
-            var pickup = (ItemPickup)Object.Instantiate(FindConfig(id).Prefab, at, Quaternion.identity);
-            Game.Frames(3);
-            return pickup;
+            WorldRig.At(16f);
+            WorldRig.Walk("S", 50);
+            ItemPickup coin = System.Array.Find(Object.FindObjectsOfType<ItemPickup>(), k => Mathf.Abs(k.transform.position.z - 17f) < 0.5f);
+            WorldRig.At(17f, coin.transform.position.x - 1.2f);
+            Game.Console("!mouse 0 -50 20", 10);
+            return coin;
         }
 
         /// <summary>How many lines the action log has written (a full inventory writes one).</summary>
@@ -50,7 +54,8 @@ namespace Elnevel.Tests
         /// </summary>
         private static PlayerEntity StartWithLuggage()
         {
-            PlayerEntity p = PlayerRig.Start();
+            WorldRig.Start();
+            PlayerEntity p = PlayerRig.Player;
             PlayerRig.Command("GIVE item_luggage");
             Assert.True(p.Equipment.HasLuggageCase);
             return p;
@@ -61,11 +66,12 @@ namespace Elnevel.Tests
         {
             PlayerEntity p = StartWithLuggage();
             int before = Count(p, Coin);
-            ItemPickup pickup = PlacePickup("pickup_coin");
+            ItemPickup pickup = AmbushCoin();
             Assert.True(p.Interact.HasSelection, "the pickup ahead is selected");
             Game.Console("!press F", 150);
             Assert.Equal(before + 1, Count(p, Coin));
             Assert.False(pickup.gameObject.activeSelf, "the pickup left the world");
+            WorldRig.End();
         }
 
         [Fact]
@@ -75,7 +81,7 @@ namespace Elnevel.Tests
             var bandage = (InventoryItemConfig)FindConfig("item_bandage");
             int coins = Count(p, Coin);
             PlayerRig.Command("GIVE item_bandage 240");   // 48 cells of 5
-            ItemPickup pickup = PlacePickup("pickup_coin");
+            ItemPickup pickup = AmbushCoin();
             int lines = ActionLogLines();
             try
             {
@@ -87,8 +93,7 @@ namespace Elnevel.Tests
             finally
             {
                 p.Inventory.RemoveItemQuantity(bandage, Count(p, bandage), default);
-                Object.Destroy(pickup.gameObject);
-                Game.Frames(2);
+                WorldRig.End();
             }
         }
     }
