@@ -207,14 +207,18 @@ namespace Elnevel.Host
             System.Console.Error.WriteLine($"[host] no two active objects named '{string.Join(" ", words)}'");
         }
 
-        /// <summary>The active object named NAME, a Button first.</summary>
+        /// <summary>The active object named NAME, a Button first; NAME#N is the N-th of them (from 1).</summary>
         private static GameObject Find(string name, bool report = true)
         {
+            int nth = 1, mark = name.LastIndexOf('#');
+            if (mark > 0 && int.TryParse(name.Substring(mark + 1), out int n) && n >= 1) { nth = n; name = name.Substring(0, mark); }
+            var found = new List<GameObject>();
             foreach (Button button in UnityEngine.Object.FindObjectsOfType<Button>())
-                if (button.gameObject.name == name) return button.gameObject;
+                if (button.gameObject.name == name) found.Add(button.gameObject);
             foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>())
-                if (go.name == name) return go;
-            if (report) System.Console.Error.WriteLine($"[host] no active object named '{name}'");
+                if (go.name == name && !found.Contains(go)) found.Add(go);
+            if (nth <= found.Count) return found[nth - 1];
+            if (report) System.Console.Error.WriteLine($"[host] no active object named '{name}'" + (nth > 1 ? $" (#{nth})" : ""));
             return null;
         }
 

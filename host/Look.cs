@@ -77,13 +77,15 @@ namespace Elnevel.Host
             return "";
         }
 
-        /// <summary>Each of the game's text lines that is shown and holds text.</summary>
+        /// <summary>Each of the game's text lines that is shown, not faded out, and holds text.</summary>
         private static void Texts(List<string> lines)
         {
             foreach (TextBehaviour text in Object.FindObjectsOfType<TextBehaviour>())
             {
                 if (!text.IsShowing) continue;
                 string s = Read(text);
+                // a faded-out line stays showing at alpha 0: not seen
+                if (s == null || text.GetColor().a <= 0f) continue;
                 // as drawn: rich-text tags (colour, gradient, sprite) are not shown as text
                 if (!string.IsNullOrEmpty(s)) s = Regex.Replace(s, "<[^<>]+>", "").Replace('\n', ' ').Trim();
                 if (!string.IsNullOrEmpty(s)) lines.Add($"[screen] text {text.gameObject.name}: {s}");
