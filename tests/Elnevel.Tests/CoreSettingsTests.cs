@@ -89,6 +89,16 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void TheLevelsKeysAndTheAtlasEntriesAreNamedInTheActionLog()
+        {
+            PlayerRig.Start();
+            PlayerRig.Command("GIVE item_key_brass keyid:cellar");
+            Assert.Contains(Game.Look(), l => l.StartsWith("[screen] text Action Log Line") && l.EndsWith("Picked up Cellar Key."));
+            PlayerRig.Command("RESEARCH munitions");
+            Assert.Contains(Game.Look(), l => l.StartsWith("[screen] text Action Log Line") && l.EndsWith("Research complete: Munitions."));
+        }
+
+        [Fact]
         public void DifficultyCommandAppliesPreset()
         {
             Game.Boot();
