@@ -39,6 +39,8 @@ namespace Elnevel.Tests
             Assert.Equal(DifficultyLevels.Hard, GameManager.DifficultySettings.DifficultyLevel);
             Assert.Equal(100, GameManager.Player.Health.LifeAmount);
             Core.Run("DIFFICULTY normal");
+            Core.Run("SAVEGAME 1");   // the last save, which a death goes back to, is a normal one again
+            Game.Frames(3);
         }
 
         [Fact]

@@ -71,10 +71,14 @@ namespace Elnevel.Tests
         /// <summary>The host's `!look` readout: what is on screen and playing now, one line each.</summary>
         public static List<string> Look() => Console("!look", 0).FindAll(l => l.StartsWith("[screen] ") || l.StartsWith("[sound] "));
 
-        /// <summary>Starts the playable level through the LEVEL command, with the player at its start marker.</summary>
+        /// <summary>
+        /// Starts the playable level through the LEVEL command, with the player at its start marker,
+        /// at the difficulty the host starts with: a death's reload of an earlier test's save may
+        /// have brought back that save's difficulty, which the level keeps.
+        /// </summary>
         public static void StartLevel()
         {
-            Console("LEVEL " + Assets.PlayLevel, 60);
+            Console("DIFFICULTY normal\nLEVEL " + Assets.PlayLevel, 60);
         }
     }
 }

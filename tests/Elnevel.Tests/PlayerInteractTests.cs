@@ -71,6 +71,7 @@ namespace Elnevel.Tests
             Game.Console("!press F", 150);
             Assert.Equal(before + 1, Count(p, Coin));
             Assert.False(pickup.gameObject.activeSelf, "the pickup left the world");
+            PlayerRig.Command("SET encounter ambush 0");   // the encounter is off again when the level starts
             WorldRig.End();
         }
 
@@ -93,6 +94,7 @@ namespace Elnevel.Tests
             finally
             {
                 p.Inventory.RemoveItemQuantity(bandage, Count(p, bandage), default);
+                PlayerRig.Command("SET encounter ambush 0");
                 WorldRig.End();
             }
         }
