@@ -87,6 +87,17 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void TheCellarsDripsPlayBetweenItsAmbience()
+        {
+            AVRig.Start();
+            AVRig.Walk("D", p => p.z <= -7.5f);
+            // a drip every 4 to 6 seconds, half a second long
+            for (int i = 0; i < 100 && !AVRig.Playing().Contains("Drip"); i++) Game.Frames(5);
+            Assert.Contains("Drip", AVRig.Playing());
+            GameManager.MusicManager.StopTrack(true);
+        }
+
+        [Fact]
         public void RoomsFollowThePlayerThroughTheirPortals()
         {
             AVRig.Start();
@@ -138,6 +149,21 @@ namespace Elnevel.Tests
             Assert.Equal(SnowTypes.None, weather.SnowType);
             Assert.Contains(AVRig.Command("FOG 1"), l => l.Contains("'True'"));
             Assert.Contains(AVRig.Command("FOG 0"), l => l.Contains("'False'"));
+            GameManager.MusicManager.StopTrack(true);
+        }
+
+        [Fact]
+        public void TheRainsSoundStopsPastTheYardWhileItsDropsStillFall()
+        {
+            AVRig.Start();
+            AVRig.Walk("D", p => p.z <= -7.5f);
+            Assert.Contains("Rain", AVRig.Playing());
+            // through the snowy yard and out past its far side before the cellar's drops are down
+            AVRig.Walk("D", p => p.z <= -19f);
+            Assert.True(AVRig.ActiveRoom.isGlobal);
+            Game.Frames(300);
+            Assert.DoesNotContain("Rain", AVRig.Playing());
+            AVRig.Walk("A", p => p.z >= -4f);
             GameManager.MusicManager.StopTrack(true);
         }
 

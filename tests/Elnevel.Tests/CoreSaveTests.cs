@@ -39,6 +39,26 @@ namespace Elnevel.Tests
             Assert.Equal(DifficultyLevels.Hard, GameManager.DifficultySettings.DifficultyLevel);
             Assert.Equal(100, GameManager.Player.Health.LifeAmount);
             Core.Run("DIFFICULTY normal");
+            Core.Run("SAVEGAME 1");   // the last save, which a death goes back to, is a normal one again
+            Game.Frames(3);
+        }
+
+        [Fact]
+        public void DeathAfterTheAutosaveVolumeComesBackToIt()
+        {
+            WorldRig.Start();
+            PlayerRig.Command("LIFE 30");
+            PlayerRig.Command("SAVEGAME 2");
+            WorldRig.At(18f);
+            PlayerRig.Command("LIFE 50");
+            WorldRig.Walk("S", 50);   // back into the autosave volume behind the lane (x = 1)
+            PlayerRig.Command("LIFE 0");
+            for (int i = 0; i < 100 && GameStartBehaviour.LastStartMethod != GameStartupMethods.LoadSave; i++) Game.Frames(10);
+            Game.Frames(60);
+
+            Assert.Contains(PlayerRig.Command("LIFE"), l => l.Contains("'50/100"));
+            Assert.True(GameManager.Player.transform.position.x < 3f && GameManager.Player.transform.position.z > 17f);
+            WorldRig.End();
         }
 
         [Fact]
