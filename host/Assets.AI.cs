@@ -204,12 +204,7 @@ namespace Elnevel.Host
             light.isTrigger = true;
             light.radius = 4f;
             Set(config, "prefab", Add<AreaEffectController>(go, ("config", config), ("duration", 0.5f), ("hitCountMax", 1)));
-
-            library.TryGetPackages(out EntityPackage[] packages);
-            var all = new EntityPackage[packages.Length + 1];
-            packages.CopyTo(all, 0);
-            all[packages.Length] = Asset<EntityPackage>("AI", ("assets", new EntityConfig[] { config }));
-            Set(library, "packages", all);
+            AddPackage(library, "AI", config);
         }
 
         /// <summary>A capsule a man's height standing on the object's feet: it reaches the eye line of a player facing it.</summary>

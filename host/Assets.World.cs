@@ -82,14 +82,7 @@ namespace Elnevel.Host
         /// Adds the library's world package: the storeroom door that a level's door spawner
         /// places.
         /// </summary>
-        private void WorldPackage(EntityLibrary library)
-        {
-            library.TryGetPackages(out EntityPackage[] packages);
-            var all = new EntityPackage[packages.Length + 1];
-            packages.CopyTo(all, 0);
-            all[packages.Length] = Asset<EntityPackage>("World", ("assets", new EntityConfig[] { StoreroomDoor() }));
-            Set(library, "packages", all);
-        }
+        private void WorldPackage(EntityLibrary library) => AddPackage(library, "World", StoreroomDoor());
 
         /// <summary>
         /// A door on go that swings 90 degrees on its hinge, its model on the Interactive layer.

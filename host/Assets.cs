@@ -71,6 +71,16 @@ namespace Elnevel.Host
 
         private GameObject Prefab(string name) => Go(name, prefabs);
 
+        /// <summary>Adds a package of the assets to the library, after the packages it holds.</summary>
+        private static void AddPackage(EntityLibrary library, string name, params EntityConfig[] assets)
+        {
+            library.TryGetPackages(out EntityPackage[] packages);
+            var all = new EntityPackage[packages.Length + 1];
+            packages.CopyTo(all, 0);
+            all[packages.Length] = Asset<EntityPackage>(name, ("assets", assets));
+            Set(library, "packages", all);
+        }
+
         // ------------------------------------------------------------------ GameManager prefab
 
         private GameManager GameManager()
