@@ -127,7 +127,7 @@ namespace Elnevel.Host
             };
             Note = Asset<ReadableConfig>("readable_note_cellar", ("entityId", "readable_note_cellar"), ("entityType", EntityTypes.Readables),
                 ("localizationId", "NOTE_CELLAR"), ("readableType", ReadableTypes.Document), ("showTitle", true));
-            Map = Asset<MapConfig>("readable_map_grounds", ("entityId", "readable_map_grounds"), ("entityType", EntityTypes.Readables),
+            Map = Asset<MapConfig>("map_grounds", ("entityId", "map_grounds"), ("entityType", EntityTypes.Readables),
                 ("localizationId", "MAP_GROUNDS"), ("readableType", ReadableTypes.Map), ("showTitle", true),
                 ("mapSprite", Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero)));
             Crate = CrateConfig();
@@ -191,7 +191,8 @@ namespace Elnevel.Host
             // a loose body: laid down where the player places it, and weighed on the merchant's scale
             GameObject body = Pickup("pickup_bandage", "PICKUP_BANDAGE", bandage, 1).Prefab.gameObject;
             body.AddComponent<Rigidbody>();
-            Add<PhysicsBehaviour>(body, ("config", Asset<PhysicsConfig>("Bandage Physics")), ("collider", body.GetComponentInChildren<BoxCollider>()));
+            Add<PhysicsBehaviour>(body, ("config", Asset<PhysicsConfig>("Bandage Physics")),
+                ("carryConfig", Asset<PhysicsCarryConfig>("Bandage Carry")), ("collider", body.GetComponentInChildren<BoxCollider>()));
             return bandage;
         }
 
@@ -565,12 +566,21 @@ namespace Elnevel.Host
             PlayerWeaponConfig lantern = PlayerWeapon("weapon_lantern", "ITEM_LANTERN", "item_lantern", null);
             Set(Set(lantern.ItemType, "itemGroup", ItemGroups.Equipment), "subGroupIndex", (int)ItemEquipmentTypes.Offhand);
             GameObject prefab = lantern.Prefab.gameObject;
-            GameObject lightGo = Go("Light", prefab.transform);
+            // the flame: a point light in the lantern's model (its viewmodel), lit while drawn and
+            // carried with the player's hand
+            var viewmodel = (WeaponViewmodel)Get(lantern, "viewmodel");
+            GameObject lightGo = Go("Light", viewmodel.transform);
             var light = lightGo.AddComponent<Light>();
+            light.type = LightType.Point;
+            light.range = 6f;
+            light.intensity = 2f;
+            light.color = new Color(1f, 0.85f, 0.6f);
             var group = Add<RendererGroup>(lightGo);
+            var lightSource = Add<Elnevel.World.Lighting.LightSource>(lightGo, ("lights", new[] { light }), ("rendererGroup", group),
+                ("isDynamic", true), ("saveState", false));
+            Set(viewmodel, "lightSource", lightSource);
             Add<HandLantern>(prefab, ("config", Asset<HandLanternConfig>("Hand Lantern")), ("weapon", prefab.GetComponent<PlayerWeapon>()),
-                ("renderGroup", group), ("light", light),
-                ("lightSource", Add<Elnevel.World.Lighting.LightSource>(lightGo, ("lights", new[] { light }), ("rendererGroup", group))));
+                ("renderGroup", group), ("light", light), ("lightSource", lightSource));
             return lantern;
         }
 

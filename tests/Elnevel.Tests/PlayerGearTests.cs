@@ -23,6 +23,24 @@ namespace Elnevel.Tests
             Assert.False(weapon.IsDrawn);
         }
 
+        /// <summary>The visibility meter's level as `!look` shows it.</summary>
+        private static string Visibility() => Game.Look().Find(l => l.StartsWith("[screen] hud Visibility ")).Split(' ')[^1];
+
+        [Fact]
+        public void TheDrawnLanternLightsThePlayerInTheDarkAndHolsteredLeavesHimDark()
+        {
+            PlayerRig.Start();
+            PlayerRig.Command("NOTARGET 1");
+            PlayerRig.Command("GIVE item_lantern");
+            Game.Frames(30);
+            Assert.Equal("0.00", Visibility());
+            Game.Console("!press V", 90);
+            Assert.True(float.Parse(Visibility(), System.Globalization.CultureInfo.InvariantCulture) > 0f, "the lantern's light shows him");
+            Game.Console("!press V", 90);
+            Assert.Equal("0.00", Visibility());
+            PlayerRig.Command("NOTARGET 0");
+        }
+
         [Fact]
         public void TheZoomKeyLooksThroughTheGivenMonocle()
         {

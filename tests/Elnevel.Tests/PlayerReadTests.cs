@@ -45,7 +45,7 @@ namespace Elnevel.Tests
             Game.Console("!press F", 10);
             Assert.Contains(Game.Console("!look"), l => l.Contains("window Readable Window"));
             Game.Console("!press F", 40);
-            Assert.False(GameObject.Find("readable_map_grounds"), "the map is taken from the board");
+            Assert.False(GameObject.Find("map_grounds"), "the map is taken from the board");
             Assert.True(p.Equipment.HasReadable("MAP_GROUNDS"), "and kept in the journal");
 
             Game.Console("!press M", 10);
@@ -53,6 +53,37 @@ namespace Elnevel.Tests
             Game.Console("!press M", 40);
             Assert.False(p.Interact.IsExamining);
             PlayerRig.Command("NOTARGET 0");
+        }
+
+        [Fact]
+        public void AKeptMapIsStillAMapAfterASaveIsLoaded()
+        {
+            FacingBack();
+            PlayerRig.Command("GIVE item_luggage");
+            Turn(31.2f);   // the map, beside the note
+            Game.Console("!press F", 10);
+            Game.Console("!press F", 40);
+            try
+            {
+                Assert.Contains(PlayerRig.Command("SAVEGAME 5"), l => l.Contains("Saving the game in slot 5."));
+                Game.Frames(3);
+                Assert.Contains(PlayerRig.Command("LOADGAME 5"), l => l.Contains("Loading the saved game in slot 5."));
+                Game.Frames(60);
+                PlayerRig.CloseConsole();
+                PlayerEntity p = PlayerRig.Player;
+                Assert.True(p.Equipment.HasReadable("MAP_GROUNDS"), "the map is in the loaded journal");
+                Assert.True(p.Equipment.TryGetOrCreateJournal(out Entity.Items.PlayerJournal journal) && journal.HasReadableFlags(ReadableFlags.Map), "kept as a map");
+                Assert.False(journal.HasReadableFlags(ReadableFlags.Document), "not as a document");
+                Game.Console("!press M", 10);
+                Assert.True(p.Interact.IsExamining, "M opens the loaded map");
+                Assert.Contains(Game.Console("!look"), l => l.Contains("window Readable Window"));
+                Game.Console("!press M", 40);
+            }
+            finally
+            {
+                PlayerRig.Command("NOTARGET 0");
+                System.IO.Directory.Delete(System.IO.Path.Combine(Core.Saves, "Slot_5"), true);
+            }
         }
     }
 }

@@ -76,5 +76,31 @@ namespace Elnevel.Tests
             Game.Console("!press Tab", 60);
             PlayerRig.Command("NOTARGET 0");
         }
+
+        [Fact]
+        public void ClosingTheCaseWithAStackHeldDropsItAsABandageThatFallsWithoutFault()
+        {
+            var exceptions = new System.Collections.Generic.List<string>();
+            Application.LogCallback logged = (text, trace, type) => { if (type == LogType.Exception) exceptions.Add(text); };
+            Application.logMessageReceived += logged;
+            try
+            {
+                PlayerRig.Start();
+                PlayerRig.Command("GIVE item_bandage 3");
+                PlayerRig.Command("NOTARGET 1");
+                OpenCase();
+                Game.Console("!drag Cell 0 Cell 13", 10);   // the stack is picked up and held
+                Game.Console("!press Tab", 90);              // the case is closed with it in hand
+                ItemPickup dropped = System.Array.Find(Object.FindObjectsOfType<ItemPickup>(), k => !k.HasVendor && k.ItemType.EntityId == "item_bandage");
+                Assert.NotNull(dropped);
+                Assert.Empty(exceptions);
+                Object.Destroy(dropped.gameObject);
+            }
+            finally
+            {
+                Application.logMessageReceived -= logged;
+                PlayerRig.Command("NOTARGET 0");
+            }
+        }
     }
 }
