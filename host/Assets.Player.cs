@@ -109,12 +109,18 @@ namespace Elnevel.Host
         {
             InventoryItemConfig ammo = Item("item_ammo_pistol", "ITEM_AMMO_PISTOL", ItemGroups.Ammo, 12);
             InventoryItemConfig coin = Item("item_coin", "ITEM_COIN", ItemGroups.Currency, 50);
+            PickupConfig coinPickup = Pickup("pickup_coin", "PICKUP_COIN", coin, 1);
+            // a body that rests where it lies (in the level or in a merchant's tray) until dropped,
+            // and whose collider the pickup turns off while it flies to the player
+            GameObject coinBody = coinPickup.Prefab.gameObject;
+            coinBody.AddComponent<Rigidbody>().isKinematic = true;
+            Add<PhysicsBehaviour>(coinBody, ("config", Asset<PhysicsConfig>("Coin Physics")),
+                ("carryConfig", Asset<PhysicsCarryConfig>("Coin Carry")), ("collider", coinBody.GetComponentInChildren<BoxCollider>()));
             PlayerWeaponConfig cane = Cane(), pistol = Pistol(ammo), lantern = equipment.offhands.lantern;
             InventoryItemConfig bandage = ShopStock = Bandage(coin);
             var items = new EntityConfig[]
             {
-                coin,
-                Pickup("pickup_coin", "PICKUP_COIN", coin, 1),
+                coin, coinPickup,
                 Item("item_key_brass", "ITEM_KEY_BRASS", ItemGroups.Keys),
                 bandage, bandage.Pickup,
                 cane, cane.ItemType, cane.ItemType.Pickup,

@@ -34,5 +34,22 @@ namespace Elnevel.Tests
             Assert.InRange(Vector2.Distance(new Vector2(at.x, at.z), new Vector2(from.x, from.z)), 3f, 10f);
             PlayerRig.Command("NOTARGET 0");
         }
+
+        [Fact]
+        public void ACoinPickedUpFliesToThePlayerWithoutMovingHim()
+        {
+            PlayerEntity p = PlayerReadTests.FacingBack();
+            // a player without the case has the coin put down in front of him
+            Assert.Contains(PlayerRig.Command("SPAWN item_coin"), l => l.Contains("spawned 1 of 'item_coin'"));
+            Entity.Items.ItemPickup coin = System.Array.Find(Object.FindObjectsOfType<Entity.Items.ItemPickup>(), k => k.ItemType.EntityId == "item_coin");
+            PlayerRig.Command("GIVE item_luggage");
+            Game.Frames(40);
+            Assert.True(p.Interact.HasSelection, "the coin ahead is selected");
+            Vector3 from = p.transform.position;
+            Game.Console("!press F", 150);
+            Assert.False(coin.gameObject.activeSelf, "the coin is taken");
+            Assert.True(Vector3.Distance(from, p.transform.position) < 0.05f, $"he stays where he stood ({from} -> {p.transform.position})");
+            PlayerRig.Command("NOTARGET 0");
+        }
     }
 }
