@@ -239,8 +239,12 @@ namespace Elnevel.Host
         private PlayerWeaponConfig Pistol(InventoryItemConfig ammo)
         {
             LayerMask hit = LayerHelper.CreateMask(LayerTypes.AI, LayerTypes.World, LayerTypes.Hitbox);
+            // the report: loud to the ears of AI (Major, heard within a hearing config's major
+            // range) and carried much farther than a footstep
+            var report = Asset<Elnevel.Sound.SoundAsset>("Pistol Report", ("clips", new[] { AudioClip.Create("pistol_shot", 22050, 1, 44100, false) }),
+                ("AILevelMin", Elnevel.AI.AISoundType.Major), ("AILevelMax", Elnevel.AI.AISoundType.Major), ("rangeMax", 30f));
             WeaponAttackState shot = Asset<WeaponAttackState>("Pistol Shot", ("duration", 0.4f), ("hitLayer", hit),
-                ("ammoCost", 1), ("hitscans", new[] { Hitscan(40f, hit) }),
+                ("ammoCost", 1), ("hitscans", new[] { Hitscan(40f, hit) }), ("soundAsset", report),
                 ("contactTable", ImpactFX),
                 ("damage", Asset<DamageConfig>("Pistol Damage", ("amountMin", 40), ("amountMax", 40), ("damageType", DamageTypeFlags.Ballistic))));
             PlayerWeaponConfig pistol = PlayerWeapon("weapon_pistol", "WEAPON_PISTOL", "item_pistol", Attack("Pistol", "fire", shot, ammo, 1));
@@ -254,6 +258,8 @@ namespace Elnevel.Host
             var reloadClip = new AnimationClip { name = "Reload", length = 0.3f };
             reloadClip.events = new[] { new AnimationEvent { time = 0.1f, functionName = "OnReloadFeed", intParameter = 1 } };
             var viewmodel = (WeaponViewmodel)Get(pistol, "viewmodel");
+            // the source the shot's report plays on (the model's first)
+            Set(viewmodel, "soundSources", new[] { Source(viewmodel.transform, "Pistol Sound") });
             viewmodel.GetComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController(new[] { reloadClip },
                 new AnimatorControllerParameter { name = "Reload" });
             Add<WeaponAnimEventListener>(viewmodel.gameObject, ("target", viewmodel));

@@ -61,5 +61,26 @@ namespace Elnevel.Tests
             Assert.Equal(6, pistol.LoadedAmmoCount);
             Assert.Equal(1, PlayerShopTests.Count(p, "item_ammo_pistol"));
         }
+
+        [Fact]
+        public void APistolShotIsHeardByTheGuardWithinItsRangeAndNotBeyond()
+        {
+            PlayerEntity p = PlayerReadTests.FacingBack();   // firing toward -x, away from the guard's ground
+            PlayerRig.Command("GIVE weapon_pistol");
+            Game.Frames(60);
+            PlayerRig.Command("NOTARGET 0");   // a hidden player's sounds are not listened to
+
+            WorldRig.At(6f, -14f);   // some 25 m from the guard's round (x 11..16, z = 6)
+            int since = Game.Log.Count;
+            Game.Console("!press Mouse0", 40);
+            Assert.Equal(5, Current(p).LoadedAmmoCount);
+            Assert.False(AIWorld.Logged(since, "'Guard' heard 'Pistol Report'"), "out of its range");
+
+            WorldRig.At(6f);   // back at the start
+            since = Game.Log.Count;
+            Game.Console("!press Mouse0", 40);
+            Assert.Equal(4, Current(p).LoadedAmmoCount);
+            Assert.True(AIWorld.Logged(since, "'Guard' heard 'Pistol Report'"), "from the start");
+        }
     }
 }
