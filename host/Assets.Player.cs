@@ -118,10 +118,13 @@ namespace Elnevel.Host
                 ("carryConfig", Asset<PhysicsCarryConfig>("Coin Carry")), ("collider", coinBody.GetComponentInChildren<BoxCollider>()));
             PlayerWeaponConfig cane = Cane(), pistol = Pistol(ammo), lantern = equipment.offhands.lantern;
             InventoryItemConfig bandage = ShopStock = Bandage(coin);
+            // a brass key lying in the world: which lock it opens is set on each placed one (keyId)
+            InventoryItemConfig key = Item("item_key_brass", "ITEM_KEY_BRASS", ItemGroups.Keys);
+            Pickup("pickup_key_brass", "PICKUP_KEY_BRASS", key, 1);
             var items = new EntityConfig[]
             {
                 coin, coinPickup,
-                Item("item_key_brass", "ITEM_KEY_BRASS", ItemGroups.Keys),
+                key, key.Pickup,
                 bandage, bandage.Pickup,
                 cane, cane.ItemType, cane.ItemType.Pickup,
                 pistol, pistol.ItemType, pistol.ItemType.Pickup,

@@ -15,7 +15,8 @@ namespace Elnevel.Host
     /// <summary>
     /// The player's things in the level: x 0..3 near z = 6, behind the player's start (he turns
     /// round to face -x). A board at x = 2.3 holds the note (z = 6) and the map (z = 7); a crate
-    /// stands on a shelf at z = 8; the shop counter at z = 4.5, its merchant scale beside it at z = 3.2.
+    /// stands on a shelf at z = 8, a clock at z = 9.6 with the cellar key behind it; the shop counter at
+    /// z = 4.5, its merchant scale beside it at z = 3.2.
     /// </summary>
     internal static partial class Scenes
     {
@@ -34,6 +35,14 @@ namespace Elnevel.Host
             UnityEngine.Object.Instantiate(assets.Crate.Prefab.gameObject, new Vector3(2.6f, 1.6f, 8f), Quaternion.identity).name = "Crate";
 
             MerchantScale(ShopCounter(new Vector3(2.6f, 0f, 4.5f)), new Vector3(2.6f, 0f, 3.2f));
+
+            // a case clock beside the shelf, and the cellar key that the note tells of hanging behind it
+            GameObject clock = Go("Clock", null, new Vector3(2.7f, 1f, 9.6f));
+            clock.layer = LayerMask.NameToLayer("Default");
+            clock.AddComponent<BoxCollider>().size = new Vector3(0.4f, 2f, 0.5f);
+            var key = (Entity.Items.ItemPickup)UnityEngine.Object.Instantiate(assets.LibraryEntity("pickup_key_brass").Prefab, new Vector3(2.4f, 1.6f, 9.6f), Quaternion.identity);
+            key.name = "Cellar Key";
+            key.SetKeyId("cellar");
         }
 
         /// <summary>

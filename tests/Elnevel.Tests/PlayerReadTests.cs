@@ -56,6 +56,25 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void TheCellarKeyBehindTheClockIsPickedUpAndOpensTheCellarDoor()
+        {
+            PlayerEntity p = FacingBack();
+            AVRig.Walk("D", at => at.z >= 9.15f);   // along the board and the shelf, to the clock
+            Assert.True(p.Interact.HasSelection, "the key behind the clock is selected");
+            Game.Console("!press F", 60);
+            Assert.False(GameObject.Find("Cellar Key"), "the key is taken");
+            Assert.Contains(Game.Look(), l => l.StartsWith("[screen] text ") && l.Contains(": Picked up "));
+
+            int opened = WorldRig.Count("door_opened");
+            Turn(180f);         // facing the rows (+x) again
+            WorldRig.At(14f);   // before the cellar door
+            WorldRig.F();       // the first use unlocks, the next one opens
+            WorldRig.F();
+            Assert.Equal(opened + 1, WorldRig.Count("door_opened"));
+            WorldRig.End();
+        }
+
+        [Fact]
         public void AKeptMapIsStillAMapAfterASaveIsLoaded()
         {
             FacingBack();
