@@ -445,12 +445,19 @@ namespace Elnevel.Host
 
         /// <summary>
         /// The player's beast form: one mode, the wolf, entered and left with a flash of the HUD's
-        /// beast form overlay.
+        /// beast form overlay; as he enters it he leaps half as high again, until it ends.
         /// </summary>
         private static EntityBeastFormConfig BeastForm()
         {
+            var leap = new EntityPropertyModifier();
+            Set(Set(Set(leap, "propertyId", "jumpHeightModifier"), "operation", MathArithmeticOperation.Multiply), "floatValue", 1.5f);
+            var mobility = new EntityComponentModifier();
+            Set(Set(Set(mobility, "nameId", "wolf_leap"), "componentId", "component_mobility"), "modifiers", new[] { leap });
+            var property = new EntityBeastFormModeProperty();
+            Defaults(property);
+            Set(Set(property, "stageFlags", EntityBeastFormStageFlags.Enter), "modifiers", new[] { mobility });
             var config = Asset<EntityBeastFormConfig>("Player Beast Form",
-                ("modes", new[] { Asset<EntityBeastFormMode>("Wolf Form", ("modeId", "form_wolf")) }));
+                ("modes", new[] { Asset<EntityBeastFormMode>("Wolf Form", ("modeId", "form_wolf"), ("properties", new[] { property })) }));
             foreach (string transition in new[] { "formEnterTransition", "formExitWarningTransition", "formExitTransition" })
             {
                 object t = Get(config, transition);

@@ -1,6 +1,7 @@
 using Elnevel.Entity;
 using Elnevel.Players;
 using Elnevel.UI;
+using UnityEngine;
 using Xunit;
 
 namespace Elnevel.Tests
@@ -20,6 +21,39 @@ namespace Elnevel.Tests
             Game.Frames(300);
             Assert.False(form.InBeastForm);
             Assert.False(overlay.IsShowing);
+        }
+
+        /// <summary>How high the player's feet rise in one jump (Space) from the floor.</summary>
+        private static float Jump(PlayerEntity p)
+        {
+            Game.Console("!press Space", 0);
+            float top = 0f;
+            for (int i = 0; i < 60; i++)
+            {
+                Game.Frames(1);
+                top = Mathf.Max(top, p.transform.position.y);
+            }
+            Game.Frames(60);   // landed again
+            return top;
+        }
+
+        [Fact]
+        public void TheWolfLeapsHigherUntilTheFormEnds()
+        {
+            PlayerEntity p = PlayerRig.Start();
+            PlayerRig.Command("NOTARGET 1");
+            float before = Jump(p);
+            PlayerRig.Command("BEASTFORM wolf 3");
+            Game.Frames(40);   // through the flash of entering
+            var form = p.GetComponent<EntityBeastForm>();
+            Assert.True(form.InBeastForm);
+            float wolf = Jump(p);
+            Assert.True(wolf > before * 1.3f, $"the wolf leaps higher ({before:0.00} m, as a wolf {wolf:0.00} m)");
+            Game.Frames(300);
+            Assert.False(form.InBeastForm);
+            float after = Jump(p);
+            Assert.InRange(after, before * 0.95f, before * 1.05f);
+            PlayerRig.Command("NOTARGET 0");
         }
 
         [Fact]
