@@ -570,13 +570,95 @@ namespace Elnevel.Host
             return equipment = config;
         }
 
-        /// <summary>The journal the journal key opens: the book in the player's hands.</summary>
+        /// <summary>
+        /// The journal the journal key opens: the book in the player's hands, its window on the
+        /// pages. The book's clips lay the window open once the book is up (SetWindowOpen) and
+        /// change the section shown halfway through a page turn (OnTurnPageApplyEvent).
+        /// </summary>
         private PlayerJournal Journal()
         {
             GameObject go = Prefab("Journal");
             GameObject book = Go("Book", go.transform);
-            return Add<PlayerJournal>(go, ("config", Asset<JournalConfig>("Journal Config")), ("controller", book.transform),
-                ("viewmodel", Add<EntityViewmodel>(Go("Viewmodel", book.transform))), ("soundSource", Source(go.transform, "Sound")));
+            GameObject bookModel = Go("Viewmodel", book.transform);
+            var open = new AnimationClip { name = "Open", length = 0.5f };
+            open.events = new[] { new AnimationEvent { time = 0.4f, functionName = "SetWindowOpen" } };
+            var turn = new AnimationClip { name = "PageTurn", length = 0.4f };
+            turn.events = new[] { new AnimationEvent { time = 0.2f, functionName = "OnTurnPageApplyEvent" } };
+            var close = new AnimationClip { name = "Close", length = 0.4f };
+            var animator = bookModel.AddComponent<Animator>();
+            animator.runtimeAnimatorController = new RuntimeAnimatorController(new[] { open, turn, close },
+                new AnimatorControllerParameter { name = "Open" }, new AnimatorControllerParameter { name = "PageTurn" },
+                new AnimatorControllerParameter { name = "Close" });
+            var sequences = new[]
+            {
+                BookMotion("journal_open", "Open", 0.5f), BookMotion("journal_close", "Close", 0.4f),
+                BookMotion("journal_close_fast", "Close", 0.1f),
+                BookMotion("journal_pageturn_left", "PageTurn", 0.4f), BookMotion("journal_pageturn_right", "PageTurn", 0.4f),
+            };
+            var config = Asset<JournalConfig>("Journal Config", ("sections", new[]
+            {
+                Section("documents", JournalSectionFlags.Documents, 0), Section("maps", JournalSectionFlags.Maps, 1),
+                Section("research", JournalSectionFlags.Research, 2),
+            }));
+            Set(Get(config, "animation"), "sequences", sequences);
+            var journal = Add<PlayerJournal>(go, ("config", config), ("controller", book.transform),
+                ("viewmodel", Add<EntityViewmodel>(bookModel, ("animator", animator))), ("soundSource", Source(go.transform, "Sound")),
+                ("window", JournalWindow(book.transform, "documents", "maps", "research")));
+            Add<PlayerJournalAnimEventListener>(bookModel, ("journal", journal));
+            return journal;
+        }
+
+        /// <summary>One of the book's motions: its clip started by the trigger of that name, lasting the given time.</summary>
+        private static Animation.AnimationSequence BookMotion(string id, string trigger, float duration)
+        {
+            var play = new Animation.AnimatorPlayParameters();
+            object boxed = play;
+            Set(Set(boxed, "animationId", trigger), "animationVarType", Animation.AnimatorParameterType.Trigger);
+            var sequence = new Animation.AnimationSequence();
+            Defaults(sequence);
+            Set(Set(Set(sequence, "sequenceId", id), "playParams", (Animation.AnimatorPlayParameters)boxed), "duration", duration);
+            return sequence;
+        }
+
+        /// <summary>A section of the journal: its tab, and on the left page its panel of entries, both named by its id.</summary>
+        private static JournalSectionConfig Section(string id, JournalSectionFlags flags, int tab)
+        {
+            var page = new JournalSectionConfig.PageSettings();
+            Defaults(page);
+            Set(Set(Set(page, "pageIndex", 0), "panelIds", new[] { id }), "header", Set(Get(page, "header"), "headerId", id));
+            return Asset<JournalSectionConfig>("Journal Section " + id, ("sectionId", id), ("sectionFlags", flags), ("tabIndex", tab),
+                ("pages", new[] { page }));
+        }
+
+        /// <summary>
+        /// The journal's window: a strip with a tab for each section (the keys 1, 2, 3 turn to
+        /// them) and the left page with a panel for each, listing the section's entries.
+        /// </summary>
+        private JournalUI JournalWindow(Transform book, params string[] sections)
+        {
+            var window = Window<JournalUI>(book, "Journal Window");
+            Transform w = window.transform;
+            var strip = Window<JournalWindow>(w, "Journal Tabs");
+            var page = Window<JournalWindow>(w, "Journal Page", ("header", TextLine(w, "Journal Header")));
+            var tabs = new JournalTab[sections.Length];
+            var panels = new JournalPanel[sections.Length];
+            for (int i = 0; i < sections.Length; i++)
+            {
+                string id = sections[i];
+                // a tab rests in the strip, not held to another transform
+                tabs[i] = Set(Window<JournalTab>(strip.transform, "Tab " + id, ("tabId", id)), "parentConstraint", null);
+                Set(tabs[i], "button", MenuButtonOn(tabs[i].transform, "Tab Button"));
+                // each entry a button whose label is named by its list
+                MenuButton entry = MenuButtonOn(prefabs, "Journal Entry " + id);
+                entry.Label.name = "Journal Entry " + id;
+                panels[i] = Window<JournalPanel>(page.transform, "Panel " + id, ("panelId", id));
+                Set(panels[i], "categoryButtonList", Window<MenuButtonList>(panels[i].transform, "List " + id, ("buttonPrefab", entry)));
+            }
+            Set(strip, "tabs", tabs);
+            Set(page, "panels", panels);
+            Set(Set(window, "tabsSectionWindow", strip), "pageWindowLeft", page);
+            Set(window, "paginator", Widget<Paginator>(w, "Journal Paginator", ("spriteConfig", Asset<PageSpriteConfig>("Journal Page Sprites"))));
+            return window;
         }
 
         /// <summary>

@@ -63,7 +63,6 @@ namespace Elnevel.Host
                 ("textLinePrefab", TextTemplate("Action Log Line")), ("textField", TextLine(c, "Action Log Text"))));
             Set(ui, "captionWindow", Window<CaptionWindow>(c, "Captions"));
             Set(ui, "earlyAccessEndWindow", Window<UIWindow>(c, "Early Access End"));
-            Set(ui, "journal", Window<JournalUI>(c, "Journal"));
             ui.menuManager = Menus(c);
             return ui;
         }

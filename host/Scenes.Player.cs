@@ -26,7 +26,12 @@ namespace Elnevel.Host
             // furniture stands on Default, as the floor does: it holds things up without blocking a reach to them
             board.layer = LayerMask.NameToLayer("Default");
             board.AddComponent<BoxCollider>().size = new Vector3(0.1f, 1.2f, 2f);
-            Readable(assets.Note, "NOTE_CELLAR", new Vector3(2.35f, 1.6f, 6f), false);
+            ReadableEntity note = Readable(assets.Note, "NOTE_CELLAR", new Vector3(2.35f, 1.6f, 6f), false);
+            // read, the note is written into the reader's journal (when he has one) and stays pinned to the board
+            var read = new InteractionEvent();
+            read.AddPersistentListener(note, "AddReadable");
+            Set(note.GetComponentInChildren<InteractiveBehaviour>(), "InputActions", new[] { new InteractionAction(
+                new Input.InputParams { action = Input.InputActions.Interact, inputType = Input.InputActivateTypes.Press }, read) });
             Readable(assets.Map, "MAP_GROUNDS", new Vector3(2.35f, 1.6f, 7f), true);
 
             GameObject shelf = Go("Shelf", null, new Vector3(2.6f, 0.7f, 8f));
