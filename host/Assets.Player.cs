@@ -445,14 +445,15 @@ namespace Elnevel.Host
 
         /// <summary>
         /// The player's beast form: one mode, the wolf, entered and left with a flash of the HUD's
-        /// beast form overlay; as he enters it he leaps half as high again, until it ends.
+        /// beast form overlay; as he enters it he goes on all fours, his body and view lower by
+        /// two fifths, until it ends.
         /// </summary>
         private static EntityBeastFormConfig BeastForm()
         {
-            var leap = new EntityPropertyModifier();
-            Set(Set(Set(leap, "propertyId", "jumpHeightModifier"), "operation", MathArithmeticOperation.Multiply), "floatValue", 1.5f);
+            var stance = new EntityPropertyModifier();
+            Set(Set(Set(stance, "propertyId", "controllerHeightModifier"), "operation", MathArithmeticOperation.Multiply), "floatValue", 0.6f);
             var mobility = new EntityComponentModifier();
-            Set(Set(Set(mobility, "nameId", "wolf_leap"), "componentId", "component_mobility"), "modifiers", new[] { leap });
+            Set(Set(Set(mobility, "nameId", "wolf_stance"), "componentId", "component_mobility"), "modifiers", new[] { stance });
             var property = new EntityBeastFormModeProperty();
             Defaults(property);
             Set(Set(property, "stageFlags", EntityBeastFormStageFlags.Enter), "modifiers", new[] { mobility });

@@ -1,7 +1,6 @@
 using Elnevel.Entity;
 using Elnevel.Players;
 using Elnevel.UI;
-using UnityEngine;
 using Xunit;
 
 namespace Elnevel.Tests
@@ -23,36 +22,29 @@ namespace Elnevel.Tests
             Assert.False(overlay.IsShowing);
         }
 
-        /// <summary>How high the player's feet rise in one jump (Space) from the floor.</summary>
-        private static float Jump(PlayerEntity p)
+        /// <summary>The height of the player's view, from the camera line of `!look`: "[screen] camera (x, y, z) ...".</summary>
+        private static float EyeHeight()
         {
-            Game.Console("!press Space", 0);
-            float top = 0f;
-            for (int i = 0; i < 60; i++)
-            {
-                Game.Frames(1);
-                top = Mathf.Max(top, p.transform.position.y);
-            }
-            Game.Frames(60);   // landed again
-            return top;
+            string line = Game.Look().Find(l => l.StartsWith("[screen] camera ("));
+            string[] xyz = line.Substring(16, line.IndexOf(')') - 16).Split(", ");
+            return float.Parse(xyz[1], System.Globalization.CultureInfo.InvariantCulture);
         }
 
         [Fact]
-        public void TheWolfLeapsHigherUntilTheFormEnds()
+        public void TheWolfStandsLowerUntilTheFormEnds()
         {
             PlayerEntity p = PlayerRig.Start();
             PlayerRig.Command("NOTARGET 1");
-            float before = Jump(p);
+            float man = EyeHeight();
             PlayerRig.Command("BEASTFORM wolf 3");
-            Game.Frames(40);   // through the flash of entering
+            Game.Frames(60);   // through the flash of entering, down on all fours
             var form = p.GetComponent<EntityBeastForm>();
             Assert.True(form.InBeastForm);
-            float wolf = Jump(p);
-            Assert.True(wolf > before * 1.3f, $"the wolf leaps higher ({before:0.00} m, as a wolf {wolf:0.00} m)");
+            float wolf = EyeHeight();
+            Assert.True(wolf < man - 0.4f, $"the wolf's view is lower ({man:0.00} m, as a wolf {wolf:0.00} m)");
             Game.Frames(300);
             Assert.False(form.InBeastForm);
-            float after = Jump(p);
-            Assert.InRange(after, before * 0.95f, before * 1.05f);
+            Assert.Equal(man, EyeHeight(), 2);
             PlayerRig.Command("NOTARGET 0");
         }
 
