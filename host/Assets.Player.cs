@@ -451,8 +451,10 @@ namespace Elnevel.Host
         private static EntityBeastFormConfig BeastForm()
         {
             var stance = new EntityPropertyModifier();
+            Defaults(stance);
             Set(Set(Set(stance, "propertyId", "controllerHeightModifier"), "operation", MathArithmeticOperation.Multiply), "floatValue", 0.6f);
             var mobility = new EntityComponentModifier();
+            Defaults(mobility);
             Set(Set(Set(mobility, "nameId", "wolf_stance"), "componentId", "component_mobility"), "modifiers", new[] { stance });
             var property = new EntityBeastFormModeProperty();
             Defaults(property);
@@ -612,12 +614,11 @@ namespace Elnevel.Host
         /// <summary>One of the book's motions: its clip started by the trigger of that name, lasting the given time.</summary>
         private static Animation.AnimationSequence BookMotion(string id, string trigger, float duration)
         {
-            var play = new Animation.AnimatorPlayParameters();
-            object boxed = play;
-            Set(Set(boxed, "animationId", trigger), "animationVarType", Animation.AnimatorParameterType.Trigger);
+            object play = new Animation.AnimatorPlayParameters();
+            Set(Set(play, "animationId", trigger), "animationVarType", Animation.AnimatorParameterType.Trigger);
             var sequence = new Animation.AnimationSequence();
             Defaults(sequence);
-            Set(Set(Set(sequence, "sequenceId", id), "playParams", (Animation.AnimatorPlayParameters)boxed), "duration", duration);
+            Set(Set(Set(sequence, "sequenceId", id), "playParams", (Animation.AnimatorPlayParameters)play), "duration", duration);
             return sequence;
         }
 
