@@ -109,13 +109,22 @@ namespace Elnevel.Host
         {
             InventoryItemConfig ammo = Item("item_ammo_pistol", "ITEM_AMMO_PISTOL", ItemGroups.Ammo, 12);
             InventoryItemConfig coin = Item("item_coin", "ITEM_COIN", ItemGroups.Currency, 50);
+            PickupConfig coinPickup = Pickup("pickup_coin", "PICKUP_COIN", coin, 1);
+            // a body that rests where it lies (in the level or in a merchant's tray) until dropped,
+            // and whose collider the pickup turns off while it flies to the player
+            GameObject coinBody = coinPickup.Prefab.gameObject;
+            coinBody.AddComponent<Rigidbody>().isKinematic = true;
+            Add<PhysicsBehaviour>(coinBody, ("config", Asset<PhysicsConfig>("Coin Physics")),
+                ("carryConfig", Asset<PhysicsCarryConfig>("Coin Carry")), ("collider", coinBody.GetComponentInChildren<BoxCollider>()));
             PlayerWeaponConfig cane = Cane(), pistol = Pistol(ammo), lantern = equipment.offhands.lantern;
             InventoryItemConfig bandage = ShopStock = Bandage(coin);
+            // a brass key lying in the world: which lock it opens is set on each placed one (keyId)
+            InventoryItemConfig key = Item("item_key_brass", "ITEM_KEY_BRASS", ItemGroups.Keys);
+            Pickup("pickup_key_brass", "PICKUP_KEY_BRASS", key, 1);
             var items = new EntityConfig[]
             {
-                coin,
-                Pickup("pickup_coin", "PICKUP_COIN", coin, 1),
-                Item("item_key_brass", "ITEM_KEY_BRASS", ItemGroups.Keys),
+                coin, coinPickup,
+                key, key.Pickup,
                 bandage, bandage.Pickup,
                 cane, cane.ItemType, cane.ItemType.Pickup,
                 pistol, pistol.ItemType, pistol.ItemType.Pickup,
@@ -127,7 +136,7 @@ namespace Elnevel.Host
             };
             Note = Asset<ReadableConfig>("readable_note_cellar", ("entityId", "readable_note_cellar"), ("entityType", EntityTypes.Readables),
                 ("localizationId", "NOTE_CELLAR"), ("readableType", ReadableTypes.Document), ("showTitle", true));
-            Map = Asset<MapConfig>("readable_map_grounds", ("entityId", "readable_map_grounds"), ("entityType", EntityTypes.Readables),
+            Map = Asset<MapConfig>("map_grounds", ("entityId", "map_grounds"), ("entityType", EntityTypes.Readables),
                 ("localizationId", "MAP_GROUNDS"), ("readableType", ReadableTypes.Map), ("showTitle", true),
                 ("mapSprite", Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero)));
             Crate = CrateConfig();
@@ -191,7 +200,8 @@ namespace Elnevel.Host
             // a loose body: laid down where the player places it, and weighed on the merchant's scale
             GameObject body = Pickup("pickup_bandage", "PICKUP_BANDAGE", bandage, 1).Prefab.gameObject;
             body.AddComponent<Rigidbody>();
-            Add<PhysicsBehaviour>(body, ("config", Asset<PhysicsConfig>("Bandage Physics")), ("collider", body.GetComponentInChildren<BoxCollider>()));
+            Add<PhysicsBehaviour>(body, ("config", Asset<PhysicsConfig>("Bandage Physics")),
+                ("carryConfig", Asset<PhysicsCarryConfig>("Bandage Carry")), ("collider", body.GetComponentInChildren<BoxCollider>()));
             return bandage;
         }
 
@@ -232,8 +242,12 @@ namespace Elnevel.Host
         private PlayerWeaponConfig Pistol(InventoryItemConfig ammo)
         {
             LayerMask hit = LayerHelper.CreateMask(LayerTypes.AI, LayerTypes.World, LayerTypes.Hitbox);
+            // the report: loud to the ears of AI (Major, heard within a hearing config's major
+            // range) and carried much farther than a footstep
+            var report = Asset<Elnevel.Sound.SoundAsset>("Pistol Report", ("clips", new[] { AudioClip.Create("pistol_shot", 22050, 1, 44100, false) }),
+                ("AILevelMin", Elnevel.AI.AISoundType.Major), ("AILevelMax", Elnevel.AI.AISoundType.Major), ("rangeMax", 30f));
             WeaponAttackState shot = Asset<WeaponAttackState>("Pistol Shot", ("duration", 0.4f), ("hitLayer", hit),
-                ("ammoCost", 1), ("hitscans", new[] { Hitscan(40f, hit) }),
+                ("ammoCost", 1), ("hitscans", new[] { Hitscan(40f, hit) }), ("soundAsset", report),
                 ("contactTable", ImpactFX),
                 ("damage", Asset<DamageConfig>("Pistol Damage", ("amountMin", 40), ("amountMax", 40), ("damageType", DamageTypeFlags.Ballistic))));
             PlayerWeaponConfig pistol = PlayerWeapon("weapon_pistol", "WEAPON_PISTOL", "item_pistol", Attack("Pistol", "fire", shot, ammo, 1));
@@ -247,6 +261,8 @@ namespace Elnevel.Host
             var reloadClip = new AnimationClip { name = "Reload", length = 0.3f };
             reloadClip.events = new[] { new AnimationEvent { time = 0.1f, functionName = "OnReloadFeed", intParameter = 1 } };
             var viewmodel = (WeaponViewmodel)Get(pistol, "viewmodel");
+            // the source the shot's report plays on (the model's first)
+            Set(viewmodel, "soundSources", new[] { Source(viewmodel.transform, "Pistol Sound") });
             viewmodel.GetComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController(new[] { reloadClip },
                 new AnimatorControllerParameter { name = "Reload" });
             Add<WeaponAnimEventListener>(viewmodel.gameObject, ("target", viewmodel));
@@ -430,12 +446,22 @@ namespace Elnevel.Host
 
         /// <summary>
         /// The player's beast form: one mode, the wolf, entered and left with a flash of the HUD's
-        /// beast form overlay.
+        /// beast form overlay; as he enters it he goes on all fours, his body and view lower by
+        /// two fifths, until it ends.
         /// </summary>
         private static EntityBeastFormConfig BeastForm()
         {
+            var stance = new EntityPropertyModifier();
+            Defaults(stance);
+            Set(Set(Set(stance, "propertyId", "controllerHeightModifier"), "operation", MathArithmeticOperation.Multiply), "floatValue", 0.6f);
+            var mobility = new EntityComponentModifier();
+            Defaults(mobility);
+            Set(Set(Set(mobility, "nameId", "wolf_stance"), "componentId", "component_mobility"), "modifiers", new[] { stance });
+            var property = new EntityBeastFormModeProperty();
+            Defaults(property);
+            Set(Set(property, "stageFlags", EntityBeastFormStageFlags.Enter), "modifiers", new[] { mobility });
             var config = Asset<EntityBeastFormConfig>("Player Beast Form",
-                ("modes", new[] { Asset<EntityBeastFormMode>("Wolf Form", ("modeId", "form_wolf")) }));
+                ("modes", new[] { Asset<EntityBeastFormMode>("Wolf Form", ("modeId", "form_wolf"), ("properties", new[] { property })) }));
             foreach (string transition in new[] { "formEnterTransition", "formExitWarningTransition", "formExitTransition" })
             {
                 object t = Get(config, transition);
@@ -548,13 +574,94 @@ namespace Elnevel.Host
             return equipment = config;
         }
 
-        /// <summary>The journal the journal key opens: the book in the player's hands.</summary>
+        /// <summary>
+        /// The journal the journal key opens: the book in the player's hands, its window on the
+        /// pages. The book's clips lay the window open once the book is up (SetWindowOpen) and
+        /// change the section shown halfway through a page turn (OnTurnPageApplyEvent).
+        /// </summary>
         private PlayerJournal Journal()
         {
             GameObject go = Prefab("Journal");
             GameObject book = Go("Book", go.transform);
-            return Add<PlayerJournal>(go, ("config", Asset<JournalConfig>("Journal Config")), ("controller", book.transform),
-                ("viewmodel", Add<EntityViewmodel>(Go("Viewmodel", book.transform))), ("soundSource", Source(go.transform, "Sound")));
+            GameObject bookModel = Go("Viewmodel", book.transform);
+            var open = new AnimationClip { name = "Open", length = 0.5f };
+            open.events = new[] { new AnimationEvent { time = 0.4f, functionName = "SetWindowOpen" } };
+            var turn = new AnimationClip { name = "PageTurn", length = 0.4f };
+            turn.events = new[] { new AnimationEvent { time = 0.2f, functionName = "OnTurnPageApplyEvent" } };
+            var close = new AnimationClip { name = "Close", length = 0.4f };
+            var animator = bookModel.AddComponent<Animator>();
+            animator.runtimeAnimatorController = new RuntimeAnimatorController(new[] { open, turn, close },
+                new AnimatorControllerParameter { name = "Open" }, new AnimatorControllerParameter { name = "PageTurn" },
+                new AnimatorControllerParameter { name = "Close" });
+            var sequences = new[]
+            {
+                BookMotion("journal_open", "Open", 0.5f), BookMotion("journal_close", "Close", 0.4f),
+                BookMotion("journal_close_fast", "Close", 0.1f),
+                BookMotion("journal_pageturn_left", "PageTurn", 0.4f), BookMotion("journal_pageturn_right", "PageTurn", 0.4f),
+            };
+            var config = Asset<JournalConfig>("Journal Config", ("sections", new[]
+            {
+                Section("documents", JournalSectionFlags.Documents, 0), Section("maps", JournalSectionFlags.Maps, 1),
+                Section("research", JournalSectionFlags.Research, 2),
+            }));
+            Set(Get(config, "animation"), "sequences", sequences);
+            var journal = Add<PlayerJournal>(go, ("config", config), ("controller", book.transform),
+                ("viewmodel", Add<EntityViewmodel>(bookModel, ("animator", animator))), ("soundSource", Source(go.transform, "Sound")),
+                ("window", JournalWindow(book.transform, "documents", "maps", "research")));
+            Add<PlayerJournalAnimEventListener>(bookModel, ("journal", journal));
+            return journal;
+        }
+
+        /// <summary>One of the book's motions: its clip started by the trigger of that name, lasting the given time.</summary>
+        private static Animation.AnimationSequence BookMotion(string id, string trigger, float duration)
+        {
+            object play = new Animation.AnimatorPlayParameters();
+            Set(Set(play, "animationId", trigger), "animationVarType", Animation.AnimatorParameterType.Trigger);
+            var sequence = new Animation.AnimationSequence();
+            Defaults(sequence);
+            Set(Set(Set(sequence, "sequenceId", id), "playParams", (Animation.AnimatorPlayParameters)play), "duration", duration);
+            return sequence;
+        }
+
+        /// <summary>A section of the journal: its tab, and on the left page its panel of entries, both named by its id.</summary>
+        private static JournalSectionConfig Section(string id, JournalSectionFlags flags, int tab)
+        {
+            var page = new JournalSectionConfig.PageSettings();
+            Defaults(page);
+            Set(Set(Set(page, "pageIndex", 0), "panelIds", new[] { id }), "header", Set(Get(page, "header"), "headerId", id));
+            return Asset<JournalSectionConfig>("Journal Section " + id, ("sectionId", id), ("sectionFlags", flags), ("tabIndex", tab),
+                ("pages", new[] { page }));
+        }
+
+        /// <summary>
+        /// The journal's window: a strip with a tab for each section (the keys 1, 2, 3 turn to
+        /// them) and the left page with a panel for each, listing the section's entries.
+        /// </summary>
+        private JournalUI JournalWindow(Transform book, params string[] sections)
+        {
+            var window = Window<JournalUI>(book, "Journal Window");
+            Transform w = window.transform;
+            var strip = Window<JournalWindow>(w, "Journal Tabs");
+            var page = Window<JournalWindow>(w, "Journal Page", ("header", TextLine(w, "Journal Header")));
+            var tabs = new JournalTab[sections.Length];
+            var panels = new JournalPanel[sections.Length];
+            for (int i = 0; i < sections.Length; i++)
+            {
+                string id = sections[i];
+                // a tab rests in the strip, not held to another transform
+                tabs[i] = Set(Window<JournalTab>(strip.transform, "Tab " + id, ("tabId", id)), "parentConstraint", null);
+                Set(tabs[i], "button", MenuButtonOn(tabs[i].transform, "Tab Button"));
+                // each entry a button whose label is named by its list
+                MenuButton entry = MenuButtonOn(prefabs, "Journal Entry " + id);
+                entry.Label.name = "Journal Entry " + id;
+                panels[i] = Window<JournalPanel>(page.transform, "Panel " + id, ("panelId", id));
+                Set(panels[i], "categoryButtonList", Window<MenuButtonList>(panels[i].transform, "List " + id, ("buttonPrefab", entry)));
+            }
+            Set(strip, "tabs", tabs);
+            Set(page, "panels", panels);
+            Set(Set(window, "tabsSectionWindow", strip), "pageWindowLeft", page);
+            Set(window, "paginator", Widget<Paginator>(w, "Journal Paginator", ("spriteConfig", Asset<PageSpriteConfig>("Journal Page Sprites"))));
+            return window;
         }
 
         /// <summary>
@@ -566,12 +673,21 @@ namespace Elnevel.Host
             PlayerWeaponConfig lantern = PlayerWeapon("weapon_lantern", "ITEM_LANTERN", "item_lantern", null);
             Set(Set(lantern.ItemType, "itemGroup", ItemGroups.Equipment), "subGroupIndex", (int)ItemEquipmentTypes.Offhand);
             GameObject prefab = lantern.Prefab.gameObject;
-            GameObject lightGo = Go("Light", prefab.transform);
+            // the flame: a point light in the lantern's model (its viewmodel), lit while drawn and
+            // carried with the player's hand
+            var viewmodel = (WeaponViewmodel)Get(lantern, "viewmodel");
+            GameObject lightGo = Go("Light", viewmodel.transform);
             var light = lightGo.AddComponent<Light>();
+            light.type = LightType.Point;
+            light.range = 6f;
+            light.intensity = 2f;
+            light.color = new Color(1f, 0.85f, 0.6f);
             var group = Add<RendererGroup>(lightGo);
+            var lightSource = Add<Elnevel.World.Lighting.LightSource>(lightGo, ("lights", new[] { light }), ("rendererGroup", group),
+                ("isDynamic", true), ("saveState", false));
+            Set(viewmodel, "lightSource", lightSource);
             Add<HandLantern>(prefab, ("config", Asset<HandLanternConfig>("Hand Lantern")), ("weapon", prefab.GetComponent<PlayerWeapon>()),
-                ("renderGroup", group), ("light", light),
-                ("lightSource", Add<Elnevel.World.Lighting.LightSource>(lightGo, ("lights", new[] { light }), ("rendererGroup", group))));
+                ("renderGroup", group), ("light", light), ("lightSource", lightSource));
             return lantern;
         }
 

@@ -15,7 +15,8 @@ namespace Elnevel.Host
     /// <summary>
     /// The player's things in the level: x 0..3 near z = 6, behind the player's start (he turns
     /// round to face -x). A board at x = 2.3 holds the note (z = 6) and the map (z = 7); a crate
-    /// stands on a shelf at z = 8; the shop counter at z = 4.5, its merchant scale beside it at z = 3.2.
+    /// stands on a shelf at z = 8, a clock at z = 9.6 with the cellar key behind it; the shop counter at
+    /// z = 4.5, its merchant scale beside it at z = 3.2.
     /// </summary>
     internal static partial class Scenes
     {
@@ -25,7 +26,12 @@ namespace Elnevel.Host
             // furniture stands on Default, as the floor does: it holds things up without blocking a reach to them
             board.layer = LayerMask.NameToLayer("Default");
             board.AddComponent<BoxCollider>().size = new Vector3(0.1f, 1.2f, 2f);
-            Readable(assets.Note, "NOTE_CELLAR", new Vector3(2.35f, 1.6f, 6f), false);
+            ReadableEntity note = Readable(assets.Note, "NOTE_CELLAR", new Vector3(2.35f, 1.6f, 6f), false);
+            // read, the note is written into the reader's journal (when he has one) and stays pinned to the board
+            var read = new InteractionEvent();
+            read.AddPersistentListener(note, "AddReadable");
+            Set(note.GetComponentInChildren<InteractiveBehaviour>(), "InputActions", new[] { new InteractionAction(
+                new Input.InputParams { action = Input.InputActions.Interact, inputType = Input.InputActivateTypes.Press }, read) });
             Readable(assets.Map, "MAP_GROUNDS", new Vector3(2.35f, 1.6f, 7f), true);
 
             GameObject shelf = Go("Shelf", null, new Vector3(2.6f, 0.7f, 8f));
@@ -34,6 +40,14 @@ namespace Elnevel.Host
             UnityEngine.Object.Instantiate(assets.Crate.Prefab.gameObject, new Vector3(2.6f, 1.6f, 8f), Quaternion.identity).name = "Crate";
 
             MerchantScale(ShopCounter(new Vector3(2.6f, 0f, 4.5f)), new Vector3(2.6f, 0f, 3.2f));
+
+            // a case clock beside the shelf, and the cellar key that the note tells of hanging behind it
+            GameObject clock = Go("Clock", null, new Vector3(2.7f, 1f, 9.6f));
+            clock.layer = LayerMask.NameToLayer("Default");
+            clock.AddComponent<BoxCollider>().size = new Vector3(0.4f, 2f, 0.5f);
+            var key = (Entity.Items.ItemPickup)UnityEngine.Object.Instantiate(assets.LibraryEntity("pickup_key_brass").Prefab, new Vector3(2.4f, 1.6f, 9.6f), Quaternion.identity);
+            key.name = "Cellar Key";
+            key.SetKeyId("cellar");
         }
 
         /// <summary>

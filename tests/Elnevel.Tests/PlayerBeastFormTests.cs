@@ -22,6 +22,32 @@ namespace Elnevel.Tests
             Assert.False(overlay.IsShowing);
         }
 
+        /// <summary>The height of the player's view, from the camera line of `!look`: "[screen] camera (x, y, z) ...".</summary>
+        private static float EyeHeight()
+        {
+            string line = Game.Look().Find(l => l.StartsWith("[screen] camera ("));
+            string[] xyz = line.Substring(16, line.IndexOf(')') - 16).Split(", ");
+            return float.Parse(xyz[1], System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        [Fact]
+        public void TheWolfStandsLowerUntilTheFormEnds()
+        {
+            PlayerEntity p = PlayerRig.Start();
+            PlayerRig.Command("NOTARGET 1");
+            float man = EyeHeight();
+            PlayerRig.Command("BEASTFORM wolf 3");
+            Game.Frames(60);   // through the flash of entering, down on all fours
+            var form = p.GetComponent<EntityBeastForm>();
+            Assert.True(form.InBeastForm);
+            float wolf = EyeHeight();
+            Assert.True(wolf < man - 0.4f, $"the wolf's view is lower ({man:0.00} m, as a wolf {wolf:0.00} m)");
+            Game.Frames(300);
+            Assert.False(form.InBeastForm);
+            Assert.Equal(man, EyeHeight(), 2);
+            PlayerRig.Command("NOTARGET 0");
+        }
+
         [Fact]
         public void AnUnknownFormIsRefused()
         {
