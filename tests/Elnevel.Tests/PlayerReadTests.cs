@@ -84,9 +84,9 @@ namespace Elnevel.Tests
             Game.Console("!press F", 40);
             try
             {
-                Assert.Contains(PlayerRig.Command("SAVEGAME 5"), l => l.Contains("Saving the game in slot 5."));
+                Assert.Contains(PlayerRig.Command("SAVEGAME 1"), l => l.Contains("Saving the game in slot 1."));
                 Game.Frames(3);
-                Assert.Contains(PlayerRig.Command("LOADGAME 5"), l => l.Contains("Loading the saved game in slot 5."));
+                Assert.Contains(PlayerRig.Command("LOADGAME 1"), l => l.Contains("Loading the saved game in slot 1."));
                 Game.Frames(60);
                 PlayerRig.CloseConsole();
                 PlayerEntity p = PlayerRig.Player;
@@ -101,7 +101,6 @@ namespace Elnevel.Tests
             finally
             {
                 PlayerRig.Command("NOTARGET 0");
-                System.IO.Directory.Delete(System.IO.Path.Combine(Core.Saves, "Slot_5"), true);
             }
         }
     }
