@@ -110,12 +110,6 @@ namespace Elnevel.Host
             InventoryItemConfig ammo = Item("item_ammo_pistol", "ITEM_AMMO_PISTOL", ItemGroups.Ammo, 12);
             InventoryItemConfig coin = Item("item_coin", "ITEM_COIN", ItemGroups.Currency, 50);
             PickupConfig coinPickup = Pickup("pickup_coin", "PICKUP_COIN", coin, 1);
-            // a body that rests where it lies (in the level or in a merchant's tray) until dropped,
-            // and whose collider the pickup turns off while it flies to the player
-            GameObject coinBody = coinPickup.Prefab.gameObject;
-            coinBody.AddComponent<Rigidbody>().isKinematic = true;
-            Add<PhysicsBehaviour>(coinBody, ("config", Asset<PhysicsConfig>("Coin Physics")),
-                ("carryConfig", Asset<PhysicsCarryConfig>("Coin Carry")), ("collider", coinBody.GetComponentInChildren<BoxCollider>()));
             PlayerWeaponConfig cane = Cane(), pistol = Pistol(ammo), lantern = equipment.offhands.lantern;
             InventoryItemConfig bandage = ShopStock = Bandage(coin);
             // a brass key lying in the world: which lock it opens is set on each placed one (keyId)
@@ -198,15 +192,16 @@ namespace Elnevel.Host
             // sold for ten coins, bought back for five
             Set(bandage, "tradeValue", new[] { new ItemTypeValue { itemType = coin, buyValue = 10, sellValue = 5 } });
             // a loose body: laid down where the player places it, and weighed on the merchant's scale
-            GameObject body = Pickup("pickup_bandage", "PICKUP_BANDAGE", bandage, 1).Prefab.gameObject;
-            body.AddComponent<Rigidbody>();
-            Add<PhysicsBehaviour>(body, ("config", Asset<PhysicsConfig>("Bandage Physics")),
-                ("carryConfig", Asset<PhysicsCarryConfig>("Bandage Carry")), ("collider", body.GetComponentInChildren<BoxCollider>()));
+            Pickup("pickup_bandage", "PICKUP_BANDAGE", bandage, 1, loose: true);
             return bandage;
         }
 
-        /// <summary>A pickup in the world that gives its item, quantity on it.</summary>
-        private PickupConfig Pickup(string id, string loc, InventoryItemConfig item, int quantity)
+        /// <summary>
+        /// A pickup in the world that gives its item, quantity on it. Its body rests where it lies
+        /// (in the level or in a merchant's tray) until dropped, or falls when loose; the pickup
+        /// turns its collider off while it flies to the player.
+        /// </summary>
+        private PickupConfig Pickup(string id, string loc, InventoryItemConfig item, int quantity, bool loose = false)
         {
             var config = Asset<PickupConfig>(id, ("entityId", id), ("entityType", EntityTypes.Pickups), ("localizationId", loc), ("item", item));
             Set(item, "pickup", config);
@@ -219,6 +214,9 @@ namespace Elnevel.Host
             var interaction = Add<InteractiveBehaviour>(modelGo);
             var model = Add<ItemModel>(modelGo, ("collider", box), ("interaction", interaction));
             Set(config, "prefab", Add<ItemPickup>(prefab, ("config", config), ("model", model), ("startQuantity", quantity)));
+            prefab.AddComponent<Rigidbody>().isKinematic = !loose;
+            Add<PhysicsBehaviour>(prefab, ("config", Asset<PhysicsConfig>(id + " Physics")),
+                ("carryConfig", Asset<PhysicsCarryConfig>(id + " Carry")), ("collider", box));
             return config;
         }
 
@@ -651,9 +649,10 @@ namespace Elnevel.Host
                 // a tab rests in the strip, not held to another transform
                 tabs[i] = Set(Window<JournalTab>(strip.transform, "Tab " + id, ("tabId", id)), "parentConstraint", null);
                 Set(tabs[i], "button", MenuButtonOn(tabs[i].transform, "Tab Button"));
-                // each entry a button whose label is named by its list
+                // each entry a button whose label is named by its list, a line a fifth of the list's height
                 MenuButton entry = MenuButtonOn(prefabs, "Journal Entry " + id);
                 entry.Label.name = "Journal Entry " + id;
+                ((RectTransform)entry.transform).sizeDelta = new Vector2(100f, 20f);
                 panels[i] = Window<JournalPanel>(page.transform, "Panel " + id, ("panelId", id));
                 Set(panels[i], "categoryButtonList", Window<MenuButtonList>(panels[i].transform, "List " + id, ("buttonPrefab", entry)));
             }

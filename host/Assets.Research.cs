@@ -39,11 +39,7 @@ namespace Elnevel.Host
         private InventoryItemConfig ResearchItem(string id, string loc, int stack)
         {
             InventoryItemConfig item = Item(id, loc, ItemGroups.Research, stack);
-            PickupConfig pickup = Pickup(id.Replace("item_", "pickup_"), loc, item, 1);
-            GameObject prefab = pickup.Prefab.gameObject;
-            prefab.AddComponent<Rigidbody>();
-            Add<PhysicsBehaviour>(prefab, ("config", Asset<PhysicsConfig>(id + " Physics")),
-                ("carryConfig", Asset<PhysicsCarryConfig>(id + " Carry")), ("collider", prefab.GetComponentInChildren<BoxCollider>(true)));
+            Pickup(id.Replace("item_", "pickup_"), loc, item, 1, loose: true);
             return item;
         }
 

@@ -61,8 +61,10 @@ namespace Elnevel.Tests
             PlayerEntity p = FacingBack();
             AVRig.Walk("D", at => at.z >= 9.15f);   // along the board and the shelf, to the clock
             Assert.True(p.Interact.HasSelection, "the key behind the clock is selected");
-            Game.Console("!press F", 60);
+            Vector3 stood = p.transform.position;
+            Game.Console("!press F", 90);   // it flies to him for about 60 frames
             Assert.False(GameObject.Find("Cellar Key"), "the key is taken");
+            Assert.True(Vector3.Distance(stood, p.transform.position) < 0.05f, $"the key flies to him without moving him ({stood} -> {p.transform.position})");
             Assert.Contains(Game.Look(), l => l.StartsWith("[screen] text ") && l.Contains(": Picked up "));
 
             int opened = WorldRig.Count("door_opened");

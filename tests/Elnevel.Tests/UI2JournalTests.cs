@@ -51,6 +51,7 @@ namespace Elnevel.Tests
             Game.Console("!press F", 10);
             Game.Console("!press F", 40);
             PlayerRig.Command("RESEARCH item_bandage");
+            PlayerRig.Command("RESEARCH item_ammo_pistol");
 
             Game.Console("!press J", 60);        // the book comes up and its window is laid open
             Assert.True(p.Equipment.IsJournalOpen);
@@ -62,7 +63,7 @@ namespace Elnevel.Tests
             Assert.Single(Entries("maps"));
             Assert.Empty(Entries("documents"));
             Game.Console("!press Alpha3", 60);   // the research
-            Assert.Single(Entries("research"));
+            Assert.Equal(new[] { "[screen] text Journal Entry research: Curios", "[screen] text Journal Entry research: Munitions" }, Entries("research"));
 
             Game.Console("!press J", 60);
             Assert.False(p.Equipment.IsJournalOpen);
