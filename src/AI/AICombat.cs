@@ -1169,7 +1169,7 @@ namespace Elnevel.AI
 
 				if (
 					(state.ShouldInterrupt(AIInterruptFlags.LOS) && !CanLOS(state.PivotBone, targetInfo.GetPosition(), state.BlockLayer)) ||
-					(state.ShouldInterrupt(AIInterruptFlags.Target) && self.HasComponent(AIComponentFlags.Targeting) && self.Targeting.HasTarget)
+					(state.ShouldInterrupt(AIInterruptFlags.Target) && self.HasComponent(AIComponentFlags.Targeting) && !self.Targeting.HasTarget)
 				)
 				{
 					// Failing LOS or target checks puts the whole component on cooldown for
@@ -1219,6 +1219,10 @@ namespace Elnevel.AI
 			{
 				if (state.SenseModifier)
 				{
+					if (senseModifier)
+					{
+						self.Sense.RemoveSenseModifier(senseModifier);
+					}
 					senseModifier = state.SenseModifier;
 					self.Sense.AddSenseModifier(senseModifier);
 				}
@@ -1510,12 +1514,12 @@ namespace Elnevel.AI
 
 			Vector3 position = originTr.position;
 
-			Vector3 xzPosition = targetPoint;
+			Vector3 xzPosition = aimTarget.TargetPoint;
 			xzPosition.y = 0f;
 			Vector3 xzGoal = position;
 			xzGoal.y = 0f;
 			float sqrDistance = Vector3.SqrMagnitude(xzPosition - xzGoal);
-			float heightDistance = Mathf.Abs(targetPoint.y - position.y);
+			float heightDistance = Mathf.Abs(aimTarget.TargetPoint.y - position.y);
 
 			bool crouched = self.HasComponent(AIComponentFlags.Mobility) && self.Mobility.IsCrouched;
 
@@ -1657,7 +1661,10 @@ namespace Elnevel.AI
 			}
 
 			// Clear move path
-			moveGoal.path.Clear();
+			if (isStopping || delay > 0f)
+			{
+				moveGoal.path.Clear();
+			}
 
 			self.Mobility.StoppingDistance = stoppingDistance;
 			self.Mobility.SetMoveGoal(moveGoal, isStopping, true);
