@@ -84,8 +84,8 @@ namespace Elnevel.AI
         {
             base.SetCorpsePose(poseIndex);
 
-            // Unlike the other overrides, this does not check HasModel, so the model must exist.
-            if (model.VisionCone)
+            // Like the other overrides, this checks HasModel before using the model.
+            if (HasModel && model.VisionCone)
             {
                 model.VisionCone.SetLit(false);
             }
