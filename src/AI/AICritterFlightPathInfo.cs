@@ -132,8 +132,8 @@ namespace Elnevel.AI
 
         /// <summary>
         /// pathPoints must hold at least one point. If the start lies within about 0.32 of point 0
-        /// (squared distance under 0.1), point 0 is snapped to the start in the given array itself
-        /// and that array is used. Otherwise the start is put in front, so 3 waypoints become 4
+        /// (squared distance under 0.1), point 0 is snapped to the start in a copy of the given array
+        /// and that copy is used. Otherwise the start is put in front, so 3 waypoints become 4
         /// points.
         /// </summary>
         Vector3[] ProcessPathPoints(Vector3 startPosition, Vector3[] pathPoints, bool invert)
@@ -142,8 +142,8 @@ namespace Elnevel.AI
             // Check to see if start position and point 0 are the same and don't add if so
             if ((startPosition - pathPoints[0]).sqrMagnitude < 0.1f)
             {
-                pathPoints[0] = startPosition;
-                processedPoints = pathPoints;
+                processedPoints = (Vector3[])pathPoints.Clone();
+                processedPoints[0] = startPosition;
             }
             else
             {
