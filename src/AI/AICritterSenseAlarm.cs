@@ -516,12 +516,12 @@ namespace Elnevel.AI
             
             if (soundInfo.owner != null && soundInfo.owner.TryFindEntity(out EntityBehaviour entity))
             {
-                if (entity is WeaponEntity weapon)
+                if (entity is WeaponEntity weapon && weapon.HasOwner)
                 {
                     entity = weapon.Owner;
                 }
                 
-                if (entity == soundInfo.instigator)
+                if (entity.gameObject == soundInfo.instigator)
                 {
                     detectFlags |= AICritterSenseAlarmDetectFlags.FirstHand;
                 }
