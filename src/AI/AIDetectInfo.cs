@@ -407,9 +407,8 @@ namespace Elnevel.AI
 
         public bool TryAddHintPosition(Vector3 position)
         {
-            // No check is made against hintPositionCountMax, so adding past the buffer length
-            // throws.
-            if (hintPositionCountMax > 0)
+            // Returns false once hintPositionCountMax positions are stored.
+            if (hintPositionCountMax > 0 && hintPositionCount < hintPositionCountMax)
             {
                 int index = hintPositionCount;
 
@@ -424,10 +423,9 @@ namespace Elnevel.AI
 
         public bool TryGetHintPosition(int positionIndex, out Vector3 position)
         {
-            if (hintPositionCountMax > 0)
+            if (hintPositionCountMax > 0 && hintPositionCount > 0)
             {
-                // An index past the stored count is clamped to the newest entry. With a count of 0
-                // the index becomes -1, which throws.
+                // An index past the stored count is clamped to the newest entry.
                 if (positionIndex >= hintPositionCount)
                 {
                     positionIndex = hintPositionCount - 1;
