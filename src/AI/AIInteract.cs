@@ -141,7 +141,7 @@ namespace Elnevel.AI
 
         public bool TryCloseDoor(Door door)
         {
-            nextDoor = door;
+            if (nextDoor == door) nextDoor = null;
             return doorTask.TryAddDoorAction(door, AIDoorActions.Close);
         }
 
@@ -195,9 +195,8 @@ namespace Elnevel.AI
         public bool WithinTouchAngle(Vector3 point)
         {
             var selfPos = self.Position;
-            // The direction runs from the point to self, opposite to CanTouch, which measures from
-            // self to the object.
-            var dir = MathHelper.DirectionXZ(point, selfPos);
+            // The direction runs from self to the point, as in CanTouch.
+            var dir = MathHelper.DirectionXZ(selfPos, point);
             var angle = MathHelper.AngleXZ(self.ForwardDirection, dir);
             return angle <= config.TouchAngle;
         }
