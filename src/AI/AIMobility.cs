@@ -568,7 +568,7 @@ namespace Elnevel.AI
 
         protected void FixedUpdate()
         {
-            if (!self.IsActive || (!agent.enabled && !onAMovingPlatform))
+            if (!self.IsActive || (!agent.enabled && !onAMovingPlatform && !isRagdolling))
                 return;
 
             if (self.HasComponent(AIComponentFlags.Health) && !self.Health.IsAlive)
@@ -1972,7 +1972,7 @@ namespace Elnevel.AI
                 case AIFaceType.MoveGoal:
                     orientDirection = (currentMoveGoal.target - tr.position).normalized;
                     orientDirection.y = 0;
-                    lookRotation = false;
+                    lookRotation = true;
                     break;
                 case AIFaceType.FaceDirection:
                     modifyRotation = false;
@@ -2111,6 +2111,9 @@ namespace Elnevel.AI
                     {
                         if (TryFindObstacle(ref currentObstacle))
                         {
+                            if (obstacleResult == AIPathObstacleResults.None)
+                                nextMoveGoal = currentMoveGoal;
+
                             obstacleResult = AnalyzeObstacle(currentObstacle);
 
                             if (obstacleResult > AIPathObstacleResults.None)
@@ -2156,14 +2159,16 @@ namespace Elnevel.AI
                 for (int i = 0; i < rayCount; i++)
                 {
                     hitObject = results[i].collider.gameObject;
-                    if (hitObject == self.gameObject || Vector3.Angle(start, hitObject.transform.position) > obstacleAngle) continue;
+                    if (hitObject == self.gameObject || Vector3.Angle(direction, hitObject.transform.position - start) > obstacleAngle) continue;
 
                     if (lastObstacleResult > AIPathObstacleResults.None && lastObstacleObject == hitObject)
                     {
                         return true;
                     }
 
-                    if (LayerHelper.IsLayer(gameObject, LayerTypes.AI))
+                    type = AIPathObstacleTypes.None;
+
+                    if (LayerHelper.IsLayer(hitObject, LayerTypes.AI))
                     {
                         type = AIPathObstacleTypes.AI;
                     }
@@ -2217,8 +2222,8 @@ namespace Elnevel.AI
             currentObstacle.Clear();
             obstacleResult = AIPathObstacleResults.None;
             stuckTimer = 0f;
-            // Clearing an obstacle restores the goal that was set and held back while avoidance
-            // was active.
+            // Clearing an obstacle restores the goal held when avoidance began, or the goal that
+            // was set and held back while avoidance was active.
             ApplyGoal(nextMoveGoal, false, true);
         }
 
@@ -2569,7 +2574,7 @@ namespace Elnevel.AI
                 return true;
             }
 
-            if (!Mathf.Approximately(currentMoveGoal.speedMod, goal.speedMod))
+            if (!Mathf.Approximately(lastMoveGoal.speedMod, goal.speedMod))
             {
                 return true;
             }
