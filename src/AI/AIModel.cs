@@ -267,6 +267,15 @@ namespace Elnevel.AI
                 }
             }
 
+            if (gripStanceTimer > 0f)
+            {
+                gripStanceTimer = IncrementAnimationBlendTimer(ANIM_GRIP_STANCE_ID, deltaTime, gripStanceTimer, gripStanceLast, gripStanceTarget);
+                gripStanceCurrent = Mathf.Lerp(gripStanceLast, gripStanceTarget, (0.1f - gripStanceTimer) / 0.1f);
+            }
+
+            if (searchAnimTimer > 0f)
+                searchAnimTimer = IncrementAnimationBlendTimer(searchAnimId, deltaTime, searchAnimTimer, lastSearchAnimValue, searchAnimTarget);
+
             base.OnUpdate(deltaTime);
         }
 
@@ -278,6 +287,7 @@ namespace Elnevel.AI
         {
             if (ShouldUpdateAnimator()) return false;
             if (ShouldUpdateAnimatorLayers()) return false;
+            if (gripStanceTimer > 0f || searchAnimTimer > 0f) return false;
             return base.ShouldSleep();
         }
 
