@@ -133,6 +133,7 @@ namespace Elnevel.AI
         public void Stop()
         {
             TryStopMusic();
+            currentTrack = PhaseTracks.None;
             isPlaying = false;
             TrySleep();
         }
