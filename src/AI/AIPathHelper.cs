@@ -71,8 +71,8 @@ namespace Elnevel.AI
             bool edgeFound = false;
             point = sourcePoint;
 
-            // This call always searches every area (-1), and areaMask is not used here.
-            if (NavMesh.FindClosestEdge(sourcePoint, out NavMeshHit hit, -1))
+            // This call searches only the areas in areaMask.
+            if (NavMesh.FindClosestEdge(sourcePoint, out NavMeshHit hit, areaMask))
             {
                 if (sourcePoint.InDistance(hit.position, distance, height))
                 {
