@@ -291,6 +291,12 @@ namespace Elnevel.AI
             shouldReact = state.react;
             cooldownTimer = state.cooldown;
 
+            // A loaded reactive state registers with the manager here, whether Start has run or not.
+            if (shouldReact)
+            {
+                AIManager.AddReactionTarget(this);
+            }
+
             // If the instigator can't be resolved, this object stands in as its own instigator.
             // ShouldReact then still sees a non-null instigator instead of rejecting every AI.
             if (SaveLoadManager.TryFindGameObject(state.instigatorID, out GameObject instigatorGameObject))

@@ -28,5 +28,34 @@ namespace Elnevel.Tests
             Assert.True(AIWorld.Until(() => leftOpen.HasInvestigated(guard), 300));
             Assert.True(guard.Sense.AlertLevel >= AIAlertLevel.Moderate);
         }
+
+        [Fact]
+        public void ADoorLeftOpenBeforeASaveIsStillReactedToAfterTheSaveIsLoaded()
+        {
+            AIWorld.Level();
+            AIWorld.Command("NOTARGET 1");
+            Game.Console("!hold W 42", 20);
+            Game.Console("!press F", 60);
+            Assert.True(Object.FindObjectOfType<Door>().GetComponent<AIReactionTarget>().IsReactive);
+            try
+            {
+                AIWorld.Command("SAVEGAME 1");
+                Game.Frames(3);
+                AIWorld.Command("LOADGAME 1");
+                Game.Frames(60);
+                Game.Console("!press Escape", 2);
+                var leftOpen = Object.FindObjectOfType<Door>().GetComponent<AIReactionTarget>();
+                var guard = AIWorld.LevelGuard();
+                AIWorld.Command("NOTARGET 0");
+                Assert.True(AIWorld.Until(() => leftOpen.HasInvestigated(guard), 300));
+            }
+            finally
+            {
+                // the last save, which a death goes back to, is the level as it starts again
+                AIWorld.Level();
+                AIWorld.Command("SAVEGAME 1");
+                Game.Frames(3);
+            }
+        }
     }
 }
