@@ -25,6 +25,7 @@ namespace Elnevel.AI
 		private bool hasScent;
 		private bool hasPhysics;
 		private float scentDelayTimer;
+		private bool wasEnabled;
 		private EntityBehaviour owner;
 		private PhysicsBehaviour physics;
 		private GameObject instigator;
@@ -177,10 +178,12 @@ namespace Elnevel.AI
 		{
 			// A source that is re-enabled while scented is muted for a delay first, rather than
 			// being smelled immediately.
-			if(hasScent && scentDelayTimer <= 0f)
+			if(wasEnabled && hasScent && scentDelayTimer <= 0f)
 			{
 				DelayScent();
 			}
+
+			wasEnabled = true;
 
 			AIManager.AddScentSource(this);
 		}
