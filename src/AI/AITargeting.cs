@@ -80,11 +80,11 @@ namespace Elnevel.AI
 		{
 			StateData stateData = new StateData();
 
-			// targetDict[target] throws if the current target is not in the dictionary, so this
-			// relies on SetTarget only ever being given listed objects before a save.
+			// A current target that is not in targetDict, such as one set by a betrayal call,
+			// saves a default distance and priority.
 			if (target != null)
 			{
-				AITargetInfo targetInfo = targetDict[target];
+				targetDict.TryGetValue(target, out AITargetInfo targetInfo);
 				
 				stateData.distanceSq = targetInfo.distanceSq;
 				stateData.priority   = (int)targetInfo.priority;
@@ -172,6 +172,8 @@ namespace Elnevel.AI
 							data.decayTimer    = replaceData.decayTimer;
 							data.flags         = (AIBetrayalTypeFlags)replaceData.betrayalFlags;
 							betrayalDict[betrayer] = data;
+							if (data.betrayalValue >= 1.0f)
+								betrayerSet.Add(betrayer);
 						}
 					}
 				}
@@ -520,7 +522,7 @@ namespace Elnevel.AI
 			if (target)
 			{
 				//check for modified target
-				if (config.TargetConfig && target.HasModel && 
+				if (config && config.TargetConfig && target.HasModel && 
 				    target.Model.TryGetAimTarget(config.TargetConfig, out aimTarget))
 				{
 					hasComponent = true;
