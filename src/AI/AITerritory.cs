@@ -167,7 +167,7 @@ namespace Elnevel.AI
                     {
                         actorModel.SetTerritory(this);
                     }
-                    else
+                    else if (actorModel.InTerritory(this))
                     {
                         actorModel.ClearTerritory();
                     }
