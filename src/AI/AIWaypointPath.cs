@@ -104,6 +104,8 @@ namespace Elnevel.AI
                     index = Mathf.Clamp(index, minIndex, maxIndex);
                 }
 
+                sourceIndex = index;
+
                 if (TryGetWaypoint(index, out AIWaypoint waypoint) && waypoint.IsWaypointType(waypointType))
                 {
                     goalFound = true;
@@ -303,6 +305,8 @@ namespace Elnevel.AI
             {
                 index = Mathf.Clamp(index, minIndex, maxIndex);
             }
+
+            sourceIndex = index;
 
             if (waypoints.Length > 1)
             {

@@ -134,5 +134,17 @@ namespace Elnevel.Tests
             Assert.True(AIWorld.Until(() => !guard.IsAsleep, 300));
             Object.Destroy(guard.gameObject);
         }
+
+        [Fact]
+        public void AWaypointSearchFromAnIndexPastTheGuardsRoundEndsWhenNoneOfItsPointsIsOfTheType()
+        {
+            AIWorld.Level();
+            var path = Object.FindObjectOfType<AIWaypointPath>();
+            var info = new AIWaypointPathInfo(path.Length) { order = AIWaypointOrder.Loop, index = 5, max = -1 };
+            var goal = new AIWaypointGoal();
+            var search = System.Threading.Tasks.Task.Run(() => path.TryGetGoal(info, AIWaypointTypes.Guide, Vector3.zero, ref goal));
+            Assert.True(search.Wait(2000), "the search ends");
+            Assert.False(search.Result);
+        }
     }
 }
