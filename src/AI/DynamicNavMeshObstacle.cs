@@ -117,6 +117,7 @@ namespace Elnevel.AI
             else
             {
                 isObstructing = false;
+                timer = 0f;
                 obstacle.size = baseSize;
                 obstacle.enabled = false;
             }
