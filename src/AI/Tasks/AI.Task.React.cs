@@ -189,6 +189,7 @@ namespace Elnevel.AI.Tasks
 			this.reaction = reaction;
 			stateIndex = 0;
 			actionTimer = 0f;
+			cycleCount = 0;
 
 			if( owner.HasComponent(AIComponentFlags.Sound) )
 				hadAmbientSound = owner.Sounds.IsChannelPlaying(EntitySoundChannels.Ambient);
@@ -311,7 +312,9 @@ namespace Elnevel.AI.Tasks
 					if( state.SenseModifier )
 					{
 						// Only one modifier is tracked, so a later state's modifier replaces the
-						// field without removing the previous one from Sense.
+						// previous one, which is removed from Sense first.
+						if( reactionCurrentSenseModifier )
+							owner.Sense.RemoveSenseModifier(reactionCurrentSenseModifier);
 						reactionCurrentSenseModifier = state.SenseModifier;
 						owner.Sense.AddSenseModifier(reactionCurrentSenseModifier);
 					}
