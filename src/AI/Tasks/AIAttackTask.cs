@@ -99,6 +99,11 @@ namespace Elnevel.AI.Tasks
             if (target)
             {
                 SetTarget(target);
+                if (stateIn.hasWaypoint)
+                {
+                    waypointGoal = stateIn.waypointGoal;
+                    hasWaypoint = true;
+                }
             }
         }
 
@@ -140,7 +145,7 @@ namespace Elnevel.AI.Tasks
         public bool AttackHasNoTarget()
         {
             // check for no target duration
-            if (taskDuration >= 0f)
+            if (!hasTarget && taskDuration >= 0f)
             {
                 currentTaskDuration += deltaTime;
                 if (currentTaskDuration >= taskDuration)
@@ -375,7 +380,7 @@ namespace Elnevel.AI.Tasks
             if (!owner.Combat.InAction)
             {
                 // Choose between the AttackInRange and the Direction Attacks
-                Vector3 targetPoint = AimHandler.GetAimTarget(target);
+                Vector3 targetPoint = hasWaypoint ? waypointGoal.position : AimHandler.GetAimTarget(target);
                 bool canUseMotionPaths = owner.HasComponent(AIComponentFlags.Mobility) && owner.Mobility.CanMove && !owner.Think.TurretMode;
                 owner.Combat.GetAttacksInRange(target, targetPoint, targetSize, targetType, 1f, canUseMotionPaths, AIMotionPathableFlags.All, 0f);
 
