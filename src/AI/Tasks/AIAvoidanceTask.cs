@@ -119,6 +119,10 @@ namespace Elnevel.AI.Tasks
             // Ex) Guard vs Guard
             // Third, default back to avoiding.
             AIPathObstacleResults result = AIPathObstacleResults.None;
+            if (hasObstacle)
+            {
+                stuckTimer += deltaTime;
+            }
             if (stuckTimer >= config.StuckTime)
             {
                 result = AIPathObstacleResults.Ignore;
@@ -153,6 +157,7 @@ namespace Elnevel.AI.Tasks
                     // Ignore brings back the pre-obstacle goal and starts the avoidance timer,
                     // which also stops TryAvoid until the timer runs out.
                     moveGoal = lastGoal;
+                    owner.Mobility.SetMoveGoal(moveGoal);
                     avoidanceTimer = config.AvoidanceTime;
                     stuckTimer = 0f;
                     break;
@@ -191,6 +196,7 @@ namespace Elnevel.AI.Tasks
             Vector3 target = currentObstacle.position + forwardFromObstacleToMe;
             moveGoal.target = target;
             moveGoal.speed = lastGoal.speed;
+            owner.Mobility.SetMoveGoal(moveGoal);
             avoidanceTimer = config.AvoidanceTime;
             return TaskTreeStatus.Success;
         }
