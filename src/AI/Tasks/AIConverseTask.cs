@@ -34,7 +34,7 @@ namespace Elnevel.AI.Tasks
 
         float delayTimer;
 
-        int targetClipIndex;
+        int targetClipIndex = -1;
 
         int dialoguePriority = 0;
 
@@ -194,6 +194,7 @@ namespace Elnevel.AI.Tasks
             }
             else
             {
+                owner.Sounds.SetInConversation(false);
                 GameManager.AIManager.RemoveConversingAI(owner);
             }
         }
