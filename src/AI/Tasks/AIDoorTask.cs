@@ -321,10 +321,14 @@ namespace Elnevel.AI.Tasks
                     }
 
                     // A door that has stopped moving and is at least 0.8 open already counts as
-                    // open, so the Open flag is dropped here instead of being retried every tick.
+                    // open, so the current target's Open flag is dropped here instead of being
+                    // retried every tick.
                     if (!door.InMotion && door.OpenAmount >= doorOpenThreshold)
                     {
-                        RemoveDoorAction(AIDoorActions.Open);
+                        if (hasTarget && targetDoor == door)
+                        {
+                            RemoveDoorAction(AIDoorActions.Open);
+                        }
                         return false;
                     }
 
