@@ -357,7 +357,7 @@ namespace Elnevel.AI.Tasks
 
                 // The nearest hole is looked up only once per flee; if it is in sight, this goal
                 // skips bouncing and heads straight for a safe space. checkedForSafetyPath is
-                // never cleared by Reset, so later flees skip the check.
+                // cleared by Reset, so each new flee checks again.
                 if (!checkedForSafetyPath)
                 {
                     NavMeshLinkHole hole = GameManager.AIManager.GetNearestNavMeshHole(position, owner.Mobility.AgentTypeID);
@@ -554,6 +554,7 @@ namespace Elnevel.AI.Tasks
             currentBounces = 0;
             goalTimer = 0f;
             hasGoal = false;
+            checkedForSafetyPath = false;
         }
     }
 }
