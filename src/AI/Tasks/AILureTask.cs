@@ -200,7 +200,7 @@ namespace Elnevel.AI.Tasks
 				owner.Mobility.SetMoveGoal(moveGoal);
 				// The creature was mid-feed when saved. Load mode lets the animation resume
 				// instead of replaying the enter clip.
-				if (this.hasAttacked)
+				if (this.hasAttacked && owner.HasModel)
 				{
 					owner.Model.SetAnimationLoadMode(true);
 				}
@@ -627,7 +627,7 @@ namespace Elnevel.AI.Tasks
 			if (hasReactedToTarget == false)
 			{
 				// Clear detection of lure
-				if (reactTarget.Instigator)
+				if (reactTarget && reactTarget.Instigator)
 				{
 					owner.Sense.ClearDetection(reactTarget.Instigator);
 				}
@@ -650,7 +650,7 @@ namespace Elnevel.AI.Tasks
 					{
 						for (int i = 0; i < soundActions; i++)
 						{
-							owner.Sounds.PlayChannelAction(config.GetSoundChannelAction(i), config.EnterTime, reactTarget.Instigator);
+							owner.Sounds.PlayChannelAction(config.GetSoundChannelAction(i), config.EnterTime, reactTarget ? reactTarget.Instigator : null);
 						}
 					}
 				}
