@@ -1835,7 +1835,7 @@ namespace Elnevel.AI.Tasks
                     case SearchStates.Exiting:
                         {
                             // A new contact during the exit state restores alert sounds and pose;
-                            // currentState stays Exiting and the exit timer keeps running.
+                            // the exit timer is stopped and the search heads enroute again.
                             CancelSearchExit();
                             break;
                         }
@@ -2493,6 +2493,8 @@ namespace Elnevel.AI.Tasks
 
         public void CancelSearchExit()
         {
+            exitDelayTimer = 0f;
+            nextState = SearchStates.Enroute;
             if (owner.HasComponent(AIComponentFlags.Mobility))
             {
                 // Avoidance is turned off while the search resumes from the exit; SetSearchState
