@@ -413,7 +413,10 @@ namespace Elnevel.AI.Tasks
 
         private void OnExitScan()
         {
-            owner.Sounds.StopChannel(EntitySoundChannels.Ambient);
+            if(owner.HasComponent(AIComponentFlags.Sound))
+            {
+                owner.Sounds.StopChannel(EntitySoundChannels.Ambient);
+            }
         }
 
         private TaskTreeStatus UpdateScan()
@@ -545,7 +548,10 @@ namespace Elnevel.AI.Tasks
 
         private void OnExitAlert()
         {
-            owner.Sounds.StopChannel(EntitySoundChannels.Ambient);
+            if(owner.HasComponent(AIComponentFlags.Sound))
+            {
+                owner.Sounds.StopChannel(EntitySoundChannels.Ambient);
+            }
         }
 
         /// <summary>
@@ -675,7 +681,10 @@ namespace Elnevel.AI.Tasks
 
         private void OnExitDetect()
         {
-            owner.Sounds.StopChannel(EntitySoundChannels.Ambient);
+            if(owner.HasComponent(AIComponentFlags.Sound))
+            {
+                owner.Sounds.StopChannel(EntitySoundChannels.Ambient);
+            }
         }
 
         private TaskTreeStatus UpdateDetect()
