@@ -72,12 +72,13 @@ namespace Elnevel.AI.Tasks {
 		}
 
 		private bool ShouldStalk() {
-			// Once stalking, this keeps returning true even after exit, so the tree runs
-			// UpdateStalk one more time that frame.
+			// Once stalking, this keeps returning true until exit, and returns false on the
+			// frame the stalk is exited.
 			if (isStalking && target) {
 				if (ShouldExitStalk()) {
 					isStalking = false;
 					target = null;
+					return false;
 				}
 
 				return true;
