@@ -139,16 +139,13 @@ namespace Elnevel.AI.Tasks
         }
 
         /// <summary>
-        /// When the creator has no target, the instigator is stored into the field itself and is
-        /// used by every later task from this creator.
+        /// When the creator has no target, the instigator is used as the target of the task
+        /// being created.
         /// </summary>
         public AITask CreateTask(AIEntity ai, GameObject instigator)
         {
             //initially use the target from the creator..
-            if (target == null)
-            {
-                target = instigator;
-            }
+            var target = this.target != null ? this.target : instigator;
 
             AITask newTask;
             switch (taskType)
