@@ -48,7 +48,7 @@ namespace Elnevel.AI.Tasks
         public bool HasSentryTarget => isASentry && sentryTask.HasTarget;
         public bool IsSentryScanning => this.IsASentry && sentryTask.IsScanning;
         public bool IsASentry => isASentry;
-        public bool HasSentryDetected => sentryTask.HasSentryDetected;
+        public bool HasSentryDetected => isASentry && sentryTask.HasSentryDetected;
         public bool InReaction => CanReact && reactTask.InAction;
         public bool IsFleeing => canFlee && fleeTask.ShouldFlee();
         public bool IsWarning => CanWarn && warnTask.IsWarning;
