@@ -33,7 +33,7 @@ namespace Elnevel.AI.Tasks
         {
             get
             {
-                if (!HasInitialized)
+                if (!HasInitialized || !HasCreatedTargetList)
                 {
                     return 0;
                 }
@@ -90,7 +90,7 @@ namespace Elnevel.AI.Tasks
                     for (int i = 0; i < count; i++)
                     {
                         // Slots stay default when an object is missing or has no save id.
-                        if (targetList[i].gameObject != null)
+                        if (targetList[i] != null)
                         {
                             if (SaveLoadManager.TryGetGameObjectSaveId(targetList[i].gameObject, out objectId))
                             {
