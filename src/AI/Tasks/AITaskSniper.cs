@@ -398,7 +398,7 @@ namespace Elnevel.AI.Tasks
 
             // Search_Enter is preferred when the owner has it. Otherwise the sense alert cue is
             // used with 0 above Low and 1 for Low.
-            if (owner.Sounds.HasSoundCue(AISoundCues.Vocal_Search_Enter))
+            if (owner.HasComponent(AIComponentFlags.Sound) && owner.Sounds.HasSoundCue(AISoundCues.Vocal_Search_Enter))
                 cueParams.SetSoundCueId(AISoundCues.Vocal_Search_Enter);
             else cueParams.SetSoundCueId(owner.Sense.GetAlertCue(detectionInfo, contactLevel > AIDetectLevel.Low ? 0 : 1));
 
