@@ -97,10 +97,10 @@ namespace Elnevel.AI.Tasks
             wanderPoint = data.wanderPoint;
             moveGoal = data.goal;
 
-            // goalPoint is not part of the saved state, so after a load this restores whatever
-            // goalPoint the task already held, not the point from the save.
+            // goalPoint is not part of the saved state, so after a load it is taken from the
+            // target of the saved move goal.
             if (IsActive)
-                moveGoal.target = goalPoint;
+                goalPoint = moveGoal.target;
         }
 
         public override ITaskTreeNode BuildTree()
@@ -117,7 +117,7 @@ namespace Elnevel.AI.Tasks
                     .Do("MoveToCenter", (t) => TryMoveToCenter())       // Move towards the goal center for this wander task
                 .End()
                 .Selector("Idle")
-                    .Condition("ShouldIdle", (t) => ShouldIdle())       // True if goal reached and have not idled
+                    .Condition("ShouldIdle", (t) => !ShouldIdle())      // True if no idle is due at the goal, skipping the idle step
                     .Do("TryIdle", (t) => TryIdle())                    // Stand around for an amount of time
                 .End()
                 .Selector("Wander")                                     // Attempt to find a new point around the wander center
@@ -169,17 +169,9 @@ namespace Elnevel.AI.Tasks
 
         private bool ShouldIdle()
         {
-            // Idle only for a certain period at the goal
-            if (goalMode == GoalMode.Idle)
-            {
-                // The extra 0.25 squared units give slack past the stopping distance, e.g. a
-                // stopping distance of 1 gives a radius of about 1.12.
-                float radiusSq = owner.Mobility.StoppingDistanceSq + 0.25f;
-                if (Vector3.SqrMagnitude(goalPoint - owner.Position) <= radiusSq)
-                    return true;
-            }
-
-            return false;
+            // Idle only for a certain period at the goal. Idle mode is set only on arriving at the
+            // center or at a wander point, so goalPoint (the center) is not checked here.
+            return goalMode == GoalMode.Idle;
         }
 
         private TaskTreeStatus TryIdle()
