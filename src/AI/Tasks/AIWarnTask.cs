@@ -104,10 +104,14 @@ namespace Elnevel.AI.Tasks
 
             if (target && IsValidTarget(target))
             {
-                // The actor is registered with the manager only once, on first acquisition; Reset
-                // unregisters it.
-                if (!hasTarget)
+                // The actor is registered with the manager once per acquired actor; a previously
+                // held actor is unregistered on switching, and Reset unregisters the current one.
+                if (target != warnTarget)
+                {
+                    if (warnTarget)
+                        GameManager.AIManager.RemoveWarningActor(warnTarget.gameObject, owner);
                     GameManager.AIManager.AddWarningActor(target.gameObject, owner);
+                }
 
                 hasTarget = true;
                 warnTarget = target;
