@@ -206,10 +206,12 @@ namespace Elnevel.AI.Tasks
                 pathInfo.index = currentGoal.pointIndex;
                 pathInfo.direction = currentGoal.direction;
                 int count = currentGoal.remainingIndexes.Count;
-                if (count > 0)
+                // A random order leaves the goal sharing pathInfo's list; then there is nothing to copy.
+                if (count > 0 && currentGoal.remainingIndexes != pathInfo.remainingIndexes)
                 {
+                    pathInfo.remainingIndexes.Clear();
                     for (int i = 0; i < count; i++)
-                        pathInfo.remainingIndexes[i] = currentGoal.remainingIndexes[i];
+                        pathInfo.remainingIndexes.Add(currentGoal.remainingIndexes[i]);
                 }
                 foundGoal = path.TryFindNextGoal(pathInfo, AIWaypointTypes.All, positionOffset, ref nextGoal);
             }
