@@ -133,6 +133,11 @@ namespace Elnevel.Animation
                     lastRotation = aimTransform.rotation.normalized;
                     setLastRotation = false;
                 }
+
+                if((blendFlags & BlendFlags.TargetPositionOffset) != 0)
+                    targetPositionOffset = Vector3.Lerp(lastTargetPositionOffset, targetTargetPositionOffset, blendTimer / blendTime);
+                else
+                    targetPositionOffset = targetTargetPositionOffset;
                 
                 if (hasTarget)
                 {
@@ -209,7 +214,7 @@ namespace Elnevel.Animation
 
                 if (aimConstraint)
                 {
-                    aimConstraint.weight = Mathf.Lerp(lastWeight, targetWeight, blendTimer / blendTime);
+                    aimConstraint.weight = blendTime > 0f ? Mathf.Lerp(lastWeight, targetWeight, blendTimer / blendTime) : targetWeight;
                 }
                 if(isBlending && blendTimer >= blendTime)
                 {
@@ -354,7 +359,7 @@ namespace Elnevel.Animation
             else
             {
                 this.rotationOffset = rotationOffset;
-                this.targetPositionOffset = targetPositionOffset;
+                this.targetPositionOffset = targetTargetPositionOffset = targetPositionOffset;
                 currentRotation = targetRotation;
                 if (aimConstraint)
                 {
@@ -485,7 +490,7 @@ namespace Elnevel.Animation
                 lastRotationOffset = rotationOffset;
                 targetRotationOffset = Vector3.zero;
                 lastTargetPositionOffset = targetPositionOffset;
-                targetPositionOffset = Vector3.zero;
+                targetTargetPositionOffset = Vector3.zero;
                 blendTimer = 0;
                 this.blendTime = blendTime;
                 blendFlags = BlendFlags.All;
