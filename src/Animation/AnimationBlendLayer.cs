@@ -128,6 +128,7 @@ public class AnimationBlendLayer : PlayableBehaviour
 		nodeWeights = new AnimationBlendWeight[nodeDataCount];
 
 		Playable nodeOwner = playableOwner;
+		HasMixer = false;
 		// A single node connects straight to the owner; only multiple nodes get a mixer to blend
 		// between them.
 		if (nodeDataCount > 1)
@@ -640,6 +641,7 @@ public class AnimationBlendLayer : PlayableBehaviour
 
 		// New nodes are appended as extra mixer inputs at full weight.
 		animationMixer.AddInput(node.PlayableOwner, 0, 1f);
+		Array.Resize(ref nodeWeights, Mathf.Max(NodeCount, animationMixer.GetInputCount()));
 		return true;
 	}
 	
