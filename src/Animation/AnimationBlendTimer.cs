@@ -116,7 +116,7 @@ namespace Elnevel.Animation
             // nothing left to update.
             if (duration <= 0 && delay <= 0)
             {
-                this.value = value;
+                this.value = lastValue = targetValue = value;
                 timer = time;
                 OnBlendComplete?.Invoke();
             }
@@ -136,7 +136,7 @@ namespace Elnevel.Animation
             this.time = duration;
             if (duration <= 0 && delay <= 0)
             {
-                value = targetValue;
+                value = lastValue = this.targetValue = targetValue;
                 timer = time;
                 OnBlendComplete?.Invoke();
             }
