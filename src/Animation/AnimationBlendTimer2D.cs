@@ -79,12 +79,14 @@ namespace Elnevel.Animation
                 fraction = 1.0f;
             }
 
-            // Once finished, every later Update snaps to targetValue and invokes OnBlendComplete
-            // again, since nothing clears it.
+            // Once finished, every later Update snaps to targetValue; OnBlendComplete is cleared
+            // before it runs, so it fires only once.
             if (fraction >= 1.0f)
             {               
                 value = targetValue;
-                OnBlendComplete?.Invoke();
+                Action callback = OnBlendComplete;
+                OnBlendComplete = null;
+                callback?.Invoke();
                 return;
             }
 
@@ -106,11 +108,12 @@ namespace Elnevel.Animation
             time = duration;
 
             // With no duration and no delay the value jumps at once and the callback runs now,
-            // leaving targetValue, lastValue and the stored callback as they were.
+            // leaving lastValue and the stored callback as they were.
             if (duration <= 0.0f && delay <= 0.0f)
             {
                 value.x = valueX;
                 value.y = valueY;
+                targetValue = value;
                 timer = time;
 
                 if (OnBlendComplete != null)
@@ -155,6 +158,7 @@ namespace Elnevel.Animation
             if (duration <= 0.0f && delay <= 0.0f)
             {
                 this.value = value;
+                targetValue = value;
                 timer = time;
 
                 if (OnBlendComplete != null)
@@ -183,6 +187,7 @@ namespace Elnevel.Animation
             if (duration <= 0.0f && delay <= 0.0f)
             {
                 value = targetValue;
+                this.targetValue = targetValue;
                 timer = time;
 
                 if (OnBlendComplete != null)
