@@ -81,6 +81,10 @@ namespace Elnevel.Animation
         private bool TryGetClosestPlayableClipIndex(float position, out int clipIndex)
         {
             clipIndex = -1;
+            if (blendGraph == null)
+            {
+                return false;
+            }
             int inputCount = blendGraph.BlendClipCount;
 
             if (position < blendGraph.GetBlendClipPosition(0))
@@ -372,6 +376,13 @@ namespace Elnevel.Animation
                     float value = weights[i].targetWeight;
                     animationMixer.SetInputWeight(i, value);
                     weights[i].currentWeight = value;
+                }
+
+                if (transitionPlayable.IsValid())
+                {
+                    // The transition clip always sits in the last mixer input.
+                    animationMixer.DisconnectInput(animationMixer.GetInputCount() - 1);
+                    PlayableGraph.DestroyPlayable(transitionPlayable);
                 }
                 
                 blendSpeed = blendGraph.BlendSpeed;
