@@ -332,17 +332,18 @@ namespace Elnevel.Animation
         }
 
         /// <summary>
-        /// Only x changes; y keeps whatever the last target left in nextPosition, which need not be
-        /// the current blend position.
+        /// Only x changes; y keeps the current blend position.
         /// </summary>
         public override bool TrySetBlendPosition(float value)
         {
+            nextPosition = blendPosition;
             nextPosition.x = value;
             return TryUpdateBlendPosition(nextPosition, false);
         }
 
         public override bool TrySetBlendPosition(float value, bool instant)
         {
+            nextPosition = blendPosition;
             nextPosition.x = value;
             return TryUpdateBlendPosition(nextPosition, instant);
         }
