@@ -95,12 +95,9 @@ namespace Elnevel.Animation
             return false;
         }
         
-        /// <summary>
-        /// With clips present, an out-of-range index throws instead of returning false.
-        /// </summary>
         public bool TryGetBlendClip(int index, out AnimationBlendTree1DClip clip)
         {
-            if (HasClipData)
+            if (HasClipData && index < clipList.Count)
             {
                 clip = clipList[index];
                 return true;

@@ -88,10 +88,9 @@ namespace Elnevel.Animation
 
         public bool TryGetBlendClip(int index, out AnimationBlendTree2DClip clip)
         {
-            if (HasCreatedClipCache)
+            if (HasCreatedClipCache && index < clipList.Count)
             {
-                // Returns true for any index once a clip exists; an index past the end throws
-                // instead of returning false.
+                // Returns true for an index within the clip count once a clip exists.
                 clip = clipList[index];
                 return true;
             }
