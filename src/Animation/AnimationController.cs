@@ -37,6 +37,7 @@ namespace Elnevel.Animation
 		private SoundSource soundSource;
 
 		private PlaybackFlags currentMode;
+		private bool hasStarted;
 		private Action OnPlayEvent;
 		private Action OnCompleteEvent;
 
@@ -96,6 +97,7 @@ namespace Elnevel.Animation
 			OnPlayEvent = OnPlay;
 			OnCompleteEvent = OnComplete;
 			currentMode = PlaybackFlags.Running;
+			hasStarted = false;
 
 			// Without a delay the start happens here at once; otherwise the first Update after the
 			// delay starts it.
@@ -107,6 +109,8 @@ namespace Elnevel.Animation
 
 		private void OnPlayStart()
 		{
+			hasStarted = true;
+
 			if (targetModel)
 			{
 				targetModel.PlayAnimation(sequence.PlayParams);
@@ -135,7 +139,7 @@ namespace Elnevel.Animation
 					delayTimer -= deltaTime;
 					return;
 				}
-				else if (updateTimer <= 0)
+				else if (!hasStarted)
 				{
 					OnPlayStart();
                 }
