@@ -115,8 +115,8 @@ namespace Elnevel.Animation
                 // reads see registered data.
                 animLibrary.RegisterData();  // Ensures all data's valid
                 int libLayerCount = animLibrary.LayerCount;
-                // SetInputCount creates that many empty inputs, and CreateLayer then appends after
-                // them, so each layer ends up at an index past the library's layer count.
+                // SetInputCount creates that many empty inputs, which CreateLayer fills first
+                // before appending new inputs.
                 mainMixer.SetInputCount(libLayerCount);
 
                 // Go through each layer data in the animation library
@@ -269,11 +269,14 @@ namespace Elnevel.Animation
 
             // Set up layer
             newLayerBehaviour.SetLayerData(layerData);
-            mainMixer.AddInput(newLayerPlayable, 0, layerWeight);
+            int inputIndex = GetEmptyInputIndex();
+            if (inputIndex >= 0)
+                mainMixer.ConnectInput(inputIndex, newLayerPlayable, 0, layerWeight);
+            else
+                inputIndex = mainMixer.AddInput(newLayerPlayable, 0, layerWeight);
 
-            // AddInput appends, so the new layer's mixer index is count minus one; e.g. after
-            // SetInputCount(3) the first added layer lands at index 3, not 0.
-            uint layerInputIndex = (uint)(mainMixer.GetInputCount() - 1);
+            // The layer takes the first empty mixer input, or is appended when none is empty.
+            uint layerInputIndex = (uint)inputIndex;
 
             // Set up layers for non-override functionality:
             if (layerData.BlendMode == AnimationBlendLayerMode.Additive)
@@ -482,12 +485,14 @@ namespace Elnevel.Animation
         /// </summary>
         public void InterruptLayerAction()
         {
-            // Casts every main mixer input to a blend layer, so any input that is a plain mixer,
-            // clip or empty slot would fail the cast.
+            // Only main mixer inputs that are blend layers are cast; plain mixers, clips and
+            // empty slots are skipped.
             int maxLayers = mainMixer.GetInputCount();
             for (int i = 0; i < maxLayers; i++)
             {
-                ((ScriptPlayable<AnimationBlendLayer>)mainMixer.GetInput(i)).GetBehaviour().InterruptNodeAction();
+                Playable input = mainMixer.GetInput(i);
+                if (input.IsValid() && input.GetPlayableType() == typeof(AnimationBlendLayer))
+                    ((ScriptPlayable<AnimationBlendLayer>)input).GetBehaviour().InterruptNodeAction();
             }
         }
         public void InterruptLayerAction(AnimationNodeTypes nodeTypes)
@@ -495,7 +500,9 @@ namespace Elnevel.Animation
             int maxLayers = mainMixer.GetInputCount();
             for (int i = 0; i < maxLayers; i++)
             {
-                ((ScriptPlayable<AnimationBlendLayer>)mainMixer.GetInput(i)).GetBehaviour().InterruptNodeAction(nodeTypes);
+                Playable input = mainMixer.GetInput(i);
+                if (input.IsValid() && input.GetPlayableType() == typeof(AnimationBlendLayer))
+                    ((ScriptPlayable<AnimationBlendLayer>)input).GetBehaviour().InterruptNodeAction(nodeTypes);
             }
         }
         public void InterruptLayerAction(int layerId)
@@ -521,7 +528,9 @@ namespace Elnevel.Animation
             int maxLayers = mainMixer.GetInputCount();
             for (int i = 0; i < maxLayers; i++)
             {
-                ((ScriptPlayable<AnimationBlendLayer>)mainMixer.GetInput(i)).GetBehaviour().StopNodeAction(nodeTypes, duration);
+                Playable input = mainMixer.GetInput(i);
+                if (input.IsValid() && input.GetPlayableType() == typeof(AnimationBlendLayer))
+                    ((ScriptPlayable<AnimationBlendLayer>)input).GetBehaviour().StopNodeAction(nodeTypes, duration);
             }
         }
         public void StopLayerAction(int layerId, AnimationNodeTypes nodeTypes, float duration, Action OnComplete)
@@ -884,8 +893,8 @@ namespace Elnevel.Animation
         }
         public virtual void PlayAnimation(AnimationClip clip, AnimationPlayParameters animParams, Action OnComplete)
         {
-            // HasOneShotPlayable is only ever read, so as shown this check is false and the
-            // interrupt/ignore branch is skipped.
+            // HasOneShotPlayable is set once a one-shot has been created; the handle check tells
+            // whether that one-shot is still alive.
             if (HasOneShotPlayable && oneShotPlayable.IsValid())
             {
                 if (animParams.orderFlags == AnimationOrderFlags.Interrupt)
@@ -901,9 +910,14 @@ namespace Elnevel.Animation
             // disconnected the old one; any other order flag returns early, so a running one-shot
             // blocks new ones.
             oneShotPlayable = AnimationClipPlayable.Create(playableGraph, clip);
-            // The one-shot is wired into mixer input 0 at full weight, which replaces whatever was
-            // connected there; the OnComplete callback is accepted but not stored or invoked here.
-            mainMixer.ConnectInput(0, oneShotPlayable, 0, 1f);
+            // The one-shot is wired into the first empty mixer input, or appended, at full weight;
+            // the OnComplete callback is accepted but not stored or invoked here.
+            int oneShotInputIndex = GetEmptyInputIndex();
+            if (oneShotInputIndex >= 0)
+                mainMixer.ConnectInput(oneShotInputIndex, oneShotPlayable, 0, 1f);
+            else
+                mainMixer.AddInput(oneShotPlayable, 0, 1f);
+            HasOneShotPlayable = true;
         }
 
         /// <summary>
@@ -934,9 +948,14 @@ namespace Elnevel.Animation
         }
         private void DisconnectOneShot()
         {
-            // Disconnects mixer input 1, while PlayAnimation connects the one-shot to input 0; the
-            // two indices must be read together when changing either.
-            mainMixer.DisconnectInput(1);
+            // Disconnects whichever mixer input holds the one-shot playable.
+            int inputCount = mainMixer.GetInputCount();
+            for (int i = 0; i < inputCount; i++)
+            {
+                Playable input = mainMixer.GetInput(i);
+                if (input.IsValid() && input.GetHandle() == oneShotPlayable.GetHandle())
+                    mainMixer.DisconnectInput(i);
+            }
             // Destroying the playable leaves the oneShotPlayable field holding a handle that
             // IsValid reports as invalid, which is what lets the next PlayAnimation proceed.
             playableGraph.DestroyPlayable(oneShotPlayable);
@@ -949,6 +968,17 @@ namespace Elnevel.Animation
         public void SetTimeUpdateMode(DirectorUpdateMode updateMode)
         {
             playableGraph.SetTimeUpdateMode(updateMode);
+        }
+
+        private int GetEmptyInputIndex()
+        {
+            int inputCount = mainMixer.GetInputCount();
+            for (int i = 0; i < inputCount; i++)
+            {
+                if (!mainMixer.GetInput(i).IsValid())
+                    return i;
+            }
+            return -1;
         }
 
         /// <summary>

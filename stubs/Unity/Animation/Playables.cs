@@ -308,6 +308,7 @@ namespace UnityEngine.Playables
 
         public static Playable Null => default;
         public PlayableHandle GetHandle() => m_Handle;
+        public Type GetPlayableType() => m_Handle.GetPlayableType();
 
 
 
