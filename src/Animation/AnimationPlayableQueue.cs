@@ -469,7 +469,7 @@ namespace Elnevel.Animation
 			this.clipData.priority = animParams.priority;
 			// clipTimer counts remaining clip time and is reduced by deltaTime times speed in
 			// Update.
-			this.clipTimer = clip.length;
+			this.clipTimer = clip.length - animParams.time;
 
 			clipPlayable.SetTime( animParams.time );
 			clipPlayable.SetSpeed( animParams.speed );
@@ -637,7 +637,7 @@ namespace Elnevel.Animation
 				{
 					// At clip end, it either finishes an exit or, when allowed to progress, plays
 					// the next queued clip. The wrap mode applies only when nothing was dequeued.
-					if ( isExiting || ( ShouldProgressQueue() && !TryPlayNextClip() ) )
+					if ( isExiting || !ShouldProgressQueue() || !TryPlayNextClip() )
 					{
 						switch ( clipData.wrapMode )
 						{
