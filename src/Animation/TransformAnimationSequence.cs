@@ -38,7 +38,7 @@ namespace Elnevel.Animation
         {
             this.transform = transform;
 
-            int count = transformPoints.Length - 1;
+            int count = Mathf.Max(0, transformPoints.Length - 1);
             this.segments = new AnimationSegment[count];
 
             for (int i = 0; i < transformPoints.Length - 1; i++)
@@ -86,7 +86,10 @@ namespace Elnevel.Animation
             this.currentState = (AnimationState)data.state;
             this.segmentIndex = data.segmentIndex;
             this.segmentTimer = data.segmentTimer;
-            this.currentSegment = segments[this.segmentIndex];
+            if (this.segmentIndex < segments.Length)
+            {
+                this.currentSegment = segments[this.segmentIndex];
+            }
         }
 
         public void SetTransform(Transform transform)
@@ -200,9 +203,9 @@ namespace Elnevel.Animation
 
             if (percentage >= 1f)
             {
-                // The exit hold keeps the segment at its end pose while the timer runs on from 1
+                // The exit hold keeps the segment at its end pose while progress runs on from 1
                 // to 1 + exitTime, still scaled by speed and curve.
-                if (currentSegment.exitTime > 0f && segmentTimer < 1f + currentSegment.exitTime)
+                if (currentSegment.exitTime > 0f && segmentTimer < currentSegment.delayTime + 1f + currentSegment.exitTime)
                 {
                     return;
                 }
