@@ -71,9 +71,9 @@ namespace Elnevel.Cameras
 				return;
 			}
 
-			// Using the current up makes each new rotation depend on the previous one, because the
-			// result is applied on top of startRotation.
-			Quaternion rot = Quaternion.LookRotation(dir, tr.up);
+			// Using the world up keeps each new rotation independent of the previous one, even though
+			// the result is applied on top of startRotation.
+			Quaternion rot = Quaternion.LookRotation(dir, Vector3.up);
 
 			// The start rotation is applied on top, so the object's authored orientation decides
 			// which side faces the camera.
