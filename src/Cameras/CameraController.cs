@@ -365,13 +365,13 @@ namespace Elnevel.Cameras
 			// Each limit is written only when that axis is clamped, so limits on unclamped axes
 			// keep their old values.
 			if (HasClampAxisFlag(CameraAxisFlags.Pitch))
-				rotationAxisMin.x = Mathf.Abs(pitch) * Mathf.Deg2Rad;
+				rotationAxisMin.x = pitch;
 
 			if (HasClampAxisFlag(CameraAxisFlags.Yaw))
-				rotationAxisMin.y = Mathf.Abs(yaw) * Mathf.Deg2Rad;
+				rotationAxisMin.y = yaw;
 
 			if (HasClampAxisFlag(CameraAxisFlags.Roll))
-				rotationAxisMin.z = Mathf.Abs(roll) * Mathf.Deg2Rad;
+				rotationAxisMin.z = roll;
 		}
 		/// <summary>
 		/// Set camera axis maximum
@@ -382,13 +382,13 @@ namespace Elnevel.Cameras
 		public void SetCameraMax(float pitch, float yaw, float roll)
 		{
 			if (HasClampAxisFlag(CameraAxisFlags.Pitch))
-				rotationAxisMax.x = Mathf.Abs(pitch) * Mathf.Deg2Rad;
+				rotationAxisMax.x = pitch;
 
 			if (HasClampAxisFlag(CameraAxisFlags.Yaw))
-				rotationAxisMax.y = Mathf.Abs(yaw) * Mathf.Deg2Rad;
+				rotationAxisMax.y = yaw;
 
 			if (HasClampAxisFlag(CameraAxisFlags.Roll))
-				rotationAxisMax.z = Mathf.Abs(roll) * Mathf.Deg2Rad;
+				rotationAxisMax.z = roll;
 		}
 		/// <summary>
 		/// Sets the limit on the horizontal axis (left-right) based on the current axis orientation
@@ -615,9 +615,9 @@ namespace Elnevel.Cameras
 		{
 			TryInitialize();
 
-			// The start position and local offset are turned into world space through the camera's
-			// own transform, and then the world offset is added.
-			Vector3 calcLocalPosition = tr.TransformPoint(localPositionStart + localPositionOffset) + positionOffset;
+			// The start position and local offset are turned into world space through the parent
+			// transform, and then the world offset is added.
+			Vector3 calcLocalPosition = (tr.parent != null ? tr.parent.TransformPoint(localPositionStart + localPositionOffset) : localPositionStart + localPositionOffset) + positionOffset;
 			// The height modifier scales world y, so it also scales any world height offset. For
 			// example, y 2 with modifier 0.5 gives 1.
 			tr.position = new Vector3(calcLocalPosition.x, calcLocalPosition.y * heightModifier, calcLocalPosition.z);
