@@ -23,9 +23,9 @@ namespace Elnevel.Cameras
 			// Attach skybox camera to main camera transform
 			Vector3 position;
 			Quaternion rotation;
-			GameManager.RenderManager.SkyboxCamera.transform.GetPositionAndRotation(out position, out rotation);
-			// The pose is copied from the skybox camera onto this object.
-			transform.SetPositionAndRotation(position, rotation);
+			transform.GetPositionAndRotation(out position, out rotation);
+			// The pose is copied from this object onto the skybox camera.
+			GameManager.RenderManager.SkyboxCamera.transform.SetPositionAndRotation(position, rotation);
 		}
 	}
 }
