@@ -119,6 +119,7 @@ namespace Elnevel
             normal = damageEvent.normal;
             force = damageEvent.Force;
             damageTypeConfig = damageEvent.DamageType;
+            damageType = damageEvent.damageType;
             hitboxIndex = damageEvent.hitboxIndex;
             amount = damageEvent.amount;
             amountMin = damageEvent.amountMin;
