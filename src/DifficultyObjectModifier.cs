@@ -14,7 +14,7 @@ namespace Elnevel
 
         private void Start()
         {
-            ApplyModifiers();
+            if (applyOnStart) ApplyModifiers();
         }
 
         /// <summary>
