@@ -130,6 +130,7 @@ namespace Elnevel
         private void Awake()
         {
             currentPreset = scheme.GetPreset(startDifficulty);
+            currentDifficulty = startDifficulty;
             // The settings manager is cached here but not read anywhere in this class.
             settingsManager = GameManager.SettingsManager;
             
