@@ -93,6 +93,9 @@ namespace Elnevel
 			FindElectricalMaterials();
 
 			isOn = stateData.on;
+			// Setting this here makes Start skip its own initialisation, so a loaded state is not
+			// overwritten by startOn; it is set before IsOn is read so startOn no longer counts.
+			HasInitialized = true;
 
 			UpdateFX(IsOn && IsPowered);
 
@@ -100,10 +103,6 @@ namespace Elnevel
 			{
 				damageTrigger.SetDamageable(IsOn && IsPowered);
 			}
-
-			// Setting this here makes Start skip its own initialisation, so a loaded state is not
-			// overwritten by startOn.
-			HasInitialized = true;
 		}
 
 		private struct StateData
