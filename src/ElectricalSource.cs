@@ -84,7 +84,7 @@ namespace Elnevel
 		public bool CanPower => canPower;
 
 		//save
-		public bool ShouldSave => !(IsPowered == startPowered);
+		public bool ShouldSave => !(isPowered == startPowered);
 
 		public string LoadID => loadId;
 		private const string loadId = "electricSource";
