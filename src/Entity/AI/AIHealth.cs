@@ -125,8 +125,8 @@ public class AIHealth : EntityHealth
 			invincibilityFrames = invincibilityFrames,
 			reactId = string.Empty
 		};
-		// reactTask is only set by Flinch, so reactId is filled only while a flinch has
-		// interrupted a reaction.
+		// reactTask is set by Flinch or by a load that restores a reaction, so reactId is filled
+		// only while a reaction is interrupted.
 		if (inReaction)
 		{
 			result.reactId = reactTask.LoadID;
@@ -152,7 +152,7 @@ public class AIHealth : EntityHealth
 				SetLifePercentageOfMax(result.percentage);
 				// The reaction is resumed only when the id still resolves. Otherwise the entity
 				// loads out of reaction.
-				if (result.reaction && self.HasComponent(AIComponentFlags.Think) && self.Think.TryGetReaction(result.reactId, out var value))
+				if (result.reaction && self.HasComponent(AIComponentFlags.Think) && self.Think.TryGetReaction(result.reactId, out var value) && self.Think.TryGetReactTask(out reactTask))
 				{
 					reaction = value;
 					inReaction = true;
@@ -710,8 +710,8 @@ public class AIHealth : EntityHealth
 	public override void Flinch(EntityFlinchProperty property, DamageEventInfo damageEvent)
 	{
 		float num = property.Duration;
-		// This overload sets the timer from the base duration before any clip length is added.
-		// Movement, combat and sound still use the extended value.
+		// This overload sets the timer from the base duration first and extends it when clip
+		// length is added. Movement, combat and sound use the extended value.
 		flinchTimer = num;
 		poiseTickTimer = config.Poise.RecoveryDelayTime;
 		poiseImmuneTimer = config.Poise.BreakCooldown;
@@ -750,6 +750,7 @@ public class AIHealth : EntityHealth
 					// The flinch lasts for its set duration plus the whole clip. For example, 0.5
 					// s plus a 1.2 s clip gives 1.7 s.
 					num += clip.length;
+					flinchTimer = num;
 				}
 				self.Model.InterruptGripLayerAction();
 				((EntityAnimatedModel)self.Model).PlayAnimation(animationParams);
@@ -1063,7 +1064,7 @@ public class AIHealth : EntityHealth
 			// Every reaction below needs damage that actually landed.
 			if (damageEvent.amount > 0)
 			{
-				if (self.HasComponent(AIComponentFlags.Targeting) && self.Targeting.HasTarget && instigator == self.Targeting.GetTarget())
+				if (self.HasComponent(AIComponentFlags.Targeting) && self.Targeting.HasTarget && instigator == self.Targeting.GetTarget() && self.HasComponent(AIComponentFlags.Combat))
 				{
 					self.Combat.ModifyMoraleAmount(AIMoraleFlags.RecieveDamage);
 				}
