@@ -177,6 +177,7 @@ namespace Elnevel.Entity.AI
                                 itemInstance.SetSlotted(data.slotted);
                                 if (data.slotted)
                                 {
+                                    itemInstance.SlotIndex = data.slotIndex;
                                     if (SaveLoadManager.TryFindGameObject(data.pickupId, out GameObject pickupObject))
                                     {
                                         if (pickupObject.TryGetComponent<ItemPickup>(out var pickup))
@@ -288,9 +289,9 @@ namespace Elnevel.Entity.AI
                         {
                             AttachPickup(i, slots[i].pickup, slots[i].attachment);
                         }
-                        else
+                        else if (slot.item)
                         {
-                            // No null check on slot.item here, unlike AddItemSlots, which logs a
+                            // A slot with no item is skipped here, unlike AddItemSlots, which logs a
                             // warning instead.
                             var itemInstance2 = AddItemType(slot.item, slot.quantity, slot.loadedAmmo, slot.keyId);
                             SetItemSlot(i, itemInstance2, slots[i].attachment, slot.attachFX);
@@ -529,7 +530,7 @@ namespace Elnevel.Entity.AI
 
         /// <summary>
         /// Slotted pickups are taken from first, newest slot first, and only the first matching
-        /// pickup is touched; the base inventory is used only when none match.
+        /// pickup is touched; the base inventory covers any shortfall, or all of it when none match.
         /// </summary>
         public override ItemTransferResult RemoveItemQuantity(InventoryItemConfig itemType, int value, InventoryFilterParams filter)
         {
@@ -541,8 +542,9 @@ namespace Elnevel.Entity.AI
                     if (pickup.ItemType == itemType)
                     {
                         // Clamped at zero; asking for more than the pickup holds empties it
-                        // without drawing the rest from elsewhere, e.g. 3 held and 5 asked leaves
-                        // 0.
+                        // and draws the rest from the inventory, e.g. 3 held and 5 asked leaves
+                        // 0 and takes 2 elsewhere.
+                        int remaining = value - pickup.Quantity;
                         int newValue = Mathf.Max(pickup.Quantity - value, 0);
                         pickup.SetQuantity(newValue);
                         if (newValue == 0)
@@ -559,7 +561,8 @@ namespace Elnevel.Entity.AI
                             }
                             pickup.gameObject.SetActive(false);
                         }
-                        // Reports Complete even if value exceeded the pickup's quantity.
+                        // Any amount the pickup could not cover is taken from the rest of the inventory.
+                        if (remaining > 0) return base.RemoveItemQuantity(itemType, remaining, filter);
                         return ItemTransferResult.Complete;
                     }                    
                 }
