@@ -23,7 +23,7 @@ namespace Elnevel.Entity {
         [SerializeField] private bool nonHostile;
         [SerializeField] private ElectricalBehaviour electricalBehaviour;
 
-        [Header("Events")] [SerializeField] private Action OnWakeup;
+        [Header("Events")] [SerializeField] private UnityEvent OnWakeup;
 
         private float transitionTimer;
 
@@ -396,8 +396,8 @@ namespace Elnevel.Entity {
                     SetMode(nextMode);
                 }
             } else {
-                if (!IsActive) {
-                    // Inactive, asleep or dead AIs check each update whether the player should
+                if (!IsActive && mode != AIModes.Dead) {
+                    // Inactive or asleep AIs check each update whether the player should
                     // wake them.
                     if (ShouldActivate()) { SetMode(AIModes.Awake); }
                 }
@@ -466,7 +466,9 @@ namespace Elnevel.Entity {
                 }
             case AIModes.Asleep: {
                     if ((activateFlags & activateFlag) != 0) {
-                        SetMode(AIModes.Awake);
+                        // An instant SetMode only stores the mode, so the sleep task is woken
+                        // through ApplyMode.
+                        ApplyMode(AIModes.Awake, false);
                         r = true;
                     }
                     break;
