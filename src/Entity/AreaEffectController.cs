@@ -425,6 +425,10 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
                     // from the collections.
                     if (TryAffectTarget(entityBehaviour)) continue;
 
+                    // Affecting an owner may remove entries earlier in the list, so the index is
+                    // looked up again.
+                    num = touchEntityList.IndexOf(entityBehaviour);
+
 
                     // Example: tickDuration 0.5 and tickCountMax 3 give the first hit plus three
                     // more, 0.5 s apart, then the entity is dropped while it is still inside.
