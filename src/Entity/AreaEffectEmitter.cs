@@ -226,7 +226,7 @@ namespace Elnevel.Entity
         private void Trigger(GameObject source, GameObject instigator,
             float delayTimeMin, float delayTimeMax, DamageConfig triggerDamage)
         {
-            if (!CanTrigger())
+            if (AtMaxEmitCount() || !CanTrigger())
             {
                 return;
             }
