@@ -19,6 +19,9 @@ namespace Elnevel.Entity
 
         private List<BreakableEntity> breakableList;
 
+        private bool isSharingDamage;
+        private bool isSharingBreak;
+
         public System.Action<EntityBehaviour> OnBreakableDamage;
         public System.Action<EntityBehaviour> OnBreakableGroupBreak;
         public System.Action OnBreakableUpdate;
@@ -123,9 +126,10 @@ namespace Elnevel.Entity
             if (HasInitialized)
             {
                 // The struck member is skipped, so a shared hit is not applied to it again.
-                if (HasGroupFlag(BreakableGroupFlags.ShareDamage))
+                if (HasGroupFlag(BreakableGroupFlags.ShareDamage) && !isSharingDamage)
                 {
                     GameObject targetObject = damageEvent.target;
+                    isSharingDamage = true;
 
                     int count = breakableList.Count;
                     if (count > 0)
@@ -134,7 +138,7 @@ namespace Elnevel.Entity
                         {
                             BreakableEntity breakable = breakableList[i];
                             // Already-broken members take no shared damage; the damage they take
-                            // raises this event again in turn.
+                            // raises this event again, which does not share it further.
                             if (breakable.gameObject != targetObject 
                                 && !breakable.IsBroken
                                 && breakable.TryGetComponent(EntityComponentFlags.Health, out EntityHealth health))
@@ -143,6 +147,7 @@ namespace Elnevel.Entity
                             }
                         }
                     }
+                    isSharingDamage = false;
                 }
 
                 OnBreakableUpdate?.Invoke();
@@ -155,14 +160,15 @@ namespace Elnevel.Entity
         {
             if (HasInitialized)
             {
-                // Breaks the rest on ShareBreak, or while fewer than breakCount members are
+                // Breaks the rest on ShareBreak, or once breakCount members are
                 // broken; a breakCount of zero disables the second case.
                 bool shouldBreak = (HasGroupFlag(BreakableGroupFlags.ShareBreak) 
-                    || (breakCount > 0 && BreakCount < breakCount));
+                    || (breakCount > 0 && BreakCount >= breakCount));
 
-                if (shouldBreak)
+                if (shouldBreak && !isSharingBreak)
                 {
                     GameObject targetObject = damageEvent.target;
+                    isSharingBreak = true;
 
                     int count = breakableList.Count;
                     if (count > 0)
@@ -180,11 +186,12 @@ namespace Elnevel.Entity
                             }
                         }
                     }
+                    isSharingBreak = false;
                 }
 
                 OnBreakableUpdate?.Invoke();
 
-                if (IsBroken)
+                if (IsBroken && !isSharingBreak)
                 {
                     OnBreakableGroupBreak?.Invoke(this);
                 }
