@@ -197,7 +197,7 @@ namespace Elnevel.Entity.Effects
 
                     // The first tick waits for TickDelay; later ticks wait for Duration/TickCount.
                     // Subtracting instead of zeroing carries any overshoot into the next interval.
-                    if ((tickCount <= 0 && tickTimer >= effect.TickDelay) || tickTimer > tickTime)
+                    if ((tickCount <= 0 && tickTimer >= effect.TickDelay) || (tickCount > 0 && tickTimer > tickTime))
                     {
                         OnTick(tickCount, true);
                         tickTimer -= tickCount > 0 ? tickTime : effect.TickDelay;
