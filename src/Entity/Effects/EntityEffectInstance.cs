@@ -42,6 +42,7 @@ namespace Elnevel.Entity.Effects
         // instant effects have a duration of 0
         public bool IsInstant => effect.Duration <= 0.0f;
         public bool IsComplete => status == EntityResult.Success;
+        public bool HasTicked => tickCount > 0;
 
         public EntityEffect Effect => effect;
         public GameObject Source => source;

@@ -93,10 +93,14 @@ namespace Elnevel.Entity.Effects
 					instance = CreateInstance(effect, base.gameObject, base.gameObject);
 					instance.LoadData(effectData.effectData);
 					
-					// A zero tick count reruns the first-tick work (component modifiers and stim
-					// tags) that was active when saved, as well as the tick damage and stat
-					// changes.
-					Tick(effect, instance, 0, instance.Source, instance.Instigator);
+					// An effect without ticks was already ticked once by Setup. A ticking effect
+					// past its first tick gets back only the first-tick work (component modifiers
+					// and stim tags), which no save holds; its tick damage and stat changes are
+					// not applied again.
+					if (effect.TickCount > 0 && instance.HasTicked)
+					{
+						ApplyFirstTick(effect, instance, instance.Source, instance.Instigator);
+					}
 				}
 			}
 		}
@@ -320,21 +324,26 @@ namespace Elnevel.Entity.Effects
 				// Add and remove states once on first tick.
 				if (tickCount <= 0)
 				{
-					if (effect.ComponentModifierCount > 0)
-					{
-						entityBehaviour.ApplyComponentModifiers(effect.ComponentModifiers, source, instigator);
-					}
-
-					if (effect.StimTagCount > 0 && entityBehaviour.TryGetComponent(EntityComponentFlags.StimReceiver, out EntityStimReceiver stimReceiver))
-					{
-						// Stim tags are keyed to the instance object when there is one, so
-						// RemoveStimTags can match them later. Instant effects fall back to the
-						// instigator.
-						stimReceiver.AddStimTags(effect.StimTags, instance ? instance.gameObject : instigator);
-					}
+					ApplyFirstTick(effect, instance, source, instigator);
 				}
 			}
 			return result;
+		}
+
+		private void ApplyFirstTick(EntityEffect effect, EntityEffectInstance instance, GameObject source, GameObject instigator)
+		{
+			if (effect.ComponentModifierCount > 0)
+			{
+				entityBehaviour.ApplyComponentModifiers(effect.ComponentModifiers, source, instigator);
+			}
+
+			if (effect.StimTagCount > 0 && entityBehaviour.TryGetComponent(EntityComponentFlags.StimReceiver, out EntityStimReceiver stimReceiver))
+			{
+				// Stim tags are keyed to the instance object when there is one, so
+				// RemoveStimTags can match them later. Instant effects fall back to the
+				// instigator.
+				stimReceiver.AddStimTags(effect.StimTags, instance ? instance.gameObject : instigator);
+			}
 		}
 
 		/// <summary>
