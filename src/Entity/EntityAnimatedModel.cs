@@ -130,6 +130,19 @@ namespace Elnevel.Entity
         protected override void OnUpdate(float deltaTime)
         {
             UpdateBlendTimers(deltaTime);
+
+            // Only Half and Quarter disable the Animator, so only they are stepped here; a
+            // subclass may keep ShouldUpdateAnimator true for an Animator that runs itself.
+            if (animatorEfficiency == AnimatorUpdateEfficiency.Half || animatorEfficiency == AnimatorUpdateEfficiency.Quarter)
+            {
+                float elapsed = GameManager.CurrentTime - lastAnimatorUpdateTime;
+
+                if (elapsed >= GetAnimatorDelayTime(animatorEfficiency))
+                {
+                    animator.Update(elapsed);
+                    lastAnimatorUpdateTime = GameManager.CurrentTime;
+                }
+            }
         }
 
         /// <summary>
@@ -265,10 +278,12 @@ namespace Elnevel.Entity
                     return;
                 }
 
-                // The controller active just before the swap becomes the base. If an override was
-                // already set, the parameter cache is then keyed by that override, and it only
-                // holds hashes when some model first started with it.
-                baseRuntimeController = animator.runtimeAnimatorController;
+                // The controller active just before the first swap becomes the base. If an override
+                // was already set, the base is kept, so the parameter cache stays keyed by it.
+                if (!HasAnimatorOverride)
+                {
+                    baseRuntimeController = animator.runtimeAnimatorController;
+                }
 
                 this.animatorOverride = animatorOverride;
                 animator.runtimeAnimatorController = animatorOverride;
