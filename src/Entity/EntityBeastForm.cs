@@ -464,6 +464,7 @@ namespace Elnevel.Entity
             {
                 EntityBeastFormStageFlags.None => (delayTimer > 0f) ? config.FormEnterTransition : null,
                 EntityBeastFormStageFlags.Enter => config.FormEnterTransition,
+                EntityBeastFormStageFlags.Active => (delayTimer > 0f) ? config.FormExitTransition : null,
                 EntityBeastFormStageFlags.ExitWarning => config.FormExitWarningTransition,
                 EntityBeastFormStageFlags.Exit => config.FormExitTransition,
                 _ => null
