@@ -147,6 +147,10 @@ namespace Elnevel.Entity
             public int GetFrenzyAmount(EntityBehaviour entity, EntityBeastFormFrenzyFlags frenzyFlags)
             {
                 int amount = 0;
+                if(!enabled)
+                {
+                    return amount;
+                }
                 int targetPropertyCount = targetProperties.Length;
                 // No target rules means no frenzy from this entity.
                 if(targetPropertyCount > 0)
