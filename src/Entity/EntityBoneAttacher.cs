@@ -50,7 +50,7 @@ namespace Elnevel.Entity {
                 attached = isAttached
             };
 
-            if (SaveLoadManager.TryGetGameObjectSaveId(attachInfo.entity.gameObject, out SaveObjectId id)) {
+            if (attachInfo.entity != null && SaveLoadManager.TryGetGameObjectSaveId(attachInfo.entity.gameObject, out SaveObjectId id)) {
                 state.attachInfo = new EntityBoneAttachData(id, attachInfo);
             } else {
                 state.attachInfo = default;
