@@ -351,17 +351,19 @@ namespace Elnevel.Entity
                 entityBehaviour = objectIndex.GetComponent<T>();
             }
             else {
-                // GenerateEntity already calls Initialize and SetSpawnFlag, so in this branch both
-                // run twice.
+                // GenerateEntity already calls Initialize and SetSpawnFlag, so they are only
+                // called below for prefab instances.
                 entityBehaviour = GenerateEntity<T>(position, rotation, parent);
             }
 
-            // Configure Entity
-            entityBehaviour.Initialize(this);
+            if (prefab) {
+                // Configure Entity
+                entityBehaviour.Initialize(this);
 
-            // Initialize runs before the spawn flag is set here, whereas GenerateEntity sets the
-            // flag first.
-            entityBehaviour.SetSpawnFlag(true);
+                // Initialize runs before the spawn flag is set here, whereas GenerateEntity sets the
+                // flag first.
+                entityBehaviour.SetSpawnFlag(true);
+            }
 
             return entityBehaviour;
         }
