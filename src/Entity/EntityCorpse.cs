@@ -887,11 +887,15 @@ namespace Elnevel.Entity
 
                     success = true;
 
-                    skeletalModel.PlayAnimation(animationParams);
+                    skeletalModel.PlayAnimation(animationParams, OnCompleteAnimation);
                 }
                 else
                 {
                     skeletalModel.PlayAnimation(droppedAnimId);
+                    // The drop animation has no completion callback, so bounds are finalised one
+                    // FixedUpdate after the pose reset.
+                    if (success)
+                        frameDelayCount = 1;
                 }
 
                 if (success)
@@ -949,6 +953,10 @@ namespace Elnevel.Entity
                 skeletalModel.SetAnimationCullMode(AnimatorCullingMode.AlwaysAnimate);
 
                 InAnimation = true;
+            }
+            else
+            {
+                ApplyUpdateBoundFlags = true;
             }
 
             if (property.ApplyCollider && TryGetComponent(out colliderController))
