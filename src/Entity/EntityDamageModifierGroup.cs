@@ -27,8 +27,9 @@ namespace Elnevel.Entity
 
         public void SetModifiers(EntityDamageModifierGroup group)
         {
-            // operationFlags is not rebuilt here, so HasOperation may still report operations from
-            // before the copy.
+            // operationFlags is rebuilt here along with the list, so HasOperation reports only the
+            // copied operations.
+            operationFlags = MathArithmeticOperationFlags.None;
             modifierList.Clear();
 
             int count = group.ModifierCount;
@@ -38,7 +39,7 @@ namespace Elnevel.Entity
                 for (int i = 0; i < count; i++)
                 {
                     var modifier = group.GetModifier(i);
-                    modifierList.Add(modifier);
+                    Apply(modifier);
                 }
             }
         }
