@@ -169,9 +169,10 @@ namespace Elnevel.Entity
         public void ResetGroup()
         {
 
-            // Only the index is reset. targetConfig and HasApplied stay as they were, so a later
-            // save still records index 0.
+            // The index and HasApplied are reset; targetConfig stays as it was. A later save
+            // writes nothing until Apply runs again.
             configIndex = 0;
+            HasApplied = false;
 
             int targetCount = targets.Length;
             if (targetCount > 0)
