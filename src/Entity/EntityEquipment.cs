@@ -256,6 +256,11 @@ namespace Elnevel.Entity
             // and returns false.
             if (!HasWeaponType(weaponType))
             {
+                if (!HasWeaponData)
+                {
+                    CreateWeaponData();
+                }
+
                 AddWeapon(weapon);
                 return true;
             }
