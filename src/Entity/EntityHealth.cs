@@ -363,7 +363,7 @@ namespace Elnevel.Entity
                 SetDefenseConfigOverride(startDefenseOverride);
             }
 
-            HasDefenseConfig = TryGetDefenseConfig(out defense);
+            HasDefenseConfig = od.TryGetDefenseConfig(out defense);
             UpdateSurfaceContactFlags();
 
             if(od.FlinchTypeCount > 0)
@@ -1553,6 +1553,7 @@ namespace Elnevel.Entity
             }
             else if(isDead)
             {
+                isDead = false;
                 SetLifePercentageOfMax(1f);
             }
         }
@@ -2284,6 +2285,11 @@ namespace Elnevel.Entity
                 for(int i = 0; i < count; i++)
                 {
                     VFXSystem fxSystem = oxygenDecayFX[i];
+                    if(fxSystem == null)
+                    {
+                        continue;
+                    }
+
                     fxSystem.SetIntensityModifier(OxygenPercentage);
                     fxSystem.SetColorModifier(fxColor);
 
@@ -2366,7 +2372,10 @@ namespace Elnevel.Entity
                 int count = oxygenDecayFX.Length;
                 for(int i = 0; i < count; i++)
                 {
-                    oxygenDecayFX[i].SetIntensityModifier(OxygenPercentage);
+                    if(oxygenDecayFX[i] != null)
+                    {
+                        oxygenDecayFX[i].SetIntensityModifier(OxygenPercentage);
+                    }
                 }
             }
 
