@@ -344,7 +344,7 @@ namespace Elnevel.Entity
             {
                 // The mesh and convex flag are applied only when the mesh group resolves the
                 // index. Sound blocking and occlusion are applied either way.
-                if (meshGroup.TryGetMesh(stateIndex, out var mesh))
+                if (meshGroup.TryGetMesh(damageStates[stateIndex].meshIndex, out var mesh))
                 {
                     stateInfo.mesh = mesh;
                     stateInfo.convexCollider = damageStates[stateIndex].colliderConvex;
