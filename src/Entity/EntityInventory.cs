@@ -107,6 +107,7 @@ namespace Elnevel.Entity
 							newItem.SetQuantity( item.quantity );
 							newItem.SetKeyId( item.keyId );
 							newItem.SetStateFlags( (ItemStateFlags)item.flags );
+							AddItem( newItem );
 							newItem.Transform.SetParent( itemContainer );
 							// The loaded type and quantity are restored only when a type id was
 							// saved and it still resolves.
@@ -242,7 +243,7 @@ namespace Elnevel.Entity
 
 			// This only rejects a non-stackable type with a zero grid shape that is already held.
 			// Every other type is accepted.
-			if ( ( itemType.GridShape == Vector2Int.zero && !itemType.IsStackable ) && items.HasItemType( itemType ) ) return result;
+			if ( ( itemType.GridShape == Vector2Int.zero && !itemType.IsStackable ) && HasCreatedContainer && items.HasItemType( itemType ) ) return result;
 
 			result = true;
 			return result;
