@@ -181,7 +181,7 @@ namespace Elnevel.Entity
             {
                 health.SetDead(value, true, true, true);
             }
-            else entityBehaviour.gameObject.SetActive(value);
+            else entityBehaviour.gameObject.SetActive(!value);
         }
 
         public void ClearEntity()
