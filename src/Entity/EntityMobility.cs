@@ -913,7 +913,7 @@ public class EntityMobility : EntityComponent, ISaveComponent
       // apply gravitational forces
       force += gravityDir * (gravityMag * deltaTime);
 
-      ApplyTerminalVelocity(gravityForce);
+      force = ApplyTerminalVelocity(force);
       return force;
    }
 
