@@ -360,7 +360,7 @@ namespace Elnevel.Entity
             {
                 foreach (SoundSource soundSource in soundSources)
                 {
-                    soundSource.SetInstigator (instigator.gameObject);
+                    soundSource.SetInstigator (instigator ? instigator.gameObject : null);
                     if (instigator && instigator.Model)
                     {
                         soundSource.SetRoomListener (instigator.Model.RoomListener);
@@ -896,7 +896,7 @@ namespace Elnevel.Entity
                     {
                         attachments [index].SetParent (null, true);
                     }
-                    attachments.Remove (entity.transform);
+                    attachments.RemoveAt (index);
                 }
             }
         }
@@ -1205,9 +1205,9 @@ namespace Elnevel.Entity
         /// <summary> Get a damage trigger by a link Id. </summary>
         public DamageTrigger GetDamageTrigger (PropertyName id)
         {
-            if (damageTriggerFlagsDict.ContainsKey (id))
+            if (TryGetDamageTrigger (id, out DamageTrigger damageTrigger))
             {
-                return damageTriggerFlagsDict [id];
+                return damageTrigger;
             }
             return null;
         }
