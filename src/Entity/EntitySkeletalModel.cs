@@ -825,6 +825,7 @@ namespace Elnevel.Entity {
                 shapeKey.targetValue = value;
                 shapeKey.timer = 0f;
                 shapeKey.time = duration;
+                shapeKey.isDirty = true;
                 shapeKeyData[index] = shapeKey;
                 // Wake is needed because a sleeping model would not run OnUpdate or LateUpdate to
                 // apply the change.
@@ -845,6 +846,7 @@ namespace Elnevel.Entity {
                     shapeKey.targetValue = shapeKeys[i].targetValue;
                     shapeKey.timer = 0f;
                     shapeKey.time = duration;
+                    shapeKey.isDirty = true;
                     shapeKeyData[i] = shapeKey;
                 }
                 
