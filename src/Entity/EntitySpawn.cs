@@ -32,8 +32,8 @@ namespace Elnevel.Entity
         [SerializeField] private EntityBehaviour replaceTarget;
         [SerializeField] private bool saveSpawned;
         /// <summary>
-        /// Added to every instance's Health without checking for a health component, unlike the
-        /// values in HealthProperties.
+        /// Added to every instance that has a Health, whether or not the values in
+        /// HealthProperties are enabled.
         /// </summary>
         [SerializeField] private int invulnerabilityFrames;
         [SerializeField] private float invulnerabilityTimer;
@@ -655,12 +655,12 @@ namespace Elnevel.Entity
                     instance.Transform.localScale = scale;
                 }
 
-                if (invulnerabilityFrames > 0)
+                if (invulnerabilityFrames > 0 && instance.Health != null)
                 {
                     instance.Health.AddInvincibilityFrames(invulnerabilityFrames);
                 }
 
-                if (invulnerabilityTimer > 0f)
+                if (invulnerabilityTimer > 0f && instance.Health != null)
                 {
                     instance.Health.AddInvincibilityTime(invulnerabilityTimer);
                 }
