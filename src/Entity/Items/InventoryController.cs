@@ -1679,8 +1679,8 @@ namespace Elnevel.Entity.Items
                         {
                             Vector2Int point = cursorGrid.ScreenPositionToGrid(InputManager.MousePosition);
                             point = cursorGrid.GetClampedPoint(point);
-                            HoverItem(selectedItem, activeGrid, point);
-                            SelectItem(activeGrid, selectedItem, point);
+                            HoverItem(selectedItem, cursorGrid, point);
+                            SelectItem(cursorGrid, selectedItem, point);
                         }
                         else if (selectedItem)
                             HoverItemOnPanel(selectedItem, cursorPanel);
@@ -2315,28 +2315,27 @@ namespace Elnevel.Entity.Items
                 else
                 {
                     DestroyItem(grid, item);
-
-                    // If the result does not fit at the target's cell, for example because it is
-                    // larger, it is fitted elsewhere in the inventory.
-                    if (grid.CanAddItemAt(combinedItem, newPoint))
-                    {
-                        grid.PlaceItem(combinedItem, newPoint, config.itemPlaceHeight);
-                        inventory.AddItem(combinedItem);
-                    }
-                    else
-                    {
-                        InventoryOperationFlags operations = InventoryOperationFlags.Message |
-                                                             InventoryOperationFlags.Select;
-                        
-                        inventory.TryAddItem(combinedItem, operations, out var fittedItem);
-
-                        if (fittedItem && fittedItem.Weapon && owner.Equipment.ShouldEquip(fittedItem))
-                        {
-                            owner.Equipment.SelectWeapon(combinedItem.Weapon as PlayerWeapon);
-                        }
-                    }
-
                     result = ItemTransferResult.Complete;
+                }
+
+                // If the result does not fit at the target's cell, for example because it is
+                // larger, it is fitted elsewhere in the inventory.
+                if (grid.CanAddItemAt(combinedItem, newPoint))
+                {
+                    grid.PlaceItem(combinedItem, newPoint, config.itemPlaceHeight);
+                    inventory.AddItem(combinedItem);
+                }
+                else
+                {
+                    InventoryOperationFlags operations = InventoryOperationFlags.Message |
+                                                         InventoryOperationFlags.Select;
+                    
+                    inventory.TryAddItem(combinedItem, operations, out var fittedItem);
+
+                    if (fittedItem && fittedItem.Weapon && owner.Equipment.ShouldEquip(fittedItem))
+                    {
+                        owner.Equipment.SelectWeapon(combinedItem.Weapon as PlayerWeapon);
+                    }
                 }
 
                 return result;
@@ -2397,6 +2396,7 @@ namespace Elnevel.Entity.Items
                     variantItem.SetQuantity(item.Quantity);
                     DestroyItem(grid, item);
                     grid.PlaceItem(variantItem, point, rotation, config.itemPlaceHeight);
+                    inventory.AddItem(variantItem);
                 }
 
                 result = ItemTransferResult.Partial;
@@ -2456,9 +2456,10 @@ namespace Elnevel.Entity.Items
                         loadedType = overrideVariant;
                     }
 
-                    // The ejected item gets amount as its quantity, which is the new load size,
-                    // not the old loaded count.
-                    droppedMagazine = CreateItem(loadedType, grid, amount);
+                    // The ejected item gets the old loaded count as its quantity, and that count
+                    // is taken out of the weapon.
+                    droppedMagazine = CreateItem(loadedType, grid, targetItem.LoadedQuantity);
+                    targetItem.ModifyLoadedQuantity(-droppedMagazine.Quantity);
                 }
 
                 targetItem.SetLoadedType(item.ItemType);
