@@ -265,7 +265,9 @@ namespace Elnevel.Entity.Items
 					if (entityInventory != null)
 					{
 						// TryPlaceItem may destroy the item after stacking, and DropItem handles
-						// anything not placed in full.
+						// anything not placed in full. The item is taken out of the list first,
+						// and PlaceItem adds it back if it is placed.
+						RemoveItem (item);
 						ItemTransferResult result = TryPlaceItem (item, placeHeight);
 						
 						if (result != ItemTransferResult.Complete)
@@ -356,7 +358,10 @@ namespace Elnevel.Entity.Items
 		public Vector2 GetPosition (Vector2Int coordinate)
 		{
 			TryInitialize ();
-			return rectTransform.TransformPoint (new Vector2(coordinate.x * size.x * .5f, (size.y - 1 - coordinate.y * .5f)));
+			Vector2 cellSize = CellSize;
+			return rectTransform.TransformPoint (new Vector2(
+				(coordinate.x + .5f) * cellSize.x - referenceWorldSize.x * .5f,
+				(size.y - 1 - coordinate.y + .5f) * cellSize.y - referenceWorldSize.y * .5f));
 		}
 		
 		public Vector2 GetCenterPosition ()
