@@ -900,7 +900,7 @@ namespace Elnevel.Entity.Items
 
 			if (equipIcon)
 				equipIcon.SetRendered(showIcons && HasIconFlags(InventoryIconFlags.Equip) && IsEquipped, instant);
-			else if (IsEquipped && showIcons && HasIconFlags(InventoryIconFlags.Equip))
+			else if (IsEquipped && showIcons && HasIconFlags(InventoryIconFlags.Equip) && itemGrid)
 				equipIcon = CreateIcon(InventoryConfig.equipIcon, InventoryConfig.equipIconAnchor, InventoryConfig.itemPlaceHeight);
 
 			if (config.ShowCounter && OnGrid)
