@@ -1235,11 +1235,6 @@ namespace Elnevel.Entity.Items
             {
                 EntityBehaviour owner = linkItem.Owner;
 
-                if (TryGetComponent(out EntityBoneAttacher attacher) || (transform.parent != null && transform.parent.TryGetComponent(out attacher)))
-                {
-                    attacher.Detach();
-                }
-
                 if (owner && owner != player)
                 {
                     // Quick-use is refused when the item belongs to an AI that is currently
@@ -1248,7 +1243,15 @@ namespace Elnevel.Entity.Items
                     {
                         return;
                     }
+                }
 
+                if (TryGetComponent(out EntityBoneAttacher attacher) || (transform.parent != null && transform.parent.TryGetComponent(out attacher)))
+                {
+                    attacher.Detach();
+                }
+
+                if (owner && owner != player)
+                {
                     if (owner.TryGetComponent(out EntityInventory ownerInventory))
                     {
                         ownerInventory.RemoveItem(linkItem);
@@ -1371,6 +1374,7 @@ namespace Elnevel.Entity.Items
                 recycle.Clear();
             }
 
+            Transform parentTr = tr.parent;
             if(tr.parent != null)
             {
                 tr.SetParent(null);
@@ -1390,7 +1394,7 @@ namespace Elnevel.Entity.Items
             }
 
             // The attacher is found either on this object or on its immediate parent.
-            if (TryGetComponent(out EntityBoneAttacher attacher) || (transform.parent != null && transform.parent.TryGetComponent(out attacher)))
+            if (TryGetComponent(out EntityBoneAttacher attacher) || (parentTr != null && parentTr.TryGetComponent(out attacher)))
             {
                 attacher.Detach();
             }
