@@ -136,8 +136,8 @@ namespace Elnevel.Entity.Items
             {
                 // When the transfer is tied to the final segment, no count has moved yet, so the
                 // pickup's quantities are stored with its id. LoadData then writes them back and
-                // finishes the transfer. When an earlier segment does the transfer, only the id is
-                // kept.
+                // finishes the transfer. When an earlier segment does the transfer, the id and the
+                // pickup's remaining quantities are kept.
                 if (transferAnimationIndex == -1 || transferAnimationIndex >= animationSequence.SegmentCount - 1)
                 {
                     if (targetPickup != false)
@@ -159,6 +159,12 @@ namespace Elnevel.Entity.Items
                     if (targetPickup != false && SaveLoadManager.TryGetGameObjectSaveId(targetPickup.gameObject, out SaveObjectId pickupId))
                     {
                         state.pickupId = pickupId;
+                    }
+
+                    if (targetPickup != false && targetPickup.TryGetOrCreateItemLink(out InventoryItem item))
+                    {
+                        state.pickupQuantity = item.Quantity;
+                        state.pickupLoadedQuantity = item.LoadedQuantity;
                     }
                 }
             }
@@ -195,6 +201,7 @@ namespace Elnevel.Entity.Items
                 }
 
                 itemCount = data.itemCount;
+                HasSetup = true;
                 OnPickupReachTarget(instigator);
             }
             else
@@ -961,12 +968,9 @@ namespace Elnevel.Entity.Items
             if (instigator.TryFindPlayer(out PlayerEntity player) && player.Inventory.TryFindItem(itemType, GetInventoryFilter(), out InventoryItem item))
             {
                 itemQuantity = useLoadedCount ? item.LoadedQuantity : item.Quantity;
-                if (requireEmptyLoadedCount)
+                if (requireEmptyLoadedCount && item.LoadedQuantity != 0)
                 {
-                    if (item.LoadedQuantity != 0)
-                    {
-                        success = false;
-                    }
+                    success = false;
                 }
                 else
                 {
@@ -1086,10 +1090,11 @@ namespace Elnevel.Entity.Items
                 int itemQuantity;
                 int deltaItems;
                 InventoryItem item;
-                // When maxItemCount is -1, this condition is false right away, so nothing moves.
+                float previousItemCount = itemCount;
+                // When maxItemCount is -1, the loop moves one unit and then stops.
                 // The deltaItems check below stops the loop when an item has no count left to
                 // give.
-                while (itemCount < maxItemCount && player.Inventory.TryFindItem(itemType, out item))
+                while ((maxItemCount == -1 || itemCount < maxItemCount) && player.Inventory.TryFindItem(itemType, out item))
                 {
                     itemQuantity = useLoadedCount ? item.LoadedQuantity : item.Quantity;
                     if (maxItemCount != -1)
@@ -1121,6 +1126,11 @@ namespace Elnevel.Entity.Items
                     if (item.Quantity <= 0)
                     {
                         player.Inventory.DestroyItem(item);
+                    }
+
+                    if (maxItemCount == -1)
+                    {
+                        break;
                     }
                 }
 
@@ -1168,6 +1178,16 @@ namespace Elnevel.Entity.Items
                 }
                 else
                 {
+                    if (itemCount > previousItemCount)
+                    {
+                        OnPartialSuccess?.Invoke(instigator);
+
+                        if (receptacleGauge)
+                        {
+                            receptacleGauge.SetRotatePercentage(ReceptacleFillPercentage, null, false, false);
+                        }
+                    }
+
                     OnFail?.Invoke(instigator);
                     player.Sounds.PlaySoundCue(PlayerSoundCues.Vocal_Think, EntitySoundChannels.Vocal);
                 }
