@@ -155,9 +155,9 @@ namespace Elnevel.Entity.Items
 			{
 				bool spawnedItem = false;
 
-				// The cooldown timer is not checked here, so a retrieval can happen while it is
-				// still counting down.
-				if (CanRetrieveStock(player))
+				// A retrieval waits until the cooldown timer has finished counting down, and needs
+				// a pickup prefab to spawn.
+				if (cooldownTimer <= 0f && itemType.Pickup != null && CanRetrieveStock(player))
 				{
 					ItemPickup instance = CreatePickupInstance();
 
