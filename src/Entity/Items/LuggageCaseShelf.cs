@@ -233,6 +233,7 @@ namespace Elnevel.Entity.Items
                     localPos = targetPosition;
                     localRot = targetRotation;
                     isOpening = false;
+                    tr.SetPositionAndRotation(localPos, localRot);
                     OnOpened();
                 }
                 tr.SetPositionAndRotation(localPos, localRot);
