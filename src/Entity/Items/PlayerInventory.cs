@@ -389,6 +389,7 @@ namespace Elnevel.Entity.Items
                 for (int i = 0; i < inventoryData.shortcuts.Length; i++)
                 {
                     shortcutDataRef = inventoryData.shortcuts[i];
+                    shortcutBound = false;
                     
                     // && binds tighter than ||, so the id lookup is tried first and the index
                     // lookup only when that fails.
@@ -1409,7 +1410,11 @@ namespace Elnevel.Entity.Items
 
                 quantity -= spawnQuantity;
 
-                TryAddItem(item, InventoryOperationFlags.Add, out var _);
+                if (TryAddItem(item, InventoryOperationFlags.Add, out var _) != ItemTransferResult.Complete)
+                {
+                    quantity += item.Quantity;
+                    break;
+                }
             }
 
             if (quantity > 0 && quantity < originalQuantity)
@@ -1564,7 +1569,7 @@ namespace Elnevel.Entity.Items
 
                 if (TryFindGrid(gridType, out var charBagGrid) && charBagGrid != originGrid)
                 {
-                    if (charBagGrid.CanAddItemAt(gridVector, item) || originGrid.GetFirstAvailablePlace(item, out gridVector))
+                    if (charBagGrid.CanAddItemAt(gridVector, item) || charBagGrid.GetFirstAvailablePlace(item, out gridVector))
                     {
                         if(originGrid)
                         {
@@ -1672,6 +1677,7 @@ namespace Elnevel.Entity.Items
 
                                 grid.PlaceItem(foundItem, gridVector, config.itemPlaceHeight);
                                 foundItem.SetOwner(oe);
+                                items.AddItem(foundItem);
 
                                 maxItemQuantity = foundItem.StackCountMax;
                                 added = Mathf.Min(remainder, maxItemQuantity);
@@ -1691,7 +1697,7 @@ namespace Elnevel.Entity.Items
 
                         if (grid.TryGetFirstItem(itemConfig.ContainerItemType, filter, out foundItem))
                         {
-                            maxItemQuantity = foundItem.LoadedCountSpace - value;
+                            maxItemQuantity = foundItem.LoadedCountSpace;
                             added = Mathf.Min(remainder, maxItemQuantity);
 
                             if (added <= 0)
@@ -2100,7 +2106,7 @@ namespace Elnevel.Entity.Items
                         return true;
                     }
 
-                    if (itemIndexStart == -1 && index > itemShortcutCount - 1)
+                    if (itemIndexStart == -1 && index >= itemShortcutCountMax - 1)
                     {
                         break;
                     }
@@ -2154,7 +2160,7 @@ namespace Elnevel.Entity.Items
                     i = 0;
                 }
 
-                while ((index != -1 && i + 1 != index) || (index == -1 && i + 1 < 9))
+                while ((index != -1 && (i + 1) % itemShortcutCountMax != index % itemShortcutCountMax) || (index == -1 && i + 1 < 9))
                 {
                     i++;
 
@@ -2165,7 +2171,7 @@ namespace Elnevel.Entity.Items
 
                     var shortcut = itemShortcuts[i];
 
-                    if (shortcut.IsBounded && !shortcut.item.SkipOnScroll)
+                    if (shortcut.IsBounded && shortcut.item && !shortcut.item.SkipOnScroll)
                     {
                         item = shortcut.item;
                         return true;
@@ -2212,7 +2218,7 @@ namespace Elnevel.Entity.Items
                     i = 9;
                 }
 
-                while ((index != -1 && i - 1 != index) || (index == -1 && i - 1 >= 0))
+                while ((index != -1 && (i + itemShortcutCountMax - 1) % itemShortcutCountMax != index) || (index == -1 && i - 1 >= 0))
                 {
                     i--;
 
@@ -2223,7 +2229,7 @@ namespace Elnevel.Entity.Items
 
                     var shortcut = itemShortcuts[i];
 
-                    if (shortcut.IsBounded && !shortcut.item.SkipOnScroll)
+                    if (shortcut.IsBounded && shortcut.item && !shortcut.item.SkipOnScroll)
                     {
                         item = shortcut.item;
                         return true;
