@@ -254,11 +254,9 @@ namespace Elnevel.Entity.Items {
                 for (int i = 0; i < count; i++)
                 {
                     var readableData = stateData.readables[i];
-                    // Loaded entries are re-typed from the id alone: an entity id starting with
-                    // "map_" becomes a Map and every other id a Document, whatever type was saved.
-                    // Book and Research entries therefore come back as Documents and set the
-                    // Document flag, not their own.
-                    readableData.type = readableData.entityId.StartsWith("map_") ? ReadableTypes.Map : ReadableTypes.Document;
+                    // Loaded entries take their type from the current ReadableConfig when it can
+                    // be found, and otherwise keep the type that was saved.
+                    readableData.type = EntityManager.TryFindEntityType(readableData.entityId, out ReadableConfig loadedConfig) ? loadedConfig.ReadableType : readableData.type;
 
                     if (readableData.type == ReadableTypes.Map)
                     {
