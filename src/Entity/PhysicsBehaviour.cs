@@ -2166,9 +2166,9 @@ namespace Elnevel.Entity
                     // Precedence
                     int selfDamage = 0;           
                     if(isEntity && hitObstacleType == EntityTypes.AI) {
-                        // This branch reads carryConfig without a check, so an AI hit on an object
-                        // with self damage needs a carry config.
-                        if(carryConfig.DestroyOnAIHit) {
+                        // Without a carry config the object is never destroyed outright by an AI
+                        // hit.
+                        if(carryConfig && carryConfig.DestroyOnAIHit) {
                             selfDamage = entityBehaviour.Health.LifeAmount;
                         } else {
                             selfDamage = throwDamage ? carryConfig.ThrowSelfDamageAI : config.ImpactSelfDamageAI;
@@ -2272,9 +2272,8 @@ namespace Elnevel.Entity
         GameObject CreateImpactDecal(Vector3 point, Vector3 normal)
         {
             if (config.decals.onlyUp) {
-                // TransformPoint is given a world position here, so the ray starts at the position
-                // transformed a second time.
-                if(UnityEngine.Physics.Raycast(Transform.TransformPoint(Transform.position), Vector3.down, out var hit, 2.0f, groundLayer)) {
+                // The ray starts at the object's world position.
+                if(UnityEngine.Physics.Raycast(Transform.position, Vector3.down, out var hit, 2.0f, groundLayer)) {
                     normal = hit.normal;
                     // Decals are lifted 0.1 along the normal to keep them off the surface; with
                     // onlyUp nothing is made unless ground is within 2.
