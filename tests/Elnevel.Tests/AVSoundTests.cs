@@ -234,6 +234,22 @@ namespace Elnevel.Tests
             }
         }
 
+        [Fact]
+        public void TheGuardsBarkQueuedWithADelayIsHeardOnceTheDelayHasRun()
+        {
+            AVRig.Start();
+            Elnevel.Entity.AIEntity guard = AIWorld.LevelGuard();
+            guard.Sounds.AddToSoundQueue(Elnevel.AI.AISoundCues.Vocal_Inform_FoundPlayer, Elnevel.Entity.EntitySoundChannels.Vocal, 0.5f, null);
+            bool heard = false;
+            for (int i = 0; i < 180 && !heard; i++)
+            {
+                Game.Frames(1);
+                heard = guard.Sounds.TryGetChannelSource(Elnevel.Entity.EntitySoundChannels.Vocal, 0, out SoundSource vocal)
+                    && vocal.AudioSource.isPlaying && vocal.AudioSource.clip.name == "guard_bark";
+            }
+            Assert.True(heard);
+        }
+
         private static Elnevel.Languages.CaptionChannel[] Channels() =>
             GameManager.UIManager.GetWindow<Elnevel.Languages.CaptionWindow>(Elnevel.UI.UIWindowTypes.Caption)
                 .GetComponentsInChildren<Elnevel.Languages.CaptionChannel>(true);

@@ -121,6 +121,7 @@ namespace Elnevel.Entity.Sound
 				channelDict[channelKey] = channel.SoundSource;
 			else
 				channelDict.Add(channelKey, channel.SoundSource);
+			HasChannels = true;
 		}
 
 		public void AddChannels(EntityModel model)
@@ -160,9 +161,9 @@ namespace Elnevel.Entity.Sound
 
 		protected override bool ShouldSleep()
 		{
-			// Sleeps when no queue exists, when a cue is already pulled from the queue, or when
-			// the queue is empty; it stays awake only while queued cues wait to be picked up.
-			return !HasSoundQueue || HasNextSoundCue || !(SoundCueQueueCount > 0);
+			// Sleeps when no queue exists or when the queue is empty; it stays awake while queued
+			// cues wait to be picked up or played.
+			return !HasSoundQueue || !(SoundCueQueueCount > 0);
 		}
 
 		public SoundParams GetSoundParams() => soundParams;
@@ -798,9 +799,9 @@ namespace Elnevel.Entity.Sound
 			{
 				for (int i = 0; i < ChannelCount; i++)
 				{
-					// A serialized channel with no SoundSource causes a failure here, because
-					// unlike CreateChannels this loop does not skip it.
-					channels[i].SoundSource.SetOutputMixerGroup(mixerGroup);
+					// A serialized channel with no SoundSource is skipped, as in CreateChannels.
+					if (channels[i].SoundSource)
+						channels[i].SoundSource.SetOutputMixerGroup(mixerGroup);
 				}
 			}
 		}
@@ -819,13 +820,13 @@ namespace Elnevel.Entity.Sound
 			if (!HasSoundQueue)
 				CreateSoundQueue();
 
-			nextSoundCue = new EntitySoundCueData();
-			nextSoundCue.cue = soundCue;
-			nextSoundCue.channel = soundChannel;
-			nextSoundCue.channelIndex = soundChannelIndex;
-			nextSoundCue.delay = delay;
-			nextSoundCue.instigator = instigator;
-			soundCueQueue.Enqueue(nextSoundCue);
+			EntitySoundCueData cueData = new EntitySoundCueData();
+			cueData.cue = soundCue;
+			cueData.channel = soundChannel;
+			cueData.channelIndex = soundChannelIndex;
+			cueData.delay = delay;
+			cueData.instigator = instigator;
+			soundCueQueue.Enqueue(cueData);
 			SoundCueQueueCount++;
 			Wake();
 		}
