@@ -250,6 +250,11 @@ namespace Elnevel.Entity.Sound
           return true;
         }
         
+        if ( string.IsNullOrEmpty( cueLookupId ) )
+        {
+          return false;
+        }
+
         TryGetPropertyName();
         return HasPropertyName;
       }
