@@ -33,8 +33,8 @@ namespace Elnevel.Entity
         #endregion
 
         /// <summary>
-        /// Every entering entity is passed to Trigger, even during cooldown; the cooldown only
-        /// keeps the update running.
+        /// Every entering entity is passed to Trigger, even during cooldown, so its contact sound
+        /// is swapped; the cooldown holds back only the event.
         /// </summary>
         private void OnTriggerEnter(Collider other)
         {
@@ -119,9 +119,9 @@ namespace Elnevel.Entity
                 }
             }
 
-            // The event and cooldown happen only after a matching override; cooldown is random
-            // between cooldownMin and cooldownMax.
-            if (hasValidOverride)
+            // The event and cooldown happen only after a matching override and once any running
+            // cooldown is over; cooldown is random between cooldownMin and cooldownMax.
+            if (hasValidOverride && cooldownTimer <= 0f)
             {
                 // Trigger the OnTrigger event:
 
