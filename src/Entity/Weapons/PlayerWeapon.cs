@@ -1496,7 +1496,7 @@ namespace Elnevel.Entity.Weapons
                     Vector3 squarePos = new Vector3(hitPos.x, 0f, hitPos.z);
                     Vector3 dir = (squarePos - pos).normalized;
 
-                    if (Vector3.Angle(owner.Camera.CameraForward, dir) <= guardAngleMax)
+                    if (Vector3.Angle(Vector3.ProjectOnPlane(owner.Camera.CameraForward, Vector3.up), dir) <= guardAngleMax)
                     {
                         guarded = true;
                     }
