@@ -1649,6 +1649,11 @@ namespace Elnevel.Entity.Weapons
         
         public void DestroyOnImpact(SurfaceContact surfaceContact, CollideEventType collideType)
         {
+            if (wasDestroyed)
+            {
+                return;
+            }
+
             if (canTrigger)
             {
                 Trigger();
