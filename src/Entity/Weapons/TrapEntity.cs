@@ -383,6 +383,12 @@ namespace Elnevel.Entity.Weapons
         {
             if (HasActiveTarget)
             {
+                if (!activeTarget)
+                {
+                    Release(activeInstigator);
+                    return;
+                }
+
                 if (snapTargetIntoPlace)
                 {
                     rootTr.position = GetSnapTargetPosition();
@@ -528,7 +534,7 @@ namespace Elnevel.Entity.Weapons
         }
 
         /// <summary>
-        /// Arming clears any held target without ClearActiveTarget, so modifiers and snap are not
+        /// Arming clears any held target through ClearActiveTarget, so modifiers and snap are
         /// undone here. Input is disabled until the timer sets Armed.
         /// </summary>
         public void Arm(EntityBehaviour instigator)
@@ -546,6 +552,7 @@ namespace Elnevel.Entity.Weapons
             stateTimer = TrapConfig.ArmingTime;
             nextTrapState = TrapState.Armed;
 
+            ClearActiveTarget(true);
             HasActiveTarget = false;
             activeTarget = null;
 
@@ -730,20 +737,21 @@ namespace Elnevel.Entity.Weapons
         }
 
         /// <summary>
-        /// Hits every entity that entered while the trap could not trigger. The count is read once,
-        /// so the list must not grow during the loop.
+        /// Hits every entity that entered while the trap could not trigger. A copy of the list is
+        /// walked, so handlers may change the list during the loop.
         /// </summary>
         private void AffectTriggerEntities()
         {
             if (HasCachedTriggerList)
             {
-                var entityCount = triggerEntityList.Count;
+                var entities = triggerEntityList.ToArray();
+                var entityCount = entities.Length;
 
                 if (entityCount > 0)
                 {
                     for (int i = 0; i < entityCount; i++)
                     {
-                        var target = triggerEntityList[i];
+                        var target = entities[i];
                         TryAffectTarget(target, activeInstigator, false);
                     }
                 }
@@ -942,11 +950,11 @@ namespace Elnevel.Entity.Weapons
                 var hasHealth = target.TryGetComponent<EntityHealth>(EntityComponentFlags.Health, out var healthComponent);
                 if (hasHealth)
                 {
-                    if (healthComponent.IsAlive)
+                    if (isActiveTarget && healthComponent.IsAlive)
                     {
                         // Subscribed before the hit so that a kill by this very attack still
-                        // reaches OnTrapTargetKilled. It is unsubscribed in ClearActiveTarget,
-                        // which only happens for the active target.
+                        // reaches OnTrapTargetKilled. Only the active target is subscribed, and it
+                        // is unsubscribed in ClearActiveTarget.
                         healthComponent.OnKilled += OnTrapTargetKilled;
                     }
                 }
@@ -1097,6 +1105,13 @@ namespace Elnevel.Entity.Weapons
         {
             if (activeTarget == null)
             {
+                if (clearAttachment && snapTargetIntoPlace)
+                {
+                    ClearSnapAttachment();
+                }
+
+                activeTarget = null;
+                HasActiveTarget = false;
                 return;
             }
 
