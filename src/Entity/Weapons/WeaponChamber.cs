@@ -223,6 +223,11 @@ namespace Elnevel.Entity.Weapons
 			if (cartridge)
 			{
 				cartridge.SetCartridgeState(state);
+
+				if (!isRendered)
+				{
+					cartridge.SetRendered(false);
+				}
 			}
 
 			// While hidden, the models stay off; SetRenderState turns them back on from
