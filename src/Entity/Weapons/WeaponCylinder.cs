@@ -99,7 +99,7 @@ namespace Elnevel.Entity.Weapons
 		public void Turn(float turnSpeed)
 		{
 			this.turnSpeed = turnSpeed;
-			Turn(1);
+			Turn(1, turnSpeed, false);
 		}
 
 		public void Turn(int direction)
