@@ -63,6 +63,21 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void SavingTwiceDuringAShotSpendsNoFurtherRound()
+        {
+            PlayerEntity p = PlayerRig.Start();
+            PlayerRig.Command("GIVE weapon_pistol");
+            Game.Frames(60);
+            WeaponEntity pistol = Current(p);
+            Game.Console("!press Mouse0", 2);
+            Assert.Equal(WeaponActions.Attack, pistol.Action);   // the shot's 0.4 s still runs
+            PlayerRig.Command("SAVEGAME 1");
+            PlayerRig.Command("SAVEGAME 1");
+            Game.Frames(40);
+            Assert.Equal(5, pistol.LoadedAmmoCount);
+        }
+
+        [Fact]
         public void APistolShotIsHeardByTheGuardWithinItsRangeAndNotBeyond()
         {
             PlayerEntity p = PlayerReadTests.FacingBack();   // firing toward -x, away from the guard's ground

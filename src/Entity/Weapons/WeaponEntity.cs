@@ -238,7 +238,7 @@ namespace Elnevel.Entity.Weapons
 		public object SaveData()
 		{
 			// if we're saving in the middle of an attack, we need to apply the ammo cost ourselves
-			if (currentAction == WeaponActions.Attack)
+			if (currentAction == WeaponActions.Attack && HasAppliedAmmoEndCost == false && InState && currentState.AmmoCostTrigger == WeaponEventTriggerTypes.End)
 			{
 				int ammoCost = GetInterruptedAmmoCost();
 				PayAmmoCost(ammoCost, WeaponAmmoUpdateFlags.LoadedAmmo);
@@ -389,13 +389,13 @@ namespace Elnevel.Entity.Weapons
 		}
 
 		/// <summary>
-		/// LateUpdate passes GameManager.CurrentTime as the delta, not a frame delta.
+		/// LateUpdate passes the frame delta to the sequence.
 		/// </summary>
 		private void LateUpdate()
 		{
 			if (GameManager.IsPaused) return;
 
-			if (InAction && updateType == UpdateFrameTypes.LateUpdate) UpdateSequence(GameManager.CurrentTime);
+			if (InAction && updateType == UpdateFrameTypes.LateUpdate) UpdateSequence(Time.deltaTime);
 
 			TrySleep();
 		}
@@ -1130,11 +1130,15 @@ namespace Elnevel.Entity.Weapons
 			waitForInput = false;
 			skipWaitForInput = false;
 
-			// OnCompleteAction runs before OnSequenceEnd, so a queued action may start a new
-			// sequence before the end callbacks run. Those callbacks are cleared below, after the
-			// new sequence may have set its own.
-			OnCompleteAction(currentAction);
-			OnSequenceEnd?.Invoke(sequence);
+			// The end callback is taken and cleared, then run before OnCompleteAction, so a
+			// queued action may start a new sequence whose own callbacks are kept.
+			WeaponActions endedAction = currentAction;
+			Action<WeaponSequence> onSequenceEnd = OnSequenceEnd;
+			OnSequenceStart = null;
+			OnSequenceEnd = null;
+
+			onSequenceEnd?.Invoke(sequence);
+			OnCompleteAction(endedAction);
 
 			// For weapons whose ammo is the item stack, an empty stack unequips it and re-links
 			// and redraws from another stack of the same item, if the inventory has one.
@@ -1158,9 +1162,6 @@ namespace Elnevel.Entity.Weapons
 				}
 				else if (sequence.RequireRedraw) Draw();
 			}
-
-			OnSequenceStart = null;
-			OnSequenceEnd = null;
 
 			wasInterrupted = false;
 
@@ -2597,7 +2598,7 @@ namespace Elnevel.Entity.Weapons
 					{
 						var hitboxEvent = attackState.Hitboxes[i];
 
-						if (model.TryGetHitbox(hitboxEvent.HitboxIndex, out WeaponHitbox hitbox))
+						if (model.TryGetHitbox(hitboxEvent.HitboxIndex, out WeaponHitbox hitbox) && hitbox != null)
 						{
 							if (hitboxEvent.Disable)
 							{
