@@ -682,7 +682,7 @@ namespace Elnevel.Entity.Weapons
 		public void EnableHitbox(int index)
 		{
 			WeaponHitbox weaponHitbox;
-			if (this.TryGetHitbox(index, out weaponHitbox))
+			if (this.TryGetHitbox(index, out weaponHitbox) && weaponHitbox != null)
 			{
 				weaponHitbox.SetActive(true);
 			}
@@ -691,7 +691,7 @@ namespace Elnevel.Entity.Weapons
 		public void DisableHitbox(int index)
 		{
 			WeaponHitbox weaponHitbox;
-			if (this.TryGetHitbox(index, out weaponHitbox))
+			if (this.TryGetHitbox(index, out weaponHitbox) && weaponHitbox != null)
 			{
 				weaponHitbox.SetActive(false);
 			}
@@ -711,7 +711,7 @@ namespace Elnevel.Entity.Weapons
 		public void SetHitboxValue(int index, bool value)
 		{
 			WeaponHitbox weaponHitbox;
-			if (this.TryGetHitbox(index, out weaponHitbox))
+			if (this.TryGetHitbox(index, out weaponHitbox) && weaponHitbox != null)
 			{
 				weaponHitbox.SetActive(value);
 			}
