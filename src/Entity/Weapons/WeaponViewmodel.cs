@@ -73,7 +73,10 @@ namespace Elnevel.Entity.Weapons
 
 		public override void SetInstigator(EntityBehaviour instigator)
 		{
-			this.roomListener = instigator.Model.RoomListener;
+			if (instigator.Model)
+			{
+				this.roomListener = instigator.Model.RoomListener;
+			}
 			if (this.soundSources.Length != 0)
 			{
 				foreach (SoundSource soundSource in this.soundSources)
