@@ -110,7 +110,7 @@ namespace Elnevel.FX
                 GenerateMeshObject();
             }
 
-            isPlaying = startPlaying;
+            isPlaying = isPlaying || startPlaying;
         }
 
         private void Update()
@@ -240,6 +240,22 @@ namespace Elnevel.FX
             // Scale is kept across reparenting so the strip does not resize; position and rotation
             // are reset to match the new local space.
             var prevScale = trailTr.localScale;
+            for (var i = 0; i < pointList.Count; i++)
+            {
+                var point = pointList[i];
+                if (parent)
+                {
+                    point.origin = parent.TransformPoint(point.origin);
+                    point.target = parent.TransformPoint(point.target);
+                }
+                if (trailParent)
+                {
+                    point.origin = trailParent.InverseTransformPoint(point.origin);
+                    point.target = trailParent.InverseTransformPoint(point.target);
+                }
+                pointList[i] = point;
+            }
+            parent = trailParent;
             trailTr.SetParent(trailParent);
             trailTr.localPosition = Vector3.zero;
             trailTr.localRotation = Quaternion.identity;
