@@ -107,7 +107,7 @@ namespace Elnevel.FX
 
         protected override void OnUpdate(float deltaTime)
         {
-            if (HasConeState && coneState.AllowAnimation)
+            if (HasConeState && coneState.AllowAnimation && isLit)
             {
                 // The pulse runs over a 0..1 window of the brightness curve at
                 // ConeBrightnessSpeed, wrapping back by one each cycle.
@@ -168,6 +168,8 @@ namespace Elnevel.FX
             else
             {
                 inTransition = false;
+                SetEmitterColor(emitterColorTarget);
+                SetConeColor(coneColorTarget);
                 // The lit flag is only updated once the transition ends, so a fade-out keeps the
                 // cone visible while it fades.
                 isLit = targetLit;
@@ -183,7 +185,7 @@ namespace Elnevel.FX
         {
             // Stays awake while pulsing or in a transition; otherwise updates stop until Wake is
             // called again.
-            if (HasConeState && coneState.AllowAnimation)
+            if (HasConeState && coneState.AllowAnimation && isLit)
             {
                 return false;
             }
@@ -237,6 +239,7 @@ namespace Elnevel.FX
             }
 
             isLit = lit;
+            Wake();
         }
 
         public void SetConeState(VisionConeFlags conditionFlags, bool instant)
