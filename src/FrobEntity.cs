@@ -279,7 +279,8 @@ namespace Elnevel
                 // The state was restored at the saved toggled value, so asking for the opposite
                 // state starts a fresh timed toggle toward it. This resets the toggle timer to the
                 // full toggleTime instead of resuming partway.
-                SetState(!data.toggled); //Reverse the toggle state to get it to start moving
+                SetState(!data.toggled, true); //Reverse the toggle state to get it to start moving
+                cooldownTime = data.cooldownTime;
             }
             // A hold amount below max means the frob was released partway and was still returning.
             // Restoring holdDirection and isAutoReversing here lets OnUpdate keep reversing
@@ -1236,9 +1237,9 @@ namespace Elnevel
                 }
                 if (motion.enabled)
                 {
-                    // GetToggledPosition returns a world-space direction, which is assigned here
-                    // as a local position. The result depends on the orientation of tr.
-                    targetPosition = toggleOn ? GetToggledPosition() : startPosition;
+                    // GetToggledPosition returns a world-space direction, which is converted and
+                    // added to the start position, as in SetState.
+                    targetPosition = toggleOn ? startPosition + motion.moveTransform.InverseTransformDirection(GetToggledPosition()) : startPosition;
                     motion.moveTransform.localPosition = targetPosition;
                 }
 
@@ -1331,6 +1332,7 @@ namespace Elnevel
 
         public void SetHoldAmount(float amount, bool callbacks)
         {
+            float previousAmount = holdAmount;
             holdAmount = amount;
             if (holdAmount < holdAmountMin)
             {
@@ -1352,9 +1354,9 @@ namespace Elnevel
 
             if (rotator)
             {
-                // Rotation is added by the full absolute amount, not by the change, so the rotator
-                // is moved relative to its current angle.
-                rotator.AddRotateDegrees((holdAmount * rotatorDirectionOffset), lastInstigator, true, true);
+                // Rotation is added by the change in amount, so the rotator is moved relative to
+                // its current angle.
+                rotator.AddRotateDegrees(((holdAmount - previousAmount) * rotatorDirectionOffset), lastInstigator, true, true);
             }
 
             if (callbacks)
@@ -1433,7 +1435,7 @@ namespace Elnevel
         public void SetLocked(bool locked)
         {
             // The unlock sound plays only on a change from locked to unlocked.
-            if (isLocked && !locked && config.UnlockSound)
+            if (isLocked && !locked && soundSource && config.UnlockSound)
             {
                 soundSource.Play(config.UnlockSound);
             }
