@@ -164,10 +164,15 @@ namespace Elnevel
             {
                 Initialize();
             }
+            else if (instance != null && instance != this)
+            {
+                Destroy(gameObject);
+            }
         }
 
         private void Start()
         {
+            if (instance != null && instance != this) { return; }
             InitializeStart();
         }
 
