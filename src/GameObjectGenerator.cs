@@ -165,6 +165,7 @@ namespace Elnevel
                     tr.SetParent(dynamicTr);
                 }
             }
+            obj.transform.localScale = Vector3.Scale(obj.transform.localScale, scale);
             return obj;
         }
 
