@@ -74,6 +74,10 @@ namespace Elnevel.Input
                     {
 						val = Mathf.Abs(wheelAmount);
                     }
+					else if (mouseCode == MouseCode.Wheel)
+					{
+						val = wheelAmount;
+					}
 						
 					break;
 				case MouseInputType.Button:
