@@ -143,7 +143,10 @@ namespace Elnevel
             // Called after OnEnable()
             private void OnDisable()
             {
-                lookAction.Disable();
+                if (instance == this)
+                {
+                    lookAction.Disable();
+                }
             }
 
             private void Awake()
@@ -155,6 +158,7 @@ namespace Elnevel
                 else if (instance != this)
                 {
                     Destroy(gameObject);
+                    return;
                 }
 
                 settingsManager = GameManager.SettingsManager;
@@ -306,13 +310,11 @@ namespace Elnevel
 
             public static void SetGamepadMode(bool active)
             {
-                // usingGamepad is forced to false before the comparison, so this block runs
-                // whenever active is true, and also when it is false. The stored mode is only set
-                // afterwards, which means TestKeybinds inside the block always takes the keyboard
-                // branch.
-                usingGamepad = false;
+                // The stored mode is set before the bindings are rebuilt, so TestKeybinds inside
+                // the block takes the branch that matches the new mode.
                 if (active != usingGamepad)
                 {
+                    usingGamepad = active;
                     ClearInput();
                     ClearKeybinds();
                     SetFixedKeybinds();
@@ -1120,13 +1122,18 @@ namespace Elnevel
 
             public void ClearKeybind(InputKeybind keybind)
             {
-                // Only keybindDict and keybinds are updated. keybindActionDict keeps its entry, so
-                // GetKeybind can still return this key for its action. The states are not rebuilt
-                // either, so indices can drift until RefreshInputStates is called.
+                // The reverse entry is removed when it points at this key, and the states are
+                // rebuilt so their indices match the updated keybinds list.
                 if (keybindDict.ContainsKey(keybind))
                 {
+                    InputActions boundAction = keybindDict[keybind];
+                    if (keybindActionDict.TryGetValue(boundAction, out InputKeybind boundKeybind) && boundKeybind == keybind)
+                    {
+                        keybindActionDict.Remove(boundAction);
+                    }
                     keybindDict.Remove(keybind);
                     keybinds.Remove(keybind);
+                    RefreshInputStates();
                 }
             }
         }

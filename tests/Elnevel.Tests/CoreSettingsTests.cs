@@ -71,6 +71,19 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void GamepadModeBindsTheGamepadButtonsAndBackTheKeys()
+        {
+            Core.Play();
+            try
+            {
+                Core.Run("GAMEPAD 1");
+                Assert.Equal(new InputKeybind(GamepadCode.Button_0), InputManager.GetKeybind(InputActions.Interact));
+            }
+            finally { Core.Run("GAMEPAD 0"); }
+            Assert.Equal(new InputKeybind(KeyCode.F), InputManager.GetKeybind(InputActions.Interact));
+        }
+
+        [Fact]
         public void LocalizedTextIsLookedUpByTableAndElement()
         {
             Game.Boot();
