@@ -424,8 +424,7 @@ namespace Elnevel
             //used for dynamic interactives, these details will not be saved and will reset after level is changed.
             public void AddInputEvent(Input.InputParams input, InteractionEvent OnAction)
             {
-                // The list is created on first use, so ClearDynamicActionList throws if it runs
-                // before any AddInputEvent.
+                // The list is created on first use; ClearDynamicActionList skips it until then.
                 if(!HasCachedDynamicActions)
                 {
                     dynamicActionList = new List<InteractionAction>();
@@ -441,7 +440,7 @@ namespace Elnevel
 
             public void ClearDynamicActionList()
             {
-                dynamicActionList.Clear();
+                dynamicActionList?.Clear();
                 DynamicActionCount = 0;
             }
 
