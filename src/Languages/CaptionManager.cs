@@ -111,6 +111,19 @@ namespace Elnevel.Languages {
         public void AssignOwnerToChannel( GameObject owner, CaptionChannel channel ) {
             if( HasChannels ) {
                 channel.SetOwner( owner );
+                // Forget any other owner still mapped to this channel, so it cannot reuse it later.
+                GameObject previousOwner = null;
+                bool hasPreviousOwner = false;
+                foreach( KeyValuePair<GameObject, CaptionChannel> pair in channelDict ) {
+                    if( pair.Value == channel && !ReferenceEquals( pair.Key, owner ) ) {
+                        previousOwner = pair.Key;
+                        hasPreviousOwner = true;
+                        break;
+                    }
+                }
+                if( hasPreviousOwner ) {
+                    channelDict.Remove( previousOwner );
+                }
                 if( channelDict.ContainsKey( owner ) ) {
                     channelDict[ owner ] = channel;
                 } else {
