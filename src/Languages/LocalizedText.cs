@@ -219,8 +219,12 @@ namespace Elnevel.Languages
 
         public void AppendContentTag(string tag, int index, bool refreshContent)
         {
-            // Unlike SetContentID this does not initialize first, so calling it before Awake
-            // throws on the null tags array.
+            // Like SetContentID this initializes first, so it can be called before Awake.
+            if (!initialized)
+            {
+                Initialize();
+            }
+
             if (index >= 0 && index < maxIdCount)
             {
                 tags[index] = tag;
