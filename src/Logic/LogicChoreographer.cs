@@ -793,6 +793,15 @@ namespace Elnevel.Logic
                 else
                 {
                     found = dialogue.TryGetNextNode(dialogueOrder, ref nodeIndexList, out node);
+                    DialogueNode indexedNode;
+                    for (int i = 0; found && i < dialogue.NodeCount; i++)
+                    {
+                        if (dialogue.TryGetNode(i, out indexedNode) && indexedNode == node)
+                        {
+                            nodeIndex = i;
+                            break;
+                        }
+                    }
                 }
 
                 if (found)
