@@ -14,8 +14,8 @@ namespace Elnevel.Logic
 
 
         [Header("Outputs")]
-        [SerializeField] private UnityAction<GameObject> OnPass = null;
-        [SerializeField] private UnityAction<GameObject> OnFail = null;
+        [SerializeField] private UnityEvent<GameObject> OnPass = null;
+        [SerializeField] private UnityEvent<GameObject> OnFail = null;
 
 
 
