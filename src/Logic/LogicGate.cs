@@ -28,9 +28,9 @@ namespace Elnevel.Logic
                         return false;
                     }
                 }
-                // Reached when no condition decided, so And over all-true conditions, and also Or
-                // over all-false ones, returns true.
-                return true;
+                // Reached when no condition decided, so And over all-true conditions returns true
+                // and Or over all-false ones returns false.
+                return operation == LogicBooleanOperation.And;
             }
             // An empty list returns false for either operation.
             return false;
