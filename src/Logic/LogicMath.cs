@@ -39,14 +39,9 @@ namespace Elnevel.Logic
                         }
                         result = false;
                     }
-                    else if (i > 0 && operation == LogicBooleanOperation.Xor)
+                    else if (operation == LogicBooleanOperation.Xor)
                     {
-                        bool lastArg = args[i - 1];
-                        if (arg == lastArg)
-                        {
-                            return false;
-                        }
-                        result = true;
+                        result = (result != arg);
                     }
                 }
             }
