@@ -236,9 +236,9 @@ namespace Elnevel.Logic
             if (delayTimer < delay)
             {
                 delayTimer += deltaTime;
-                if (delayTimer >= delay)
+                if (delayTimer >= delay && !TryPlaySequenceStep(currentSequenceIndex))
                 {
-                    TryPlaySequenceStep(currentSequenceIndex);
+                    currentState = LogicStates.Interrupted;
                 }
 
                 return;
@@ -454,7 +454,7 @@ namespace Elnevel.Logic
                 // Resume picks up after a finished step's exit: it advances to the next step if
                 // the step timer already passed the duration, otherwise it continues the same
                 // step.
-                if (sequenceTimer >= seqStep.Duration)
+                if (delayTimer >= delay && sequenceTimer >= seqStep.Duration)
                 {
                     int nextIndex = currentSequenceIndex + 1;
                     if (nextIndex >= sequenceSteps.Length)
