@@ -175,7 +175,7 @@ namespace Elnevel.Logic
                             if (StartBehaviour && StartBehaviour.HasLoadedState)
                             {
                                 Play(target);
-                                isWaiting = false;
+                                isWaiting = !hasRan;
                             }
                         }
                     }
