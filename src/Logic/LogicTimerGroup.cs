@@ -50,12 +50,14 @@ namespace Elnevel.Logic
 
         public void RemoveTimer(LogicTimer timer)
         {
-            // GroupCount is decremented even when the timer was not in the list, which leaves it
-            // behind the real list size.
+            // GroupCount is decremented only when the timer was in the list, which keeps it
+            // equal to the real list size.
             if (GroupCount > 0)
             {
-                timerList.Remove(timer);
-                GroupCount--;
+                if (timerList.Remove(timer))
+                {
+                    GroupCount--;
+                }
             }
         }
 
@@ -88,6 +90,7 @@ namespace Elnevel.Logic
         /// </summary>
         public float GetGroupTime()
         {
+            TryInitialize();
             float groupTime = 0.0f;
 
             if (GroupCount > 0)
