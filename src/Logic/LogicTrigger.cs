@@ -174,7 +174,9 @@ namespace Elnevel.Logic
         /// </summary>
         public void SetTriggerable(bool triggerable, bool allowEvents)
         {
-            canTrigger = triggerable;
+            // Enabling takes effect before the replay; disabling takes effect after it, so the
+            // replayed exit events still pass CanTrigger.
+            canTrigger = triggerable || canTrigger;
 
             if (HasCachedColliders && colliderSet.Count > 0)
             {
@@ -207,6 +209,8 @@ namespace Elnevel.Logic
                                 else // invoke exit
                                 {
                                     OnTriggerExit(c);
+                                    // still inside the volume, so keep tracking it
+                                    colliderSet.Add(c);
                                 }
                             }
                         }
@@ -219,6 +223,8 @@ namespace Elnevel.Logic
 
                 colliderList.Clear();
             }
+
+            canTrigger = triggerable;
         }
 
         public void SetTriggerableNoEvents(bool triggerable)
