@@ -64,7 +64,7 @@ namespace Elnevel
 			// =========================================================================
 			protected virtual void OnEntityBreakableDamageEvent(EntityBehaviour entityBehaviour)
 			{
-				if (entityBehaviour == null)
+				if (entityBehaviour == null || !IsListening)
 				{
 					return;
 				}
@@ -74,7 +74,7 @@ namespace Elnevel
 
 			protected virtual void OnEntityBreakableBreakEvent(EntityBehaviour entityBehaviour)
 			{
-				if (entityBehaviour == null)
+				if (entityBehaviour == null || !IsListening)
 				{
 					return;
 				}
