@@ -182,6 +182,9 @@ namespace Elnevel {
             if (fadeOut && fadeOverTime) {
                 lifeTimer = fadeOverTime.Duration;
                 fadeOverTime.FadeOut();
+                hasFaded = true;
+                isPlaying = true;
+                Wake();
                 return;
             }
 
