@@ -338,7 +338,7 @@ namespace Elnevel
                 isWaiting = false;
 
                 isHolding = false;
-                inputTimer = 0.0f;
+                inputTimer = 0.3f;
             }
 
             //play feedback that the game was saved
