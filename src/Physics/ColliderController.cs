@@ -162,7 +162,7 @@ namespace Elnevel.Physics
             TryInitialize();
 
             collider.enabled = isColliding;
-            rb.velocity = Vector3.zero;
+            if (rb) rb.velocity = Vector3.zero;
         }
 
         public void SetKinematic(bool isKinematic)
