@@ -356,8 +356,8 @@ namespace Elnevel
         }
 
         /// <summary>
-        /// Unlike RemovePhysicsTouch, this removes the behaviour on the first collider that
-        /// separates, even when other colliders of the same body still remain in the dictionary.
+        /// Unlike RemovePhysicsTouch, this removes the behaviour only when the last collider of
+        /// the body separates.
         /// </summary>
         private void RemovePhysicsCollisionTouch(Collision collision)
         {
@@ -367,10 +367,11 @@ namespace Elnevel
             if (body && rigidbodyTouchDict.TryGetValue(body, out colliders))
             {
                 colliders.Remove(hitCollider);
-                if (colliders.Count <= 0)
+                if (colliders.Count > 0)
                 {
-                    rigidbodyTouchDict.Remove(body);
+                    return;
                 }
+                rigidbodyTouchDict.Remove(body);
 
                 PhysicsBehaviour behaviour;
                 if (GameObjectExtensions.TryFindEntityComponent<PhysicsBehaviour>(collision.gameObject, out behaviour))
@@ -421,6 +422,13 @@ namespace Elnevel
             }
             if (HasPhysicsFlags(PhysicsTrackFlags.Platform))
             {
+                for (int i = 0; i < physicsTouchList.Count; i++)
+                {
+                    if (physicsTouchList[i])
+                    {
+                        physicsTouchList[i].SetPhysicsParenter(parenter, false);
+                    }
+                }
                 physicsTouchHash.Clear();
                 physicsTouchList.Clear();
                 physicsNormalsDict.Clear();
