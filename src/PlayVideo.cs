@@ -49,8 +49,8 @@ namespace Elnevel
 		/// </summary>
 		public void Play ()
 		{
-			// Repeated calls are ignored until the clip finishes, so SetVideo during playback
-			// swaps the clip without starting a second coroutine.
+			// Repeated calls are ignored until the clip finishes; SetVideo restarts playback so a
+			// new clip is prepared and played.
 			if (isPlaying)
 			{
 				return;
@@ -69,6 +69,8 @@ namespace Elnevel
 				rawImage.gameObject.SetActive(true);
 			videoPlayer.gameObject.SetActive(true);
 			videoPlayer.clip = clip;
+			StopAllCoroutines();
+			isPlaying = false;
 			Play();
 		}
 
@@ -95,6 +97,7 @@ namespace Elnevel
 		{
 			videoPlayer.Stop();
 			audioSource.Stop();
+			isPlaying = false;
 			videoPlayer.gameObject.SetActive(!disable);
 			rawImage.gameObject.SetActive(!disable);
 		}
@@ -127,8 +130,8 @@ namespace Elnevel
 			if (rawImage)
 				rawImage.gameObject.SetActive(false);
 			OnCompleted?.Invoke();
-			// Cleared after OnCompleted runs, so Play or SetVideo called from the event still sees
-			// isPlaying as true and does nothing.
+			// Cleared after OnCompleted runs, so Play called from the event still sees isPlaying
+			// as true and does nothing.
 			isPlaying = false;
 		}
 
