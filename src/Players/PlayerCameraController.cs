@@ -701,7 +701,7 @@ namespace Elnevel.Players
                     camera = cameras.worldUICamera;
                     break;
                 case CameraTypes.Skybox:
-                    camera = skyboxCam.Camera;
+                    camera = hasSkyboxCam ? skyboxCam.Camera : null;
                     break;
                 default:
                     camera = cameras.mainCamera;
@@ -1450,8 +1450,9 @@ namespace Elnevel.Players
             cameras.viewmodelCamera.targetTexture = rt;
             cameras.uiCamera.targetTexture = rt;
             cameras.worldUICamera.targetTexture = rt;
-            // Assumes a skybox camera is attached.
-            skyboxCam.Camera.targetTexture = rt;
+            // Only set when a skybox camera is attached.
+            if (hasSkyboxCam)
+                skyboxCam.Camera.targetTexture = rt;
         }
         public void ClearCameraTargets()
         {
@@ -1462,7 +1463,8 @@ namespace Elnevel.Players
             cameras.viewmodelCamera.targetTexture = null;
             cameras.uiCamera.targetTexture = null;
             cameras.worldUICamera.targetTexture = null;
-            skyboxCam.Camera.targetTexture = null;
+            if (hasSkyboxCam)
+                skyboxCam.Camera.targetTexture = null;
         }
         public void DetachSkyboxCamera()
         {
