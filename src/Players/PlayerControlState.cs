@@ -33,7 +33,7 @@ namespace Elnevel.Players
 		public PlayerControlModes ControlMode => controlMode;
 		public PlayerControlModes LastControlMode => lastControlMode;
 		public bool InInventoryMode => controlMode == PlayerControlModes.Inventory || controlMode == PlayerControlModes.InventoryExamine;
-		public bool PrimaryFireInteraction => activePreset.PrimaryFireInteraction;
+		public bool PrimaryFireInteraction => controlMode != PlayerControlModes.None && activePreset.PrimaryFireInteraction;
 
 		/// <summary>
 		/// With no mode set, activePreset may still be unassigned, so flags read as None instead of
