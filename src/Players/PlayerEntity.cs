@@ -72,10 +72,10 @@ namespace Elnevel.Players
 				if (mobility)
 				{
 					Vector3 va = new Vector3(1f, 0f, 1f);
-					// With va = (1, 0, 1) this equals hit.direction * 2; the vertical component is
-					// not removed, so e.g. direction (0, 1, 0) gives (0, 2, 0).
-					Vector3 v = hit.direction * va.x + hit.direction * va.z;
-					// Example: direction (1, 0, 0) with strength 3 gives a force of (60, 0, 0).
+					// With va = (1, 0, 1) the vertical component is removed, so e.g. direction
+					// (0, 1, 0) gives (0, 0, 0).
+					Vector3 v = Vector3.Scale(hit.direction, va);
+					// Example: direction (1, 0, 0) with strength 3 gives a force of (30, 0, 0).
 					mobility.AddKnockbackForce(v * hit.force.strength * 10f);
 				}
 			}
