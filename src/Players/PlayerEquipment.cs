@@ -695,7 +695,13 @@ namespace Elnevel.Players
                         // one pass adds 3 and the loop exits.
                         while (itemQuantity < itemTotal)
                         {
-                            item = CreateItemEntry(entry, invAddFlags, tryDrawWeapon, out foundWeapon, out foundWeaponRef);
+                            item = CreateItemEntry(entry, invAddFlags, tryDrawWeapon, out bool entryFoundWeapon, out PlayerWeapon entryWeaponRef);
+
+                            if(entryFoundWeapon && !foundWeapon)
+                            {
+                                foundWeapon = true;
+                                foundWeaponRef = entryWeaponRef;
+                            }
 
                             if(item)
                             {
@@ -745,7 +751,13 @@ namespace Elnevel.Players
                     {
                         while (itemQuantity < itemTotal)
                         {
-                            item = CreateItemEntry(entry, invAddFlags, tryDrawWeapon, out foundWeapon, out foundWeaponRef);
+                            item = CreateItemEntry(entry, invAddFlags, tryDrawWeapon, out bool entryFoundWeapon, out PlayerWeapon entryWeaponRef);
+
+                            if (entryFoundWeapon && !foundWeapon)
+                            {
+                                foundWeapon = true;
+                                foundWeaponRef = entryWeaponRef;
+                            }
 
                             if (item)
                             {
