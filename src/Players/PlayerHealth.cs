@@ -122,7 +122,8 @@ namespace Elnevel.Players
                     limpTimer -= deltaTime;
                     if (limpTimer <= 0.0f)
                     {
-                        ClearWoundedState();
+                        limpTimer = 0.0f;
+                        self.Mobility.SetLimping(false);
                     }
                 }
             }
