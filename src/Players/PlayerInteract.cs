@@ -235,7 +235,7 @@ namespace Elnevel.Players
             SaveObjectId carryId;
             // If the object has no save id it is not recorded, and the player loads with empty
             // hands.
-            if (IsCarrying && SaveLoadManager.TryGetGameObjectSaveId(carryPhysics.gameObject, out carryId))
+            if (TryGetCarryPhysics(out PhysicsBehaviour savePhysics) && SaveLoadManager.TryGetGameObjectSaveId(savePhysics.gameObject, out carryId))
             {
                 state.carrying = true;
                 state.carryId = carryId;
@@ -245,8 +245,8 @@ namespace Elnevel.Players
                 // type.
                 if (CarryAttachType == PlayerAttachmentTypes.Viewmodel && GameStartBehaviour.NextStartMethod == GameStartupMethods.LoadTransition)
                 {
-                    state.entityId = carryPhysics.EntityId; // Store entity ID for potential respawn
-                    carryPhysics.gameObject.SetActive(false); // Deactivate carried object so a fresh one is created on game load next
+                    state.entityId = savePhysics.EntityId; // Store entity ID for potential respawn
+                    savePhysics.gameObject.SetActive(false); // Deactivate carried object so a fresh one is created on game load next
                 }
             }
 
@@ -1714,7 +1714,10 @@ namespace Elnevel.Players
                 // point.
                 Vector3 localPhysCenter = carryPhysics.Transform.TransformDirection(carryPhysics.GetCollisionCenter());
                 carryPhysics.Transform.position -= localPhysCenter;
-                carryPhysics.ImpactSoundSource.UpdateSoundRoom();
+                if (carryPhysics.ImpactSoundSource)
+                {
+                    carryPhysics.ImpactSoundSource.UpdateSoundRoom();
+                }
                 carryPhysics.Transform.SetParent(lastCarryObjParent ? lastCarryObjParent : null);
                 if (carryViewmodel)
                 {

@@ -36,6 +36,32 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void SavingWhileAStackFromTheClosedCaseComesToHandSavesWithoutFault()
+        {
+            var exceptions = new System.Collections.Generic.List<string>();
+            Application.LogCallback logged = (text, trace, type) => { if (type == LogType.Exception) exceptions.Add(text); };
+            Application.logMessageReceived += logged;
+            try
+            {
+                PlayerEntity p = PlayerRig.Start();
+                PlayerRig.Command("GIVE item_bandage 3");
+                PlayerRig.Command("NOTARGET 1");
+                Game.Console("!press Tab", 40);
+                Game.Console("!click Luggage(Clone)", 90);
+                Game.Console("!drag Cell 0 Cell 13", 10);   // the stack is picked up and held
+                Game.Console("!press Tab", 5);              // the case closes, the stack goes to his hand
+                Assert.True(p.Interact.HasNextCarry, "the stack is on its way to his hand");
+                Assert.Contains(PlayerRig.Command("SAVEGAME 1"), l => l.Contains("Saving the game in slot 1."));
+                Assert.Empty(exceptions);
+            }
+            finally
+            {
+                Application.logMessageReceived -= logged;
+                PlayerRig.Command("NOTARGET 0");
+            }
+        }
+
+        [Fact]
         public void ACoinPickedUpFliesToThePlayerWithoutMovingHim()
         {
             PlayerEntity p = PlayerReadTests.FacingBack();
