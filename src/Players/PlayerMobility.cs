@@ -4718,7 +4718,7 @@ namespace Elnevel.Players
                 }
                 else if (velocityMagXZ > config.visibility.motionLowThreshold)
                 {
-                    visibility += config.visibility.motionHighMod;
+                    visibility += config.visibility.motionLowMod;
                 }
             }
 
