@@ -204,7 +204,7 @@ namespace Elnevel.Players
             base.AddVisibilityVolume(volume);
             // Each volume change also pushes the new modifier to the current weapon viewmodel so
             // held items match the player's visibility.
-            PlayerWeapon currentWeapon = player.Equipment.CurrentWeapon;
+            PlayerWeapon currentWeapon = player ? player.Equipment.CurrentWeapon : null;
             if (currentWeapon && currentWeapon.Viewmodel)
             {
                 currentWeapon.Viewmodel.SetVisibilityModifier(visibilityModifier);
@@ -214,7 +214,7 @@ namespace Elnevel.Players
         public override void SetVisibilityVolumes(HashSet<VisibilityVolume> volumes)
         {
             base.SetVisibilityVolumes(volumes);
-            PlayerWeapon currentWeapon = player.Equipment.CurrentWeapon;
+            PlayerWeapon currentWeapon = player ? player.Equipment.CurrentWeapon : null;
             if (currentWeapon && currentWeapon.Viewmodel)
             {
                 currentWeapon.Viewmodel.SetVisibilityModifier(visibilityModifier);
@@ -224,7 +224,7 @@ namespace Elnevel.Players
         public override void RemoveVisibilityVolume(VisibilityVolume volume)
         {
             base.RemoveVisibilityVolume(volume);
-            PlayerWeapon currentWeapon = player.Equipment.CurrentWeapon;
+            PlayerWeapon currentWeapon = player ? player.Equipment.CurrentWeapon : null;
             if (currentWeapon && currentWeapon.Viewmodel)
             {
                 currentWeapon.Viewmodel.SetVisibilityModifier(visibilityModifier);
@@ -234,7 +234,7 @@ namespace Elnevel.Players
         public override void ClearVisibilityVolumes()
         {
             base.ClearVisibilityVolumes();
-            PlayerWeapon currentWeapon = player.Equipment.CurrentWeapon;
+            PlayerWeapon currentWeapon = player ? player.Equipment.CurrentWeapon : null;
             if (currentWeapon && currentWeapon.Viewmodel)
             {
                 currentWeapon.Viewmodel.ClearVisibilityModifier();
@@ -263,7 +263,7 @@ namespace Elnevel.Players
             float exposure = 0;
             float motion = 0;
             
-            if (!player.Invisible)
+            if (player && !player.Invisible)
             {
             
                 if (probeLighting)
