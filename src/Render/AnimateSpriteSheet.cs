@@ -129,6 +129,7 @@ namespace Elnevel.Render
             if(isPlaying)
             {
                 isPlaying = false;
+                isPaused = false;
                 currentIndex = startIndex;
                 frameTimer = 0f;
             }
