@@ -135,7 +135,7 @@ namespace Elnevel.Rendering
                     if (occluderMesh)
                     {
                         occluderMesh.material = occluderMat;
-                        occluderMesh.enabled = !isOpen;
+                        occluderMesh.enabled = HasPortalFlag(AreaPortalFlags.Plane) && !isOpen;
                     }
                 }
                 else
@@ -185,9 +185,10 @@ namespace Elnevel.Rendering
             {
                 isOpen = open;
 
-                // Skips redundant work unless this is the first application.
-                if (!HasApplied || isOpen != portal.open)
+                // Skips redundant work unless this is the first application or a fade is running.
+                if (!HasApplied || fadeTimer > 0f || isOpen != portal.open)
                 {
+                    fadeTimer = 0f;
                     portal.open = open;
 
                     if (occluderMesh)

@@ -82,6 +82,20 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void TheYardGateWindowShowsNoOccluderWhenItClosesAgain()
+        {
+            AVRig.Start();
+            GameObject window = GameObject.Find("Yard Gate Window");
+            AVRig.Walk("D", p => p.z <= -7.5f);
+            Game.Frames(60);
+            Assert.True(window.GetComponent<OcclusionPortal>().open);
+            AVRig.Walk("A", p => p.z >= -1f);   // back in the global room, 11 m off
+            Game.Frames(60);
+            Assert.False(window.GetComponent<OcclusionPortal>().open);
+            Assert.False(window.GetComponent<MeshRenderer>().enabled, "a distance window draws no occluder");
+        }
+
+        [Fact]
         public void APistolShotAtTheLampRowsWallPlaysAPuffAndLeavesABulletHole()
         {
             AVRig.Start();
