@@ -104,19 +104,11 @@ namespace Elnevel.Rendering
 
             if (hasPlayedSequence && sequenceActive)
             {
-                // The saved index is decremented here; the loop below sums the durations of the
-                // steps before that index into the timer.
-                currentSequenceIndex = data.seqIndex - 1;
+                // The saved index is the step that was running; the per-step timer restarts at
+                // zero for that step.
+                currentSequenceIndex = data.seqIndex;
 
-                //set sequence timer to correct point
-                float targetTimer = 0f;
-                // Example: steps of 2s and 3s with seqIndex 3 give index 2 and a timer of 5s.
-                for (int i = 0; i < currentSequenceIndex; i++)
-                {
-                    targetTimer += sequenceSteps[i].Duration;
-                }
-
-                sequenceTimer = targetTimer;
+                sequenceTimer = 0f;
                 // Re-entering the step restarts its fades, sound and OnEnter event.
                 TryProcessCurrentSequenceStep();
             }
