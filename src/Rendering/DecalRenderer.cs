@@ -87,6 +87,7 @@ namespace Elnevel.Rendering
             if (rendererGroup)
             {
                 rendererGroup.AddRenderer(meshRenderer);
+                startColor = rendererGroup.GetMaterialColor(colorPropId, 0, 0);
             }
         }
 
