@@ -97,12 +97,12 @@ namespace Elnevel.Rendering
         }
 
         /// <summary>
-        /// HasLightSource is not recomputed here, so a source set after caching is used only for
-        /// values that read the field directly.
+        /// HasLightSource and the cached distance are recomputed here for the new source.
         /// </summary>
         public void SetLightSource(LightSource lightSource)
         {
             this.lightSource = lightSource;
+            Cache();
         }
 
         public float GetAttenuationFactor(Vector3 position)
