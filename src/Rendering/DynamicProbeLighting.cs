@@ -369,7 +369,8 @@ namespace Elnevel.Rendering
             if (this.config != config)
             {
                 this.config = config;
-                CalculateLighting();
+                TryInitialize();
+                if (HasInitialized) { CalculateLighting(); }
             }
         }
 
@@ -661,8 +662,9 @@ namespace Elnevel.Rendering
         {
             priorityLight = light;
             hasPriorityLight = light != null;
+            TryInitialize();
             // Recalculates at once rather than waiting for the next update check.
-            CalculateLighting();
+            if (HasInitialized) { CalculateLighting(); }
         }
 
         private Vector3 GetPivotPosition()
@@ -954,7 +956,14 @@ namespace Elnevel.Rendering
                     // Override probes replace the cell's lights and probes entirely.
                     for (int i = 0; currentBrightness < brightnessMax && i < overrideProbes.Length; i++)
                     {
+                        if (!overrideProbes[i]) { continue; }
+
                         brightness = CalculateProbe(overrideProbes[i], probeIndex);
+
+                        if (brightness > 0f)
+                        {
+                            currentBrightness += brightness;
+                        }
                     }
                 }
                 else if (RenderManager.LightVisibilityTreeCellCount > 0 && HasCellSetup)
