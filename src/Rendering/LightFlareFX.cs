@@ -71,11 +71,11 @@ namespace Elnevel.Rendering
                     // visible to keep the flare usable when only the flare should show.
                     if (meshRenderer.isVisible || meshRenderer.forceRenderingOff)
                     {
-                        flare.enabled = true;
+                        if (HasFlare) flare.enabled = true;
                     }
                     else
                     {
-                        flare.enabled = false;
+                        if (HasFlare) flare.enabled = false;
                         return;
                     }
                 }
@@ -137,6 +137,7 @@ namespace Elnevel.Rendering
             if (light)
             {
                 hasLight = true;
+                lightTr = light.transform;
             }
 
             if (meshRenderer)
@@ -174,7 +175,7 @@ namespace Elnevel.Rendering
             }
 
             // An angle of 360 means omnidirectional; below that, lightTr must have been set
-            // through SetLight before this runs.
+            // from the assigned light or through SetLight before this runs.
             if (angle < 360)
             {
                 Vector3 direction = (viewPosition - lightTr.position).normalized;
