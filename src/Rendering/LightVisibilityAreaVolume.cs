@@ -32,7 +32,7 @@ namespace Elnevel.Rendering
             // until this method has been called once.
             if (TryGetComponent(out boxCollider))
             {
-                return transform.TransformBounds(boxCollider.bounds);
+                return boxCollider.bounds;
             }
             // Without a box collider the transform's position and scale serve as centre and size,
             // so a scale of (100, 20, 100) gives a 100 by 20 by 100 area.
