@@ -293,6 +293,7 @@ namespace Elnevel.Rendering
 				rt.antiAliasing = antiAliasing;
 			}
 
+			rt.Create();
 			mirrorCam.targetTexture = rt;
 		}
 	}
