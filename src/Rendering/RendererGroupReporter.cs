@@ -41,13 +41,12 @@ namespace Elnevel.Rendering
         public void RemoveGroup(RendererGroup group)
         {
             if (!HasInitialized) { Initialize(); }
-            // Visibility is only decremented on the groups that remain after removal.
-            groups.Remove(group);
+            // Visibility is only decremented on the group being removed.
+            bool removed = groups.Remove(group);
 
-            if (isVisible)
+            if (isVisible && removed)
             {
-                int groupCount = groups.Count;
-                for (int i = 0; i < groupCount; i++) { groups[i].DecreaseVisibility(); }
+                group.DecreaseVisibility();
             }
         }
 
