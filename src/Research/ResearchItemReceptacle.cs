@@ -102,7 +102,7 @@ namespace Elnevel.Research
 		/// TryGameObjectTouch refuses new items while this is true: when unusable, when holding
 		/// anything, during the release cooldown, or while an item is dissolving.
 		/// </summary>
-		public bool IsOccupied => !isUsable || (!IsEmpty || releaseTimer > 0.0f || isDisposing);
+		public bool IsOccupied => !isUsable || (!IsEmpty || researchPickup != null || releaseTimer > 0.0f || isDisposing);
 		public bool IsDisposing => isDisposing;
 
 		private bool HasCachedAnimation { get; set; } = false;
