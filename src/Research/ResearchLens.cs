@@ -29,8 +29,8 @@ namespace Elnevel.Research
         /// Both flags read false until the sequences are built on the first StartResearch, because
         /// the sequence fields are unset before that.
         /// </summary>
-        public bool     InResearchAnimation { get { return HasCachedAnimation && researchSequence.IsRunning; } }
-        public bool     InReturnAnimation   { get { return HasCachedAnimation && returnSequence.IsRunning; } }
+        public bool     InResearchAnimation { get { return HasCachedAnimation && hasAnimation && researchSequence.IsRunning; } }
+        public bool     InReturnAnimation   { get { return HasCachedAnimation && hasAnimation && returnSequence.IsRunning; } }
 
         bool            HasCachedAnimation { get; set; }
 
@@ -52,7 +52,7 @@ namespace Elnevel.Research
 
             if (targetResearchReceptacle)
             {
-                SetTarget(targetResearchReceptacle);
+                targetResearchReceptacle.SetResearchLens(this);
             }
 
             SetResearchAvailable(false);
@@ -119,13 +119,13 @@ namespace Elnevel.Research
         }
 
         /// <summary>
-        /// Built lazily and once. If both builders are empty the lens skips animation, and
+        /// Built lazily and once. If either builder is empty the lens skips animation, and
         /// StartResearch calls Research and EndResearch directly.
         /// </summary>
         void                        CacheAnimation()
         {
-            // The sequences are only built when at least one builder has segments.
-            if (researchAnimationBuilder.SegmentCount == 0 && returnAnimationBuilder.SegmentCount == 0)
+            // The sequences are only built when both builders have segments.
+            if (researchAnimationBuilder.SegmentCount == 0 || returnAnimationBuilder.SegmentCount == 0)
             {
                 hasAnimation = false;
             }
