@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -184,6 +185,29 @@ namespace Elnevel.Tests
             Core.Run("TIMESCALE 1");
             Core.CloseConsole();
             Assert.Equal(1f, Time.timeScale);
+        }
+
+        [Fact]
+        public void TimescaleReadsADotFractionOnACommaDecimalMachine()
+        {
+            Core.Play();
+            var before = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            try
+            {
+                CultureInfo.CurrentCulture = comma;
+                Core.Run("TIMESCALE 0.5");
+                Core.CloseConsole();
+                Assert.Equal(0.5f, Time.timeScale);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = before;
+                Core.Run("TIMESCALE 1");
+                Core.CloseConsole();
+            }
         }
 
         private static void Press(KeyCode key) => Core.Press(key);

@@ -54,7 +54,7 @@ namespace Elnevel.RuntimeConsole.Commands
                     if (beastFormMode.HasBeastFormModeId(beastModeId))
                     {
                         // An unparseable duration is ignored silently and the default is kept.
-                        if (args.Length > 1 && float.TryParse(args[1], out float duraArg))
+                        if (args.Length > 1 && float.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float duraArg))
                         {
                             duraction = duraArg;
                         }

@@ -36,7 +36,7 @@ namespace Elnevel.RuntimeConsole.Commands
                 // This initial value is always overwritten by TryParse, even on failure.
                 float arg1 = hp.LifeAmount * 1f;
 
-                if (!float.TryParse(args[0], out arg1))
+                if (!float.TryParse(args[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out arg1))
                 {
                     return $"Input '{args[0]}' could not be read.";
                 }

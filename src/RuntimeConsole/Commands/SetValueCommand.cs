@@ -103,7 +103,7 @@ namespace Elnevel.RuntimeConsole.Commands
                         i = intValue;
                         type = LogicVariableTypes.Int;
                     }
-                    else if (float.TryParse(value, out float floatValue))
+                    else if (float.TryParse(value, NumberStyles.Float, culture, out float floatValue))
                     {
                         f = floatValue;
                         type = LogicVariableTypes.Float;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using UnityEngine;
 
 namespace Elnevel.RuntimeConsole.Commands
@@ -26,7 +27,7 @@ namespace Elnevel.RuntimeConsole.Commands
                 // Its value is overwritten by TryParse; a failed parse returns before it is used.
                 float timescale = GameManager.TimeScale;
 
-                if (!float.TryParse(args[0], out timescale))
+                if (!float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out timescale))
                 {
                     return $"Input '{args[0]}' is not a recognizable value.";
                 }
