@@ -2032,6 +2032,29 @@ namespace Elnevel.Saving
         private IEnumerator ReadSaveData(SaveInfo saveInfo)
         {
             string path = saveInfo.DirectoryPath;
+
+            // Load game data.
+
+            string serializedData = System.IO.File.ReadAllText(System.IO.Path.Combine(path, saveDataFilename));
+            // Deserialize returns null on any parse or type error; the load stops here in that
+            // case, before any state or data is changed.
+            SaveData saveData = this.Deserialize(typeof(SaveData), serializedData) as SaveData;
+
+            if (saveData == null) yield break;
+
+            // The other data files are read here as well, so a corrupt one also stops the load
+            // before any state or data is changed.
+            var difficulty = (DifficultyLevels)saveData.difficulty;
+            DifficultyStateData difficultyData = null;
+            bool hasDifficultyData = difficulty == DifficultyLevels.Custom && this.TryGetDifficultyData(path, out difficultyData);
+            bool hasPlayerData = this.TryGetPlayerData(path, out PlayerStateData playerData);
+            bool hasWorldData = this.TryGetWorldData(path, out WorldStateData worldData);
+            bool hasResearchData = this.TryGetResearchData(path, out ResearchStateData researchData);
+            bool hasLevelData = this.TryGetLevelData(path, saveData.level, out LevelStateData levelData);
+
+            if ((hasDifficultyData && difficultyData == null) || (hasPlayerData && playerData == null) || (hasWorldData && worldData == null)
+                || (hasResearchData && researchData == null) || (hasLevelData && levelData == null)) yield break;
+
             currentSaveSlot = saveInfo.SaveSlot;
 
             currentSaveVersion = saveInfo.version;
@@ -2051,45 +2074,34 @@ namespace Elnevel.Saving
 
             string persistPath = persistentInfo.DirectoryPath;
 
-            // Load game data.
-
-            string serializedData = System.IO.File.ReadAllText(System.IO.Path.Combine(path, saveDataFilename));
-            // Deserialize returns null on any parse or type error, and saveData is used without a
-            // check on the next lines.
-            SaveData saveData = this.Deserialize(typeof(SaveData), serializedData) as SaveData;
-
             // Set difficulty level.
 
-            var difficulty = (DifficultyLevels)saveData.difficulty;
             difficultySettings.SetDifficulty(difficulty);
 
             // Load difficulty data.
 
-            if (difficulty == DifficultyLevels.Custom)
+            if (hasDifficultyData)
             {
-                if (this.TryGetDifficultyData(path, out DifficultyStateData difficultyData))
-                {
-                    difficultySettings.LoadSaveData(difficultyData);
-                }
+                difficultySettings.LoadSaveData(difficultyData);
             }
 
             // Load player data.
 
-            if (this.TryGetPlayerData(path, out PlayerStateData playerData))
+            if (hasPlayerData)
             {
                 persistentState.SetPlayerData(playerData);
             }
 
             // Load world data.
 
-            if (this.TryGetWorldData(path, out WorldStateData worldData))
+            if (hasWorldData)
             {
                 persistentState.SetWorldData(worldData);
             }
 
             // Load research data.
 
-            if (this.TryGetResearchData(path, out ResearchStateData researchData))
+            if (hasResearchData)
             {
                 persistentState.SetResearchData(researchData);
             }
@@ -2108,7 +2120,7 @@ namespace Elnevel.Saving
 
             // Load level data.
 
-            if (this.TryGetLevelData(path, saveData.level, out LevelStateData levelData))
+            if (hasLevelData)
             {
                 persistentState.SetLevelState(levelData);
             }

@@ -1,7 +1,9 @@
 using System.IO;
 using System.Threading;
+using Elnevel.Host;
 using Elnevel.Saving;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Elnevel.Tests
@@ -69,6 +71,26 @@ namespace Elnevel.Tests
             Game.Frames(10);
             Assert.Equal(GameStartupMethods.Developer, GameStartBehaviour.LastStartMethod);
             Assert.False(Directory.Exists(Path.Combine(Core.Saves, "Slot_7")));
+        }
+
+        [Fact]
+        public void LoadingACorruptSaveLeavesTheLevelPlaying()
+        {
+            Core.Play();
+            foreach (string file in new[] { "SaveData.sav", "WorldData.sav" })
+            {
+                Core.Run("SAVEGAME 6");
+                Game.Frames(3);
+                File.WriteAllText(Path.Combine(Core.Saves, "Slot_6", file), "{ not a save");
+                Core.Run("LOADGAME 6");
+                Game.Frames(30);
+                Core.CloseConsole();
+
+                Assert.Equal("Level_" + Assets.PlayLevel, SceneManager.GetActiveScene().name);
+                Assert.Equal(GameStates.Playing, GameStateManager.CurrentState);
+            }
+            Core.Run("SAVEGAME 6");   // the last save, which a death goes back to, is a sound one again
+            Game.Frames(3);
         }
 
         [Fact]
