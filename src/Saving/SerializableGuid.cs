@@ -83,6 +83,8 @@ namespace Elnevel.Saving
 
 		public int CompareTo(object value)
 		{
+			if (value is SerializableGuid serializableGuid)
+				return Guid.CompareTo(serializableGuid.Guid);
 			return Guid.CompareTo(value);
 		}
 
