@@ -591,6 +591,7 @@ namespace Elnevel {
         userIniData = iniParser.ReadFile(defaultsIniPath);
       else
         userIniData = GetUserData();
+      UpdateSettingsFromUserData();
       WriteUserFile();
       ApplySettings();
       InputManager.SetDefaultKeybinds();
