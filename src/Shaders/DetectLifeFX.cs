@@ -251,7 +251,7 @@ namespace Elnevel.Shaders
                 }
             }
             
-            SetAnimatorCulling(false);
+            SetAnimatorCulling(true);
             isEmitting = false;
         }
 
