@@ -160,13 +160,15 @@ namespace Elnevel.Shaders
         }
 
         /// <summary>
-        /// An FX removed here that is still in fxAddedToBuffers keeps its renderer in the mask
+        /// An FX removed here that is still in fxAddedToBuffers is also taken out of the mask
         /// layers.
         /// </summary>
         public void RemoveDetectLifeFX(DetectLifeFX fx)
         {
             if (fxInstancesSet.Contains(fx))
             {
+                if (fxAddedToBuffers.Contains(fx))
+                    RemoveFromLayers(fx, true);
                 fxInstancesSet.Remove(fx);
                 fxInstances.Remove(fx);
             }
@@ -257,6 +259,7 @@ namespace Elnevel.Shaders
 
             transitionTimer = 0;
             transitionDuration = config.EntryTransitionTime;
+            targetDetectLifeIntensity = config.Desaturation;
 
             // A zero or negative entry time jumps straight to the target.
             if (transitionDuration > 0)
