@@ -61,9 +61,9 @@ namespace Elnevel.Shaders
         /// <returns>The shader. or null if it is not found.</returns>
         public static Shader LoadShader(string shaderType, string shaderTag)
         {
-            // Path.Combine gives "Shaders/type/tag". On Windows it uses a backslash, which
-            // Resources.Load may not resolve.
-            var shader = Resources.Load<Shader>(Path.Combine(shadersPath, shaderType, shaderTag));
+            // The path is joined with forward slashes, as Resources.Load expects on every
+            // platform.
+            var shader = Resources.Load<Shader>(shadersPath + shaderType + "/" + shaderTag);
             return shader;
         }
 
