@@ -42,6 +42,7 @@ namespace Elnevel.Entity.Effects
         // instant effects have a duration of 0
         public bool IsInstant => effect.Duration <= 0.0f;
         public bool IsComplete => status == EntityResult.Success;
+        public bool HasTicked => tickCount > 0;
 
         public EntityEffect Effect => effect;
         public GameObject Source => source;
@@ -197,7 +198,7 @@ namespace Elnevel.Entity.Effects
 
                     // The first tick waits for TickDelay; later ticks wait for Duration/TickCount.
                     // Subtracting instead of zeroing carries any overshoot into the next interval.
-                    if ((tickCount <= 0 && tickTimer >= effect.TickDelay) || tickTimer > tickTime)
+                    if ((tickCount <= 0 && tickTimer >= effect.TickDelay) || (tickCount > 0 && tickTimer > tickTime))
                     {
                         OnTick(tickCount, true);
                         tickTimer -= tickCount > 0 ? tickTime : effect.TickDelay;
