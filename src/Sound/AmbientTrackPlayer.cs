@@ -125,7 +125,7 @@ namespace Elnevel.Sound
         if (fadeIn)
         {
           targetVolume = 1f;
-          lastTargetVolume = 1f;
+          lastTargetVolume = 0.0f;
           fadeTimer = 0.0f;
         }
         else
@@ -181,7 +181,7 @@ namespace Elnevel.Sound
       lastSource = !isToggled ? altSource : mainSource;
       activeSource.clip = clip;
       activeSource.loop = true;
-      lastTargetVolume = targetVolume;
+      lastTargetVolume = 0.0f;
       targetVolume = 1f;
       activeSource.volume = 0.0f;
       // Starts at a random point so repeated tracks do not always begin the same way; the 0.01 s
@@ -203,6 +203,7 @@ namespace Elnevel.Sound
         return;
       if (fadeOut)
       {
+        lastTargetVolume = targetVolume;
         targetVolume = 0.0f;
         fadeTimer = 0.0f;
       }
