@@ -52,6 +52,7 @@ namespace Elnevel.Sound
 
         SoundAsset currentTrack;
         SoundAsset lastTrack;
+        SoundAsset otherTrack;
 
         int blockCount;
 
@@ -248,12 +249,19 @@ namespace Elnevel.Sound
                         isToggled = !isToggled;
 
                         // This goes through StartCrossFade only when fadeTime is positive. The
-                        // instant branch ignores the resume time and the loop flag.
+                        // instant branch switches sources at full volume.
                         if (fadeTime > 0)
                             StartCrossFade(track, time, fadeTime);
                         else
                         {
+                            activeSource = GetActiveSoundSource();
+                            fadeTimer = 0;
+                            currentVolume = 1;
+                            targetVolume = 1;
+                            activeSource.SetVolumeModifier(currentVolume);
                             activeSource.Play(track);
+                            activeSource.SetPlaybackTime(time);
+                            activeSource.IsLooping = isLooping;
                             GetInactiveSoundSource().Stop();
                         }
                     }
@@ -262,6 +270,7 @@ namespace Elnevel.Sound
                     {
                         lastTargetVolume = currentVolume;
                         targetVolume = 1;
+                        this.fadeTime = fadeTime;
                         fadeTimer = fadeTime;
                     }
                 }
@@ -284,7 +293,8 @@ namespace Elnevel.Sound
                             activeSource.IsLooping = isLooping;
                         }
 
-                        targetVolume = 1;
+                        targetVolume = isBlocked ? 0 : 1;
+                        this.fadeTime = fadeTime;
                         fadeTimer = fadeTime;
                     }
                     else
@@ -338,6 +348,7 @@ namespace Elnevel.Sound
                 {
                     activeSource.Stop();
                     activeSource.Clear();
+                    GetInactiveSoundSource().Stop();
 
                     fadeTimer = 0;
                     isPlaying = false;
@@ -347,6 +358,7 @@ namespace Elnevel.Sound
                 {
                     lastTargetVolume = currentVolume;
                     targetVolume = 0;
+                    this.fadeTime = fadeTime;
                     fadeTimer = fadeTime;
                     // isPlaying turns false straight away, although the audio is still fading out.
                     isPlaying = false;
@@ -422,6 +434,7 @@ namespace Elnevel.Sound
                         activeSource.UnPause();
                     }
 
+                    fadeTime = defaultFadeTime;
                     fadeTimer = defaultFadeTime;
                     enabled = true;
                 }
@@ -480,12 +493,14 @@ namespace Elnevel.Sound
             SoundSource activeSource = GetActiveSoundSource();
             SoundSource inactiveSource = GetInactiveSoundSource();
 
+            this.fadeTime = fadeTime;
+
             // Update new track volumes
             lastTargetVolume = 0;
-            targetVolume = 1;
+            targetVolume = isBlocked ? 0 : 1;
 
             // Start fading out fading in
-            if (!activeSource.IsPlaying)
+            if (!activeSource.IsPlaying || otherTrack != track)
             {
                 currentVolume = 0;
                 fadeTimer = fadeTime;
@@ -497,9 +512,9 @@ namespace Elnevel.Sound
             }
             else
             {
-                // A source that is already playing keeps playing. The remaining time is mirrored
-                // so the fade continues from about the same mix. Example: fadeTime 4 with 1 left
-                // becomes 3.
+                // A source that is still playing the requested track keeps playing. The remaining
+                // time is mirrored so the fade continues from about the same mix. Example: fadeTime 4
+                // with 1 left becomes 3.
                 fadeTimer = fadeTime - fadeTimer;
             }
 
@@ -510,6 +525,8 @@ namespace Elnevel.Sound
                 otherLastTargetVolume = otherVolume;
                 otherTargetVolume = 0;
             }
+
+            otherTrack = lastTrack;
 
             enabled = true;
         }
