@@ -20,7 +20,7 @@ namespace Elnevel.Sound
             {
                 foreach (var asset in assets)
                 {
-                    if (asset.AssetId != string.Empty)
+                    if (asset != null && asset.AssetId != string.Empty)
                     {
                         assetsDict[asset.AssetId] = asset;
                     }
