@@ -485,6 +485,7 @@ namespace Elnevel.Sound
             pg.minRange = minRange;
             pg.maxRange = soundRange;
             pg.aiRangeMax = soundAIRange;
+            pg.rangeMod = rangeMod;
             pg.volume = volume;
             pg.volumeMod = soundVolume;
             pg.playerRangeMod = playerRangeMod;
@@ -1089,8 +1090,8 @@ namespace Elnevel.Sound
         
         /// <summary>
         /// Selection sort over squared distances. It returns how many portals are within range.
-        /// Entries beyond range are skipped without compacting the list, so they stay mixed into
-        /// the front segment.
+        /// Entries within range are moved to the front of the list before sorting, so entries
+        /// beyond range end up after them.
         /// </summary>
         private static int SortPortalsByDistanceToPoint(int portalCount, ref List<RoomPortal> portals, Vector3 origin)
         {
@@ -1104,7 +1105,10 @@ namespace Elnevel.Sound
                 float distanceSq = Vector3.SqrMagnitude(portals[i].Position - origin);
                 if (distanceSq > maxDistanceSq)
                     continue;
-                sortDistanceSq[i] = distanceSq;
+                var inRangePortal = portals[i];
+                portals[i] = portals[index];
+                portals[index] = inRangePortal;
+                sortDistanceSq[index] = distanceSq;
                 index += 1;
             }
             
