@@ -495,6 +495,7 @@ namespace Elnevel.Sound
                     {
                         fadeOut = false;
                         isPlaying = false;
+                        audioSource.Stop();
                     }
                 }
 
@@ -797,6 +798,19 @@ namespace Elnevel.Sound
             if (!muted && muteTimer > 0f)
             {
                 muteTimer = 0f;
+                // Ends the timed mute as its expiry does, but at once: the mute factor fades back
+                // to 1 and a queued play starts.
+                muteModifierLast = muteModifier;
+                muteModifierTarget = 1f;
+                muteFadeTime = muteFadeInTime;
+                muteFadeTimer = 0f;
+
+                if (isQueued && !isPlaying)
+                {
+                    Play(asset);
+                }
+
+                isQueued = false;
             }
         }
 
@@ -826,6 +840,12 @@ namespace Elnevel.Sound
                 muteModifierTarget = 0f;
                 muteFadeTime = instant ? 0f : muteFadeOutTime;
                 muteFadeTimer = 0f;
+
+                if (instant)
+                {
+                    muteModifier = 0f;
+                    volumeDirty = true;
+                }
             }
 
             Wake();
@@ -968,7 +988,9 @@ namespace Elnevel.Sound
                             }
 
                             // Removes the drawn entry so it cannot come up again until the refill.
-                            clipIndexOrder.RemoveAt(clipIndex);
+                            int orderIndex = clipIndex;
+                            clipIndex = clipIndexOrder[orderIndex];
+                            clipIndexOrder.RemoveAt(orderIndex);
 
                             return true;
                         }
@@ -1088,13 +1110,15 @@ namespace Elnevel.Sound
                 lastPitch = currentPitch;
                 targetPitch = pitch;
 
+                lastVolume = currentVolume;
                 transitionTime = playerUpdateTime;
+                transitionTimer = 0f;
             }
             else
             {
                 targetPitch = lastPitch = pitch;
                 currentPitch = targetPitch;
-                audioSource.pitch = currentPitch;
+                audioSource.pitch = currentPitch * pitchModifier * timescalePitch;
             }
         }
         #endregion
@@ -1319,7 +1343,7 @@ namespace Elnevel.Sound
                     transitionTime = fadeInTime;
                     transitionTimer = 0f;
 
-                    lastVolume = currentVolume;
+                    lastVolume = isPlaying ? currentVolume : 0f;
                     targetVolume = soundParams.volumeMod;
                     fadeIn = true;
                 }
@@ -1433,6 +1457,7 @@ namespace Elnevel.Sound
 
                 lastPlayParams = soundParams;
                 isPlaying = true;
+                isPaused = false;
             }
 
             Wake();
