@@ -99,7 +99,7 @@ namespace Elnevel.Sound
                             PlayAmbientEffect();
                         }
 
-                        waitTimer = soundscape.RandomInterval;
+                        waitTimer = GetEffectSoundscape().RandomInterval;
                     }
                 }
             }
@@ -151,7 +151,9 @@ namespace Elnevel.Sound
 
             if (soundscape)
             {
-                SetSoundscape(soundscape);
+                var requested = soundscape;
+                soundscape = null;
+                SetSoundscape(requested);
                 waitTimer = soundscape.RandomInterval;
             }
         }
@@ -217,9 +219,12 @@ namespace Elnevel.Sound
                         return;
                     }
 
-                    // This flips on every accepted change, so GetActiveSoundSource below returns
+                    // This flips when the track will restart, so GetActiveSoundSource below returns
                     // the source that was inactive before.
-                    isToggled = !isToggled;
+                    if (!isPlayingTracks || currentTrack != soundscape.AmbientTrack)
+                    {
+                        isToggled = !isToggled;
+                    }
                     if (soundscape.AmbientTrack)
                     {
                         var active = GetActiveSoundSource();
@@ -234,8 +239,10 @@ namespace Elnevel.Sound
                             }
                             else
                             {
-                                lastTargetVolume = 1f;
-                                currentVolume = 1f;
+                                lastTargetVolume = soundscape.AmbientVolume;
+                                currentVolume = soundscape.AmbientVolume;
+                                targetVolume = soundscape.AmbientVolume;
+                                active.SetVolumeModifier(currentVolume);
                                 active.Play(soundscape.AmbientTrack);
                                 GetInactiveSoundSource().Stop();
                             }
@@ -281,6 +288,7 @@ namespace Elnevel.Sound
                 var active = GetActiveSoundSource();
                 currentTrack = soundscape.AmbientTrack;
                 currentVolume = soundscape.AmbientVolume;
+                active.SetVolumeModifier(currentVolume);
                 active.Play(soundscape.AmbientTrack);
                 GetInactiveSoundSource().Stop();
                 fadeTimer = 0f;
@@ -301,6 +309,7 @@ namespace Elnevel.Sound
                         var active = GetActiveSoundSource();
                         currentTrack = soundscape.AmbientTrack;
                         currentVolume = soundscape.AmbientVolume;
+                        active.SetVolumeModifier(currentVolume);
                         active.Play(soundscape.AmbientTrack);
                     }
 
@@ -310,6 +319,7 @@ namespace Elnevel.Sound
                 else
                 {
                     GetActiveSoundSource().Stop();
+                    isPlayingEffects = false;
                 }
                 hasOverrideSoundscape = false;
             }
@@ -344,7 +354,7 @@ namespace Elnevel.Sound
         {
             if (TryGetAmbientEffectIndex(out int ambientFXIndex))
             {
-                var effect = soundscape.AmbientEffects[ambientFXIndex];
+                var effect = GetEffectSoundscape().AmbientEffects[ambientFXIndex];
                 float r = effect.RandomRadius;
                 float angle = MathHelper.ClampAngle(effect.RandomAngle + globalOffset);
                 float height = effect.RandomHeight;
@@ -390,7 +400,7 @@ namespace Elnevel.Sound
                 {
                     // Cooldown is measured from the effect's last play. A cooldown of 0 is always
                     // met.
-                    if (Time.time - ambientFXPlayTime[i] >= soundscape.AmbientEffects[i].Cooldown)
+                    if (Time.time - ambientFXPlayTime[i] >= GetEffectSoundscape().AmbientEffects[i].Cooldown)
                     {
                         ambientFXList.Add(i);
                     }
@@ -443,6 +453,13 @@ namespace Elnevel.Sound
         private SoundSource GetInactiveSoundSource()
         {
             return !isToggled ? trackSourceAlt : trackSourceMain;
+        }
+
+        private Soundscape GetEffectSoundscape()
+        {
+            return hasOverrideSoundscape && overrideSoundscape && overrideSoundscape.AmbientTrack
+                ? overrideSoundscape
+                : soundscape;
         }
     }
 }
