@@ -287,8 +287,7 @@ namespace Elnevel.Sound
             // Update state and strength (might need to cache these only if used
             // for spatial sounds)
             SFXWeatherState state = GetWeatherState();
-            // Strength is read even when the state is None, so GetWeatherStrength needs a weather
-            // manager to exist.
+            // Strength is read even when the state is None. Without a weather manager it is 0.
             SFXWeatherStrength strength = GetWeatherStrength();
 
             // Get weather track
@@ -338,11 +337,12 @@ namespace Elnevel.Sound
                     }
                     else
                     {
-                        // The instant path sets the volume fields to 1 but does not call
-                        // SetVolumeModifier or apply newTrack.volume. The source keeps whatever
-                        // modifier it last had.
-                        lastTargetVolume = 1;
-                        currentVolume = 1;
+                        // The instant path sets the volume fields and the source modifier to the
+                        // track's own volume before playing.
+                        lastTargetVolume = newTrack.volume;
+                        currentVolume = newTrack.volume;
+                        targetVolume = newTrack.volume;
+                        activeSource.SetVolumeModifier(currentVolume);
                         activeSource.Play(track);
                         GetInactiveSoundSource().Stop();
                     }
@@ -432,6 +432,10 @@ namespace Elnevel.Sound
             if (weatherManager == null)
             {
                 weatherManager = GameManager.WeatherManager;
+                if (weatherManager == null)
+                {
+                    return (SFXWeatherStrength)0;
+                }
             }
 
             int type = 0;
