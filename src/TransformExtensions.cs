@@ -58,13 +58,9 @@ namespace Elnevel
         /// </summary>
         public static Bounds TransformBounds(this Transform transform, Bounds bounds)
         {
-            // Only the centre and size are transformed, so under rotation the size components can
-            // be negative or too small and do not enclose the rotated box.
-            Bounds result = new Bounds()
-            {
-                center = transform.TransformPoint(bounds.center),
-                size = transform.TransformVector(bounds.size),
-            };
+            // The box is mapped through the local-to-world matrix, so the result encloses the
+            // rotated box.
+            Bounds result = bounds.Transform(transform.localToWorldMatrix);
             return result;
         }
 
@@ -127,13 +123,9 @@ namespace Elnevel
         /// </summary>
         public static Bounds InverseTransformBounds(this Transform transform, Bounds bounds)
         {
-            // As in TransformBounds, the size is mapped as a vector, so under rotation the result
-            // is not an enclosing box.
-            Bounds result = new Bounds()
-            {
-                center = transform.InverseTransformPoint(bounds.center),
-                size = transform.InverseTransformVector(bounds.size),
-            };
+            // As in TransformBounds, the box is mapped through the matrix, so the result is an
+            // enclosing box.
+            Bounds result = bounds.Transform(transform.worldToLocalMatrix);
             return result;
         }
 
@@ -167,9 +159,8 @@ namespace Elnevel
             float y = localScale.y;
             float z = localScale.z;
             localScale.y = z;
-            // Swapping y and z and negating one of them makes the scale's z negative when y is
-            // positive, which mirrors the object.
-            localScale.z = -y;
+            // Only y and z are swapped; no component is negated, so the object is not mirrored.
+            localScale.z = y;
             return localScale;
         }
     }

@@ -434,10 +434,10 @@ namespace Elnevel.Rendering
         public Bounds GetLocalBounds()
         {
             localBounds = FindBounds();
-            // The centre comes back in this transform's space, and the size goes through
-            // InverseTransformVector, which applies this object's rotation and scale.
+            // The centre comes back in this transform's space, and the size is mapped as a box,
+            // which gives an enclosing box under this object's rotation and scale.
             localBounds.center = tr.InverseTransformPointUnscaled(localBounds.center);
-            localBounds.size = tr.InverseTransformVector(localBounds.size);
+            localBounds.size = tr.InverseTransformBounds(localBounds).size;
             return localBounds;
         }
 
