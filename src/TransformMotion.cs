@@ -41,7 +41,7 @@ namespace Elnevel {
             }
 
             // An updateTime of zero or less keeps the initial amplitude and speed.
-            if (updateTime > 0f && updateTimer < updateTime) {
+            if (updateTime > 0f) {
                 updateTimer += deltaTime;
 
                 if (updateTimer >= updateTime) {
