@@ -122,6 +122,8 @@ namespace Elnevel
         private bool lightOn = false;
         private int direction = 1;
         private float delayTimer = 0.0f;
+        private bool pendingMotionChange = false;
+        private bool pendingPlaySound = false;
         private float transitionTimer = 0.0f;
         private float currentTransitionTime = 0.0f;
         private float rotationDelta = 0.0f;
@@ -208,8 +210,9 @@ namespace Elnevel
             currentSpeed = stateData.speed;
             motionTimer = stateData.timer;
             motionTime = stateData.time;
-            // The switch reads rotateMode before the saved mode is applied, so the values land in
-            // the fields of the mode currently set on this instance.
+            rotateMode = (RotateMode)stateData.mode;
+            // The saved mode is applied before the switch, so the values land in the fields of
+            // the mode that was saved.
             switch (rotateMode)
             {
                 case RotateMode.Degrees:
@@ -298,6 +301,11 @@ namespace Elnevel
             if (delayTimer > 0.0f)
             {
                 delayTimer -= deltaTime;
+                if (delayTimer <= 0.0f && pendingMotionChange)
+                {
+                    pendingMotionChange = false;
+                    OnChangeMotion(targetSpeed, lastInstigator, false, pendingPlaySound);
+                }
             }
             if (transitionTimer > 0.0f)
             {
@@ -710,11 +718,11 @@ namespace Elnevel
 
         public void AddRotateTime(float time, GameObject instigator, bool instant, bool playSound)
         {
-            // While moving, the remaining run is extended by the progress already made, because
-            // SetTargetMotion resets motionTimer to 0.
+            // While moving, the remaining run is added to the new time, because SetTargetMotion
+            // resets motionTimer to 0.
             if (motionState != MotionStates.None)
             {
-                time += motionTimer;
+                time += motionTime - motionTimer;
             }
             SetRotateTime(time, instigator, instant, playSound);
         }
@@ -822,7 +830,7 @@ namespace Elnevel
             {
                 return;
             }
-            SetTargetMotion(MotionStates.None, rotateMode, Quaternion.identity, 0.0f, instigator, instant, playSound);
+            SetTargetMotion(MotionStates.None, rotateMode, motionTr.localRotation, 0.0f, instigator, instant, playSound);
         }
 
         private void SetTargetMotion(MotionStates nextMotionState, RotateMode mode, Quaternion rotation, float time, GameObject instigator, bool instant, bool playSound)
@@ -841,9 +849,12 @@ namespace Elnevel
             {
                 currentSpeed = targetSpeed;
                 motionState = nextMotionState;
-                // An instant change snaps to targetRotation, which is identity for Time and Loop
-                // modes.
-                motionTr.localRotation = targetRotation;
+                // An instant change snaps to targetRotation only in Degrees and Percentage modes;
+                // Time and Loop modes keep the current rotation.
+                if (mode == RotateMode.Degrees || mode == RotateMode.Percentage)
+                {
+                    motionTr.localRotation = targetRotation;
+                }
 
                 motionTime = 0.0f;
                 motionTimer = 0.0f;
@@ -875,11 +886,16 @@ namespace Elnevel
                 }
             }
 
-            // With a delay, sounds and damage are not updated for this change, and nothing later
-            // in the shown code makes up for that.
+            // With a delay, sounds and damage are updated by OnUpdate once the delay runs out.
             if (delayTimer <= 0)
             {
+                pendingMotionChange = false;
                 OnChangeMotion(targetSpeed, instigator, instant, playSound);
+            }
+            else
+            {
+                pendingMotionChange = true;
+                pendingPlaySound = playSound;
             }
 
             if (!HasSetRotateMode)
