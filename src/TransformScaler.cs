@@ -18,6 +18,7 @@ namespace Elnevel
         private bool isPlaying = false;
         private float runTimer = 0.0f;
         private Vector3 lastScale;
+        private Vector3 runTarget;
 
         protected override void OnInitialize()
         {
@@ -44,14 +45,14 @@ namespace Elnevel
                 runTimer += deltaTime * scaleSpeed;
                 if (runTimer >= 1.0f)
                 {
-                    tr.localScale = targetScale;
+                    tr.localScale = runTarget;
                     isPlaying = false;
                 }
                 else
                 {
                     // Lerps from the scale captured when the move began, so reversing mid-way
                     // continues smoothly.
-                    tr.localScale = Vector3.Lerp(lastScale, targetScale, runTimer);
+                    tr.localScale = Vector3.Lerp(lastScale, runTarget, runTimer);
                 }
             }
         }
@@ -74,7 +75,7 @@ namespace Elnevel
             if (time > 0.0f)
             {
                 lastScale = tr.localScale;
-                targetScale = scale;
+                runTarget = scale;
                 runTimer = 0.0f;
                 isPlaying = true;
                 Wake();
@@ -82,6 +83,7 @@ namespace Elnevel
             else
             {
                 tr.localScale = scale;
+                isPlaying = false;
             }
         }
 
