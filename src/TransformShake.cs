@@ -206,10 +206,10 @@ namespace Elnevel
                 {
                     if (rb)
                     {
-                        // With physics, the angular velocity step and the play rotation are both
+                        // With physics, the angular velocity step and the shake offset are both
                         // composed onto the current rotation every tick.
                         tr.localRotation = (tr.localRotation * Quaternion.Euler(rb.angularVelocity * deltaTime)) *
-                            lastRotation * Quaternion.Euler(rotationAmount * strength);
+                            Quaternion.Euler(rotationAmount * strength);
                     }
                     else
                     {
