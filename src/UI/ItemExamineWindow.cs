@@ -233,7 +233,8 @@ namespace Elnevel.UI
         {
             base.SetTargetItem(item);
             {
-                // The item's own model is hidden while examined; OnClose shows it again.
+                // The item's own model is hidden while examined; moving to another item or OnClose
+                // shows it again.
                 item.ShowModel(false);
                 SetExamineItem(item, item.EntityId);
             }
@@ -496,7 +497,12 @@ namespace Elnevel.UI
 
             // Moving to the same index does nothing, for example with only one item in the list.
             if (itemIndex != prevIndex)
+            {
+                if (targetItem)
+                    targetItem.ShowModel(true);
+
                 SetTargetItem(itemList[itemIndex]);
+            }
         }
 
         private void MoveToNextItem()
@@ -509,7 +515,12 @@ namespace Elnevel.UI
                 itemIndex = 0;
 
             if (itemIndex != prevIndex)
+            {
+                if (targetItem)
+                    targetItem.ShowModel(true);
+
                 SetTargetItem(itemList[itemIndex]);
+            }
         }
 
         private void OnClose()
