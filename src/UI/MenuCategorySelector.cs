@@ -42,8 +42,7 @@ namespace Elnevel.UI
         [SerializeField] private SoundSource soundSource;
 
         /// <summary>
-        /// Counts the arrow buttons and the fixed buttons added with their own MenuButton; sorting
-        /// starts after these.
+        /// Counts the fixed buttons added with their own MenuButton; sorting starts after these.
         /// </summary>
         private int lockButtonCount = 0;
         private int categoryIndex = 0;
@@ -72,13 +71,13 @@ namespace Elnevel.UI
 
             if (previousCategoryButton)
             {
-                // This will increment category buttons by 1
+                // Arrow buttons are not categories, so they are not counted as locked
                 RegisterButton(previousCategoryButton, SelectPreviousCategory);
             }
 
             if (nextCategoryButton)
             {
-                // This will increment category buttons by 1
+                // Arrow buttons are not categories, so they are not counted as locked
                 RegisterButton(nextCategoryButton, SelectNextCategory);
             }
         }
@@ -87,7 +86,6 @@ namespace Elnevel.UI
         {
             button.CrossFadeColorNormal(0f, ignoreTimeScale: false, useAlpha: true);
             button.SetPressEvent(OnPress);
-            lockButtonCount++;
         }
         #endregion MenuCategorySelector - Initialization
 
@@ -98,7 +96,7 @@ namespace Elnevel.UI
 
         public void AddCategory(string categoryId)
         {
-            if (TryGetOrCreateCategory(categoryId, out CategoryData categoryData))
+            if ((HasInitialized == false || categoryHash.Contains(categoryId) == false) && TryGetOrCreateCategory(categoryId, out CategoryData categoryData))
             {
                 if (TryGetOrCreateButton(out MenuButton button))
                 {
@@ -302,14 +300,13 @@ namespace Elnevel.UI
 
             if (count > 0)
             {
-                // The upper bound is count rather than count - 1, so index == count passes the
-                // clamp.
-                categoryIndex = Mathf.Clamp(index, 0, count);
+                // The index is kept within the category list.
+                categoryIndex = Mathf.Clamp(index, 0, count - 1);
 
                 // Listeners are told about the change before the button and the label are updated.
                 OnSelectCategory?.Invoke(categoryIndex);
 
-                MenuButton button = buttonList[categoryIndex];
+                MenuButton button = categoryIndex < buttonList.Count ? buttonList[categoryIndex] : null;
 
                 if (button)
                 {
@@ -392,10 +389,12 @@ namespace Elnevel.UI
         {
             if (HasInitialized)
             {
-                // Only the id set and list are cleared; categoryDict, buttons and categoryIndex
+                // The id set, list and categoryDict are cleared and categoryIndex is reset; buttons
                 // remain.
                 categoryHash.Clear();
                 categoryList.Clear();
+                categoryDict.Clear();
+                categoryIndex = 0;
 
                 if (categoryLabel)
                 {
