@@ -113,15 +113,20 @@ namespace Elnevel.UI
         /// <param name="values"></param>
         public void SetFloatArrayValue(float[] values)
         {
+            if (!HasInitialized)
+            {
+                Initialize();
+            }
+
             if (values.Length > 0)
             {
                 for (int i = 0; i < values.Length; i++)
                 {
                     // The cache is updated directly here and the colour box is not refreshed,
                     // unlike SetColorValue.
-                    floatValues[i] = values[i];
                     if (TryGetSlider(i, out MenuSlider slider))
                     {
+                        floatValues[i] = values[i];
                         slider.SetFloatValue(values[i]);
                     }
                 }
