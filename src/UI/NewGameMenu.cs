@@ -101,10 +101,14 @@ namespace Elnevel.UI
             }
             
             // The first open takes the current difficulty setting. Later opens keep the player's
-            // last pick, and this also replaces the expo choice.
+            // last pick, and this replaces the expo choice only with an allowed level.
             if (!hasSetText)
             {
-                difLevel = difSettings.DifficultyLevel;
+                var savedLevel = difSettings.DifficultyLevel;
+                if (!(gameSetup.IsExpoBuild && gameSetup.expoConfig) || gameSetup.expoConfig.difficulties.Contains(savedLevel))
+                {
+                    difLevel = savedLevel;
+                }
                 SetDescriptionText((int)difLevel);
                 GetDifficultyButton(difLevel).Button.Select();
                 hasSetText = true;
