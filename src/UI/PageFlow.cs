@@ -144,12 +144,16 @@ namespace Elnevel.UI
         }
 
         /// <summary>
-        /// The button's GameObject is destroyed even when it was not in the list, but it stays in
-        /// any category list it was added to.
+        /// The button's GameObject is destroyed even when it was not in the list, and it is also
+        /// taken out of any category list it was added to.
         /// </summary>
         public bool RemoveListElement(MenuButton listElement)
         {
             bool result = listButtons.Remove(listElement);
+            foreach (List<MenuButton> categoryButtons in categoryDict.Values)
+            {
+                categoryButtons.Remove(listElement);
+            }
             UnityEngine.Object.Destroy(listElement.gameObject);
             return result;
         }
@@ -161,10 +165,15 @@ namespace Elnevel.UI
                 UnityEngine.Object.Destroy(listButtons[i].gameObject);
             }
 
-            // Unsubscribing runs without a null check, unlike the subscribe path, so both category
-            // buttons must exist before clearing.
-            listSelectNextCategory.OnClick -= OnSelectNext;
-            listSelectPreviousCategory.OnClick -= OnSelectPrevious;
+            // Unsubscribing skips any category button that is not assigned.
+            if (listSelectNextCategory != null)
+            {
+                listSelectNextCategory.OnClick -= OnSelectNext;
+            }
+            if (listSelectPreviousCategory != null)
+            {
+                listSelectPreviousCategory.OnClick -= OnSelectPrevious;
+            }
 
             listButtons.Clear();
             categoryDict.Clear();
