@@ -29,9 +29,9 @@ namespace Elnevel.UI
 
         public bool OnFirstPage => selected == 0;
         /// <summary>
-        /// Last page means selected equals total - 1; with a total of 0 this is never true.
+        /// Last page means selected + pageIncrement reaches total; with a total of 0 this is never true.
         /// </summary>
-        public bool OnLastPage => total - selected == 1;
+        public bool OnLastPage => total > 0 && selected + pageIncrement >= total;
         public int SelectedPage => selected;
         public int TotalPages => total;
 
