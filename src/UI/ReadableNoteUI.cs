@@ -61,13 +61,13 @@ namespace Elnevel.UI
                 pageWindow.TitleText.Hide();
             }
 
-            // Nothing below runs when no localised body exists, so the page keeps whatever text
-            // and page count it had before.
-            if (GameManager.LanguageManager.TryGetLocalizedContent(LanguageDataTypes.Documents, LanguageElementTypes.Body, contentId, out string contents))
+            // Nothing below runs when neither a localised body nor a text asset exists, so the
+            // page keeps whatever text and page count it had before.
+            if (GameManager.LanguageManager.TryGetLocalizedContent(LanguageDataTypes.Documents, LanguageElementTypes.Body, contentId, out string contents) || readable.TextAsset != null)
             {
                 if (readable.TextAsset != null)
                 {
-                    // A text asset on the readable replaces the localised body, but only once a
+                    // A text asset on the readable replaces the localised body, whether or not a
                     // localised body entry exists for the id.
                     contents = parser.BuildContents(readable.TextAsset);
                 }
