@@ -319,8 +319,13 @@ namespace Elnevel.UI
             // Close window normally.
             else
             {
+                bool wasOpen = isOpen;
                 base.CloseWindow();
                 modalPrompt.Close();
+
+                // Resume game, only when this menu had paused it.
+                if (wasOpen)
+                    GameManager.SetPause(false, pauseFlags);
 
                 // Reset player state.
                 if (GameManager.Player)
