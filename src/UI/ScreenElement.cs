@@ -56,9 +56,9 @@ namespace Elnevel.UI
             if (show == isShowing) 
                 return;
 
-            //if show flag is disabled, swap show state
-            if (show != showFlag)
-                show = !show;
+            //if show flag is disabled, keep hidden
+            if (show && !showFlag)
+                show = false;
             
             if (targetImage)
                 targetImage.gameObject.SetActive(show);
