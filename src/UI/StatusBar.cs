@@ -17,14 +17,16 @@ namespace Elnevel.UI {
         private Material materialInstance;
         #endregion
         #region GETTERS
-        public float FillAmount => fillTarget;
+        public float FillAmount => fillValue;
         #endregion
         #region MONOBEHAVIOUR_METHODS
         protected override void OnInitialize() {
-            // Image.material may hand back a shared material, so fill changes can show on every
-            // image that uses it.
-            if( image )
-                materialInstance = image.material;
+            // Each bar draws with its own copy of the material, so fill changes show only on
+            // this image.
+            if( image && image.material ) {
+                materialInstance = new Material( image.material );
+                image.material = materialInstance;
+            }
         }
         #endregion
         public void SetFillAmount( float value ) {
