@@ -207,7 +207,7 @@ namespace Elnevel.UI
                 delayTimer -= deltaTime;
                 if (delayTimer <= 0f)
                 {
-                    if (fadeOnStart || loopFade)
+                    if ((fadeOnStart || loopFade) && !IsFading)
                         FadeIn();
                     else
                     {
