@@ -109,8 +109,8 @@ namespace Elnevel.UI
             // A maximum of -1 means no limit and falls back to the screen size for clamping.
             var maxX = MaxX == -1f ? Screen.width : MaxX;
             var maxY = MaxY == -1f ? Screen.height : MaxY;
-            // Preferred size is queried with the raw maxima, before the -1 fallback is applied.
-            var textSize = (Vector2)text.GetPreferredValues(MaxX, MaxY);
+            // Preferred size is queried with the maxima after the -1 fallback is applied.
+            var textSize = (Vector2)text.GetPreferredValues(maxX, maxY);
 
             textSize.x = Mathf.Clamp(textSize.x, MinX, maxX);
             textSize.y = Mathf.Clamp(textSize.y, MinY, maxY);
