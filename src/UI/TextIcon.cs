@@ -59,7 +59,7 @@ namespace Elnevel.UI {
                 // Instant mode toggles the object and stops any running fade, resetting the
                 // colour.
                 canvas.gameObject.SetActive( isRendered );
-                if( counterText.IsFading ) {
+                if( counterText && counterText.IsFading ) {
                     counterText.StopFade();
                     counterText.ResetColor();
                 }
@@ -80,6 +80,10 @@ namespace Elnevel.UI {
         }
         public void SetInfinite( bool infinite ) {
             this.infinite = infinite;
+            if( !infinite ) {
+                SetValue( this.value );
+                return;
+            }
             if( counterText ) {
                 counterText.SetString( infiniteSymbol );
             }
