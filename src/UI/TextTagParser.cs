@@ -97,6 +97,8 @@ namespace Elnevel.UI
                     break;
 
                 case TextTagType.Argument:
+                    if (tagArgs == null)
+                        break;
                     content = tagArgs[tag.argumentIndex];
                     result = true;
                     break;
