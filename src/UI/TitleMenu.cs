@@ -89,15 +89,15 @@ namespace Elnevel.UI
             //fade in time takes an extra frame
             yield return new WaitForEndOfFrame();
             
-            // The return value of TryGetFirstEmptySaveSlot is not checked, so slot 0 is the value
-            // in place when no empty slot is reported.
+            // Slot 0 is the value in place when no empty slot is reported.
             var slotIndex = 0;
 
-            SaveLoadManager.TryGetFirstEmptySaveSlot(out slotIndex);
+            bool emptySlotFound = SaveLoadManager.TryGetFirstEmptySaveSlot(out slotIndex);
             SaveLoadManager.SetCurrentSaveSlot(slotIndex);
             // The chosen slot is cleared before use, so nothing from an earlier run in that slot
-            // carries into the new game.
-            SaveLoadManager.ClearSaveFolder(slotIndex);
+            // carries into the new game; a slot that holds a save is kept.
+            if (emptySlotFound)
+                SaveLoadManager.ClearSaveFolder(slotIndex);
 
             //remove excess information from disc when none of it is needed
             SaveLoadManager.DeletePersistentData();
