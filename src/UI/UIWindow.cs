@@ -255,6 +255,7 @@ namespace Elnevel.UI
             }
             else
             {
+                inAnimation = false;
                 positionOffset = offset;
                 rectTransform.localPosition = localPositionStart + offset;
             }
