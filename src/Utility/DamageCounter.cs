@@ -73,9 +73,10 @@ namespace Elnevel.Utility
                 }
                 else
                 {
-                    // This branch runs every frame once the timer has expired, because only
-                    // AddDamage clears currentDPSResetTime, and only when prolongDPSReset is set.
+                    // Once the timer has expired, DPS time goes back to 1 s and the timer
+                    // starts counting again.
                     currentDPSTime = 1;
+                    currentDPSResetTime = 0;
 
                     if (dpsTextMesh)
                         dpsTextMesh.text = DamagePerSecond.ToString();
