@@ -28,11 +28,9 @@ namespace Elnevel.Utility
                 Vector3 P2 = vertices[tris[i * 3 + 1]];
                 Vector3 P3 = vertices[tris[i * 3 + 2]];
 
-                // Create a plane and reassign distance
+                // Create a plane
                 Plane tempPlane = new Plane(P1, P2, P3);
-                // The distance sign is flipped before use by IsPointWithin, which treats the
-                // positive side of any plane as outside.
-                tempPlane.distance = -tempPlane.distance;
+                // IsPointWithin treats the positive side of any plane as outside.
 
                 // Save it 
                 newPlanes.Add(tempPlane);
@@ -76,9 +74,8 @@ namespace Elnevel.Utility
                 Vector3 P2 = vertices[tris[i * 3 + 1]];
                 Vector3 P3 = vertices[tris[i * 3 + 2]];
 
-                // Create a plane and reassign distance
+                // Create a plane
                 Plane tempPlane = new Plane(P1, P2, P3);
-                tempPlane.distance = -tempPlane.distance;
 
                 // Resolve whether point is within the mesh
                 if (tempPlane.GetSide(point))
