@@ -29,7 +29,7 @@ namespace Elnevel.Utility
         {
             // The offset is a world-space difference, but TransformPoint treats it as local to
             // target. It only lines up when target has identity rotation and unit scale at Start.
-            positionOffset = target.position - tr.position;
+            positionOffset = tr.position - target.position;
             startRotation = tr.rotation;
         }
 
