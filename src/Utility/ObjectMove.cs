@@ -43,6 +43,7 @@ namespace Elnevel.Utility
         public void Move()
         {
             startPosition = tr.position;
+            moveTimer = 0;
             // TransformPoint also applies this object's scale to distance.
             targetPosition = tr.TransformPoint(direction*distance);
             isMoving = true;
