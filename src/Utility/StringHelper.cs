@@ -45,11 +45,12 @@ namespace Elnevel.Utility
             for (int i = 1; i < text.Length; i++)
             {
                 // The first two conditions together are true unless the previous character is
-                // value. That means runs of capitals or digits are also split, and
-                // preserveAcronyms adds no further cases.
+                // value or, with preserveAcronyms, both it and this one are capitals. With
+                // preserveAcronyms, the last capital of a run is split off when a lower case
+                // character follows it.
                 if (char.IsUpper(text[i]) || char.IsNumber(text[i]))
                     if ((text[i - 1] != value && !char.IsUpper(text[i - 1])) ||
-                        (text[i - 1] != value && !char.IsNumber(text[i - 1])) ||
+                        (text[i - 1] != value && !(preserveAcronyms && char.IsUpper(text[i - 1]) && char.IsUpper(text[i]))) ||
                         (preserveAcronyms && char.IsUpper(text[i - 1])
                          && i < text.Length - 1 && !char.IsUpper(text[i + 1])))
                         newText.Append(value);
