@@ -374,6 +374,10 @@ namespace Elnevel.VFX
                     // color alpha 0.5 gives 0.4.
                     alphaKeys[i].alpha = startAlphaKeys[i].alpha * color.a;
                 }
+
+                var gradient = trailRenderer.colorGradient;
+                gradient.alphaKeys = alphaKeys;
+                trailRenderer.colorGradient = gradient;
             }
         }
 
