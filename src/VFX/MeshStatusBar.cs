@@ -94,7 +94,7 @@ namespace Elnevel.VFX
             targetFillAmount = startPercentage;
             fillTimer = 0.0f;
 
-            if (startPercentage > 0)
+            if (startPercentage >= 0)
                 SetFillPercentage(startPercentage);
         }
     }
