@@ -48,8 +48,11 @@ namespace Elnevel.VFX
         protected override void OnStop(VFXComponentStopFlags flags)
         {
             light.enabled = false;
-            // Unlike OnPlay, this does not check flash for null.
-            flash.Stop(true, GetStopBehaviour(flags));
+            // Like OnPlay, this checks flash for null.
+            if (flash)
+            {
+                flash.Stop(true, GetStopBehaviour(flags));
+            }
         }
     }
 }
