@@ -207,6 +207,7 @@ namespace Elnevel.VFX
                 for(int i = 0; i < psData.Length; i++)
                 {
                     sm = psData[i].ps.shape;
+                    ParticleSystemShapeType originalShape = sm.shapeType;
 
                     // Try skinned first
                     if(skinnedRenderer)
@@ -227,7 +228,7 @@ namespace Elnevel.VFX
                     // the loop also cache and zero their shape transforms.
                     if(hasSetMeshShape)
                     {
-                        psData[i].cachedShape = sm.shapeType;
+                        psData[i].cachedShape = originalShape;
                         psData[i].cachedShapePosition = sm.position;
                         psData[i].cachedShapeRotation = sm.rotation;
                         psData[i].cachedShapeScale = sm.scale;
