@@ -99,6 +99,7 @@ namespace Elnevel.VFX
             activeTimer = 0;
             lastPlayTime = Time.time;
             isPlaying = true;
+            isPaused = false;
             OnPlay();
             // Wake comes last so updates start with the new state already set.
             Wake();
