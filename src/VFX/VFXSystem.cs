@@ -64,7 +64,7 @@ namespace Elnevel.VFX
         public int SubComponentCount { get; private set; }
         public LockOrientation LockOrientator => this.lockOrientation;
         public Transform Transform => this.tr;
-        public PropertyName FXId => this.fxId;
+        public PropertyName FXId => GetPropertyId();
         public bool HasFXId { get; private set; }
 
         protected override void CacheComponents()
@@ -197,7 +197,7 @@ namespace Elnevel.VFX
         protected override void OnUpdate(float deltaTime)
         {
             // When the start delay runs out, Play runs again with doDelay false so it does not
-            // start a new delay, and the stored sound params are replayed.
+            // start a new delay; sound was already handled by the first call.
             if (inDelay)
             {
                 delayTimer -= deltaTime;
@@ -206,7 +206,7 @@ namespace Elnevel.VFX
                 {
                     delayTimer = 0f;
                     inDelay = false;
-                    Play(lastInstigator, true, null, soundParams, false);
+                    Play(lastInstigator, false, null, soundParams, false);
                 }
             }
 
@@ -364,6 +364,7 @@ namespace Elnevel.VFX
             TryInitialize();
             
             this.lastInstigator = instigator;
+            isPaused = false;
 
             if (!CanPlayInstantly())
             {
