@@ -152,6 +152,11 @@ namespace Elnevel.World
                     fadeTimer = crossFadeTime;
                     isPlaying = true;
                 }
+
+                currentTrackId = trackId;
+                lastTrack = currentTrack;
+                currentTrack = track;
+                StartCrossFade();
             }
         }
 
@@ -188,6 +193,7 @@ namespace Elnevel.World
                 if(instant)
                 {
                     activeSource.Stop();
+                    isPlaying = false;
                 }
                 else
                 {
