@@ -733,7 +733,7 @@ namespace Elnevel.World
         {
             for(int i = 0; i < segmentCount; i++)
             {
-                segmentPoints[i] = GetSegmentPoint(i, true);
+                segmentPoints[i] = GetSegmentPoint(i);
             }
 
             if(lineRenderer.positionCount != segmentCount)
@@ -746,9 +746,9 @@ namespace Elnevel.World
             if(endJoint && endJointMovesWithRope)
             {
                 // The end joint follows the rope's last rendered point. The points are in world
-                // space, so TransformPoint applies the transform a second time to that position.
+                // space, so the position is used as it is.
                 Vector3 lastPoint = GetSegmentPoint(lineRenderer.positionCount - 1, true);
-                endJoint.position = tr.TransformPoint(lastPoint);
+                endJoint.position = lastPoint;
             }
         }
 
@@ -1121,10 +1121,10 @@ namespace Elnevel.World
 
             currentSegmentLength = segmentLength;
 
-            Vector3 linePoint = new Vector3(0f, 0f, 0f);
+            Vector3 linePoint = GetOriginAnchorPoint();
             float startHeight = linePoint.y;
 
-            // The points are rebuilt as a straight vertical line below the local origin. Any
+            // The points are rebuilt as a straight vertical line below the anchor. Any
             // current sway is lost whenever the segment length changes.
             for(int i = 0; i < segmentCount; i++)
             {
