@@ -212,7 +212,7 @@ namespace Elnevel.World
         {
             if (!CanDamage)
                 return false;
-            if (health.Invulnerable || health.IsImmune(damageConfig.DamageTypeConfig))
+            if (health.Invulnerable || (damageConfig && health.IsImmune(damageConfig.DamageTypeConfig)))
                 return false;
             if (HasAllowList && !allowList.Contains(health.EntityBehaviour))
                 return false;
@@ -273,6 +273,18 @@ namespace Elnevel.World
 
         private bool ApplyTargetProperty(EntityBehaviour entity, TargetProperty property, GameObject instigator)
         {
+            bool forceApplied = false;
+            if (property.Force)
+            {
+                forceParams.direction = GetForceDirection(entity.Position);
+                forceParams.strength = property.Force.Strength;
+                forceParams.forceMode = property.Force.ForceMode;
+                if (entity.TryGetComponent(EntityComponentFlags.Mobility, out EntityMobility mobility))
+                    mobility.AddKnockbackForce(forceParams);
+                if (entity.PhysicsBehaviour)
+                    entity.PhysicsBehaviour.AddForce(forceParams);
+                forceApplied = true;
+            }
             if (property.Damage && entity.TryGetComponent(EntityComponentFlags.Health, out EntityHealth health))
             {
                 DamageEventInfo damageEvent = health.LastDamageEvent;
@@ -284,7 +296,7 @@ namespace Elnevel.World
                 health.TakeDamage(damageEvent);
                 return true;
             }
-            return false;
+            return forceApplied;
         }
 
         private bool TryFindConfigTargetProperty(EntityBehaviour target, GameObject instigator, out DamageTriggerTargetProperty property)
@@ -405,11 +417,10 @@ namespace Elnevel.World
                 }
             }
 
-            // The cached instigator field is reused across targets. When it is not set, the first
-            // damaged entity becomes the instigator for every later call.
+            // The cached instigator field is reused across targets. When it is not set, each
+            // damaged entity stands in as its own instigator.
             if (instigator == null || !instigator.TryFindEntity(out EntityBehaviour instigatorEntity))
             {
-                instigator = entity.gameObject;
                 instigatorEntity = entity;
             }
 
@@ -518,14 +529,13 @@ namespace Elnevel.World
                 if (entityInfo.TryGetValue(entity, out DamageTargetInfo info))
                 {
                     info.tickCount = 0;
-                    // The stored delay is only applied to an entry that already exists. A new
-                    // entity starts with a zero timer and is hit on the next update, ignoring
-                    // tickDelay and delayTime.
+                    // Existing and new entries both wait tickDelay plus delayTime before the
+                    // first hit.
                     info.tickTimer = tickDelay + delayTime;
                     entityInfo[entity] = info;
                 }
                 else 
-                    entityInfo.Add(entity, new DamageTargetInfo { });
+                    entityInfo.Add(entity, new DamageTargetInfo { tickTimer = tickDelay + delayTime });
                 entityList.Add(entity);
                 entity.OnEntityKilled += OnEntityKilled;
                 entity.OnEntityDestroy += OnEntityDestroy;
