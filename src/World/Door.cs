@@ -1283,7 +1283,7 @@ namespace Elnevel.World
             // A fully closed door has nothing to close.
             if (openAmount <= 0f) { return; }
             if (IsDelayed && moveState == MoveStates.Closed) { return; }
-            if (!force && GetObstructFlags(1) != 0)
+            if (!force && GetObstructFlags(-1) != 0)
             {
                 if (HasObstruction(DoorObstructFlags.Electric))
                 {
@@ -1437,15 +1437,14 @@ namespace Elnevel.World
             // Opened.
             float max = GetOpenAmountMax(IsCracking);
 
+            // The amount is clamped and stored whether or not motion is enabled.
+            openAmount = Mathf.Clamp(amount, 0.0f, max);
+
             if (motion.Enabled)
             {
                 // The previous pose is kept before the new one is applied.
                 lastPosition = motionTr.position;
                 lastRotation = motionTr.rotation;
-
-                // With motion disabled, openAmount is not updated here, so the state checks below
-                // use the old amount.
-                openAmount = Mathf.Clamp(amount, 0.0f, max);
 
                 if (motion.HasMotionFlag(DoorMotionFlags.Position))
                 {
