@@ -174,10 +174,11 @@ namespace Elnevel.World
 
 			isDecaying = state.decaying;
 			isSpreadable = state.spreadable;
-			reigniteTimer = state.reigniteTime;
+			HasSetState = true;
 			// forceUpdate lets a loaded lower health stick even on an invulnerable fire or one
 			// that cannot die.
 			SetHealth(state.healthAmount, true, true, lastInstigator);
+			reigniteTimer = state.reigniteTime;
 			// Stops Start from overwriting the loaded values with the inspector defaults.
 			HasSetState = true;
 		}
@@ -417,11 +418,15 @@ namespace Elnevel.World
 
 		public void SetBurning(bool burning, bool instant, GameObject instigator)
 		{
-			// A blocked fire is forced off, with no effects changed and the instigator kept.
+			// A blocked fire is forced off; a lit one has its effects turned off with it.
 			if (burning && !CanIgnite())
 			{
-				isBurning = false;
-				return;
+				if (!isBurning)
+				{
+					return;
+				}
+
+				burning = false;
 			}
 			
 			isBurning = burning;
@@ -596,7 +601,7 @@ namespace Elnevel.World
 			}
 			else
 			{
-				SetBurning(true);
+				SetHealth(healthAmount > 0 ? healthAmount : config.healthMax, false, false, instigator);
 			}
 			
 			// Play the ignite sound
