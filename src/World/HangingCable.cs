@@ -148,6 +148,11 @@ namespace Elnevel.World
 
         protected override void OnUpdate(float deltaTime)
         {
+            if (!hasGenerated)
+            {
+                GenerateCable();
+            }
+
             if (hasGenerated)
             {
                 if (isScrolling)
@@ -542,10 +547,17 @@ namespace Elnevel.World
         {
             if (cableMaterial)
             {
-                // The offset builds up over time and is written through rendererGroup, which has
-                // to be assigned once scrolling runs.
+                // The offset builds up over time and is written through rendererGroup when one is
+                // assigned, otherwise straight to the cable's material.
                 textureOffset.x -= scrollSpeed * deltaTime;
-                rendererGroup.SetMaterialMainTextureOffset(new Vector4(1, 1, textureOffset.x, textureOffset.y));
+                if (rendererGroup)
+                {
+                    rendererGroup.SetMaterialMainTextureOffset(new Vector4(1, 1, textureOffset.x, textureOffset.y));
+                }
+                else
+                {
+                    cableMaterial.mainTextureOffset = new Vector2(textureOffset.x, textureOffset.y);
+                }
             }
         }
 
