@@ -667,9 +667,9 @@ namespace Elnevel.World
                             {
                                 if (keyCount > 0)
                                 {
-                                    // Keys are consumed only for instigator types in
-                                    // keyConsumeFlags; the consumeKey field is not read here.
-                                    bool canConsume = HasKeyConsumeFlags(instigatorFlags);
+                                    // Keys are consumed only when consumeKey is set and for
+                                    // instigator types in keyConsumeFlags.
+                                    bool canConsume = consumeKey && HasKeyConsumeFlags(instigatorFlags);
 
                                     if (canConsume)
                                     {
