@@ -1257,7 +1257,7 @@ namespace Elnevel.World.Lighting
 		public void SetLit(bool lit, bool instant, bool playFX)
 		{
 			SetLit(lit, base.gameObject, instant);
-			if (!lit && playFX)
+			if (!lit && playFX && instant)
 			{
 				PlayUnlitFX();
 			}
@@ -1400,13 +1400,13 @@ namespace Elnevel.World.Lighting
 			if ((bool)mothFX)
 			{
 				mothFX.gameObject.SetActive(flag);
-				if (flag)
+				if (flag && (!hasApplied || num <= 0f))
 				{
 					// Clearing before play removes leftover particles from the last lit period.
 					mothFX.Clear();
 					mothFX.Play();
 				}
-				else
+				else if (!flag)
 				{
 					mothFX.Stop();
 				}
@@ -1590,6 +1590,9 @@ namespace Elnevel.World.Lighting
 			attenParams.position = position;
 			attenParams.lightPosition = lightData.position;
 			attenParams.distanceSq = distanceSq;
+			attenParams.distance = Mathf.Sqrt(distanceSq);
+			attenParams.rangeSq = light.range * light.range;
+			attenParams.directionNormalized = GetLightDirection(lightData, position);
 			attenParams.attenFlags = attenFlags;
 			attenParams.blockLayer = blockLayer;
 			Vector3 vector = CalculateAttenuation(lightData, attenParams);
