@@ -508,9 +508,21 @@ namespace Elnevel.World
                 fuseTimer = fuseTime;
                 enabled = true;
             }
-            else
+            else if (CanFire())
             {
                 Fire(instigator);
+            }
+            else
+            {
+                if (fuseSpark)
+                {
+                    fuseSpark.Stop();
+                }
+
+                if (fuseSoundSource)
+                {
+                    fuseSoundSource.Stop();
+                }
             }
         }
 
