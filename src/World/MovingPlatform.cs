@@ -1011,8 +1011,9 @@ namespace Elnevel.World
 								{
 									// nodePercent is measured back from nodeB, which is why the
 									// lerps below run from nodeB toward nodeA; with shares 0.25
-									// and 0.75 and amount 0.5 it is 0.5 back from the end node.
-									float nodePercent = lengthCurrent - amount;
+									// and 0.75 and amount 0.5 it is two thirds of the segment back
+									// from the end node.
+									float nodePercent = lengthPercentage > 0f ? (lengthCurrent - amount) / lengthPercentage : 0f;
 
 									var position = Vector3.Lerp(nodeB.Position, nodeA.Position, nodePercent);
 									var rotation = Quaternion.Slerp(nodeB.Rotation, nodeA.Rotation, nodePercent);
@@ -1205,7 +1206,7 @@ namespace Elnevel.World
 				// the node just left.
 				if (HasTrackFlags(PlatformTrackNodeFlags.Target))
 				{
-					direction = (destinationNodeIndex > targetNodeIndex) ? 1 : -1;
+					direction = (destinationNodeIndex == targetNodeIndex) ? moveDirection : (destinationNodeIndex > targetNodeIndex) ? 1 : -1;
 				}
 				else
 				{
@@ -1382,6 +1383,7 @@ namespace Elnevel.World
 			{
 				lastInstigator = instigator;
 				moveDirection = direction;
+				wasInterrupted = false;
 				positionCycleTimer = 0f;
 				rotationCycleTimer = 0f;
 
