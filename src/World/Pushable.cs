@@ -84,7 +84,7 @@ namespace Elnevel.World
 
             // Kinematic bodies would not respond to the force, so no sound or blood plays for them
             // either.
-            if (physics.IsKinematic)
+            if (physics && physics.IsKinematic)
             {
                 return;
             }
@@ -102,7 +102,7 @@ namespace Elnevel.World
                 }
 
                 // Ignore if we're carrying this object
-                if (player.Interact.IsCarrying && player.Interact.HasCarryObject(physics.gameObject))
+                if (player.Interact.IsCarrying && physics && player.Interact.HasCarryObject(physics.gameObject))
                 {
                     return;
                 }
