@@ -84,7 +84,7 @@ namespace Elnevel.World.Rooms
             }
 
             // Add failsafe in case it still wasn't detected
-            if (!globalRoom)
+            if (!globalRoom || !roomBuildDict.ContainsKey(globalRoom))
             {
                 GameObject obj = new GameObject("Global");
                 globalRoom = obj.AddComponent<Room>();
