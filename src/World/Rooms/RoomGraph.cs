@@ -42,13 +42,16 @@ namespace Elnevel.World.Rooms
         }
 
         /// <summary>
-        /// The lists are taken by reference from the builder. The dictionaries are not cleared, so
-        /// a room already registered by instance id makes Add throw.
+        /// The lists are taken by reference from the builder. The dictionaries are cleared and
+        /// rebuilt from the given rooms.
         /// </summary>
         public void SetBuiltData(GraphData data)
         {
             if (!HasInitialized)
                 Initialize();
+
+            roomInstanceIdDict.Clear();
+            roomIdDict.Clear();
 
             globalRoom = data.globalRoom;
             roomList = data.rooms;
