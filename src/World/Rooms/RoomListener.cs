@@ -195,6 +195,8 @@ namespace Elnevel.World.Rooms {
     /// Forces the room listener to reacquire its current active room state, ignoring all checks and hysteresis.
     /// </summary>
     public void ForceUpdate() {
+      TryInitialize();
+
       if(TryFindBestRoom(includeCollisions: true, clearRoomData: true, out Room bestRoom)) {
         SetActiveRoom(bestRoom);
       }
@@ -385,7 +387,7 @@ namespace Elnevel.World.Rooms {
     private bool FindOverlapCapsuleRooms() {
       bool result = false;
 
-      float halfHeight = capsuleCollider.height / 2f;
+      float halfHeight = Mathf.Max(capsuleCollider.height / 2f - capsuleCollider.radius, 0f);
       float radius = capsuleCollider.radius;
 
       var origin = tr.TransformPoint(capsuleCollider.center);
