@@ -72,8 +72,8 @@ namespace Elnevel.World.Rooms {
 
     public object SaveData() {
       StateData data = new() {
-        room1 = Room1.RoomId,
-        room2 = Room2.RoomId
+        room1 = Room1 ? Room1.RoomId : string.Empty,
+        room2 = Room2 ? Room2.RoomId : string.Empty
       };
 
       return data;
