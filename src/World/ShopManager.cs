@@ -54,7 +54,7 @@ namespace Elnevel.World
         {
             // Shop stock isn't constant, so it needs to save/load itself
 
-            ShopInventoryStockData[] data = new ShopInventoryStockData[inventoryStockData.Count];
+            List<ShopInventoryStockData> data = new(inventoryStockData.Count);
 
             for (int i = 0; i < config.InventoryCount; i++)
             {
@@ -62,14 +62,14 @@ namespace Elnevel.World
                 {
                     if (TryGetStockData(inventory.InventoryId, out ShopInventoryStockData stockData))
                     {
-                        data[i] = new ShopInventoryStockData(stockData.inventoryName, stockData.itemData, stockData.hasBeenModified);
+                        data.Add(new ShopInventoryStockData(stockData.inventoryName, stockData.itemData, stockData.hasBeenModified));
                     }
                 }
             }
 
             StateData state = new()
             {
-                inventoryStocks = data,
+                inventoryStocks = data.ToArray(),
             };
 
             return state;
