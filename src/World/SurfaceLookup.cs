@@ -88,9 +88,9 @@ namespace Elnevel.World
                 } else if(hitCollider.TryGetComponent(out RendererGroup rendererGroup)) hitRenderer = rendererGroup.Renderers[0];
                 if(hitRenderer) {
                     hitRenderer.GetSharedMaterials(sharedMaterials);
-                    // The submesh index is not range-checked against the material count here,
-                    // unlike GetSurfaceType(RaycastHit).
-                    surfaceType = GetSurfaceType(sharedMaterials[submaterialIndex]);
+                    // The submesh index is range-checked against the material count here, as in
+                    // GetSurfaceType(RaycastHit).
+                    if(submaterialIndex >= 0 && submaterialIndex < sharedMaterials.Count) surfaceType = GetSurfaceType(sharedMaterials[submaterialIndex]);
                 }
             }
             return new SurfaceContact {
@@ -135,7 +135,7 @@ namespace Elnevel.World
                 } else if(hitCollider.TryGetComponent(out RendererGroup rendererGroup)) hitRenderer = rendererGroup.Renderers[0];
                 if(hitRenderer) {
                     hitRenderer.GetSharedMaterials(sharedMaterials);
-                    surfaceType = GetSurfaceType(sharedMaterials[submaterialIndex]);
+                    if(submaterialIndex >= 0 && submaterialIndex < sharedMaterials.Count) surfaceType = GetSurfaceType(sharedMaterials[submaterialIndex]);
                 }
             }
             surfaceContact = new SurfaceContact {
@@ -179,7 +179,7 @@ namespace Elnevel.World
                 }
                 if(foundRenderer) {
                     hitRenderer.GetSharedMaterials(sharedMaterials);
-                    surfaceType = GetSurfaceType(sharedMaterials[submaterialIndex]);
+                    if(submaterialIndex >= 0 && submaterialIndex < sharedMaterials.Count) surfaceType = GetSurfaceType(sharedMaterials[submaterialIndex]);
                 }
             }
             contact.collider = hitCollider;
