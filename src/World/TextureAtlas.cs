@@ -63,9 +63,12 @@ namespace Elnevel.World
             }
             else
             {
-                // A static atlas needs no per-frame work, so the component disables itself after
-                // its first Update.
-                this.enabled = false;
+                // A static atlas needs no per-frame work, so in play mode the component disables
+                // itself after its first Update.
+                if (Application.isPlaying)
+                {
+                    this.enabled = false;
+                }
             }
         }
 
