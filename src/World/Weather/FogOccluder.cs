@@ -67,8 +67,7 @@ namespace Elnevel.World.Weather
         }
 
         /// <summary>
-        /// A zero or negative duration writes the existing currentColor at once instead of the
-        /// target alpha.
+        /// A zero or negative duration writes the target alpha at once and stops any running fade.
         /// </summary>
         public void FadeIn(float duration)
         {
@@ -82,6 +81,8 @@ namespace Elnevel.World.Weather
             }
             else
             {
+                fadeTimer = 0f;
+                currentColor.a = targetColor.a;
                 renderer.GetPropertyBlock(block);
                 block.SetColor(fogColorKey, currentColor);
                 renderer.SetPropertyBlock(block);
@@ -100,6 +101,8 @@ namespace Elnevel.World.Weather
             }
             else
             {
+                fadeTimer = 0f;
+                currentColor.a = targetColor.a;
                 renderer.GetPropertyBlock(block);
                 block.SetColor(fogColorKey, currentColor);
                 renderer.SetPropertyBlock(block);
