@@ -284,6 +284,11 @@ namespace Elnevel.World.Weather
             boltTimer = 0f;
             clapTimer = 0f;
             intervalTimer = 0f;
+
+            if (thunderBoltRenderer)
+            {
+                thunderBoltRenderer.gameObject.SetActive(false);
+            }
         }
 
         public float GetIntervalTime()
@@ -325,11 +330,11 @@ namespace Elnevel.World.Weather
                     distance = Vector3.Magnitude(new Vector3(planarDistanceInterval.y, planarDistanceInterval.y, heightInterval.y));
                 }
 
-                // Lerp clamps the raw offset length to 0..1, so any real offset of one unit or
-                // more gives the far value.
-                float planarDistance = Mathf.Lerp(maxPlanarDistance, distance, Vector3.Magnitude(offset));
+                // Where the offset length falls between the near and far bounds, as 0..1.
+                float planarDistance = Mathf.InverseLerp(maxPlanarDistance, distance, Vector3.Magnitude(offset));
 
-                // Lerp clamps again, so a distance of 1 or more gives the full clapSoundDelayMax.
+                // A bolt at the near bounds is heard at once, one at the far bounds after
+                // clapSoundDelayMax.
                 clapSoundTimer = Mathf.Lerp(0f, clapSoundDelayMax, planarDistance);
                 thunderBoltRenderer.transform.position = skyboxCamera.transform.position + offset;
 
@@ -382,7 +387,7 @@ namespace Elnevel.World.Weather
                     farSource = true;
 
                     // Epsilon starts an idle cycle so the first clap fires on the next Update.
-                    if (intervalTimer <= 0f && !this.enabled)
+                    if (intervalTimer <= 0f && clapTimer <= 0f)
                     {
                         intervalTimer = Mathf.Epsilon;
                     }
