@@ -114,8 +114,9 @@ namespace Elnevel.World.Weather
             }
 
             // CHECK ON START
-            if (IsWeatherElementValid())
+            if (weatherManager != null && IsWeatherElementValid())
             {
+                UpdateColor();
                 TryToActivate();
             }
             else
