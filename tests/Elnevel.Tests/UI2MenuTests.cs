@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.IO;
 using Elnevel.UI;
 using UnityEngine;
 using Xunit;
@@ -76,6 +78,42 @@ namespace Elnevel.Tests
             Game.Console("HUD 1");
             Assert.True(Hud.gameObject.activeSelf);
             Game.Console("CROSSHAIR 1");
+        }
+
+        [Fact]
+        public void NewGameWithEverySlotTakenStartsAndKeepsTheSaves()
+        {
+            Core.Play();
+            var made = new List<string>();
+            try
+            {
+                // every slot holds a save
+                GameManager.SaveLoadManager.FindSaveFiles();
+                for (int i = 0; i < 10; i++)
+                {
+                    string slot = Path.Combine(Core.Saves, "Slot_" + i);
+                    if (GameManager.SaveLoadManager.HasSaveSlotData(i)) continue;
+                    if (!Directory.Exists(slot)) made.Add(slot);
+                    Assert.Equal($"Saving the game in slot {i}.", Core.Run("SAVEGAME " + i));
+                    Game.Frames(3);
+                }
+                string first = Path.Combine(Core.Saves, "Slot_0", "SaveInfo.txt");
+                Assert.True(File.Exists(first));
+
+                Core.Title();
+                Game.Console("!click New Game", 3);
+                Game.Console("!click Normal", 3);
+                Game.Console("!click Start Game", 300);
+
+                Assert.Equal(Elnevel.Host.Scenes.Play, UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+                Assert.Equal(GameStartupMethods.NewGame, GameStartBehaviour.LastStartMethod);
+                Assert.True(File.Exists(first));
+            }
+            finally
+            {
+                foreach (string slot in made) Directory.Delete(slot, true);
+                GameManager.SaveLoadManager.FindSaveFiles();
+            }
         }
     }
 }
