@@ -167,6 +167,42 @@ namespace Elnevel.Tests
             GameManager.MusicManager.StopTrack(true);
         }
 
+        [Fact]
+        public void TheYardsWindStoppedWithAFadeFadesOutInsteadOfCuttingOff()
+        {
+            AVRig.Start();
+            var wind = UnityEngine.Object.FindObjectOfType<AmbientTrackPlayer>();
+            Game.Frames(180);   // its 2.5 s fade in is over
+            Assert.Contains("Wind", AVRig.Playing());
+
+            wind.StopTrack(true);
+            Game.Frames(30);
+            Assert.Contains("Wind", AVRig.Playing());
+            Game.Frames(180);
+            Assert.DoesNotContain("Wind", AVRig.Playing());
+        }
+
+        [Fact]
+        public void AShortFootstepRangeKeepsTheGuardFromHearingStepsBehindHim()
+        {
+            AIWorld.Level();
+            var guard = AIWorld.LevelGuard();
+            DifficultySettings difficulty = GameManager.DifficultySettings;
+            float before = difficulty.PlayerFootstepAudibleRange;
+            try
+            {
+                // the player's steps carry a tenth of their 10 m
+                difficulty.PlayerFootstepAudibleRange = 0.1f;
+                AIWorld.UntilGuardTurnsAway(guard);
+                int since = Game.Log.Count;
+                // round the door and up behind him, as when his ears catch the steps at full range
+                Game.Console("!hold A 30", 20);
+                Game.Console("!hold W 60", 20);
+                Assert.False(AIWorld.Logged(since, "'Guard' heard 'Footstep'"));
+            }
+            finally { difficulty.PlayerFootstepAudibleRange = before; }
+        }
+
         /// <summary>A sound asset with one clip of the given length.</summary>
         private static SoundAsset Sound(string name, float seconds, params (string n, object v)[] fields)
         {
