@@ -163,6 +163,16 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void ALevelLoadedFromTheConsoleStaysPausedUntilTheConsoleCloses()
+        {
+            Game.StartLevel();
+            Assert.True(ConsoleController.Instance.IsOpen);
+            Assert.True(GameManager.IsPaused);
+            Core.CloseConsole();
+            Assert.False(GameManager.IsPaused);
+        }
+
+        [Fact]
         public void ConsolePausesGameAndTimescaleHolds()
         {
             Core.Play();
