@@ -55,7 +55,7 @@ namespace Elnevel.AI
                 var igniteChance = flammable.TouchIgniteChance;
                 var sourceObj = flammable.Instigator;
                 
-                if (targetEntity && ((Component)targetEntity).TryGetComponent<PhysicsBehaviour>(out var physics))
+                if (targetEntity && targetEntity.TryGetComponent<PhysicsBehaviour>(out var physics))
                 {
                     if (physics.IsCarried || physics.WasThrown)
                     {

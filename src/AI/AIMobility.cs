@@ -3159,7 +3159,7 @@ namespace Elnevel.AI
                         vfx.Play();
                     }
 
-                    if (self.HasComponent(AIComponentFlags.Sound) && (bool)fxConfig.contactSound)
+                    if (self.HasComponent(AIComponentFlags.Sound) && fxConfig.contactSound)
                     {
                         self.Sounds.PlaySound(fxConfig.contactSound, EntitySoundChannels.MotionGround, stepSoundParams);
                     }

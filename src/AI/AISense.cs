@@ -1626,7 +1626,7 @@ namespace Elnevel.AI {
                 }
                 else if (territory.ShouldCheckBetrayal(self.Faction, entityType)) {
                     checkBetrayal = true;
-                    relation = self.GetRelationship((EntityBehaviour)targetPlayer);
+                    relation = self.GetRelationship(targetPlayer);
                     betrayer = targetPlayer;
                 }
             }
@@ -2618,7 +2618,7 @@ namespace Elnevel.AI {
             // A betrayal sound makes the player a temporary betrayer only for a calm character not
             // already hostile to the player.
             if (canBetray && (soundFlags & AISoundFlags.Betrayal) != 0 && alertLevel == AIAlertLevel.None && instigator && instigator.TryFindEntity(out PlayerEntity instigatorPlayer) && !self.Targeting.IsHostileTowards(instigator)) {
-                self.Targeting.AddTemporaryBetrayer((ActorEntity)instigatorPlayer, AIBetrayalTypeFlags.Sound);
+                self.Targeting.AddTemporaryBetrayer(instigatorPlayer, AIBetrayalTypeFlags.Sound);
             }
 
             if (isCombat) {
@@ -3099,10 +3099,10 @@ namespace Elnevel.AI {
                             // allied with.
                             if (detectTarget.TryFindEntity(out EntityBehaviour targetEntity) && reactTarget.ShouldCauseBetrayal(targetEntity.EntityType) && (self.GetRelationship(targetEntity) & (AIRelationType.Neutral | AIRelationType.Allied)) != 0) {
                                 if (reactTarget.IsTemporaryBetrayal) {
-                                    self.Targeting.AddTemporaryBetrayer((ActorEntity)player, AIBetrayalTypeFlags.ReactTarget);
+                                    self.Targeting.AddTemporaryBetrayer(player, AIBetrayalTypeFlags.ReactTarget);
                                 }
                                 else {
-                                    self.Targeting.AddBetrayer((ActorEntity)player, AIBetrayalTypeFlags.ReactTarget);
+                                    self.Targeting.AddBetrayer(player, AIBetrayalTypeFlags.ReactTarget);
                                 }
                             }
 
@@ -3514,7 +3514,7 @@ namespace Elnevel.AI {
                     return;
                 }
 
-                relation = self.GetRelationship((EntityBehaviour)player);
+                relation = self.GetRelationship(player);
             }
             else if (isAI) {
                 target = otherAI.gameObject;

@@ -429,7 +429,7 @@ namespace Elnevel.AI
                     {
                         if (barkConfig.TryGetAnimationHashId(out animationHash))
                         {
-                            ((EntityAnimatedModel)self.Model).PlayAnimation(animationHash);
+                            self.Model.PlayAnimation(animationHash);
                         }
                     }
                 }
