@@ -382,7 +382,7 @@ namespace Elnevel.AI.Tasks
 			if( reaction.ResumeAnimParams.AnimationId != string.Empty )
 			{
 				if( owner.Model )
-					((EntityAnimatedModel)owner.Model).PlayAnimation(reaction.ResumeAnimParams);
+					owner.Model.PlayAnimation(reaction.ResumeAnimParams);
 			}
 		}
 

@@ -2138,7 +2138,7 @@ namespace Elnevel.AI.Tasks
 
             if (searchGroupCount > 0)
             {
-                searchMod+= config.GroupRadiusModifier * (float)searchGroupCount;
+                searchMod+= config.GroupRadiusModifier * searchGroupCount;
             }
 
             return searchMod;

@@ -386,7 +386,7 @@ namespace Elnevel.AI.Tasks
                     playParameters.layerIdFlags = (int)AIAnimationLayerFlags.Grip;
                     playParameters.layerBlendMode = lastGripLayerId == 0 ? AnimationBlendLayerMode.Additive : AnimationBlendLayerMode.Override;
                     playParameters.blendFlags = AnimationBlendFlags.BlendIn | AnimationBlendFlags.BlendOut;
-                    ((EntityAnimatedModel)owner.Model).PlayAnimation(playParameters);
+                    owner.Model.PlayAnimation(playParameters);
                     playParameters.Clear();
                 }
 
@@ -499,7 +499,7 @@ namespace Elnevel.AI.Tasks
                 playParams.layerBlendMode = AnimationBlendLayerMode.Additive;
                 playParams.orderFlags = AnimationOrderFlags.Queue;
                 playParams.blendFlags = AnimationBlendFlags.BlendIn | AnimationBlendFlags.BlendOut;
-                ((EntityAnimatedModel)owner.Model).PlayAnimation(playParams);
+                owner.Model.PlayAnimation(playParams);
                 playParams.Clear();
 
                 isCrouching = true;
@@ -511,7 +511,7 @@ namespace Elnevel.AI.Tasks
                 playParams.layerIdFlags = (int)AIAnimationLayerFlags.Grip;
                 playParams.orderFlags = AnimationOrderFlags.Queue;
                 playParams.blendFlags = AnimationBlendFlags.BlendIn | AnimationBlendFlags.BlendOut;
-                ((EntityAnimatedModel)owner.Model).PlayAnimation(playParams);
+                owner.Model.PlayAnimation(playParams);
                 playParams.Clear();
 
                 isCrouching = false;
