@@ -156,7 +156,7 @@ namespace Elnevel.AI
         public bool IsPathPartial => agent.pathStatus == NavMeshPathStatus.PathPartial;
         public bool HasObstacle => obstacleResult != AIPathObstacleResults.None;
         public float FaceAngle => faceRotation.eulerAngles.y;
-        public float FaceStopAngle => 5f;
+        public float FaceStopAngle => faceStopAngle;
         public float AgentRadius => agent.radius;
         public int AgentTypeID => agent.agentTypeID;
         public float StopMoveTime { get => stopMoveTimer; set { stopMoveTimer = value; if (stopMoveTimer > 0f) { ApplyMoveSpeed(AIMoveSpeedType.Stopped, true); } } }
@@ -2315,8 +2315,8 @@ namespace Elnevel.AI
             position = pos;
 
             //Move height up a little
-            origin.y += 0.25f;
-            pos.y += 0.25f;
+            origin.y += obstacleCheckHeight;
+            pos.y += obstacleCheckHeight;
 
             if (UnityEngine.Physics.Linecast(origin, pos, out raycastHit, (int)config.blockLayer, QueryTriggerInteraction.Ignore))
             {
@@ -3032,9 +3032,9 @@ namespace Elnevel.AI
                 start = points[index];
                 // Each path segment is tested 2.5 m above the ground so the line passes through
                 // doors instead of floor geometry.
-                start.y += 2.5f;
+                start.y += doorPathHeight;
                 end = points[index + 1];
-                end.y += 2.5f;
+                end.y += doorPathHeight;
 
                 if (UnityEngine.Physics.Linecast(start, end, out ReusableArrayHolder.RaycastHits[0], (int)LayerHelper.Door,
                     QueryTriggerInteraction.Ignore))
