@@ -544,15 +544,15 @@ namespace Elnevel.AI.Tasks
                         }
 
                         // If the position is above an enclosed space (such as a tunnel), find the ground instead
-                        if (owner.Mobility.TryFindGroundPoint(goalPosition, out Vector3 result))
+                        if (owner.Mobility.TryFindGroundPoint(goalPosition, out Vector3 groundPoint))
                         {
-                            goalPosition = result;
+                            goalPosition = groundPoint;
                         }
 
                         // If the goal position can't be pathed to, search for a close position that can be pathed to
-                        if (owner.Mobility.TryFindClosestPathablePoint(result, out Vector3 result2, 10f))
+                        if (owner.Mobility.TryFindClosestPathablePoint(groundPoint, out Vector3 pathablePoint, 10f))
                         {
-                            goalPosition = result2;
+                            goalPosition = pathablePoint;
                         }
                     }
                 }
