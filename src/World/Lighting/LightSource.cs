@@ -561,10 +561,10 @@ namespace Elnevel.World.Lighting
 			// With no lights listed, a Light on the same object is used if present.
 			if (lights.Length == 0)
 			{
-				Light component = GetComponent<Light>();
-				if ((bool)component)
+				Light attachedLight = GetComponent<Light>();
+				if ((bool)attachedLight)
 				{
-					lights = new Light[1] { component };
+					lights = new Light[1] { attachedLight };
 				}
 			}
 			if ((bool)electrical)
@@ -612,12 +612,12 @@ namespace Elnevel.World.Lighting
 				for (int i = 0; i < renderers.Length; i++)
 				{
 					Renderer renderer = renderers[i].renderer;
-					PropertyBlockGroup orCreate = PropertyBlockGroup.GetOrCreate(renderer);
+					PropertyBlockGroup blockGroup = PropertyBlockGroup.GetOrCreate(renderer);
 					int materialCount = renderer.GetMaterialCount();
 					emissiveData[i] = new RendererPropertyData
 					{
 						renderer = renderer,
-						block = orCreate,
+						block = blockGroup,
 						startColor = new Color[materialCount],
 						emissiveStartColor = new Color[materialCount]
 					};
@@ -625,7 +625,7 @@ namespace Elnevel.World.Lighting
 					{
 						// Each material's current emissive color is captured as its start color,
 						// which unlit and fading states blend from.
-						emissiveData[i].emissiveStartColor[j] = orCreate.GetColor(emissivePropID, j);
+						emissiveData[i].emissiveStartColor[j] = blockGroup.GetColor(emissivePropID, j);
 					}
 				}
 				hasEmissiveMaterials = true;
@@ -640,13 +640,13 @@ namespace Elnevel.World.Lighting
 					Transform transform = light.transform;
 					// Directional lights get a far point opposite their forward direction so
 					// distance-based code has a position to use.
-					Vector3 vector = ((light.type != LightType.Directional) ? transform.position : (transform.forward * -1000f));
+					Vector3 lightPosition = ((light.type != LightType.Directional) ? transform.position : (transform.forward * -1000f));
 					LightDatas[k] = new LightData
 					{
 						light = light,
 						type = light.type,
 						transform = transform,
-						position = vector,
+						position = lightPosition,
 						forward = transform.forward,
 						startColor = light.color,
 						baseIntensity = light.intensity,
@@ -727,7 +727,7 @@ namespace Elnevel.World.Lighting
 		{
 			TryInitialize();
 			float distanceSq = 0f;
-			float num = baseBrightness;
+			float nextBaseBrightness = baseBrightness;
 			LightSourceUpdateFlags lightSourceUpdateFlags = LightSourceUpdateFlags.None;
 			if (IsLit || targetBaseBrightness > 0f)
 			{
@@ -743,13 +743,13 @@ namespace Elnevel.World.Lighting
 					{
 						for (int i = 0; i < LightCount; i++)
 						{
-							ref LightData reference = ref LightDatas[i];
-							reference.forward = reference.transform.forward;
-							bool num2 = reference.type == LightType.Directional;
+							ref LightData lightData = ref LightDatas[i];
+							lightData.forward = lightData.transform.forward;
+							bool isDirectional = lightData.type == LightType.Directional;
 							// Directional lights have no real position; a point 1000 units back
 							// along the forward vector stands in for one, the same rule used at
 							// initialization.
-							reference.position = ((!num2) ? reference.transform.position : (reference.forward * -1000f));
+							lightData.position = ((!isDirectional) ? lightData.transform.position : (lightData.forward * -1000f));
 						}
 						RenderManager.UpdateLightVisibility(this);
 						SetDirty(dirty: true);
@@ -765,13 +765,13 @@ namespace Elnevel.World.Lighting
 			// Distance is only needed for culling or priority; a static, uncullable light skips
 			// the square root work and treats the viewer as at distance 0.
 			distanceSq = ((cullMode != 0 || ShouldAnimate) ? Vector3.SqrMagnitude(viewPosition - LastLightPosition) : 0f);
-			num = baseBrightness;
+			nextBaseBrightness = baseBrightness;
 			lightSourceUpdateFlags = LightSourceUpdateFlags.None;
 			if (cullMode != 0)
 			{
-				bool num3 = isCulled;
+				bool wasCulled = isCulled;
 				isCulled = ShouldCullLight(distanceSq);
-				if (isCulled != num3)
+				if (isCulled != wasCulled)
 				{
 					// On a cull change the fade starts from the current modifier, not from 0 or 1,
 					// so a flip mid-fade does not jump.
@@ -786,8 +786,8 @@ namespace Elnevel.World.Lighting
 					// (0.5-0.2)/0.5 = 0.6. Once the timer goes negative t exceeds 1, but Lerp
 					// clamps it.
 					float t = (0.5f - cullTransitionTimer) / 0.5f;
-					float b = (isCulled ? 0f : 1f);
-					cullBrightnessModifier = Mathf.Lerp(lastCullBrightness, b, t);
+					float cullTarget = (isCulled ? 0f : 1f);
+					cullBrightnessModifier = Mathf.Lerp(lastCullBrightness, cullTarget, t);
 					lightSourceUpdateFlags |= LightSourceUpdateFlags.Brightness;
 				}
 			}
@@ -811,11 +811,11 @@ namespace Elnevel.World.Lighting
 								brightnessTimer -= animationTransitionTime;
 								// The lerp factor can step past 1 on the last tick by up to one
 								// tick length; the next pass then lands exactly on the target.
-								num = Mathf.Lerp(lastBaseBrightness, targetBaseBrightness, 1f - brightnessTimer / brightnessTime);
+								nextBaseBrightness = Mathf.Lerp(lastBaseBrightness, targetBaseBrightness, 1f - brightnessTimer / brightnessTime);
 							}
 							else
 							{
-								num = targetBaseBrightness;
+								nextBaseBrightness = targetBaseBrightness;
 								InTransition = false;
 							}
 							nextAnimationData = animationData;
@@ -827,7 +827,7 @@ namespace Elnevel.World.Lighting
 					}
 					else
 					{
-						num = targetBaseBrightness;
+						nextBaseBrightness = targetBaseBrightness;
 						nextAnimationData = animationData;
 						lightSourceUpdateFlags = LightSourceUpdateFlags.Brightness | LightSourceUpdateFlags.Animation;
 						InTransition = false;
@@ -856,7 +856,7 @@ namespace Elnevel.World.Lighting
 			{
 				// Only an animation tick supplies new flicker and pulse values; a cull or fade
 				// step alone reuses the current animation data.
-				ApplyLightBrightness(num, ((lightSourceUpdateFlags & LightSourceUpdateFlags.Animation) != 0) ? nextAnimationData : animationData, brightnessModifier);
+				ApplyLightBrightness(nextBaseBrightness, ((lightSourceUpdateFlags & LightSourceUpdateFlags.Animation) != 0) ? nextAnimationData : animationData, brightnessModifier);
 			}
 			// SetDirty sets updateFrameCount to 1, so a dirty light stays reported as updated for
 			// one more call before isDirty clears.
@@ -1138,24 +1138,24 @@ namespace Elnevel.World.Lighting
 			{
 				targetValue = 0f;
 			}
-			float num = 0f;
+			float fadeTime = 0f;
 			if (!instant && ShouldAnimate)
 			{
 				if (targetValue > baseBrightness)
 				{
-					num = animationConfig.activateTime;
+					fadeTime = animationConfig.activateTime;
 				}
 				else if (targetValue < baseBrightness)
 				{
-					num = animationConfig.deactivateTime;
+					fadeTime = animationConfig.deactivateTime;
 				}
 			}
 			// A fade runs only when the target differs and a nonzero time is configured; otherwise
 			// brightness is set at once.
-			if (num > 0f)
+			if (fadeTime > 0f)
 			{
-				brightnessTime = num;
-				brightnessTimer = num;
+				brightnessTime = fadeTime;
+				brightnessTimer = fadeTime;
 				lastBaseBrightness = baseBrightness;
 				targetBaseBrightness = targetValue;
 				transitionTimer = 0f;
@@ -1334,15 +1334,15 @@ namespace Elnevel.World.Lighting
 		{
 			// Brightness is read before and after the fields change so a real change can be
 			// detected and marked dirty.
-			float num = Brightness;
+			float previousBrightness = Brightness;
 			this.baseBrightness = baseBrightness;
 			this.animationData = animationData;
 			this.brightnessModifier = brightnessModifier;
-			float num2 = Brightness;
+			float newBrightness = Brightness;
 			// The first apply always counts as a change, as does any step of a cull fade.
-			bool num3 = !hasApplied || num2 != num || (cullMode != 0 && cullBrightnessModifier != lastCullBrightness);
-			bool flag = num2 > 0f;
-			CachedBrightness = num2;
+			bool changed = !hasApplied || newBrightness != previousBrightness || (cullMode != 0 && cullBrightnessModifier != lastCullBrightness);
+			bool lit = newBrightness > 0f;
+			CachedBrightness = newBrightness;
 			TryInitialize();
 			if (LightCount > 0)
 			{
@@ -1351,44 +1351,44 @@ namespace Elnevel.World.Lighting
 					LightData lightData = LightDatas[i];
 					// A fully culled light is disabled as well as dimmed, so Unity does not render
 					// a zero-intensity light.
-					lightData.light.enabled = flag && cullBrightnessModifier > 0f;
+					lightData.light.enabled = lit && cullBrightnessModifier > 0f;
 					// Intensity is rounded to two decimals, so tiny brightness changes don't alter
 					// the light every frame.
-					lightData.light.intensity = MathHelper.Round(lightData.baseIntensity * num2 * cullBrightnessModifier, 2);
+					lightData.light.intensity = MathHelper.Round(lightData.baseIntensity * newBrightness * cullBrightnessModifier, 2);
 				}
 			}
 			if (hasRendererGroup || hasEmissiveMaterials)
 			{
-				bool flag2 = (bool)config && config.emissiveSettings.applyColor;
-				int num4 = (hasRendererGroup ? rendererGroup.RendererCount : emissiveData.Length);
+				bool applyConfigColor = (bool)config && config.emissiveSettings.applyColor;
+				int rendererCount = (hasRendererGroup ? rendererGroup.RendererCount : emissiveData.Length);
 				// When applying a config color, an explicit emissive override wins, then the light
 				// color or the configured emissive color; otherwise each material keeps its own
 				// start color.
-				Color color = (flag2 ? (HasChangedColor ? lightEmissiveColor : ((!config.emissiveSettings.useLightColor) ? config.EmissiveColor : lightColor)) : Color.black);
-				for (int j = 0; j < num4; j++)
+				Color color = (applyConfigColor ? (HasChangedColor ? lightEmissiveColor : ((!config.emissiveSettings.useLightColor) ? config.EmissiveColor : lightColor)) : Color.black);
+				for (int j = 0; j < rendererCount; j++)
 				{
 					PropertyBlockGroup propertyBlockGroup = (hasRendererGroup ? rendererGroup.GetPropertyBlockGroup(j) : emissiveData[j].block);
 					for (int k = 0; k < propertyBlockGroup.MaterialCount; k++)
 					{
 						Color materialEmissiveStartColor = (hasRendererGroup ? rendererGroup.GetMaterialEmissiveStartColor(j, k) : emissiveData[j].emissiveStartColor[k]);
-						if (!flag2)
+						if (!applyConfigColor)
 						{
 							color = materialEmissiveStartColor;
 						}
 						// Emissive scales linearly from black with brightness; e.g. brightness 0.5
 						// gives half the color.
-						Color value2 = ((!flag) ? Color.black : Color.Lerp(Color.black, color, num2));
-						propertyBlockGroup.SetColor(emissivePropID, k, value2);
+						Color emissiveColor = ((!lit) ? Color.black : Color.Lerp(Color.black, color, newBrightness));
+						propertyBlockGroup.SetColor(emissivePropID, k, emissiveColor);
 					}
 				}
 			}
 			if ((bool)particle)
 			{
-				particle.gameObject.SetActive(flag);
+				particle.gameObject.SetActive(lit);
 			}
 			if ((bool)lightFX)
 			{
-				if (flag)
+				if (lit)
 				{
 					lightFX.Play();
 				}
@@ -1399,24 +1399,24 @@ namespace Elnevel.World.Lighting
 			}
 			if ((bool)mothFX)
 			{
-				mothFX.gameObject.SetActive(flag);
-				if (flag && (!hasApplied || num <= 0f))
+				mothFX.gameObject.SetActive(lit);
+				if (lit && (!hasApplied || previousBrightness <= 0f))
 				{
 					// Clearing before play removes leftover particles from the last lit period.
 					mothFX.Clear();
 					mothFX.Play();
 				}
-				else if (!flag)
+				else if (!lit)
 				{
 					mothFX.Stop();
 				}
 			}
 			if ((bool)flare)
 			{
-				flare.SetRendered(flag);
-				if (flag)
+				flare.SetRendered(lit);
+				if (lit)
 				{
-					Color c = Color.Lerp(Color.black, Color.white, num2);
+					Color c = Color.Lerp(Color.black, Color.white, newBrightness);
 					flare.SetColorModifier(c);
 					flare.SetBrightnessModifier(brightnessModifier);
 				}
@@ -1428,17 +1428,17 @@ namespace Elnevel.World.Lighting
 				{
 					shaftColor = (config.shaftSettings.useLightColor ? lightColor : config.shaftSettings.color);
 				}
-				shaftColor = Color.Lerp(Color.black, shaftColor, num2);
-				lightShaft.gameObject.SetActive(flag);
+				shaftColor = Color.Lerp(Color.black, shaftColor, newBrightness);
+				lightShaft.gameObject.SetActive(lit);
 				lightShaft.SetColor(shaftColor);
 			}
 			if ((bool)loopSource)
 			{
-				if (flag && !loopSource.IsPlaying)
+				if (lit && !loopSource.IsPlaying)
 				{
 					loopSource.Play();
 				}
-				else if (!flag && loopSource.IsPlaying)
+				else if (!lit && loopSource.IsPlaying)
 				{
 					loopSource.Stop();
 				}
@@ -1455,9 +1455,9 @@ namespace Elnevel.World.Lighting
 					aiReactTarget.SetReactive(reactive: false);
 				}
 			}
-			if (num3)
+			if (changed)
 			{
-				SetDirty(num3);
+				SetDirty(changed);
 			}
 			hasApplied = true;
 		}
@@ -1485,19 +1485,19 @@ namespace Elnevel.World.Lighting
 			{
 				// Ignored colliders are skipped; the first hit not on the ignore list blocks. The
 				// shared hit buffer caps how many hits are seen.
-				int num = UnityEngine.Physics.RaycastNonAlloc(position, directionNormalized, ReusableArrayHolder.RaycastHits, distance, blockLayer);
-				for (int i = 0; i < num; i++)
+				int hitCount = UnityEngine.Physics.RaycastNonAlloc(position, directionNormalized, ReusableArrayHolder.RaycastHits, distance, blockLayer);
+				for (int i = 0; i < hitCount; i++)
 				{
-					bool flag = false;
+					bool ignored = false;
 					for (int j = 0; j < ignoreColliders.Length; j++)
 					{
 						if (ignoreColliders[j] == ReusableArrayHolder.RaycastHits[i].collider)
 						{
-							flag = true;
+							ignored = true;
 							break;
 						}
 					}
-					if (!flag)
+					if (!ignored)
 					{
 						return true;
 					}
@@ -1513,8 +1513,8 @@ namespace Elnevel.World.Lighting
 			if (TryGetPrimaryLight(out var light))
 			{
 				Transform transform = LightDatas[0].transform;
-				Vector3 normalized = (position - transform.position).normalized;
-				if (Vector3.Angle(transform.forward, normalized) > light.spotAngle * 0.5f)
+				Vector3 direction = (position - transform.position).normalized;
+				if (Vector3.Angle(transform.forward, direction) > light.spotAngle * 0.5f)
 				{
 					return false;
 				}
@@ -1549,8 +1549,8 @@ namespace Elnevel.World.Lighting
 			// This uses the primary light's type and position for every light checked.
 			if (LightType == LightType.Spot)
 			{
-				Vector3 normalized = (position - LightPosition).normalized;
-				if (Vector3.Angle(lightTr.forward, normalized) > light.spotAngle * 0.5f)
+				Vector3 direction = (position - LightPosition).normalized;
+				if (Vector3.Angle(lightTr.forward, direction) > light.spotAngle * 0.5f)
 				{
 					return false;
 				}
@@ -1564,11 +1564,11 @@ namespace Elnevel.World.Lighting
 
 		public float CalculateVisibility(Vector3 position, LightAttenuationFlags attenFlags, LayerMask blockLayer)
 		{
-			float num = 0f;
+			float visibility = 0f;
 			// An unlit source contributes nothing, and no lights are queried.
 			if (baseBrightness <= 0f)
 			{
-				return num;
+				return visibility;
 			}
 			TryInitialize();
 			if (LightCount > 0)
@@ -1577,11 +1577,11 @@ namespace Elnevel.World.Lighting
 				{
 					if (lights[i].enabled)
 					{
-						num += CalculateVisibility(lights[i], LightDatas[i], position, attenFlags, blockLayer);
+						visibility += CalculateVisibility(lights[i], LightDatas[i], position, attenFlags, blockLayer);
 					}
 				}
 			}
-			return num;
+			return visibility;
 		}
 
 		private float CalculateVisibility(Light light, LightData lightData, Vector3 position, LightAttenuationFlags attenFlags, LayerMask blockLayer)
@@ -1595,10 +1595,10 @@ namespace Elnevel.World.Lighting
 			attenParams.directionNormalized = GetLightDirection(lightData, position);
 			attenParams.attenFlags = attenFlags;
 			attenParams.blockLayer = blockLayer;
-			Vector3 vector = CalculateAttenuation(lightData, attenParams);
+			Vector3 attenuation = CalculateAttenuation(lightData, attenParams);
 			// Visibility is the mean of the RGB channels times intensity times the three
 			// attenuation factors; a white light of intensity 2 at half falloff gives 1.
-			return (light.color.r + light.color.g + light.color.b) / 3f * light.intensity * (vector.x * vector.y * vector.z);
+			return (light.color.r + light.color.g + light.color.b) / 3f * light.intensity * (attenuation.x * attenuation.y * attenuation.z);
 		}
 
 		public Vector3 CalculateAttenuation(LightData lightData, LightAttenuationParams attenParams)
@@ -1668,18 +1668,18 @@ namespace Elnevel.World.Lighting
 
 		private float CalculateAngleFalloff(Vector3 forward, float spotLightAngle, Vector3 direction)
 		{
-			float num = spotLightAngle;
+			float outerCone = spotLightAngle;
 			// The inner cone is seven eighths of the spot angle, rounded; a 60 degree spot has a
 			// 53 degree inner cone and fades between.
-			float num2 = Mathf.Round(spotLightAngle * 7f / 8f);
-			num = Mathf.Cos(num * ((float)Math.PI / 180f) * 0.5f);
-			num2 = Mathf.Cos(num2 * ((float)Math.PI / 180f) * 0.5f);
+			float innerCone = Mathf.Round(spotLightAngle * 7f / 8f);
+			outerCone = Mathf.Cos(outerCone * ((float)Math.PI / 180f) * 0.5f);
+			innerCone = Mathf.Cos(innerCone * ((float)Math.PI / 180f) * 0.5f);
 			// Direction points from target to light, so it is negated to compare with the light's
 			// forward.
-			float num3 = 0f - Vector3.Dot(direction, forward);
-			float num4 = num2 - num;
+			float alignment = 0f - Vector3.Dot(direction, forward);
+			float fadeRange = innerCone - outerCone;
 			// Clamped 0 to 1: 0 outside the outer cone, 1 inside the inner cone.
-			float result = Mathf.Clamp01((num3 - num) / num4);
+			float result = Mathf.Clamp01((alignment - outerCone) / fadeRange);
 			return result;
 		}
 
@@ -1764,12 +1764,12 @@ namespace Elnevel.World.Lighting
 				}
 				// The value returned is for the phase just entered; it flips isFlickeredOut
 				// afterwards.
-				float num = (isFlickeredOut ? flickerParams.intensityMin : flickerParams.intensityMax);
+				float intensity = (isFlickeredOut ? flickerParams.intensityMin : flickerParams.intensityMax);
 				if ((bool)flare)
 				{
-					if (num > 0f)
+					if (intensity > 0f)
 					{
-						flare.SetBrightnessModifier(num);
+						flare.SetBrightnessModifier(intensity);
 						flare.SetRendered(isRendered: true);
 					}
 					else
@@ -1787,7 +1787,7 @@ namespace Elnevel.World.Lighting
 				}
 				flickerTimer = 0f;
 				isFlickeredOut = !isFlickeredOut;
-				return num;
+				return intensity;
 			}
 			return animationData.flicker;
 		}
@@ -1823,8 +1823,8 @@ namespace Elnevel.World.Lighting
 		{
 			if ((bool)config && (bool)config.douseFX)
 			{
-				Vector3 vector = ((!particle) ? tr.TransformPoint(config.douseOffset) : particle.transform.TransformPoint(config.douseOffset));
-				GameObjectGenerator.Create(config.douseFX, vector, tr.rotation).Play();
+				Vector3 fxPosition = ((!particle) ? tr.TransformPoint(config.douseOffset) : particle.transform.TransformPoint(config.douseOffset));
+				GameObjectGenerator.Create(config.douseFX, fxPosition, tr.rotation).Play();
 			}
 		}
 
