@@ -484,7 +484,7 @@ namespace Elnevel.World.Lighting
 		{
 			if (RequirePower)
 			{
-				if ((bool)electrical && electrical.IsPowered)
+				if (electrical && electrical.IsPowered)
 				{
 					AddLightFlags(LightSourceFlags.Powered);
 				}
@@ -537,7 +537,7 @@ namespace Elnevel.World.Lighting
 		protected override void OnPreDestroy()
 		{
 			RenderManager.RemoveLight(this);
-			if ((bool)health)
+			if (health)
 			{
 				health.OnKilled -= OnKilled;
 			}
@@ -562,12 +562,12 @@ namespace Elnevel.World.Lighting
 			if (lights.Length == 0)
 			{
 				Light attachedLight = GetComponent<Light>();
-				if ((bool)attachedLight)
+				if (attachedLight)
 				{
 					lights = new Light[1] { attachedLight };
 				}
 			}
-			if ((bool)electrical)
+			if (electrical)
 			{
 				electrical.OnPowerChanged += OnPowered;
 				electrical.OnPowerLoadedFromSave += UpdatePowerStatus;
@@ -576,15 +576,15 @@ namespace Elnevel.World.Lighting
 					RequirementFlags |= LightSourceRequirementFlags.Power;
 				}
 			}
-			if ((bool)fireSource)
+			if (fireSource)
 			{
 				RequirementFlags |= LightSourceRequirementFlags.Fire;
 			}
-			if ((bool)health)
+			if (health)
 			{
 				health.OnKilled += OnKilled;
 			}
-			if ((bool)config)
+			if (config)
 			{
 				lightColor = config.LightColor;
 				startEmissiveColor = config.EmissiveColor;
@@ -602,7 +602,7 @@ namespace Elnevel.World.Lighting
 			}
 			// A renderer group takes priority; the per-renderer emissive list is ignored when one
 			// is set.
-			if ((bool)rendererGroup)
+			if (rendererGroup)
 			{
 				hasRendererGroup = true;
 			}
@@ -656,12 +656,12 @@ namespace Elnevel.World.Lighting
 					};
 				}
 			}
-			if ((bool)flare)
+			if (flare)
 			{
 				flare.SetLight(lights[0]);
 				flare.SetBaseColor(lightColor);
 			}
-			if ((bool)lightProbe)
+			if (lightProbe)
 			{
 				lightProbe.SetLightSource(this);
 			}
@@ -688,7 +688,7 @@ namespace Elnevel.World.Lighting
 					pulseTimer = MathHelper.RandomFloat(0f, 1f);
 				}
 			}
-			if (createInputEvents && (bool)base.model && (bool)base.model.Interaction)
+			if (createInputEvents && base.model && base.model.Interaction)
 			{
 				CreateInputEvents();
 			}
@@ -980,7 +980,7 @@ namespace Elnevel.World.Lighting
 				{
 					light.color = color;
 				}
-				if ((bool)flare)
+				if (flare)
 				{
 					flare.SetBaseColor(color);
 				}
@@ -1026,7 +1026,7 @@ namespace Elnevel.World.Lighting
 			{
 				LightDatas[i].light.color = LightDatas[i].startColor;
 			}
-			if ((bool)flare)
+			if (flare)
 			{
 				flare.SetBaseColor(startColor);
 			}
@@ -1041,15 +1041,15 @@ namespace Elnevel.World.Lighting
 			{
 				startLightFlags |= LightSourceFlags.Lit;
 			}
-			if ((bool)electrical && electrical.IsPowered)
+			if (electrical && electrical.IsPowered)
 			{
 				startLightFlags |= LightSourceFlags.Powered;
 			}
-			if ((bool)fireSource && fireSource.StartHealth > 0)
+			if (fireSource && fireSource.StartHealth > 0)
 			{
 				startLightFlags |= LightSourceFlags.Burning;
 			}
-			if ((bool)health && health.IsDead)
+			if (health && health.IsDead)
 			{
 				startLightFlags |= LightSourceFlags.Broken;
 			}
@@ -1166,9 +1166,9 @@ namespace Elnevel.World.Lighting
 				InTransition = false;
 				ApplyLightBrightness(targetValue, animationData, brightnessModifier);
 			}
-			if ((bool)aiReactTarget)
+			if (aiReactTarget)
 			{
-				if ((bool)instigator)
+				if (instigator)
 				{
 					aiReactTarget.TrySetInstigator(instigator);
 				}
@@ -1278,7 +1278,7 @@ namespace Elnevel.World.Lighting
 			{
 				if (lit)
 				{
-					if ((bool)soundSource && (bool)config && (bool)config.TurnOnSound)
+					if (soundSource && config && config.TurnOnSound)
 					{
 						soundSource.Play(config.TurnOnSound, instigator);
 					}
@@ -1286,13 +1286,13 @@ namespace Elnevel.World.Lighting
 				else
 				{
 					PlayUnlitFX();
-					if ((bool)soundSource && (bool)config && (bool)config.TurnOffSound)
+					if (soundSource && config && config.TurnOffSound)
 					{
 						soundSource.Play(config.TurnOffSound, instigator);
 					}
 				}
 			}
-			if ((bool)loopSource)
+			if (loopSource)
 			{
 				if (lit)
 				{
@@ -1359,7 +1359,7 @@ namespace Elnevel.World.Lighting
 			}
 			if (hasRendererGroup || hasEmissiveMaterials)
 			{
-				bool applyConfigColor = (bool)config && config.emissiveSettings.applyColor;
+				bool applyConfigColor = config && config.emissiveSettings.applyColor;
 				int rendererCount = (hasRendererGroup ? rendererGroup.RendererCount : emissiveData.Length);
 				// When applying a config color, an explicit emissive override wins, then the light
 				// color or the configured emissive color; otherwise each material keeps its own
@@ -1382,11 +1382,11 @@ namespace Elnevel.World.Lighting
 					}
 				}
 			}
-			if ((bool)particle)
+			if (particle)
 			{
 				particle.gameObject.SetActive(lit);
 			}
-			if ((bool)lightFX)
+			if (lightFX)
 			{
 				if (lit)
 				{
@@ -1397,7 +1397,7 @@ namespace Elnevel.World.Lighting
 					lightFX.Stop();
 				}
 			}
-			if ((bool)mothFX)
+			if (mothFX)
 			{
 				mothFX.gameObject.SetActive(lit);
 				if (lit && (!hasApplied || previousBrightness <= 0f))
@@ -1411,7 +1411,7 @@ namespace Elnevel.World.Lighting
 					mothFX.Stop();
 				}
 			}
-			if ((bool)flare)
+			if (flare)
 			{
 				flare.SetRendered(lit);
 				if (lit)
@@ -1421,10 +1421,10 @@ namespace Elnevel.World.Lighting
 					flare.SetBrightnessModifier(brightnessModifier);
 				}
 			}
-			if ((bool)lightShaft)
+			if (lightShaft)
 			{
 				Color shaftColor = lightShaft.ShaftColor;
-				if ((bool)config && config.shaftSettings.applyColor)
+				if (config && config.shaftSettings.applyColor)
 				{
 					shaftColor = (config.shaftSettings.useLightColor ? lightColor : config.shaftSettings.color);
 				}
@@ -1432,7 +1432,7 @@ namespace Elnevel.World.Lighting
 				lightShaft.gameObject.SetActive(lit);
 				lightShaft.SetColor(shaftColor);
 			}
-			if ((bool)loopSource)
+			if (loopSource)
 			{
 				if (lit && !loopSource.IsPlaying)
 				{
@@ -1443,7 +1443,7 @@ namespace Elnevel.World.Lighting
 					loopSource.Stop();
 				}
 			}
-			if ((bool)aiReactTarget)
+			if (aiReactTarget)
 			{
 				if (ShouldAIReact())
 				{
@@ -1685,12 +1685,12 @@ namespace Elnevel.World.Lighting
 
 		private void UpdateFlare(bool enabled)
 		{
-			if ((bool)flare)
+			if (flare)
 			{
 				flare.SetRendered(enabled && Brightness > 0f);
 			}
 			// Without required power the flare stays hidden even when told to render.
-			if ((bool)flare && RequirePower && (GetLightFlags() & LightSourceFlags.Powered) == 0)
+			if (flare && RequirePower && (GetLightFlags() & LightSourceFlags.Powered) == 0)
 			{
 				flare.SetRendered(isRendered: false);
 			}
@@ -1700,7 +1700,7 @@ namespace Elnevel.World.Lighting
 		{
 			if (RequirePower)
 			{
-				if ((bool)electrical && electrical.IsPowered)
+				if (electrical && electrical.IsPowered)
 				{
 					AddLightFlags(LightSourceFlags.Powered);
 				}
@@ -1753,7 +1753,7 @@ namespace Elnevel.World.Lighting
 				if (isFlickeredOut)
 				{
 					flickerTime = MathHelper.RandomFloat(flickerParams.timeMin, flickerParams.timeMax);
-					if ((bool)soundSource && (bool)flickerParams.flickerSound)
+					if (soundSource && flickerParams.flickerSound)
 					{
 						soundSource.Play(flickerParams.flickerSound);
 					}
@@ -1765,7 +1765,7 @@ namespace Elnevel.World.Lighting
 				// The value returned is for the phase just entered; it flips isFlickeredOut
 				// afterwards.
 				float intensity = (isFlickeredOut ? flickerParams.intensityMin : flickerParams.intensityMax);
-				if ((bool)flare)
+				if (flare)
 				{
 					if (intensity > 0f)
 					{
@@ -1777,11 +1777,11 @@ namespace Elnevel.World.Lighting
 						flare.SetRendered(isRendered: false);
 					}
 				}
-				if ((bool)particle)
+				if (particle)
 				{
 					particle.gameObject.SetActive(!isFlickeredOut);
 				}
-				if ((bool)lightShaft)
+				if (lightShaft)
 				{
 					lightShaft.gameObject.SetActive(!isFlickeredOut);
 				}
@@ -1821,7 +1821,7 @@ namespace Elnevel.World.Lighting
 
 		public void PlayUnlitFX()
 		{
-			if ((bool)config && (bool)config.douseFX)
+			if (config && config.douseFX)
 			{
 				Vector3 fxPosition = ((!particle) ? tr.TransformPoint(config.douseOffset) : particle.transform.TransformPoint(config.douseOffset));
 				GameObjectGenerator.Create(config.douseFX, fxPosition, tr.rotation).Play();
