@@ -9,7 +9,7 @@ namespace Elnevel.Extensions
     /// </summary>
     public static bool Contains(this Bounds bounds, Vector3 position)
     {
-      return position.x >= (double) bounds.min.x && (double) position.x <= (double) bounds.max.x && ((double) position.y >= (double) bounds.min.y && (double) position.y <= (double) bounds.max.y) && (double) position.z >= (double) bounds.min.z && (double) position.z <= (double) bounds.max.z;
+      return position.x >= bounds.min.x && position.x <= bounds.max.x && (position.y >= bounds.min.y && position.y <= bounds.max.y) && position.z >= bounds.min.z && position.z <= bounds.max.z;
     }
 
     /// <summary>

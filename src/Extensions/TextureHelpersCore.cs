@@ -13,12 +13,12 @@ namespace Elnevel.Extensions
       // The active render target is saved and restored so callers drawing elsewhere are
       // unaffected.
       RenderTexture active = RenderTexture.active;
-      RenderTexture temporary = RenderTexture.GetTemporary(((Texture) self).width, ((Texture) self).height, 0, self.format.ToRenderTextureFormat(), RenderTextureReadWrite.Linear);
-      Graphics.Blit((Texture) self, temporary);
+      RenderTexture temporary = RenderTexture.GetTemporary(self.width, self.height, 0, self.format.ToRenderTextureFormat(), RenderTextureReadWrite.Linear);
+      Graphics.Blit(self, temporary);
       RenderTexture.active = temporary;
       // The copy uses the default RGBA32 format with mipmaps, not the source format.
-      Texture2D texture2D = new Texture2D(((Texture) self).width, ((Texture) self).height);
-      texture2D.ReadPixels(new Rect(0.0f, 0.0f, (float) ((Texture) self).width, (float) ((Texture) self).height), 0, 0);
+      Texture2D texture2D = new Texture2D(self.width, self.height);
+      texture2D.ReadPixels(new Rect(0.0f, 0.0f, self.width, self.height), 0, 0);
       texture2D.Apply();
       RenderTexture.active = active;
       RenderTexture.ReleaseTemporary(temporary);

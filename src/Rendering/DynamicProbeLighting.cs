@@ -291,7 +291,7 @@ namespace Elnevel.Rendering
             hasAnchors = anchorOverride != null;
 
             // setup priority
-            if (forcePriority != (LightProbePriorityFlags)0)
+            if (forcePriority != 0)
             {
                 SetPriority(forcePriority);
             }

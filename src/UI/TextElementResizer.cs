@@ -110,7 +110,7 @@ namespace Elnevel.UI
             var maxX = MaxX == -1f ? Screen.width : MaxX;
             var maxY = MaxY == -1f ? Screen.height : MaxY;
             // Preferred size is queried with the maxima after the -1 fallback is applied.
-            var textSize = (Vector2)text.GetPreferredValues(maxX, maxY);
+            var textSize = text.GetPreferredValues(maxX, maxY);
 
             textSize.x = Mathf.Clamp(textSize.x, MinX, maxX);
             textSize.y = Mathf.Clamp(textSize.y, MinY, maxY);
