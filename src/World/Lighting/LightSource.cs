@@ -956,8 +956,7 @@ namespace Elnevel.World.Lighting
 
 		public Vector3 GetLightDirection(LightData lightData, Vector3 targetPosition)
 		{
-			Vector3 result = ((lightData.light.type != LightType.Directional) ? (lightData.transform.position - targetPosition).normalized : (-lightData.transform.forward.normalized));
-			return result;
+			return ((lightData.light.type != LightType.Directional) ? (lightData.transform.position - targetPosition).normalized : (-lightData.transform.forward.normalized));
 		}
 
 		public void SetLightBrightnessModifier(float brightness)
@@ -975,8 +974,7 @@ namespace Elnevel.World.Lighting
 			lightColor = color;
 			if (apply)
 			{
-				Light[] array = lights;
-				foreach (Light light in array)
+				foreach (Light light in lights)
 				{
 					light.color = color;
 				}
@@ -1186,7 +1184,7 @@ namespace Elnevel.World.Lighting
 
 		private float GetAnimationUpdateTime(LightSourcePriorityFlags priority)
 		{
-			float result = priority switch
+			return priority switch
 			{
 				LightSourcePriorityFlags.None => 0f, 
 				LightSourcePriorityFlags.Low => 0f, 
@@ -1194,12 +1192,11 @@ namespace Elnevel.World.Lighting
 				LightSourcePriorityFlags.High => 0.025f, 
 				_ => 0.025f, 
 			};
-			return result;
 		}
 
 		private float GetAnimationTransitionTime(LightSourcePriorityFlags priority)
 		{
-			float result = priority switch
+			return priority switch
 			{
 				LightSourcePriorityFlags.None => 0f, 
 				LightSourcePriorityFlags.Low => 0f, 
@@ -1207,7 +1204,6 @@ namespace Elnevel.World.Lighting
 				LightSourcePriorityFlags.High => 0.025f, 
 				_ => 0.025f, 
 			};
-			return result;
 		}
 
 		private float GetAnimationBrightness()
@@ -1655,14 +1651,13 @@ namespace Elnevel.World.Lighting
 				return result;
 			}
 			TryInitialize();
-			float a = lightData.type switch
+			result = lightData.type switch
 			{
 				LightType.Point => Elnevel.Rendering.LightExtensions.GetPointLightDistanceFalloff(sqrDistance, sqrRange), 
 				LightType.Spot => Elnevel.Rendering.LightExtensions.GetPointLightDistanceFalloff(sqrDistance, sqrRange), 
 				LightType.Directional => 1f, 
 				_ => 0f, 
 			};
-			result = a;
 			return result;
 		}
 
@@ -1679,8 +1674,7 @@ namespace Elnevel.World.Lighting
 			float alignment = 0f - Vector3.Dot(direction, forward);
 			float fadeRange = innerCone - outerCone;
 			// Clamped 0 to 1: 0 outside the outer cone, 1 inside the inner cone.
-			float result = Mathf.Clamp01((alignment - outerCone) / fadeRange);
-			return result;
+			return Mathf.Clamp01((alignment - outerCone) / fadeRange);
 		}
 
 		private void UpdateFlare(bool enabled)
@@ -1830,8 +1824,7 @@ namespace Elnevel.World.Lighting
 
 		public void ClearShadowCookie()
 		{
-			Light[] array = lights;
-			foreach (Light light in array)
+			foreach (Light light in lights)
 			{
 				light.cookieSize = 0f;
 			}
