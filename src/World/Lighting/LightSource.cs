@@ -776,7 +776,7 @@ namespace Elnevel.World.Lighting
 					// On a cull change the fade starts from the current modifier, not from 0 or 1,
 					// so a flip mid-fade does not jump.
 					lastCullBrightness = cullBrightnessModifier;
-					cullTransitionTimer = 0.5f;
+					cullTransitionTimer = cullTransitionTime;
 					lightSourceUpdateFlags |= LightSourceUpdateFlags.Brightness;
 				}
 				else if (cullTransitionTimer > 0f)
@@ -785,7 +785,7 @@ namespace Elnevel.World.Lighting
 					// t runs 0 to 1 over the half-second timer; e.g. 0.2 s left gives
 					// (0.5-0.2)/0.5 = 0.6. Once the timer goes negative t exceeds 1, but Lerp
 					// clamps it.
-					float t = (0.5f - cullTransitionTimer) / 0.5f;
+					float t = (cullTransitionTime - cullTransitionTimer) / cullTransitionTime;
 					float cullTarget = (isCulled ? 0f : 1f);
 					cullBrightnessModifier = Mathf.Lerp(lastCullBrightness, cullTarget, t);
 					lightSourceUpdateFlags |= LightSourceUpdateFlags.Brightness;
@@ -895,11 +895,11 @@ namespace Elnevel.World.Lighting
 			{
 				result = LightSourcePriorityFlags.High;
 			}
-			else if (distanceSq < 900f)
+			else if (distanceSq < priorityRangeHighSq)
 			{
 				result = LightSourcePriorityFlags.High;
 			}
-			else if (distanceSq < 2500f)
+			else if (distanceSq < priorityRangeLowSq)
 			{
 				result = LightSourcePriorityFlags.Moderate;
 			}
@@ -1188,9 +1188,9 @@ namespace Elnevel.World.Lighting
 			{
 				LightSourcePriorityFlags.None => 0f, 
 				LightSourcePriorityFlags.Low => 0f, 
-				LightSourcePriorityFlags.Moderate => 0.5f, 
-				LightSourcePriorityFlags.High => 0.025f, 
-				_ => 0.025f, 
+				LightSourcePriorityFlags.Moderate => animationUpdateTimeSlow, 
+				LightSourcePriorityFlags.High => animationUpdateTime, 
+				_ => animationUpdateTime, 
 			};
 		}
 
@@ -1200,9 +1200,9 @@ namespace Elnevel.World.Lighting
 			{
 				LightSourcePriorityFlags.None => 0f, 
 				LightSourcePriorityFlags.Low => 0f, 
-				LightSourcePriorityFlags.Moderate => 0.075f, 
-				LightSourcePriorityFlags.High => 0.025f, 
-				_ => 0.025f, 
+				LightSourcePriorityFlags.Moderate => transitionUpdateTimeSlow, 
+				LightSourcePriorityFlags.High => transitionUpdateTime, 
+				_ => transitionUpdateTime, 
 			};
 		}
 
@@ -1465,7 +1465,7 @@ namespace Elnevel.World.Lighting
 				RenderManager.SetLightDirty(this);
 				// One extra frame keeps HasUpdated true long enough for consumers that poll after
 				// this update.
-				updateFrameCount = 1;
+				updateFrameCount = updateFrames;
 			}
 			isDirty = dirty;
 		}
