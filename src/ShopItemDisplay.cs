@@ -103,7 +103,7 @@ namespace Elnevel
       }
       // Sold-out text is reapplied here because ClearStock and the manager do not restore it on
       // load.
-      if (isSoldOut && (bool) (Object) itemLabel)
+      if (isSoldOut && itemLabel)
         itemLabel.SetSoldOut(true);
       UpdateLabelVisibility();
     }
@@ -111,7 +111,7 @@ namespace Elnevel
     protected override void OnInitialize()
     {
       base.OnInitialize();
-      SaveLoadManager.AddSaveComponent(gameObject, SaveObjectType.Object, (ISaveComponent) this);
+      SaveLoadManager.AddSaveComponent(gameObject, SaveObjectType.Object, this);
     }
 
     private void Start() => CreateInputEvents();
@@ -126,18 +126,18 @@ namespace Elnevel
     {
       // stockCountMax of zero or below means no limit; the default of -1 allows unlimited
       // restocks.
-      if (isStocked || stockCountMax > 0 && stockCount >= stockCountMax || (Object) spawner == (Object) null || !inventory.TryGetItemEntry(itemId, out ShopItemEntry entry))
+      if (isStocked || stockCountMax > 0 && stockCount >= stockCountMax || spawner == null || !inventory.TryGetItemEntry(itemId, out ShopItemEntry entry))
         return;
       StockItem(entry);
     }
 
     public void StockItem(ShopItemEntry entry)
     {
-      if (isStocked || stockCountMax > 0 && stockCount >= stockCountMax || (Object) spawner == (Object) null)
+      if (isStocked || stockCountMax > 0 && stockCount >= stockCountMax || spawner == null)
         return;
       // An entry without a pickup prefab leaves the slot unstocked, but the label visibility is
       // still refreshed.
-      if (entry != null && (bool) (Object) entry.ItemType.Pickup)
+      if (entry != null && entry.ItemType.Pickup)
       {
         InventoryItemConfig itemType = entry.ItemType;
         spawner.SpawnEntity = itemType.Pickup;
@@ -161,7 +161,7 @@ namespace Elnevel
           component.SetKinematic(true);
           component.SetGravity(false);
         }
-        if ((bool) (Object) itemLabel)
+        if (itemLabel)
           itemLabel.SetTextValue(pickupInstance);
         isStocked = true;
         isSoldOut = false;
@@ -175,7 +175,7 @@ namespace Elnevel
     {
       if (isStocked)
       {
-        if ((bool) (Object) pickupInstance)
+        if (pickupInstance)
           Object.Destroy(pickupInstance.gameObject);
         isStocked = false;
       }
@@ -190,7 +190,7 @@ namespace Elnevel
     /// </summary>
     public void UpdateLabelVisibility()
     {
-      if (!(bool) (Object) itemLabel)
+      if (!itemLabel)
         return;
       bool flag = isStocked | isSoldOut;
       if (itemLabel.gameObject.activeSelf == flag)
@@ -207,21 +207,21 @@ namespace Elnevel
     {
       // Interaction is forwarded only while a live pickup is on display and that pickup accepts
       // the instigator.
-      if (!isStocked || !(bool) (Object) pickupInstance || !pickupInstance.AllowInventoryPickup(instigator))
+      if (!isStocked || !pickupInstance || !pickupInstance.AllowInventoryPickup(instigator))
         return;
       pickupInstance.Pickup(instigator, instantPickup);
     }
 
     public override void OnInputSelect(GameObject instigator)
     {
-      if (!isStocked || !(bool) (Object) pickupInstance)
+      if (!isStocked || !pickupInstance)
         return;
       pickupInstance.OnInputSelect(instigator);
     }
 
     public override void OnInputDeselect(GameObject instigator)
     {
-      if (!isStocked || !(bool) (Object) pickupInstance)
+      if (!isStocked || !pickupInstance)
         return;
       pickupInstance.OnInputDeselect(instigator);
     }
@@ -232,7 +232,7 @@ namespace Elnevel
     /// </summary>
     public void OnStockPurchase(ItemPickup pickup, GameObject instigator)
     {
-      if ((bool) (Object) pickup)
+      if (pickup)
         SaveLoadManager.AddSaveObjectFlags(pickup.gameObject, SaveObjectFlags.Spawned);
       SetSoldOut(false);
     }
@@ -243,13 +243,13 @@ namespace Elnevel
     /// </summary>
     public void SetSoldOut(bool destroyPickup)
     {
-      if (destroyPickup && (bool) (Object) pickupInstance)
+      if (destroyPickup && pickupInstance)
         Object.Destroy(pickupInstance.gameObject);
-      pickupInstance = (ItemPickup) null;
+      pickupInstance = null;
       isStocked = false;
       isSoldOut = true;
       stockCount = 0;
-      if (!(bool) (Object) itemLabel)
+      if (!itemLabel)
         return;
       itemLabel.SetSoldOut(true);
     }

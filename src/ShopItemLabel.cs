@@ -26,7 +26,7 @@ namespace Elnevel
     public void SetTextValue(ItemPickup itemPickup)
     {
       InventoryItemConfig itemType = itemPickup.ItemType;
-      if ((bool) (Object) nameText)
+      if (nameText)
       {
         // Variant 1 is requested for the individual name form when useIndividualVariantName is
         // set.
@@ -40,11 +40,11 @@ namespace Elnevel
           text = localizedName;
         nameText.SetString(text);
       }
-      if ((bool) (Object) loadedTypeText)
+      if (loadedTypeText)
       {
         // Loaded contents are shown only when the item can hold a load and actually has one,
         // otherwise the text is blanked and hidden.
-        bool flag = itemType.LoadedCountMax > 0 && (bool) (Object) itemPickup.LoadedType && itemPickup.LoadedCount > 0;
+        bool flag = itemType.LoadedCountMax > 0 && itemPickup.LoadedType && itemPickup.LoadedCount > 0;
         string str;
         if (flag)
           str = string.Format("{0} ({1})", itemPickup.LoadedType.GetLocalizedNameVariant(1), itemPickup.LoadedCount);
@@ -53,7 +53,7 @@ namespace Elnevel
         loadedTypeText.SetString(str);
         loadedTypeText.gameObject.SetActive(flag);
       }
-      if (!(bool) (Object) valueText)
+      if (!valueText)
         return;
       int buyValue = itemPickup.GetBuyValue();
       valueText.SetString(buyValue.ToString());
@@ -61,7 +61,7 @@ namespace Elnevel
 
     public void SetSoldOut(bool soldOut)
     {
-      if (!(bool) (Object) valueText)
+      if (!valueText)
         return;
       string text;
       // If the sold-out string is missing in the language data, the old price text stays.
