@@ -192,10 +192,10 @@ namespace Elnevel
     {
       if (!itemLabel)
         return;
-      bool flag = isStocked | isSoldOut;
-      if (itemLabel.gameObject.activeSelf == flag)
+      bool visible = isStocked | isSoldOut;
+      if (itemLabel.gameObject.activeSelf == visible)
         return;
-      itemLabel.gameObject.SetActive(flag);
+      itemLabel.gameObject.SetActive(visible);
     }
 
     private void CreateInputEvents()

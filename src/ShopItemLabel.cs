@@ -31,27 +31,27 @@ namespace Elnevel
         // Variant 1 is requested for the individual name form when useIndividualVariantName is
         // set.
         string localizedName = useIndividualVariantName ? itemType.GetLocalizedNameVariant(1) : itemType.GetLocalizedName();
-        string text;
+        string displayName;
         // Quantity is only shown for stackable items, e.g. "Bullet (12)"; single items show the
         // bare name.
         if (itemType.StackCountMax > 1)
-          text = string.Format("{0} ({1})", localizedName, itemPickup.Quantity);
+          displayName = string.Format("{0} ({1})", localizedName, itemPickup.Quantity);
         else
-          text = localizedName;
-        nameText.SetString(text);
+          displayName = localizedName;
+        nameText.SetString(displayName);
       }
       if (loadedTypeText)
       {
         // Loaded contents are shown only when the item can hold a load and actually has one,
         // otherwise the text is blanked and hidden.
-        bool flag = itemType.LoadedCountMax > 0 && itemPickup.LoadedType && itemPickup.LoadedCount > 0;
-        string str;
-        if (flag)
-          str = string.Format("{0} ({1})", itemPickup.LoadedType.GetLocalizedNameVariant(1), itemPickup.LoadedCount);
+        bool showLoaded = itemType.LoadedCountMax > 0 && itemPickup.LoadedType && itemPickup.LoadedCount > 0;
+        string loadedText;
+        if (showLoaded)
+          loadedText = string.Format("{0} ({1})", itemPickup.LoadedType.GetLocalizedNameVariant(1), itemPickup.LoadedCount);
         else
-          str = string.Empty;
-        loadedTypeText.SetString(str);
-        loadedTypeText.gameObject.SetActive(flag);
+          loadedText = string.Empty;
+        loadedTypeText.SetString(loadedText);
+        loadedTypeText.gameObject.SetActive(showLoaded);
       }
       if (!valueText)
         return;
@@ -63,10 +63,10 @@ namespace Elnevel
     {
       if (!valueText)
         return;
-      string text;
+      string soldOutText;
       // If the sold-out string is missing in the language data, the old price text stays.
-      if (soldOut && LanguageManager.TryGetLocalizedContent(LanguageDataTypes.Items, "SHOP_SOLDOUT", out text))
-        valueText.SetString(text);
+      if (soldOut && LanguageManager.TryGetLocalizedContent(LanguageDataTypes.Items, "SHOP_SOLDOUT", out soldOutText))
+        valueText.SetString(soldOutText);
     }
   }
 }
