@@ -54,7 +54,7 @@ namespace Elnevel.Sound
         for (int index = 0; index < validRooms.Length; ++index)
           roomSet.Add(validRooms[index]);
       }
-      if (!(bool) (UnityEngine.Object) AmbienceManager)
+      if (!AmbienceManager)
         return;
       AmbienceManager.AddDynamicAmbientEmitter(this);
     }
@@ -78,11 +78,11 @@ namespace Elnevel.Sound
         if (soundSource.IsPlaying)
           return;
         waitTimer -= Time.deltaTime;
-        if ((double) waitTimer > 0.0)
+        if (waitTimer > 0.0)
           return;
         // Upper bound is exclusive, giving an index from 0 to Length - 1.
         int randomInt = MathHelper.RandomInt(0, soundAssets.Length);
-        if ((double) sphereRadius > 0.0)
+        if (sphereRadius > 0.0)
           soundSource.transform.position = GetPointInSphere();
         soundSource.Play(soundAssets[randomInt]);
         waitTimer = MathHelper.RandomFloat(cooldownMin, cooldownMax);
@@ -102,7 +102,7 @@ namespace Elnevel.Sound
     {
       if (SoundManager.IsFocused)
         return;
-      if ((UnityEngine.Object) soundSource == (UnityEngine.Object) null || soundAssets.Length == 0)
+      if (soundSource == null || soundAssets.Length == 0)
         return;
       waitTimer = MathHelper.RandomFloat(cooldownMin, cooldownMax);
       isPlaying = true;
@@ -140,7 +140,7 @@ namespace Elnevel.Sound
 
     private void OnDestroy()
     {
-      if (!(bool) (UnityEngine.Object) AmbienceManager)
+      if (!AmbienceManager)
         return;
       AmbienceManager.RemoveDynamicAmbientEmitter(this);
     }

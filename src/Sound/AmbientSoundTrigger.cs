@@ -18,14 +18,14 @@ namespace Elnevel.Sound
     private void OnTriggerEnter(Collider collider)
     {
       // Only the player's own collider counts; other objects never set or clear the flag.
-      if (isTriggered || !((UnityEngine.Object) ((Component) collider).gameObject == (UnityEngine.Object) ((Component) player).gameObject))
+      if (isTriggered || !(collider.gameObject == player.gameObject))
         return;
       isTriggered = true;
     }
 
     private void OnTriggerExit(Collider collider)
     {
-      if (!((UnityEngine.Object) ((Component) collider).gameObject == (UnityEngine.Object) ((Component) player).gameObject))
+      if (!(collider.gameObject == player.gameObject))
         return;
       isTriggered = false;
     }

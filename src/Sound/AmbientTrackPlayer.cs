@@ -26,7 +26,7 @@ namespace Elnevel.Sound
     private AudioSource activeSource;
     private SoundManager soundManager;
 
-    public bool IsPlaying => (bool) (UnityEngine.Object) activeSource && activeSource.isPlaying;
+    public bool IsPlaying => activeSource && activeSource.isPlaying;
 
     public AmbientTracks ActiveTrack => activeTrack;
 
@@ -47,12 +47,12 @@ namespace Elnevel.Sound
         return;
       // During a fade both sources move from their previous to target volume over fadeTime; e.g.
       // with fadeTime 2.5 after 1.25 s each is half way.
-      if ((double) fadeTimer < (double) fadeTime)
+      if (fadeTimer < fadeTime)
       {
         fadeTimer += Time.deltaTime;
         double num = fadeTimer / fadeTime;
         FadeTrack(activeSource, targetVolume, lastTargetVolume, (float) num);
-        if (!(bool) (UnityEngine.Object) lastSource || !lastSource.isPlaying)
+        if (!lastSource || !lastSource.isPlaying)
           return;
         FadeTrack(lastSource, otherTargetVolume, otherLastTargetVolume, (float) num);
       }
@@ -87,7 +87,7 @@ namespace Elnevel.Sound
     {
       if (isPaused)
         return;
-      if ((bool) (UnityEngine.Object) activeSource && activeSource.isPlaying)
+      if (activeSource && activeSource.isPlaying)
       {
         if (fadeOut)
         {
@@ -98,7 +98,7 @@ namespace Elnevel.Sound
         else
           activeSource.Pause();
       }
-      if ((bool) (UnityEngine.Object) lastSource && lastSource.isPlaying)
+      if (lastSource && lastSource.isPlaying)
       {
         if (fadeOut)
         {
@@ -119,7 +119,7 @@ namespace Elnevel.Sound
     {
       if (!isPaused)
         return;
-      if ((bool) (UnityEngine.Object) activeSource)
+      if (activeSource)
       {
         activeSource.UnPause();
         if (fadeIn)
@@ -160,7 +160,7 @@ namespace Elnevel.Sound
       else
       {
         AudioClip ambientTrack = SoundManager.GetAmbientTrack(track);
-        if (!(bool) (UnityEngine.Object) ambientTrack)
+        if (!ambientTrack)
           return;
         // Remembered so SetLastTrack can return to the previous track.
         lastTrack = activeTrack;
@@ -199,7 +199,7 @@ namespace Elnevel.Sound
 
     public void StopTrack(bool fadeOut)
     {
-      if (!(bool) (UnityEngine.Object) activeSource || !activeSource.isPlaying)
+      if (!activeSource || !activeSource.isPlaying)
         return;
       if (fadeOut)
       {
@@ -209,7 +209,7 @@ namespace Elnevel.Sound
       }
       else
       {
-        if (!(bool) (UnityEngine.Object) activeSource)
+        if (!activeSource)
           return;
         activeSource.Stop();
       }

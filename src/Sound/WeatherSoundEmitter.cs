@@ -434,7 +434,7 @@ namespace Elnevel.Sound
                 weatherManager = GameManager.WeatherManager;
                 if (weatherManager == null)
                 {
-                    return (SFXWeatherStrength)0;
+                    return 0;
                 }
             }
 
