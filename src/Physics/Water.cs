@@ -128,14 +128,14 @@ namespace Elnevel.Physics {
         /// </summary>
         public void OnWaterEnter(GameObject instigator) {
             if (config.StimTagCount > 0 && instigator.TryFindEntity(out EntityBehaviour entityBehaviour)) {
-                if (((Component)entityBehaviour).TryGetComponent(out EntityStimReceiver stimReceiver)) {
+                if (entityBehaviour.TryGetComponent(out EntityStimReceiver stimReceiver)) {
                     stimReceiver.AddStimTags(config.StimTags, gameObject);
                 }
             }
         }
         public void OnWaterExit(GameObject instigator) {
             if (config.StimTagCount > 0 && instigator.TryFindEntity(out EntityBehaviour entityBehaviour)) {
-                if (((Component)entityBehaviour).TryGetComponent(out EntityStimReceiver stimReceiver)) {
+                if (entityBehaviour.TryGetComponent(out EntityStimReceiver stimReceiver)) {
                     stimReceiver.RemoveStimTags(config.StimTags, gameObject);
                 }
             }
