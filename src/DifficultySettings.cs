@@ -287,7 +287,7 @@ namespace Elnevel
                 case DifficultyChallengeTargets.AIPatrolPath: return ConvertToValueFlags(AIPatrolChallenge);
                 case DifficultyChallengeTargets.KeyItems: return ConvertToValueFlags(KeyItemChallenge);
             }
-            return (DifficultyValuePropFlags)0;
+            return 0;
         }
 
         /// <summary>
@@ -296,7 +296,7 @@ namespace Elnevel
         /// </summary>
         public DifficultyValuePropFlags GetValueFlags(DifficultyValuePropOptions option)
         {
-            DifficultyValuePropFlags flags = (DifficultyValuePropFlags)0;
+            DifficultyValuePropFlags flags = 0;
             if (option != 0)
             {
                 if (option >= DifficultyValuePropOptions.Low) flags |= DifficultyValuePropFlags.Low;
@@ -316,7 +316,7 @@ namespace Elnevel
                 case DifficultyValuePropOptions.Low: return DifficultyValuePropFlags.Low;
                 case DifficultyValuePropOptions.Medium: return DifficultyValuePropFlags.Medium;
                 case DifficultyValuePropOptions.High: return DifficultyValuePropFlags.High;
-                default: return (DifficultyValuePropFlags)0;
+                default: return 0;
             }
         }
         
@@ -350,7 +350,7 @@ namespace Elnevel
                 case DifficultyResourceTargets.Treasure: return ConvertToQuantityFlags(TreasurePickupQuantity);
                 case DifficultyResourceTargets.SaveItems: return ConvertToQuantityFlags(SaveItemPickupQuantity);
             }
-            return (DifficultyQuantityPropFlags)0;
+            return 0;
         }
         
         public DifficultyQuantityPropFlags GetQuantityFlags(DifficultyPresenceTargets target)
@@ -359,7 +359,7 @@ namespace Elnevel
             {
                 case DifficultyPresenceTargets.AI: return ConvertToQuantityFlags(AIPresence);
             }
-            return (DifficultyQuantityPropFlags)0;
+            return 0;
         }
 
         /// <summary>
@@ -373,7 +373,7 @@ namespace Elnevel
                 case DifficultyQuantityPropOptions.Medium: return DifficultyQuantityPropFlags.Medium;
                 case DifficultyQuantityPropOptions.High: return DifficultyQuantityPropFlags.High;
                 case DifficultyQuantityPropOptions.Max: return DifficultyQuantityPropFlags.Max;
-                default: return (DifficultyQuantityPropFlags)0;
+                default: return 0;
             }
         }
         
@@ -383,7 +383,7 @@ namespace Elnevel
         /// </summary>
         public DifficultyQuantityPropFlags GetEqualAndLesserQuantityFlags(DifficultyQuantityPropOptions quantityOption)
         {
-            DifficultyQuantityPropFlags flags = (DifficultyQuantityPropFlags)0;
+            DifficultyQuantityPropFlags flags = 0;
             if (quantityOption != 0)
             {
                 if (quantityOption == DifficultyQuantityPropOptions.Max)
