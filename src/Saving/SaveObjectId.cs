@@ -13,13 +13,13 @@ namespace Elnevel.Saving {
         public SaveObjectId(string name, Vector3 position) {
             // Positions are compared by their printed form, so two objects whose positions print
             // identically get the same id.
-            this.id = string.Format("{0}_{1}", (object)name, (object)position);
+            this.id = string.Format("{0}_{1}", name, position);
             this.guid = string.Empty;
         }
 
         public SaveObjectId(string name, int indexer) {
             // For example, name "Chest" and indexer 3 give "Chest_3".
-            this.id = string.Format("{0}_{1}", (object)name, (object)indexer);
+            this.id = string.Format("{0}_{1}", name, indexer);
             this.guid = string.Empty;
         }
 
@@ -75,7 +75,7 @@ namespace Elnevel.Saving {
             string format = "{0}, {1}";
             string arg0 = (this.id != null) ? this.id : "null";
             string arg1 = (this.guid != null) ? this.guid : "null";
-            return string.Format(format, (object)arg0, (object)arg1);
+            return string.Format(format, arg0, arg1);
         }
 
         public void Clear() {
