@@ -50,11 +50,11 @@ namespace Elnevel.Sound
       if (fadeTimer < fadeTime)
       {
         fadeTimer += Time.deltaTime;
-        double num = fadeTimer / fadeTime;
-        FadeTrack(activeSource, targetVolume, lastTargetVolume, (float) num);
+        double fadeProgress = fadeTimer / fadeTime;
+        FadeTrack(activeSource, targetVolume, lastTargetVolume, (float) fadeProgress);
         if (!lastSource || !lastSource.isPlaying)
           return;
-        FadeTrack(lastSource, otherTargetVolume, otherLastTargetVolume, (float) num);
+        FadeTrack(lastSource, otherTargetVolume, otherLastTargetVolume, (float) fadeProgress);
       }
       else
       {

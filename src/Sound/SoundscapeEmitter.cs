@@ -163,15 +163,15 @@ namespace Elnevel.Sound
             // Both are cleared, so any later SetSoundscape with an asset counts as a change.
             soundscape = null;
             overrideSoundscape = null;
-            var source = GetActiveSoundSource();
-            var source2 = GetInactiveSoundSource();
+            var activeSource = GetActiveSoundSource();
+            var inactiveSource = GetInactiveSoundSource();
 
             if (instant)
             {
-                source.Stop();
-                source.Clear();
-                source2.Stop();
-                source2.Clear();
+                activeSource.Stop();
+                activeSource.Clear();
+                inactiveSource.Stop();
+                inactiveSource.Clear();
                 effectSource.Stop();
 
                 waitTimer = 0f;
@@ -181,9 +181,9 @@ namespace Elnevel.Sound
             {
                 // A non-instant stop fades both track sources from their current volume to zero
                 // over crossfadeTime. Update stops each one when it reaches zero.
-                lastTargetVolume = source.VolumeModifier;
+                lastTargetVolume = activeSource.VolumeModifier;
                 targetVolume = 0f;
-                otherLastTargetVolume = source2.VolumeModifier;
+                otherLastTargetVolume = inactiveSource.VolumeModifier;
                 otherTargetVolume = 0f;
                 fadeTimer = crossfadeTime;
                 if (effectSource.IsPlaying)
