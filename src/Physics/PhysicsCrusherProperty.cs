@@ -23,13 +23,13 @@ namespace Elnevel.Physics {
         /// so it always returns false.
         /// </summary>
         public bool HasMotionFlag(int direction) {
-            var flag = PhysicsCrushMotionFlags.None;
+            var motionFlag = PhysicsCrushMotionFlags.None;
             if (direction > 0) {
-                flag = PhysicsCrushMotionFlags.Forward;
+                motionFlag = PhysicsCrushMotionFlags.Forward;
             } else if (direction < 0) {
-                flag = PhysicsCrushMotionFlags.Backward;
+                motionFlag = PhysicsCrushMotionFlags.Backward;
             }
-            return HasMotionFlag(flag);
+            return HasMotionFlag(motionFlag);
         }
     }
 }
