@@ -33,14 +33,14 @@ namespace Elnevel.RuntimeConsole.Commands
             DetectLifePostProcessManager inviewManager = GameManager.PostProcessManager.DetectLifeManager;
 
 
-            int num = args.Length;
+            int argCount = args.Length;
 
             float transitionDuration = defaultTransition;
             float customRadiusSize = defaultRadius;
 
-            if (num > 0)
+            if (argCount > 0)
             {
-                if (num == 1)
+                if (argCount == 1)
                 {
                     // The parsed radius is never applied, so the radius argument currently has no
                     // effect.
@@ -48,7 +48,7 @@ namespace Elnevel.RuntimeConsole.Commands
                     {
                     }
                 }
-                else if (num == 2)
+                else if (argCount == 2)
                 {
                     int.TryParse(args[0], out int arg1);
 
