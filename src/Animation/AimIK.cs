@@ -242,19 +242,19 @@ namespace Elnevel.Animation
 
         private Vector3 GetTargetPoint()
         {
-            Vector3 vector = target.GetPosition();
+            Vector3 targetPoint = target.GetPosition();
             // aimTargetOffset is in the aimed transform's local space; targetPositionOffset below
             // is added in world space.
-            vector += aimTransform.TransformDirection(aimTargetOffset);
+            targetPoint += aimTransform.TransformDirection(aimTargetOffset);
             if (targetDirectionOffset != Vector3.zero)
             {
-                vector += aimTransform.TransformDirection(targetDirectionOffset);
+                targetPoint += aimTransform.TransformDirection(targetDirectionOffset);
             }
             if(targetPositionOffset != Vector3.zero)
             {
-                vector += targetPositionOffset;
+                targetPoint += targetPositionOffset;
             }
-            return vector;
+            return targetPoint;
         }
 
         private Vector3 GetTargetDirection()
