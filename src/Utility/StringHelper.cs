@@ -113,8 +113,6 @@ namespace Elnevel.Utility
         /// </summary>
         public static string FormatTimeMilliseconds(float time)
         {
-            string str = string.Empty;
-
             int intRoundedTime = (int)time;
             int minutes = intRoundedTime / 60 / 1000;
             int seconds = (intRoundedTime / 1000) - (60 * minutes);
@@ -129,8 +127,6 @@ namespace Elnevel.Utility
         /// </summary>
         public static string FormatTimeSeconds(float time)
         {
-            string str = string.Empty;
-
             int intRoundedTime = (int)time;
             int minutes = intRoundedTime / 60;
             int seconds = intRoundedTime - (60 * minutes);
