@@ -128,10 +128,10 @@ namespace Elnevel.Shaders
             fxAddedToBuffers = new HashSet<DetectLifeFX>();
 
             // Inactive FX are not found here. They must register through AddDetectLifeFX.
-            DetectLifeFX[] array = FindObjectsOfType<DetectLifeFX>();
-            if (array != null)
+            DetectLifeFX[] foundInstances = FindObjectsOfType<DetectLifeFX>();
+            if (foundInstances != null)
             {
-                fxInstances = new List<DetectLifeFX>(array);
+                fxInstances = new List<DetectLifeFX>(foundInstances);
             }
             else
             {
