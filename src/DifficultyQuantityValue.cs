@@ -30,8 +30,7 @@ namespace Elnevel
             if (v1.Quantity > v2.Quantity) return true;
             else
             {
-                bool bigger = v1.LoadedQuantity > v2.LoadedQuantity;
-                return bigger;
+                return v1.LoadedQuantity > v2.LoadedQuantity;
             }
         }
         public static bool operator >=(DifficultyQuantityValue v1, DifficultyQuantityValue v2)
@@ -39,8 +38,7 @@ namespace Elnevel
             if (v1.Quantity >= v2.Quantity) return true;
             else
             {
-                bool bigger = v1.LoadedQuantity >= v2.LoadedQuantity;
-                return bigger;
+                return v1.LoadedQuantity >= v2.LoadedQuantity;
             }
         }
         public static bool operator <(DifficultyQuantityValue v1, DifficultyQuantityValue v2)
@@ -48,8 +46,7 @@ namespace Elnevel
             if (v1.Quantity < v2.Quantity) return true;
             else
             {
-                bool bigger = v1.LoadedQuantity < v2.LoadedQuantity;
-                return bigger;
+                return v1.LoadedQuantity < v2.LoadedQuantity;
             }
         }
         public static bool operator <=(DifficultyQuantityValue v1, DifficultyQuantityValue v2)
@@ -57,8 +54,7 @@ namespace Elnevel
             if (v1.Quantity <= v2.Quantity) return true;
             else
             {
-                bool bigger = v1.LoadedQuantity <= v2.LoadedQuantity;
-                return bigger;
+                return v1.LoadedQuantity <= v2.LoadedQuantity;
             }
         }
     }
