@@ -68,9 +68,9 @@ namespace Elnevel
 			StateData stateData = (StateData)dataIn;
 
 			GameObject instigator;
-			if (SaveLoadManager.TryFindGameObject(stateData.instigatorId, out GameObject obj))
+			if (SaveLoadManager.TryFindGameObject(stateData.instigatorId, out GameObject savedInstigator))
 			{
-				instigator = obj;
+				instigator = savedInstigator;
 			}
 			else
 			{

@@ -115,9 +115,9 @@ namespace Elnevel
 
 			timeOutTimer = stateData.timer;
 
-			if (SaveLoadManager.TryFindGameObject(stateData.instigatorId, out GameObject obj))
+			if (SaveLoadManager.TryFindGameObject(stateData.instigatorId, out GameObject savedInstigator))
 			{
-				instigator = obj;
+				instigator = savedInstigator;
 			}
 			else
 			{
