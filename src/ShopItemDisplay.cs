@@ -156,10 +156,10 @@ namespace Elnevel
           pickupInstance.Transform.localScale = Vector3.Scale(pickupInstance.Transform.localScale, entry.ScaleFactor);
         // The pickup is held in place on the shelf: kinematic and without gravity so it does not
         // fall or get knocked off.
-        if (pickupInstance.TryGetComponent(out Entity.PhysicsBehaviour component))
+        if (pickupInstance.TryGetComponent(out Entity.PhysicsBehaviour pickupPhysics))
         {
-          component.SetKinematic(true);
-          component.SetGravity(false);
+          pickupPhysics.SetKinematic(true);
+          pickupPhysics.SetGravity(false);
         }
         if (itemLabel)
           itemLabel.SetTextValue(pickupInstance);
