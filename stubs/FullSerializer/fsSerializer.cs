@@ -113,7 +113,7 @@ namespace FullSerializer
             }
             if (type.IsPrimitive)
             {
-                if (value is ulong ul && ul > long.MaxValue) return new fsData((double)ul);
+                if (value is ulong ul && ul > long.MaxValue) return new fsData(ul);
                 return new fsData(Convert.ToInt64(value, Invariant));
             }
 

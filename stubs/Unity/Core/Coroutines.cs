@@ -92,7 +92,7 @@ namespace UnityEngine
         {
             Stop();
             foreach (Coroutine c in s_Running.ToArray())
-                if (!c.m_Done && c.m_WaitObject == (object)this && Object.IsAlive(c.m_Owner) && c.m_Owner.gameObject.activeInHierarchy) c.Step();
+                if (!c.m_Done && c.m_WaitObject == this && Object.IsAlive(c.m_Owner) && c.m_Owner.gameObject.activeInHierarchy) c.Step();
         }
 
         internal static void StopWhere(Predicate<Coroutine> match)
