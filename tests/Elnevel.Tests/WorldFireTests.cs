@@ -9,7 +9,7 @@ namespace Elnevel.Tests
     /// The brazier (z = 20), the breakable box (z = 22), and behind the lane (x = 1) the spike
     /// hazard (z = 20) and the creaking board that rings the alarm bell (z = 24).
     /// </summary>
-    public class World2FireTests
+    public class WorldFireTests
     {
         [Fact]
         public void TheInteractKeyPutsTheBrazierOutAndLightsItAgain()

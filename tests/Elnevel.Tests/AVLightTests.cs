@@ -8,7 +8,7 @@ using Xunit;
 namespace Elnevel.Tests
 {
     /// <summary>The level's lamp, lighting the player on the visibility meter, switched by its interact key.</summary>
-    public class AV2LightTests
+    public class AVLightTests
     {
         private static LightSource Lamp => Object.FindObjectOfType<LightSource>();
 

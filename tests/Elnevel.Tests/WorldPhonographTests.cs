@@ -10,7 +10,7 @@ namespace Elnevel.Tests
     /// cylinders (bandages) on a difficulty whose saves cost an item; and the autosave volume
     /// behind the lane (x = 1, z = 18).
     /// </summary>
-    public class World2PhonographTests
+    public class WorldPhonographTests
     {
         [Fact]
         public void TapSavesOnlyWhenTheCylinderCostIsPaid()

@@ -7,7 +7,7 @@ using Xunit;
 namespace Elnevel.Tests
 {
     /// <summary>The in-game menus and HUD, as a player reaches them while playing.</summary>
-    public class UI2MenuTests
+    public class UIInGameMenuTests
     {
         private static MenuManager Menus => GameManager.UIManager.MenuManager;
         private static InGameHUD Hud => GameManager.UIManager.inGameHUD;

@@ -15,7 +15,7 @@ namespace Elnevel.Tests
     /// The player's journal: given as an item, opened with its key and closed with Escape or the key
     /// again; its window lists what he read, kept and researched, a section under each tab.
     /// </summary>
-    public class UI2JournalTests
+    public class UIJournalTests
     {
         [Fact]
         public void JournalKeyOpensTheJournalAndEscapeClosesIt()

@@ -17,7 +17,7 @@ namespace Elnevel.Tests
     /// (x = 5.5, z 35 to 39), on the "rat" entry, whose skull the lens studies and whose serum the
     /// burner distills from the skull, salts and bile.
     /// </summary>
-    public class World2ResearchTests
+    public class WorldResearchTests
     {
         private const string EntryId = "curios";
         private static ResearchManager Research => GameManager.ResearchManager;

@@ -6,7 +6,7 @@ using static Elnevel.Host.Build;
 namespace Elnevel.Tests
 {
     /// <summary>The action log: a line for a key picked up, when the action log setting allows it.</summary>
-    public class UI2ActionLogTests
+    public class UIActionLogTests
     {
         private static ActionLogWindow Log => GameManager.UIManager.GetWindow<ActionLogWindow>(UIWindowTypes.ActionLog);
 
