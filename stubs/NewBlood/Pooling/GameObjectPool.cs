@@ -23,27 +23,27 @@ namespace NewBlood
 
         public GameObject Rent(Vector3 position, Quaternion rotation, Transform parent)
         {
-            GameObject obj = null;
-            while (free.Count > 0 && !obj)
+            GameObject copy = null;
+            while (free.Count > 0 && !copy)
             {
-                obj = free.Pop(); // copies destroyed while in the pool are skipped
+                copy = free.Pop(); // copies destroyed while in the pool are skipped
             }
 
-            if (obj)
+            if (copy)
             {
-                Transform tr = obj.transform;
+                Transform tr = copy.transform;
                 tr.SetParent(parent, true);
                 tr.SetPositionAndRotation(position, rotation);
-                obj.SetActive(true);
+                copy.SetActive(true);
             }
             else
             {
-                obj = policy.Create(this, prefab, position, rotation, parent);
+                copy = policy.Create(this, prefab, position, rotation, parent);
             }
 
-            rented.Add(obj);
-            policy.OnRent(this, obj);
-            return obj;
+            rented.Add(copy);
+            policy.OnRent(this, copy);
+            return copy;
         }
 
         public bool TryReturn(GameObject item)
