@@ -1,36 +1,8 @@
 using Elnevel.Entity.Weapons;
-using Elnevel.Players;
 using UnityEngine;
 
 namespace Elnevel.Entity.Items
 {
-    public class ItemLoadoutTrigger : MonoBehaviour
-    {
-        [SerializeField]
-        private EntityBehaviour targetEntity;
-
-        [SerializeField]
-        private ItemLoadout loadout;
-
-        public void Play()
-        {
-            // Unity's bool conversion on a UnityEngine.Object is false for a destroyed object as
-            // well as null, so a target destroyed since setup hands out nothing.
-            if ((bool)targetEntity)
-            {
-                // The player is checked first and uses its own Inventory; any other entity needs
-                // an EntityInventory component or the trigger does nothing.
-                if (targetEntity is PlayerEntity playerEntity)
-                {
-                    playerEntity.Inventory.TryAddLoadout(loadout);
-                }
-                else if (((Component)targetEntity).TryGetComponent<EntityInventory>(out var component))
-                {
-                    component.TryAddLoadout(loadout);
-                }
-            }
-        }
-    }
     public class ItemModel : EntityModel
     {
         [SerializeField]
