@@ -186,26 +186,26 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
         if (HasCachedHitTargets) {
             int count = hitTargets.Count;
             if (count > 0) {
-                int num = 0;
+                int hitIndex = 0;
                 result.hitData = new SaveObjectId[count];
                 foreach (GameObject hitTarget in hitTargets) {
                     if (SaveLoadManager.TryGetGameObjectSaveId(hitTarget.gameObject, out saveObjectId))
-                        result.hitData[num] = saveObjectId;
+                        result.hitData[hitIndex] = saveObjectId;
 
-                    num++;
+                    hitIndex++;
                 }
             }
         }
 
         if (HasCachedTouchList) {
-            int count2 = touchEntityList.Count;
-            result.timerData = new TimerStateData[count2];
-            for (int i = 0; i < count2; i++) {
+            int touchCount = touchEntityList.Count;
+            result.timerData = new TimerStateData[touchCount];
+            for (int i = 0; i < touchCount; i++) {
                 EntityBehaviour entityBehaviour = touchEntityList[i];
-                if (SaveLoadManager.TryGetGameObjectSaveId(entityBehaviour.gameObject, out var saveObjectId2)) {
+                if (SaveLoadManager.TryGetGameObjectSaveId(entityBehaviour.gameObject, out var targetSaveId)) {
                     TimerInfo timerInfo = touchEntityTimerDict[entityBehaviour];
                     result.timerData[i] = new TimerStateData {
-                        targetId = saveObjectId2,
+                        targetId = targetSaveId,
                         timer = timerInfo.timer,
                         count = timerInfo.count
                     };
@@ -262,10 +262,10 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
                         && gameObject.TryFindEntity(out entityBehaviour)) {
                         // An entity may already have been added by a trigger enter before loading
                         // finished, so its timer is overwritten instead of being added twice.
-                        if (touchEntityTimerDict.TryGetValue(entityBehaviour, out var value)) {
-                            value.timer = timerStateData.timer;
-                            value.count = timerStateData.count;
-                            touchEntityTimerDict[entityBehaviour] = value;
+                        if (touchEntityTimerDict.TryGetValue(entityBehaviour, out var timerInfo)) {
+                            timerInfo.timer = timerStateData.timer;
+                            timerInfo.count = timerStateData.count;
+                            touchEntityTimerDict[entityBehaviour] = timerInfo;
                         }
                         else {
                             AddEntity(entityBehaviour, timerStateData.timer, timerStateData.count);
@@ -317,19 +317,19 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
         GameObject gameObject = other.gameObject;
         if (gameObject.TryFindEntity(out var entity) &&
             AreaEffectConfig.TryGetTargetProperty(entity, activeInstigator, out var targetProperty)) {
-            float num = MathHelper.RandomFloat(tickDelayMin, tickDelayMax);
+            float firstDelay = MathHelper.RandomFloat(tickDelayMin, tickDelayMax);
             if (targetProperty.DelayTimeMin > 0f)
-                num += MathHelper.RandomFloat(targetProperty.DelayTimeMin, targetProperty.DelayTimeMax);
+                firstDelay += MathHelper.RandomFloat(targetProperty.DelayTimeMin, targetProperty.DelayTimeMax);
 
             // A zero or negative first delay affects the target on entry; the entity is still
             // added afterwards and its timer, already at or below zero, fires on the next update.
-            if (isPlaying && num <= 0f) TryAffectTarget(entity);
+            if (isPlaying && firstDelay <= 0f) TryAffectTarget(entity);
 
             if (entity) {
                 if (!HasCachedTouchList) CreateTouchListCache();
 
                 if (!touchEntityTimerDict.ContainsKey(entity))
-                    AddEntity(entity, num, 0);
+                    AddEntity(entity, firstDelay, 0);
             }
         }
     }
@@ -415,11 +415,11 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
         }
 
         if (HasCachedTouchList)
-            for (int num = touchEntityList.Count - 1; num >= 0; num--) {
-                EntityBehaviour entityBehaviour = touchEntityList[num];
-                TimerInfo value = touchEntityTimerDict[entityBehaviour];
-                value.timer -= deltaTime;
-                if (value.timer <= 0f) {
+            for (int i = touchEntityList.Count - 1; i >= 0; i--) {
+                EntityBehaviour entityBehaviour = touchEntityList[i];
+                TimerInfo timerInfo = touchEntityTimerDict[entityBehaviour];
+                timerInfo.timer -= deltaTime;
+                if (timerInfo.timer <= 0f) {
                     // TryAffectTarget returns true only when the target is now dead; it is skipped
                     // without writing back its timer, since OnEntityKilled has already removed it
                     // from the collections.
@@ -427,22 +427,22 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
 
                     // Affecting an owner may remove entries earlier in the list, so the index is
                     // looked up again.
-                    num = touchEntityList.IndexOf(entityBehaviour);
+                    i = touchEntityList.IndexOf(entityBehaviour);
 
 
                     // Example: tickDuration 0.5 and tickCountMax 3 give the first hit plus three
                     // more, 0.5 s apart, then the entity is dropped while it is still inside.
-                    if (tickDuration > 0f && (tickCountMax <= 0 || value.count < tickCountMax)) {
-                        value.timer += tickDuration;
-                        value.count++;
+                    if (tickDuration > 0f && (tickCountMax <= 0 || timerInfo.count < tickCountMax)) {
+                        timerInfo.timer += tickDuration;
+                        timerInfo.count++;
                     }
                     else {
-                        RemoveEntity(num, entityBehaviour);
+                        RemoveEntity(i, entityBehaviour);
                         continue;
                     }
                 }
 
-                touchEntityTimerDict[entityBehaviour] = value;
+                touchEntityTimerDict[entityBehaviour] = timerInfo;
             }
 
         // runTimer stays at zero during the delay, so this only counts down once the effect is
@@ -523,10 +523,10 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
 
         if ((bool)fxLoopSystem) fxLoopSystem.Play(instigator);
 
-        if (TryGetGroundSurface(tr.position, out var surfaceContact1)) {
-            if (TryCreateDecal(surfaceContact1, out var decal)) decal.Play(instigator);
+        if (TryGetGroundSurface(tr.position, out var groundSurface)) {
+            if (TryCreateDecal(groundSurface, out var decal)) decal.Play(instigator);
 
-            if (TryCreateFireContact(surfaceContact1, AreaEffectConfig.FX.ContactFire, out var fireInstance)) {
+            if (TryCreateFireContact(groundSurface, AreaEffectConfig.FX.ContactFire, out var fireInstance)) {
                 fireInstance.SetInstigator(instigator);
                 fireInstance.SetMaxHealth();
             }
@@ -534,15 +534,15 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
 
         // Screen shake is scaled by how loud the trigger sound reaches the listener; a fully
         // attenuated sound gives no shake. With no sound it shakes at full strength.
-        float num = 1f;
+        float shakeScale = 1f;
         if ((bool)sfxSource && (bool)AreaEffectConfig.FX.TriggerSound) {
             sfxSource.Play(AreaEffectConfig.FX.TriggerSound, instigator);
-            num = sfxSource.PropagatedVolume;
+            shakeScale = sfxSource.PropagatedVolume;
         }
 
-        if (num > 0f && (bool)AreaEffectConfig.FX.ScreenShake && (bool)GameManager.Player) {
+        if (shakeScale > 0f && (bool)AreaEffectConfig.FX.ScreenShake && (bool)GameManager.Player) {
             ScreenShakeConfig screenShake = AreaEffectConfig.FX.ScreenShake;
-            GameManager.Player.Camera.ShakeScreen(screenShake.Direction, screenShake.Strength * num,
+            GameManager.Player.Camera.ShakeScreen(screenShake.Direction, screenShake.Strength * shakeScale,
                 screenShake.Duration);
         }
     }
@@ -609,9 +609,9 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
 
             // When an AI can see the instigator, the hit origin becomes the instigator's last seen
             // position, so the AI reacts toward the instigator rather than the zone centre.
-            if (target is AIEntity aIEntity) {
-                if (aIEntity.HasComponent(AIComponentFlags.Sense) &&
-                    aIEntity.Sense.TryGetDetection(activeInstigator.gameObject, out var info) && info.CanSee)
+            if (target is AIEntity aiEntity) {
+                if (aiEntity.HasComponent(AIComponentFlags.Sense) &&
+                    aiEntity.Sense.TryGetDetection(activeInstigator.gameObject, out var info) && info.CanSee)
                     originPoint = info.lastRealPosition;
             }
             else if (targetProperty.AffectTargetOwnerEntity) {
@@ -625,8 +625,8 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
                 }
             }
 
-            if (target.TryGetAttackEvent(out var info2)) {
-                DamageEventInfo damageEvent = info2.DamageEvent;
+            if (target.TryGetAttackEvent(out var attackEvent)) {
+                DamageEventInfo damageEvent = attackEvent.DamageEvent;
                 if ((bool)targetProperty.Damage) damageEvent.ApplyValues(targetProperty.Damage);
 
                 if ((bool)targetProperty.Force) damageEvent.force.ApplyValues(targetProperty.Force);
@@ -636,15 +636,15 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
                 damageEvent.force.direction = normalized;
                 damageEvent.source = gameObject;
                 damageEvent.instigator = activeInstigator.gameObject;
-                info2.targetFlags = AttackTargetHitFlags.Enemies | AttackTargetHitFlags.Allies | AttackTargetHitFlags.Self;
-                info2.senseFlags = AISenseHitFlags.Indirect;
-                info2.source = gameObject;
-                info2.origin = originPoint;
-                info2.point = targetPoint;
-                info2.normal = -normalized;
-                info2.instigator = activeInstigator.gameObject;
-                info2.force = damageEvent.Force;
-                target.OnAttacked(info2);
+                attackEvent.targetFlags = AttackTargetHitFlags.Enemies | AttackTargetHitFlags.Allies | AttackTargetHitFlags.Self;
+                attackEvent.senseFlags = AISenseHitFlags.Indirect;
+                attackEvent.source = gameObject;
+                attackEvent.origin = originPoint;
+                attackEvent.point = targetPoint;
+                attackEvent.normal = -normalized;
+                attackEvent.instigator = activeInstigator.gameObject;
+                attackEvent.force = damageEvent.Force;
+                target.OnAttacked(attackEvent);
             }
 
             // Checked after the attack, since the attack may have killed or destroyed the target.
@@ -652,32 +652,32 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
             bool isDead = target == null || target.HasComponent(EntityComponentFlags.Health) && target.Health.IsDead;
             if (isDead) {
                 if ((bool)targetProperty.ContactFire &&
-                    TryGetGroundSurface(targetPoint, out var surfaceContact1) &&
-                    TryCreateFireContact(surfaceContact1, targetProperty.ContactFire,
+                    TryGetGroundSurface(targetPoint, out var groundSurface) &&
+                    TryCreateFireContact(groundSurface, targetProperty.ContactFire,
                         out var fireInstance)) {
                     fireInstance.SetInstigator(activeInstigator.gameObject);
                     fireInstance.SetMaxHealth();
                 }
             }
             else {
-                EntityStatus component;
-                if ((bool)targetProperty.Effect && target.TryGetComponent(out component))
-                    component.AddEffect(targetProperty.Effect, activeInstigator.gameObject);
+                EntityStatus status;
+                if ((bool)targetProperty.Effect && target.TryGetComponent(out status))
+                    status.AddEffect(targetProperty.Effect, activeInstigator.gameObject);
 
                 int stimActionCount = targetProperty.StimActionCount;
                 int stimTagCount = targetProperty.StimTagCount;
                 if (stimActionCount > 0 || stimTagCount > 0) {
-                    EntityStimReceiver component2;
-                    if (target.TryGetComponent(out component2)) {
+                    EntityStimReceiver stimReceiver;
+                    if (target.TryGetComponent(out stimReceiver)) {
                         if (stimActionCount > 0) {
                             for (int i = 0; i < stimActionCount; i++)
-                                component2.TryReact(targetProperty.StimActions[i], gameObject,
+                                stimReceiver.TryReact(targetProperty.StimActions[i], gameObject,
                                     activeInstigator.gameObject);
                         }
 
                         if (stimTagCount > 0) {
                             for (int j = 0; j < stimTagCount; j++)
-                                component2.AddStimTag(targetProperty.StimTags[j], gameObject);
+                                stimReceiver.AddStimTag(targetProperty.StimTags[j], gameObject);
                         }
                     }
                 }
@@ -715,14 +715,14 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
     /// </summary>
     private Vector3 GetTargetPoint(EntityBehaviour target, AreaEffectTargetProperty targetProperty) {
         Vector3 position = target.Position;
-        AimTarget target2 = null;
-        bool flag = false;
+        AimTarget aimTarget = null;
+        bool hasAimTarget = false;
         if ((bool)target.Model && (bool)targetProperty.AimTarget)
-            flag = target.Model.TryGetAimTarget(targetProperty.AimTarget, out target2);
+            hasAimTarget = target.Model.TryGetAimTarget(targetProperty.AimTarget, out aimTarget);
 
-        if (!flag && target.gameObject.TryGetComponent(out target2)) flag = true;
+        if (!hasAimTarget && target.gameObject.TryGetComponent(out aimTarget)) hasAimTarget = true;
 
-        if (flag) position = target2.TargetPoint;
+        if (hasAimTarget) position = aimTarget.TargetPoint;
 
         return position;
     }
@@ -743,10 +743,10 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
         // square root.
         if (targetProperty.HasConditionFlag(AreaEffectTargetConditionFlags.FOVRange)) {
             float viewRange = targetProperty.ViewRange;
-            float num = viewRange * viewRange;
+            float viewRangeSqr = viewRange * viewRange;
             if ((bool)actorModel) targetPoint = actorModel.GetViewPosition();
 
-            if ((targetPoint - originPoint).sqrMagnitude > num) return false;
+            if ((targetPoint - originPoint).sqrMagnitude > viewRangeSqr) return false;
         }
 
         return true;
@@ -851,8 +851,8 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
         entity.OnEntityKilled -= RemoveEntity;
         // Stim tags added by this zone are removed when an entity leaves or the effect clears.
         if (AreaEffectConfig.TryGetTargetProperty(entity, activeInstigator, out var targetProperty) &&
-            entity.TryGetComponent(EntityComponentFlags.StimReceiver, out EntityStimReceiver component))
-            component.RemoveStimTags(targetProperty.StimTags, gameObject);
+            entity.TryGetComponent(EntityComponentFlags.StimReceiver, out EntityStimReceiver stimReceiver))
+            stimReceiver.RemoveStimTags(targetProperty.StimTags, gameObject);
     }
 
     /// <summary>
