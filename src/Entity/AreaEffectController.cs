@@ -236,7 +236,7 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
             else
                 activeInstigator = this;
 
-            if ((bool)fxLoopSystem) {
+            if (fxLoopSystem) {
                 // Prewarm makes the looping FX appear already in progress rather than starting
                 // from its first frame; ClearData turns it off again.
                 fxLoopSystem.SetPrewarm(prewarm: true);
@@ -374,7 +374,7 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
         raycastHit = default(RaycastHit);
         for (int i = 0; i < areaTriggers.Length; i++) areaTriggers[i].SetController(this);
 
-        SaveLoadManager.AddSaveComponent(this, (ISaveComponent)this);
+        SaveLoadManager.AddSaveComponent(this, this);
     }
 
     public override PropertyName GetEntityTypeId() {
@@ -465,14 +465,14 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
     }
 
     private EntityBehaviour GetInstigator() {
-        if ((bool)activeInstigator) return activeInstigator;
+        if (activeInstigator) return activeInstigator;
 
         return this;
     }
 
     private bool TryGetInstigator(out EntityBehaviour instigator) {
         bool result = false;
-        if ((bool)activeInstigator) {
+        if (activeInstigator) {
             instigator = activeInstigator;
             result     = true;
         }
@@ -484,11 +484,11 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
     }
 
     public void SetInstigator(GameObject instigator) {
-        if ((bool)instigator && instigator.TryFindEntity(out var entity)) activeInstigator = entity;
+        if (instigator && instigator.TryFindEntity(out var entity)) activeInstigator = entity;
     }
 
     public void SetInstigator(EntityBehaviour instigator) {
-        if ((bool)instigator) activeInstigator = instigator;
+        if (instigator) activeInstigator = instigator;
     }
 
     public void Play() {
@@ -519,9 +519,9 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
     }
 
     private void PlayFX(GameObject instigator) {
-        if ((bool)fxSystem) fxSystem.Play(instigator);
+        if (fxSystem) fxSystem.Play(instigator);
 
-        if ((bool)fxLoopSystem) fxLoopSystem.Play(instigator);
+        if (fxLoopSystem) fxLoopSystem.Play(instigator);
 
         if (TryGetGroundSurface(tr.position, out var groundSurface)) {
             if (TryCreateDecal(groundSurface, out var decal)) decal.Play(instigator);
@@ -535,12 +535,12 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
         // Screen shake is scaled by how loud the trigger sound reaches the listener; a fully
         // attenuated sound gives no shake. With no sound it shakes at full strength.
         float shakeScale = 1f;
-        if ((bool)sfxSource && (bool)AreaEffectConfig.FX.TriggerSound) {
+        if (sfxSource && AreaEffectConfig.FX.TriggerSound) {
             sfxSource.Play(AreaEffectConfig.FX.TriggerSound, instigator);
             shakeScale = sfxSource.PropagatedVolume;
         }
 
-        if (shakeScale > 0f && (bool)AreaEffectConfig.FX.ScreenShake && (bool)GameManager.Player) {
+        if (shakeScale > 0f && AreaEffectConfig.FX.ScreenShake && GameManager.Player) {
             ScreenShakeConfig screenShake = AreaEffectConfig.FX.ScreenShake;
             GameManager.Player.Camera.ShakeScreen(screenShake.Direction, screenShake.Strength * shakeScale,
                 screenShake.Duration);
@@ -548,7 +548,7 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
     }
 
     private void SetCollision(bool colliding, bool instant) {
-        if ((bool)physicsListener) physicsListener.SetColliding(colliding);
+        if (physicsListener) physicsListener.SetColliding(colliding);
 
         for (int i = 0; i < areaTriggers.Length; i++) areaTriggers[i].SetColliding(colliding);
 
@@ -565,12 +565,12 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
     /// back to its pool.
     /// </summary>
     public void Stop(bool playInterruptFX) {
-        if ((bool)fxLoopSystem) fxLoopSystem.Stop();
+        if (fxLoopSystem) fxLoopSystem.Stop();
 
-        if (playInterruptFX && (bool)fxInterruptSystem) fxInterruptSystem.Play();
+        if (playInterruptFX && fxInterruptSystem) fxInterruptSystem.Play();
 
         ClearData();
-        if ((bool)recycler)
+        if (recycler)
             recycler.Play();
         else
             Return();
@@ -620,16 +620,16 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
                     // same hit-once rules.
                     if (weaponEntity.HasOwner) TryAffectTarget(weaponEntity.Owner);
                 }
-                else if (target is FireSource fireSource && (bool)fireSource.OwnerEntity) {
+                else if (target is FireSource fireSource && fireSource.OwnerEntity) {
                     TryAffectTarget(fireSource.OwnerEntity);
                 }
             }
 
             if (target.TryGetAttackEvent(out var attackEvent)) {
                 DamageEventInfo damageEvent = attackEvent.DamageEvent;
-                if ((bool)targetProperty.Damage) damageEvent.ApplyValues(targetProperty.Damage);
+                if (targetProperty.Damage) damageEvent.ApplyValues(targetProperty.Damage);
 
-                if ((bool)targetProperty.Force) damageEvent.force.ApplyValues(targetProperty.Force);
+                if (targetProperty.Force) damageEvent.force.ApplyValues(targetProperty.Force);
 
                 damageEvent.point = targetPoint;
                 damageEvent.target = target.gameObject;
@@ -651,7 +651,7 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
             // Dead targets may leave ground fire; living ones get effects and stims.
             bool isDead = target == null || target.HasComponent(EntityComponentFlags.Health) && target.Health.IsDead;
             if (isDead) {
-                if ((bool)targetProperty.ContactFire &&
+                if (targetProperty.ContactFire &&
                     TryGetGroundSurface(targetPoint, out var groundSurface) &&
                     TryCreateFireContact(groundSurface, targetProperty.ContactFire,
                         out var fireInstance)) {
@@ -661,7 +661,7 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
             }
             else {
                 EntityStatus status;
-                if ((bool)targetProperty.Effect && target.TryGetComponent(out status))
+                if (targetProperty.Effect && target.TryGetComponent(out status))
                     status.AddEffect(targetProperty.Effect, activeInstigator.gameObject);
 
                 int stimActionCount = targetProperty.StimActionCount;
@@ -684,7 +684,7 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
             }
 
             // Recorded after the hit, so a target is counted even when it died from it.
-            if ((bool)target && hitCountMax > 0) {
+            if (target && hitCountMax > 0) {
                 if (!HasCachedHitTargets) CreateHitTargetsCache();
 
                 hitTargets.Add(target.gameObject);
@@ -717,7 +717,7 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
         Vector3 position = target.Position;
         AimTarget aimTarget = null;
         bool hasAimTarget = false;
-        if ((bool)target.Model && (bool)targetProperty.AimTarget)
+        if (target.Model && targetProperty.AimTarget)
             hasAimTarget = target.Model.TryGetAimTarget(targetProperty.AimTarget, out aimTarget);
 
         if (!hasAimTarget && target.gameObject.TryGetComponent(out aimTarget)) hasAimTarget = true;
@@ -737,14 +737,14 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
             IsSightcastBlocked(target, originPoint, targetPoint, targetProperty)) return false;
 
         if (targetProperty.HasConditionFlag(AreaEffectTargetConditionFlags.FOV) &&
-            (bool)actorModel && actorModel.GetViewFOVAngle(normalized) > targetProperty.ViewAngle) return false;
+            actorModel && actorModel.GetViewFOVAngle(normalized) > targetProperty.ViewAngle) return false;
 
         // Range is measured from the actor's view position when it has one; squared values avoid a
         // square root.
         if (targetProperty.HasConditionFlag(AreaEffectTargetConditionFlags.FOVRange)) {
             float viewRange = targetProperty.ViewRange;
             float viewRangeSqr = viewRange * viewRange;
-            if ((bool)actorModel) targetPoint = actorModel.GetViewPosition();
+            if (actorModel) targetPoint = actorModel.GetViewPosition();
 
             if ((targetPoint - originPoint).sqrMagnitude > viewRangeSqr) return false;
         }
@@ -789,10 +789,10 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
     }
 
     private bool TryCreateDecal(SurfaceContact surfaceContact, out VFXSystem decal) {
-        if ((bool)AreaEffectConfig.FX.DecalPrefab) {
+        if (AreaEffectConfig.FX.DecalPrefab) {
             Vector3 position;
             Quaternion rotation;
-            if ((bool)spawnTransform) {
+            if (spawnTransform) {
                 spawnTransform.position = surfaceContact.point;
                 spawnTransform.rotation = Quaternion.LookRotation(surfaceContact.normal);
                 position = spawnTransform.TransformPoint(AreaEffectConfig.FX.DecalPositionOffset);
@@ -815,7 +815,7 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
     }
 
     private bool TryCreateFireContact(SurfaceContact surfaceContact, FireSource firePrefab, out FireSource fireInstance) {
-        if ((bool)firePrefab) {
+        if (firePrefab) {
             Vector3 position = surfaceContact.point + surfaceContact.normal * 0.02f;
             Quaternion rotation = Quaternion.LookRotation(surfaceContact.normal);
             fireInstance = GameObjectGenerator.Create(firePrefab, position, rotation,
@@ -867,11 +867,11 @@ public class AreaEffectController : EntityBehaviour, ISaveComponent, IPoolRentHa
         allowEmission = true;
         damageEvent.Clear();
         SetCollision(colliding: false, instant: true);
-        if ((bool)visibilityVolume) visibilityVolume.Clear();
+        if (visibilityVolume) visibilityVolume.Clear();
 
         if (HasCachedHitTargets) hitTargets.Clear();
 
-        if ((bool)fxLoopSystem) fxLoopSystem.SetPrewarm(prewarm: false);
+        if (fxLoopSystem) fxLoopSystem.SetPrewarm(prewarm: false);
 
         if (HasCachedTouchList) {
             for (int i = touchEntityList.Count - 1; i >= 0; i--) RemoveEntity(touchEntityList[i]);
