@@ -309,20 +309,20 @@ public class AIHealth : EntityHealth
 		}
 		bool result = false;
 		GameObject instigator = hit.instigator;
-		bool flag = true;
-		bool flag2 = false;
+		bool dummyResult = true;
+		bool sawInstigator = false;
 		if (self.HasComponent(AIComponentFlags.Sense) && self.Sense.TryGetDetection(instigator, out var detection))
 		{
 			// Once combat has been sensed, merely noticing the instigator is enough to spoil a
 			// backstab. Before that, full sight is needed.
-			flag2 = detection.sightLevel >= (self.Sense.HasSensedCombat ? AIDetectLevel.Low : AIDetectLevel.High);
+			sawInstigator = detection.sightLevel >= (self.Sense.HasSensedCombat ? AIDetectLevel.Low : AIDetectLevel.High);
 		}
 		// Dummies accept every flagged backstab, whatever they sense.
 		if (self.IsDummy)
 		{
-			result = flag;
+			result = dummyResult;
 		}
-		else if (!flag2)
+		else if (!sawInstigator)
 		{
 			// An unaware AI can be backstabbed unless the instigator is its current target. An AI
 			// with no targeting is always open to it. An AI that saw the instigator never is.
@@ -441,9 +441,9 @@ public class AIHealth : EntityHealth
 			}
 			GameObject instigator = damageEvent.instigator;
 			// Vermin killed by a combat-capable AI let the killer taunt over the body.
-			if ((bool)self.Faction && self.Faction.IsVermin && (bool)instigator && instigator.TryFindEntity(out var entity) && entity is AIEntity aIEntity && aIEntity.HasComponent(AIComponentFlags.Combat))
+			if ((bool)self.Faction && self.Faction.IsVermin && (bool)instigator && instigator.TryFindEntity(out var entity) && entity is AIEntity aiEntity && aiEntity.HasComponent(AIComponentFlags.Combat))
 			{
-				aIEntity.Combat.TauntKill(self);
+				aiEntity.Combat.TauntKill(self);
 			}
 			base.Kill(damageEvent);
 		}
@@ -709,10 +709,10 @@ public class AIHealth : EntityHealth
 
 	public override void Flinch(EntityFlinchProperty property, DamageEventInfo damageEvent)
 	{
-		float num = property.Duration;
+		float flinchDuration = property.Duration;
 		// This overload sets the timer from the base duration first and extends it when clip
 		// length is added. Movement, combat and sound use the extended value.
-		flinchTimer = num;
+		flinchTimer = flinchDuration;
 		poiseTickTimer = config.Poise.RecoveryDelayTime;
 		poiseImmuneTimer = config.Poise.BreakCooldown;
 		if (property.GlobalCooldown > 0f)
@@ -749,8 +749,8 @@ public class AIHealth : EntityHealth
 				{
 					// The flinch lasts for its set duration plus the whole clip. For example, 0.5
 					// s plus a 1.2 s clip gives 1.7 s.
-					num += clip.length;
-					flinchTimer = num;
+					flinchDuration += clip.length;
+					flinchTimer = flinchDuration;
 				}
 				self.Model.InterruptGripLayerAction();
 				((EntityAnimatedModel)self.Model).PlayAnimation(animationParams);
@@ -775,10 +775,10 @@ public class AIHealth : EntityHealth
 		}
 		if (self.HasComponent(AIComponentFlags.Mobility))
 		{
-			self.Mobility.StopMoveTime = num;
+			self.Mobility.StopMoveTime = flinchDuration;
 			if (property.LockFaceDirection)
 			{
-				self.Mobility.StopRotateTime = num;
+				self.Mobility.StopRotateTime = flinchDuration;
 			}
 		}
 		if (self.HasComponent(AIComponentFlags.Combat))
@@ -788,7 +788,7 @@ public class AIHealth : EntityHealth
 				self.Combat.Interrupt(AIInterruptFlags.Control, cancelAnimation: false, instant: false);
 			}
 			// Combat stays blocked 0.1 seconds past the end of the flinch.
-			self.Combat.DelayTime = num + 0.1f;
+			self.Combat.DelayTime = flinchDuration + 0.1f;
 		}
 		if (self.HasComponent(AIComponentFlags.Sound) && (painSFXTimer <= 0f || property.IgnoreSoundCueCooldown))
 		{
@@ -797,7 +797,7 @@ public class AIHealth : EntityHealth
 			@params.instigator = damageEvent.instigator;
 			// Ambient sounds are muted for the flinch, and queued sounds are dropped, so the pain
 			// cue is heard.
-			self.Sounds.MuteChannel(EntitySoundChannels.Ambient, num);
+			self.Sounds.MuteChannel(EntitySoundChannels.Ambient, flinchDuration);
 			self.Sounds.ClearSoundQueue();
 			if (property.SoundCue.HasCueId)
 			{
@@ -830,7 +830,7 @@ public class AIHealth : EntityHealth
 			// set.
 			self.Combat.Interrupt(AIInterruptFlags.Control, cancelAnimation: true, instant: false);
 		}
-		float num = flinchProp.Duration;
+		float flinchDuration = flinchProp.Duration;
 		poiseTickTimer = config.Poise.RecoveryDelayTime;
 		poiseImmuneTimer = config.Poise.BreakCooldown;
 		if (flinchProp.GlobalCooldown > 0f)
@@ -861,7 +861,7 @@ public class AIHealth : EntityHealth
 				animationParams.exitTransition = flinchExitTransition;
 				if (flinchProp.AddAnimationClipDuration)
 				{
-					num += clip.length;
+					flinchDuration += clip.length;
 				}
 				self.Model.InterruptGripLayerAction();
 				((EntityAnimatedModel)self.Model).PlayAnimation(animationParams);
@@ -874,22 +874,22 @@ public class AIHealth : EntityHealth
 		}
 		if (self.HasComponent(AIComponentFlags.Mobility))
 		{
-			self.Mobility.StopMoveTime = num;
+			self.Mobility.StopMoveTime = flinchDuration;
 			if (flinchProp.LockFaceDirection)
 			{
-				self.Mobility.StopRotateTime = num;
+				self.Mobility.StopRotateTime = flinchDuration;
 			}
 		}
 		if (self.HasComponent(AIComponentFlags.Combat))
 		{
-			self.Combat.DelayTime = num + 0.1f;
+			self.Combat.DelayTime = flinchDuration + 0.1f;
 		}
 		if (self.HasComponent(AIComponentFlags.Sound) && (painSFXTimer <= 0f || flinchProp.IgnoreSoundCueCooldown))
 		{
 			SoundParams @params = SoundParams.Default;
 			@params.priority = flinchSoundPriority;
 			@params.instigator = damageEvent.instigator;
-			self.Sounds.MuteChannel(EntitySoundChannels.Ambient, num);
+			self.Sounds.MuteChannel(EntitySoundChannels.Ambient, flinchDuration);
 			self.Sounds.ClearSoundQueue();
 			if (flinchProp.SoundCue.HasCueId)
 			{
@@ -902,7 +902,7 @@ public class AIHealth : EntityHealth
 			painSFXTimer = 0.3f;
 		}
 		// Set last, so the timer includes any added clip length.
-		flinchTimer = num;
+		flinchTimer = flinchDuration;
 		this.OnFlinch?.Invoke(damageEvent);
 		Wake();
 	}
@@ -917,9 +917,9 @@ public class AIHealth : EntityHealth
 		{
 			EntityCorpseConfig corpseType = property.CorpseType;
 			GameObject instigator = damageEvent.instigator;
-			if (instance.HasModel && instance.Model is AIModel aIModel)
+			if (instance.HasModel && instance.Model is AIModel aiModel)
 			{
-				aIModel.SetAlertState(AIAlertLevel.None);
+				aiModel.SetAlertState(AIAlertLevel.None);
 			}
 			if (self.HasComponent(AIComponentFlags.Inventory))
 			{
@@ -938,7 +938,7 @@ public class AIHealth : EntityHealth
 			}
 			// Instant corpses get no death sound. The sound plays on the corpse's vocal channel
 			// but stays owned by this entity.
-			if (!instant && self.HasComponent(AIComponentFlags.Sound) && instance.TryGetComponent<Elnevel.Entity.Sound.EntitySound>(EntityComponentFlags.Sound, out var entity) && TryGetDeathSound(damageEvent.ConditionFlags, out var soundAsset) && entity.TryGetChannelSource(EntitySoundChannels.Vocal, out var source))
+			if (!instant && self.HasComponent(AIComponentFlags.Sound) && instance.TryGetComponent<Elnevel.Entity.Sound.EntitySound>(EntityComponentFlags.Sound, out var entitySound) && TryGetDeathSound(damageEvent.ConditionFlags, out var soundAsset) && entitySound.TryGetChannelSource(EntitySoundChannels.Vocal, out var source))
 			{
 				source.SetOwner(self.gameObject);
 				source.UpdateSoundRoom();
@@ -963,19 +963,19 @@ public class AIHealth : EntityHealth
 		Elnevel.Saving.SaveLoadManager.SetGlobalSpawnFlag(isActive: true);
 		instance = swapTarget.CreateEntity(position, rotation);
 		Elnevel.Saving.SaveLoadManager.SetGlobalSpawnFlag(isActive: false);
-		bool num = instance != null;
-		if (num)
+		bool created = instance != null;
+		if (created)
 		{
 			GameObject instigator = damageEvent.instigator;
-			if (instance.TryGetComponent<EntityHealth>(EntityComponentFlags.Health, out var entity))
+			if (instance.TryGetComponent<EntityHealth>(EntityComponentFlags.Health, out var health))
 			{
 				if ((bool)damageEvent.source)
 				{
 					// The swap target ignores the source that killed this entity and gets 1 second
 					// of invincibility, so the same hit cannot damage it.
-					entity.SetIgnoreDamageSource(damageEvent.source);
+					health.SetIgnoreDamageSource(damageEvent.source);
 				}
-				entity.AddInvincibilityTime(1f);
+				health.AddInvincibilityTime(1f);
 			}
 			TransferState(instance, instigator);
 			if (instance.HasModel)
@@ -992,14 +992,14 @@ public class AIHealth : EntityHealth
 					instance.Model.PlayFX(damageEvent.ModelFX, instigator);
 				}
 			}
-			if (self.HasComponent(AIComponentFlags.Sound) && instance.TryGetComponent<Elnevel.Entity.Sound.EntitySound>(EntityComponentFlags.Sound, out var entity2) && TryGetDeathSound(damageEvent.ConditionFlags, out var soundAsset) && entity2.TryGetChannelSource(EntitySoundChannels.Vocal, out var source))
+			if (self.HasComponent(AIComponentFlags.Sound) && instance.TryGetComponent<Elnevel.Entity.Sound.EntitySound>(EntityComponentFlags.Sound, out var entitySound) && TryGetDeathSound(damageEvent.ConditionFlags, out var soundAsset) && entitySound.TryGetChannelSource(EntitySoundChannels.Vocal, out var source))
 			{
 				source.SetOwner(self.gameObject);
 				source.UpdateSoundRoom();
 				source.Play(soundAsset, instigator);
 			}
 		}
-		return num;
+		return created;
 	}
 
 	protected override bool TryGetDeathSoundCue(DamageConditionFlags conditionFlags, out Elnevel.Entity.Sound.EntitySoundCue soundCue)
@@ -1048,8 +1048,8 @@ public class AIHealth : EntityHealth
 		DamageCriticalFlags restrictedDamageCriticalFlags = GetRestrictedDamageCriticalFlags(hit);
 		UpdateSurfaceContactFlags();
 		// The hit direction defaults to the source's forward.
-		Vector3 vector2 = (transform ? transform.forward : (self.Position - source.transform.position));
-		vector2.Normalize();
+		Vector3 hitDirection = (transform ? transform.forward : (self.Position - source.transform.position));
+		hitDirection.Normalize();
 		if (TryGetDamageEvent(out var damageEvent))
 		{
 			damageEvent.ApplyValues(hit.DamageEvent);
@@ -1069,20 +1069,20 @@ public class AIHealth : EntityHealth
 					self.Combat.ModifyMoraleAmount(AIMoraleFlags.RecieveDamage);
 				}
 				ActorEntity actorEntity = null;
-				bool flag = false;
+				bool isBetrayer = false;
 				Elnevel.Entity.Sound.EntitySoundCue soundCue = default(Elnevel.Entity.Sound.EntitySoundCue);
-				if (instigator.TryGetComponent<AIEntity>(out var component) && self.HasComponent(AIComponentFlags.Targeting))
+				if (instigator.TryGetComponent<AIEntity>(out var aiInstigator) && self.HasComponent(AIComponentFlags.Targeting))
 				{
-					AIRelationType relationship = self.Targeting.GetRelationship(component);
+					AIRelationType relationship = self.Targeting.GetRelationship(aiInstigator);
 					// Allied AI attackers count as betrayal: marked betrayers get the deliberate
 					// cue, others the accidental one. Neutral attackers count, but no cue is
 					// chosen for them.
 					if (relationship == AIRelationType.Allied)
 					{
-						actorEntity = component;
-						if ((bool)component.Targeting && component.Targeting.IsBetrayer(self))
+						actorEntity = aiInstigator;
+						if ((bool)aiInstigator.Targeting && aiInstigator.Targeting.IsBetrayer(self))
 						{
-							flag = true;
+							isBetrayer = true;
 							soundCue = AISoundCues.Vocal_Combat_FriendlyFire_Unaccidental;
 						}
 						else
@@ -1092,17 +1092,17 @@ public class AIHealth : EntityHealth
 					}
 					else if (relationship == AIRelationType.Neutral)
 					{
-						actorEntity = component;
+						actorEntity = aiInstigator;
 					}
 				}
-				else if (instigator.TryGetComponent<Elnevel.Players.PlayerEntity>(out var component2) && self.HasComponent(AIComponentFlags.Targeting))
+				else if (instigator.TryGetComponent<Elnevel.Players.PlayerEntity>(out var playerInstigator) && self.HasComponent(AIComponentFlags.Targeting))
 				{
-					AIRelationType relationship2 = self.Targeting.GetRelationship(component2);
+					AIRelationType relationship = self.Targeting.GetRelationship(playerInstigator);
 					isPlayer = true;
 					// A player allied with or neutral to this AI is treated as a traitor.
-					if (relationship2 == AIRelationType.Allied || relationship2 == AIRelationType.Neutral)
+					if (relationship == AIRelationType.Allied || relationship == AIRelationType.Neutral)
 					{
-						actorEntity = component2;
+						actorEntity = playerInstigator;
 						soundCue = AISoundCues.Vocal_React_Player_Traitor;
 					}
 				}
@@ -1110,7 +1110,7 @@ public class AIHealth : EntityHealth
 				{
 					if ((bool)self.Targeting)
 					{
-						if (flag)
+						if (isBetrayer)
 						{
 							self.Targeting.AddBetrayer(actorEntity, AIBetrayalTypeFlags.Damage);
 						}
