@@ -435,13 +435,13 @@ public class AIHealth : EntityHealth
 		}
 		else
 		{
-			if ((bool)self.Combat && self.Combat.InAction)
+			if (self.Combat && self.Combat.InAction)
 			{
 				self.Combat.PlayInterruptEvents();
 			}
 			GameObject instigator = damageEvent.instigator;
 			// Vermin killed by a combat-capable AI let the killer taunt over the body.
-			if ((bool)self.Faction && self.Faction.IsVermin && (bool)instigator && instigator.TryFindEntity(out var entity) && entity is AIEntity aiEntity && aiEntity.HasComponent(AIComponentFlags.Combat))
+			if (self.Faction && self.Faction.IsVermin && instigator && instigator.TryFindEntity(out var entity) && entity is AIEntity aiEntity && aiEntity.HasComponent(AIComponentFlags.Combat))
 			{
 				aiEntity.Combat.TauntKill(self);
 			}
@@ -508,7 +508,7 @@ public class AIHealth : EntityHealth
 			// Every equipped weapon with a fire source is put out.
 			for (int i = 0; i < weaponCount; i++)
 			{
-				if (self.Equipment.TryGetWeapon(i, out var weapon) && (bool)weapon.FireSource)
+				if (self.Equipment.TryGetWeapon(i, out var weapon) && weapon.FireSource)
 				{
 					weapon.FireSource.Douse(instigator);
 				}
@@ -565,7 +565,7 @@ public class AIHealth : EntityHealth
 		_ = AISoundCues.Vocal_Pain;
 		// Damage as a fraction of maximum life. For example, 25 damage against 100 max life gives
 		// 0.25.
-		float percent = damageEvent.amount * 1f / ((float)LifeAmountMax * 1f);
+		float percent = damageEvent.amount * 1f / (LifeAmountMax * 1f);
 		DamageCriticalFlags criticalFlags = damageEvent.GetCriticalFlags();
 		if (config.TryGetFlinchProperty(criticalFlags, flinchCooldowns, percent, out var flinchProp))
 		{
@@ -702,7 +702,7 @@ public class AIHealth : EntityHealth
 	{
 		damageEvent.GetConditionFlags();
 		DamageCriticalFlags criticalFlags = damageEvent.GetCriticalFlags();
-		float percent = damageEvent.amount * 1f / ((float)LifeAmountMax * 1f);
+		float percent = damageEvent.amount * 1f / (LifeAmountMax * 1f);
 		bool isCrouchedOrProning = self.HasComponent(AIComponentFlags.Mobility) && self.Mobility.IsCrouched;
 		return config.TryGetFlinchProperty(criticalFlags, flinchCooldowns, percent, isCrouchedOrProning, out property);
 	}
@@ -753,7 +753,7 @@ public class AIHealth : EntityHealth
 					flinchTimer = flinchDuration;
 				}
 				self.Model.InterruptGripLayerAction();
-				((EntityAnimatedModel)self.Model).PlayAnimation(animationParams);
+				self.Model.PlayAnimation(animationParams);
 				animationParams.Clear();
 			}
 			if (gripAnimationId != 0)
@@ -765,7 +765,7 @@ public class AIHealth : EntityHealth
 				animationParams.blendFlags = Elnevel.Animation.AnimationBlendFlags.BlendIn | Elnevel.Animation.AnimationBlendFlags.BlendOut;
 				animationParams.exitTransition = flinchExitTransition;
 				self.Model.InterruptGripLayerAction();
-				((EntityAnimatedModel)self.Model).PlayAnimation(animationParams);
+				self.Model.PlayAnimation(animationParams);
 				animationParams.Clear();
 			}
 			if (property.ModelFX.FXSystem != null)
@@ -817,7 +817,7 @@ public class AIHealth : EntityHealth
 	{
 		damageEvent.GetConditionFlags();
 		DamageCriticalFlags criticalFlags = damageEvent.GetCriticalFlags();
-		float percent = damageEvent.amount * 1f / ((float)LifeAmountMax * 1f);
+		float percent = damageEvent.amount * 1f / (LifeAmountMax * 1f);
 		bool isCrouchedOrProning = self.HasComponent(AIComponentFlags.Mobility) && self.Mobility.IsCrouched;
 		// Nothing happens when no flinch property matches this damage.
 		if (!config.TryGetFlinchProperty(criticalFlags, flinchCooldowns, percent, isCrouchedOrProning, out var flinchProp))
@@ -864,7 +864,7 @@ public class AIHealth : EntityHealth
 					flinchDuration += clip.length;
 				}
 				self.Model.InterruptGripLayerAction();
-				((EntityAnimatedModel)self.Model).PlayAnimation(animationParams);
+				self.Model.PlayAnimation(animationParams);
 				animationParams.Clear();
 			}
 			if (flinchProp.ModelFX.FXSystem != null)
@@ -969,7 +969,7 @@ public class AIHealth : EntityHealth
 			GameObject instigator = damageEvent.instigator;
 			if (instance.TryGetComponent<EntityHealth>(EntityComponentFlags.Health, out var health))
 			{
-				if ((bool)damageEvent.source)
+				if (damageEvent.source)
 				{
 					// The swap target ignores the source that killed this entity and gets 1 second
 					// of invincibility, so the same hit cannot damage it.
@@ -1080,7 +1080,7 @@ public class AIHealth : EntityHealth
 					if (relationship == AIRelationType.Allied)
 					{
 						actorEntity = aiInstigator;
-						if ((bool)aiInstigator.Targeting && aiInstigator.Targeting.IsBetrayer(self))
+						if (aiInstigator.Targeting && aiInstigator.Targeting.IsBetrayer(self))
 						{
 							isBetrayer = true;
 							soundCue = AISoundCues.Vocal_Combat_FriendlyFire_Unaccidental;
@@ -1108,7 +1108,7 @@ public class AIHealth : EntityHealth
 				}
 				if (actorEntity != null)
 				{
-					if ((bool)self.Targeting)
+					if (self.Targeting)
 					{
 						if (isBetrayer)
 						{
@@ -1140,12 +1140,12 @@ public class AIHealth : EntityHealth
 						reactSFXTimer = 5f;
 					}
 				}
-				if ((bool)config.DamageFX)
+				if (config.DamageFX)
 				{
 					surfaceContactFlags |= SurfaceContactFlags.VFX | SurfaceContactFlags.Sound;
 					// The effect is placed at the model's bounds centre when configured, otherwise
 					// 0.02 units off the hit surface.
-					Vector3 position = ((config.CenterDamageFX && (bool)entityBehaviour.Model) ? entityBehaviour.Model.GetBoundsCenter() : (hit.point + hit.normal * 0.02f));
+					Vector3 position = ((config.CenterDamageFX && entityBehaviour.Model) ? entityBehaviour.Model.GetBoundsCenter() : (hit.point + hit.normal * 0.02f));
 					Quaternion rotation = ((hit.direction != Vector3.zero) ? Quaternion.LookRotation(-hit.direction) : Quaternion.identity);
 					// Damage sound plays at most every 0.5 seconds. The visual effect plays on
 					// every hit.
@@ -1159,7 +1159,7 @@ public class AIHealth : EntityHealth
 				// A hit on an invulnerable AI reports false. A player's hit makes it complain at
 				// most every 5 seconds.
 				result = false;
-				if ((bool)instigator && instigator.TryFindPlayer(out _) && reactSFXTimer <= 0f && self.HasComponent(AIComponentFlags.Sound))
+				if (instigator && instigator.TryFindPlayer(out _) && reactSFXTimer <= 0f && self.HasComponent(AIComponentFlags.Sound))
 				{
 					self.Sounds.PlaySoundCue(AISoundCues.Vocal_React_AllyDamage, EntitySoundChannels.Vocal, instigator);
 					reactSFXTimer = 5f;
