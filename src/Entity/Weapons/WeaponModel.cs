@@ -18,16 +18,16 @@ namespace Elnevel.Entity.Weapons
 		{
 			get
 			{
-				int num = 0;
+				int chamberCount = 0;
 				if (this.LoaderCount > 0)
 				{
-					WeaponLoader[] array = this.loaders;
-					for (int i = 0; i < array.Length; i++)
+					WeaponLoader[] loaders = this.loaders;
+					for (int i = 0; i < loaders.Length; i++)
 					{
-						num += array[i].ChamberCount;
+						chamberCount += loaders[i].ChamberCount;
 					}
 				}
-				return num;
+				return chamberCount;
 			}
 		}
 
@@ -362,45 +362,45 @@ namespace Elnevel.Entity.Weapons
 		/// </summary>
 		public void SetLoadedAmmo(int ammoCount)
 		{
-			int num = 0;
+			int chamberIndex = 0;
 			if (this.CylinderCount > 0)
 			{
 				WeaponCylinder cylinder = this.GetCylinder();
 				// Takes control of the cylinder before reading its turn index.
 				cylinder.SetControl(true);
-				num = cylinder.TurnIndex;
+				chamberIndex = cylinder.TurnIndex;
 			}
 			if (this.LoaderCount > 0)
 			{
 				WeaponLoader loader = this.GetLoader();
 				int chamberCount = loader.ChamberCount;
-				int num2 = 0;
+				int loadAmount = 0;
 				loader.ClearChambers();
 				WeaponChamber weaponChamber;
 				// Stops when the ammo runs out or no chamber has space, so surplus ammo is
 				// dropped.
-				while (ammoCount > 0 && loader.TryGetChamberWithSpace(num, 1, out weaponChamber))
+				while (ammoCount > 0 && loader.TryGetChamberWithSpace(chamberIndex, 1, out weaponChamber))
 				{
-					num2 = Mathf.Min(ammoCount, weaponChamber.AmmoSpace);
-					weaponChamber.ModifyAmmoCount(num2);
+					loadAmount = Mathf.Min(ammoCount, weaponChamber.AmmoSpace);
+					weaponChamber.ModifyAmmoCount(loadAmount);
 					weaponChamber.SetState(WeaponChamberStates.Loaded);
-					ammoCount -= num2;
+					ammoCount -= loadAmount;
 					// Reverse loaders walk the chambers downward, wrapping from 0 to the last
 					// index.
 					if (loader.ReverseLoad)
 					{
-						num--;
-						if (num < 0)
+						chamberIndex--;
+						if (chamberIndex < 0)
 						{
-							num = chamberCount - 1;
+							chamberIndex = chamberCount - 1;
 						}
 					}
 					else
 					{
-						num++;
-						if (num > chamberCount - 1)
+						chamberIndex++;
+						if (chamberIndex > chamberCount - 1)
 						{
-							num = 0;
+							chamberIndex = 0;
 						}
 					}
 				}
@@ -764,9 +764,9 @@ namespace Elnevel.Entity.Weapons
 			{
 				foreach (EntityHitbox entityHitbox in this.hitboxes)
 				{
-					foreach (EntityHitbox entityHitbox2 in otherHitboxes)
+					foreach (EntityHitbox otherHitbox in otherHitboxes)
 					{
-						entityHitbox.SetIgnoreCollider(entityHitbox2.GetCollider());
+						entityHitbox.SetIgnoreCollider(otherHitbox.GetCollider());
 					}
 				}
 			}

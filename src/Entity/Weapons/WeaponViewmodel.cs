@@ -105,11 +105,11 @@ namespace Elnevel.Entity.Weapons
 		/// </summary>
 		public override void SetRendered(int value)
 		{
-			bool flag = value > 0;
-			base.gameObject.SetActive(flag);
+			bool isRendered = value > 0;
+			base.gameObject.SetActive(isRendered);
 			if (this.loader)
 			{
-				this.loader.SetRenderState(flag);
+				this.loader.SetRenderState(isRendered);
 			}
 			if (value == 0)
 			{
@@ -122,27 +122,27 @@ namespace Elnevel.Entity.Weapons
 		/// </summary>
 		public void SetGripStateRender(HandGripFlags gripState)
 		{
-			bool enabled = false;
-			bool enabled2 = false;
+			bool showLeftArm = false;
+			bool showRightArm = false;
 			switch (gripState)
 			{
 			case HandGripFlags.RightHand:
-				enabled2 = true;
+				showRightArm = true;
 				break;
 			case HandGripFlags.LeftHand:
-				enabled = true;
+				showLeftArm = true;
 				break;
 			case HandGripFlags.Both:
-				enabled = (enabled2 = true);
+				showLeftArm = (showRightArm = true);
 				break;
 			}
 			if (this.leftArmRenderer)
 			{
-				this.leftArmRenderer.enabled = enabled;
+				this.leftArmRenderer.enabled = showLeftArm;
 			}
 			if (this.rightArmRenderer)
 			{
-				this.rightArmRenderer.enabled = enabled2;
+				this.rightArmRenderer.enabled = showRightArm;
 			}
 		}
 
