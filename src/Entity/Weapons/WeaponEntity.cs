@@ -216,7 +216,7 @@ namespace Elnevel.Entity.Weapons
 		public InventoryItem LinkedItem => linkedItem;
 
 		public EntityBehaviour Owner => ownerEntity;
-		public WeaponModel Model => model as WeaponModel;
+		public WeaponModel Model => model;
 		public WeaponConfig Config => config;
 		private WeaponConfig config => base.config as WeaponConfig;
 		protected WeaponModel model => base.model as WeaponModel;

@@ -491,7 +491,7 @@ namespace Elnevel.Entity.Weapons
 			this.SetAnimationInt(WeaponModel.actionSubAnimId, actionSubIndex);
 			if (blendAnimation)
 			{
-				this.SetAnimationFloat(WeaponModel.sequenceBlendAnimId, (float)sequenceIndex);
+				this.SetAnimationFloat(WeaponModel.sequenceBlendAnimId, sequenceIndex);
 			}
 			else
 			{
@@ -542,7 +542,7 @@ namespace Elnevel.Entity.Weapons
 
 		public void SetAttackSequence(int index)
 		{
-			this.SetAnimationFloat(WeaponModel.attackSequenceAnimId, (float)index);
+			this.SetAnimationFloat(WeaponModel.attackSequenceAnimId, index);
 		}
 
 		public void SetAttackState(int index)
