@@ -154,7 +154,7 @@ namespace Elnevel.Entity
         public bool                                             AllowLifesteal => od.Lifesteal.Enabled;
         public int                                              LifeAmount => lifeAmount;
         public int                                              LifeAmountMax => Mathf.RoundToInt((!!od ? od.AmountMax : 100) * GetLifeAmountMaxModifier());
-        public float                                            LifePercentage => ((float)lifeAmount) / (LifeAmountMax * 1f);    
+        public float                                            LifePercentage => lifeAmount / (LifeAmountMax * 1f);    
         public float                                            SanityAmountMax => od.Sanity.AmountMax;
         public float                                            SanityPercentage => (sanityAmount * 1f) / (SanityAmountMax * 1f);
         public float                                            DeathTime => deathTime;
@@ -1921,7 +1921,7 @@ namespace Elnevel.Entity
             DamageCriticalFlags criticalFlags = damageEvent.GetCriticalFlags();
             // This uses the event's amount as set before armor. For example, 25 damage against a
             // max of 100 gives 0.25.
-            float damagePercentage = ((float)damageEvent.amount) / (LifeAmountMax * 1f);
+            float damagePercentage = damageEvent.amount / (LifeAmountMax * 1f);
 
             return od.TryGetFlinchProperty(criticalFlags, flinchCooldowns, damagePercentage, out property);
         }
