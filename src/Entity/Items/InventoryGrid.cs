@@ -261,7 +261,7 @@ namespace Elnevel.Entity.Items
 				
 				if (Inventory != null)
 				{
-					EntityInventory entityInventory = Inventory as EntityInventory;
+					EntityInventory entityInventory = Inventory;
 					if (entityInventory != null)
 					{
 						// TryPlaceItem may destroy the item after stacking, and DropItem handles

@@ -15,7 +15,7 @@ namespace Elnevel.Entity.Items
         {
             // Unity's bool conversion on a UnityEngine.Object is false for a destroyed object as
             // well as null, so a target destroyed since setup hands out nothing.
-            if ((bool)targetEntity)
+            if (targetEntity)
             {
                 // The player is checked first and uses its own Inventory; any other entity needs
                 // an EntityInventory component or the trigger does nothing.
@@ -23,7 +23,7 @@ namespace Elnevel.Entity.Items
                 {
                     playerEntity.Inventory.TryAddLoadout(loadout);
                 }
-                else if (((Component)targetEntity).TryGetComponent<EntityInventory>(out var component))
+                else if (targetEntity.TryGetComponent<EntityInventory>(out var component))
                 {
                     component.TryAddLoadout(loadout);
                 }

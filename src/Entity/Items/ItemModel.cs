@@ -16,7 +16,7 @@ namespace Elnevel.Entity.Items
             base.SetOwner(owner);
             // The health bar follows the item's owner, not the item, so it is set only when the
             // model belongs to an owned InventoryItem.
-            if ((bool)healthBar && owner is InventoryItem inventoryItem && (bool)inventoryItem && (bool)inventoryItem.Owner)
+            if (healthBar && owner is InventoryItem inventoryItem && inventoryItem && inventoryItem.Owner)
             {
                 healthBar.SetEntity(inventoryItem.Owner);
             }
@@ -27,7 +27,7 @@ namespace Elnevel.Entity.Items
             // Re-applies the cartridge look after visibility changes, so a shown model matches the
             // current chamber state.
             base.SetRendered(isRendered);
-            if ((bool)weaponCartridge)
+            if (weaponCartridge)
             {
                 weaponCartridge.RefreshCartridgeState();
             }
@@ -35,7 +35,7 @@ namespace Elnevel.Entity.Items
 
         public void SetLoadedType(WeaponAmmoTypeConfig ammoType)
         {
-            if ((bool)weaponCartridge)
+            if (weaponCartridge)
             {
                 weaponCartridge.SetAmmoType(ammoType);
             }
@@ -43,7 +43,7 @@ namespace Elnevel.Entity.Items
 
         public void SetLoadedState(WeaponChamberStates chamberState)
         {
-            if ((bool)weaponCartridge)
+            if (weaponCartridge)
             {
                 weaponCartridge.SetCartridgeState(chamberState);
             }

@@ -274,7 +274,7 @@ namespace Elnevel.Entity.Items
         /// </summary>
         private void TurnToShelfMode(ShelfMode mode, int direction)
         {
-            if (shelfMode != (ShelfMode)mode)
+            if (shelfMode != mode)
             {
                 // Close browsing.
                 controller.CloseWindows();
