@@ -194,7 +194,7 @@ namespace Elnevel.Entity
 
             // Any blocker stim tag currently on the host suppresses all triggers.
             if (HasEntityBehaviour 
-                && ((Component)entityBehaviour).TryGetComponent(out EntityStimReceiver stimReceiver)
+                && entityBehaviour.TryGetComponent(out EntityStimReceiver stimReceiver)
                 && stimReceiver.HasAnyStimTags(config.BlockerStimTags))
             {
                 return false;

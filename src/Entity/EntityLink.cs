@@ -88,7 +88,7 @@ namespace Elnevel.Entity
         private void Awake()
         {
             // An entity assigned in the inspector counts as linked from the start.
-            HasEntity = (bool)entityBehaviour;
+            HasEntity = entityBehaviour;
             // Default to active only when nothing (such as a load) has already set the state.
             if (!WasEntitySetActive)
             {
@@ -128,7 +128,7 @@ namespace Elnevel.Entity
             entityBehaviour = entity;
             // Passing null or a destroyed object leaves the link empty without raising
             // OnSetEntity.
-            HasEntity = (bool)entity;
+            HasEntity = entity;
             if (HasEntity)
             {
                 entity.OnEntityDestroy += OnEntityDestroyedEvent;
