@@ -46,8 +46,8 @@ namespace Elnevel.Entity
 
         public bool HasOperation(MathArithmeticOperation operation)
         {
-            var flag = MathHelper.ToOperationFlag(operation);
-            return HasOperationFlag(flag);
+            var operationFlag = MathHelper.ToOperationFlag(operation);
+            return HasOperationFlag(operationFlag);
         }
 
         public bool HasOperationFlag(MathArithmeticOperationFlags flag)

@@ -727,15 +727,15 @@ namespace Elnevel.Entity.Items {
                 int tabIndex = currentSection.TabIndex + direction;
                 JournalSection newSection = currentSection;
 
-                bool flag = false;
-                while(!flag && tabIndex >= 0 && tabIndex < sectionList.Count)
+                bool foundTarget = false;
+                while(!foundTarget && tabIndex >= 0 && tabIndex < sectionList.Count)
                 {
                     newSection = sectionList[tabIndex];
                     if(newSection != currentSection
                         && AllowSection(newSection.SectionFlags)
                         && !newSection.HasParentSection)
                     {
-                        flag = true;
+                        foundTarget = true;
 
                         targetSection = newSection;
                         PlayTurnPageAnimationSequence(direction);
@@ -746,7 +746,7 @@ namespace Elnevel.Entity.Items {
 
                 // When a target is found, the page-turn animation is played twice: once inside the
                 // loop and again here.
-                if (flag)
+                if (foundTarget)
                 {
                     PlayTurnPageAnimationSequence(direction);
                 }

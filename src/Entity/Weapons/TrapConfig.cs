@@ -153,8 +153,8 @@ namespace Elnevel.Entity.Weapons
 		/// </summary>
 		public bool TryGetTargetProperty(EntityBehaviour target, EntityBehaviour instigator, out TrapTargetProperty property)
 		{
-			int num = this.targetProperties.Length;
-			for (int i = 0; i < num; i++)
+			int propertyCount = this.targetProperties.Length;
+			for (int i = 0; i < propertyCount; i++)
 			{
 				property = this.targetProperties[i];
 				if (property.AllowEntityTarget(target, instigator))
