@@ -152,9 +152,9 @@ public class AIHealth : EntityHealth
 				SetLifePercentageOfMax(result.percentage);
 				// The reaction is resumed only when the id still resolves. Otherwise the entity
 				// loads out of reaction.
-				if (result.reaction && self.HasComponent(AIComponentFlags.Think) && self.Think.TryGetReaction(result.reactId, out var value) && self.Think.TryGetReactTask(out reactTask))
+				if (result.reaction && self.HasComponent(AIComponentFlags.Think) && self.Think.TryGetReaction(result.reactId, out var savedReaction) && self.Think.TryGetReactTask(out reactTask))
 				{
-					reaction = value;
+					reaction = savedReaction;
 					inReaction = true;
 				}
 				else
@@ -466,14 +466,14 @@ public class AIHealth : EntityHealth
 			{
 				task.WakeUp(doDelay: false);
 			}
-			if (self.Think.TryGetReaction(blindReactPropertyId, out var value) && self.Think.TryGetReactTask(out var task2))
+			if (self.Think.TryGetReaction(blindReactPropertyId, out var blindReaction) && self.Think.TryGetReactTask(out var blindReactTask))
 			{
 				if (!self.Think.IsASentry)
 				{
 					// Sentries react without turning to face the blinding source.
-					task2.SetFaceTarget(source.transform.position);
+					blindReactTask.SetFaceTarget(source.transform.position);
 				}
-				self.Think.PlayReaction(value);
+				self.Think.PlayReaction(blindReaction);
 				if (self.HasComponent(AIComponentFlags.Sense))
 				{
 					self.Sense.UpdateAlertness();
@@ -494,9 +494,9 @@ public class AIHealth : EntityHealth
 			}
 			return;
 		}
-		if (self.HasComponent(AIComponentFlags.Think) && self.Think.TryGetReaction(chokeReactPropertyId, out var value) && self.Think.CanPlayReaction(value))
+		if (self.HasComponent(AIComponentFlags.Think) && self.Think.TryGetReaction(chokeReactPropertyId, out var chokeReaction) && self.Think.CanPlayReaction(chokeReaction))
 		{
-			self.Think.PlayReaction(value);
+			self.Think.PlayReaction(chokeReaction);
 		}
 		if (self.HasComponent(AIComponentFlags.Equipment))
 		{

@@ -23,9 +23,9 @@ namespace Elnevel.Entity.Items
                 {
                     playerEntity.Inventory.TryAddLoadout(loadout);
                 }
-                else if (targetEntity.TryGetComponent<EntityInventory>(out var component))
+                else if (targetEntity.TryGetComponent<EntityInventory>(out var entityInventory))
                 {
-                    component.TryAddLoadout(loadout);
+                    entityInventory.TryAddLoadout(loadout);
                 }
             }
         }
