@@ -140,19 +140,19 @@ public class AIHealth : EntityHealth
 		{
 			// Older EntityHealth.HealthData records are converted. They have no reaction fields,
 			// so reaction stays false and no reaction is restored.
-			AIHealthData result = ((!(dataIn is EntityHealth.HealthData dataIn2)) ? ((AIHealthData)dataIn) : ConvertToAIFormat(dataIn2));
+			AIHealthData healthData = ((!(dataIn is EntityHealth.HealthData oldHealthData)) ? ((AIHealthData)dataIn) : ConvertToAIFormat(oldHealthData));
 			// Zero or less means dead. The entity is set dead at once, without creating a corpse
 			// or playing death events.
-			if (result.percentage <= 0f)
+			if (healthData.percentage <= 0f)
 			{
 				SetDead(dead: true, instant: true, createCorpse: false, playEvents: false);
 			}
 			else
 			{
-				SetLifePercentageOfMax(result.percentage);
+				SetLifePercentageOfMax(healthData.percentage);
 				// The reaction is resumed only when the id still resolves. Otherwise the entity
 				// loads out of reaction.
-				if (result.reaction && self.HasComponent(AIComponentFlags.Think) && self.Think.TryGetReaction(result.reactId, out var savedReaction) && self.Think.TryGetReactTask(out reactTask))
+				if (healthData.reaction && self.HasComponent(AIComponentFlags.Think) && self.Think.TryGetReaction(healthData.reactId, out var savedReaction) && self.Think.TryGetReactTask(out reactTask))
 				{
 					reaction = savedReaction;
 					inReaction = true;
@@ -163,8 +163,8 @@ public class AIHealth : EntityHealth
 				}
 			}
 			// The invincibility values are restored for dead and living entities alike.
-			invincibilityTimer = result.invincibilityTime;
-			invincibilityFrames = result.invincibilityFrames;
+			invincibilityTimer = healthData.invincibilityTime;
+			invincibilityFrames = healthData.invincibilityFrames;
 		}
 		catch
 		{
