@@ -954,7 +954,6 @@ public class AIHealth : EntityHealth
 
 	protected override bool TryCreateSwapTarget(EntityCorpseProperty property, DamageEventInfo damageEvent, out EntityBehaviour instance)
 	{
-		_ = tr;
 		Vector3 position = tr.position;
 		Quaternion rotation = tr.rotation;
 		EntityConfig swapTarget = property.SwapTarget;
