@@ -547,7 +547,7 @@ public class AIHealth : EntityHealth
 		{
 			sounds.PlaySoundCue(AISoundCues.Vocal_Pain, EntitySoundChannels.Vocal, @params);
 		}
-		painSFXTimer = 0.3f;
+		painSFXTimer = painSFXDelay;
 		Wake();
 	}
 
@@ -807,7 +807,7 @@ public class AIHealth : EntityHealth
 			{
 				self.Sounds.PlaySoundCue(AISoundCues.Vocal_Pain, EntitySoundChannels.Vocal, @params);
 			}
-			painSFXTimer = 0.3f;
+			painSFXTimer = painSFXDelay;
 		}
 		this.OnFlinch?.Invoke(damageEvent);
 		Wake();
@@ -899,7 +899,7 @@ public class AIHealth : EntityHealth
 			{
 				self.Sounds.PlaySoundCue(AISoundCues.Vocal_Pain, EntitySoundChannels.Vocal, @params);
 			}
-			painSFXTimer = 0.3f;
+			painSFXTimer = painSFXDelay;
 		}
 		// Set last, so the timer includes any added clip length.
 		flinchTimer = flinchDuration;
@@ -1119,7 +1119,7 @@ public class AIHealth : EntityHealth
 							{
 								soundCue = (isPlayer ? AISoundCues.Vocal_React_Player_Traitor : AISoundCues.Vocal_Combat_FriendlyFire_StartInfight);
 							}
-							betrayalDamageTimer = 1f;
+							betrayalDamageTimer = betrayalDamageCooldown;
 						}
 					}
 					if (IsAlive && reactSFXTimer <= 0f && self.HasComponent(AIComponentFlags.Sound))
@@ -1136,7 +1136,7 @@ public class AIHealth : EntityHealth
 							self.Sounds.PlaySoundCue(soundCue, EntitySoundChannels.Vocal, instigator);
 						}
 						// Reaction cues then wait 5 seconds.
-						reactSFXTimer = 5f;
+						reactSFXTimer = reactSFXCooldown;
 					}
 				}
 				if (config.DamageFX)
@@ -1149,7 +1149,7 @@ public class AIHealth : EntityHealth
 					// Damage sound plays at most every 0.5 seconds. The visual effect plays on
 					// every hit.
 					CreateDamageFX(config.DamageFX, damageEvent, position, rotation, damageSFXTimer <= 0f);
-					damageSFXTimer = 0.5f;
+					damageSFXTimer = damageSFXCooldown;
 				}
 				this.OnAttack?.Invoke(hit);
 			}
@@ -1161,7 +1161,7 @@ public class AIHealth : EntityHealth
 				if (instigator && instigator.TryFindPlayer(out _) && reactSFXTimer <= 0f && self.HasComponent(AIComponentFlags.Sound))
 				{
 					self.Sounds.PlaySoundCue(AISoundCues.Vocal_React_AllyDamage, EntitySoundChannels.Vocal, instigator);
-					reactSFXTimer = 5f;
+					reactSFXTimer = reactSFXCooldown;
 				}
 			}
 			// The component wakes for every hit, whether or not damage landed.
