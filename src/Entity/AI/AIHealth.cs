@@ -536,16 +536,16 @@ public class AIHealth : EntityHealth
 			return;
 		}
 		AISounds sounds = self.Sounds;
-		SoundParams @params = SoundParams.Default;
-		@params.instigator = damageEvent.instigator;
-		@params.priority = flinchSoundPriority;
+		SoundParams soundParams = SoundParams.Default;
+		soundParams.instigator = damageEvent.instigator;
+		soundParams.priority = flinchSoundPriority;
 		if (TryGetPainCue(damageEvent, out var soundCueParams))
 		{
-			sounds.PlaySoundCue(soundCueParams, @params);
+			sounds.PlaySoundCue(soundCueParams, soundParams);
 		}
 		else
 		{
-			sounds.PlaySoundCue(AISoundCues.Vocal_Pain, EntitySoundChannels.Vocal, @params);
+			sounds.PlaySoundCue(AISoundCues.Vocal_Pain, EntitySoundChannels.Vocal, soundParams);
 		}
 		painSFXTimer = painSFXDelay;
 		Wake();
@@ -792,20 +792,20 @@ public class AIHealth : EntityHealth
 		}
 		if (self.HasComponent(AIComponentFlags.Sound) && (painSFXTimer <= 0f || property.IgnoreSoundCueCooldown))
 		{
-			SoundParams @params = SoundParams.Default;
-			@params.priority = flinchSoundPriority;
-			@params.instigator = damageEvent.instigator;
+			SoundParams soundParams = SoundParams.Default;
+			soundParams.priority = flinchSoundPriority;
+			soundParams.instigator = damageEvent.instigator;
 			// Ambient sounds are muted for the flinch, and queued sounds are dropped, so the pain
 			// cue is heard.
 			self.Sounds.MuteChannel(EntitySoundChannels.Ambient, flinchDuration);
 			self.Sounds.ClearSoundQueue();
 			if (property.SoundCue.HasCueId)
 			{
-				self.Sounds.PlaySoundCue(property.SoundCue, @params);
+				self.Sounds.PlaySoundCue(property.SoundCue, soundParams);
 			}
 			else
 			{
-				self.Sounds.PlaySoundCue(AISoundCues.Vocal_Pain, EntitySoundChannels.Vocal, @params);
+				self.Sounds.PlaySoundCue(AISoundCues.Vocal_Pain, EntitySoundChannels.Vocal, soundParams);
 			}
 			painSFXTimer = painSFXDelay;
 		}
@@ -886,18 +886,18 @@ public class AIHealth : EntityHealth
 		}
 		if (self.HasComponent(AIComponentFlags.Sound) && (painSFXTimer <= 0f || flinchProp.IgnoreSoundCueCooldown))
 		{
-			SoundParams @params = SoundParams.Default;
-			@params.priority = flinchSoundPriority;
-			@params.instigator = damageEvent.instigator;
+			SoundParams soundParams = SoundParams.Default;
+			soundParams.priority = flinchSoundPriority;
+			soundParams.instigator = damageEvent.instigator;
 			self.Sounds.MuteChannel(EntitySoundChannels.Ambient, flinchDuration);
 			self.Sounds.ClearSoundQueue();
 			if (flinchProp.SoundCue.HasCueId)
 			{
-				self.Sounds.PlaySoundCue(flinchProp.SoundCue, @params);
+				self.Sounds.PlaySoundCue(flinchProp.SoundCue, soundParams);
 			}
 			else
 			{
-				self.Sounds.PlaySoundCue(AISoundCues.Vocal_Pain, EntitySoundChannels.Vocal, @params);
+				self.Sounds.PlaySoundCue(AISoundCues.Vocal_Pain, EntitySoundChannels.Vocal, soundParams);
 			}
 			painSFXTimer = painSFXDelay;
 		}
