@@ -72,14 +72,13 @@ namespace Elnevel.AI {
 
 		/// <summary>
 		/// Walks the ranges from minor up to major and maxRange. soundLevel ends at one below the
-		/// highest band whose scaled range still contains the distance. Example: with rangeMod.x =
-		/// 1 and distance 10, minor (8) fails at once and soundLevel stays levelMax - levelMin, so
-		/// the result clamps to levelMin. At distance 5, soundLevel becomes 3, giving levelMax - 3
-		/// clamped into range.
+		/// first (smallest) band whose scaled range contains the distance. Example: with rangeMod.x
+		/// = 1 and distance 10, minor (8) fails and moderate (12) holds it, so soundLevel becomes 1,
+		/// giving levelMax - 1. At distance 5, minor holds it and the result is levelMax.
 		/// </summary>
 		public int CalculateSoundLevel(int levelMin, int levelMax, float distance, float height, Vector2 rangeMod) {
-			// This starting value is kept when even the minor range is exceeded, so the result
-			// clamps to levelMin. height and only rangeMod.x are used.
+			// This starting value is kept when every range is exceeded, so the result clamps to
+			// levelMin. height and only rangeMod.x are used.
 			int soundLevel = (levelMax - levelMin);
 			int index = 1;
 
@@ -91,8 +90,6 @@ namespace Elnevel.AI {
 					result = GetHearingRange(index) * rangeMod.x;
 					if (distance <= result) {
 						soundLevel = (index - 1);
-					}
-					else {
 						break;
 					}
 				}

@@ -72,8 +72,8 @@ namespace Elnevel.Tests
             return go.GetComponent<AIEntity>();
         }
 
-        /// <summary>A sound played where given, of the AI level given, as a sound source in the level plays it.</summary>
-        public static SoundSource Noise(Vector3 at, AISoundType level, GameObject instigator, float range = 30f)
+        /// <summary>A sound played where given, of the AI level given (down to the lowest given, by distance), as a sound source in the level plays it.</summary>
+        public static SoundSource Noise(Vector3 at, AISoundType level, GameObject instigator, float range = 30f, AISoundType? lowest = null)
         {
             GameObject go = Go("Noise", null, at);
             go.SetActive(false);
@@ -81,7 +81,7 @@ namespace Elnevel.Tests
             var source = Widgets(Add<SoundSource>(go));
             go.SetActive(true);
             var clip = AudioClip.Create("noise", 44100, 1, 44100, false);
-            var asset = Asset<SoundAsset>("Noise", ("clips", new[] { clip }), ("AILevelMax", level), ("AILevelMin", level),
+            var asset = Asset<SoundAsset>("Noise", ("clips", new[] { clip }), ("AILevelMax", level), ("AILevelMin", lowest ?? level),
                 ("rangeMax", range));
             source.Play(asset, instigator);
             return source;
