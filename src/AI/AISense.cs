@@ -1892,7 +1892,7 @@ namespace Elnevel.AI {
             if (self.HasComponent(AIComponentFlags.Sound) && warnCombatCooldownTimer <= 0f && self.Sounds.HasSoundCue(AISoundCues.Vocal_Combat_WarnAlly) && ally.HasComponent(AIComponentFlags.Targeting) && !ally.Targeting.HasTarget) {
                 warnCombatCooldownTimer = warnCombatCooldown;
                 ally.Sense.InformFrom(self);
-                self.Sounds.AddToSoundQueue(AISoundCues.Vocal_Inform_FoundPlayer, EntitySoundChannels.Vocal, 0f, ally.gameObject);
+                self.Sounds.AddToSoundQueue(AISoundCues.Vocal_Combat_WarnAlly, EntitySoundChannels.Vocal, 0f, ally.gameObject);
                 return true;
             }
 

@@ -1,5 +1,8 @@
 using Elnevel.AI;
 using Elnevel.Entity;
+using Elnevel.Entity.AI;
+using Elnevel.Entity.Sound;
+using Elnevel.Host;
 using UnityEngine;
 using Xunit;
 
@@ -92,6 +95,27 @@ namespace Elnevel.Tests
             var told = AIWorld.Detection(ally, player);
             Assert.False(told.WasSeen);
             Assert.True(told.WasHeard);
+            Object.Destroy(ally.gameObject);
+        }
+
+        [Fact]
+        public void GuardWhoHasThePlayerAsTargetWarnsAnAllyWithHisWarningBark()
+        {
+            var player = AIWorld.Level();
+            var guard = AIWorld.LevelGuard();
+            // his warning and his report of a found player told apart by their clips
+            var library = Build.Asset<AISoundCueLibrary>("Guard Warning Cues");
+            Build.Set(Build.Get(library, "vocal"), "combatWarnAlly", AIWorld.Bark("guard_warn"));
+            Build.Set(Build.Get(library, "vocal"), "informFoundPlayer", AIWorld.Bark("guard_found"));
+            guard.Sounds.SetLibraryOverride(library);
+            Assert.True(AIWorld.Until(() => guard.Targeting.GetTarget() == player.gameObject, 120));
+
+            // in his sight, facing away from the start
+            var ally = AIWorld.Guard(new Vector3(8f, 0f, 9f), Vector3.forward);
+            Assert.True(AIWorld.Until(() => guard.Sounds.IsChannelPlaying(EntitySoundChannels.Vocal), 120));
+            Assert.Contains(Game.Look(), l => l.Contains("guard_warn"));
+            Assert.DoesNotContain(Game.Look(), l => l.Contains("guard_found"));
+            guard.Sounds.ClearLibraryOverride();
             Object.Destroy(ally.gameObject);
         }
     }

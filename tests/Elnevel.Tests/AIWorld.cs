@@ -87,6 +87,10 @@ namespace Elnevel.Tests
             return source;
         }
 
+        /// <summary>A one-second bark of the clip's name, as a sound cue library holds one.</summary>
+        public static SoundAsset Bark(string clip) =>
+            Asset<SoundAsset>(clip, ("clips", new[] { AudioClip.Create(clip, 44100, 1, 44100, false) }));
+
         /// <summary>A wall of the level (World layer) standing across the x axis at x.</summary>
         public static GameObject Wall(float x, Vector3 near)
         {
