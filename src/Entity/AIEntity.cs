@@ -513,8 +513,9 @@ namespace Elnevel.Entity {
                 HasSetMode = true;
             } else {
                 nextMode = mode;
-                // A non-instant change only stores the next mode and wakes the entity; it does not
-                // start the transition timer.
+                // A non-instant change stores the next mode, which OnUpdate applies once the
+                // config's wake time has run out.
+                transitionTimer = config.WakeTime;
                 Wake();
             }
         }

@@ -136,6 +136,17 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void GuardSetToAModeNotAtOnceTakesItWhenHisWakeTimeRunsOut()
+        {
+            AIWorld.Level();
+            var guard = AIWorld.LevelGuard();
+            AIWorld.Command("NOTARGET 1");
+            guard.SetMode(AIModes.Inactive, false);
+            Assert.Equal(AIModes.Awake, guard.AIMode);
+            Assert.True(AIWorld.Until(() => guard.AIMode == AIModes.Inactive, 120));
+        }
+
+        [Fact]
         public void AWaypointSearchFromAnIndexPastTheGuardsRoundEndsWhenNoneOfItsPointsIsOfTheType()
         {
             AIWorld.Level();
