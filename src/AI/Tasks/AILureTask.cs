@@ -967,8 +967,8 @@ namespace Elnevel.AI.Tasks
 				{
 					owner.Sense.ClearDetection(target);
 				}
-				// Engage cooldown from lure chaining
-				if (this.hasAttacked && config.AllowLureChaining && config.CanBeSatiated)
+				// Engage cooldown when lure chaining is not allowed
+				if (this.hasAttacked && !config.AllowLureChaining && config.CanBeSatiated)
 				{
 					cooldownTimer = config.SatiationCooldown;
 				}
