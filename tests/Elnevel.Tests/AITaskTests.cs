@@ -136,6 +136,17 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void ASentrySetToLoopTurnsAllRound()
+        {
+            AIWorld.Level();
+            AIWorld.Command("NOTARGET 1");
+            var sentry = AIWorld.LoopingSentry(new Vector3(14f, 0f, 10f), Vector3.forward, clockwise: true);
+            // past the 60 degrees either side that a sentry sweeps by default, round to his back
+            Assert.True(AIWorld.Until(() => sentry.transform.forward.z < -0.5f, 600));
+            Object.Destroy(sentry.gameObject);
+        }
+
+        [Fact]
         public void GuardSetToAModeNotAtOnceTakesItWhenHisWakeTimeRunsOut()
         {
             AIWorld.Level();

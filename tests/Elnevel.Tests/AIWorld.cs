@@ -72,6 +72,24 @@ namespace Elnevel.Tests
             return go.GetComponent<AIEntity>();
         }
 
+        /// <summary>A guard of the library's prefab made a sentry that turns on the spot all round, the way given.</summary>
+        public static AIEntity LoopingSentry(Vector3 position, Vector3 facing, bool clockwise)
+        {
+            GameObject prefab = Game.Assets.GuardPrefab.gameObject;
+            prefab.SetActive(false);
+            GameObject go = UnityEngine.Object.Instantiate(prefab, position, Quaternion.LookRotation(facing));
+            prefab.SetActive(true);
+            Add<AISentry>(go, ("sentrySettings", new SentrySettings(SentryMoveType.Looping, 5f, new Vector2(60f, 60f), clockwise)));
+            var think = go.GetComponent<AIThink>();
+            var config = UnityEngine.Object.Instantiate((AIThinkConfig)Get(think, "config"));
+            var tasks = UnityEngine.Object.Instantiate((Elnevel.AI.Tasks.AITaskTreeSetup)Get(config, "taskSetup"));
+            Set(tasks, "sentry", Asset<Elnevel.AI.Tasks.AISentryConfig>("Guard Sentry"));
+            Set(config, "taskSetup", tasks);
+            Set(think, "config", config);
+            go.SetActive(true);
+            return go.GetComponent<AIEntity>();
+        }
+
         /// <summary>A sound played where given, of the AI level given (down to the lowest given, by distance), as a sound source in the level plays it.</summary>
         public static SoundSource Noise(Vector3 at, AISoundType level, GameObject instigator, float range = 30f, AISoundType? lowest = null)
         {

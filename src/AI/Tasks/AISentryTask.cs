@@ -62,9 +62,11 @@ namespace Elnevel.AI.Tasks
 
         public AISentryTask(AISentryConfig config, AIEntity ai) : base(config, ai)
         {
-            if (owner.HasComponent(AIComponentFlags.Sentry))
+            // Tasks are made while the entity initializes its components, before it fills its
+            // component flags, so the sentry component is looked up directly.
+            if (ai.TryGetComponent(out AISentry sentry))
             {
-                settings = owner.Sentry.settings;
+                settings = sentry.settings;
             }
             else
             {
