@@ -136,11 +136,14 @@ namespace Elnevel.Tests
         }
 
         [Fact]
-        public void ASentrySetToLoopTurnsAllRound()
+        public void ALoopingSentrySetClockwiseTurnsClockwiseAllRound()
         {
             AIWorld.Level();
             AIWorld.Command("NOTARGET 1");
             var sentry = AIWorld.LoopingSentry(new Vector3(14f, 0f, 10f), Vector3.forward, clockwise: true);
+            // seen from above, clockwise takes him from facing +z toward +x first
+            Assert.True(AIWorld.Until(() => Mathf.Abs(sentry.transform.forward.x) > 0.5f, 300));
+            Assert.True(sentry.transform.forward.x > 0f);
             // past the 60 degrees either side that a sentry sweeps by default, round to his back
             Assert.True(AIWorld.Until(() => sentry.transform.forward.z < -0.5f, 600));
             Object.Destroy(sentry.gameObject);

@@ -461,10 +461,11 @@ namespace Elnevel.AI.Tasks
 
         private Vector3 GetLoopingGoal()
         {
-            // negative one if we are going clockwise
-            float direction = settings.Clockwise ? -1 : 1;
+            // positive one if we are going clockwise
+            float direction = settings.Clockwise ? 1 : -1;
             // The goal is always 90 degrees ahead of the current facing, so the goal keeps moving
-            // and the sentry spins without ever arriving. Negative yaw is used for clockwise.
+            // and the sentry spins without ever arriving. Positive yaw, toward the right edge, is
+            // used for clockwise.
             return Quaternion.Euler(0.0f, direction * 90.0f, 0.0f) * owner.ForwardDirection;
         }
 
