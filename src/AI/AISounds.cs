@@ -403,11 +403,11 @@ namespace Elnevel.AI
                             }
                         }
                     }
-                }
 
-                // Reached both for barks off cooldown and for indexes that TryGetAmbientBark
-                // rejects, in which case barkConfig holds the out value it returned.
-                barkList.Add(barkConfig);
+                    // Reached only for barks off cooldown; indexes that TryGetAmbientBark rejects
+                    // add nothing.
+                    barkList.Add(barkConfig);
+                }
             }
 
             if (barkList.Count > 0)
