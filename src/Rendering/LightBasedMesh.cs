@@ -25,24 +25,24 @@ namespace Elnevel.Rendering
     {
         if (meshes.Count > 0)
         {
+            // An alpha equal to alphaMax maps the target to startIntensity; alphaMax must be
+            // non-zero.
+            float alpha100 = Mathf.Lerp(0, startIntensity, alpha / alphaMax);
+            if (alpha100 > currentIntensity)
+            {
+                currentFadeTime += Time.deltaTime * fadeInSpeed;
+                currentFadeTime = Mathf.Clamp(currentFadeTime, 0f, 1f);
+                currentIntensity = Mathf.Lerp(0, startIntensity, currentFadeTime);
+            }
+            else if (alpha100 < currentIntensity)
+            {
+                currentFadeTime -= Time.deltaTime * fadeOutSpeed;
+                currentFadeTime = Mathf.Clamp(currentFadeTime, 0f, 1f);
+                currentIntensity = Mathf.Lerp(0, startIntensity, currentFadeTime);
+            }
+
             foreach (var mesh in meshes)
             {
-                // An alpha equal to alphaMax maps the target to startIntensity; alphaMax must be
-                // non-zero.
-                float alpha100 = Mathf.Lerp(0, startIntensity, alpha / alphaMax);
-                if (alpha100 > currentIntensity)
-                {
-                    currentFadeTime += Time.deltaTime * fadeInSpeed;
-                    currentFadeTime = Mathf.Clamp(currentFadeTime, 0f, 1f);
-                    currentIntensity = Mathf.Lerp(0, startIntensity, currentFadeTime);
-                }
-                else if (alpha100 < currentIntensity)
-                {
-                    currentFadeTime -= Time.deltaTime * fadeOutSpeed;
-                    currentFadeTime = Mathf.Clamp(currentFadeTime, 0f, 1f);
-                    currentIntensity = Mathf.Lerp(0, startIntensity, currentFadeTime);
-                }
-
                 mesh.material.color = new Color(
                     mesh.material.color.r,
                     mesh.material.color.g,

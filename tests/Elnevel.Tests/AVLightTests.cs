@@ -1,9 +1,11 @@
+using System.Collections.Generic;
 using Elnevel.Host;
 using Elnevel.Players;
 using Elnevel.Rendering;
 using Elnevel.World.Lighting;
 using UnityEngine;
 using Xunit;
+using static Elnevel.Host.Build;
 
 namespace Elnevel.Tests
 {
@@ -79,6 +81,29 @@ namespace Elnevel.Tests
             {
                 AVRig.Command("FLARES " + (before ? 1 : 0));
             }
+        }
+
+        [Fact]
+        public void ALightBasedMeshFadesEachOfItsMeshesOneStepACall()
+        {
+            AVRig.Start();
+            GameObject go = new GameObject("AV Light Based Mesh");
+            try
+            {
+                var meshes = new List<MeshRenderer>();
+                for (int i = 0; i < 3; i++)
+                {
+                    MeshRenderer mesh = new GameObject("AV Mesh " + i).AddComponent<MeshRenderer>();
+                    mesh.transform.SetParent(go.transform);
+                    mesh.sharedMaterial = new Material(Shader.Find("Standard"));
+                    meshes.Add(mesh);
+                }
+                LightBasedMesh fade = Add<LightBasedMesh>(go, ("meshes", meshes), ("startIntensity", 1f));
+                Game.Frames(1);
+                fade.SetAlpha(1f);
+                foreach (MeshRenderer mesh in meshes) Assert.Equal(Time.deltaTime, mesh.material.color.a, 4);
+            }
+            finally { Object.Destroy(go); Game.Frames(1); }
         }
     }
 }
