@@ -119,9 +119,9 @@ namespace Elnevel.Rendering
             }
             else
             {
-                // Without a light source lightDistanceSq stays 0, so the falloff is evaluated at
-                // the probe itself.
-                attenuation = LightExtensions.GetPointLightDistanceFalloff(lightDistanceSq, LightRangeSq);
+                // Without a light source the probe is the light, so it falls off with the
+                // distance from the probe to the given position.
+                attenuation = LightExtensions.GetPointLightDistanceFalloff((position - Position).sqrMagnitude, LightRangeSq);
             }
             //----
             return attenuation;

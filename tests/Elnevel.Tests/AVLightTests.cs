@@ -105,5 +105,21 @@ namespace Elnevel.Tests
             }
             finally { Object.Destroy(go); Game.Frames(1); }
         }
+
+        [Fact]
+        public void AProbeOfItsOwnLightFallsOffWithTheDistanceAskedFor()
+        {
+            AVRig.Start();
+            GameObject go = new GameObject("AV Light Probe");
+            go.transform.position = new Vector3(0f, 1f, -20f);
+            try
+            {
+                DynamicLightProbe probe = Add<DynamicLightProbe>(go);
+                Assert.Equal(1f, probe.GetAttenuationFactor(go.transform.position), 4);
+                Assert.InRange(probe.GetAttenuationFactor(go.transform.position + Vector3.right * 2.5f), 0.01f, 0.2f);
+                Assert.Equal(0f, probe.GetAttenuationFactor(go.transform.position + Vector3.right * 6f));
+            }
+            finally { Object.Destroy(go); Game.Frames(1); }
+        }
     }
 }
