@@ -45,9 +45,8 @@ namespace Elnevel.Rendering
                 if (randomizeEmissionSpeed)
                 {
                     float speed = MathHelper.RandomFloat(emissionSpeedMin, emissionSpeedMax);
-                    // The speed value is passed to the time-offset setter, and it targets the same
-                    // renderer 0 and material 0 as the offset.
-                    rendererGroup.SetMaterialEmissionTimeOffset(0, 0, speed);
+                    // Targets the same renderer 0 and material 0 as the offset.
+                    rendererGroup.SetMaterialEmissionSpeed(0, 0, speed);
                 }
             }
         }

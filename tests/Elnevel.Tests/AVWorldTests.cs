@@ -7,6 +7,7 @@ using Elnevel.Shaders;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Elnevel.Host.Build;
 
 namespace Elnevel.Tests
 {
@@ -133,6 +134,29 @@ namespace Elnevel.Tests
             Assert.Same(second, third);
             GameObject fourth = GameObjectGenerator.Create(prefab, Vector3.zero, Quaternion.identity, null, true);
             Assert.NotSame(third, fourth);
+        }
+
+        [Fact]
+        public void AMaterialControllerStartsItsRendererAtTheRandomEmissionSpeedAndOffset()
+        {
+            AVRig.Start();
+            GameObject go = new GameObject("AV Emissive");
+            try
+            {
+                MeshRenderer renderer = go.AddComponent<MeshRenderer>();
+                renderer.sharedMaterial = new Material(Shader.Find("Standard"));
+                renderer.sharedMaterial.SetFloat("_EmissionSpeed", 1f);
+                renderer.sharedMaterial.SetFloat("_EmissionTimeOffset", 0f);
+                Add<MaterialController>(go, ("rendererGroup", Add<RendererGroup>(go)),
+                    ("randomizeEmissionTimeOffset", true), ("emissionTimeOffsetMin", 0.5f), ("emissionTimeOffsetMax", 0.5f),
+                    ("randomizeEmissionSpeed", true), ("emissionSpeedMin", 2f), ("emissionSpeedMax", 2f));
+                Game.Frames(1);
+                var block = new MaterialPropertyBlock();
+                renderer.GetPropertyBlock(block, 0);
+                Assert.Equal(2f, block.GetFloat("_EmissionSpeed"));
+                Assert.Equal(0.5f, block.GetFloat("_EmissionTimeOffset"));
+            }
+            finally { Object.Destroy(go); Game.Frames(1); }
         }
     }
 }
