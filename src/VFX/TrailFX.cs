@@ -63,11 +63,10 @@ namespace Elnevel.VFX
             trailRenderer.emitting = true;
         }
 
-        /// <summary>
-        /// No base call, so activeTimer is advanced only by the shared base update elsewhere.
-        /// </summary>
         protected override void OnUpdate(float deltaTime)
         {
+            base.OnUpdate(deltaTime);
+
             if(activeTimer >= delay)
             {
                 if(fadeOverTime && activeTimer >= fadeDelay)

@@ -158,5 +158,27 @@ namespace Elnevel.Tests
             }
             finally { Object.Destroy(go); Game.Frames(1); }
         }
+
+        [Fact]
+        public void APlayedTrailFadesAndStopsEmittingOnceItsDurationHasRun()
+        {
+            AVRig.Start();
+            GameObject go = new GameObject("AV Trail");
+            go.SetActive(false);   // its fields set before it wakes, as a scene gives them
+            try
+            {
+                TrailFX trail = Add<TrailFX>(go, ("duration", 0.5f), ("fadeOverTime", true));
+                go.SetActive(true);
+                TrailRenderer renderer = go.GetComponent<TrailRenderer>();
+                trail.Play();
+                Game.Frames(10);
+                Assert.True(renderer.emitting);
+                Assert.InRange(renderer.colorGradient.alphaKeys[1].alpha, 0.7f, 0.95f);   // faded a sixth of its second
+                Game.Frames(40);
+                Assert.False(renderer.emitting);
+                Assert.False(trail.enabled, "the trail sleeps once its play has run");
+            }
+            finally { Object.Destroy(go); Game.Frames(1); }
+        }
     }
 }
