@@ -8,15 +8,24 @@ namespace Elnevel.UI
     /// </summary>
     public class CutoutMaskUI : Image
     {
+        private Material cutoutBase;
+        private Material cutoutMaterial;
+
         public override Material materialForRendering
         {
             get
             {
-                // Allocates a new Material on every get, copying the base one. The stencil compare
-                // is flipped to NotEqual so the image draws outside the mask.
-                Material material = new Material(base.materialForRendering);
-                material.SetInt("_StencilComp", (int)UnityEngine.Rendering.CompareFunction.NotEqual);
-                return material;
+                // Copies the base material once, and again only when the base changes. The stencil
+                // compare is flipped to NotEqual so the image draws outside the mask.
+                Material baseMaterial = base.materialForRendering;
+                if (cutoutMaterial == null || cutoutBase != baseMaterial)
+                {
+                    if (cutoutMaterial != null) Destroy(cutoutMaterial);
+                    cutoutBase = baseMaterial;
+                    cutoutMaterial = new Material(baseMaterial);
+                    cutoutMaterial.SetInt("_StencilComp", (int)UnityEngine.Rendering.CompareFunction.NotEqual);
+                }
+                return cutoutMaterial;
             }
         }
     }

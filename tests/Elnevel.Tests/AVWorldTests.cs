@@ -4,6 +4,7 @@ using Elnevel.Players;
 using Elnevel.Rendering;
 using Elnevel.VFX;
 using Elnevel.Shaders;
+using Elnevel.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -177,6 +178,24 @@ namespace Elnevel.Tests
                 Game.Frames(40);
                 Assert.False(renderer.emitting);
                 Assert.False(trail.enabled, "the trail sleeps once its play has run");
+            }
+            finally { Object.Destroy(go); Game.Frames(1); }
+        }
+
+        [Fact]
+        public void ACutoutImageRedrawnKeepsOneCopyOfItsMaterial()
+        {
+            AVRig.Start();
+            GameObject go = new GameObject("AV Cutout");
+            try
+            {
+                CutoutMaskUI image = go.AddComponent<CutoutMaskUI>();
+                image.material = new Material(Shader.Find("UI/Default"));
+                int live = Object.FindObjectsOfType<Material>().Length;
+                Material drawn = image.materialForRendering;
+                for (int i = 0; i < 10; i++) Assert.Same(drawn, image.materialForRendering);   // each rebuild of the canvas asks again
+                Assert.Equal(live + 1, Object.FindObjectsOfType<Material>().Length);
+                Assert.Equal((int)UnityEngine.Rendering.CompareFunction.NotEqual, drawn.GetInt("_StencilComp"));
             }
             finally { Object.Destroy(go); Game.Frames(1); }
         }
