@@ -137,6 +137,12 @@ namespace Elnevel.Tests
             // the first near clap comes 4 to 6 seconds in, heard up to 3 seconds later
             for (int i = 0; i < 120 && !AVRig.Playing().Contains("Thunder Near"); i++) Game.Frames(5);
             Assert.Contains("Thunder Near", AVRig.Playing());
+            // the cellar's own fog is off, and stays off when the switch comes back on
+            AVRig.Command("FOG 0");
+            Assert.Contains(AVRig.Command("FOG 1"), l => l.Contains("'True'"));
+            Assert.False(RenderSettings.fog);
+            // a bare FOG sets the switch as it stands, not as the cellar's fog is
+            Assert.Contains(AVRig.Command("FOG"), l => l.Contains("'True'"));
 
             AVRig.Walk("D", p => p.z <= -13.5f);
             Assert.Equal(SnowTypes.Light, weather.SnowType);

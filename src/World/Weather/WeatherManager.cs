@@ -148,7 +148,7 @@ namespace Elnevel.World.Weather
             public WeatherParticleSystem snowEffectHeavy;
         }
 
-        public bool HasFog => fogPreset.enabled;
+        public bool HasFog => fogEnabled;
         public bool CanApplyChristmas => christmasConfig != null && christmasConfig.SeasonalConfig != null
             && christmasConfig.LevelHasSeasonalWeather(GameManager.LevelManager.CurrentLevelName)
             && GameManager.DateTimeManager.IsActiveSeasonalEvent("christmas");
@@ -1084,11 +1084,9 @@ namespace Elnevel.World.Weather
         public void SetFogEnabled(bool enabled)
         {
             fogEnabled = enabled;
-            // The current preset is copied with only its enabled flag changed, so colour and
-            // density stay as they are.
-            FogPreset preset = fogPreset;
-            preset.enabled = fogEnabled;
-            ApplyFog(preset);
+            // The current preset is applied again unchanged: the switch only gates it in ApplyFog,
+            // so a room whose fog is disabled stays without fog when the switch comes back on.
+            ApplyFog(fogPreset);
         }
 
         public void ResetFog()
