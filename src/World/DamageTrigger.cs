@@ -658,9 +658,8 @@ namespace Elnevel.World
             if (ignoreEvents)
                 return;
 
-            // AllowEntity already checks damageLayers, so the layer test below never fails. An
-            // entity the config no longer allows is not removed here.
-            if (other.TryFindEntity(out EntityBehaviour entity) && AllowEntity(entity, out float delayTime) && HasCreatedEntityList)
+            // The config is not asked again here, so an entity it no longer allows still leaves.
+            if (other.TryFindEntity(out EntityBehaviour entity) && HasCreatedEntityList)
             {
                 if (!LayerHelper.Contains(damageLayers, entity.gameObject))
                     return;
