@@ -96,6 +96,7 @@ namespace Elnevel.World.Weather
         // Skybox
         private SkyboxCamera skyboxCamera;
         private Material skyboxMaterial;
+        private Material skyboxMaterialSource;
 
         private static int skyboxTintColorId = Shader.PropertyToID("_Tint");
         private static int rainId = Shader.PropertyToID("_Rain");
@@ -974,8 +975,16 @@ namespace Elnevel.World.Weather
             if (material == null)
                 return;
 
-            // Each call makes a new Material from the asset so property changes never touch the
-            // shared asset; the previous copy is not destroyed here.
+            // The copy already made from this asset is kept, so a sky blend that applies the
+            // same material every frame makes no new one.
+            if (material == skyboxMaterialSource)
+                return;
+
+            // A new Material is made from the asset so property changes never touch the shared
+            // asset; the previous copy is destroyed, but not a skybox the scene assigned.
+            if (skyboxMaterialSource != null)
+                Destroy(skyboxMaterial);
+            skyboxMaterialSource = material;
             skyboxMaterial = new Material(material);
             RenderSettings.skybox = skyboxMaterial;
             hasSkyMaterial = true;
