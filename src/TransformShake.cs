@@ -74,6 +74,8 @@ namespace Elnevel
         private Vector3 rotationAmount;
         private Vector3 scaleAmount;
         private Vector3 targetDirection;
+        private Vector3 positionOffset;
+        private Quaternion rotationOffset = Quaternion.identity;
         private Rigidbody rb;
 
         public bool IsRunning { get; private set; }
@@ -189,10 +191,10 @@ namespace Elnevel
                 {
                     if (rb)
                     {
-                        // With physics, the offset adds to the current position along with the
-                        // body's velocity step, so it accumulates instead of resetting to the play
-                        // position.
-                        tr.localPosition += rb.velocity * deltaTime + (positionAmount * strength);
+                        // With physics, the body moves itself, so only the change of offset since
+                        // the last tick is added to the current position.
+                        tr.localPosition += (positionAmount * strength) - positionOffset;
+                        positionOffset = positionAmount * strength;
                     }
                     else
                     {
@@ -206,10 +208,11 @@ namespace Elnevel
                 {
                     if (rb)
                     {
-                        // With physics, the angular velocity step and the shake offset are both
-                        // composed onto the current rotation every tick.
-                        tr.localRotation = (tr.localRotation * Quaternion.Euler(rb.angularVelocity * deltaTime)) *
+                        // With physics, the last tick's offset is taken off the current rotation
+                        // before the new one is composed on.
+                        tr.localRotation = (tr.localRotation * Quaternion.Inverse(rotationOffset)) *
                             Quaternion.Euler(rotationAmount * strength);
+                        rotationOffset = Quaternion.Euler(rotationAmount * strength);
                     }
                     else
                     {
@@ -261,6 +264,8 @@ namespace Elnevel
             lastPosition = tr.localPosition;
             lastRotation = tr.localRotation;
             lastScale = tr.localScale;
+            positionOffset = Vector3.zero;
+            rotationOffset = Quaternion.identity;
 
             positionAmount = GetPositionAmount();
             rotationAmount = GetRotationAmount();
