@@ -41,16 +41,16 @@ namespace Elnevel
         }
 
         /// <summary>
-        /// Wraps an index into 0..3 for four directions. Negatives are mirrored, not wrapped: 0 +
-        /// (-1) gives 1, not 3, while 3 + 2 gives 1.
+        /// Wraps an index into 0..3 for four directions, either way: 0 + (-1) gives 3, and 3 + 2
+        /// gives 1.
         /// </summary>
         public static int AddCardinalIndex(this int directionIndex, int add)
         {
             directionIndex += add;
             if (directionIndex < 0)
             {
-                // if index is negative, convert back to posititve by inverting it.
-                directionIndex *= -1;
+                // if index is negative, wrap it back into the positive range.
+                directionIndex = directionIndex % 4 + 4;
             }
             if (directionIndex >= 4)
             {
