@@ -315,13 +315,11 @@ namespace Elnevel.RuntimeConsole.Commands
                         if (addedToInventory && args[itemArgId].Contains("item"))
                         {
                             // args is modified in place and the command runs again, so the
-                            // caller's array changes; itemArgId counts configs, not argument
-                            // positions.
+                            // caller's array changes; itemArgId is the position of the name.
                             args[itemArgId] = args[itemArgId].Replace("item", "pickup");
                             Execute(args);
                             hasAddedItemsToPlayer = true;
                         }
-                        itemArgId++;
                     }
 
                     // Adjust amount for result string to visually look correct.
