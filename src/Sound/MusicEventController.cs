@@ -22,7 +22,7 @@ namespace Elnevel.Sound
             switch (action)
             {
                 case MusicEventActions.Play:
-                    MusicManager.PlayTrack(trackId, looping);
+                    MusicManager.PlayTrack(trackId, looping, playbackTime, priority);
                     break;
                 case MusicEventActions.Stop:
                     MusicManager.StopTrack();

@@ -290,6 +290,7 @@ namespace Elnevel.Sound
                             lastTargetVolume = 0;
                             activeSource.SetVolumeModifier(currentVolume);
                             activeSource.Play(track);
+                            activeSource.SetPlaybackTime(time);
                             activeSource.IsLooping = isLooping;
                         }
 
@@ -302,6 +303,7 @@ namespace Elnevel.Sound
                         currentVolume = 1;
                         activeSource.SetVolumeModifier(1);
                         activeSource.Play(track);
+                        activeSource.SetPlaybackTime(time);
                         activeSource.IsLooping = isLooping;
                     }
                 }

@@ -209,6 +209,28 @@ namespace Elnevel.Tests
             finally { difficulty.PlayerFootstepAudibleRange = before; }
         }
 
+        [Fact]
+        public void AMusicEventStartsItsTrackAtItsSetTime()
+        {
+            AVRig.Start();
+            MusicManager music = GameManager.MusicManager;
+            music.StopTrack(true);
+            GameObject go = Go("AV Music Event");
+            var musicEvent = Add<MusicEventController>(go, ("trackId", Assets.CellarTrackId), ("playbackTime", 12f));
+            try
+            {
+                musicEvent.Play();
+                Game.Frames(1);
+                Assert.Equal(Assets.CellarTrackId, music.TrackId);
+                Assert.InRange(music.TrackTime, 12f, 13f);
+            }
+            finally
+            {
+                music.StopTrack(true);
+                UnityEngine.Object.Destroy(go);
+            }
+        }
+
         /// <summary>A sound asset with one clip of the given length.</summary>
         private static SoundAsset Sound(string name, float seconds, params (string n, object v)[] fields)
         {
