@@ -25,7 +25,7 @@ namespace Elnevel.Sound
                     MusicManager.PlayTrack(trackId, looping, playbackTime, priority);
                     break;
                 case MusicEventActions.Stop:
-                    MusicManager.StopTrack();
+                    Stop();
                     break;
                 default:
                     break;

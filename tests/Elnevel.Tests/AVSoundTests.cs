@@ -214,7 +214,7 @@ namespace Elnevel.Tests
         {
             AVRig.Start();
             MusicManager music = GameManager.MusicManager;
-            music.StopTrack(true);
+            music.ClearTracks();
             GameObject go = Go("AV Music Event");
             var musicEvent = Add<MusicEventController>(go, ("trackId", Assets.CellarTrackId), ("playbackTime", 12f));
             try
@@ -227,6 +227,28 @@ namespace Elnevel.Tests
             finally
             {
                 music.StopTrack(true);
+                UnityEngine.Object.Destroy(go);
+            }
+        }
+
+        [Fact]
+        public void AMusicEventSetToStopFadesOutOverItsOwnTime()
+        {
+            AVRig.Start();
+            MusicManager music = GameManager.MusicManager;
+            music.PlayTrack(Assets.CellarTrackId, 0f);
+            GameObject go = Go("AV Music Event");
+            var musicEvent = Add<MusicEventController>(go, ("action", MusicEventController.MusicEventActions.Stop), ("fadeOutTime", 1));
+            try
+            {
+                Assert.Contains("Cellar Theme", AVRig.Playing());
+                musicEvent.Play();
+                Game.Frames(90);   // past its 1 s fade, well before the manager's 5 s
+                Assert.DoesNotContain("Cellar Theme", AVRig.Playing());
+            }
+            finally
+            {
+                music.ClearTracks();
                 UnityEngine.Object.Destroy(go);
             }
         }
