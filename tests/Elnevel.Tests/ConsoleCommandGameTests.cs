@@ -94,6 +94,20 @@ namespace Elnevel.Tests
             Assert.Equal("Could not determine value or item named 'item_crown'.", Core.Run("GIVE item_crown"));
         }
 
+        /// <summary>The coins lying in the world, summed over their pickups.</summary>
+        private static int CoinsLying() => System.Linq.Enumerable.Sum(UnityEngine.Object.FindObjectsOfType<ItemPickup>(),
+            k => k.ItemType.EntityId == "item_coin" ? k.Quantity : 0);
+
+        [Fact]
+        public void SpawnLaysTheAmountOfAnItemAsked()
+        {
+            Core.Play();
+            int before = CoinsLying();
+            // an amount that can't be read spawns one full stack
+            Assert.Equal("Player(Clone) spawned 1 of 'item_coin'.", Core.Run("SPAWN item_coin some"));
+            Assert.Equal(before + 50, CoinsLying());
+        }
+
         [Fact]
         public void ListNamesEntitiesAndLevels()
         {

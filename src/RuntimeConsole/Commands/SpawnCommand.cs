@@ -93,11 +93,11 @@ namespace Elnevel.RuntimeConsole.Commands
 
             if (isEntityTypeFound)
             {
-                // A failed parse leaves amount at 0, not 1; parsedAmountInput stays false, so item
+                // A failed parse leaves amount at 1; parsedAmountInput stays false, so item
                 // stacks fall back to their maximum size.
-                if (args.Length > 1 && int.TryParse(args[1], out amount))
+                if (args.Length > 1 && int.TryParse(args[1], out int parsedAmount))
                 {
-                    amount = Mathf.Clamp(amount, 1, spawnLimit);
+                    amount = Mathf.Clamp(parsedAmount, 1, spawnLimit);
                     parsedAmountInput = true;
                 }
                 if (entityPrefabs.Length > 0)
