@@ -106,6 +106,9 @@ namespace Elnevel.Tests
             // an amount that can't be read spawns one full stack
             Assert.Equal("Player(Clone) spawned 1 of 'item_coin'.", Core.Run("SPAWN item_coin some"));
             Assert.Equal(before + 50, CoinsLying());
+            // an amount is counted in coins, not in stacks
+            Assert.Equal("Player(Clone) spawned 30 of 'item_coin'.", Core.Run("SPAWN item_coin 30"));
+            Assert.Equal(before + 80, CoinsLying());
         }
 
         [Fact]

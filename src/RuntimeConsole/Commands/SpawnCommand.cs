@@ -221,6 +221,9 @@ namespace Elnevel.RuntimeConsole.Commands
                                             // is 0.
                                             itemsSpawned = Mathf.Max(itemsSpawned, 1);
                                             item.SetQuantity(itemsSpawned);
+                                            // The stack counts toward the amount by what it
+                                            // holds; the pass takes off the last one below.
+                                            qty -= itemsSpawned - 1;
                                             if (loadedItemPrefab)
                                             {
                                                 item.SetLoadedType(loadedItemPrefab);
@@ -300,8 +303,8 @@ namespace Elnevel.RuntimeConsole.Commands
                                         break;
                                 }
                             }
-                            // Decreases by at most 1 per pass, however many items the stack held,
-                            // while itemsSpawned stays at least 1.
+                            // Decreases by 1 per pass, while itemsSpawned stays at least 1; an
+                            // item stack has taken off the rest of what it held above.
                             qty -= Mathf.Min(1, itemsSpawned);
                             amountCounter++;
                             if (isEntitySpoiler)
