@@ -125,7 +125,7 @@ namespace Elnevel.Host
             GameObject go = Go(name, parent);
             go.AddComponent<RectTransform>();
             go.AddComponent<Image>();
-            go.AddComponent<Button>();
+            go.AddComponent<Button>().targetGraphic = go.GetComponent<Image>();
             var button = Widgets(Add<MenuButton>(go, ("label", TextLine(go.transform, "Label")), ("targetWindow", targetWindow)));
             button.Button.onClick.AddPersistentListener(button, "PressButton");
             return button;

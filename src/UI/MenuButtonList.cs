@@ -69,8 +69,8 @@ namespace Elnevel.UI
         private List<MenuButton> activeButtonList;
         private List<MenuButton> buttonList;
         /// <summary>
-        /// Scratch list that SortOverflow fills with the buttons on the current page pair and then
-        /// assigns to activeButtonList.
+        /// Scratch list that SortOverflow fills with the buttons on the current page pair, links for
+        /// navigation and then empties.
         /// </summary>
         private List<MenuButton> nextButtonList;
         private List<MenuButton> overflowButtonList;
@@ -463,25 +463,22 @@ namespace Elnevel.UI
 
                 overflowButtonList.Clear();
 
-                // activeButtonList becomes nextButtonList itself, and the Clear right after
-                // empties that same list; the counts below read the list after this Clear.
-                activeButtonList = nextButtonList;
-                nextButtonList.Clear();
-
-                count = activeButtonList.Count;
+                // Navigation links the buttons shown on the selected page; activeButtonList keeps
+                // every button of the shown list.
+                count = nextButtonList.Count;
 
                 if (count > 0)
                 {
                     for (int i = 0; i < count; i++)
                     {
-                        MenuButton button = activeButtonList[i];
+                        MenuButton button = nextButtonList[i];
                         // Up and down wrap around within the visible buttons.
-                        Button buttonUp = i > 0 ? activeButtonList[i - 1].Button : activeButtonList[count - 1].Button;
-                        Button buttonDown = activeButtonList[(i + 1) % count].Button;
+                        Button buttonUp = i > 0 ? nextButtonList[i - 1].Button : nextButtonList[count - 1].Button;
+                        Button buttonDown = nextButtonList[(i + 1) % count].Button;
                         // Left and right jump by the number of buttons in the first panel, moving
                         // between the two columns, and stop at the ends.
-                        Button buttonLeft = i - pageElementCount < 0 ? null : activeButtonList[i - pageElementCount].Button;
-                        Button buttonRight = i + pageElementCount >= count ? null : activeButtonList[i + pageElementCount].Button;
+                        Button buttonLeft = i - pageElementCount < 0 ? null : nextButtonList[i - pageElementCount].Button;
+                        Button buttonRight = i + pageElementCount >= count ? null : nextButtonList[i + pageElementCount].Button;
 
                         Navigation navigation = button.Button.navigation;
                         navigation.mode = Navigation.Mode.Explicit;
@@ -492,6 +489,8 @@ namespace Elnevel.UI
                         button.SetNavigation(navigation);
                     }
                 }
+
+                nextButtonList.Clear();
 
                 if (layoutPanel)
                 {

@@ -70,5 +70,26 @@ namespace Elnevel.Tests
             Assert.DoesNotContain("[screen] window Journal Window", Game.Look());
             PlayerRig.Command("NOTARGET 0");
         }
+
+        /// <summary>An entry added after the section's list was shown once is listed when it is shown again.</summary>
+        [Fact]
+        public void ResearchDoneAfterTheJournalWasOpenedIsListedWhenItOpensAgain()
+        {
+            PlayerEntity p = PlayerReadTests.FacingBack();
+            PlayerRig.Command("GIVE item_journal");
+            PlayerRig.Command("RESEARCH item_bandage");
+            Game.Console("!press J", 60);
+            Game.Console("!press Alpha3", 60);
+            Assert.Equal(new[] { "[screen] text Journal Entry research: Curios" }, Entries("research"));
+            Game.Console("!press J", 60);
+
+            PlayerRig.Command("RESEARCH item_ammo_pistol");
+            Game.Console("!press J", 60);
+            Game.Console("!press Alpha3", 60);
+            Assert.Equal(new[] { "[screen] text Journal Entry research: Curios", "[screen] text Journal Entry research: Munitions" }, Entries("research"));
+            Game.Console("!press J", 60);
+            Assert.False(p.Equipment.IsJournalOpen);
+            PlayerRig.Command("NOTARGET 0");
+        }
     }
 }
