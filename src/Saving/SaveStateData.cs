@@ -271,9 +271,9 @@ namespace Elnevel.Saving
         {
 			if (TryGetValue(fieldName, out string value))
             {
-				object data = value;
-
-				if (data != null && SaveLoadManager.TryFindGameObject((SaveObjectId)data, out var go))
+				// The id was written as its text, a guid or else a plain id, so both are tried.
+				if (value != null && (SaveLoadManager.TryFindGameObject(new SaveObjectId(value), out var go)
+					|| SaveLoadManager.TryFindGameObject(new SaveObjectId { id = value, guid = string.Empty }, out go)))
 				{
 					gameObject = go;
 					return true;

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Threading;
+using Elnevel.Entity.Items;
 using Elnevel.Host;
 using Elnevel.Saving;
 using UnityEngine;
@@ -112,6 +113,26 @@ namespace Elnevel.Tests
 
             Assert.Equal(GameStartupMethods.LoadSave, GameStartBehaviour.LastStartMethod);
             Assert.Equal("Global key 'bell_rung' has value '1'.", Core.Run("GET global bell_rung"));
+        }
+
+        /// <summary>
+        /// A game object's save id written into a record reads back as that object: the guard's id
+        /// from his name and place, and a spawned bandage's guid.
+        /// </summary>
+        [Fact]
+        public void AGameObjectIdWrittenToARecordReadsBackAsItsObject()
+        {
+            Core.Play();
+            Core.Run("SPAWN item_bandage");
+            Game.Frames(3);
+            ItemPickup spawned = System.Array.Find(Object.FindObjectsOfType<ItemPickup>(), i => i.name == "pickup_bandage" && !i.HasVendor);
+            foreach (GameObject go in new[] { GameObject.Find("Guard"), spawned.gameObject })
+            {
+                var record = new SaveStateData("ids");
+                Assert.True(record.TryWriteGameObjectId("target", go), go.name);
+                Assert.True(record.TryReadGameObjectId("target", out GameObject read), go.name);
+                Assert.Same(go, read);
+            }
         }
 
         [Fact]
