@@ -251,16 +251,16 @@ namespace Elnevel.Saving
 		}
 
 		/// <summary>
-		/// The stored value is always a string, so casting to any type other than string or a type
-		/// it converts to throws.
+		/// The stored value is always a string, so any type other than string or a type a string
+		/// is reads as false.
 		/// </summary>
 		public bool TryReadCastObject<T>(string fieldName, out T fieldValue)
 		{
 			if (TryGetValue(fieldName, out string value))
 			{
 				object data = value;
-				fieldValue = (T)data;
-				return fieldValue != null;
+				fieldValue = data is T cast ? cast : default;
+				return data is T;
 			}
 
 			fieldValue = default;

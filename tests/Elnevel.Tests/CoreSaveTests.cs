@@ -132,6 +132,7 @@ namespace Elnevel.Tests
                 Assert.True(record.TryWriteGameObjectId("target", go), go.name);
                 Assert.True(record.TryReadGameObjectId("target", out GameObject read), go.name);
                 Assert.Same(go, read);
+                Assert.False(record.TryReadCastObject("target", out SaveObjectId _), go.name);
             }
         }
 
