@@ -100,11 +100,10 @@ namespace Elnevel.Entity
                 return false;
             }
 
-            if (entityDict.TryGetValue(entityTypeId, out EntityConfig entityTypeObj))
+            // A config of another subtype under this id counts as not found.
+            if (entityDict.TryGetValue(entityTypeId, out EntityConfig entityTypeObj) && entityTypeObj is T typedEntityType)
             {
-                // A direct cast, so asking for the wrong subtype throws InvalidCastException
-                // instead of returning false.
-                entityType = (T)entityTypeObj;
+                entityType = typedEntityType;
                 return true;
             }
 

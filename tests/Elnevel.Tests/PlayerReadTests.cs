@@ -76,6 +76,16 @@ namespace Elnevel.Tests
             WorldRig.End();
         }
 
+        /// <summary>The library finds the map as a readable, and not the note as a map.</summary>
+        [Fact]
+        public void TheNoteIsNotFoundAsAMap()
+        {
+            Game.Boot();
+            Assert.True(EntityManager.TryFindEntityType("map_grounds", out ReadableConfig _));
+            Assert.False(EntityManager.TryFindEntityType("readable_note_cellar", out MapConfig map));
+            Assert.Null(map);
+        }
+
         [Fact]
         public void AKeptMapIsStillAMapAfterASaveIsLoaded()
         {
