@@ -86,7 +86,8 @@ namespace Elnevel
       isSoldOut = stateData.soldOut;
       stockCount = stateData.stockCount;
       // With no inventory or item recorded there is nothing to restock from, so the slot is
-      // emptied; the same happens when the manager cannot rebuild it.
+      // emptied; the same happens when the manager cannot rebuild it. The rebuild clears and
+      // restocks the slot, so the saved stock count is put back after it.
       if (isStocked || isSoldOut)
       {
         if (string.IsNullOrEmpty(stateData.currentInventory) && string.IsNullOrEmpty(stateData.currentInventoryItem))
@@ -99,6 +100,8 @@ namespace Elnevel
           CurrentInventoryItem = stateData.currentInventoryItem;
           if (!manager.LoadDisplay(this))
             ClearStock();
+          else
+            stockCount = stateData.stockCount;
         }
       }
       // Sold-out text is reapplied here because ClearStock and the manager do not restore it on
@@ -165,7 +168,7 @@ namespace Elnevel
           itemLabel.SetTextValue(pickupInstance);
         isStocked = true;
         isSoldOut = false;
-        // Counts restocks toward stockCountMax; ClearStock and SetSoldOut reset it to zero.
+        // Counts restocks toward stockCountMax; only ClearStock resets it to zero.
         ++stockCount;
       }
       UpdateLabelVisibility();
@@ -248,7 +251,6 @@ namespace Elnevel
       pickupInstance = null;
       isStocked = false;
       isSoldOut = true;
-      stockCount = 0;
       if (!itemLabel)
         return;
       itemLabel.SetSoldOut(true);

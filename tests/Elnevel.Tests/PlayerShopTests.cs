@@ -1,8 +1,10 @@
 using Elnevel.Entity;
 using Elnevel.Entity.Items;
 using Elnevel.Players;
+using Elnevel.World;
 using UnityEngine;
 using Xunit;
+using static Elnevel.Host.Build;
 
 namespace Elnevel.Tests
 {
@@ -27,6 +29,53 @@ namespace Elnevel.Tests
             Assert.Equal(1, Count(p, "item_bandage"));
             Assert.True(Object.FindObjectOfType<ShopItemDisplay>().IsSoldOut);
             PlayerRig.Command("NOTARGET 0");
+        }
+
+        /// <summary>
+        /// A display that may be stocked twice, bought out twice, is stocked no more: neither the
+        /// sale nor a save loaded afterwards count its stockings anew.
+        /// </summary>
+        [Fact]
+        public void ADisplayBoughtOutIsNotRestockedPastItsLimit()
+        {
+            ShopItemDisplay Display(out ShopInventoryConfig stock)
+            {
+                ShopItemDisplay found = Object.FindObjectOfType<ShopItemDisplay>();
+                Set(found, "stockCountMax", 2);
+                ((ShopConfig)Get(found.manager, "config")).TryGetInventory("counter", out stock);
+                return found;
+            }
+            PlayerReadTests.FacingBack();
+            PlayerRig.Command("GIVE item_coin 30");
+            PlayerReadTests.Turn(-46.97f);
+            Game.Console("!press F", 60);                 // the first stocking, bought
+            ShopItemDisplay display = Display(out ShopInventoryConfig stock);
+            Assert.True(display.IsSoldOut);
+            display.StockItem("item_bandage", stock);     // the second
+            Assert.True(display.IsStocked);
+            display.SetSoldOut(true);
+            display.StockItem("item_bandage", stock);
+            Assert.False(display.IsStocked, "stocked past its limit after a sale");
+
+            try
+            {
+                PlayerRig.Command("SAVEGAME 1");
+                Game.Frames(3);
+                PlayerRig.Command("LOADGAME 1");
+                Game.Frames(60);
+                PlayerRig.CloseConsole();
+                display = Display(out stock);
+                Assert.True(display.IsSoldOut);
+                display.StockItem("item_bandage", stock);
+                Assert.False(display.IsStocked, "stocked past its limit after a load");
+            }
+            finally
+            {
+                PlayerRig.Start();
+                PlayerRig.Command("NOTARGET 0");
+                PlayerRig.Command("SAVEGAME 1");   // the last save, which a death goes back to, a fresh one again
+                Game.Frames(3);
+            }
         }
 
         /// <summary>
