@@ -78,13 +78,8 @@ namespace Elnevel.UI
                     maxWidth = Mathf.Max(rectTransform.rect.size.x, maxWidth);
                 }
 
-                if (canvasScaler != null)
-                {
-                    // Rect sizes are in canvas units, so the width is scaled to match the
-                    // background's sizing.
-                    maxWidth *= canvasScaler.scaleFactor;
-                }
-
+                // Rect sizes and the background's size are both in canvas units, so the canvas
+                // scale factor does not enter here.
                 background.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, maxWidth);
 
                 if (useTransitionAnimation)

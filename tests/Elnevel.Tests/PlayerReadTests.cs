@@ -3,6 +3,7 @@ using Elnevel.Players;
 using Elnevel.UI;
 using UnityEngine;
 using Xunit;
+using static Elnevel.Host.Build;
 
 namespace Elnevel.Tests
 {
@@ -33,6 +34,32 @@ namespace Elnevel.Tests
             PlayerRig.Command("NOTARGET 0");
         }
     
+        /// <summary>The note's window at a canvas scale other than one (another resolution): its background is as wide as the note.</summary>
+        [Fact]
+        public void TheNoteBackgroundIsAsWideAsTheNoteAtAnyCanvasScale()
+        {
+            PlayerEntity p = FacingBack();
+            Game.Console("!press F", 10);   // read once, so that the window is made
+            Game.Console("!press F", 40);
+            var scaler = (UnityEngine.UI.CanvasScaler)Get(p.Interact.ReadableWindow, "canvasScaler");
+            scaler.scaleFactor = 2f;
+            try
+            {
+                Game.Console("!press F", 10);
+                float widest = 0f;
+                foreach (RectTransform rect in p.Interact.ReadableWindow.CurrentlyActiveUI.GetComponentsInChildren<RectTransform>())
+                    widest = Mathf.Max(widest, rect.rect.width);
+                Assert.True(widest > 0f);
+                Assert.Equal(widest, ((RectTransform)Get(p.Interact.ReadableWindow, "background")).rect.width);
+                Game.Console("!press F", 40);
+            }
+            finally
+            {
+                scaler.scaleFactor = 1f;
+                PlayerRig.Command("NOTARGET 0");
+            }
+        }
+
         /// <summary>Turns the view by the given degrees to the right (the host's mouse gives 0.05 degrees a pixel).</summary>
         internal static void Turn(float degrees) => Game.Console($"!mouse {degrees:0.##} 0 20", 10);
 
