@@ -92,6 +92,7 @@ namespace Elnevel.Host
         {
             EntityModel model = Model(owner, size);
             model.GetComponent<BoxCollider>().isTrigger = true;
+            Set(model.GetComponent<InteractiveBehaviour>(), "touchLayer", (LayerMask)LayerMask.GetMask("Placement", "Interactive"));
             return model;
         }
     }

@@ -521,8 +521,14 @@ namespace Elnevel
             //this function checks if we the gameobject we're touching has an entity,
             //since we like to use meshes without colliders in the world
             //but we test for colliders instead of entities
-            void ProcessGameObjectTouch(GameObject gameObject)
+            void ProcessGameObjectTouch(GameObject gameObject, Collider collider)
             {
+                // Only objects on the touch layers touch this, and never the ignored colliders.
+                if (!LayerHelper.Contains(touchLayer, gameObject) || System.Array.IndexOf(ignoreColliders, collider) >= 0)
+                {
+                    return;
+                }
+
                 // Touches on another interactive are passed on as its target entity, so listeners
                 // receive the entity and not the collider object.
                 if (gameObject.TryGetComponent<InteractiveBehaviour>(out var io))
@@ -539,14 +545,14 @@ namespace Elnevel
             //this is for when we collide with another object
             private void OnCollisionEnter(Collision collision)
             {
-                ProcessGameObjectTouch(collision.gameObject);
+                ProcessGameObjectTouch(collision.gameObject, collision.collider);
             }
 
             //for when we are touching other colliders *cough* *cough* the player
             //these physical interactions can be enabled or disabled as this might cause unnecessary player interruption
             private void OnTriggerEnter(Collider other)
             {
-                ProcessGameObjectTouch(other.gameObject);
+                ProcessGameObjectTouch(other.gameObject, other);
             }
 
             protected override void OnPreDestroy()
