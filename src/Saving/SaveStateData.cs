@@ -251,8 +251,8 @@ namespace Elnevel.Saving
 		}
 
 		/// <summary>
-		/// The stored value is always a string, so any type other than string or a type a string
-		/// is reads as false.
+		/// The stored value is always a string, so asking for a type that a string is not reads as
+		/// false.
 		/// </summary>
 		public bool TryReadCastObject<T>(string fieldName, out T fieldValue)
 		{
