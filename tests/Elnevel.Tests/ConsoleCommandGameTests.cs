@@ -112,6 +112,19 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void SpawnLaysAWeaponAsItsItemAlone()
+        {
+            Core.Play();
+            var lying = new System.Collections.Generic.HashSet<UnityEngine.Object>(UnityEngine.Object.FindObjectsOfType<ItemPickup>());
+            int weapons = UnityEngine.Object.FindObjectsOfType<Entity.Weapons.PlayerWeapon>().Length;
+            // the weapon lies as its item, with no weapon object left beside it
+            Assert.Equal("Player(Clone) spawned 1 of 'weapon_pistol'.", Core.Run("SPAWN weapon_pistol"));
+            Assert.Equal(weapons, UnityEngine.Object.FindObjectsOfType<Entity.Weapons.PlayerWeapon>().Length);
+            ItemPickup[] laid = System.Array.FindAll(UnityEngine.Object.FindObjectsOfType<ItemPickup>(), k => !lying.Contains(k));
+            foreach (ItemPickup pickup in laid) UnityEngine.Object.Destroy(pickup.gameObject);
+        }
+
+        [Fact]
         public void ListNamesEntitiesAndLevels()
         {
             Game.Boot();

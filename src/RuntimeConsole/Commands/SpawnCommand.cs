@@ -138,7 +138,8 @@ namespace Elnevel.RuntimeConsole.Commands
                             // The offset grows with amountCounter and the sum is cumulative: with
                             // radius 1, spawns land at +0, +1, +3, +6 up.
                             spawnPos += new Vector3(0, collisionRadius * amountCounter, 0);
-                            spawnedEntity = config.CreateEntity<EntityBehaviour>(spawnPos, spawnRot, null, false);
+                            // A weapon config is made below, as its item when it has one.
+                            spawnedEntity = (config is WeaponConfig) ? null : config.CreateEntity<EntityBehaviour>(spawnPos, spawnRot, null, false);
 
                             switch (entityType)
                             {
@@ -177,9 +178,8 @@ namespace Elnevel.RuntimeConsole.Commands
                                             }
                                             if (weaponType.ItemType)
                                             {
-                                                // A weapon with an item type also spawns that item,
-                                                // and the reference replaces the config entity
-                                                // spawned above.
+                                                // A weapon with an item type is spawned as that
+                                                // item alone.
                                                 spawnedEntity = weaponType.ItemType.CreateEntity(spawnPos, spawnRot);
                                             }
                                             else
