@@ -120,7 +120,10 @@ namespace Elnevel.Tests
             // the weapon lies as its item, with no weapon object left beside it
             Assert.Equal("Player(Clone) spawned 1 of 'weapon_pistol'.", Core.Run("SPAWN weapon_pistol"));
             Assert.Equal(weapons, UnityEngine.Object.FindObjectsOfType<Entity.Weapons.PlayerWeapon>().Length);
+            // in the group the lantern, laid after the pistol, holds none of the pistol's rounds
+            Core.Run("SPAWN weapon");
             ItemPickup[] laid = System.Array.FindAll(UnityEngine.Object.FindObjectsOfType<ItemPickup>(), k => !lying.Contains(k));
+            Assert.Null(System.Array.Find(laid, k => k.ItemType.EntityId == "item_lantern").LoadedType);
             foreach (ItemPickup pickup in laid) UnityEngine.Object.Destroy(pickup.gameObject);
         }
 

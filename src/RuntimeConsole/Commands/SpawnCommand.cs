@@ -123,6 +123,7 @@ namespace Elnevel.RuntimeConsole.Commands
                     foreach (EntityConfig config in entityPrefabs)
                     {
                         addedToInventory = false;
+                        loadedItemPrefab = null;
 
                         // This returns on the first config that fails the spoiler check, so the
                         // rest of a group is never spawned.
