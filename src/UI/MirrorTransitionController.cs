@@ -87,12 +87,12 @@ namespace Elnevel.UI
 
         
         /// <summary>
-        /// If there is no player, nothing starts, fading stays false and no completion callback
-        /// will run.
+        /// If there is no player, a fade in is not started; a fade out still runs, over what the
+        /// player camera last drew.
         /// </summary>
         private void StartFade() {
-            //don't start effect if there's no player camera
-            if (!GameManager.Player) 
+            //don't start effect if there's no player camera, unless it fades out
+            if (!GameManager.Player && !fadingOut) 
                 return;
             
             //create the render texture first time we start fade (skip if we're just fading out)
@@ -105,7 +105,8 @@ namespace Elnevel.UI
             }
             
             //draw the player camera to the render texture
-            GameManager.Player.Camera.SetCameraTarget(rt);
+            if (GameManager.Player)
+                GameManager.Player.Camera.SetCameraTarget(rt);
             
             hasFadedIn = true;
             

@@ -42,6 +42,22 @@ namespace Elnevel.Tests
             Assert.False(EngineLoop.QuitRequested);
         }
 
+        /// <summary>
+        /// The mirror's fade out on the title, where no player is (as a mirror that leads to the
+        /// title ends its transition there), runs to its end.
+        /// </summary>
+        [Fact]
+        public void TheMirrorsFadeOutOnTheTitleEndsAndCallsBack()
+        {
+            Title();
+            MirrorTransitionController mirror = GameManager.UIManager.MirrorFX;
+            bool ended = false;
+            mirror.FadeOut(1f, () => ended = true);
+            Game.Frames(90);
+            Assert.True(ended);
+            Assert.False(mirror.IsInTransition);
+        }
+
         [Fact]
         public void NewGameOnHardStartsTheFirstLevelOnHard()
         {
