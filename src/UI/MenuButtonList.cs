@@ -248,9 +248,8 @@ namespace Elnevel.UI
 
         public bool TryGetSelectedButton(out MenuButton button)
         {
-            // Index 0 is treated as "no selection" here, while -1 is not checked, unlike the rest
-            // of the class.
-            if (selectedButtonIndex != 0 && activeButtonList != null)
+            // -1 means nothing is selected yet.
+            if (selectedButtonIndex != -1 && activeButtonList != null)
             {
                 button = activeButtonList[selectedButtonIndex];
                 return true;
