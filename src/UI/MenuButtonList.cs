@@ -392,9 +392,9 @@ namespace Elnevel.UI
                     }
                 }
 
-                // Two panels make one page: for example 5 panel breaks gives CeilToInt(2.5) = 3
-                // pages.
-                pageCount = Mathf.CeilToInt(pageCount * 0.5f);
+                // Two panels make one page: for example 2 panel breaks make 3 panels, which gives
+                // CeilToInt(1.5) = 2 pages.
+                pageCount = Mathf.CeilToInt((pageCount + 1) * 0.5f);
 
                 // Selected page 1 covers panels 2 and 3.
                 int pageStart = paginator ? paginator.SelectedPage * 2 : 0;
