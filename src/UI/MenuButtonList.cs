@@ -634,13 +634,16 @@ namespace Elnevel.UI
                         MenuButton button = buttonList[i];
 
                         buttonList.RemoveAt(i);
+                        button.gameObject.SetActive(value: false);
                         inactiveButtonQueue.Enqueue(button);
                     }
                 }
 
-                // Every category mapping is removed, including "ALL", and nothing registers it
-                // again here.
+                // Every category mapping is removed, and "ALL" is registered again as buttonList,
+                // as OnInitialize does; nothing is selected in the cleared list.
                 categoryDict.Clear();
+                AddCategory(categoryIdAll, buttonList, addToCategorySelector: false);
+                selectedButtonIndex = -1;
             }
         }
         #endregion MenuButtonList - Generation / Clearing
