@@ -968,7 +968,7 @@ namespace Elnevel.AI
 
 		public void AddTemporaryBetrayer(ActorEntity actor, AIBetrayalTypeFlags flags)
 		{
-			AddTemporaryBetrayer(actor, config.DefaultBetrayalDecayTime, flags);
+			AddTemporaryBetrayer(actor, config ? config.DefaultBetrayalDecayTime : 15.0f, flags);
 		}
 
 		public void AddTemporaryBetrayer(ActorEntity actor)

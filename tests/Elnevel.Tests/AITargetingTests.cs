@@ -32,5 +32,15 @@ namespace Elnevel.Tests
             Assert.StartsWith("Killed entity 'Guard(", AIWorld.Command("KILL"));
             Assert.True(second.Health.IsDead);
         }
+
+        [Fact]
+        public void AGuardWithoutATargetingConfigTakesThePlayerForATemporaryBetrayer()
+        {
+            var player = AIWorld.Level();
+            var guard = AIWorld.LevelGuard();
+            Host.Build.Set(guard.Targeting, "config", null);
+            guard.Targeting.AddTemporaryBetrayer(player);
+            Assert.True(guard.Targeting.IsBetrayer(player));
+        }
     }
 }
