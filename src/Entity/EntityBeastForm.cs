@@ -418,7 +418,8 @@ namespace Elnevel.Entity
             if (InBeastForm)
             {
                 // While already in the form, only a positive duration for the same mode extends
-                // it, and never during Enter or Exit. All other calls are ignored.
+                // it, and never during Enter or Exit. It takes back an exit warning or a queued
+                // exit, so the form is Active again. All other calls are ignored.
                 if (duration > 0f)
                 {
                     if (modeId == formMode.ModeId)
@@ -426,6 +427,12 @@ namespace Elnevel.Entity
                         if (!InTransition)
                         {
                             formTimer += duration;
+
+                            if (currentStage != EntityBeastFormStageFlags.None)
+                            {
+                                currentStage = EntityBeastFormStageFlags.Active;
+                                delayTimer = transitionTimer = 0f;
+                            }
                         }
                     }
                 }

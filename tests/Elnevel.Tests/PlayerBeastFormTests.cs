@@ -22,6 +22,23 @@ namespace Elnevel.Tests
             Assert.False(overlay.IsShowing);
         }
 
+        [Fact]
+        public void TheWolfFormLengthenedDuringItsExitWarningLastsTheAddedTime()
+        {
+            PlayerEntity p = PlayerRig.Start();
+            PlayerRig.Command("NOTARGET 1");
+            var form = p.GetComponent<EntityBeastForm>();
+            PlayerRig.Command("BEASTFORM wolf 2");
+            Assert.True(AIWorld.Until(() => (EntityBeastFormStageFlags)Host.Build.Get(form, "currentStage") == EntityBeastFormStageFlags.ExitWarning, 300));
+            PlayerRig.Command("BEASTFORM wolf 2");
+            Game.Frames(90);   // past the warning's half second and the exit's
+            Assert.True(form.InBeastForm);
+            Assert.Equal(EntityBeastFormStageFlags.Active, (EntityBeastFormStageFlags)Host.Build.Get(form, "currentStage"));
+            Game.Frames(150);  // the warning again, then the exit
+            Assert.False(form.InBeastForm);
+            PlayerRig.Command("NOTARGET 0");
+        }
+
         /// <summary>The height of the player's view, from the camera line of `!look`: "[screen] camera (x, y, z) ...".</summary>
         private static float EyeHeight()
         {
