@@ -1232,7 +1232,7 @@ namespace Elnevel.AI {
             self.Model.SetAlertState(showAlertLevel);
 
             // Conversations are cancelled once, when the level first rises above Low.
-            if ((int)localAlertLevel <= (int)AIAlertLevel.Low && (int)alertLevel > (int)AIAlertLevel.Low) {
+            if ((int)localAlertLevel <= (int)AIAlertLevel.Low && (int)alertLevel > (int)AIAlertLevel.Low && self.HasComponent(AIComponentFlags.Think)) {
                 self.Think.TaskTree.CancelConversations();
             }
         }

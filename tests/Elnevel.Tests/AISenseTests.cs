@@ -64,7 +64,28 @@ namespace Elnevel.Tests
             Assert.True(AIWorld.Until(() => AIWorld.Detection(guard, player)?.level > AIDetectLevel.None, 30));
             Assert.False(AIWorld.Detection(guard, player).WasSeen);
         }
-    
+
+        [Fact]
+        public void AGuardWithoutAThinkComesToAlertAtTheSightOfThePlayerWithoutException()
+        {
+            AIWorld.Level();
+            AIWorld.Command("NOTARGET 1");
+            GameObject prefab = Game.Assets.GuardPrefab.gameObject;
+            prefab.SetActive(false);
+            GameObject go = Object.Instantiate(prefab, new Vector3(8f, 0f, 2f), Quaternion.LookRotation(Vector3.left));
+            prefab.SetActive(true);
+            Object.DestroyImmediate(go.GetComponent<AIThink>());
+            var log = AIWorld.Logging(() =>
+            {
+                go.SetActive(true);
+                AIWorld.Command("NOTARGET 0");
+                Assert.True(AIWorld.Until(() => go.GetComponent<AISense>().AlertLevel > AIAlertLevel.Low, 120));
+                Game.Frames(10);
+            });
+            Assert.DoesNotContain(log, l => l.type == LogType.Exception);
+            Object.Destroy(go);
+        }
+
         [Fact]
         public void ASpawnedGuardWhoSeesTheLevelsGuardBeforeSensingThePlayerLogsNoException()
         {
