@@ -2550,7 +2550,7 @@ namespace Elnevel.AI {
 
         /// <summary>
         /// Turns a queued sound into a hearing. Allied sounds point at the ally's target and are
-        /// second-hand; enemy sounds point at their owner.
+        /// second-hand; enemy sounds point at their owner, or at the holder of a weapon that owns them.
         /// </summary>
         private void ProcessSound(AIQueuedSound queuedSound, float time) {
             if (DontGoAlert) {
@@ -2603,10 +2603,10 @@ namespace Elnevel.AI {
                             firstHand = false;
                         }
                         else if (relation == AIRelationType.Enemy) {
-                            instigator = owner;
+                            instigator = source;
                         }
                         else if (relation != AIRelationType.None) {
-                            instigator = owner;
+                            instigator = source;
                         }
                     }
 

@@ -66,6 +66,23 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void GuardHearsAnEnemysClubAsTheEnemyHimself()
+        {
+            AIWorld.Level();
+            var guard = AIWorld.LevelGuard();
+            AIWorld.UntilGuardTurnsAway(guard);
+            // a man of the player's side behind the guard, out of his sight, whose club makes a noise
+            var enemy = AIWorld.Guard(guard.transform.position - 4f * guard.transform.forward, -guard.transform.forward);
+            Build.Set(enemy, "faction", Game.Assets.PlayerFaction);
+            GameObject club = enemy.transform.Find("Club").gameObject;
+
+            AIWorld.Noise(club.transform.position, AISoundType.Major, enemy.gameObject, owner: club);
+            Assert.True(AIWorld.Until(() => guard.Sense.GetDetection(enemy.gameObject)?.level > AIDetectLevel.None, 30));
+            Assert.Null(guard.Sense.GetDetection(club));
+            Object.Destroy(enemy.gameObject);
+        }
+
+        [Fact]
         public void AGuardWithoutAThinkComesToAlertAtTheSightOfThePlayerWithoutException()
         {
             AIWorld.Level();

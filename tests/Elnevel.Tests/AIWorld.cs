@@ -90,13 +90,13 @@ namespace Elnevel.Tests
             return go.GetComponent<AIEntity>();
         }
 
-        /// <summary>A sound played where given, of the AI level given (down to the lowest given, by distance), as a sound source in the level plays it.</summary>
-        public static SoundSource Noise(Vector3 at, AISoundType level, GameObject instigator, float range = 30f, AISoundType? lowest = null)
+        /// <summary>A sound played where given, of the AI level given (down to the lowest given, by distance), as a sound source in the level plays it (a weapon's, if its owner is given).</summary>
+        public static SoundSource Noise(Vector3 at, AISoundType level, GameObject instigator, float range = 30f, AISoundType? lowest = null, GameObject owner = null)
         {
             GameObject go = Go("Noise", null, at);
             go.SetActive(false);
             go.AddComponent<AudioSource>();
-            var source = Widgets(Add<SoundSource>(go));
+            var source = Widgets(Add<SoundSource>(go, ("owner", owner)));
             go.SetActive(true);
             var clip = AudioClip.Create("noise", 44100, 1, 44100, false);
             var asset = Asset<SoundAsset>("Noise", ("clips", new[] { clip }), ("AILevelMax", level), ("AILevelMin", lowest ?? level),
