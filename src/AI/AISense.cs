@@ -259,7 +259,7 @@ namespace Elnevel.AI {
             StateData stateData = new StateData {
                 alertLevel = (int)alertLevel,
                 sensedCombat = sensedCombat,
-                overrideProficiency = (int)overrideProficiency,
+                overrideProficiency = (int)activeOverrideProficiency,
                 foundBody = foundBody,
                 lostContact = hasLostContact,
                 ignoreLures = ignoreLures,
@@ -289,7 +289,7 @@ namespace Elnevel.AI {
             hasLostContact = stateData.lostContact;
             ignoreLures = stateData.ignoreLures;
             sensoryBlockFlags = (AISensoryTypeFlags)stateData.blockFlags;
-            overrideProficiency = (AISenseProficiency)stateData.overrideProficiency;
+            activeOverrideProficiency = (AISenseProficiency)stateData.overrideProficiency;
 
             reactionDelay.LoadData(stateData.reactionDelay);
 

@@ -104,6 +104,22 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void ASpawnersSenseOverrideOutlastsASaveAndLoad()
+        {
+            AIWorld.Level();
+            // as a level's spawner sets it on the guard it spawns
+            AIWorld.LevelGuard().Sense.SetProficiencyOverride(AISenseProficiency.Low);
+            AIWorld.Command("SAVEGAME 1");
+            AIWorld.Command("LOADGAME 1");
+            Game.Frames(60);
+            Game.Console("!press Escape", 2);
+            Assert.Equal(AISenseProficiency.Low, AIWorld.LevelGuard().Sense.GetSenseProficiency(AISensoryTypes.Sight));
+            // the last save, which a death goes back to, is a plain one again
+            AIWorld.Level();
+            AIWorld.Command("SAVEGAME 1");
+        }
+
+        [Fact]
         public void ASpawnedGuardWhoSeesTheLevelsGuardBeforeSensingThePlayerLogsNoException()
         {
             AIWorld.Level();
