@@ -159,6 +159,29 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void ADryRoomUnderAGlobalRainInASceneWithoutAPlayerHearsTheRainFromOutside()
+        {
+            AVRig.Start();
+            RoomManager.GlobalRoom.Config.TryGetWeatherConfiguration(GameManager.DifficultySettings.WeatherIndex, out WeatherConfig global);
+            try
+            {
+                global.rain.enabled = true;
+                global.rain.type = RainTypes.Light;
+                Core.Title();
+                Assert.False(GameManager.HasPlayer);
+                // the title scene's own logic sets a dry room's weather
+                Add<WeatherController>(Go("AV Weather"), ("targetConfig", Asset<WeatherConfig>("AV Dry Room"))).ApplyPreset();
+                Assert.Equal(RainTypes.Light, GameManager.WeatherManager.RainType);
+                Assert.Equal(WeatherLocation.OutOfRoom, GameManager.WeatherManager.RainLocation);
+            }
+            finally
+            {
+                global.rain.enabled = false;
+                AVRig.Start();
+            }
+        }
+
+        [Fact]
         public void TheRainsSoundStopsPastTheYardWhileItsDropsStillFall()
         {
             AVRig.Start();

@@ -1186,9 +1186,7 @@ namespace Elnevel.World.Weather
                 {
                     rainPreset = globalRainPreset;
                     SetRainType(globalRainPreset.type);
-                    // GameManager.Player is dereferenced here without a HasPlayer check, so this
-                    // branch needs a player in the scene.
-                    rainLocation = GameManager.Player.TryGetActiveRoom(out Room room) && 
+                    rainLocation = GameManager.HasPlayer && GameManager.Player.TryGetActiveRoom(out Room room) && 
                         room.TryGetComponent<WeatherInclusionVolume>(out _) ? 
                         WeatherLocation.InRoom : WeatherLocation.OutOfRoom;
                 }
