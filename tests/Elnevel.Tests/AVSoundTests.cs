@@ -182,6 +182,24 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void ResettingTheFogRestoresTheScenesOwnFog()
+        {
+            (bool on, FogMode mode, Color color) before = (RenderSettings.fog, RenderSettings.fogMode, RenderSettings.fogColor);
+            try
+            {
+                // the scene's own fog: off, linear and grey
+                (RenderSettings.fog, RenderSettings.fogMode, RenderSettings.fogColor) = (false, FogMode.Linear, Color.gray);
+                AVRig.Start();
+                GameManager.WeatherManager.ResetFog();
+                Assert.Equal((false, FogMode.Linear, Color.gray), (RenderSettings.fog, RenderSettings.fogMode, RenderSettings.fogColor));
+            }
+            finally
+            {
+                (RenderSettings.fog, RenderSettings.fogMode, RenderSettings.fogColor) = before;
+            }
+        }
+
+        [Fact]
         public void TheRainsSoundStopsPastTheYardWhileItsDropsStillFall()
         {
             AVRig.Start();

@@ -283,9 +283,9 @@ namespace Elnevel.World.Weather
 
             startFogPreset = new FogPreset()
             {
-                enabled = true,
-                mode = FogMode.Exponential,
-                color = Color.black,
+                enabled = RenderSettings.fog,
+                mode = RenderSettings.fogMode,
+                color = RenderSettings.fogColor,
                 density = RenderSettings.fogDensity,
             };
 
