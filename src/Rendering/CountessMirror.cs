@@ -202,20 +202,23 @@ namespace Elnevel.Rendering
             }
             else
             {
-                // The travel light is only switched off when travel FX exist, since it sits inside
-                // that check.
+                if (loopSource)
+                {
+                    loopSource.Stop(instant);
+                }
+
                 if (travelFX)
                 {
                     travelFX.Stop();
-                    if (travelLight)
-                    {
-                        travelLight.SetLit(false);
-                    }
-                    
                     if (instant)
                     {
                         travelFX.Clear();
                     }
+                }
+
+                if (travelLight)
+                {
+                    travelLight.SetLit(false);
                 }
             }
             

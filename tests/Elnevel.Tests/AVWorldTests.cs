@@ -4,6 +4,7 @@ using Elnevel.Players;
 using Elnevel.Rendering;
 using Elnevel.VFX;
 using Elnevel.Shaders;
+using Elnevel.World.Lighting;
 using Elnevel.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -81,6 +82,33 @@ namespace Elnevel.Tests
             Assert.False(GameManager.UIManager.MirrorFX.IsInTransition);
             Assert.Contains(Game.Console("GET global has_fast_traveled"), l => l.Contains("has value"));
             AVRig.CloseConsole();
+        }
+
+        [Fact]
+        public void TheMirrorClosedToTravelStopsItsHumAndPutsOutItsTravelLight()
+        {
+            AVRig.Start();
+            CountessMirror mirror = Object.FindObjectOfType<CountessMirror>();
+            var hum = (Elnevel.Sound.SoundSource)Get(mirror, "loopSource");
+            LightSource lamp = Object.FindObjectOfType<LightSource>();
+            Set(mirror, "travelLight", lamp);   // the lamp row's lamp lit while the mirror is open
+            hum.SetSoundAsset(Asset<Elnevel.Sound.SoundAsset>("AV Hum", ("clips", new[] { AudioClip.Create("AV Hum", 88200, 1, 44100, false) })));
+            try
+            {
+                mirror.SetAllowTravel(true);
+                Assert.True(hum.IsPlaying);
+                mirror.SetAllowTravel(false);
+                Assert.False(hum.IsPlaying);
+                Assert.False(lamp.IsLit);
+            }
+            finally
+            {
+                Set(mirror, "travelLight", null);
+                hum.SetSoundAsset(null);
+                hum.Stop(true);
+                mirror.SetAllowTravel(true);
+                lamp.SetLitInstant(true);
+            }
         }
 
         [Fact]
