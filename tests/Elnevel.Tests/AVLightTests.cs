@@ -55,6 +55,16 @@ namespace Elnevel.Tests
         }
 
         [Fact]
+        public void TheLampsLightBehindTheLampRowsWallIsBlocked()
+        {
+            AVRig.Start();
+            var flags = LightAttenuationFlags.Distance | LightAttenuationFlags.Block;
+            LayerMask world = 1 << (int)LayerTypes.World;
+            Assert.True(Lamp.CalculateVisibility(new Vector3(11.5f, 1.6f, -3.5f), flags, world) > 0f);
+            Assert.Equal(0f, Lamp.CalculateVisibility(new Vector3(12.5f, 1.6f, -3.5f), flags, world));
+        }
+
+        [Fact]
         public void TheLampFlareShowsWhileTheLampIsLitAndTheFlareSettingIsOn()
         {
             AVRig.Start();

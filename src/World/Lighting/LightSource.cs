@@ -1592,6 +1592,12 @@ namespace Elnevel.World.Lighting
 			attenParams.attenFlags = attenFlags;
 			attenParams.blockLayer = blockLayer;
 			Vector3 attenuation = CalculateAttenuation(lightData, attenParams);
+			// With no ignore colliders CalculateAttenuation leaves blocking to its caller, so the
+			// ray is cast here while the light still reaches the position.
+			if ((attenFlags & LightAttenuationFlags.Block) != 0 && attenuation.x * attenuation.y > 0f && IsVisibilityBlocked(position, lightData.position, attenParams.directionNormalized, attenParams.distance, blockLayer, Array.Empty<Collider>()))
+			{
+				attenuation.z = 0f;
+			}
 			// Visibility is the mean of the RGB channels times intensity times the three
 			// attenuation factors; a white light of intensity 2 at half falloff gives 1.
 			return (light.color.r + light.color.g + light.color.b) / 3f * light.intensity * (attenuation.x * attenuation.y * attenuation.z);
@@ -1633,8 +1639,8 @@ namespace Elnevel.World.Lighting
 					}
 				}
 			}
-			// Blocking is tested only when ignore colliders are given; without them nothing
-			// blocks.
+			// Blocking is tested only when ignore colliders are given; without them the caller
+			// casts the ray (DynamicProbeLighting through a visibility request).
 			if ((attenFlags & LightAttenuationFlags.Block) != 0 && ignoreColliders != null && ignoreColliders.Length > 0 && IsVisibilityBlocked(attenParams.position, attenParams.lightPosition, attenParams.directionNormalized, distance, blockLayer, ignoreColliders))
 			{
 				result.z = 0f;
