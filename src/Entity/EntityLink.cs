@@ -17,12 +17,14 @@ namespace Elnevel.Entity
         /// <summary>
         /// Bump when StateData changes shape so older saves can be recognised.
         /// </summary>
-        private static SaveVersion saveVersion = new SaveVersion(0, 0, 0);
+        private static SaveVersion saveVersion = new SaveVersion(0, 0, 1);
         private const string loadId = "entity_link";
 
         private struct StateData
         {
             public SaveObjectId targetId;
+            public bool isEntityActive;
+            public bool wasEntitySetActive;
         }
         
         public bool HasEntity { get; private set; }
@@ -53,6 +55,8 @@ namespace Elnevel.Entity
                 state.targetId = saveId;
             }
             else state.targetId = new SaveObjectId();
+            state.isEntityActive = IsEntityActive;
+            state.wasEntitySetActive = WasEntitySetActive;
             return state;
         }
 
@@ -63,11 +67,17 @@ namespace Elnevel.Entity
         {
             if (dataIn is StateData state)
             {
+                // Restored first, so an entity that is not found now but linked later (such as a
+                // respawn) still takes the saved state; a state never set keeps its default.
+                if (state.wasEntitySetActive)
+                {
+                    IsEntityActive = state.isEntityActive;
+                    WasEntitySetActive = true;
+                }
                 if (SaveLoadManager.TryFindGameObject(state.targetId, out GameObject targetGO) && targetGO.TryGetComponent(out EntityBehaviour entity))
                 {
                     SetEntity(entity);
-                    // IsEntityActive is restored by the save system before this runs, so the
-                    // entity takes the saved active state rather than its scene default.
+                    // The entity takes the saved active state rather than its scene default.
                     entity.gameObject.SetActive(IsEntityActive);
                     if (!IsEntityActive)
                     {

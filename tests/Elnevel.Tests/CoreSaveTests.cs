@@ -64,6 +64,28 @@ namespace Elnevel.Tests
             WorldRig.End();
         }
 
+        /// <summary>
+        /// The roost's pigeon, hidden through its link, stays hidden after a save is loaded.
+        /// </summary>
+        [Fact]
+        public void AnEntityHiddenThroughItsLinkStaysHiddenAfterALoad()
+        {
+            Core.Play();
+            Object.FindObjectOfType<Elnevel.AI.AIEntityLink>().SetEntityActive(false);
+            Core.Run("SAVEGAME 1");
+            Game.Frames(3);
+            Core.Run("LOADGAME 1");
+            Game.Frames(60);
+            Core.CloseConsole();
+
+            var link = Object.FindObjectOfType<Elnevel.AI.AIEntityLink>();
+            Assert.True(link.TryGetEntity(out var pigeon));
+            Assert.False(pigeon.gameObject.activeSelf);
+            Core.Play();
+            Core.Run("SAVEGAME 1");   // the last save, which a death goes back to, has the pigeon out again
+            Game.Frames(3);
+        }
+
         [Fact]
         public void LoadingAnEmptySlotIsRefused()
         {
