@@ -35,7 +35,7 @@ namespace Elnevel
             
             // A failed roll gives quantityMin rather than zero, so the item still appears unless
             // quantityMin is 0.
-            return canSpawn ? quantityMax : quantityMin;
+            return canSpawn ? MathHelper.RandomInt(quantityMin, quantityMax, incRangeMax: true) : quantityMin;
         }
 
         public int RollLoadedQuantity()
@@ -46,7 +46,7 @@ namespace Elnevel
             // calls can disagree.
             var canSpawn = itemRollValue <= difficultySpawnChances[diffLevel];
 
-            return canSpawn ? loadedQuantityMax : loadedQuantityMin;
+            return canSpawn ? MathHelper.RandomInt(loadedQuantityMin, loadedQuantityMax, incRangeMax: true) : loadedQuantityMin;
         }
     }
 }

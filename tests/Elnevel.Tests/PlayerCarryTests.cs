@@ -77,5 +77,22 @@ namespace Elnevel.Tests
             Assert.True(Vector3.Distance(from, p.transform.position) < 0.05f, $"he stays where he stood ({from} -> {p.transform.position})");
             PlayerRig.Command("NOTARGET 0");
         }
+
+        /// <summary>A pickup's loot table rolls its quantities anywhere from the minimum to the maximum.</summary>
+        [Fact]
+        public void ALootTableRollsQuantitiesFromItsMinimumToItsMaximum()
+        {
+            Game.Boot();
+            var table = Host.Build.Asset<ItemLootTable>("Coin Loot", ("quantityMin", 1), ("quantityMax", 5), ("loadedQuantityMin", 1), ("loadedQuantityMax", 5));
+            var quantities = new System.Collections.Generic.SortedSet<int>();
+            var loaded = new System.Collections.Generic.SortedSet<int>();
+            for (int i = 0; i < 60; i++)
+            {
+                quantities.Add(table.RollQuantity());
+                loaded.Add(table.RollLoadedQuantity());
+            }
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, quantities);
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, loaded);
+        }
     }
 }
