@@ -46,8 +46,8 @@ namespace Elnevel.Physics
 
         public Collider Collider => collider;
         public Vector3 Position => HasInitialized ? tr.position : transform.position;
-        public Vector3 LocalCenter => centerBase + centerOffset;
-        public Vector3 Center => tr.TransformPoint(centerBase + centerOffset);
+        public Vector3 LocalCenter => Vector3.Scale(centerBase + centerOffset, new Vector3(1f, heightScale, 1f));
+        public Vector3 Center => tr.TransformPoint(LocalCenter);
         public Vector3 CenterBase => centerBase;
         public Vector3 CenterOffset => centerOffset;
         public Vector3 SizeBase => sizeBase;
