@@ -140,12 +140,10 @@ namespace Elnevel
                 return entityBehaviour.TryGetComponent(out component);
             }
 
-            // This branch only returns a bool and never sets component, so a true result here can
-            // leave component null.
             if (collider.TryGetComponent(out EntityHitbox entityHitbox))
             {
                 entityBehaviour = entityHitbox.Owner;
-                return entityBehaviour != null;
+                return entityBehaviour != null && entityBehaviour.TryGetComponent(out component);
             }
 
             return false;
