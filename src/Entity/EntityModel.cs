@@ -1236,7 +1236,7 @@ namespace Elnevel.Entity
             if (hitbox is BoxCollider boxCollider)
             {
                 Bounds bounds = GetLocalBounds ();
-                boxCollider.center = hitbox.transform.InverseTransformPoint (bounds.center);
+                boxCollider.center = hitbox.transform.InverseTransformPoint (tr.TransformPointUnscaled (bounds.center));
                 boxCollider.size = bounds.size;
             }
         }
